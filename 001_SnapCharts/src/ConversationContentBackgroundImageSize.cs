@@ -1,0 +1,9 @@
+/// <summary>
+/// Stretch is zero and the default when unset.
+/// </summary>
+public enum ConversationContentBackgroundImageSize
+{
+    Stretch,
+    Envelope,
+    Fit,
+}

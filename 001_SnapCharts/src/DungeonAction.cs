@@ -1,0 +1,55 @@
+using Rewired;
+using UnityEngine;
+
+/// <summary>
+/// Dungeon item; consumption is always allowed and Perform and Consume do nothing here.
+/// </summary>
+public class DungeonAction : IActionableConfig
+{
+    public string type = null;
+
+    private string name = null;
+
+    
+    public float EnergyCost => 0;
+    public ShieldReaction ReactToShield => ShieldReaction.Perform;
+    public bool OnlyTriggersOnPress => false;
+    public bool IsCooldownSyncd => false;
+    public string CooldownSyncTarget => null;
+    
+    public void EnsureHasActionID(string baseName, int uniqueIndex)
+    {
+        if(string.IsNullOrEmpty(name))
+        {
+            // For example base "key" and index 0 give "key_dungeon_0".
+            name = string.Format("{0}_dungeon_{1}", baseName, uniqueIndex);
+        }
+    }
+    public string PhantasmName => "dungeon";
+    public string ActionID => name;
+
+    public void Perform(UnitScript actor, EquipmentSlot trigger, float elapsed, int targetShortId)
+    {
+    }
+
+    public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
+    {
+    }
+
+    public bool IsPossibleToConsume(UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord, out string error)
+    {
+        error = null;
+        return true;
+    }
+    public bool IsLockingSlotUntilRelease()
+    {
+        return false;
+    }
+    /// <summary>
+    /// Only the type field is shown, which is the sole configured value.
+    /// </summary>
+    public override string ToString()
+    {
+        return string.Format("Dungeon type={0}", type);
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Time is zero and the default when unset.
+/// </summary>
+public enum ExplicitEmissionType
+{
+    Time,
+    Distance,
+    Initial
+}

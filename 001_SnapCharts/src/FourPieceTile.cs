@@ -1,0 +1,8 @@
+public enum FourPieceTile
+{
+    Inside,
+    Outside,
+    SideA,
+    SideB,
+    Center
+}

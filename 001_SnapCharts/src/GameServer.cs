@@ -1,0 +1,1814 @@
+using System.Collections;
+using System.Collections.Generic;
+using MSGPACK = MsgPack.Serialization;
+using UnityEngine;
+using System;
+using System.Text;
+using DarkConfig;
+using Copper;
+using VeldeNia;
+using VeldeNia.Common;
+using CopperLog = Copper.Log;
+using VelroBex.Profiling;
+using AutomaticApproachVectorComputing;
+using SkillsExtensions;
+using System.Linq;
+using System.IO;
+using Lidgren.Network;
+
+public partial class GameServer : GameBase
+{
+	public static GameServer Instance;
+	public ServerState State;
+	public enum DebugSetting
+	{
+		spawning,
+		damage,
+		damageReceivedMultiplier,
+		speed,
+		steam,
+		turnRate,
+		cloud = 7,
+		gun,
+		enemyMovement,
+		health,
+		debugInfo,
+		epic,
+	}
+
+	/// <summary>
+	/// Comparing the enum values directly, rather than through the default comparer, avoids boxing
+	/// on every dictionary lookup.
+	/// </summary>
+	public class DebugSettingComparer : IEqualityComparer<DebugSetting>
+	{
+		public bool Equals(DebugSetting a, DebugSetting b){
+			return a == b;
+		}
+
+		public int GetHashCode(DebugSetting obj){
+			return (int)obj;
+		}
+	};
+	public enum ServerRunVariable
+	{
+		None,
+	}
+
+	public class ServerRunVariableComparer : IEqualityComparer<ServerRunVariable>
+	{
+		public bool Equals(ServerRunVariable a, ServerRunVariable b){
+			return a == b;
+		}
+
+		public int GetHashCode(ServerRunVariable obj){
+			return (int)obj;
+		}
+	};
+	public Transform WallColliderPrefab;
+
+	public static PhantasmBinding scribing = null;
+
+	private static Dictionary<string, int> s_tmpCurrencies = new Dictionary<string, int>(2);
+
+	public class ConsumeItemResult {
+		public int AuditId;
+		public bool DeleteAfterUse;
+	};
+	public class ConsumeItemResultSerializer : Copper.ICopperSerializer<ConsumeItemResult>
+	{
+		/// <summary>
+		/// A fixed size hint of 5 bytes: up to 4 for a variable-length AuditId plus 1 for the bool.
+		/// A larger AuditId can take 5 bytes on its own.
+		/// </summary>
+		public int GetSize(ref ConsumeItemResult obj){
+            return 5;
+		}
+		/// <summary>
+		/// Fields must be read in the same order Write puts them: AuditId first, then
+		/// DeleteAfterUse.
+		/// </summary>
+		public void Read(NetBuffer buf, out ConsumeItemResult obj){
+			obj = new ConsumeItemResult();
+			obj.AuditId = buf.ReadVariableInt32();
+			obj.DeleteAfterUse = buf.ReadBoolean();
+
+		}
+
+		public void Write(NetBuffer buf, ref ConsumeItemResult obj){
+			buf.WriteVariableInt32(obj.AuditId);
+			buf.Write(obj.DeleteAfterUse);
+		}
+	};
+
+	public enum ItemDestination
+	{
+		Drop,
+		Trash,
+	};
+	#region Constant
+
+		public const string FINAL_BOSS = "finalBoss";
+
+		public const string BASIC_ENEMY = "basic";
+
+	#endregion Constant
+
+	public GroundAssetContainer groundAssetsNoArt; // holds models indexed by template name - used for ground objects which are not NPCs or Enemies. Has no textures / animations
+
+	public TickCounter UnityUpdateCounter = new TickCounter();
+
+	public TickCounter LocalUpdateCounter = new TickCounter();
+
+	public TickCounter UnityFixedUpdateCounter = new TickCounter();
+
+	public TickCounter LocalFixedUpdateCounter = new TickCounter();
+
+	private System.Diagnostics.Stopwatch stopwatchSinceLastFixedUpdate = new System.Diagnostics.Stopwatch();
+	private int durationSinceLastFixedUpdate;
+
+	private float timeOfLastReallySlowFixedUpdate;
+
+	protected System.Diagnostics.Stopwatch fixedUpdateStopwatch = new System.Diagnostics.Stopwatch();
+	protected System.Diagnostics.Stopwatch updateStopwatch = new System.Diagnostics.Stopwatch();
+
+	/// <summary>
+	/// The milliseconds left in the current server period, measured from the start of this
+	/// FixedUpdate. The result goes negative once the tick overruns the period. It is 0 when
+	/// globals is not loaded.
+	/// </summary>
+	public int FixedUpdateMsBudgetLeftThisTick
+	{
+		get
+		{
+            if (globals != null)
+            {
+                // Integer division. At 60 serverFPS the period is 16 ms, not 16.67.
+                int serverPeriodMs = 1000 / globals.serverFPS;
+                return serverPeriodMs - (int)fixedUpdateStopwatch.ElapsedMilliseconds;
+            }
+            return 0;
+        }
+    }
+    private const float DEFAULT_SPEED = 0;
+
+	public int LastUpdateMs;
+	public int LastFixedUpdateMs;
+	public int TickCountSlow;
+	public int TickCountReallySlow;
+
+    public bool IsThereRecentLag { get; private set; }
+
+    /// <summary>
+    /// The window is TICK_COUNT_DURATION seconds. Ticks count as too slow when there are at least
+    /// 60 really slow ticks or at least 300 slow ticks since the last reset, meaning one or five
+    /// per second on average.
+    /// </summary>
+    public bool TicksAreRunningTooSlow => (float)tickCountReallySlowSinceLastReset / TICK_COUNT_DURATION >= 1 || (float)tickCountSlowSinceLastReset / TICK_COUNT_DURATION >= 5;
+
+	private const float TICK_COUNT_DURATION = 60; //seconds
+	private float lastTickCountResetTime = 0;
+	private int tickCountSlowSinceLastReset = 0;
+	private int tickCountReallySlowSinceLastReset = 0;
+	private bool isTicksWhileNormalGameplay = false;
+
+	private List<Entity> _flaggedUnits;
+
+	#region debug stuff
+	public Dictionary<GameServer.DebugSetting, bool> debugSettings;
+	public Dictionary<PeerId, Dictionary<GameServer.DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredFloat>> floatPlayerDebugSettings;
+	public Dictionary<PeerId, Dictionary<GameServer.DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredString>> stringPlayerDebugSettings;
+	#endregion
+
+	// Dictionary maps unit id to a list of items
+	private Dictionary<int, List<InventoryItem>> lootBagItemsStillAvailable;
+
+	private SpatialGridList<UnitScript> islandQuestEnemies;
+
+	public WorldMaker worldMaker;
+	public PortraitDatabase portraitDatabase;
+
+	private List<SpawnRequest> spawnRequests = new List<SpawnRequest>(20);
+
+	public Dictionary<ServerRunVariable, bool> serverRunState = new Dictionary<ServerRunVariable, bool>(new ServerRunVariableComparer());
+
+	#region unitManagement
+
+	SpatialGridList<UnitReference> playerGrid = UnitGridList.MakeDefaultGrid<UnitReference>();
+	UnitGridList enemyGrid = new UnitGridList();
+
+	int playerCount;
+
+	#endregion
+
+	#region state vars
+	AIUnitActivationController aiActivationControl;
+
+	private float fixedUpdateAccumulator;
+	private float baseDifficulty;
+	private bool firstFixedUpdate;
+	private int leakingMemoryForTestingPurposeSpeed;
+	#endregion
+
+	#region serverUnitActivation
+
+	List<UnitReference> unitResultsCache = new List<UnitReference>();
+
+	#endregion
+
+	private List<Inventory.InvItemPair> m_tmpInvItemPairs = new List<Inventory.InvItemPair>(60);
+
+	private MemoryLeaker memoryLeaker = new MemoryLeaker();
+
+	private SpatialGrid<SpawningGridCell> subTerritoryGrid
+	{
+		get
+		{
+			return worldMaker.subTerritoryGrid;
+		}
+	}
+
+	#region lifecycle
+	public override void Init(GameConfig gameConfig)
+	{
+		firstFixedUpdate = true;
+
+		Bucket = EntityBucket.Server;
+		MyPeerRole = PeerRole.Server;
+
+		InitBase( true, gameConfig );
+
+		this.PlayerDir = new PlayerDir(true, this);
+		Instance = this;
+		SetDefaultDebugSettings();
+
+		aiActivationControl = new AIUnitActivationController( enemyGrid );
+
+		EntHand.Viewpoints.OnViewpointMoved += this.HandleOnViewpointMoved;
+		EntHand.Viewpoints.OnViewpointAdded += this.HandleNewViewpoint;
+		EntHand.Viewpoints.OnViewpointRemoved += this.HandleRemovedViewpoint;
+
+        this.portraitDatabase = new PortraitDatabase(PathologicalGames.PoolManager.Pools["PortraitParts"]);
+
+        _flaggedUnits = new List<Entity>();
+
+        lootBagItemsStillAvailable = new Dictionary<int, List<InventoryItem>>();
+
+        islandQuestEnemies = new SpatialGridList<UnitScript>(30f, 800f, UnityEngine.Vector2.zero);
+
+        trader = new TradeServer(this);
+	}
+
+	private void SetDefaultDebugSettings()
+	{
+		debugSettings = new Dictionary<DebugSetting, bool>(new DebugSettingComparer());
+		debugSettings[DebugSetting.spawning] = true;
+		debugSettings[DebugSetting.enemyMovement] = true;
+		floatPlayerDebugSettings = new Dictionary<PeerId, Dictionary<DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredFloat>>();
+		stringPlayerDebugSettings = new Dictionary<PeerId, Dictionary<DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredString>>();
+	}
+
+	protected override void FixedUpdate()
+	{
+		// The gap since the previous FixedUpdate has to be read before the stopwatch is reset
+		// below. Otherwise every reading would be close to zero.
+		durationSinceLastFixedUpdate = (int)stopwatchSinceLastFixedUpdate.ElapsedMilliseconds;
+
+        if (this.globals != null)
+        {
+            isTicksWhileNormalGameplay = Time.time > this.globals.initialStartupTimeIgnoringSlowTicks && State == ServerState.Running;
+            AnomalyDetector.IsDisabledTemporarily = isTicksWhileNormalGameplay;
+
+            // A really slow tick is counted only as really slow, never also as slow. It is the
+            // only kind that moves the recent-lag window forward.
+            if (durationSinceLastFixedUpdate > this.globals.reallySlowTickDurationMs)
+            {
+                ++TickCountReallySlow;
+                ++tickCountReallySlowSinceLastReset;
+                timeOfLastReallySlowFixedUpdate = Time.time;
+            }
+            else if (durationSinceLastFixedUpdate > this.globals.slowTickDurationMs)
+            {
+                ++TickCountSlow;
+                ++tickCountSlowSinceLastReset;
+            }
+            // IsThereRecentLag stays true for recentLagDuration seconds after the last really slow
+            // tick, not after a merely slow one.
+            IsThereRecentLag = Time.time - timeOfLastReallySlowFixedUpdate < this.globals.recentLagDuration;
+        }
+
+		stopwatchSinceLastFixedUpdate.Reset();
+		stopwatchSinceLastFixedUpdate.Start();
+
+		fixedUpdateStopwatch.Reset();
+		fixedUpdateStopwatch.Start();
+
+		using (AnomalyScript.Detector.Block("GameServer.FixedUpdate"))
+		{
+			base.FixedUpdate();
+
+			UnityFixedUpdateCounter.Tick();
+
+			fixedUpdateAccumulator += Time.fixedDeltaTime;
+
+			// The first tick that finds a full server period in the accumulator runs one local
+			// step and clears firstFixedUpdate. After that, this block never runs again.
+			if( firstFixedUpdate && fixedUpdateAccumulator > (1f/(globals.serverFPS)) )
+			{
+				// Force dampening: if the game lags for a while, the accumulator
+				//  will tend to zoom off into crazy give. We don't want that!
+				float frameSeconds = 1f/globals.serverFPS;
+				// If more than two periods have piled up, they are consumed together in one step
+				// instead of one at a time. At 10 serverFPS with 0.35 s accumulated, frameSeconds
+				// becomes floor(3.5) * 0.1 = 0.3, which leaves 0.05 s.
+				if( fixedUpdateAccumulator > frameSeconds*2 )
+				{
+					frameSeconds = Mathf.Floor(fixedUpdateAccumulator/frameSeconds)*frameSeconds;
+				}
+				fixedUpdateAccumulator -= frameSeconds;
+
+				LocalFixedUpdateCounter.Tick();
+                this.LocalFixedUpdate(frameSeconds);
+                this.firstFixedUpdate = false;
+            }
+            // When enabled, about three ticks in four sleep for a third longer than a full server
+            // period, so the tick reliably exceeds its budget.
+            if (this.isArtificalOverloadEnabled == true)
+            {
+                int msPerStep = 1000 / SBConfig.Instance.GetGlobalConfig().serverFPS;
+
+                const float normalProbability = 0.75f;
+                if (UnityEngine.Random.value < normalProbability)
+                {
+                    System.Threading.Thread.Sleep(msPerStep * 4 / 3);
+                }
+            }
+        }
+		fixedUpdateStopwatch.Stop();
+		LastFixedUpdateMs = (int)fixedUpdateStopwatch.ElapsedMilliseconds;
+
+		memoryLeaker.Update(leakingMemoryForTestingPurposeSpeed);
+	}
+
+	#endregion
+
+	#region server info
+
+	private void OnPerfMeasure(PerfView perfView)
+	{
+	}
+
+	private void UpdateStartedByProcId()
+	{
+	}
+
+	public string GetProcId()
+	{
+		return null;
+	}
+
+	public void SendCoachStatusUpdate()
+	{
+	}
+
+	public void SendMessageToAllPlayers(string text)
+	{
+	}
+
+	public int countPlayers()
+	{
+		return playerCount;
+	}
+
+	public int NumAIUnits()
+	{
+		return enemyGrid.Count;
+	}
+
+	#endregion
+
+	#region player planes
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestChangePlayerPlane(string characterId, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestSpawnPlayerPlane(string characterId, bool isAtHangar, GeneralID targetAccountId, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestCreateCharacter(string classId, string variantId, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerAcceptLegalNotice(string legalNoticeId, LegalNoticeAcceptance acceptance, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	#region currency
+
+	[Copper.MessageRPC(typeof(List<StoreCurrencyPackage>))]
+	public void ServerGetBuyCurrencyPackages(Copper.RPCResult<List<StoreCurrencyPackage>> result, string payment, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageRPC(typeof(string))]
+	public void ServerRequestBuyCurrencyPackage(Copper.RPCResult<string> result, string id, string extra, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestBuyCurrencyPackageResponse(string transactionId, string clientPayload, string clientError, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	private void deregisterPlayer(PlayerRecord playerRecord, PeerId pid)
+	{
+	}
+
+	#region unit queries
+
+	public static bool IsEnemy(UnitReference possibleEnemy)
+	{
+		return possibleEnemy != null && !possibleEnemy.IsFreezeDried && Team.playerTeam.isEnemy(possibleEnemy.Instance.team);
+	}
+
+	/// <summary>
+	/// Both grids return candidates by cell, so each one is checked against the exact radius in the
+	/// XY plane. The first match is returned, enemies before players.
+	/// </summary>
+	public UnitReference ExistsUnitWithinBall(Predicate<UnitReference> predicate, Vector3 origin, float radius)
+	{
+		AssertServer();
+		float radiusSq = radius * radius;
+		Vector2 origin2D = origin.XY();
+		// unitResultsCache is shared by several queries on this server. Clear it before each use
+		// so results from a previous query are not mixed in.
+		unitResultsCache.Clear();
+		enemyGrid.QueryCircle(origin, radius, ref unitResultsCache, int.MaxValue);
+		playerGrid.QueryCircle(origin, radius, ref unitResultsCache, int.MaxValue);
+		for (int i = 0; i < unitResultsCache.Count; ++i)
+		{
+			UnitReference candidate = unitResultsCache[i];
+			if (predicate(candidate) && (candidate.Position.XY() - origin2D).sqrMagnitude <= radiusSq)
+			{
+				return candidate;
+			}
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// The limit applies only to the enemy query. Players are always appended without a cap.
+	/// Results are appended, so the caller's list is not cleared here.
+	/// </summary>
+	public void FindUnitsWithinBall(Vector3 origin, float radius, ref List<UnitReference> results, int limit = int.MaxValue)
+	{
+		using (AnomalyScript.Detector.Block("FindUnitsWithinBall"))
+		{
+			AssertServer();
+			enemyGrid.QueryCircle(origin, radius, ref results, limit);
+			playerGrid.QueryCircle(origin, radius, ref results, int.MaxValue);
+		}
+	}
+
+	/// <summary>
+	/// Does nothing if the cell under wallSamplePos has no wall. Freeze-dried enemies are skipped
+	/// because they have no live instance to add.
+	/// </summary>
+	public void FindEnemiesWithinWall(Vector2 wallSamplePos, ref IList<UnitScript> unitsFound)
+	{
+		AssertServer();
+		SpatialGrid<byte> wallGrid = worldMaker.wallGrid;
+		Point cellPt = wallGrid.GetCellPt(wallSamplePos);
+		if (!worldMaker.IsWallOn(cellPt))
+		{
+			return;
+		}
+
+		Vector2 cellCenter = wallGrid.GetCellCenter(cellPt);
+		float halfCellSize = wallGrid.CellSize * 0.5f;
+		DebugPlus.DrawCross(cellCenter, Color.red, halfCellSize, 1f);
+
+		unitResultsCache.Clear();
+		// The broad-phase circle covers the cell. IsInsideWallBox then narrows the candidates to
+		// the square wall box.
+		enemyGrid.BroadPhaseQueryCircle(cellCenter, halfCellSize, ref unitResultsCache);
+		for (int i = 0; i < unitResultsCache.Count; ++i)
+		{
+			UnitReference unitRef = unitResultsCache[i];
+			if (unitRef.IsFreezeDried)
+			{
+				continue;
+			}
+			Vector2 offsetFromCenter = unitRef.Position.XY() - cellCenter;
+			if (WorldMaker.IsInsideWallBox(offsetFromCenter, halfCellSize))
+			{
+				unitsFound.Add(unitRef.Instance);
+			}
+		}
+	}
+
+	public void FindEnemiesWithinSquare(Vector3 origin, float squareHalfWidth, ref List<UnitReference> results)
+	{
+		AssertServer();
+		enemyGrid.QuerySquare(origin.XY(), squareHalfWidth, ref results);
+	}
+
+	/// <summary>
+	/// Distances here use PreviousPosition, not Position. This matches the position used to key
+	/// players in the grid on removal.
+	/// </summary>
+	public bool ExistsPlayerUnitWithinBall(Vector3 origin, float radius)
+	{
+		AssertServer();
+		unitResultsCache.Clear();
+		playerGrid.QueryCircle(origin, radius, ref unitResultsCache, int.MaxValue);
+		float radiusSq = radius * radius;
+		for (int i = 0; i < unitResultsCache.Count; ++i)
+		{
+			Vector2 offset = origin.XY() - unitResultsCache[i].PreviousPosition;
+			if (offset.sqrMagnitude <= radiusSq)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	#endregion
+
+	#region spawning
+
+	public int CountQueuedSpawnsOfType(UnitScript parent, string templateName)
+	{
+		int count = 0;
+		for (int i = 0; i < spawnRequests.Count; ++i)
+		{
+			SpawnRequest request = spawnRequests[i];
+			if (request.sourceUnit == parent && request.templateName == templateName)
+			{
+				++count;
+			}
+		}
+		return count;
+	}
+
+	public void SpawnImmediatelyFromAI(SpawnRequest req)
+	{
+		ServiceSpawnRequest(req);
+	}
+
+	public void QueueSpawnFromAI(SpawnRequest req)
+	{
+		spawnRequests.Add(req);
+	}
+
+	private void ServiceSpawnRequest(SpawnRequest req)
+	{
+		using (AnomalyScript.Detector.Block("ServiceSpawnRequest"))
+		{
+			using (AnomalyScript.Detector.Block(req.templateName))
+			{
+				AssertServer();
+			}
+		}
+		SpawnRequest.Put(req);
+	}
+
+	public static IUnitController controllerForUnit(UnitScript unitScript)
+	{
+		if (unitScript == null)
+		{
+			return null;
+		}
+		IUnitController controller = unitScript.GetComponent<UnitController>();
+		if (controller == null)
+		{
+			controller = unitScript.getController();
+			if (controller == null)
+			{
+				return null;
+			}
+		}
+		return controller;
+	}
+
+	private bool isOffMap(Vector3 positionToTest)
+	{
+		return !enemyGrid.IsWithinGridSafeRegion(positionToTest);
+	}
+
+	private Vector3 spawnPosition(Vector2 origin, float radius)
+	{
+		Vector2 offsetPosition = origin + UnityEngine.Random.insideUnitCircle * radius;
+		Vector3 position = offsetPosition;
+		position.z = 0f;
+		return position;
+	}
+
+	private float spawnRotation(Vector3 position)
+	{
+		return UnityEngine.Random.value * 360f;
+	}
+
+	public UnitReference spawnOne(string templateName, Vector2 origin, float radius, string territoryName = null, SpawningTerritory subterritory = null, GameObject prefab = null)
+	{
+		return null;
+	}
+
+	#endregion
+
+	#region killing
+
+	/// <summary>
+	/// A second request for the same entity is ignored. The first KillInfo wins. The entity is only
+	/// queued here and is removed later, in killFlaggedUnits.
+	/// </summary>
+	public void flagUnitForKilling(Entity ent, KillInfo killInfo)
+	{
+		AssertServer();
+		if (ent.isDeathRequested)
+		{
+			return;
+		}
+		ent.isDeathRequested = true;
+
+		// Only logs a warning. The unit is still queued.
+		if (!EntHand.IsKnownByUpdater(ent))
+		{
+			Debug.LogWarning("trying to kill already forgotten unit " + ent + " " + ent.shortId);
+		}
+		if (_flaggedUnits.Contains(ent))
+		{
+			Debug.LogWarning("trying to kill already-flagged unit " + ent + " " + ent.shortId);
+			return;
+		}
+		ent.killInfo = killInfo;
+		_flaggedUnits.Add(ent);
+	}
+
+	/// <summary>
+	/// Each victim is deregistered before LocalKillUnit destroys it, so grid lookups can still
+	/// reach its data. The list is cleared afterwards so each victim is processed once.
+	/// </summary>
+	private void killFlaggedUnits()
+	{
+		using (AnomalyScript.Detector.Block("killFlaggedUnits"))
+		{
+			for (int i = 0; i < _flaggedUnits.Count; ++i)
+			{
+				Entity victim = _flaggedUnits[i];
+				if (victim == null)
+				{
+					Jot.Warn("Null victim in killFlaggedUnit");
+				}
+				else
+				{
+					EntityHandler entityHandler = EntHand;
+					deregisterUnit(victim);
+					entityHandler.LocalKillUnit(victim.shortId, victim.gameObject, victim.killInfo);
+				}
+			}
+			_flaggedUnits.Clear();
+		}
+	}
+
+	#endregion
+
+	#region travel
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSendMeToTutorial(string tutorialDungeon, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void SendResetDungeonFinished(Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void SendMarkDungeonFinished(Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSendMeToOtherNexus(string procId, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSendMeToNexus(Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSendMeThroughPortal(int portalShortId, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSendMeToPlayerServer(GeneralID targetPlayer, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	#region unlocks
+
+	private void checkForAlwaysUnlocks(ref List<string> classNamesUnlocked)
+	{
+		ClassUnlocks unlockConfig = SBConfig.Instance.GetClassUnlockConfig();
+		foreach (ClassUnlock unlock in unlockConfig.unlocks)
+		{
+			foreach (UnlockCondition condition in unlock.conditions)
+			{
+				if (condition.type != UnlockConditionType.Always)
+				{
+					continue;
+				}
+				classNamesUnlocked.Add(unlock.classToUnlock);
+			}
+		}
+	}
+
+	private void checkForPlaneUnlocks(Dictionary<string, int> highestLevels, ref List<string> classNamesUnlocked)
+	{
+	}
+
+	private void unlockPlaneClass(PlayerRecord playerRecord, PeerId playerId, string classId)
+	{
+	}
+
+	public string GiveAccountInventoryItem(PlayerRecord playerRecord, PeerId playerId, string itemId, string reason)
+	{
+		return null;
+	}
+
+	public string UnlockItemId(PlayerRecord playerRecord, PeerId playerId, string itemId)
+	{
+		return null;
+	}
+
+	#endregion
+
+	#region scoring
+
+	/// <summary>
+	/// Applies the timed percentage bonus first, then the cap. If the plane is below max level, one
+	/// award may not exceed half of the XP span of its current level. For example, a 1000 XP span
+	/// caps the award at 500. At max level, the cap is xpLimitForMaxLevel scaled by the bonus and
+	/// the multiplier, or there is no cap when that limit is 0 or less.
+	/// </summary>
+	private int GetXpActuallyAwarded(PlayerRecord playerRecord, int xpAmount, bool capXp = true, float postMaxLevelLimitMultiplier = 1f)
+	{
+		float bonusMultiplier = 1f;
+		PlayerData playerData = playerRecord.playerData;
+		if (playerData != null && playerData.planeXpAdditionalPercentageUntil >= unixTimestampOfFixedUpdate && playerData.planeXpAdditionalPercentage > 0)
+		{
+			// Integer math truncates. 37 XP with 10% gives a bonus of 3, for 40 in total.
+			int bonusXp = xpAmount * playerData.planeXpAdditionalPercentage / 100;
+			xpAmount += bonusXp;
+			bonusMultiplier = 1f + playerData.planeXpAdditionalPercentage / 100f;
+		}
+
+		if (capXp)
+		{
+			// currentPlaneRecord must be non-null whenever capXp is true.
+			PlaneRecord plane = playerRecord.currentPlaneRecord;
+			if (!planeXpLevelTargets.IsMaxLevel(plane.level))
+			{
+				int xpForLevel = planeXpLevelTargets.XpFromCurLevelStartToFinish(plane.XP);
+				if (xpAmount > xpForLevel / 2)
+				{
+					return xpForLevel / 2;
+				}
+			}
+			else if (globals.xpLimitForMaxLevel > 0)
+			{
+				float xpLimit = globals.xpLimitForMaxLevel * bonusMultiplier * postMaxLevelLimitMultiplier;
+				if (xpAmount > xpLimit)
+				{
+					return (int)xpLimit;
+				}
+			}
+		}
+		return xpAmount;
+	}
+
+	public int scoreXp(PeerId playerId, int xpAmount, bool capXp = true, float postMaxLevelLimitMultiplier = 1f, bool updateClient = true)
+	{
+		return 0;
+	}
+
+	public int PilotXpFromPlaneXp(int pilotLevel, int planeXp)
+	{
+		return SBConfig.Instance.GetPilotScoreConfig().ScoreFromXp(pilotLevel, planeXp);
+	}
+
+	#endregion
+
+	#region skills
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestSkillChange(string id, int targetLevel, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestSkillLoadoutChange(int loadoutIndex, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestSkillLoadoutWipe(int loadoutIndex, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	#region conversations
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestConversation(string conversationId, Copper.MessageInfo info)
+	{
+	}
+
+	public void TriggerConversation(PlayerRecord playerRecord, string conversationId)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportConversationStart(string conversationId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportConversationEnd(string conversationId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	/// <summary>
+	/// Records each non-empty slot of the lost plane's inventory as a move into the void under a
+	/// single transaction id. Items in cargo get a computed equippable code. All other slots are
+	/// marked equippable now.
+	/// </summary>
+	private void ScribeLostItems(GeneralID accountId, Entity entity, PlaneRecord plane)
+	{
+		if (plane == null)
+		{
+			return;
+		}
+		UnitScript unit = entity as UnitScript;
+		if (unit == null)
+		{
+			return;
+		}
+
+		Vector3 lostAt = unit.transform.position;
+		Inventory.StandardInventory inventory = plane.stdInv;
+		m_tmpInvItemPairs.Clear();
+		inventory.AllItems(m_tmpInvItemPairs);
+
+		string transactionId = Utils.GenerateRandomId();
+		for (int i = 0; i < m_tmpInvItemPairs.Count; ++i)
+		{
+			Inventory.InvItemPair pair = m_tmpInvItemPairs[i];
+			if (pair.item == null)
+			{
+				continue;
+			}
+
+			int? equippableCode = PhantasmBinding.EQUIPPABLE_NOW;
+			if (pair.position.location == Inventory.InventoryLocation.Cargo)
+			{
+				equippableCode = PhantasmBinding.GetEquippableCode(unit, pair.item);
+			}
+			scribing.TrackMoveItem(transactionId, pair.item, lostAt, accountId.ToString(), PhantasmBinding.MoveItemVenue.Plane, plane.characterId, pair.position, equippableCode, null, PhantasmBinding.MoveItemVenue.Void, null, Inventory.InventoryPosition.Invalid, null);
+		}
+	}
+
+	public void updatePlayerScore(PeerId playerId, bool fromPersistence = false, bool includeUnlocks = false, bool includeCurrencies = false)
+	{
+		AssertServer();
+		PlayerRecord playerRecord = Instance.PlayerDir.GetPlayerRecord(playerId);
+		if (playerRecord == null)
+		{
+			Jot.Warn("updatePlayerScore playerRecord is null for", playerId);
+			return;
+		}
+
+		PlaneRecord plane = playerRecord.currentPlaneRecord;
+		Dictionary<string, int> currencies = null;
+		if (includeCurrencies && playerRecord.playerData != null)
+		{
+			// s_tmpCurrencies is a shared static buffer. It is overwritten on each call and must
+			// not be held after the send.
+			ObscuredDictionaryPlus.AssignDictionary(playerRecord.playerData.currencies, s_tmpCurrencies);
+			currencies = s_tmpCurrencies;
+		}
+
+		LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayer(
+			plane == null ? string.Empty : plane.characterId,
+			plane == null ? 0 : plane.XP,
+			plane == null ? 0 : plane.level,
+			playerRecord.pilotXp,
+			playerRecord.pilotLevel,
+			includeUnlocks ? playerRecord.playerData.unlocks : null,
+			fromPersistence,
+			currencies));
+	}
+
+	#region connection
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSetSessionTicket(string sessionTicket, string clientVersion, string username, Copper.MessageInfo info)
+	{
+	}
+
+	private void AcceptPlayerConnection(PeerId pid, PlayerData playerData)
+	{
+	}
+
+	private void deregisterUnit(Entity entity)
+	{
+	}
+
+	#endregion
+
+	public void AnnounceTextToAll(string msg)
+	{
+		LocalPeer.SendToAll(ChannelIndex.Chat, GeneratedDispatcher.Pack_ClientReceiveText(msg, GameClient.ClientTextType.ServerSays));
+	}
+
+	/// <summary>
+	/// Elevation depends only on the 2D distance from the origin and is clamped to 0 or more. It is
+	/// 0 when no terrain config is set.
+	/// </summary>
+	public float GetElevation(Vector3 position)
+	{
+		if (currentTerrainConfig == null)
+		{
+			return 0f;
+		}
+		float elevation = currentTerrainConfig.DistanceToElevation(Utils.EuclideanNorm2D(position));
+		if (elevation < 0f)
+		{
+			return 0f;
+		}
+		return elevation;
+	}
+
+	public void IncrementPlayerStatsGameObject(GameObject playerUnit, int unitShortId, float health, float energy, Vector3 position, bool capHealthEffect)
+	{
+		PeerId playerId = this.PlayerDir.GetPeerId(playerUnit);
+		if (!playerId.IsValid)
+		{
+			Debug.LogWarning("Couldn't find player for unit " + playerUnit);
+			return;
+		}
+		LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_IncrementPlayerStats(playerId, unitShortId, health, energy, position, capHealthEffect));
+	}
+
+	private Vector3 GetPlayerPosition(PeerId playerId)
+	{
+		AssertServer();
+		PlayerRecord playerRecord = this.PlayerDir.GetPlayerRecord(playerId);
+		if (playerRecord == null || playerRecord.unit == null)
+		{
+			return GetPlayerStartPosition();
+		}
+		return playerRecord.unit.transform.position;
+	}
+
+	private Vector3 GetPlayerStartPosition()
+	{
+		return worldMaker.GetPlayerStartPosition();
+	}
+
+	private Vector3 GetPlayerVelocity(PeerId playerId)
+	{
+		AssertServer();
+		PlayerRecord playerRecord = this.PlayerDir.GetPlayerRecord(playerId);
+		if (playerRecord == null || playerRecord.entity == null)
+		{
+			return new Vector3(0f, 0f, 0f);
+		}
+		return playerRecord.entity.currentVelocity;
+	}
+
+	private void ServerCalcBaseDifficulty()
+	{
+	}
+
+	public float BaseDifficulty
+	{
+		get
+		{
+			return baseDifficulty;
+		}
+	}
+
+	#region grids
+
+	/// <summary>
+	/// playerCount changes here only for players. An enemy that is not yet instantiated, or is
+	/// instantiated from another template, is defrosted and activated at once if its config has
+	/// activateOnSpawn set.
+	/// </summary>
+	public void AddUnitReferenceToGrid(UnitReference newUnitRef, bool isPlayer)
+	{
+		AssertServer();
+		if (isPlayer)
+		{
+			playerGrid.Add(newUnitRef, newUnitRef.Position.XY());
+			playerCount++;
+		}
+		else
+		{
+			enemyGrid.AddUnit(newUnitRef);
+			UnitConfig unitConfig = SBConfig.Instance.GetUnitConfig(newUnitRef.TemplateName);
+			// unitConfig is dereferenced without a check. The template name must have a unit
+			// config.
+			if (newUnitRef.Instance == null || newUnitRef.Instance.templateName != unitConfig.templateName)
+			{
+				if (unitConfig.activateOnSpawn)
+				{
+					UnitScript defrosted = newUnitRef.Defrost(EntHand, LocalPeer.Id);
+					defrosted.gameObject.SetActive(true);
+				}
+			}
+		}
+	}
+
+	public void RemoveFreezeDriedUnit(UnitReference frozenUnit)
+	{
+		enemyGrid.RemoveUnit(frozenUnit);
+	}
+
+	public void AddUnitToGrid(UnitScript unitScript)
+	{
+		AssertServer();
+		if (GetIslandQuestEnemyConfig(unitScript) != null)
+		{
+			islandQuestEnemies.Add(unitScript, unitScript.transform.position.XY());
+		}
+	}
+
+	/// <summary>
+	/// playerCount drops only if the grid actually held the reference, so removing the same unit
+	/// twice does not skew the count. Players are looked up by PreviousPosition, so that must still
+	/// be the position they were added or last moved to.
+	/// </summary>
+	public void RemoveUnitFromGrid(UnitScript unit)
+	{
+		AssertServer();
+		if (GetIslandQuestEnemyConfig(unit) != null)
+		{
+			islandQuestEnemies.Remove(unit, unit.transform.position.XY());
+		}
+
+		if (IsPlayerObject(unit))
+		{
+			bool removed = playerGrid.Remove(unit.Reference, unit.PreviousPosition);
+			if (removed)
+			{
+				playerCount--;
+			}
+		}
+		else if (unit != null)
+		{
+			enemyGrid.RemoveUnit(unit.Reference);
+		}
+		worldMaker.RemoveUnit(unit);
+	}
+
+	/// <summary>
+	/// oldPos must match the position the unit is currently stored under in each grid, or the move
+	/// cannot find the old cell.
+	/// </summary>
+	public void UpdateRegionForUnit(UnitScript unitScript, Vector3 newPos, Vector3 oldPos)
+	{
+		AssertServer();
+		if (GetIslandQuestEnemyConfig(unitScript) != null)
+		{
+			islandQuestEnemies.Move(unitScript, oldPos.XY(), newPos.XY());
+		}
+
+		if (IsPlayerObject(unitScript))
+		{
+			playerGrid.Move(unitScript.Reference, oldPos, newPos);
+		}
+		else
+		{
+			enemyGrid.MoveUnit(unitScript.Reference, oldPos, newPos);
+		}
+	}
+
+	public void UpdateTerritoryForUnit(GameObject unit, Vector3 newPos)
+	{
+	}
+
+	/// <summary>
+	/// Despite the name, this activates only player-controlled objects and deactivates everything
+	/// else.
+	/// </summary>
+	public void SetActiveIfNearPlayer(GameObject unit)
+	{
+		AssertServer();
+		bool isPlayer = unit.GetComponent<PlayerUnitController>() != null;
+		unit.SetActive(isPlayer);
+	}
+
+	public bool IsPlayerObject(UnitScript unit)
+	{
+		return unit is PlayerScript;
+	}
+
+	#endregion
+
+	private void LocalFixedUpdate(float elapsed)
+	{
+
+	}
+
+	void LateUpdate()
+	{
+		using (AnomalyScript.Detector.Block("GameServer.LateUpdate"))
+		{
+			if (IsServer)
+			{
+				using (AnomalyScript.Detector.Block("AIActivationControl"))
+				{
+					aiActivationControl.ServerUpdate(this);
+				}
+				ServerCalcBaseDifficulty();
+			}
+		}
+	}
+
+	void VerifyCurrentlyActiveUnits()
+	{
+		aiActivationControl.AssertCurrentlyActiveUnits();
+	}
+
+	public int ActiveAIUnitCount
+	{
+		get
+		{
+			AssertServer();
+			return aiActivationControl.ActiveAIUnitCount;
+		}
+	}
+
+	public UnitScript GetActiveAIUnitAtIndex( int activeIndex )
+	{
+		AssertServer();
+		return aiActivationControl.GetActiveAIUnitAtIndex( activeIndex );
+	}
+
+	public LoreText SpawnLoreText( Vector3 position, string textId, int seed)
+	{
+		NetBuffer options = LoreText.CreateEntOptions( textId, seed );
+		GameObject baseObject = EntHand.CreateEntity("LoreText", position, 0, 0, LocalPeer.Id, Team.playerTeam, EntityHandler.NO_UNIT_REF, null, options);
+		var loreText = baseObject.GetComponent<LoreText>();
+		loreText.TextId = textId;
+
+		return loreText;
+	}
+
+	public Portal SpawnPortal( Vector3 position, Copper.RegisteredHost host, bool isDungeonPortal = false, string dungeon_type = null, float timeStart = 0, float timeFinish = 0, bool isPowered = true, bool isDungeonExit = false )
+	{
+		NetBuffer options = Portal.CreateEntOptions( host, isDungeonPortal, dungeon_type, timeStart, timeFinish, isPowered, isDungeonExit );
+		GameObject baseObject = EntHand.CreateEntity( "Portal", position, 0, 0, LocalPeer.Id, Team.playerTeam, EntityHandler.NO_UNIT_REF, null, options );
+		var spawned = baseObject.GetComponent<Portal>();
+		spawned.TargetHost = host;
+
+		return spawned;
+	}
+
+	private bool isArtificalOverloadEnabled = false;
+
+	#region slash commands
+
+	public bool ShowingDebugInfo()
+	{
+		return false;
+	}
+	private bool CalculateShowingDebugInfo()
+	{
+		return false;
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void SlashCommand( List<string> pieces, Copper.MessageInfo info )
+	{
+
+	}
+	#endregion
+
+	#region login
+
+    public bool IsPlayerAdmin(PeerId playerId)
+    {
+		return false;
+    }
+
+	#endregion
+
+	#region friends
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestRemotePlayerData(GeneralID accountId, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestFriendData(Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerAddFriend( GeneralID friendId, FriendType relationship, Copper.MessageInfo info )
+	{
+
+	}
+
+	[Copper.MessageAttribute( Copper.MessageSemantic.Server )]
+	public void ServerDeleteFriend( GeneralID friendId, FriendType relationship, Copper.MessageInfo info )
+	{
+
+	}
+
+	#endregion friends
+
+	#region profile
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReceivePortrait(Portrait portrait, Copper.MessageInfo info)
+	{
+		
+	}
+	#endregion
+
+	#region ChatMessages
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerProximityChat(string text, short quickChatId, Copper.MessageInfo info)
+	{
+
+	}
+
+	void SendProximityChat( PeerId senderId, string text, short quickChatId, bool showToSelf )
+	{
+
+	}
+	#endregion ChatMessages
+
+	#region viewpoints
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerWatchAI(int shortId, Copper.MessageInfo info)
+	{
+		
+	}
+	[Copper.MessageRPC(typeof(bool))]
+	public void ServerSpectate( Copper.RPCResult<bool> result, Copper.MessageInfo info )
+	{
+		
+	}
+	private void HandleNewViewpoint( Viewpoint newV )
+	{
+		aiActivationControl.StartTrackingPlayer( newV );
+
+		UpdatePlayerTilesSeen( newV.Owner, newV.Position );
+	}
+	private void HandleRemovedViewpoint( Viewpoint deadV )
+	{
+		aiActivationControl.StopTrackingPlayer( deadV );
+	}
+	private void HandleOnViewpointMoved( Viewpoint vp, Vector3 oldPos )
+	{
+		UpdatePlayerTilesSeen( vp.Owner, vp.Position );
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerMoveViewpoint(Vector2 currentPos, Copper.MessageInfo info)
+	{
+		
+	}
+	[Copper.MessageAttribute (Copper.MessageSemantic.Server)]
+	public void ServerCreateViewpointUnitAtPosition (Vector2 position, Copper.MessageInfo info)
+	{
+
+	}
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRemoveViewportUnit (Copper.MessageInfo info)
+	{
+
+	}
+	[Copper.MessageRPC(typeof(int))]
+	public void ServerViewpointFollow( Copper.RPCResult<int> result, string unitOrPlayerName, Copper.MessageInfo info )
+	{
+		result.Succeed(0);
+    }
+	void UpdatePlayerTilesSeen(PeerId pid, Vector3 position)
+	{
+		
+	}
+
+	#endregion viewpoints
+
+	#region stats
+
+	#region experience
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportPlaneLevel(int level, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+	
+	#endregion
+
+	#region skillTriggers
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void TriggerOtherPlayerSkill(SkillTriggerType trigger, float amount, int otherPlayerShortId, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportPlayerSkillTrigger(SkillTriggerType trigger, float amount, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportDamageBoost(float boostFactor, float boostClock, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+
+	#endregion
+
+	#region itempickups
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportItemPickup(PeerId playerId, InventoryItem item, Vector3 position, int lootbackShortId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion
+
+	#region effects
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportPlayerEffect(EffectType effect, float effectAmount, float effectDuration, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+	public void ServerReportCloudEffect(int cloudShortId, int unitShortId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReportCloudHeal(int cloudShortId, int unitShortId, float effect, float heal, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+	#endregion effects
+
+	#endregion stats
+
+	#region playerInput
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerReceivePlayerInput(ALInputAction input, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+
+	int RecordAction(PlayerRecord actingPlayer, IAuditAction action)
+	{
+		return AuditLog.INVALID_ID+1;
+	}
+
+	#endregion
+
+	public override void TriggerInstantEffect (UnitScript fxUnit, string effectName, Vector3 offset = default(Vector3), float scale = 1)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerShowInstantEffect(InstantEffectRequest req, Copper.MessageInfo info)
+	{
+		
+	}
+
+	#region Player Debug Setting
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSetFloatPlayerDebugSetting(int enumIndex, float floatVal, Copper.MessageInfo info)
+	{
+		
+	}
+
+	private void ServerSetPlayerDebugSettingImpl(int enumIndex, float floatVal, PeerId senderId, bool allowedOnTest = false, bool allowedOnBeta = false)
+	{
+		
+	}
+	
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSetStringPlayerDebugSetting(int enumIndex, string stringVal, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerClearPlayerDebugSetting(DebugSetting setting, Copper.MessageInfo info)
+	{
+		
+	}
+	#endregion Player Debug Setting
+
+	/// <summary>
+	/// Forces a full collection first, so the dump reflects only objects that are still live. The
+	/// file name carries the Unix time.
+	/// </summary>
+	void DoHeapPoop()
+	{
+	    GC.Collect(2, GCCollectionMode.Forced);
+		StringBuilder sb = HeapPoop.Create();
+		string filename = string.Format("mem-{0}.txt", Utils.GetUnixTime());
+		filename = LogFileHandler.GetShortLogLocation(filename);
+		Jot.Out("Wrote poop to", filename);
+		using (StreamWriter sw = new StreamWriter(filename))
+		{
+			sw.Write(sb);
+		}
+	}
+
+	#region audit logs
+
+	public void CreateAuditLog(GeneralID accountId, string action, string tag, string userid2 = null)
+	{
+		
+	}
+
+	public void RequestCharacterAndItemsSnapshot(GeneralID accountId, string path, string tag, string comment)
+	{
+		
+	}
+
+	public void RequestScreenCapture(GeneralID accountId, string path, string tag, string comment, string mime, string type)
+	{
+		
+	}
+	#endregion
+
+	#region store
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerEnterStore(string storeId, Copper.MessageInfo info)
+	{
+		
+	}
+	[Copper.MessageRPC(typeof(string))]
+	public void ServerPurchaseInStore( Copper.RPCResult<string> result, string storeId, string sectionId, string productId, string priceId, string postPurchaseAction, Copper.MessageInfo info )
+	{
+		
+	}
+	#endregion store
+
+	#region secure trade
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerInitiateSecureTrade(int shortId, Copper.MessageInfo info)
+	{
+	}
+	
+	int GetSenderShortId (Copper.MessageInfo info)
+	{
+		PeerId id = info.SenderId;
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord (id);
+
+		if (playerRecord != null && playerRecord.entity != null) {
+			return playerRecord.entity.shortId;
+		}
+
+		return 0;
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSecureTradeOffer(int initiatorShortId, int targetShortId, int version, SecureTrade.Offer offer, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSecureTradeAccept(int initiatorShortId, int targetShortId, int version, bool accept, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerResponseSecureTrade(int otherShortId, bool acceptRequest, Copper.MessageInfo info)
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSecureTradeCancel(int initiatorShortId, int targetShortId, Copper.MessageInfo info)
+	{
+	}
+
+	#endregion secure trade
+
+	#region skill audit
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerAuditBuffAction(int auditId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
+	{
+		
+	}
+
+	#endregion
+
+	void OnDrawGizmosSelected()
+	{
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+    public void ServerReceivePlayerInputOld(int packedInput, Copper.MessageInfo info)
+    {
+		
+    }
+
+	public static bool IsAlternativeEquipmentSlotAvailable(EquipmentSlot slot, PlayerData playerData)
+	{
+		var hasUnlockedAlternativeEquipmentSlots = null != playerData && playerData.HasUnlockedAlternativeEquipmentSlots();
+		var everybodyHasAlternativeEquipmentSlots = SBConfig.Instance.GetGlobalConfig().everybodyHasAlternativeEquipmentSlots;
+		return EquipmentSlotHelpers.HasAlternativeSlot(slot) && (hasUnlockedAlternativeEquipmentSlots || everybodyHasAlternativeEquipmentSlots);
+	}
+
+	bool IsItemAllowedToEquip(InventoryItem item, PlayerData playerData, string destCharId, string log_itemCharId, Inventory.InventoryPosition log_itemPos, Inventory.InventoryPosition destPos)
+	{
+		return false;
+	}
+
+	public int GetUpgradeCapUsedBy(PlaneRecord planeRecord, string statID)
+	{
+		return Int32.MaxValue;
+	}
+
+	#region inventory
+
+	[Copper.MessageRPC(typeof(int))]
+	public void ServerInvSwapItems(Copper.RPCResult<int> result, string sourceCharId, Inventory.InventoryPosition sourcePos, string destCharId, Inventory.InventoryPosition destPos, Copper.MessageInfo info)
+	{
+		result.Succeed(AuditLog.INVALID_ID);
+	}
+
+	[Copper.MessageRPC(typeof(int))]
+	public void ServerInvAccumulateItem(Copper.RPCResult<int> result, string characterId, Inventory.InventoryPosition pos, Copper.MessageInfo info)
+	{
+		result.Succeed(AuditLog.INVALID_ID);
+	}
+
+	[Copper.MessageRPC(typeof (ConsumeItemResult))]
+	public void ServerInvConsumeItem(Copper.RPCResult<ConsumeItemResult> result, string characterId, Inventory.InventoryPosition pos, Copper.MessageInfo info)
+	{
+		result.Fail("not implemented");
+	}
+
+	public void ConsumeItem(Action< ConsumeItemResult, string, InventoryItem > resultCallbackDeleteAndError, PeerId playerId, string characterId, Inventory.InventoryPosition pos )
+	{
+
+		Action< ConsumeItemResult, string, InventoryItem > resultCallback = resultCallbackDeleteAndError;
+        resultCallback(new ConsumeItemResult()
+        {
+            AuditId = AuditLog.INVALID_ID,
+            DeleteAfterUse = false,
+        }, null, null /* null item because it is possibly about to be deleted */ );
+    }
+
+    [Copper.MessageRPC(typeof(int))]
+	public void ServerInvRemoveItem(Copper.RPCResult<int> result, string characterId, Inventory.InventoryPosition pos, ItemDestination dest, Copper.MessageInfo info)
+	{
+		result.Succeed(AuditLog.INVALID_ID);
+	}
+
+	/// <summary>
+	/// A linear scan over every loot bag. Matching is by reference, so an equal copy of an item is
+	/// not found.
+	/// </summary>
+	public bool IsItemAlreadyInWorld(InventoryItem item)
+    {
+        var enumer1 = lootBagItemsStillAvailable.GetEnumerator();
+        while (enumer1.MoveNext())
+        {
+            var itemList = enumer1.Current.Value;
+            for (int i = 0; i < itemList.Count; ++i)
+            {
+                var lootBagItem = itemList[i];
+                if (lootBagItem == item)
+                {
+                    return true;
+                }
+            }
+        }
+
+        return false;
+    }
+
+	/// <summary>
+	/// Scans every plane of every player, except the one whose characterId equals
+	/// ignoreInventoryCharId. Null records, planes and inventories are skipped.
+	/// </summary>
+	public bool IsItemInSomePlayersInventory(InventoryItem item, string ignoreInventoryCharId)
+    {
+        var enumer = PlayerDir.AllPlayerRecords.GetEnumerator();
+        while (enumer.MoveNext())
+        {
+            var player = enumer.Current.Value;
+            if (player == null || player.playerData == null || player.playerData.planes == null)
+            {
+                continue;
+            }
+
+            var planes = player.playerData.planes;
+            for (int i = 0; i < planes.Count; ++i)
+            {
+                var plane = planes[i];
+                if (plane == null)
+                {
+                    continue;
+                }
+                if (plane.characterId == ignoreInventoryCharId)
+                {
+                    continue;
+                }
+                if (plane.stdInv == null)
+                {
+                    continue;
+                }
+
+                if (plane.stdInv.IsItemInInventory(item))
+                {
+                    return true;
+                }
+            }
+        }
+
+        return false;
+    }
+
+    [Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestAddInventoryItem(PeerId playerId, InventoryId itemId, Vector3 pickedUpAt, int lootBagShortId, Copper.MessageInfo info = null)
+	{
+		
+	}
+
+	public void ServerMoveItemFromInventoryToCargo(PlayerRecord srcPlayer, Inventory.StandardInventory srcInv, InventoryItem item, PlayerRecord dstPlayer, Inventory.StandardInventory dstInv, string transactionId)
+	{
+		
+	}
+
+	public void ServerAddCargoItemWithStorageOverflow(PeerId playerId, InventoryItem item, string reason, int preferredCargoIndex = -1, string tracking_transaction_id = null, bool sendAsReplace = false)
+	{
+		
+	}
+
+	void ServerAddCargoItem(PeerId playerId, InventoryItem item, Vector3 pickedUpAt, string reason, int preferredCargoIndex = -1 )
+    {
+		
+    }
+
+	public int PushInvAuditAction(PlayerRecord auditee, ALInvAction act)
+    {
+        return AuditLog.INVALID_ID+1;
+    }
+
+    [Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+    public void ServerAuditInvAction( int actionId, float clientFixedTime, float clientChosenServerTime, ALInvAction ali, Copper.MessageInfo info)
+    {
+		
+    }
+
+    [Copper.MessageRPC(typeof(bool))]
+	public void ServerInvApplySort(Copper.RPCResult<bool> result, string sourceCharId, int sortType, Copper.MessageInfo info)
+    {
+		
+    }
+	#endregion inventory
+	#region quests
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerSetPlayerActiveQuest(string activeQuestId, Copper.MessageInfo info)
+	{
+		
+	}
+	
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestGiverQuests(string giverId, Copper.MessageInfo info)
+	{
+		
+	}
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerEnterQuestGiver(string giverId, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerAcceptQuestAtGiver(string giverId, string questId, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerCheckQuestAtGiver(string giverId, string questId, Copper.MessageInfo info)
+	{
+		
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void ServerRequestQuestRewards(string questId, Copper.MessageInfo info)
+	{
+	}
+
+	private Dictionary<PeerId, Entity> playerGuidanceTargets = new Dictionary<PeerId, Entity>();
+
+	public Entity GetQuestGuidanceTarget(PeerId playerId)
+	{
+		return playerGuidanceTargets.GetDefault(playerId, null);
+	}
+
+	private IslandQuestEnemyConfig GetIslandQuestEnemyConfig(Entity ent)
+	{
+		if (ent == null)
+		{
+			return null;
+		}
+		return SBConfig.Instance.GetIslandQuestEnemyConfigs().GetDefault(ent.templateName, null);
+    }
+
+	/// <summary>
+	/// Does nothing if the player has no guidance target.
+	/// </summary>
+	public void ClearQuestGuidanceTargetForPlayer(PeerId playerId, bool announce = true)
+	{
+		Entity priorTarget;
+		if (playerGuidanceTargets.TryGetValue(playerId, out priorTarget))
+		{
+			ClearQuestGuidanceTargetForPlayer(priorTarget, playerId, announce);
+		}
+	}
+
+	/// <summary>
+	/// Drops the distant view and the mappings in both directions. When announce is true, it sends
+	/// 0 to the client as the guidance target to signal that the target is cleared.
+	/// </summary>
+	public void ClearQuestGuidanceTargetForPlayer(Entity target, PeerId playerId, bool announce = true)
+	{
+		if (target != null)
+		{
+			this.EntHand.UnmakeEntityDistantlyViewed(playerId, target);
+			playerGuidanceTargets.Remove(playerId);
+			target.questTargetFor.Remove(playerId);
+
+			if (announce)
+			{
+				LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientChooseGuidanceTarget(0));
+			}
+		}
+	}
+	#endregion
+
+	#region stalls
+
+	TradeServer trader;
+
+	[Copper.MessageRPC(typeof (bool))]
+	public void RequestOpenStall(Copper.RPCResult<bool> result, Vector2 stallPosition, Copper.MessageInfo newVendorInfo)
+	{
+		result.Succeed(trader.OpenStallBy(newVendorInfo.SenderId, stallPosition));
+	}
+
+	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
+	public void RequestCloseStall(Copper.MessageInfo vendorInfo)
+	{
+		trader.CloseStallOwnedBy(vendorInfo.SenderId);
+	}
+
+	#endregion
+
+}

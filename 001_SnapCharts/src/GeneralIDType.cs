@@ -1,0 +1,14 @@
+/// <summary>
+/// Starts at 1, so default zero matches no type.
+/// </summary>
+public enum GeneralIDType : int
+{
+    Backend = 1,
+    User,
+    Capability,
+    Session,
+    Gameserver,
+    Proc,
+    Character,
+    CharacterItem
+}

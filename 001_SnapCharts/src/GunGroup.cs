@@ -1,0 +1,13 @@
+/// <summary>
+/// Main is zero and the default when unset.
+/// </summary>
+public enum GunGroup
+{
+    Main,
+    Secondary,
+    Armor,
+    Engine,
+    Death,
+    Maneuver,
+    Skills
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Manually is zero and the default when unset.
+/// </summary>
+public enum MainGunShootingType {
+  Manually,
+  Automatic
+}

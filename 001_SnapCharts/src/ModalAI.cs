@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty subclass of AI.
+/// </summary>
+public class ModalAI : AI
+{
+}

@@ -1,0 +1,12 @@
+/// <summary>
+/// None is zero, so an unset selection state reads None.
+/// </summary>
+public enum PlaneSelectionEnum
+{
+    None,
+    FetchingSlots,
+    ShowingSlots,
+    ShowingClasses,
+    ShowingVariants,
+    RequestingCharacter
+}

@@ -1,0 +1,267 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using Allera;
+using Backend;
+using VeldeNia.Common;
+using CodeStage.AntiCheat.ObscuredTypes;
+using Pilot;
+
+
+// PlayerData stores the data in PlayerRecord which should either persist to the database or to the client.
+public class PlayerData : IPlayerData
+{
+  /// <summary>
+  /// Stores account-wide data; storablePlayer and storableStorage expose the player and storage
+  /// characters through IStorableCharacter.
+  /// </summary>
+  public StorablePlayer storablePlayer;
+  public StorableStorage storableStorage;
+
+  public GeneralID accountId;
+  public string playerName;
+  public string email;
+  public string activeQuestId;
+  public DateTime lastDescribed;
+  public int planeXpAdditionalPercentage;
+  public int planeXpAdditionalPercentageUntil;
+  public Pilot pilot;
+
+  public string[] lastServerIDs;
+
+  public int lastSnapshotTime;
+  
+  public string steamId;
+
+  // ----- Characters
+  public string playerCharacterId;
+
+  public string storageCharacterId;
+
+  public Inventory.StandardInventory storageInv;
+  public List<string> unlocks = new List<string>();
+  public Dictionary<string, int> highestLevels = new Dictionary<string, int>();
+  public List<PlaneRecord> planes = new List<PlaneRecord>(2);
+
+  // Storage related.
+  public bool isUsingSharedCargo;
+
+  public bool isVIP;
+  public bool isSpawningUnit;
+
+  public Dictionary<string, PlayerQuestData> currentQuests = new Dictionary<string, PlayerQuestData>();
+  public Dictionary<string, PlayerPreviousQuestData> prevQuests = new Dictionary<string, PlayerPreviousQuestData>();
+  public Dictionary<string, int> lootReceivedCount = new Dictionary<string, int>();
+  public Dictionary<string, LegalNoticeAcceptance> legalNoticeAcceptances = new Dictionary<string, LegalNoticeAcceptance>();
+  public Dictionary<string, int> accumulatedItems = new Dictionary<string, int>();
+  public List<Allera.Item> nonStandartItems = new List<Allera.Item>();
+
+  public BuffList buffs = new BuffList(null);
+
+  /// <summary>
+  /// Anti-Cheat Toolkit obscured ints keep slot counts encoded in memory.
+  /// </summary>
+  public ObscuredInt numHangarSlots = 1;
+  public ObscuredInt numAdditionalStorageSlots = 0;
+  public ObscuredInt numAdditionalInventorySlots = 0;
+  public ObscuredInt numSkillLoadoutSlots = 1;
+
+  public PermissionsCache permissions = new PermissionsCache();
+
+  public List<string> finishedDungeonTypes = new List<string>();
+
+  public Dictionary<string, ObscuredInt> currencies = new Dictionary<string, ObscuredInt>();
+
+  public PlayerData() {
+    storableStorage = new StorableStorage(this);
+    storablePlayer = new StorablePlayer(this);
+  }
+
+  public bool hasFinishedAnyTutorial {
+    get {
+      return finishedDungeonTypes.Any(it => it != null && it.Contains("Tutorial"));
+    }
+  }
+
+  public override string ToString() {
+    return string.Format("PlayerData({0}, {1}, {2})", accountId, playerName, unlocks.Count);
+  }
+
+  /// <summary>
+  /// Missing currencies read as 0.
+  /// </summary>
+  public int GetCurrency(string id) { return (int)currencies.GetDefault(id, 0); }
+
+  public void SetCurrency(string id, int val) { currencies[id] = (ObscuredInt)val; }
+
+  /// <summary>
+  /// Read-modify-write, so an unknown id starts from 0.
+  /// </summary>
+  public void IncCurrency(string id, int inc) { SetCurrency(id, GetCurrency(id) + inc); }
+
+  public bool HasUnlockedQuickChatConfig(QuickChatConfig config) {
+    if (unlocks == null || config == null) return false;
+    return string.IsNullOrEmpty(config.unlock_item_id) || unlocks.Contains(config.unlock_item_id);
+  }
+
+  public bool HasUnlockedPlane(PlayerClassConfig config) {
+    // Unlike variants, a plane with an empty unlockItemId isn't treated as unlocked by default.
+    return unlocks.Contains(config.unlockItemId);
+  }
+
+  public bool HasUnlockedAlternativeEquipmentSlots() {
+    return unlocks.Contains("alt_equip_slots");
+  }
+
+  public bool HasUnlockedVariant(VariantConfig config) {
+    return string.IsNullOrEmpty(config.unlockItemId) || unlocks.Contains(config.unlockItemId);
+  }
+
+  public PlaneRecord GetPlaneRecord(string characterId) {
+    for (int i = 0; i < planes.Count; ++i)
+    {
+      if (planes[i].characterId == characterId)
+        return planes[i];
+    }
+    return null;
+  }
+
+  public bool RemovePlaneRecord(string characterId) {
+    for (int i = 0; i < planes.Count; i++)
+    {
+      if (planes[i].characterId == characterId)
+      {
+        planes.RemoveAt(i);
+        return true;
+      }
+    }
+    return false;
+  }
+
+  /// <summary>
+  /// Replaces the plane with a matching id, otherwise appends it.
+  /// </summary>
+  public void SetPlaneRecord(string characterId, PlaneRecord plane) {
+    for (int i = 0; i < planes.Count; ++i)
+    {
+      if (planes[i].characterId == characterId)
+      {
+        planes[i] = plane;
+        return;
+      }
+    }
+
+    planes.Add(plane);
+  }
+
+  /// <summary>
+  /// The storage character is checked before planes; an unknown id gives a pair of nulls.
+  /// </summary>
+  public Tup<Inventory.StandardInventory, IStorableCharacter> GetInvAndStorableCharacter(string characterId) {
+    if (characterId == storageCharacterId) return new Tup<Inventory.StandardInventory, IStorableCharacter>(storageInv, storableStorage);
+    for (int i = 0; i < planes.Count; ++i) {
+      if (planes[i].characterId == characterId) return new Tup<Inventory.StandardInventory, IStorableCharacter>(planes[i].stdInv, planes[i]);
+    }
+
+    return new Tup<Inventory.StandardInventory, IStorableCharacter>(null, null);
+  }
+
+  public void SetInv(string characterId, Inventory.StandardInventory stdInv) {
+    if (characterId == storageCharacterId) {
+      // Storage takes the passed inventory object itself, while a plane copies into its own
+      // existing inventory.
+      storageInv = stdInv;
+      return;
+    }
+
+    for (int i = 0; i < planes.Count; ++i) {
+      var plane = planes[i];
+      if (plane.characterId == characterId) {
+        // Unknown ids are ignored silently.
+        plane.stdInv.CloneFrom(stdInv);
+        return;
+      }
+    }
+  }
+
+  public bool HasFinishedDungeon(string name) {
+    return finishedDungeonTypes.Contains(name);
+  }
+
+  public int GetHighestLevelReached(string planeClass) {
+    return (highestLevels != null) ? highestLevels.GetDefault(planeClass, 0) : 0;
+  }
+
+  /// <summary>
+  /// Returns 0 when no class has a recorded level.
+  /// </summary>
+  public int GetHighestLevelReached() {
+    int highestLevel = 0;
+    foreach (var pair in highestLevels) {
+      var level = pair.Value;
+      if (highestLevel < level) highestLevel = level;
+    }
+    return highestLevel;
+  }
+
+	public int GetNumSkillLoadoutSlots() {
+    return numSkillLoadoutSlots;
+  }
+
+  public int CountNonStandartItems(string tag) {
+    int result = 0;
+    // Counts tagged loose items plus the accumulated count stored under the same tag.
+    if (nonStandartItems != null) result += nonStandartItems.Count(item => item.HasTag(tag));
+    if (accumulatedItems != null) result += accumulatedItems.GetDefault(tag, 0);
+    return result;
+  }
+
+  public class StorablePlayer : IStorableCharacter {
+    private PlayerData playerData;
+    public StorablePlayer(PlayerData playerData) { this.playerData = playerData; }
+
+    #region IStorableCharacter implemenation
+    public string CharacterId {
+      get { return playerData.playerCharacterId; }
+      set { playerData.playerCharacterId = value; }
+    }
+
+    public GeneralID AccountId {
+      get { return playerData.accountId; }
+    }
+
+    public bool IsDirty {
+      // The player character reports dirty while a unit is spawning.
+      get { return playerData.isSpawningUnit; }
+    }
+    #endregion
+
+    // Implemented in ServerCore.
+    public void LoadFrom(Allera.Character storage) { }
+    public void SaveInto(Allera.Character storage) { }
+  }
+
+  public class StorableStorage : IStorableCharacter {
+    private PlayerData playerData;
+    public StorableStorage(PlayerData playerData) { this.playerData = playerData; }
+
+    #region IStorableCharacter implemenation
+    public string CharacterId {
+      get { return playerData.storageCharacterId; }
+      set { playerData.storageCharacterId = value; }
+    }
+
+    public GeneralID AccountId {
+      get { return playerData.accountId; }
+    }
+
+    public bool IsDirty {
+      get { return false; }
+    }
+    #endregion
+
+    // Implemented in ServerCore.
+    public void LoadFrom(Allera.Character storage) { }
+    public void SaveInto(Allera.Character storage) { }
+  }
+}

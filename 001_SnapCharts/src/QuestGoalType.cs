@@ -1,0 +1,12 @@
+/// <summary>
+/// Collect is zero and the default when unset.
+/// </summary>
+public enum QuestGoalType
+{
+    Collect,
+    Kill,
+    PilotLevel,
+    PlaneLevel,
+    Encounter,
+    QuestComplete
+}

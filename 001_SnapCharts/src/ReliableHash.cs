@@ -1,0 +1,150 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Reliable hashing requires stability across runs of the program.
+/// In addition, we might like the ability to tweak the hash implementation across platforms or versions of the
+/// game.
+/// </summary>
+public class ReliableHash
+{
+    /// <summary>
+    /// Each element step is hash times 397 xor element, so order matters.
+    /// </summary>
+    public const int M = 397; // for combining hashes
+
+    public static int GetReliableHash(bool b)
+    {
+        return b.GetHashCode();
+    }
+
+    public static int GetReliableHash(bool? b)
+    {
+        return b.HasValue ? b.Value.GetHashCode() : 0;
+    }
+
+    public static int GetReliableHash(int i)
+    {
+        return i.GetHashCode();
+    }
+
+    public static int GetReliableHash(int? i)
+    {
+        return i.HasValue ? i.Value.GetHashCode() : 0;
+    }
+
+    public static int GetReliableHash(float f)
+    {
+        return f.GetHashCode();
+    }
+
+    public static int GetReliableHash(string str)
+    {
+        // string.GetHashCode is not guaranteed stable across runtimes or processes.
+        return str == null ? 0 : str.GetHashCode();
+    }
+
+    public static int GetReliableHashNullCheck(ReliablyHashable obj)
+    {
+        return obj == null ? 0 : obj.GetReliableHash();
+    }
+
+    public static int GetReliableHash<T>(T obj)
+        where T : struct
+    {
+        return obj.GetHashCode();
+    }
+
+    public static int GetReliableHash(string[] array)
+    {
+        if (array == null)
+            return 0;
+
+        // Starting from the length makes an empty array differ from null, which is 0.
+        var hash = array.Length.GetHashCode();
+        for (int i = 0; i < array.Length; ++i)
+        {
+            hash = hash*M ^ GetReliableHash(array[i]);
+        }
+        return hash;
+    }
+
+    public static int GetReliableHash<T>(T[] array)
+        where T : ReliablyHashable
+    {
+        if (array == null)
+            return 0;
+
+        var hash = array.Length.GetHashCode();
+        for (int i = 0; i < array.Length; ++i)
+        {
+            // A null element throws here.
+            hash = hash*M ^ array[i].GetReliableHash();
+        }
+        return hash;
+    }
+
+    public static int GetReliableHashStructArray<T>(T[] array)
+        where T : struct
+    {
+        if (array == null)
+            return 0;
+
+        var hash = array.Length.GetHashCode();
+        for (int i = 0; i < array.Length; ++i)
+        {
+            hash = hash*M ^ array[i].GetHashCode();
+        }
+        return hash;
+    }
+
+    public static int GetReliableHash<T>(ICollection<T> collection)
+        where T : ReliablyHashable
+    {
+        if (collection == null)
+            return 0;
+        var hash = collection.Count.GetHashCode();
+        var collator = collection.GetEnumerator();
+        while (collator.MoveNext())
+        {
+            hash = hash*M ^ collator.Current.GetReliableHash();
+        }
+        return hash;
+    }
+
+    public static int GetReliableHash<T>(Dictionary<string, T> dict)
+        where T : ReliablyHashable
+    {
+        if (dict == null)
+            return 0;
+        var hash = dict.Count.GetHashCode();
+        // Dictionary enumeration order follows insertion and removal history, so equal contents
+        // can hash differently.
+        var collator = dict.GetEnumerator();
+        while (collator.MoveNext())
+        {
+            var kvp = collator.Current;
+            var value = kvp.Value;
+            // Keys use string.GetHashCode rather than GetReliableHash.
+            hash = hash*M ^ kvp.Key.GetHashCode();
+            hash = hash*M ^ (value == null ? 0 : value.GetReliableHash());
+        }
+        return hash;
+    }
+
+    public static int GetReliableHash<T>(Dictionary<string, T[]> dict)
+        where T : ReliablyHashable
+    {
+        if (dict == null)
+            return 0;
+        var hash = dict.Count.GetHashCode();
+        var collator = dict.GetEnumerator();
+        while (collator.MoveNext())
+        {
+            var kvp = collator.Current;
+            var value = kvp.Value;
+            hash = hash*M ^ kvp.Key.GetHashCode();
+            hash = hash*M ^ (value == null ? 0 : GetReliableHash(value));
+        }
+        return hash;
+    }
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Success is zero, so an unset outcome reads as Success.
+/// </summary>
+public enum ResetOutcome {
+	Success,
+	NeedsRegister,
+	Cancel
+}

@@ -1,0 +1,37 @@
+using UnityEngine;
+using UnityEngine.UI;
+using SpriteDeprecated;
+using Smooth.Collections;
+using VeldeNia.Common;
+
+internal class UGUIFriendListCategory : UGUIItemBase
+{
+	[SerializeField]
+	Text title;
+
+	[SerializeField]
+	RectTransform expandedIcon;
+
+	[SerializeField]
+	RectTransform collapsedIcon;
+
+	public int categoryNumber = 0;
+
+	public string Title {
+		get {
+			return title.text;
+		}
+		set {
+			title.text = value;
+		}
+	}
+
+	/// <summary>
+	/// Exactly one of the two icons is visible at a time, so the header always shows either the
+	/// expanded or the collapsed state.
+	/// </summary>
+	public void ExpandState(bool expanded) {
+		expandedIcon.gameObject.SetActive(expanded);
+		collapsedIcon.gameObject.SetActive(!expanded);
+	}
+}

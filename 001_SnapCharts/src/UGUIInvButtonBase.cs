@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Adds nothing to UICoreControl.
+/// </summary>
+public class UGUIInvButtonBase : UICoreControl {
+
+}
