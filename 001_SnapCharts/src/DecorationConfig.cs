@@ -1,5 +1,4 @@
 using UnityEngine;
-using Smooth.Collections;
 
 public struct DecorationConfig
 {

@@ -7,7 +7,6 @@ using DG.Tweening;
 using Lidgren.Network;
 using PathologicalGames;
 using Smooth.Algebraics;
-using Smooth.Collections;
 using VeldeNia.Common;
 using TMPro;
 using UnityEngine;

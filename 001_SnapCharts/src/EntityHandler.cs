@@ -5,15 +5,12 @@ using System;
 using System.Text;
 using ShortIdExtensions;
 using UnityEngine;
-using Google2u;
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
 using Lidgren.Network;
 using PathologicalGames;
-using Kopernicus.Bullet;
 using PVS;
-using VeldeNia.Analytics;
 
 public class EntityHandler {
 

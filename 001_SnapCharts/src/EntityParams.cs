@@ -2,10 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Inventory;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 public struct EntityParams {
     public EntityFlags Flags;

@@ -4,10 +4,6 @@ using UnityEngine;
 using DarkConfig;
 using Inventory;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 public class EntityRecipe {
     [ConfigMandatory]

@@ -1,9 +1,5 @@
 using UnityEngine;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 /// <summary>
 /// Per-source emission state; particles are emitted through the shared global system, not through

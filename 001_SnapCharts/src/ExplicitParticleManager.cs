@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using AnomalyScript;
+using static AnomalyScript;
 using UnityEngine;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 /// <summary>
 /// Emits through one shared copy per source system, with emission turned off and driven by hand, at

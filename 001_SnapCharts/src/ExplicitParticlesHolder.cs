@@ -1,7 +1,6 @@
 using UnityEngine;
 using PathologicalGames;
 
-using SimpleJSON;
 
 using System.Collections.Generic;
 

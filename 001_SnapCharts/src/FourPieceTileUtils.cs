@@ -1,10 +1,6 @@
 using UnityEngine;
 using VeldeNia.Common;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 public static class FourPieceTileUtils {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Copper;
 using Rewired;
-using DeltaDNA;
 using Backend;
 using VeldeNia.Common;
 using CodeStage.AntiCheat.ObscuredTypes;

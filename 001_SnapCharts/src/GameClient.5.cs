@@ -9,7 +9,6 @@ using UnityEngine;
 using TMPro;
 using DarkConfig;
 using Rewired;
-using NodeCanvas.Framework;
 using Lidgren.Network;
 using PathologicalGames;
 using VeldeNia.Sparky;
@@ -17,7 +16,7 @@ using Copper;
 
 
 using VeldeNia;
-using VeldeNia.Backend;
+using Backend;
 using VeldeNia.Common;
 using VeldeNia.Config;
 using VeldeNia.Await;

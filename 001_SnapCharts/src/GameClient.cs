@@ -14,7 +14,6 @@ using VeldeNia.Common;
 using UnityEngine;
 using Moments;
 using Object = UnityEngine.Object;
-using Copper.Dispatcher;
 
 
 using SnapCharts;

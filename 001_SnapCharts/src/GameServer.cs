@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using MSGPACK = MsgPack.Serialization;
 using UnityEngine;
 using System;
 using System.Text;
@@ -10,8 +9,6 @@ using VeldeNia;
 using VeldeNia.Common;
 using CopperLog = Copper.Log;
 using VelroBex.Profiling;
-using AutomaticApproachVectorComputing;
-using SkillsExtensions;
 using System.Linq;
 using System.IO;
 using Lidgren.Network;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using AnomalyScript;
+using static AnomalyScript;
 using VeldeNia.Common;
 using UnityEngine;
 

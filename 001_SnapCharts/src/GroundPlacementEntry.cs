@@ -1,14 +1,8 @@
 using System.Collections.Generic;
 using System.Threading;
-using AnomalyScript;
-using ObjectExtensions;
 using VeldeNia.Common;
 using UnityEngine;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 public class GroundPlacementEntry : GridPlacementEntry {
     public Transform root;

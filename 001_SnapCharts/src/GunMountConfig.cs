@@ -1,9 +1,6 @@
 using UnityEngine;
 using System;
 using DarkConfig;
-using Simulation;
-using OutpostDatabase;
-using ClientAPI;
 
 #pragma warning disable 618
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using AnomalyScript;
+using static AnomalyScript;
 using VeldeNia.Common;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using Rewired;
 using Copper;
 using VeldeNia.Common;
-using Rewired.Utils;
 
 public struct InputActionInformation
 {

@@ -6,8 +6,6 @@ using Rewired;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Generation.InputExtensions;
-using InputActionInformation = RewiredInputMediator.InputActionInformation;
 
 /// <summary>
 /// Singleton input facade over Rewired player 0. The last instance to run Awake becomes Instance,

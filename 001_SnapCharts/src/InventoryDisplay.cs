@@ -6,7 +6,6 @@ using VeldeNia.Common;
 using DG.Tweening;
 using PathologicalGames;
 using Smooth.Algebraics;
-using VeldeNia.UnityExtension;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using DarkConfig;
-using DarkConfig.Templates;
 using VeldeNia.Common;
 using Component = UnityEngine.Component;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Event = AWA.Core.Event;
 using VeldeNia;
 
 #pragma warning disable CS0109, CS0108

@@ -1,4 +1,3 @@
-using AWA.Core;
 using System;
 using System.Collections.Generic;
 using TMPro;

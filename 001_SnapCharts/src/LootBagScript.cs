@@ -5,8 +5,6 @@ using System.Collections.Concurrent;
 using UnityEngine;
 using Copper;
 using Lidgren.Network;
-using fastJSON;
-using PhantasmBinding;
 using VeldeNia.Common;
 using PathologicalGames;
 using TMPro;

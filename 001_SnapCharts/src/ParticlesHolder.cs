@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 
 using UnityEngine;
-using HutongGames;
-using HutongGames.PlayMaker;
 using Action = System.Action;
 
 

@@ -3,7 +3,7 @@ using Smooth.Algebraics;
 using Allera;
 using VeldeNia.Common;
 using Backend;
-using Pilot;
+using static Pilot;
 
 /// <summary>
 /// Per-plane account record: class, variant, level, XP, colours and inventories for one character.

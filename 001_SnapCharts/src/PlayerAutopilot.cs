@@ -1,10 +1,8 @@
 using Lidgren.Network;
-using DarkOrbit;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using VeldeNia.Common;
-using RSG;
 using VeldeNia;
 
 /// <summary>

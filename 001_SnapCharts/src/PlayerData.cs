@@ -5,7 +5,7 @@ using Allera;
 using Backend;
 using VeldeNia.Common;
 using CodeStage.AntiCheat.ObscuredTypes;
-using Pilot;
+using static Pilot;
 
 
 // PlayerData stores the data in PlayerRecord which should either persist to the database or to the client.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Backend;
 using Allera;
-using Pilot;
 using VeldeNia.Common;
 using UnityEngine;
 

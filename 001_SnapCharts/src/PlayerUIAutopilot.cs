@@ -1,9 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using Smooth.Collections;
-using Smooth.Delegates;
-using Smooth.Slinky;
 using System;
 using VeldeNia;
 using System.Linq;

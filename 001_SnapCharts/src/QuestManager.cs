@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AnomalyScript;
+using static AnomalyScript;
 using VeldeNia.Common;
-using VeldeNia.Unity.Common;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using VeldeNia.Unity.Common;
 using UnityEngine;
 
 /// <summary>

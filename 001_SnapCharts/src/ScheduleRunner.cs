@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System;
-using AnomalyScript;
+using static AnomalyScript;
 using DarkConfig;
 using VeldeNia.Common;
 

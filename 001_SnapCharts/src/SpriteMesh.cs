@@ -1,37 +1,16 @@
 using System;
-using Farmhand;
-using Farmhand.Entities;
-using Farmhand.GameplaySystems;
-using Farmhand.UI;
-using Farmhand.Library.Achievements;
-using Farmhand.Library.Beauty;
-using Farmhand.Library.Items;
-using Farmhand.Library.AreaStates;
-using Farmhand.Library.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 using Lidgren.Network;
-using Farmhand.Library.Plots;
 using DarkTonic.MasterAudio;
-using Farmhand.Audio;
-using Farmhand.World.Layers.EntRender;
-using Farmhand.Networking;
-using GameCode;
 using System.Collections;
 using UnityEngine.EventSystems;
 using TMPro;
-using Farmhand.Menus;
 using System.Collections.Generic;
-using Farmhand.Library.Entities.Components;
-using Farmhand.Library.Entities.EntityExtensions;
 using System.Linq;
-using Farmhand.UI.Screens;
-using Farmhand.Library.Items.Trophies;
-using Farmhand.Library.Game;
 using Copper;
 using VeldeNia.Common;
-using ItemRenderingEffects = ItemRenderer.ItemRenderingEffects;
 
 /// <summary>
 /// Runs in edit mode too, so the mesh is rebuilt and shown in the editor without entering play

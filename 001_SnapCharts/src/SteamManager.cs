@@ -7,7 +7,6 @@ using System;
 using System.Text;
 using System.IO;
 using DarkConfig;
-using DarkConfig.Extensions;
 using Steamworks;
 
 public class SteamConfig

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Farmhand.Entities;
-using Farmhand.GameplaySystems;
 using Copper;
 using Lidgren.Network;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Farmhand;
 
 /// <summary>
 /// Timers keep their own clock, which only moves forward through Update. End times are absolute on

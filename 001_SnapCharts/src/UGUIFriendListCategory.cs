@@ -1,7 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using SpriteDeprecated;
-using Smooth.Collections;
 using VeldeNia.Common;
 
 internal class UGUIFriendListCategory : UGUIItemBase

@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using SpriteDeprecated;
-using Smooth.Collections;
 using Smooth.Pools;
 using VeldeNia.Common;
 

@@ -4,12 +4,10 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Arrowspace;
 using DG.Tweening;
 using VeldeNia.Common;
 
 using Allera;
-using VeldeNia.UI;
 
 /// <summary>
 /// Lists ready servers of this protocol, ranked by free room, region match and fill score, and

@@ -1,9 +1,6 @@
 using System;
 using UnityEngine;
-using tk2dRuntime.TileMap;
-using Gameframework.Messaging;
 using VeldeNia.Common;
-using VeldeNia.Debugging;
 using UnityEngine.UI;
 
 /// <summary>

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using tk2dRuntime.TileMap;
-using Gameframework.Messaging;
 using VeldeNia.Common;
-using VeldeNia.Debugging;
 using UnityEngine.UI;
 
 /// <summary>

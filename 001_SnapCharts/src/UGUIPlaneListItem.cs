@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using SpriteDeprecated;
 using Smooth.Algebraics;
 using VeldeNia.Common;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using SpriteDeprecated;
 using Smooth.Pools;
 using Smooth.Algebraics;
 using VeldeNia.Common;

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-using UGUIAction = RewiredControllerWrapper.Action;
 
 public class UGUIStorage : UGUILeftMenuList {
 

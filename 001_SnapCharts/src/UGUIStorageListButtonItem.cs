@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using VeldeNia.Common;
-using ContentPacks;
 
 public class UGUIStorageListButtonItem : UGUIItemBase
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using VeldeNia.Common;
 
-using Article = Inventory.Article;
 using StandardInventory = Inventory.StandardInventory;
 
 /// <summary>

@@ -4,18 +4,13 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Collections.Generic;
 using System.Collections;
-using Phantasm;
-using AStar;
 using DarkTonic.MasterAudio;
-using BestHTTP.SocketIO;
 using System.Linq;
 using CodeStage.AntiCheat.ObscuredTypes;
 using VeldeNia.Common;
-using CRM = ClientResourceManager;
 using Replays;
 using PathologicalGames;
-using Prime31.ZestKit;
-using RjBoilerSharedDefinitions;
+using static AnomalyScript;
 
 public partial class UnitScript : GunWielder, IReplayable
 {    

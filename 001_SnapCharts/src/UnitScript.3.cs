@@ -7,11 +7,9 @@ using PathologicalGames;
 using DarkConfig;
 
 using VeldeNia.Common;
-using Nexus;
 using DG.Tweening;
 
 using Replays;
-using nt = Networktypes;
 
 
 

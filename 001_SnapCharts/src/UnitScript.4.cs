@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using CodeStage.AntiCheat.ObscuredTypes;
 using VeldeNia.Common;
-using Phantasm;
 using Replays;
 using System;
 

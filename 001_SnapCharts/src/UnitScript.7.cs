@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Sockets;
 using VeldeNia.Common;
 using DarkConfig;
-using DarkConfig.Extensions;
 using Copper;
 using Random = UnityEngine.Random;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
-using UnityEngine.Assertions;
 using Replays;
 using DarkConfig;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using VeldeNia.Common;
 using UnityEngine;
-using VeldeNiaDialogue;
 
 public class UnlockCondition
 {

@@ -3,9 +3,6 @@ using System.Net.Cache;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 
-using Rebel;
-using Rebel.Util;
-using Rebel.Util.Cvars;
 
 namespace Allera {
 	public struct EmailValidation {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rest;
 using VeldeNia;
 using VeldeNia.Common;
 using Allera;

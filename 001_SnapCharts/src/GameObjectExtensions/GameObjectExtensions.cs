@@ -1,10 +1,6 @@
 using System.Threading.Tasks;
 using UnityEngine;
 
-using WorkItem = UnityThreading.ActionThreadPool.IThreadPoolWorkItem;
-using Task = UnityThreading.Task;
-using Service = VeldeNia.Service;
-using Info = VeldeNia.Info<object>;
 
 namespace GameObjectExtensions {
     public static class GameObjectExtensions {
