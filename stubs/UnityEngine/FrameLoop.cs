@@ -19,13 +19,24 @@ namespace UnityEngine
         /// <summary>Raised after each FixedUpdate step (the physics stand-in hooks in here).</summary>
         internal static event Action FixedStepDone;
 
+        static readonly Queue<Action> s_Posted = new Queue<Action>();
+
         public static bool QuitRequested { get { return s_QuitRequested; } }
+
+        /// <summary>For the stand-ins: runs work from another thread on the main thread, at the start of the next frame.</summary>
+        internal static void Post(Action action) { lock (s_Posted) s_Posted.Enqueue(action); }
 
         /// <summary>Runs one frame: fixed steps, Start, Update, coroutines, LateUpdate, end of frame, destruction.</summary>
         public static void Frame()
         {
             s_MainThread = Thread.CurrentThread.ManagedThreadId;
             Time.BeginFrame();
+            for (;;)
+            {
+                Action posted;
+                lock (s_Posted) { if (s_Posted.Count == 0) break; posted = s_Posted.Dequeue(); }
+                posted();
+            }
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
             {
                 Time.BeginFixed();
