@@ -68,6 +68,7 @@ namespace UnityEngine
             {
                 if (c is Transform || !c) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                if (c is Behaviour) ((Behaviour)copy).m_Enabled = ((Behaviour)c).m_Enabled;
                 go.AttachComponent(copy);
                 map[c] = copy;
             }

@@ -206,7 +206,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool m_Enabled = true;
+        internal bool m_Enabled = true;
         internal bool m_Awoken, m_Started, m_OnEnableSent;
 
         public bool enabled

@@ -8,6 +8,8 @@ namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
 
+    public sealed class ParticleSystemRenderer : Renderer { }
+
     public class ParticleSystem : Component
     {
         int m_MaxParticles = 1000;

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.WWW (not Unity's code): a download through UnityWebRequest that a
-// coroutine waits on. (Its texture member waits for the Texture2D stand-in.)
+// coroutine waits on.
 using System.Collections.Generic;
 using UnityEngine.Networking;
 
@@ -23,5 +23,7 @@ namespace UnityEngine
         public override bool keepWaiting { get { return !m_Operation.isDone; } }
         /// <summary>Null on success; the network or HTTP error otherwise.</summary>
         public string error { get { return m_Operation.isDone ? m_Request.error : null; } }
+        /// <summary>Nothing draws here, so the image is not decoded: a blank texture stands for it.</summary>
+        public Texture2D texture { get { return new Texture2D(8, 8); } }
     }
 }
