@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using Copper;
+using Lidgren.Network;
 using VeldeNia;
 
 /// <summary>
