@@ -5,56 +5,56 @@ using System.Collections.Generic;
 /// In addition, we might like the ability to tweak the hash implementation across platforms or versions of the
 /// game.
 /// </summary>
-public class ReliableHash
+public static class ReliableHash
 {
     /// <summary>
     /// Each element step is hash times 397 xor element, so order matters.
     /// </summary>
     public const int M = 397; // for combining hashes
 
-    public static int GetReliableHash(bool b)
+    public static int GetReliableHash(this bool b)
     {
         return b.GetHashCode();
     }
 
-    public static int GetReliableHash(bool? b)
+    public static int GetReliableHash(this bool? b)
     {
         return b.HasValue ? b.Value.GetHashCode() : 0;
     }
 
-    public static int GetReliableHash(int i)
+    public static int GetReliableHash(this int i)
     {
         return i.GetHashCode();
     }
 
-    public static int GetReliableHash(int? i)
+    public static int GetReliableHash(this int? i)
     {
         return i.HasValue ? i.Value.GetHashCode() : 0;
     }
 
-    public static int GetReliableHash(float f)
+    public static int GetReliableHash(this float f)
     {
         return f.GetHashCode();
     }
 
-    public static int GetReliableHash(string str)
+    public static int GetReliableHash(this string str)
     {
         // string.GetHashCode is not guaranteed stable across runtimes or processes.
         return str == null ? 0 : str.GetHashCode();
     }
 
-    public static int GetReliableHashNullCheck(ReliablyHashable obj)
+    public static int GetReliableHashNullCheck(this ReliablyHashable obj)
     {
         return obj == null ? 0 : obj.GetReliableHash();
     }
 
-    public static int GetReliableHash<T>(T obj)
+    public static int GetReliableHash<T>(this T obj)
         where T : struct
     {
         return obj.GetHashCode();
     }
 
-    public static int GetReliableHash(string[] array)
+    public static int GetReliableHash(this string[] array)
     {
         if (array == null)
             return 0;
@@ -68,7 +68,7 @@ public class ReliableHash
         return hash;
     }
 
-    public static int GetReliableHash<T>(T[] array)
+    public static int GetReliableHash<T>(this T[] array)
         where T : ReliablyHashable
     {
         if (array == null)
@@ -83,7 +83,7 @@ public class ReliableHash
         return hash;
     }
 
-    public static int GetReliableHashStructArray<T>(T[] array)
+    public static int GetReliableHashStructArray<T>(this T[] array)
         where T : struct
     {
         if (array == null)
@@ -97,7 +97,7 @@ public class ReliableHash
         return hash;
     }
 
-    public static int GetReliableHash<T>(ICollection<T> collection)
+    public static int GetReliableHash<T>(this ICollection<T> collection)
         where T : ReliablyHashable
     {
         if (collection == null)
@@ -111,7 +111,7 @@ public class ReliableHash
         return hash;
     }
 
-    public static int GetReliableHash<T>(Dictionary<string, T> dict)
+    public static int GetReliableHash<T>(this Dictionary<string, T> dict)
         where T : ReliablyHashable
     {
         if (dict == null)
@@ -131,7 +131,7 @@ public class ReliableHash
         return hash;
     }
 
-    public static int GetReliableHash<T>(Dictionary<string, T[]> dict)
+    public static int GetReliableHash<T>(this Dictionary<string, T[]> dict)
         where T : ReliablyHashable
     {
         if (dict == null)
