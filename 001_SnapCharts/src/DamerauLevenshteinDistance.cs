@@ -38,7 +38,7 @@ public class DamerauLevenshteinDistance<T> where T : IEquatable<T>
 		public int Cost
 		{
 			// Always at least the cheapest move; ties are broken by Type below.
-			get { return VeldeNia.Common.Math.Mathf.Min(SubCost, InsertCost, DeleteCost, TransposeCost); }
+			get { return UnityEngine.Mathf.Min(SubCost, InsertCost, DeleteCost, TransposeCost); }
 		}
 
 		public DLChangeType Type

@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using Copper;
 using VeldeNia;
+using VeldeNia.Common;
 
 /// <summary>
 /// A dungeon entrance. It can be found through the "marker" tag and through "marker_" plus the

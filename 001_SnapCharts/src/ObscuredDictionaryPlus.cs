@@ -17,7 +17,7 @@ public static class ObscuredDictionaryPlus
             target[enumerator.Current.Key] = enumerator.Current.Value;
     }
 
-    public static void AssignDictionary(Dictionary<string, ObscuredInt> source, Dictionary<string, int> target)
+    public static void AssignDictionary(this Dictionary<string, ObscuredInt> source, Dictionary<string, int> target)
     {
         target.Clear();
 

@@ -442,7 +442,7 @@ public static class SentryIntegration
         }
         pendingPayload = null;
 
-        BackgroundWorker.ThreadWorker.QueueWork(delegate (ThreadWorkerAction threadWorker)
+        VeldeNia.Common.BackgroundWorker.ThreadWorker.QueueWork(delegate (ThreadWorkerAction threadWorker)
         {
             string fullMessage = message;
             if (message.Length > 0 && message[0] >= '0' && message[0] <= '9')

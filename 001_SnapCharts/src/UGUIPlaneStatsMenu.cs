@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using VeldeNia.Common;
 
 internal class UGUIPlaneStatsMenu : MonoBehaviour
 {

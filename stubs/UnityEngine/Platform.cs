@@ -108,6 +108,9 @@ namespace UnityEngine.Profiling
     public static class Profiler
     {
         public static long GetMonoUsedSizeLong() { return GC.GetTotalMemory(false); }
+        // Samples feed the editor's profiler window; with no profiler attached they record nothing.
+        public static void BeginSample(string name) { }
+        public static void EndSample() { }
     }
 }
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VeldeNia;
 using VeldeNia.Common;
+using SnapCharts;
 using UnityEngine;
 
 namespace TDYR

@@ -3,7 +3,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 namespace RibbonKit {
-	using Extensions;
+	using VeldeNia.Common;
 
 	/// <summary>
 	/// A strip node has two edge points along LeftNormal. V runs across from left to right, and U
