@@ -3,6 +3,7 @@ using System;
 using Copper;
 using Lidgren.Network;
 using VeldeNia;
+using VeldeNia.Common;
 
 /// <summary>
 /// A dungeon entrance. It can be found through the "marker" tag and through "marker_" plus the
