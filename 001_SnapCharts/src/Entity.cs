@@ -11,6 +11,7 @@ using VeldeNia.Common;
 using TMPro;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
+using Tuple = Smooth.Algebraics.Tuple;
 
 public class Entity : MonoBehaviour
 {
@@ -1095,7 +1096,7 @@ public class Entity : MonoBehaviour
     /// generic prefab (textured when a palette texture is listed), then "UnknownArt". Returns two
     /// nulls when the spawned prefab has no ArtInfo.
     /// </summary>
-    public static Tuple<Transform, ArtInfo> GetArtObject(
+    public static Smooth.Algebraics.Tuple<Transform, ArtInfo> GetArtObject(
         string artName, SpawnPool pool,
         EntityMaterialPropertyBlock empb, Transform parent = null)
     {

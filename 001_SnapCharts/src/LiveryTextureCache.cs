@@ -6,7 +6,7 @@ using UnityEngine;
 /// Entries are keyed on ship livery name, livery name and catalog together, so the same names in
 /// another catalog load separately.
 /// </summary>
-public class LiveryTextureCache : ExpiringCache<Tuple<string, string, TextureCatalog>, Texture2D>
+public class LiveryTextureCache : ExpiringCache<Smooth.Algebraics.Tuple<string, string, TextureCatalog>, Texture2D>
 {
     public static LiveryTextureCache Instance = new LiveryTextureCache(100);
 
@@ -14,7 +14,7 @@ public class LiveryTextureCache : ExpiringCache<Tuple<string, string, TextureCat
     {
     }
 
-    public override Texture2D GenerateValue(Tuple<string, string, TextureCatalog> obj)
+    public override Texture2D GenerateValue(Smooth.Algebraics.Tuple<string, string, TextureCatalog> obj)
     {
         var shipLiveryName = obj.Item1;
         var liveryName = obj.Item2;

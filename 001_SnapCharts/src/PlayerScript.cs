@@ -19,6 +19,7 @@ using UnityEngine;
 
 using Camera = UnityEngine.Camera;
 using EaseFn = System.Func<float, float>;
+using Tuple = Smooth.Algebraics.Tuple;
 
 /// <summary>
 /// Player aircraft unit. Per-state behaviour lives in delegate tables keyed by UnitScript.States;
@@ -78,7 +79,7 @@ public class PlayerScript : UnitScript
 	/// Ammo state saved per (owner, gun hash) when a group is cleared, and restored if the same
 	/// owner equips the same gun again.
 	/// </summary>
-	private Dictionary<Tuple<GunOwnerId, short>, GunMountInfo.Cache> m_ammoCache = new Dictionary<Tuple<GunOwnerId, short>, GunMountInfo.Cache>(5);
+	private Dictionary<Smooth.Algebraics.Tuple<GunOwnerId, short>, GunMountInfo.Cache> m_ammoCache = new Dictionary<Smooth.Algebraics.Tuple<GunOwnerId, short>, GunMountInfo.Cache>(5);
 	private Dictionary<GunGroup, List<string>> m_gunGroups = new Dictionary<GunGroup, List<string>>();
 	/// <summary>
 	/// Set whenever a group's mounts change; UpdateDirtyFireActions rebuilds the controller's fire
@@ -613,7 +614,7 @@ public class PlayerScript : UnitScript
 	/// since the last call, can reload, and SFX. Each call updates m_previousMainAmmo, so a second
 	/// call in the same frame reports no reload.
 	/// </summary>
-	public Tuple<bool, float, float, float, bool, bool, GunMountSFXConfig> getFirstMountStatus()
+	public Smooth.Algebraics.Tuple<bool, float, float, float, bool, bool, GunMountSFXConfig> getFirstMountStatus()
 	{
 		const GunGroup CAMERA_GUN_GROUP = GunGroup.Main;
 		var gi = GetFirstGunOfGroup(CAMERA_GUN_GROUP);

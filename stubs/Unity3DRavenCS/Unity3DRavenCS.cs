@@ -1,0 +1,43 @@
+// Stand-in for Unity3DRavenCS, a Sentry error-report client: it keeps its settings and sends nothing.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity3DRavenCS
+{
+    public class Unity3DRavenCS
+    {
+        static Unity3DRavenCS s_Instance;
+
+        public static Unity3DRavenCS instance { get { return s_Instance; } }
+
+        public static void NewInstance(string dsnUri) { s_Instance = new Unity3DRavenCS(dsnUri); }
+
+        readonly string m_Dsn;
+        string m_Username, m_UserId;
+        public string environment;
+        public string app_version;
+
+        Unity3DRavenCS(string dsnUri) { m_Dsn = dsnUri; }
+
+        /// <summary>False: the stand-in sends no report.</summary>
+        public bool CanSend { get { return false; } }
+
+        public void SetUserInfo(string username, string userid) { m_Username = username; m_UserId = userid; }
+
+        public void CaptureMessage(string message, LogType logType, Dictionary<string, string> tags, Dictionary<string, object> extra) { }
+
+        public void CaptureException(string message, string stackTrace, Dictionary<string, string> tags, Dictionary<string, object> extra, List<Breadcrumb> breadcrumbs) { }
+    }
+
+    public class Breadcrumb
+    {
+        public readonly string message;
+        public readonly string type;
+
+        public Breadcrumb(string message, string type)
+        {
+            this.message = message;
+            this.type = type;
+        }
+    }
+}
