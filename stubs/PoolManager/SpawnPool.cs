@@ -78,7 +78,9 @@ namespace PathologicalGames
             }
             else
             {
+                // a prefab kept inactive gives an inactive copy: spawning makes it active
                 instance = placed ? Object.Instantiate(prefab, pos, rot, under) : Object.Instantiate(prefab, under);
+                instance.gameObject.SetActive(true);
             }
             m_PrefabOf[instance] = prefab;
 
