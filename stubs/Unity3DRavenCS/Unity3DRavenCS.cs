@@ -1,4 +1,5 @@
 // Stand-in for Unity3DRavenCS, a Sentry error-report client: it keeps its settings and sends nothing.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -29,15 +30,20 @@ namespace Unity3DRavenCS
         public void CaptureException(string message, string stackTrace, Dictionary<string, string> tags, Dictionary<string, object> extra, List<Breadcrumb> breadcrumbs) { }
     }
 
+    /// <summary>A log line kept to go with the next report; Set reuses it for a newer line.</summary>
     public class Breadcrumb
     {
-        public readonly string message;
-        public readonly string type;
+        public string message { get; private set; }
+        public LogType type { get; private set; }
+        public DateTime timestamp { get; private set; }
 
-        public Breadcrumb(string message, string type)
+        public Breadcrumb(string message, LogType type) { Set(message, type); }
+
+        public void Set(string message, LogType type)
         {
             this.message = message;
             this.type = type;
+            timestamp = DateTime.UtcNow;
         }
     }
 }
