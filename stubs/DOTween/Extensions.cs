@@ -1,10 +1,10 @@
 // Stand-ins for DOTween's extension methods (DG.Tweening: TweenSettingsExtensions, TweenExtensions,
-// ShortcutExtensions, DOTweenModuleUI): settings on a tween, and the shortcuts that tween a Transform or a
-// RectTransform. The UI module's Graphic, Image and CanvasGroup shortcuts and the Sprite module wait for the
-// engine stand-in's UI and sprite types.
+// ShortcutExtensions, DOTweenModuleUI, DOTweenModuleSprite): settings on a tween, and the shortcuts that
+// tween a Transform, a RectTransform, a UI graphic, a canvas group or a sprite.
 using DG.Tweening.Core;
 using DG.Tweening.Plugins.Options;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace DG.Tweening
 {
@@ -95,6 +95,8 @@ namespace DG.Tweening
             return DOTween.Add(t.SetEase(Ease.Linear));
         }
 
+        internal static Color SetAlpha(this Color c, float a) { c.a = a; return c; }
+
         internal static T Target<T>(T tween, Object target) where T : Tween { tween.target = target; return tween; }
     }
 
@@ -109,6 +111,39 @@ namespace DG.Tweening
         {
             return ShortcutExtensions.Target(DOTween.To(() => target.anchoredPosition,
                 v => { var p = target.anchoredPosition; p.y = v.y; target.anchoredPosition = p; }, new Vector2(0, endValue), duration), target);
+        }
+
+        public static TweenerCore<float, float, FloatOptions> DOFade(this CanvasGroup target, float endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.alpha, v => target.alpha = v, endValue, duration), target);
+        }
+
+        public static TweenerCore<Color, Color, ColorOptions> DOFade(this Graphic target, float endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.color, v => target.color = v, target.color.SetAlpha(endValue), duration), target);
+        }
+
+        public static TweenerCore<Color, Color, ColorOptions> DOColor(this Graphic target, Color endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.color, v => target.color = v, endValue, duration), target);
+        }
+
+        public static TweenerCore<float, float, FloatOptions> DOFillAmount(this Image target, float endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.fillAmount, v => target.fillAmount = v, Mathf.Clamp01(endValue), duration), target);
+        }
+    }
+
+    public static class DOTweenModuleSprite
+    {
+        public static TweenerCore<Color, Color, ColorOptions> DOFade(this SpriteRenderer target, float endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.color, v => target.color = v, target.color.SetAlpha(endValue), duration), target);
+        }
+
+        public static TweenerCore<Color, Color, ColorOptions> DOColor(this SpriteRenderer target, Color endValue, float duration)
+        {
+            return ShortcutExtensions.Target(DOTween.To(() => target.color, v => target.color = v, endValue, duration), target);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace DarkTonic.MasterAudio
     {
         public class AudioInfo
         {
-            // The AudioSource of a variation (Source) waits for the engine stand-in's audio types.
+            public AudioSource Source;
         }
 
         public class AudioGroupInfo

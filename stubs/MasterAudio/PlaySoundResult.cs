@@ -9,10 +9,12 @@ namespace DarkTonic.MasterAudio
         public SoundGroupVariation ActingVariation { get; set; }
     }
 
-    /// <summary>One variation of a sound group. Its AudioSource (VarAudio) waits for the engine stand-in's audio types.</summary>
+    /// <summary>One variation of a sound group, with its AudioSource.</summary>
     public class SoundGroupVariation : MonoBehaviour
     {
         bool m_Playing;
+        AudioSource m_Audio;
+        public AudioSource VarAudio { get { return m_Audio ? m_Audio : (m_Audio = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>()); } }
         public float OriginalPitch { get; private set; }
         public bool AudioLoops { get; private set; }
         public bool IsPlaying { get { return m_Playing; } }

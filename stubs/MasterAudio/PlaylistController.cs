@@ -15,7 +15,8 @@ namespace DarkTonic.MasterAudio
         PlaylistStates m_State = PlaylistStates.Stopped;
         string m_Song;
 
-        // The ActiveAudioSource (an AudioSource) waits for the engine stand-in's audio types.
+        AudioSource m_Audio;
+        public AudioSource ActiveAudioSource { get { return m_Audio ? m_Audio : (m_Audio = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>()); } }
 
         public PlaylistStates PlaylistState { get { return m_State; } }
 

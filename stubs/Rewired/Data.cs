@@ -83,8 +83,7 @@ namespace Rewired.Dev
 namespace Rewired.Integration.UnityUI
 {
     /// <summary>Stand-in for the project's modified copy of Rewired's UI input module: IgnoreAllEvents stops it
-    /// passing input to the UI. (The module itself would derive from the EventSystems input module, which the
-    /// engine stand-in's core doesn't hold yet.)</summary>
+    /// passing input to the UI.</summary>
     public class RewiredStandaloneInputModule : MonoBehaviour
     {
         public static bool IgnoreAllEvents;
