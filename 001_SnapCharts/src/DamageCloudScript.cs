@@ -9,7 +9,7 @@ public class DamageCloudScript : CloudScript {
     protected override void applyAllyEffect(UnitScript unitScript) {
         unitScript.receiveExternalDamageBoost(_effect, bufftime);
         if (gameBase.IsServer) {
-            gameBase.EntHand.SendToNearbyPlayers(Copper.ChannelIndex.BaseReliable, unitScript.transform.position,
+            gameBase.EntHand.SendToNearbyPlayers(ChannelIndex.BaseReliable, unitScript.transform.position,
                 GeneratedDispatcher.Pack_ClientCloudEffect(UnitScript.CloudType.damageboost, 0, EffectType.None, 0, unitScript.shortId, 
                     unitScript.transform.position, bufftime));
         }

@@ -11,7 +11,7 @@ public class DamageResistCloudScript : CloudScript {
         unitScript.receiveExternalDamageResist(_effect, bufftime);
         if (gameBase.IsServer)
         {
-            gameBase.EntHand.SendToNearbyPlayers(Copper.ChannelIndex.BaseReliable, unitScript.transform.position,
+            gameBase.EntHand.SendToNearbyPlayers(ChannelIndex.BaseReliable, unitScript.transform.position,
                 GeneratedDispatcher.Pack_ClientCloudEffect(UnitScript.CloudType.damageresist, 0, EffectType.None, 0, unitScript.shortId, 
                     unitScript.transform.position, bufftime));
         }

@@ -557,9 +557,9 @@ public class Entity : MonoBehaviour
     {
         using (AnomalyScript.Detector.Block("ReceiveNetworkUpdate"))
         {
-            if (fields.HasField(FieldUpdate.FLAG_VELOCITY))
+            if (fields.HasField(FieldUpdate.FIELDMASK_VEL))
             {
-                if (!fields.HasField(FieldUpdate.FLAG_POSITION))
+                if (!fields.HasField(FieldUpdate.FIELDMASK_POS))
                 {
                     Utils.LogWarning("received velocity update without position update");
                 }
@@ -568,89 +568,89 @@ public class Entity : MonoBehaviour
                     SyncPosVel(fields.fieldPosition, fields.fieldVelocity);
                 }
             }
-            else if (fields.HasField(FieldUpdate.FLAG_POSITION))
+            else if (fields.HasField(FieldUpdate.FIELDMASK_POS))
             {
                 SyncPosOnly(fields.fieldPosition);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_ROTATION))
+            if (fields.HasField(FieldUpdate.FIELDMASK_ROT))
             {
                 SyncRot(fields.fieldRotation);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_AIM))
+            if (fields.HasField(FieldUpdate.FIELDMASK_AIM))
             {
                 SyncAim(fields.fieldAim);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_STATE))
+            if (fields.HasField(FieldUpdate.FIELDMASK_STATE))
             {
                 SyncState(fields.fieldState);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_HEALTH))
+            if (fields.HasField(FieldUpdate.FIELDMASK_HEALTH))
             {
                 SyncHealth(fields.fieldHealth);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_ENERGY))
+            if (fields.HasField(FieldUpdate.FIELDMASK_ENERGY))
             {
                 SyncEnergy(fields.fieldEnergy);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_AMMO))
+            if (fields.HasField(FieldUpdate.FIELDMASK_AMMO))
             {
                 SyncAmmo(fields.fieldAmmo);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_SCALE))
+            if (fields.HasField(FieldUpdate.FIELDMASK_SCALE))
             {
                 SyncScale(fields.fieldScale);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_ALPHA))
+            if (fields.HasField(FieldUpdate.FIELDMASK_ALPHA))
             {
                 // Alpha is read from fieldColor, which it shares with FLAG_COLOR.
                 SyncAlpha(fields.fieldColor);
             }
 
-            if (fields.HasField(FieldUpdate.FLAG_COLOR))
+            if (fields.HasField(FieldUpdate.FIELDMASK_COLOR))
             {
                 SyncColor(fields.fieldColor);
             }
-            if (fields.HasField(FieldUpdate.FLAG_NAME))
+            if (fields.HasField(FieldUpdate.FIELDMASK_NAME))
             {
                 SyncName(fields.fieldName);
             }
-            if (fields.HasField(FieldUpdate.FLAG_FLAGS))
+            if (fields.HasField(FieldUpdate.FIELDMASK_FLAGS))
             {
                 SyncFlags(fields.fieldFlags);
             }
-            if (fields.HasField(FieldUpdate.FLAG_GUNS))
+            if (fields.HasField(FieldUpdate.FIELDMASK_GUNS))
             {
                 SyncGuns(fields.fieldGuns);
             }
-            if (fields.HasField(FieldUpdate.FLAG_EFFECTSTATE1))
+            if (fields.HasField(FieldUpdate.FIELDMASK_EFFECTSTATE1))
             {
                 SyncEffectState1(fields.fieldEffectState1);
             }
-            if (fields.HasField(FieldUpdate.FLAG_EFFECTSTATE2))
+            if (fields.HasField(FieldUpdate.FIELDMASK_EFFECTSTATE2))
             {
                 SyncEffectState2(fields.fieldEffectState2);
             }
-            if (fields.HasField(FieldUpdate.FLAG_DECORATION))
+            if (fields.HasField(FieldUpdate.FIELDMASK_DECORATION))
             {
                 SyncDecoration(fields.fieldDecoration);
             }
-            if (fields.HasField(FieldUpdate.FLAG_GUNRANGE))
+            if (fields.HasField(FieldUpdate.FIELDMASK_GUNRANGE))
             {
                 SyncGunRange(fields.fieldGunRange);
             }
-            if (fields.HasField(FieldUpdate.FLAG_BULLET_SPEED))
+            if (fields.HasField(FieldUpdate.FIELDMASK_BULLETSPEED))
             {
                 SyncBulletSpeed(fields.fieldBulletSpeed);
             }
-            if (fields.HasField(FieldUpdate.FLAG_VARIANT))
+            if (fields.HasField(FieldUpdate.FIELDMASK_VARIANT))
             {
                 SyncVariant(fields.fieldVariant);
             }

@@ -129,8 +129,8 @@ public class EntityHandler {
 	    var bulletPoolSize = 0;
 		// Only a pure client or pure server running its own role pre-warms 200 bullets. Other
 		// setups start the pool empty.
-		if (gameConfig.peerRole == PeerRole.PureClient && gameBase is GameClient ||
-		    gameConfig.peerRole == PeerRole.PureServer && gameBase is GameServer)
+		if (gameConfig.peerRole == PeerRole.Client && gameBase is GameClient ||
+		    gameConfig.peerRole == PeerRole.Server && gameBase is GameServer)
 		    bulletPoolSize = 200;
 	    bulletPool = new SimplePool(bulletPrefab, bulletPoolSize);
 	    scheduleRunner = new ScheduleRunner();
@@ -851,11 +851,11 @@ public class EntityHandler {
 	}
 	
 	public bool IsPureServerNow {
-		get { return Peer != null && Peer.Role == PeerRole.PureServer; }
+		get { return Peer != null && Peer.Role == PeerRole.Server; }
 	}
 	
 	public bool IsPureClientNow {
-		get { return Peer != null && Peer.Role == PeerRole.PureClient; }
+		get { return Peer != null && Peer.Role == PeerRole.Client; }
 	}
 
 

@@ -226,7 +226,7 @@ public partial class GameClient : GameBase
 
         var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
         var registeredHost = new RegisteredHost { hostName = "localhost", version = "319", Id = PeerId.FromString("1")};
-        registeredHost.endpoints.Add(endpoint);
+        registeredHost.endpoints.Add(endpoint.ToString());
 
         LoginThenJoinServer(registeredHost);
     }

@@ -178,7 +178,7 @@ public partial class GameClient : GameBase
   {
     payment = new PaymentClient(this, PaymentPlugins.Create(this));
     Bucket = EntityBucket.Client;
-    MyPeerRole = Copper.PeerRole.ClientMe;
+    MyPeerRole = Copper.PeerRole.Client;
     InitBase(false, gameConfig);
 
     EntHand.UnitSpawned += OnUnitSpawned;

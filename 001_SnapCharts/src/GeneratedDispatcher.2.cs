@@ -513,15 +513,13 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 					RejectMessage(m_gameclient, msgid, "IncrementPlayerStats", info);
 					return "IncrementPlayerStats";
 				}
-				// PeerId is read by ref into a default value, unlike the out-based serializers.
-				// The local must be initialised before the call.
 				Copper.PeerId player = default(Copper.PeerId);
 				int stat;
 				float amount;
 				float time;
 				UnityEngine.Vector3 position;
 				bool local;
-				s_Copper_PeerIdSerial.Read(buf, ref player);
+				s_Copper_PeerIdSerial.Read(buf, out player);
 				stat = buf.ReadInt32();
 				amount = buf.ReadFloat();
 				time = buf.ReadFloat();
@@ -730,7 +728,7 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 				// The debug setting kind is an enum byte here, while the Set...DebugSetting
 				// messages identify the setting by an Int32.
 				what = (GameServer.DebugSetting)buf.ReadByte();
-				s_Copper_PeerIdSerial.Read(buf, ref player);
+				s_Copper_PeerIdSerial.Read(buf, out player);
 				try {
 					m_gameclient.ClientClearPlayerDebugSetting(what, player);
 				} catch (System.Exception __e) {
@@ -1412,13 +1410,9 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 					return "ClientReplaceInventoryAndPickup";
 				}
 				Inventory.StandardInventory inventory;
-				// The list starts as null and is read by ref. Which value it ends up with for an
-				// empty or absent list depends on that serializer.
 				List<int> pickups = null;
 				s_Inventory_StandardInventorySerial.Read(buf, out inventory);
-				// This ref-based list read differs from the out-based ones elsewhere. Both still
-				// consume the same bytes as their writer.
-				s_System_Collections_Generic_List_int_Serial.Read(buf, ref pickups);
+				s_System_Collections_Generic_List_int_Serial.Read(buf, out pickups);
 				try {
 					m_gameclient.ClientReplaceInventoryAndPickup(inventory, pickups);
 				} catch (System.Exception __e) {
@@ -1858,9 +1852,9 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 				int source;
 				float x;
 				float y;
-				// The owner PeerId is read by ref before the item, as in the other item messages
-				// that carry an owner.
-				s_Copper_PeerIdSerial.Read(buf, ref owner);
+				// The owner PeerId is read before the item, as in the other item messages that
+				// carry an owner.
+				s_Copper_PeerIdSerial.Read(buf, out owner);
 				s_InventoryItemSerial.Read(buf, out item);
 				s_UnityEngine_Vector3Serial.Read(buf, out position);
 				source = buf.ReadInt32();
@@ -2293,7 +2287,7 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 				InventoryId item;
 				UnityEngine.Vector3 position;
 				int source;
-				s_Copper_PeerIdSerial.Read(buf, ref owner);
+				s_Copper_PeerIdSerial.Read(buf, out owner);
 				// This message sends an InventoryId rather than a full InventoryItem, so its
 				// serializer is different from the one at 4422.
 				s_InventoryIdSerial.Read(buf, out item);
@@ -2386,8 +2380,8 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 				int spawner;
 				Copper.PeerId owner = default(Copper.PeerId);
 				int aiid;
-				// The nested spawn buffer starts as null and is filled by ref. It is a separate
-				// NetBuffer handed to the handler, not a view into buf.
+				// The nested spawn buffer is a separate NetBuffer handed to the handler, not a
+				// view into buf.
 				Lidgren.Network.NetBuffer unitspawndata = null;
 				FieldUpdate ai;
 				float aiupdaterate;
@@ -2395,11 +2389,11 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 				id = buf.ReadInt32();
 				prefab = buf.ReadInt16();
 				spawner = buf.ReadInt32();
-				s_Copper_PeerIdSerial.Read(buf, ref owner);
+				s_Copper_PeerIdSerial.Read(buf, out owner);
 				aiid = buf.ReadInt32();
 				// The nested buffer presumably carries its own length, and the reads of ai and
 				// faction continue after it.
-				s_Lidgren_Network_NetBufferSerial.Read(buf, ref unitspawndata);
+				s_Lidgren_Network_NetBufferSerial.Read(buf, out unitspawndata);
 				s_FieldUpdateSerial.Read(buf, out ai);
 				aiupdaterate = buf.ReadFloat();
 				faction = buf.ReadInt16();
@@ -2431,10 +2425,10 @@ public partial class GeneratedDispatcher : Copper.CopperDispatcher
 					RejectMessage(m_entityhandler, msgid, "GunFireBatch", info);
 					return "GunFireBatch";
 				}
-				// Batch gun fire reads a list by ref into null, unlike the single GunFire case,
-				// which reads one spec.
+				// Batch gun fire reads a list, unlike the single GunFire case, which reads one
+				// spec.
 				List<GunFireSpec> bullets = null;
-				s_System_Collections_Generic_List_GunFireSpec_Serial.Read(buf, ref bullets);
+				s_System_Collections_Generic_List_GunFireSpec_Serial.Read(buf, out bullets);
 				try {
 					m_entityhandler.GunFireBatch(bullets, info);
 				} catch (System.Exception __e) {

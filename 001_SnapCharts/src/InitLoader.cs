@@ -186,7 +186,7 @@ public class InitLoadingSequence : MonoBehaviour
 
 						// A dedicated server drops to the lowest quality since nothing is
 						// rendered.
-						if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.RunningServer)
+						if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Server)
 						{
 							Jot.Out(CurrentTimeString(), "We run as server only so we switch to lowest graphic");
 							AutomaticQualityAdjustment.SwitchToLowest();
@@ -261,7 +261,7 @@ public class InitLoadingSequence : MonoBehaviour
 		 * Initializing Some global settings and such 
 		 */
 
-		if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.RunningServer)
+		if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Server)
 		{
 			// The server runs unsynced, with a physics step of one over serverFPS; at 30 fps that
 			// is about 0.033 s.
@@ -296,12 +296,12 @@ public class InitLoadingSequence : MonoBehaviour
 
 	public void LaunchNetworking(GameConfig gameConfig)
 	{
-		if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.RunningServer)
+		if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Server)
 		{
 		}
-		else if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.RunningClient)
+		else if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Client)
 		{
-			var netconfig = gameConfig.GetNetConfig(PeerRole.RunningClient);
+			var netconfig = gameConfig.GetNetConfig(PeerRole.Client);
 			netconfig.NetworkHeartbeatIntervalMs = SBConfig.Instance.GetGlobalConfig().clientNetworkHeartbeatIntervalMs;
 			if (gameConfig.ConnectToServer != null)
 			{

@@ -22,6 +22,18 @@ public class InventoryPositionSerializer : ICopperSerializer<Inventory.Inventory
 	}
 
 
+	public void Read(NetBuffer buf, out Inventory.InventoryPosition p) {
+        var mask = buf.ReadByte();
+        if ((mask & 0x80) == 0) {
+            p = Inventory.InventoryPosition.Invalid;
+            return;
+        }
+        var location = (Inventory.InventoryLocation)((mask >> 5) & 0x03);
+        var slot = (EquipmentSlot)(mask & 0x1f);
+        var index = HasIndex(location) ? buf.ReadVariableInt32() : -1;
+        p = new Inventory.InventoryPosition(location, slot, index);
+	}
+
 	public int GetSize(ref Inventory.InventoryPosition ip) {
 		return sizeof(byte) + 2;
 	}

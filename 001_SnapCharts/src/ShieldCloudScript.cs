@@ -7,7 +7,7 @@ public class ShieldCloudScript : CloudScript {
         // rendering peer shows it.
         unitScript.receiveExternalShielded (_effect, bufftime);
         if (gameBase.IsServer) {
-            gameBase.EntHand.SendToNearbyPlayers(Copper.ChannelIndex.BaseReliable, unitScript.transform.position,
+            gameBase.EntHand.SendToNearbyPlayers(ChannelIndex.BaseReliable, unitScript.transform.position,
                 GeneratedDispatcher.Pack_ClientCloudEffect(UnitScript.CloudType.externalshielded, 0, EffectType.None, 0, unitScript.shortId, 
                     unitScript.transform.position, bufftime));
         }

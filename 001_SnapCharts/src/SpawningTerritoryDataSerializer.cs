@@ -11,6 +11,14 @@ public class Vector3Serializer : ICopperSerializer<Vector3>
         buf.Write(vec.z);
     }
 
+    public void Read(NetBuffer buf, out Vector3 vec)
+    {
+        float x = buf.ReadFloat();
+        float y = buf.ReadFloat();
+        float z = buf.ReadFloat();
+        vec = new Vector3(x, y, z);
+    }
+
     public int GetSize(ref Vector3 vec)
     {
         // Three 4-byte floats.
@@ -24,6 +32,13 @@ public class Vector2Serializer : ICopperSerializer<Vector2>
     {
         buf.Write(vec.x);
         buf.Write(vec.y);
+    }
+
+    public void Read(NetBuffer buf, out Vector2 vec)
+    {
+        float x = buf.ReadFloat();
+        float y = buf.ReadFloat();
+        vec = new Vector2(x, y);
     }
 
     public int GetSize(ref Vector2 vec)
@@ -61,6 +76,12 @@ public class Color32Serializer : ICopperSerializer<Color32>
     {
         var v = ((uint)c32.r << 24) | ((uint)c32.g << 16) | ((uint)c32.b << 8) | ((uint)c32.a);
         buf.Write(v);
+    }
+
+    public void Read(NetBuffer buf, out Color32 c32)
+    {
+        var v = buf.ReadUInt32();
+        c32 = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
     }
 
     public int GetSize(ref Color32 color)

@@ -219,32 +219,32 @@ public class UnitUpdateCollection {
 
         // velocity
         var velocity = Vector2.zero;
-        if (before.Fields.HasField(FieldUpdate.kTypeVelocity) && after.Fields.HasField(FieldUpdate.kTypeVelocity)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_VEL) && after.Fields.HasField(FieldUpdate.FIELDMASK_VEL)) {
             velocity = Vector3.Slerp(before.Fields.fieldVelocity, after.Fields.fieldVelocity, (float)t).XY();
             result.Fields.ApplyVelocity(velocity);
         }
 
         // rotation
-        if (before.Fields.HasField(FieldUpdate.kTypeRotation) && after.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_ROT) && after.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             var rotation = Mathf.LerpAngle(before.Fields.fieldRotation, after.Fields.fieldRotation, (float)t);
             result.Fields.ApplyRotation(rotation);
         }
-        else if (before.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        else if (before.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             result.Fields.ApplyRotation(before.Fields.fieldRotation);
         }
-        else if (after.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        else if (after.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             result.Fields.ApplyRotation(after.Fields.fieldRotation);
         }
 
         // aim
-        if (before.Fields.HasField(FieldUpdate.kTypeAim) && after.Fields.HasField(FieldUpdate.kTypeAim)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_AIM) && after.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             var aim = Mathf.LerpAngle(before.Fields.fieldAim, after.Fields.fieldAim, (float)t);
             result.Fields.ApplyAim(aim);
         }
-        else if (before.Fields.HasField(FieldUpdate.kTypeAim)) {
+        else if (before.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             result.Fields.ApplyAim(before.Fields.fieldAim);
         }
-        else if (after.Fields.HasField(FieldUpdate.kTypeAim)) {
+        else if (after.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             result.Fields.ApplyAim(after.Fields.fieldAim);
         }
 
@@ -262,7 +262,7 @@ public class UnitUpdateCollection {
         bool netDebugDraw = false) {
 
         // hermite curve must not have a null vector at either point
-        if (!before.Fields.HasField(FieldUpdate.kTypeVelocity) || !after.Fields.HasField(FieldUpdate.kTypeVelocity)) {
+        if (!before.Fields.HasField(FieldUpdate.FIELDMASK_VEL) || !after.Fields.HasField(FieldUpdate.FIELDMASK_VEL)) {
             return Lerp(t, before, after, netDebugDraw);
         }
 
@@ -284,26 +284,26 @@ public class UnitUpdateCollection {
         result.Fields.ApplyVelocity(velocity);
 
         // rotation
-        if (before.Fields.HasField(FieldUpdate.kTypeRotation) && after.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_ROT) && after.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             var rotation = Mathf.LerpAngle(before.Fields.fieldRotation, after.Fields.fieldRotation, (float)t);
             result.Fields.ApplyRotation(rotation);
         }
-        else if (before.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        else if (before.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             result.Fields.ApplyRotation(before.Fields.fieldRotation);
         }
-        else if (after.Fields.HasField(FieldUpdate.kTypeRotation)) {
+        else if (after.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
             result.Fields.ApplyRotation(after.Fields.fieldRotation);
         }
 
         // aim
-        if (before.Fields.HasField(FieldUpdate.kTypeAim) && after.Fields.HasField(FieldUpdate.kTypeAim)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_AIM) && after.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             var aim = Mathf.LerpAngle(before.Fields.fieldAim, after.Fields.fieldAim, (float)t);
             result.Fields.ApplyAim(aim);
         }
-        else if (before.Fields.HasField(FieldUpdate.kTypeAim)) {
+        else if (before.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             result.Fields.ApplyAim(before.Fields.fieldAim);
         }
-        else if (after.Fields.HasField(FieldUpdate.kTypeAim)) {
+        else if (after.Fields.HasField(FieldUpdate.FIELDMASK_AIM)) {
             result.Fields.ApplyAim(after.Fields.fieldAim);
         }
 
@@ -338,7 +338,7 @@ public class UnitUpdateCollection {
         var dt = Mathf.Max((float)(time - before.Time), 0.001f);
 
         var linearVelocity = Vector2.zero;
-        if (before.Fields.HasField(FieldUpdate.kTypeVelocity)) {
+        if (before.Fields.HasField(FieldUpdate.FIELDMASK_VEL)) {
             linearVelocity = before.Fields.fieldVelocity;
         }
 
@@ -346,7 +346,7 @@ public class UnitUpdateCollection {
         var angularVelocity = 0.0f;
         if (Updates.Count > 1) {
             var beforebefore = GetCheckpointAt(Updates.Count - 2);
-            if (before.Fields.HasField(FieldUpdate.kTypeRotation) && beforebefore.Fields.HasField(FieldUpdate.kTypeRotation)) {
+            if (before.Fields.HasField(FieldUpdate.FIELDMASK_ROT) && beforebefore.Fields.HasField(FieldUpdate.FIELDMASK_ROT)) {
                 // Clamped to avoid huge rates from two updates with almost identical timestamps.
                 // NormalizeAngle keeps a wrap such as 350 to 10 as +20 degrees rather than -340.
                 var dt2 = Mathf.Max((float) (before.Time - beforebefore.Time), 0.01f);

@@ -14,6 +14,11 @@ public abstract class CopperDispatcher
 
   public bool IsRateLimitingEnabled = false;
 
+  // Each peer may send each message id in bursts of RateLimitBurst, and RateLimitPerSecond a second
+  // lastingly.
+  public float RateLimitBurst = 60f;
+  public float RateLimitPerSecond = 60f;
+
   protected Dictionary<PeerId, Dictionary<ushort, LeakyBucket>> messageRateLimitBucketsPerPeer = new Dictionary<PeerId, Dictionary<ushort, LeakyBucket>>();
 
   protected ushort s_nextRpcId = 1;
@@ -119,6 +124,31 @@ public abstract class CopperDispatcher
   protected void RateLimitMessage(object obj, ushort key, string methodName, MessageInfo info)
   {
     if (OnMessageRateLimited != null) OnMessageRateLimited(obj, key, methodName, info);
+  }
+
+  /// <summary>
+  /// With rate limiting on, counts the message against its sender's bucket for its id; true means
+  /// the bucket is full and the message is to be dropped (OnMessageRateLimited is raised, with no
+  /// handler object or name, as the message is not read).
+  /// </summary>
+  internal bool IsRateLimited(ushort key, MessageInfo info)
+  {
+    if (!IsRateLimitingEnabled) return false;
+    Dictionary<ushort, LeakyBucket> buckets;
+    if (!messageRateLimitBucketsPerPeer.TryGetValue(info.SenderId, out buckets))
+    {
+      buckets = new Dictionary<ushort, LeakyBucket>();
+      messageRateLimitBucketsPerPeer[info.SenderId] = buckets;
+    }
+    LeakyBucket bucket;
+    if (!buckets.TryGetValue(key, out bucket))
+    {
+      bucket = new LeakyBucket(RateLimitBurst, RateLimitPerSecond);
+      buckets[key] = bucket;
+    }
+    if (bucket.TryAdd(NetTime.Now)) return false;
+    RateLimitMessage(null, key, null, info);
+    return true;
   }
 
   public void CleanupOnDisconnect(PeerId peerId)

@@ -24,14 +24,14 @@ namespace VeldeNia.Common
             Debug.DrawLine(pos + new Vector3(-size, size, 0f), pos + new Vector3(size, -size, 0f), color, duration);
         }
 
-        public static void DrawCircle(this Vector3 center, float radius, Color color, int numPoints = 16, float duration = 0f)
+        public static void DrawCircle(this Vector3 center, float radius, Color color, int sides = 16, float duration = 0f)
         {
-            if (numPoints < 3)
-                numPoints = 3;
+            if (sides < 3)
+                sides = 3;
             Vector3 prev = center + new Vector3(radius, 0f, 0f);
-            for (int i = 1; i <= numPoints; i++)
+            for (int i = 1; i <= sides; i++)
             {
-                float angle = i * Mathf.PI * 2f / numPoints;
+                float angle = i * Mathf.PI * 2f / sides;
                 Vector3 next = center + new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, 0f);
                 Debug.DrawLine(prev, next, color, duration);
                 prev = next;
