@@ -4,7 +4,7 @@ namespace Copper
 {
 /// <summary>
 /// A game server that clients can connect to, as the backend lists it. endpoints are
-/// "address:port" texts, tried first to last by Peer.StartClient.
+/// "address:port" texts; Peer.StartClient connects to the first.
 /// </summary>
 public class RegisteredHost
 {
