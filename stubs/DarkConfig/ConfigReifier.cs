@@ -1,11 +1,12 @@
 // Stand-in for DarkConfig.ConfigReifier: turns a DocNode into objects by reflection over their
-// public fields and settable properties, with custom reifiers registered by type and the
+// fields (private ones too) and public settable properties, with custom reifiers registered by type and the
 // FromDoc(existing, doc) methods that types declare.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace DarkConfig
 {
@@ -215,8 +216,9 @@ namespace DarkConfig
         }
 
         /// <summary>
-        /// The public fields and settable properties without ConfigIgnore. A member's own
-        /// ConfigMandatory or ConfigAllowMissing goes before the one on its class.
+        /// The fields, private and readonly ones too (not the compiler's backing fields), and the
+        /// public settable properties, without ConfigIgnore. A member's own ConfigMandatory or
+        /// ConfigAllowMissing goes before the one on its class.
         /// </summary>
         static List<Member> MembersOf(Type type)
         {
@@ -225,8 +227,8 @@ namespace DarkConfig
             members = new List<Member>();
             bool allMandatory = type.IsDefined(typeof(global::ConfigMandatoryAttribute), true);
             bool allAllowMissing = type.IsDefined(typeof(global::ConfigAllowMissingAttribute), true);
-            foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
-                if (!f.IsInitOnly && !f.IsDefined(typeof(global::ConfigIgnoreAttribute), true))
+            foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                if (!f.IsDefined(typeof(CompilerGeneratedAttribute), false) && !f.IsDefined(typeof(global::ConfigIgnoreAttribute), true))
                     members.Add(NewMember(f, f.FieldType, f, null, allMandatory, allAllowMissing));
             foreach (var p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 if (p.CanRead && p.GetSetMethod() != null && p.GetIndexParameters().Length == 0 && !p.IsDefined(typeof(global::ConfigIgnoreAttribute), true))
