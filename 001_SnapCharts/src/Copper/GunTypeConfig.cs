@@ -4,8 +4,6 @@ using DarkConfig;
 using VeldeNia.Common;
 using UnityEngine;
 
-namespace Copper
-{
 	[Serializable]
 	public class GunTypeConfig : NetIdentifiedConfig
 	{
@@ -187,4 +185,3 @@ namespace Copper
 				;
 		}
 	}
-}
