@@ -4,14 +4,14 @@ using Copper;
 using Lidgren.Network;
 using Allera;
 
-public class AlleraItemSerializer : ICopperSerializer<Item>
+public class AlleraItemSerializer : ICopperSerializer<Allera.Item>
 {
 	public AlleraItemSerializer()
 	{
 
 	}
 
-	public int GetSize(ref Item obj)
+	public int GetSize(ref Allera.Item obj)
 	{
 		int tagCount = obj.Tags == null ? 0 : obj.Tags.Length;
 		int size = obj.ItemId.GetCopperSerializedSize() + 4;
@@ -20,9 +20,9 @@ public class AlleraItemSerializer : ICopperSerializer<Item>
 		return size;
 	}
 
-	public void Read(NetBuffer buf, out Item obj)
+	public void Read(NetBuffer buf, out Allera.Item obj)
 	{
-		obj = new Item();
+		obj = new Allera.Item();
 		obj.ItemId = buf.ReadStringWithNullEmpty();
 		int count = buf.ReadVariableInt32();
 		if (count > 0)
@@ -35,7 +35,7 @@ public class AlleraItemSerializer : ICopperSerializer<Item>
 		}
 	}
 
-	public void Write(NetBuffer buf, ref Item obj)
+	public void Write(NetBuffer buf, ref Allera.Item obj)
 	{
 		buf.Write(obj.ItemId);
 		if (obj.Tags != null)
@@ -51,7 +51,7 @@ public class AlleraItemSerializer : ICopperSerializer<Item>
 
 public static class AlleraItemExtensions
 {
-	public static bool IsOnlyOnServer(this Item item)
+	public static bool IsOnlyOnServer(this Allera.Item item)
 	{
 		return item != null
 		       && item.Tags != null

@@ -1,0 +1,359 @@
+// Stand-in for the Allera account service (the game's web account and login server; not its code): a small
+// HTTP server on 127.0.0.1 that keeps accounts, sessions, characters, account items and uploads in memory and
+// answers the calls of the game's Allera.Api from what each request carries. A Steam ticket is read with the
+// Steam stand-in (SteamStandIn.TryReadTicket). It never grants a purchase: payments answer "unpaid".
+// The host or a test starts it; its Url goes into the `connection` config's allera_url.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Steamworks;
+
+namespace AlleraServer
+{
+    public class AccountService : IDisposable
+    {
+        const string KeyHeader = "X-Allera-Key";
+        const string SessionHeader = "X-Allera-Session";
+        const string SteamAuth = "ticket_steam";
+
+        class Account
+        {
+            public string Id, Username, Normname, Email, Password;
+            public ulong SteamId;
+            public readonly Dictionary<string, JsonNode> Characters = new Dictionary<string, JsonNode>();
+            public readonly JsonArray Items = new JsonArray();
+        }
+
+        class Upload
+        {
+            public string Mime;
+            public byte[] Data;
+            public bool Finished;
+        }
+
+        /// <summary>An answer: the status and the JSON body.</summary>
+        class Reply
+        {
+            public int Status;
+            public JsonNode Body;
+            public Reply(int status, JsonNode body) { Status = status; Body = body; }
+        }
+
+        readonly HttpListener m_Listener = new HttpListener();
+        readonly Thread m_Thread;
+        readonly string m_Key;
+        readonly object m_Lock = new object();
+        readonly List<Account> m_Accounts = new List<Account>();
+        readonly Dictionary<string, Account> m_Sessions = new Dictionary<string, Account>();
+        readonly Dictionary<string, Upload> m_Uploads = new Dictionary<string, Upload>();
+        readonly JsonArray m_Nexus = new JsonArray();
+
+        /// <summary>The service's address, "http://127.0.0.1:port".</summary>
+        public string Url { get; private set; }
+
+        /// <summary>The region of every address on this machine, and of its nexus servers.</summary>
+        public string Region = "UN.UN";
+
+        /// <summary>Starts serving on 127.0.0.1:port (0: a free port); every call but the uploads must carry the key.</summary>
+        public AccountService(int port, string key)
+        {
+            m_Key = key;
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Url = "http://127.0.0.1:" + port;
+            m_Listener.Prefixes.Add(Url + "/");
+            m_Listener.Start();
+            m_Thread = new Thread(Serve) { IsBackground = true, Name = "AlleraServer" };
+            m_Thread.Start();
+        }
+
+        /// <summary>Lists a nexus server of this machine (127.0.0.1:port) in the accounts' nexus servers.</summary>
+        public void AddNexus(string procName, int port, string protocolVersion, int playersMax)
+        {
+            lock (m_Lock)
+            {
+                m_Nexus.Add(new JsonObject
+                {
+                    ["procid"] = NewId(),
+                    ["procname"] = procName,
+                    ["role"] = "nexus",
+                    ["region"] = Region,
+                    ["protocolversion"] = protocolVersion,
+                    ["ips"] = new JsonArray("127.0.0.1:" + port),
+                    ["peerid"] = (m_Nexus.Count + 1).ToString(CultureInfo.InvariantCulture),
+                    ["isready"] = true,
+                    ["isreadyandnotclosing"] = true,
+                    ["playersconnected"] = 0,
+                    ["playersconnectedorinfamily"] = 0,
+                    ["playersmax"] = playersMax,
+                });
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Listener.Close();
+        }
+
+        void Serve()
+        {
+            while (m_Listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = m_Listener.GetContext(); }
+                catch (Exception) { return; }
+                try { Answer(context); }
+                catch (Exception) { context.Response.Abort(); }
+            }
+        }
+
+        void Answer(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var response = context.Response;
+            var bytes = new MemoryStream();
+            request.InputStream.CopyTo(bytes);
+            var body = Encoding.UTF8.GetString(bytes.ToArray());
+            var path = request.RawUrl.Split('?')[0].Trim('/').Split('/');
+            for (int i = 0; i < path.Length; i++) path[i] = Uri.UnescapeDataString(path[i]);
+
+            if (path[0] == "uploads")
+            {
+                byte[] data;
+                string mime;
+                lock (m_Lock) response.StatusCode = AnswerUpload(request.HttpMethod, path, bytes.ToArray(), request.ContentType, out data, out mime);
+                if (data != null) response.ContentType = mime;
+                Send(response, data ?? new byte[0]);
+                return;
+            }
+
+            Reply reply;
+            if (m_Key != null && request.Headers[KeyHeader] != m_Key)
+                reply = Error(401, "key_invalid");
+            else
+            {
+                JsonObject json = null;
+                try { if (body.Length > 0) json = JsonNode.Parse(body) as JsonObject; }
+                catch (Exception) { }
+                if (body.Length > 0 && json == null)
+                    reply = Error(400, "InvalidParams");
+                else
+                    lock (m_Lock) reply = Route(request.HttpMethod, path, json ?? new JsonObject(), request.Headers[SessionHeader]);
+            }
+            response.StatusCode = reply.Status;
+            response.ContentType = "application/json";
+            Send(response, Encoding.UTF8.GetBytes((reply.Body ?? new JsonObject()).ToJsonString()));
+        }
+
+        static void Send(HttpListenerResponse response, byte[] data)
+        {
+            response.ContentLength64 = data.Length;
+            response.OutputStream.Write(data, 0, data.Length);
+            response.Close();
+        }
+
+        Reply Route(string method, string[] path, JsonObject json, string session)
+        {
+            IPAddress ip;
+            if (method == "GET" && path[0] == "region" && path.Length <= 2)
+                return path.Length == 2 && !IPAddress.TryParse(path[1], out ip) ? Error(400, "ip_invalid") : Ok(new JsonObject { ["region"] = Region });
+            switch (method + " " + string.Join("/", path))
+            {
+                case "GET ping": return Ok(null);
+                case "POST login": return Login(Str(json, "username"), Str(json, "password"));
+                case "POST login/external": return LoginExternal(Str(json, "auth"), Str(json, "ticket"));
+                case "POST users": return SignUp(json);
+                case "POST queue/check": return Error(404, "queue_missing");
+                case "POST recovery/username":
+                    if (string.IsNullOrEmpty(Str(json, "username"))) return Error(400, "InvalidParams");
+                    // the stand-in sends no mail
+                    return FindByName(Str(json, "username")) == null ? Error(404, "AccountNotFound") : Ok(null);
+            }
+            if (path[0] != "users" || path.Length < 2) return Error(404, "not_found");
+
+            Account account;
+            if (session == null || !m_Sessions.TryGetValue(session, out account) || account.Id != path[1])
+                return Error(401, "session_invalid");
+            switch (method + " " + string.Join("/", path, 2, Math.Min(path.Length - 2, 2)))
+            {
+                case "GET ": return Ok(AccountJson(account, session));
+                case "PUT email":
+                    var email = Str(json, "email");
+                    if (string.IsNullOrEmpty(email)) return Error(400, "email_invalid");
+                    if (m_Accounts.Exists(a => a != account && Same(a.Email, email))) return Error(409, "email_duplicate");
+                    account.Email = email;
+                    return Ok(null);
+                case "POST email/verification": return Ok(null);
+                case "POST uploads":
+                    var id = NewId();
+                    m_Uploads[id] = new Upload { Mime = Str(json, "mime") };
+                    var uploadUrl = Url + "/uploads/" + id;
+                    return Ok(new JsonObject { ["upload_url"] = uploadUrl, ["finish_url"] = uploadUrl + "/finish", ["download_url"] = uploadUrl, ["uploadid"] = id });
+                case "GET items": return Ok(new JsonObject { ["items"] = account.Items.DeepClone() });
+                case "POST items":
+                    if (string.IsNullOrEmpty(Str(json, "itemid"))) return Error(400, "InvalidParams");
+                    account.Items.Add(json.DeepClone());
+                    return Ok(null);
+            }
+            if (path.Length == 4 && path[2] == "characters")
+            {
+                if (method == "PUT")
+                {
+                    account.Characters[path[3]] = json.DeepClone();
+                    return Ok(null);
+                }
+                JsonNode character;
+                if (method == "GET" && account.Characters.TryGetValue(path[3], out character)) return Ok(character.DeepClone());
+                return Error(404, "character_missing");
+            }
+            if (path.Length == 5 && path[2] == "payments" && method == "POST") return Error(402, "unpaid");
+            return Error(404, "not_found");
+        }
+
+        Reply Login(string username, string password)
+        {
+            var account = FindByName(username);
+            if (account == null) return Error(404, "user_missing");
+            if (account.Password != password) return Error(401, "password_wrong");
+            return SignIn(account);
+        }
+
+        Reply LoginExternal(string auth, string ticket)
+        {
+            if (auth != SteamAuth) return Error(400, "auth_unknown");
+            ulong steamId;
+            if (!ReadSteamTicket(ticket, out steamId)) return Error(401, "steam_auth_failed");
+            var account = m_Accounts.Find(a => a.SteamId == steamId);
+            if (account == null) return Error(404, "user_missing");
+            return SignIn(account);
+        }
+
+        Reply SignUp(JsonObject json)
+        {
+            string username = Str(json, "username"), password = Str(json, "password"), email = Str(json, "email");
+            string auth = Str(json, "auth"), ticket = Str(json, "ticket");
+            if (string.IsNullOrEmpty(username)) return Error(400, "username_invalid");
+            if (string.IsNullOrEmpty(password)) return Error(400, "password_invalid");
+            if (FindByName(username) != null) return Error(409, "username_duplicate");
+            if (!string.IsNullOrEmpty(email) && m_Accounts.Exists(a => Same(a.Email, email))) return Error(409, "email_duplicate");
+            ulong steamId = 0;
+            if (auth != null)
+            {
+                if (auth != SteamAuth) return Error(400, "auth_unknown");
+                if (!ReadSteamTicket(ticket, out steamId)) return Error(401, "steam_auth_failed");
+                if (m_Accounts.Exists(a => a.SteamId == steamId)) return Error(409, "steamid_duplicate");
+            }
+            var account = new Account
+            {
+                Id = NewUserId(),
+                Username = username,
+                Normname = username.ToLowerInvariant(),
+                Email = email,
+                Password = password,
+                SteamId = steamId,
+            };
+            m_Accounts.Add(account);
+            return SignIn(account);
+        }
+
+        Reply SignIn(Account account)
+        {
+            var session = NewId();
+            m_Sessions[session] = account;
+            return Ok(new JsonObject { ["account"] = AccountJson(account, session) });
+        }
+
+        JsonObject AccountJson(Account account, string session)
+        {
+            return new JsonObject
+            {
+                ["userid"] = account.Id,
+                ["username"] = account.Username,
+                ["normname"] = account.Normname,
+                ["email"] = account.Email,
+                ["sessionticket"] = session,
+                ["steamid"] = account.SteamId == 0 ? null : account.SteamId.ToString(CultureInfo.InvariantCulture),
+                ["nexusservers"] = m_Nexus.DeepClone(),
+            };
+        }
+
+        /// <summary>The game's Steam ticket is the ticket's bytes in hex, "_", the app id; only the Steam stand-in's tickets read.</summary>
+        static bool ReadSteamTicket(string ticket, out ulong steamId)
+        {
+            steamId = 0;
+            if (string.IsNullOrEmpty(ticket)) return false;
+            byte[] bytes;
+            try { bytes = Convert.FromHexString(ticket.Split('_')[0]); }
+            catch (FormatException) { return false; }
+            return SteamStandIn.TryReadTicket(bytes, out steamId);
+        }
+
+        int AnswerUpload(string method, string[] path, byte[] body, string contentType, out byte[] data, out string mime)
+        {
+            data = null;
+            mime = null;
+            Upload upload;
+            if (!m_Uploads.TryGetValue(path.Length > 1 ? path[1] : "", out upload)) return 404;
+            if (method == "PUT" && path.Length == 2)
+            {
+                upload.Data = body;
+                if (contentType != null) upload.Mime = contentType;
+                return 200;
+            }
+            if (method == "POST" && path.Length == 3 && path[2] == "finish")
+            {
+                if (upload.Data == null) return 409;
+                upload.Finished = true;
+                return 200;
+            }
+            if (method == "GET" && path.Length == 2 && upload.Finished)
+            {
+                data = upload.Data;
+                mime = upload.Mime;
+                return 200;
+            }
+            return 404;
+        }
+
+        Account FindByName(string username)
+        {
+            if (string.IsNullOrEmpty(username)) return null;
+            var normname = username.ToLowerInvariant();
+            return m_Accounts.Find(a => a.Normname == normname);
+        }
+
+        static bool Same(string a, string b) { return a != null && string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+
+        static string Str(JsonObject json, string key)
+        {
+            JsonNode node;
+            string value;
+            return json.TryGetPropertyValue(key, out node) && node is JsonValue && ((JsonValue)node).TryGetValue(out value) ? value : null;
+        }
+
+        static Reply Ok(JsonNode body) { return new Reply(200, body); }
+        static Reply Error(int status, string code) { return new Reply(status, new JsonObject { ["errors"] = new JsonArray(code) }); }
+
+        static string NewId() { return Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant(); }
+
+        /// <summary>A user id as the game reads it: 16 bytes, the first saying User (2), in base64 without padding.</summary>
+        static string NewUserId()
+        {
+            var bytes = RandomNumberGenerator.GetBytes(16);
+            bytes[0] = 2;
+            return Convert.ToBase64String(bytes).TrimEnd('=');
+        }
+    }
+}
