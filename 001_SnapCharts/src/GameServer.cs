@@ -254,6 +254,7 @@ public partial class GameServer : GameBase
         islandQuestEnemies = new SpatialGridList<UnitScript>(30f, 800f, UnityEngine.Vector2.zero);
 
         trader = new TradeServer(this);
+        paymentServer = new PaymentServer(this, PaymentPlugins.Create(this));
 	}
 
 	private void SetDefaultDebugSettings()
@@ -410,19 +411,45 @@ public partial class GameServer : GameBase
 
 	#region currency
 
+	PaymentServer paymentServer;
+
 	[Copper.MessageRPC(typeof(List<StoreCurrencyPackage>))]
 	public void ServerGetBuyCurrencyPackages(Copper.RPCResult<List<StoreCurrencyPackage>> result, string payment, Copper.MessageInfo info)
 	{
+		result.Succeed(SBConfig.Instance.storeConfig.currency_packages.Where(p => p.payment == payment).ToList());
 	}
 
+	/// <summary>
+	/// Answers with the id of the opened purchase, or fails when it could not be opened; how the
+	/// purchase ends reaches the client through ClientRequestBuyCurrencyPackageCompleted.
+	/// </summary>
 	[Copper.MessageRPC(typeof(string))]
 	public void ServerRequestBuyCurrencyPackage(Copper.RPCResult<string> result, string id, string extra, Copper.MessageInfo info)
 	{
+		PlayerRecord player = PlayerDir.GetPlayerRecord(info.SenderId);
+		StoreCurrencyPackage package = SBConfig.Instance.storeConfig.GetCurrencyPackage(id);
+		if (player == null || package == null) {
+			result.Fail("Unknown currency package " + id);
+			return;
+		}
+		var task = paymentServer.Request(player, package, extra);
+		task.OnComplete += _ => {
+			if (task.IsFaulted) {
+				result.Fail(task.Fault.Message);
+			} else {
+				result.Succeed(task.Result.transaction_id);
+			}
+		};
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestBuyCurrencyPackageResponse(string transactionId, string clientPayload, string clientError, Copper.MessageInfo info)
 	{
+		PlayerRecord player = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (player == null) {
+			return;
+		}
+		paymentServer.Process(transactionId, player.accountId, clientPayload == null ? null : LitJson.JsonMapper.ToObject(clientPayload), clientError);
 	}
 
 	#endregion

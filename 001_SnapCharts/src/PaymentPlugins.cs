@@ -10,7 +10,7 @@ public static class PaymentPlugins
     {
         var list = new Dictionary<string, IPaymentPlugin>();
         list["dummy"] = new PaymentPluginDummy();
-        list["steam"] = new PaymentPluginSteam();
+        list["steam"] = new PaymentPluginSteam(game.Persist == null ? null : game.Persist.backendClient);
         return list;
     }
 }

@@ -149,7 +149,7 @@ public class UGUIPlayerInfo : MonoBehaviour {
 
 		// On the main connection currencies show and skills hide; on any other role it is the
 		// reverse.
-		if (GameClient.Instance.ConnectedServerRole == GameClient.ServerRole.MainConnection) {
+		if (GameClient.Instance.ConnectedServerRole == ServerRole.MainConnection) {
 			UpdateCurrencies(record);
 			if (skillInfo != null) {
 				skillInfo.Hide();

@@ -25,9 +25,9 @@ namespace Unity3DRavenCS
 
         public void SetUserInfo(string username, string userid) { m_Username = username; m_UserId = userid; }
 
-        public void CaptureMessage(string message, LogType logType, Dictionary<string, string> tags, Dictionary<string, object> extra) { }
+        public void CaptureMessage(string message, LogType logType, Dictionary<string, string> tags, Dictionary<string, string> extra) { }
 
-        public void CaptureException(string message, string stackTrace, Dictionary<string, string> tags, Dictionary<string, object> extra, List<Breadcrumb> breadcrumbs) { }
+        public void CaptureException(string message, string stackTrace, Dictionary<string, string> tags, Dictionary<string, string> extra, List<Breadcrumb> breadcrumbs) { }
     }
 
     /// <summary>A log line kept to go with the next report; Set reuses it for a newer line.</summary>
