@@ -166,7 +166,7 @@ public abstract class Building : Entity
 
     void OnDocked(UnitScript us)
     {
-        if (GameClient.Instance.ConnectedServerRole == MessageNodeFlags.RoleClient)
+        if (gameBase.MyPeerRole == Copper.PeerRole.Client)
         {
             TriggerMusicForEnteringBuilding();
         }

@@ -10,6 +10,7 @@ using VeldeNia.Common;
 using UnityEngine;
 using UnityEngine.UI;
 using EventSystem = UnityEngine.EventSystems.EventSystem;
+using TDYR;
 
 public class ChatManager : MonoBehaviour
 {

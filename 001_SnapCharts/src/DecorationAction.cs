@@ -74,7 +74,7 @@ public class DecorationAction : IActionableConfig
 
         // On the client the local player's plane record is updated too, but only when the actor is
         // that player's own unit.
-        if(actor.gameBase.Bucket == NetBucket.Client) // Client
+        if(actor.gameBase.Bucket == EntityBucket.Client) // Client
         {
             var lp = GameClient.Instance.GetLocalPlayerRecord();
             if (lp != null && lp.currentPlaneRecord != null && lp.entity.shortId == actor.shortId) {

@@ -624,7 +624,7 @@ public partial class GameClient : GameBase
 		SteambirdsAudioMixer.musicTrackOverride = null;
 
 		// Check all enemy units in the area
-		EntityManager entityManager = EntHand;
+		EntityHandler entityManager = EntHand;
 		var knownUnits = entityManager._knownUnits;
 
 

@@ -13,6 +13,7 @@ using CodeStage.AntiCheat.Detectors;
 using CodeStage.AntiCheat.ObscuredTypes;
 using DG.Tweening;
 using LitJson;
+using TDYR;
 
 
 public partial class GameClient : GameBase

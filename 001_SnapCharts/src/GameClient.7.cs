@@ -8,6 +8,7 @@ using Copper;
 using VeldeNia.Common;
 
 using Inventory;
+using TDYR;
 
 
 public partial class GameClient : GameBase  {

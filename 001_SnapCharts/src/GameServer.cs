@@ -8,10 +8,10 @@ using Copper;
 using VeldeNia;
 using VeldeNia.Common;
 using CopperLog = Copper.Log;
-using VelroBex.Profiling;
 using System.Linq;
 using System.IO;
 using Lidgren.Network;
+using TDYR;
 
 public partial class GameServer : GameBase
 {

@@ -6,6 +6,7 @@ using PathologicalGames;
 using VeldeNia.Common;
 using TMPro;
 using UnityEngine;
+using Inventory;
 
 [RequireComponent(typeof(RectTransform))]
 public class InventoryNotificationScript : MonoBehaviour

@@ -78,7 +78,7 @@ public class LevelUpNotificationScript : MonoBehaviour
 			if (sm.leveling)
 			{
 				string statName = TextMachine.GetStatName(sm.name);
-				if (sm.math == StatMath.MULTIPLY)
+				if (sm.math == StatModMath.Multiply)
                 {
                     // Multiply mods are shown as percent gain: an amount of 1.1 gives (1.1 - 1) *
                     // 100 = 10.

@@ -5,6 +5,7 @@ using SpriteExtensions;
 using VeldeNia.Common;
 using UnityEngine;
 using UnityEngine.UI;
+using TDYR;
 
 /// <summary>
 /// Minimap radar: a territory texture under pooled pips for units, centered on the local player.

@@ -6,6 +6,7 @@ using PathologicalGames;
 using VeldeNia.Common;
 using Smooth.Algebraics;
 using System;
+using TDYR;
 
 
 

@@ -2,6 +2,7 @@ using DG.Tweening;
 using VeldeNia.Common;
 using System.Collections.Generic;
 using UnityEngine;
+using TDYR;
 
 public class RadarUnit
 {

@@ -114,7 +114,7 @@ internal class RewiredInputMediator : IInputMediator
             if (GameClient.Instance != null)
             {
                 // QuickPlay ignores the AlwaysBoost preference.
-                if (GameClient.Instance.ConnectedServerRole == CurrentSBConnection.ServerRole.QuickPlay)
+                if (GameClient.Instance.ConnectedServerRole == ServerRole.QuickPlay)
                 {
                     return btn;
                 }

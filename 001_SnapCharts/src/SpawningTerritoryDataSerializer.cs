@@ -1,6 +1,7 @@
 using Copper;
 using Lidgren.Network;
 using UnityEngine;
+using TDYR;
 
 public class Vector3Serializer : ICopperSerializer<Vector3>
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Farmhand.Entities;
 
 internal class StorageBuilding : Building
 {

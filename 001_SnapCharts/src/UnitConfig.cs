@@ -205,8 +205,8 @@ public bool showAimHelperMove;
                     _cachedSpawnRule = spawnRule.Copy();
                     _cachedSpawnRule.spawnRuleId = spawnRule.spawnRuleId + "_overriddenby_" + templateName;
 
-                    // NONE, null and -1 mean "keep the base rule's value".
-                    if ( spawnRuleOverrides.spawnType != Spawner.SpawnType.NONE )
+                    // none, null and -1 mean "keep the base rule's value".
+                    if ( spawnRuleOverrides.spawnType != SpawnTypeEnum.none )
                     {
                         _cachedSpawnRule.spawnType = spawnRuleOverrides.spawnType;
                     }

@@ -2,6 +2,7 @@ using UnityEngine;
 using Lidgren.Network;
 using VeldeNia.Common;
 using Copper;
+using TDYR;
 
 /// <summary>
 /// The debugger shows each reference by its template name plus a frozen or thawed tag.

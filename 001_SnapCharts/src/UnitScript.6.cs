@@ -369,7 +369,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		}
 		if (isAuthoritative())
 		{
-			if ((_flags & (uint)Unit.FlagTypes.Burn) != 0)
+			if ((_flags & FLAG_BURNING) != 0)
 			{
 				RemoveEffect(EffectType.Burn);
 			}
@@ -384,7 +384,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		}
 		if (isAuthoritative())
 		{
-			if ((_flags & (uint)Unit.FlagTypes.Slow) != 0)
+			if ((_flags & FLAG_SLOWED) != 0)
 			{
 				RemoveEffect(EffectType.Slow);
 			}

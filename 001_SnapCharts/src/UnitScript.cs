@@ -10,6 +10,7 @@ using Replays;
 using DarkConfig;
 using UnityEngine.UI;
 using CodeStage.AntiCheat.ObscuredTypes;
+using TDYR;
 
 public partial class UnitScript : GunWielder, IReplayable {
 	SpawnState lastSpawnState;

@@ -73,7 +73,7 @@ public class VariantAction : IActionableConfig
 
             // On the client only the local player's own plane record is updated to mirror the
             // change.
-            if (actor.gameBase.Bucket == NetBucket.Client) // Client
+            if (actor.gameBase.Bucket == EntityBucket.Client) // Client
             {
                 var lp = GameClient.Instance.GetLocalPlayerRecord();
                 if (lp != null && lp.currentPlaneRecord != null && lp.entity.shortId == actor.shortId)

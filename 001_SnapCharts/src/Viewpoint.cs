@@ -1,4 +1,3 @@
-using Common.Config;
 using Copper;
 using PVS;
 using UnityEngine;

@@ -3,6 +3,7 @@ using UnityEngine;
 using DarkConfig;
 using Smooth.Algebraics;
 using VeldeNia.Common;
+using TDYR;
 
 /// <summary>
 /// Holds three aligned grids: territory cells of cellSize, plus wall and space-id grids at
