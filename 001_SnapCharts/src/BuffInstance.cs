@@ -207,7 +207,7 @@ public class BuffInstance
         if (speech != null)
         {
             // if it's a conversation, directly trigger the conversation and let it handle dialogue waits.
-            if ((speech.format & SpeechFormat.Conversation) > 0)
+            if ((speech.format & AISpeechFormat.Conversation) > 0)
             {
                 // Conversations bypass the batch, so they return null and do not move runningTime
                 // forward.
@@ -255,7 +255,7 @@ public class BuffInstance
 
                 return new BatchSpeechData()
                 {
-                    format = (SpeechFormat)speech.format,
+                    format = (AISpeechFormat)speech.format,
                     portrait = speech.portrait,
                     message = message,
                     lifetime = lifetime,

@@ -566,7 +566,7 @@ public class ConversationUI : MonoBehaviour, IUICoreEvent, IUICoreControlGroupEv
 
     public void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData)
     {
-        if (clickType == UICoreClickType.Select)
+        if (clickType == UICoreClickType.Main)
         {
             Continue();
         }

@@ -363,7 +363,7 @@ public partial class GameClient : GameBase
 
 				var connectingToNexus = m_connectingToServer != null && m_connectingToServer.tags.Contains("nexus");
 				PlayerHud.Instance.JoiningServerUI.SetLoadingImage(
-					connectingToNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Plane
+					connectingToNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Anywhere
 				);
 			}
 			else if ( !IsFadedToBlack() && ClientUIState != ClientUIStateEnum.None && ClientUIState != ClientUIStateEnum.EnteringPortal )

@@ -216,7 +216,7 @@ public partial class GameClient : GameBase
 
         m_connectingToServer = host;
         var isNexus = (m_connectingToServer != null && m_connectingToServer.tags.Contains("nexus"));
-        PlayerHud.Instance.JoiningServerUI.SetLoadingImage(isNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Server);
+        PlayerHud.Instance.JoiningServerUI.SetLoadingImage(isNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Anywhere);
         LoginToBackendThenJoinServerInField();
     }
 

@@ -94,7 +94,7 @@ public partial class GameClient : GameBase
             if (m_connectingToServer == null) {
                 m_connectingToServer = m_lastConnectedServer;
                 var connectingToNexus = m_connectingToServer != null && m_connectingToServer.tags.Contains("nexus");
-                PlayerHud.Instance.JoiningServerUI.SetLoadingImage(connectingToNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.ConnectingToServer);
+                PlayerHud.Instance.JoiningServerUI.SetLoadingImage(connectingToNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Anywhere);
             }
         }
 

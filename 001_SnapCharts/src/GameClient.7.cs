@@ -372,7 +372,7 @@ public partial class GameClient : GameBase  {
                 }
             }
             var destPos = new InventoryPosition(item.slot, isAlternative);
-            type = autoEquip ? InventoryNotificationType.AutoEquip : InventoryNotificationType.Equip;
+            type = autoEquip ? InventoryNotificationType.AutoEquipped : InventoryNotificationType.Equipped;
             // The current occupant is read before the swap so the notification can show what was
             // replaced.
             replacedItem = stdInv.Get(destPos);

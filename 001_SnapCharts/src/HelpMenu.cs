@@ -88,7 +88,7 @@ public class HelpMenu : ListFocusManager {
 	/// by PutAwayMenuOnChoose.
 	/// </summary>
 	public Action CreateBackAction() {
-		var action = (() => {
+		Action action = (() => {
 			});
 		return action;
 	}

@@ -274,7 +274,7 @@ public class InputManager : MonoBehaviour, IInputMediator
 	{
 		// Login text items count as text input even without an InputField component. Inactive
 		// objects are ignored, because a hidden field can stay selected.
-		UGUIItemBase uGUIItemBase = (!(currentlySelectedItem != null)) ? null : currentlySelectedItem.GetComponent<UGUIItemBase>();
+		UGUIBase uGUIItemBase = (!(currentlySelectedItem != null)) ? null : currentlySelectedItem.GetComponent<UGUIBase>();
 		if (uGUIItemBase != null && uGUIItemBase is UGUILoginTextItem && uGUIItemBase.gameObject.activeInHierarchy)
 		{
 			return true;

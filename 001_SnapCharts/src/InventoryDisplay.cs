@@ -1201,7 +1201,7 @@ public class InventoryDisplay : MonoBehaviour, IUICoreEvent, IUICoreEventDrag {
     }
 
     public void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData) {
-        if (clickType == UICoreClickType.Primary) {
+        if (clickType == UICoreClickType.Main) {
             OnButtonEvent(UGUIEvent.Click, obj.GetComponent<UGUIBase>().Index);
         } else if (clickType == UICoreClickType.Alternate) {
             // Alternate click drops; DropCargoItem ignores buttons that are not cargo.

@@ -42,7 +42,7 @@ public class InventoryInput
 
     public InventoryInput()
     {
-        playerInput = ReInput.players.GetPlayer(Settings.PlayerInput.PLAYER_BASIC);
+        playerInput = ReInput.players.GetPlayer(0);
     }
 
     public void Update()

@@ -161,7 +161,7 @@ public class ListFocusManager : MonoBehaviour,
       Debug.LogError("List item being added to the list multiple times", itemTrf);
     }
 
-    UGUIItemBase ugui = itemTrf.GetComponent<UGUIItemBase>();
+    UGUIBase ugui = itemTrf.GetComponent<UGUIBase>();
     if (ugui != null)
     {
       //associate it with its index

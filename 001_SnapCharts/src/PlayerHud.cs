@@ -279,12 +279,12 @@ public class PlayerHud : MonoBehaviour {
 		// inventory is reopened through TryToOpenInventory, which does nothing if it is already
 		// showing. Releases that an input field consumes are ignored in both branches.
 		if (InputManager.Instance.Chill) {
-			if (InputManager.Instance.GetActionUp(RewiredConsts.Action.Chill) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredConsts.Action.Chill)) {
+			if (InputManager.Instance.GetActionUp(RewiredActions.Default_Chill) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.Default_Chill)) {
 				ShowFriendsList(true, true);
 			} else {
 				TryToOpenInventory();
 			}
-		} else if (InputManager.Instance.GetActionUp(RewiredConsts.Action.Chill) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredConsts.Action.Chill)) {
+		} else if (InputManager.Instance.GetActionUp(RewiredActions.Default_Chill) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.Default_Chill)) {
 			GameClient.Instance.TriggerClientEvent("chill", Vector3.zero, 0);
 			ShowFriendsList(true, true);
 		}

@@ -90,7 +90,7 @@ public class Portrait
         {
             var p = GetPart(part.Key, db);
             // The slot is left empty if an existing part excludes it.
-            if (p.ExcludeSlot != PortraitSlotEnum.None && p.ExcludeSlotInternal == slotName)
+            if (p.ExcludeSlot != PortraitSlotExclusionEnum.None && p.ExcludeSlotInternal == slotName)
             {
                 return;
             }
@@ -106,7 +106,7 @@ public class Portrait
         {
             var part = partList[rng.GetNext(partList.Count)];
 
-            if (part.ExcludeSlot != PortraitSlotEnum.None && parts.ContainsKey(part.ExcludeSlotInternal))
+            if (part.ExcludeSlot != PortraitSlotExclusionEnum.None && parts.ContainsKey(part.ExcludeSlotInternal))
                 continue;
 
             parts[slotName] = part.PartId;

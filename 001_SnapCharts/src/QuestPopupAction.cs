@@ -1,10 +1,11 @@
 /// <summary>
-/// None is last at 3, so default zero is Active.
+/// None is 3, so default zero is Active; Set offers to make the quest the active one.
 /// </summary>
 public enum QuestPopupAction
 {
     Active,
     Accept,
     Return,
-    None
+    None,
+    Set
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Farmhand;
 using VeldeNia.Common;
 
 public class TextureTimeChart : MonoBehaviour

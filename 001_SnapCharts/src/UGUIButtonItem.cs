@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class UGUIButtonItem : UGUIItemBase
+public class UGUIButtonItem : UGUIBase
 {
     public Text TitleField;
     public Text DescriptionField;
@@ -29,7 +29,7 @@ public class UGUIButtonItem : UGUIItemBase
     /// The description is optional; a missing description field is skipped, while a title field is
     /// required.
     /// </summary>
-    public void Setup(int index, string title, string description, Action<UGUIEvent, int> cb)
+    public void Setup(int index, string title, string description, Action<UGUIEvent, int> cb = null)
     {
         base.Setup(index, cb);
         this.TitleField.text = title;

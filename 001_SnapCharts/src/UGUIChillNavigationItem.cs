@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class UGUIChillNavigationItem : UGUIItemBase {
+public class UGUIChillNavigationItem : UGUIBase {
   public Text title;
   public Image icon;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using VeldeNia.Common;
 
-internal class UGUIFriendListCategory : UGUIItemBase
+internal class UGUIFriendListCategory : UGUIBase
 {
 	[SerializeField]
 	Text title;

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using Smooth.Pools;
 using VeldeNia.Common;
 
-internal class UGUIFriendListItem : UGUIItemBase
+internal class UGUIFriendListItem : UGUIBase
 {
 
 	public RemotePlayerData remotePlayerData = null;

@@ -6,7 +6,7 @@ using System;
 /// <summary>
 /// List item that shows a portrait scaled to fit its holder, plus an optional description.
 /// </summary>
-public class UGUILoginPortraitItem : UGUIItemBase {
+public class UGUILoginPortraitItem : UGUIBase {
         
     public Text descriptionField;
     public RectTransform portraitHolder;

@@ -8,7 +8,7 @@ using VeldeNia.Common;
 /// A labelled text input for the login menus, with a warning line; Tab and Return move the focus
 /// between inputs.
 /// </summary>
-public class UGUILoginTextItem : UGUIItemBase {
+public class UGUILoginTextItem : UGUIBase {
     public Text DescriptionField;
     public Text PlaceholderField;
     public Text WarningField;
@@ -23,7 +23,7 @@ public class UGUILoginTextItem : UGUIItemBase {
         return InputField.text.TrimEnd('\r', '\n');
     }
 
-    public void Setup (int index, string description, string placeholderText, string initialInput, System.Action<UGUIEvent, int> cb, InputField.InputType inputType = InputField.InputType.Standard) {
+    public void Setup (int index, string description, string placeholderText, string initialInput, System.Action<UGUIEvent, int> cb = null, InputField.InputType inputType = InputField.InputType.Standard) {
         base.Setup(index, cb);
         InputField.inputType = inputType;
         if(!String.IsNullOrEmpty(description)) {

@@ -276,7 +276,7 @@ public class UGUINexusSelectionMenu : UGUILeftMenuList {
 	}
 }
 
-internal class UGUINexusSelectionListItem : UGUIItemBase {
+internal class UGUINexusSelectionListItem : UGUIBase {
 
 	[SerializeField] private TMP_Text title = null;
 	[SerializeField] private TMP_Text info = null;

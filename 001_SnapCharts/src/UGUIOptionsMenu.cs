@@ -1511,7 +1511,7 @@ public class UGUIOptionsMenu : UGUILeftMenuList
 	public override void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData)
 	{
 		base.OnCoreClick(obj, clickType, eventData);
-		if (clickType == UICoreClickType.LeftClick)
+		if (clickType == UICoreClickType.Main)
 		{
 			HandleItemClick(obj.Index);
 		}

@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using Smooth.Algebraics;
 using VeldeNia.Common;
 
-public class UGUIPlaneListItem : UGUIItemBase
+public class UGUIPlaneListItem : UGUIBase
 {
     /// <summary>
     /// Scales at or above PLANE_SCALE_HIGH_POLY switch the art to high poly in SetupPlaneIcon.

@@ -1,7 +1,7 @@
 /// <summary>
 /// A list entry for one portrait.
 /// </summary>
-public class UGUIPortraitSelectorItem : UGUIItemBase
+public class UGUIPortraitSelectorItem : UGUIBase
 {
     public Portrait portrait;
 

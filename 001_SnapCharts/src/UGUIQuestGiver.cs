@@ -69,7 +69,7 @@ public class UGUIQuestGiver : UGUILeftMenuList
     {
         base.OnCoreClick(obj, clickType, eventData);
 
-        if (clickType == UICoreClickType.LEFT_MOUSE)
+        if (clickType == UICoreClickType.Main)
         {
             HandleItemClick(obj.Index);
         }

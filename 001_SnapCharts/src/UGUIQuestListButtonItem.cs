@@ -6,7 +6,7 @@ using Rewired;
 using UnityEngine.EventSystems;
 using VeldeNia.Common;
 
-public class UGUIQuestListButtonItem : UGUIItemBase
+public class UGUIQuestListButtonItem : UGUIBase
 {
     #region widget references
     public TMP_Text TitleField;

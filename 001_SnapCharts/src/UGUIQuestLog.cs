@@ -73,7 +73,7 @@ public class UGUIQuestLog : UGUILeftMenuList
     {
         base.OnCoreClick(obj, clickType, eventData);
 
-        if (clickType == UICoreClickType.LEFT_MOUSE)
+        if (clickType == UICoreClickType.Main)
         {
             HandleItemClick(obj.Index);
         }

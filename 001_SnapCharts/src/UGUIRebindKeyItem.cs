@@ -8,7 +8,7 @@ using Rewired;
 /// One row in the controls list that shows an action's current binding and lets the player rebind
 /// it with a timed poll.
 /// </summary>
-class UGUIRebindKeyItem : UGUIItemBase
+class UGUIRebindKeyItem : UGUIBase
 {
 	[SerializeField]
 	private Text titleLabel;

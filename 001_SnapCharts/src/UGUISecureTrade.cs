@@ -559,7 +559,7 @@ public class UGUISecureTrade : UGUILeftMenuList
     {
         if (slot != null)
         {
-            UGUIItemBase slotItem = slot.GetComponent<UGUIItemBase>();
+            UGUIBase slotItem = slot.GetComponent<UGUIBase>();
             if (slotItem != null)
             {
                 this.SelectItemAtIndex(slotItem.Index);

@@ -561,7 +561,7 @@ public class UGUIStorage : UGUILeftMenuList {
     swap.Add(TextMachine.GetUI("storage_menu_apply_sort_affirm"));
 
     PlayerHud.Instance.ContextMenu.Open(TextMachine.GetUI("storage_menu_apply_sort_popup"), swap.ToArray(), (result) => {
-      if (result != UIContextMenu.Result.Ok_0) return;
+      if (result != UIContextMenu.Result.Option0) return;
       ApplySort(evt, selectedItemIndex);
     }, 208f);
     ItemSubmenu sub = PlayerHud.Instance.itemSubmenu;
@@ -708,7 +708,7 @@ public class UGUIStorage : UGUILeftMenuList {
   private List<UGUIToggleItem> toggledThisFrame;
   public override void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData) {
     base.OnCoreClick(obj, clickType, eventData);
-    if (clickType != UICoreClickType.Left) {
+    if (clickType != UICoreClickType.Main) {
       return;
     }
     int idx = obj.Index;

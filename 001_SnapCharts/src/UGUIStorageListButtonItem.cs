@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using TMPro;
 using VeldeNia.Common;
 
-public class UGUIStorageListButtonItem : UGUIItemBase
+public class UGUIStorageListButtonItem : UGUIBase
 {
 	public TMP_Text TitleField;
 	public TMP_Text DescriptionField;

@@ -78,7 +78,7 @@ public class UGUIStorageMenu : UGUILeftMenuList
         PlayerHud.Instance.storePopupUI.Hide();
         LeftMenu.HideTooltip();
         // Only Choose completes the menu; Select only clears the popup and tooltip.
-        if (evt == UGUIEvent.Choose)
+        if (evt == UGUIEvent.Click)
             OnCompleted(MSG_STORAGE);
     }
 
@@ -86,7 +86,7 @@ public class UGUIStorageMenu : UGUILeftMenuList
     {
         PlayerHud.Instance.storePopupUI.Hide();
         LeftMenu.HideTooltip();
-        if (evt == UGUIEvent.Choose)
+        if (evt == UGUIEvent.Click)
             OnCompleted(MSG_PLANE);
     }
 
@@ -105,7 +105,7 @@ public class UGUIStorageMenu : UGUILeftMenuList
                     var product = SBConfig.Instance.storeConfig.GetProduct(si.product);
                     var section = SBConfig.Instance.storeConfig.GetSection(shelve.store_id, shelve.section_id);
 
-                    if (evt == UGUIEvent.Choose)
+                    if (evt == UGUIEvent.Click)
                     {
                         UGUIStore.ShowBuyRequest(StoreId, section, product, si, delegate (bool ok, string fault)
                         {

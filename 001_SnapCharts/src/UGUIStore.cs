@@ -453,7 +453,7 @@ public class UGUIStore : UGUILeftMenuList
 
     public override void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData)
     {
-        if (clickType == UICoreClickType.Go)
+        if (clickType == UICoreClickType.Main)
         {
             var item = GetItemAtIndex(obj.Index);
             if (item != null)

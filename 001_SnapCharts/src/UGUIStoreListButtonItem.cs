@@ -7,7 +7,7 @@ using UnityEngine_Image = UnityEngine.UI.Image;
 /// One store list entry; the Type decides which of the data properties are set and what clicking it
 /// does.
 /// </summary>
-public class UGUIStoreListButtonItem : UGUIItemBase
+public class UGUIStoreListButtonItem : UGUIBase
 {
     public TMP_Text TitleField;
     public TMP_Text DescriptionField;

@@ -5,7 +5,7 @@ using System;
 /// <summary>
 /// An on/off option row that keeps the toggle, background and state text in step.
 /// </summary>
-class UGUIToggleItem : UGUIItemBase
+class UGUIToggleItem : UGUIBase
 {
 	[SerializeField]
 	private Text titleLabel;
@@ -18,7 +18,7 @@ class UGUIToggleItem : UGUIItemBase
 
 	bool isCurrentlySetting;
 
-	public void Setup(int index, string titleText, Action<UGUIEvent, int> cb)
+	public void Setup(int index, string titleText, Action<UGUIEvent, int> cb = null)
 	{
 		base.Setup(index, cb);
 		titleLabel.text = titleText;

@@ -3,7 +3,7 @@ using VeldeNia.Common;
 using UnityEngine;
 using UnityEngine.UI;
 
-internal class UGUIUpcomingEventListItem : UGUIItemBase
+internal class UGUIUpcomingEventListItem : UGUIBase
 {
     [SerializeField]
     private Text title;

@@ -115,7 +115,7 @@ public class UICoreControl : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
 				BackgroundImage.DOColor( this.BackgroundColor.SetA( 0f ), 0.1f ).SetId( this );
 			}
 		}
-	public virtual void Setup( int index, Action<UGUIEvent, int> cb )
+	public virtual void Setup( int index, Action<UGUIEvent, int> cb = null )
 		{
 		this.Index = index;
 		this.m_cb = cb;

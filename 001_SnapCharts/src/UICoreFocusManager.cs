@@ -197,7 +197,7 @@ public class UICoreFocusManager : MonoBehaviour
 	}
 
 
-	public void AddToNewLayerAndFocus(UICoreControlGroup group, bool isModal)
+	public void AddToNewLayerAndFocus(UICoreControlGroup group, bool isModal = false)
 	{
 		// Trimming first makes sure the new layer goes directly above the top non-empty layer. Its
 		// index Count - 1 becomes the group's layerIdx.

@@ -504,7 +504,7 @@ namespace TDYR
 			if (PlayerHud.Instance != null)
 			{
 				bool isNexus = TargetHost != null && TargetHost.tags.Contains("nexus");
-    			PlayerHud.Instance.JoiningServerUI.SetLoadingImage(isNexus ? LoadingImageEnum.GuardianRoost : LoadingImageEnum.DungeonEntry);
+    			PlayerHud.Instance.JoiningServerUI.SetLoadingImage(isNexus ? LoadingImageEnum.Nexus : LoadingImageEnum.Anywhere);
     		}
 		}
 

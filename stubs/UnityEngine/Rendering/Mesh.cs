@@ -12,6 +12,8 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public int vertexCount { get { return m_Vertices.Length; } }
+        /// <summary>The triangles are held as one list, so there is one submesh.</summary>
+        public int subMeshCount { get { return 1; } }
 
         static T[] Copy<T>(T[] a) { return a == null ? new T[0] : (T[])a.Clone(); }
 

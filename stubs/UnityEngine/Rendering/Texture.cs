@@ -1,4 +1,4 @@
-// Stand-ins for the textures: Texture, Texture2D (holding its pixels), Texture3D and RenderTexture.
+// Stand-ins for the textures: Texture, Texture2D and Texture3D (holding their pixels) and RenderTexture.
 // Nothing draws, so what is read back from the screen is blank (not Unity's code).
 namespace UnityEngine
 {
@@ -54,7 +54,31 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Texture3D : Texture { }
+    public sealed class Texture3D : Texture
+    {
+        Color[] m_Pixels;
+
+        public Texture3D(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            this.depth = depth;
+            m_Pixels = new Color[width * height * depth];
+        }
+
+        public int depth { get; private set; }
+
+        /// <summary>Slice by slice, each row by row from the bottom left.</summary>
+        public Color[] GetPixels() { return (Color[])m_Pixels.Clone(); }
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != m_Pixels.Length) throw new UnityException("Texture has " + m_Pixels.Length + " pixels, " + colors.Length + " given");
+            colors.CopyTo(m_Pixels, 0);
+        }
+
+        /// <summary>The pixels live in memory here: there is nothing to upload.</summary>
+        public void Apply() { }
+    }
 
     public class RenderTexture : Texture
     {
