@@ -11,4 +11,7 @@ public enum AISpeechFormat
     Dialogue = 4,
     Conversation = 8,
     HideSpeechBubble = 16,
+    DialogueBubble = 32,
+    OverridePortrait = 64,
+    Warning = 128,
 }

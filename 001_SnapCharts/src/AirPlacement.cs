@@ -70,12 +70,12 @@ public class AirPlacement : GridPlacementBase<AirPlacementEntry> {
             return;
         }
 
-        height = config.cloudHeight;
-        cloudProb = config.cloudProbability;
-        cloudHeightVariation = config.cloudHeightVariation;
-        lowerCloudHeight = config.lowerCloudHeight;
-        lowerCloudProb = config.lowerCloudProbability;
-        lowerCloudHeightVariation = config.lowerCloudHeightVariation;
+        height = config.cloudHeight.GetValueOrDefault();
+        cloudProb = config.cloudProbability.GetValueOrDefault();
+        cloudHeightVariation = config.cloudHeightVariation.GetValueOrDefault();
+        lowerCloudHeight = config.lowerCloudHeight.GetValueOrDefault();
+        lowerCloudProb = config.lowerCloudProbability.GetValueOrDefault();
+        lowerCloudHeightVariation = config.lowerCloudHeightVariation.GetValueOrDefault();
 
         // Seeded by the cell, so prefab choice, offsets and rotation repeat exactly for the same
         // cell.

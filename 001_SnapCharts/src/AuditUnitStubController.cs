@@ -140,12 +140,12 @@ public class AuditUnitStubController : IUnitController
 	public void Tune( InputTuning inputTuning ) {}
 
 	/// <summary>
-	/// Direct steering reads the engine slot bit; other steering types count throttle above 0.1 as
+	/// Relative steering reads the engine slot bit; other steering types count throttle above 0.1 as
 	/// moving forward.
 	/// </summary>
 	public bool WantsToGoForward()
 	{
-		if (this.activeSteerType == SteerType.Direct)
+		if (this.activeSteerType == SteerType.Relative)
 		{
 			return IsSlotActioned( EquipmentSlot.Engine );
 		}

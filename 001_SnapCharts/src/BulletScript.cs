@@ -642,7 +642,7 @@ public partial class BulletScript : MonoBehaviour
 
         Jot.Msg("dmg", "Physical", targetScript, damage);
         DamagePair healthAndShieldDamageTaken = targetScript.takeDamage(
-            damage, effect, effectDamage, owningUnit, doesUpdateTrackers: true, source: DamageSource.Bullet, showsHitFx: doesShowHitFX);
+            damage, effect, effectDamage, owningUnit, true, damageSource: DamageSource.Bullet, doesShowHitFX: doesShowHitFX);
 
         // Hits are recorded only on the server, for real units hit by player-owned bullets.
         if ( targetScript.gameBase.globals.scribeHits && !targetScript.IsMirror && targetScript.gameBase.IsServer && owningUnit != null && owningUnit.team == Team.playerTeam ) {
@@ -758,6 +758,35 @@ public partial class BulletScript : MonoBehaviour
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A hit on a unit counts only on the side that decides it (IsCollisionAuthoritative). A server
+    /// bullet applies the damage itself; any other reports the hit to the server and shows what the
+    /// damage is predicted to be. The kill info carries that result for the hit effects.
+    /// </summary>
+    bool ExplodeBulletOn( Collider2D col, Vector2 point, Vector2 normal, float damage, out KillInfo killInfo ) {
+        killInfo = new KillInfo();
+        UnitScript targetScript = Entity.GetUnitScriptFromCollider( col );
+        if ( !IsCollisionAuthoritative( col, targetScript ) ) {
+            return false;
+        }
+
+        DamagePair damageTaken;
+        if ( this.bucket == EntityBucket.Server ) {
+            damageTaken = LocalApplyBulletDamage( targetScript, damage, owningUnit != null ? owningUnit.shortId : (int?)null,
+                effect, effectAmount, effectTime, effectDamage, doesShowHitFX );
+        } else {
+            damageTaken = PredictDamageForVFX( damage, effect, effectDamage, targetScript );
+        }
+        killInfo = new KillInfo( KillReason.BulletDestroyed, point, GetBulletHitResult( damageTaken ), this.currentVelocity.Angle2D() );
+
+        if ( this.bucket != EntityBucket.Server ) {
+            EntityHandler entityHandler = gameBase.EntHand;
+            entityHandler.ReportBulletHit( bulletId, targetScript.shortId, multiple, damage, effect, effectAmount, effectTime, effectDamage,
+                OwningUnitId, killInfo, !isPiercing, Time.fixedTime, entityHandler.GetServerGameTime() );
+        }
+        return true;
     }
 
     void HitWallEnemies(Vector2 wallOrigin) {

@@ -103,8 +103,8 @@ public class CompareGridRTree
             Vector3 pos = go.transform.position;
             // Square and circle queries run on the same point so their costs can be compared; the
             // result list is reused to avoid allocating.
-            result.Clear(); gridList.QuerySquare(PointFrom(pos), QueryRadius, ref result, int.MaxValue);
-            result.Clear(); gridList.QueryCircle(PointFrom(pos), QueryRadius, ref result, int.MaxValue);
+            result.Clear(); gridList.QuerySquare(PointFrom(pos).ToVector3(), QueryRadius, ref result, int.MaxValue);
+            result.Clear(); gridList.QueryCircle(PointFrom(pos).ToVector3(), QueryRadius, ref result, int.MaxValue);
         }
     }
 }

@@ -88,7 +88,7 @@ public class ConnectionQualityStatistics
 
 		// The debug circle lasts as long as the send interval, so each marker stays visible until
 		// the next report could arrive.
-		DebugPlus.DrawCircle (info.Position.XYZ(), 0.5f, Color.magenta, numPoints: 20, duration: sendLocalTimeout);
+		DebugPlus.DrawCircle (info.Position.XYZ(), 0.5f, Color.magenta, sides: 20, duration: sendLocalTimeout);
 	}
 
 	public bool TryToGet(int shortId, out ConnectionQualityInfo info)

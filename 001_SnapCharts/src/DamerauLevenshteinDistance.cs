@@ -2,15 +2,6 @@ using System;
 using System.Collections.Generic;
 using VeldeNia.Common;
 
-public enum DLChangeType
-{
-	None,
-	Add,
-	Remove,
-	Substitute,
-	Transpose,
-}
-
 public struct DLChange<T>
 {
 	public DLChangeType Type;

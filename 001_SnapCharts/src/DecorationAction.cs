@@ -10,7 +10,7 @@ using UnityEngine;
 /// </summary>
 public class DecorationAction : IActionableConfig
 {
-    public DecorationConfig decoration = null;
+    public DecorationConfig decoration;
     public bool cleanColors = false;
     public bool cleanLivery = false;
     public bool cleanTrails = false;

@@ -19,13 +19,25 @@ public static class DictionaryExtensions
     }
 
     /// <summary>
-    /// Adds by to the count under key; a missing key counts from 0.
+    /// Adds by to the count under key and returns the new count; a missing key counts from 0.
     /// </summary>
-    public static void IncValue<K>(this IDictionary<K, int> dict, K key, int by = 1)
+    public static int IncValue<K>(this IDictionary<K, int> dict, K key, int by = 1)
     {
         int value;
         dict.TryGetValue(key, out value);
         dict[key] = value + by;
+        return value + by;
+    }
+
+    /// <summary>
+    /// Copies every entry of other in, replacing the values of keys already present.
+    /// </summary>
+    public static void AddRange<K, V>(this IDictionary<K, V> dict, IDictionary<K, V> other)
+    {
+        foreach (var kv in other)
+        {
+            dict[kv.Key] = kv.Value;
+        }
     }
 
     /// <summary>

@@ -11,14 +11,18 @@ public enum EffectType
     Confuse,
     Blind,
     Shielded,
+    Repulsion,
+    HitRate,
     /// <summary>
-    /// Values 10, 11 and 17–19 are skipped; MaxEffects ends at 21.
+    /// Value 19 is skipped; MaxEffects ends at 21.
     /// </summary>
     Scaled = 12,
     Lightning,
     Water,
     Poison,
     Bash,
+    Pierce,
+    ScrapCoefficient,
     WarpToNexus = 20,
     MaxEffects,
 }

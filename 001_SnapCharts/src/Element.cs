@@ -134,7 +134,7 @@ public class Element {
 			};
 		}
 
-		public static Config Constant(float speed, bool circular) {
+		public static Config Constant(float speed, bool circular = false) {
 			return new Config {
 				Circular = circular,
 				Mode = Mode.ConstantSpeed,

@@ -30,7 +30,7 @@ public static class EntityFlagExtensions {
     /// <summary>
     /// A game base that is both server and client gets both flags; one that is neither gets None.
     /// </summary>
-    public static EntityFlags DefaultFlags(GameBase gb) {
+    public static EntityFlags DefaultFlags(this GameBase gb) {
         EntityFlags flags_init = EntityFlags.None;
         EntityFlags flags_is_server = gb.IsServer ? EntityFlags.IsServer : EntityFlags.None;
         EntityFlags flags_is_client = gb.IsClient ? EntityFlags.IsClient : EntityFlags.None;

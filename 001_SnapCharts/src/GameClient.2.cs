@@ -70,7 +70,7 @@ public partial class GameClient : GameBase
 				}
 				break;
 			case ClientUIStateEnum.EventsAndNews:
-				SetClientUIState(ClientUIStateEnum.PlaneSelection);
+				SetClientUIState(ClientUIStateEnum.CharacterSelection);
 				break;
 		}
 	}
@@ -281,7 +281,7 @@ public partial class GameClient : GameBase
 				if (unit.IsPleaseKillMe() && unit.IsReadyForDeath())
 				{
 					var killInfo = unit.killInfo;
-					if (killInfo.killReason == KillReason.None)
+					if (killInfo.killReason == KillReason.Unknown)
 					{
 						killInfo = new KillInfo(KillReason.Colonial);
 					}
@@ -308,7 +308,7 @@ public partial class GameClient : GameBase
 			if (ClientUIState == ClientUIStateEnum.WaitingForAnyInput)
 			{
 				if (InputManager.Instance.IsAnyKeyDownLastFrame )
-					SetClientUIState(ClientUIStateEnum.PlaneSelection);
+					SetClientUIState(ClientUIStateEnum.CharacterSelection);
 			}
 			else if (ClientUIState == ClientUIStateEnum.EarlyAccessMessage)
 			{
@@ -326,7 +326,7 @@ public partial class GameClient : GameBase
 					cs.holdPositionUntil = Time.time + 1;
 				}
 			}
-			else if (ClientUIState == ClientUIStateEnum.PlaneSelection)
+			else if (ClientUIState == ClientUIStateEnum.CharacterSelection)
 			{
 				// Viewing the Hangar with the camera.
 				foreach (var na in EntHand._knownUnits)
@@ -346,7 +346,7 @@ public partial class GameClient : GameBase
 			}
 
 			bool showJoiningServerUI = ClientUIState == ClientUIStateEnum.JoiningServer
-				|| ClientUIState == ClientUIStateEnum.WaitingForTutorial;
+				|| ClientUIState == ClientUIStateEnum.InitialTutorialDung;
 
 			if (IsClient && showJoiningServerUI)
 			{
@@ -734,7 +734,7 @@ public partial class GameClient : GameBase
 			}
 
 			// Upload the gif and go into "Waiting" state until complete
-			var task = SBABackendHelper.CreateUserUpload(this, Persist.backendClient, "bug", "user", contentType:"image/gif", localFilePath : filename);
+			var task = SBABackendHelper.CreateUserUpload(this, Persist.backendClient, "bug", "user", null, "image/gif", filename, true);
 			// Both reporters receive the same URL only once the upload finishes.
 			task.OnComplete += _ => BugReporter.LastBugGifUrl = abuseReporter.LastBugGifUrl = task.Result;
 		});
@@ -764,7 +764,7 @@ public partial class GameClient : GameBase
 				return;
             }
 
-			SBABackendHelper.CreateUserUpload(this, Persist.backendClient, "death", "user", contentType:"image/gif", localFilePath : filename);
+			SBABackendHelper.CreateUserUpload(this, Persist.backendClient, "death", "user", null, "image/gif", filename, true);
 		});
 	}
 

@@ -12,12 +12,28 @@ using UnityEngine.Profiling;
 
 public partial class GameClient : GameBase
 {
+    /// <summary>
+    /// The states before PlayingGame come in the order the client passes them on its way into a
+    /// game; OnPlaneSelectionExitedImpl compares against PlayingGame.
+    /// </summary>
     public enum ClientUIStateEnum
     {
+        None,
+        Initial,
+        HomeScreen,
         LoggingIn,
+        JoiningServer,
+        EarlyAccessMessage,
+        WaitingForAnyInput,
+        EventsAndNews,
+        FirstPlaneChoice,
         CharacterSelection,
+        AutoCreatingAndSelectingPlane,
         InitialTutorialDung,
-        PlayingGame
+        PlayingGame,
+        StaringAtDeathLocation,
+        AskToReturnToNexus,
+        EnteringPortal
     }
 
     private void OnPerfMeasure(PerfView perfView)

@@ -369,7 +369,7 @@ public partial class GameClient : GameBase
 
     void OnPlaneFirstChoice(string className, string tutorialDungeon) {
         requestedTutorialDungeon = tutorialDungeon;
-        SetClientUIState(ClientUIStateEnum.WaitingForTutorial);
+        SetClientUIState(ClientUIStateEnum.InitialTutorialDung);
     }
 
     public void ClientNotificationGiveCurrencyForPilotXp(int currencyVal, string currencyId, int pilotXp, MessageInfo info) {

@@ -11,15 +11,12 @@ using DarkConfig;
 using Rewired;
 using Lidgren.Network;
 using PathologicalGames;
-using VeldeNia.Sparky;
 using Copper;
 
 
 using VeldeNia;
 using Backend;
 using VeldeNia.Common;
-using VeldeNia.Config;
-using VeldeNia.Await;
 
 using CodeStage.AntiCheat.ObscuredTypes;
 
@@ -55,7 +52,7 @@ public partial class GameClient : GameBase
           {
             // Poison damage is shown from the network message even when no PFX would otherwise
             // matter; the unit is both source and target of the damage.
-            unit.ShowDamageTaken( unit, physicalDamage, elementType, elementalDamage, unit.currentVelocity, byNetwork: true, relevantPos: position, crit: false );
+            unit.ShowDamageTaken( unit, physicalDamage, elementType, elementalDamage, unit.currentVelocity, false, position, false );
             // Marks the element type for this frame so the unit can tell its damage came from an
             // effect cloud.
             unit.tookEffectDamageThisFrame = elementType;
@@ -121,7 +118,7 @@ public partial class GameClient : GameBase
     // unit_killed fires for every kill, after the ally or enemy event, even when the unit is not
     // known locally.
     TriggerClientEvent( "unit_killed", pos, shortId );
-    EntHand.QueueKillUnit( shortId, graphic: null, kInfo: killInfo, time: time );
+    EntHand.QueueKillUnit( shortId, null, killInfo, time );
   }
 
   [Message]
@@ -145,7 +142,7 @@ public partial class GameClient : GameBase
     // The spark is spawned 0.1 seconds late; time is not used.
     this.Delay( 0.1f, () =>
       {
-        AllParticlesHolder.Instance.DoInstant( "spark", killInfo.pos, Utils.QuaternionFromRotation( killInfo.rotation ) );
+        AllParticlesHolder.Instance.DoInstant( "spark", killInfo.pos, Utils.QuaternionFromRotation( killInfo.rotation ), 1f );
       } );
     return;
   }
@@ -396,7 +393,7 @@ public partial class GameClient : GameBase
       // The add and its audit report share one try block, so a failed add logs the error and sends
       // no audit and no pickup feedback.
       inv.Add( item, pos );
-      LocalPeer.SendToServer( ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ServerAuditInvAction( id: auditId, clientTime: Time.fixedTime, serverTimeAtLastFixed: EntHand.GetServerGameTime(), action: new ALInvAction()
+      LocalPeer.SendToServer( ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ServerAuditInvAction( auditId, Time.fixedTime, EntHand.GetServerGameTime(), new ALInvAction()
       {
         InvAction = ALInvAction.InvActionEnum.Add,
         InvACharID = characterId,
@@ -667,7 +664,7 @@ public partial class GameClient : GameBase
     Utils.Log( "Player DebugSetting " + setting + " is now clear for playerId " + pid + "." );
   }
 
-  public void pickupHealth( GameObject playerUnit, int amount, Vector3 position, bool healBurning )
+  public void pickupHealth( GameObject playerUnit, int amount, Vector3 position, bool healBurning = true )
   {
     UnitScript pu = playerUnit.GetComponent<UnitScript>();
     // The owning side applies the pickup directly and animates the HUD; otherwise only the stat

@@ -257,13 +257,13 @@ public partial class GameClient : GameBase
     {
         bool shouldGiveTutorial = IsInitialTutorialPossible(!ignoreCheck, true);
         if (ignoreCheck || shouldGiveTutorial)
-            this.SetClientUIState(ClientUIStateEnum.WaitingForTutorial);
+            this.SetClientUIState(ClientUIStateEnum.InitialTutorialDung);
     }
 
     [Message(MessageSemantic.Normal)]
     public void ClientShowPlaneSelection()
     {
-        SetClientUIState(ClientUIStateEnum.PlaneSelection);
+        SetClientUIState(ClientUIStateEnum.CharacterSelection);
     }
 
     [Message(MessageSemantic.Normal)]
@@ -749,7 +749,7 @@ public partial class GameClient : GameBase
                 // Free text is censored and then escaped so players cannot inject rich text tags
                 // into bubbles.
                 string sanitizedText = StringExtensions.EscapeForUnityRichText(TextCensor.SanitizeString(displayed));
-                SpeechBubbleManager.Instance.AddBubble(senderShortId, sanitizedText);
+                SpeechBubbleManager.Instance.AddBubble(senderShortId, sanitizedText, QuestManager.GetDialogueLifetime(sanitizedText), false);
             }
         }
         #endregion

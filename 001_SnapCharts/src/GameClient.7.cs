@@ -410,7 +410,7 @@ public partial class GameClient : GameBase  {
                 if (SBConfig.Instance.GetGlobalConfig().showNotifications) {
                     InventoryNotificationManager.Instance.Notify(type, item, replacedItem);
                 } else {
-                    PlayerHud.Instance.ShowItemPanel(item);
+                    PlayerHud.Instance.ShowItemPanel(item, this, 7.0f);
                 }
                 SyncCurrentPlane();
                 Instance.TriggerItemRefresh();
@@ -716,7 +716,7 @@ public partial class GameClient : GameBase  {
     public void ClientCaptureScreen(string type, string uploadid, string upload_url, string finish_url) {
         switch(type) {
             case "gif":
-                TryToSaveGif(filename => Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, ScreenCaptureHelper.GetMimeOfType(type), filename, upload_url, finish_url));
+                TryToSaveGif(gifFilename => Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, ScreenCaptureHelper.GetMimeOfType(type), gifFilename, upload_url, finish_url, false));
                 break;
             case "screenshot":
                 var dir = Application.persistentDataPath + "/Screenshots/";
@@ -734,7 +734,7 @@ public partial class GameClient : GameBase  {
 
                 // Runs alongside the capture. The upload starts only after the final file appears.
                 StartCoroutine(CoroWaitForFile(filename, () => {
-                    Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, ScreenCaptureHelper.GetMimeOfType(type), filename, upload_url, finish_url);
+                    Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, ScreenCaptureHelper.GetMimeOfType(type), filename, upload_url, finish_url, false);
                 }));
                 break;
             default:

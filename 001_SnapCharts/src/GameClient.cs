@@ -372,10 +372,10 @@ public partial class GameClient : GameBase
       m_storedPlaneCharacterId = null;
     }
     record.activeCharacterId = null;
-    PlayerHud.Instance.CloseItemPanel();
+    PlayerHud.Instance.CloseItemPanel(null);
     PlayerHud.Instance.ShowCornerHud(false);
-    PlayerHud.Instance.ShowInventory(false, jiggle: true);
-    PlayerHud.Instance.ShowFriendsList(false, jiggle: true);
+    PlayerHud.Instance.ShowInventory(false);
+    PlayerHud.Instance.ShowFriendsList(false);
     PlayerHud.Instance.ClearInventory();
     PlayerHud.Instance.SyncUGUI();
     // Only a real death while playing moves to the death screen; a purged plane leaves the UI
@@ -522,9 +522,9 @@ public partial class GameClient : GameBase
       if (!skip && !string.IsNullOrEmpty(tutorialDungeon) && IsAutopilot() == false)
       {
         requestedTutorialDungeon = tutorialDungeon;
-        // Entering WaitingForTutorial blacks out the camera and sends the player to
+        // Entering InitialTutorialDung blacks out the camera and sends the player to
         // requestedTutorialDungeon, so the field must be set first.
-        SetClientUIState(ClientUIStateEnum.WaitingForTutorial);
+        SetClientUIState(ClientUIStateEnum.InitialTutorialDung);
       }
       #endregion
     }
@@ -551,7 +551,7 @@ public partial class GameClient : GameBase
     }
   }
 
-  public void TriggerClientEvent(string name, Vector3 position, int shortId)
+  public void TriggerClientEvent(string name, Vector3 position = default(Vector3), int shortId = 0)
   {
     if (clientEventManager != null)
       clientEventManager.Trigger(name, position, shortId);
@@ -689,7 +689,7 @@ public partial class GameClient : GameBase
           ShowFirstPlaneChoice();
         }
         break;
-      case ClientUIStateEnum.WaitingForTutorial:
+      case ClientUIStateEnum.InitialTutorialDung:
         // Let's black out, don't want to see the player. Sends to Tutorial
         DoCameraBlack(true, 0);
         PlayerHud.Instance.JoiningServerUI.SetText("status_waiting_tutorial");
@@ -742,12 +742,12 @@ public partial class GameClient : GameBase
         else if (ConnectedServerRole == ServerRole.Tutorial)
         {
           s_hasShownNewsThisSession = true;
-          SetClientUIState(ClientUIStateEnum.PlaneSelection);
+          SetClientUIState(ClientUIStateEnum.CharacterSelection);
         }
         else
-          SetClientUIState(ClientUIStateEnum.PlaneSelection);
+          SetClientUIState(ClientUIStateEnum.CharacterSelection);
         break;
-      case ClientUIStateEnum.PlaneSelection:
+      case ClientUIStateEnum.CharacterSelection:
         if (ConnectedServerRole == ServerRole.Nexus)
         {
           DoCameraBlack(false, 3f);

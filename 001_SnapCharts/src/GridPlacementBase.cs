@@ -51,7 +51,7 @@ public static class GridPlacementCache {
 
         float groundHeight;
         // The ground height depends on the server role, so the visible area changes with it.
-        if (GameClient.Instance.ConnectedServerRole == ServerRole.INNER) {
+        if (GameClient.Instance.ConnectedServerRole == ServerRole.World) {
             groundHeight = SBConfig.Instance.GetGlobalConfig().groundHeight;
         } else {
             groundHeight = SBConfig.Instance.GetGlobalConfig().nexusGroundHeight;

@@ -613,7 +613,7 @@ public class InventoryDisplay : MonoBehaviour, IUICoreEvent, IUICoreEventDrag {
                 // While the player is moving a marked item, don't pop up the pickup panel over the
                 // move hint.
                 if (!markedSlot.HasValue) {
-                    PlayerHud.Instance.ShowItemPanel(item, this);
+                    PlayerHud.Instance.ShowItemPanel(item, this, 1000f);
                 }
             }
 		}
@@ -1006,7 +1006,7 @@ public class InventoryDisplay : MonoBehaviour, IUICoreEvent, IUICoreEventDrag {
             }
             else
             {
-                PlayerHud.Instance.ShowItemPanel(item, this);
+                PlayerHud.Instance.ShowItemPanel(item, this, 1000f);
                 PlayerHud.Instance.ContextMenu.Close();
             }
 		} else if (evt == UGUIEvent.Deselect) {

@@ -155,7 +155,7 @@ public class ItemConfig
                 if (cfg.isRicocheting)
                     shortLabels.Add(TextMachine.GetUI("item_stats_ricochet"));
 
-                if (cfg.effect != Element.None) shortLabels.Add(TextMachine.GetElement(cfg.effect));
+                if (cfg.effect != EffectType.None) shortLabels.Add(TextMachine.GetElement(cfg.effect));
             }
             shortStats[TextMachine.GetUI("item_stats_damage")] = new StatModDescription(totalDps);
             // If every gun has zero DPS, these divisions give NaN.

@@ -209,7 +209,7 @@ public class ItemSubmenu : ListFocusManager
 		}
 		else
 		{
-			planeIcon = UGUIPlaneListItem.SetupPlaneIcon(IconHolder, art, 0.5f * scaling, PlaneScale, default(Color), realDecoration);
+			planeIcon = UGUIPlaneListItem.SetupPlaneIcon(IconHolder, art, 0.5f * scaling, PlaneScale, default(Color), realDecoration, playerClassConfig.id);
 		}
 
 		if (IconHolder != null)

@@ -18,5 +18,10 @@ public enum KillReason : byte {
   OffMap,
   Stale,
   NoDamage,
-  ChangePlane
+  ChangePlane,
+  RESETTING_STATE,
+  Colonial,
+  LootBagCollected,
+  LootBagTimeout,
+  UnitScriptException
 }

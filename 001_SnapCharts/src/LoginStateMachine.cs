@@ -78,7 +78,7 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
         {
             username = null;
             password = null;
-            if (GameClient.Instance.autopilot.TryLogin(out username, out password))
+            if (GameClient.Instance.autopilot.TryLogin(ref username, ref password))
             {
                 OnLoginResult(username, password, LoginOutcome.Success);
                 return;

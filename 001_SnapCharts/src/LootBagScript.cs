@@ -112,9 +112,9 @@ public class LootBagScript : Entity
 		// The last item decides the appearance when several are present.
 		foreach (InventoryItem item in drawnItems)
 		{
-			if (item.slot == PhantasmBinding.EquipmentSlot.Health)
+			if (item.slot == EquipmentSlot.Health)
 				Appearance = AppearanceEnum.HEALTH;
-			else if (item.slot == PhantasmBinding.EquipmentSlot.Energy)
+			else if (item.slot == EquipmentSlot.Energy)
 				Appearance = AppearanceEnum.ENERGY;
 			else Appearance = AppearanceEnum.ITEM;
 		}
@@ -323,7 +323,9 @@ public class LootBagScript : Entity
 				item,
 					transform.position,
 					null,
-					PhantasmBinding.MoveItemVenue.World); 
+					PhantasmBinding.MoveItemVenue.World,
+					null, Inventory.InventoryPosition.Invalid, null,
+					null, PhantasmBinding.MoveItemVenue.Void, null, Inventory.InventoryPosition.Invalid, null);
 			}
 			
 			GameServer.Instance.flagUnitForKilling(this, new KillInfo(KillReason.LootBagTimeout, currentPos));
@@ -477,7 +479,7 @@ public class LootBagScript : Entity
 			if (unitScript.isLocalPlayerPlane && Appearance == AppearanceEnum.ITEM && GameClient.Instance.GetLocalPlayerRecord().currentPlaneRecord.stdInv.CargoFreeSpace == 0)
 			{
 				Audio.PlaySoundAndForget("Out of steam");
-				PlayerHud.Instance.invFullWarning.Trigger();
+				PlayerHud.Instance.invFullWarning.Trigger(false);
 							
 				if (Time.time > s_lastTimeInvFullFXPlayed + 2.0f)
 				{

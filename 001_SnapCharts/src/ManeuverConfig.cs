@@ -72,7 +72,7 @@ public class ManeuverConfig : SyncableActionConfig, ICooldownConfig
     /// Damaging maneuvers still run against a shield but are cancelled by it; harmless ones are
     /// simply cancelled.
     /// </summary>
-    public override ShieldReaction ReactToShield { get { return damage > 0f ? ShieldReaction.PerformWithCancel : ShieldReaction.Cancel; } }
+    public override ShieldReaction ReactToShield { get { return damage > 0f ? ShieldReaction.PerformWithCancel : ShieldReaction.Skipped; } }
     public override void Perform(UnitScript actor, EquipmentSlot trigger, float elapsed, int targetShortId)
     {
         actor.doManeuver(this, trigger, targetShortId);

@@ -9,5 +9,9 @@ public enum PermissionEnum : byte {
   PrivateAlpha,
   Friend,
   Spectate,
-  AllAccess
+  AllAccess,
+  REARRANGE,
+  WEAPON,
+  JUMP_SCARE,
+  RIGHT_SWIPE
 }

@@ -99,7 +99,7 @@ public class PhantasmBinding : MonoBehaviour
         Phantasm.SaveToDiskPeriod = 30;
         Phantasm.IsSavingToDiskPeriodically = true;
         bool enableClientDataCollection = true;
-        Phantasm.LogLevel logLevel = Phantasm.LogLevel.Off;
+        Phantasm.LogLevel logLevel = Phantasm.LogLevel.Silent;
 
         // The command line ProcId wins when it is non-empty. Otherwise a random id with the "gen:"
         // prefix is used, which keeps it apart from ids given on the command line.

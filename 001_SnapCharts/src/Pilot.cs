@@ -1946,9 +1946,41 @@ public class Pilot : IStatModifierProvider, Backend.IStorableCharacter
         return true1 && !true0;
     }
 
+    /// <summary>
+    /// Stores what a mirror copy carries (see CloneForMirror): numbers as statistics, the skill
+    /// loadouts and the portrait as text.
+    /// </summary>
     public void SaveInto(Allera.Character storage) {
+        storage.id = characterId;
+        storage.type = Persist.TAG_PILOT;
+        storage.statistics["level"] = _level;
+        storage.statistics["xp"] = _xp;
+        storage.statistics["skillLoadoutIndex"] = _skillLoadoutIndex;
+        storage.statistics["xpOfLastCurrencyUpdate"] = xpOfLastCurrencyUpdate;
+        storage.statistics["currencyGainedViaXp"] = currencyGainedViaXp;
+        storage.characterdata["skillLoadouts"] = LitJson.JsonMapper.ToJson(skillLoadouts);
+        storage.characterdata["portrait"] = portrait == null ? null : portrait.Serialize();
     }
 
+    /// <summary>
+    /// Values missing from the record keep what the pilot has.
+    /// </summary>
     public void LoadFrom(Allera.Character storage) {
+        characterId = storage.id;
+        _level = storage.statistics.GetDefault("level", (int)_level);
+        _xp = storage.statistics.GetDefault("xp", (int)_xp);
+        xpOfLastCurrencyUpdate = storage.statistics.GetDefault("xpOfLastCurrencyUpdate", (int)xpOfLastCurrencyUpdate);
+        currencyGainedViaXp = storage.statistics.GetDefault("currencyGainedViaXp", (int)currencyGainedViaXp);
+
+        string loadouts = storage.characterdata.GetDefault("skillLoadouts", null);
+        if (loadouts != null) {
+            skillLoadouts = LitJson.JsonMapper.ToObject<List<Dictionary<string, int>>>(loadouts);
+        }
+        skillLoadoutIndex = storage.statistics.GetDefault("skillLoadoutIndex", _skillLoadoutIndex);
+        string serializedPortrait;
+        if (storage.characterdata.TryGetValue("portrait", out serializedPortrait)) {
+            portrait = Portrait.FromString(serializedPortrait);
+        }
+        UpdateAfterUnpacking();
     }
 }

@@ -1543,7 +1543,7 @@ public class PilotSchoolUI : ListFocusManager
                 {
                     int price = 0;
                     int discount = 0;
-                    var effectivePrice = StoreManager.CalculateEffectivePriceTag(playerData, priceTag, item.discount, out price, out discount);
+                    var effectivePrice = StoreManager.CalculateEffectivePriceTag(playerData, priceTag, item.discount, ref price, ref discount);
 
                     StringBuilder sb = new StringBuilder();
                     StoreManager.AppendCurrenciesToStringBuilder(effectivePrice, sb, "\n", s_tmpCurrencies, "ff5555", "716A58");

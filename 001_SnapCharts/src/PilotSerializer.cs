@@ -27,7 +27,7 @@ public class PilotSerializer : ICopperSerializer<Pilot> {
 	public void Read(NetBuffer buf, out Pilot pilot) {
         GeneralID accountId;
         genIdSerializer.Read(buf, out accountId);
-        pilot = new Pilot(accountId, putListenersInstantly: false, depersistOnChange: true);
+        pilot = new Pilot(accountId, false, true);
         pilot.setLevelWithoutPersisting(buf.ReadInt32());
 		pilot.setXpWithoutPersisting(buf.ReadInt32());
         pilot.skillLoadouts = new List<Dictionary<string,int>>();

@@ -85,13 +85,42 @@ public class PlaneRecord : IStorableCharacter, IPlaneRecord {
     get { return false; }
   }
 
+  /// <summary>
+  /// The name holds class and variant as ParsePlaneClassAndVariant reads them; the decoration is
+  /// kept as its character JSON and the inventory through its serializer.
+  /// </summary>
   public void SaveInto(Allera.Character storage) {
-    // Not implemented.
+    storage.id = characterId;
+    storage.type = Persist.TAG_PLANE;
+    storage.name = string.IsNullOrEmpty(planeVariant) ? planeClass : planeClass + "_v_" + planeVariant;
+    storage.statistics["level"] = level;
+    storage.statistics["xp"] = XP;
+    var decorationJson = new LitJson.JsonData();
+    decoration.SaveToCharacterJson(decorationJson, SBConfig.Instance);
+    storage.characterdata["decoration"] = decorationJson.ToJson();
+    storage.characterdata.SetSerialized("inventory", s_inventorySerializer, stdInv);
   }
 
+  /// <summary>
+  /// Values missing from the record keep what the plane has.
+  /// </summary>
   public void LoadFrom(Allera.Character storage) {
-    // Not implemented.
+    characterId = storage.id;
+    if (!string.IsNullOrEmpty(storage.name)) {
+      var classAndVariant = ParsePlaneClassAndVariant(storage.name);
+      planeClass = classAndVariant.Item1;
+      planeVariant = classAndVariant.Item2;
+    }
+    level = storage.statistics.GetDefault("level", level);
+    XP = storage.statistics.GetDefault("xp", XP);
+    string decorationJson;
+    if (storage.characterdata.TryGetValue("decoration", out decorationJson) && decorationJson != null) {
+      decoration = Decoration.LoadFromCharacterJson(characterId, LitJson.JsonMapper.ToObject(decorationJson), SBConfig.Instance);
+    }
+    stdInv = storage.characterdata.GetSerialized("inventory", s_inventorySerializer, stdInv);
   }
+
+  static readonly Inventory.StandardInventorySerializer s_inventorySerializer = new Inventory.StandardInventorySerializer();
   #endregion
 
   public void FillUpIfNecessary() {

@@ -116,7 +116,7 @@ public class PlaneSelectionStateMachine : SimpleStateMachine<PlaneSelectionEnum>
 			}
 		}
 
-		var showBack = GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.PlaneSelection;
+		var showBack = GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection;
 		PlayerHud.Instance.OpenSlotSelect(OnSlotSelected, showBack);
 	}
 

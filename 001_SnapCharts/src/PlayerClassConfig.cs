@@ -95,14 +95,14 @@ public class PlayerClassConfig : NetIdentifiedConfig
 
 		// Variants are looked up through variantsContainer, which FromDoc rebuilds. The null check
 		// on variants only guards the case where none were configured.
-		return this.variantsContainer.Get(searchId, warnOnMissing: false);
+		return this.variantsContainer.Get(searchId, complainIfMissing: false);
 	}
 	public VariantConfig GetVariantByNetIdShort(short searchNetId)
 	{
 		if( this.variants == null )
 			return null;
 
-		return this.variantsContainer.Get(searchNetId, warnOnMissing: false);
+		return this.variantsContainer.Get(searchNetId, complainIfMissing: false);
 	}
 
     public IList<IActionableConfig> GetActions(EquipmentSlot slot)

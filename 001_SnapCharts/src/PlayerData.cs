@@ -5,6 +5,7 @@ using Allera;
 using Backend;
 using VeldeNia.Common;
 using CodeStage.AntiCheat.ObscuredTypes;
+using LitJson;
 using static Pilot;
 
 
@@ -236,9 +237,59 @@ public class PlayerData : IPlayerData
     }
     #endregion
 
-    // Implemented in ServerCore.
-    public void LoadFrom(Allera.Character storage) { }
-    public void SaveInto(Allera.Character storage) { }
+    /// <summary>
+    /// The player character holds what belongs to the player and to no plane, pilot or storage:
+    /// the name, levels, currencies, quests and the loot and dungeon history. Slots, unlocks and
+    /// permissions come from the account's items instead.
+    /// </summary>
+    public void SaveInto(Allera.Character storage) {
+      storage.id = playerData.playerCharacterId;
+      storage.type = Persist.TAG_PLAYER;
+      storage.name = playerData.playerName;
+      storage.statistics["planeXpAdditionalPercentage"] = playerData.planeXpAdditionalPercentage;
+      storage.statistics["planeXpAdditionalPercentageUntil"] = playerData.planeXpAdditionalPercentageUntil;
+      var currencies = new Dictionary<string, int>();
+      foreach (var kp in playerData.currencies) {
+        currencies[kp.Key] = kp.Value;
+      }
+      storage.characterdata["currencies"] = JsonMapper.ToJson(currencies);
+      storage.characterdata["highestLevels"] = JsonMapper.ToJson(playerData.highestLevels);
+      storage.characterdata["lootReceivedCount"] = JsonMapper.ToJson(playerData.lootReceivedCount);
+      storage.characterdata["finishedDungeonTypes"] = JsonMapper.ToJson(playerData.finishedDungeonTypes);
+      storage.characterdata["activeQuestId"] = playerData.activeQuestId;
+      storage.characterdata.SetSerialized("currentQuests", s_questsSerializer, playerData.currentQuests);
+      storage.characterdata.SetSerialized("prevQuests", s_prevQuestsSerializer, playerData.prevQuests);
+      storage.characterdata.SetSerialized("legalNoticeAcceptances", s_legalNoticesSerializer, playerData.legalNoticeAcceptances);
+    }
+
+    /// <summary>
+    /// Values missing from the record keep what the player data has.
+    /// </summary>
+    public void LoadFrom(Allera.Character storage) {
+      playerData.playerCharacterId = storage.id;
+      if (storage.name != null) playerData.playerName = storage.name;
+      playerData.planeXpAdditionalPercentage = storage.statistics.GetDefault("planeXpAdditionalPercentage", playerData.planeXpAdditionalPercentage);
+      playerData.planeXpAdditionalPercentageUntil = storage.statistics.GetDefault("planeXpAdditionalPercentageUntil", playerData.planeXpAdditionalPercentageUntil);
+      var data = storage.characterdata;
+      string json;
+      if (data.TryGetValue("currencies", out json) && json != null) {
+        playerData.currencies.Clear();
+        foreach (var kp in JsonMapper.ToObject<Dictionary<string, int>>(json)) {
+          playerData.SetCurrency(kp.Key, kp.Value);
+        }
+      }
+      if (data.TryGetValue("highestLevels", out json) && json != null) playerData.highestLevels = JsonMapper.ToObject<Dictionary<string, int>>(json);
+      if (data.TryGetValue("lootReceivedCount", out json) && json != null) playerData.lootReceivedCount = JsonMapper.ToObject<Dictionary<string, int>>(json);
+      if (data.TryGetValue("finishedDungeonTypes", out json) && json != null) playerData.finishedDungeonTypes = JsonMapper.ToObject<List<string>>(json);
+      if (data.ContainsKey("activeQuestId")) playerData.activeQuestId = data["activeQuestId"];
+      playerData.currentQuests = data.GetSerialized("currentQuests", s_questsSerializer, playerData.currentQuests);
+      playerData.prevQuests = data.GetSerialized("prevQuests", s_prevQuestsSerializer, playerData.prevQuests);
+      playerData.legalNoticeAcceptances = data.GetSerialized("legalNoticeAcceptances", s_legalNoticesSerializer, playerData.legalNoticeAcceptances);
+    }
+
+    static readonly PlayerQuestsSerializer s_questsSerializer = new PlayerQuestsSerializer();
+    static readonly PrevQuestsSerializer s_prevQuestsSerializer = new PrevQuestsSerializer();
+    static readonly LegalNoticeAcceptancesSerializer s_legalNoticesSerializer = new LegalNoticeAcceptancesSerializer();
   }
 
   public class StorableStorage : IStorableCharacter {
@@ -260,8 +311,20 @@ public class PlayerData : IPlayerData
     }
     #endregion
 
-    // Implemented in ServerCore.
-    public void LoadFrom(Allera.Character storage) { }
-    public void SaveInto(Allera.Character storage) { }
+    public void SaveInto(Allera.Character storage) {
+      storage.id = playerData.storageCharacterId;
+      storage.type = Persist.TAG_STORAGE;
+      storage.characterdata.SetSerialized("inventory", s_inventorySerializer, playerData.storageInv);
+    }
+
+    /// <summary>
+    /// A record without an inventory keeps the storage inventory the player data has.
+    /// </summary>
+    public void LoadFrom(Allera.Character storage) {
+      playerData.storageCharacterId = storage.id;
+      playerData.storageInv = storage.characterdata.GetSerialized("inventory", s_inventorySerializer, playerData.storageInv);
+    }
+
+    static readonly Inventory.StandardInventorySerializer s_inventorySerializer = new Inventory.StandardInventorySerializer();
   }
 }

@@ -94,7 +94,7 @@ public class PlayerDataSerializer : ICopperSerializer<PlayerData> {
             buf.WriteVariableInt32(count);
             foreach (var item in pd.nonStandartItems) {
                 if (item.IsOnlyOnServer()) continue;
-                Item item1 = item;
+                Allera.Item item1 = item;
                 alleraItemSerializer.Write(buf, ref item1);
             }
         }else {
@@ -188,12 +188,12 @@ public class PlayerDataSerializer : ICopperSerializer<PlayerData> {
         }
         int nonStandardItemCount = CheckCount(buf, buf.ReadVariableInt32());
         if (pd.nonStandartItems == null) {
-            pd.nonStandartItems = new List<Item>(nonStandardItemCount);
+            pd.nonStandartItems = new List<Allera.Item>(nonStandardItemCount);
         }else {
             pd.nonStandartItems.Clear();
         }
         for (int i = 0; i < nonStandardItemCount; ++i) {
-            Item item;
+            Allera.Item item;
             alleraItemSerializer.Read(buf, out item);
             pd.nonStandartItems.Add(item);
         }
@@ -221,7 +221,7 @@ public class PlayerDataSerializer : ICopperSerializer<PlayerData> {
         if (pd.nonStandartItems != null ) {
             foreach (var item in pd.nonStandartItems) {
                 if (item.IsOnlyOnServer()) continue;
-                Item item1 = item;
+                Allera.Item item1 = item;
                 nonStandardItemsSize += alleraItemSerializer.GetSize(ref item1);
             }
         }

@@ -383,7 +383,7 @@ public class PlayerScript : UnitScript
 			// The resting pitch eases towards 25 degrees while chilling on a connected server, and
 			// back to 0 otherwise. The art rotation is marked dirty only when the step exceeds
 			// half a degree.
-			if (IsChilling && gameClient.ConnectedServerRole != ServerRole.Undefined)
+			if (IsChilling && gameClient.ConnectedServerRole != ServerRole.None)
 			{
 				float newPitch = Mathf.SmoothDampAngle(chillPitch, 25, ref chillPitchVelocity, 0.3f);
 				isDirtyArtLocalRot = isDirtyArtLocalRot || Mathf.Abs(chillPitch - newPitch) > 0.5f;

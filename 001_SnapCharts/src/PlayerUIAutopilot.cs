@@ -23,7 +23,7 @@ public class PlayerUIAutopilot : MonoBehaviour
     {
         if (GameClient.Instance != null)
         {
-            if (GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.WaitingForTutorial)
+            if (GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.InitialTutorialDung)
             {
                 return true;
             }

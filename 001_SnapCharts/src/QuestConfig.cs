@@ -265,7 +265,7 @@ public class QuestConfig : ReliablyHashable
         var replayInstanceTimeoutSpecified = HasKey(doc, "replayInstanceTimeout");
 
         // Replay defaults depend on the source. Auto quests never replay. Trigger quests can be
-        // retaken as soon as they end. Non-permanent internal quests replay immediately. Values
+        // retaken as soon as they end. Non-permanent giver quests replay immediately. Values
         // set explicitly anywhere in the chain are always kept.
         switch (existing.source)
         {
@@ -289,8 +289,8 @@ public class QuestConfig : ReliablyHashable
                 if (!replayInstanceSpecified)
                     existing.replayInstance = QuestReplay.Never;
                 break;
-            case QuestSource.Internal:
-                // Permanent internal quests get no replay defaults here. Their instance replay is
+            case QuestSource.Giver:
+                // Permanent giver quests get no replay defaults here. Their instance replay is
                 // derived from replayConfig below.
                 if (!existing.permanent)
                 {

@@ -116,7 +116,7 @@ public class QuestPopupGoalUI : MonoBehaviour {
 			progress = pqd.goalProgress[goalIndex];
 			completionFactor = goalInstance.GetCompletionFactor(record, pr, progress, true);
 			switch (goalInstance.type) {
-			case QuestGoalType.DELIVERY:
+			case QuestGoalType.Collect:
 				completionFactorPermanent = goalInstance.GetCompletionFactor(record, pr, progress, false);
 				break;
 			default:

@@ -1,8 +1,14 @@
+/// <summary>
+/// Sent as a byte, so new roles go at the end.
+/// </summary>
 public enum ServerRole {
 	Nexus,
 	World,
 	Dungeon,
-	Tutorial
+	Tutorial,
+	None,
+	Fort,
+	QuickPlay
 }
 
 /// <summary>

@@ -19,7 +19,7 @@ public static class StatProviderHelpers
                     continue;
                 }
 
-                if (mod.name == stat && mod.math == StatModMath.Mul) {
+                if (mod.name == stat && mod.math == StatModMath.Multiply) {
                         // Level is 1 when no lookup is given or the entry does not level, so the
                         // lookup is called only for leveling entries.
                         var level = levelBySource == null || !mod.leveling

@@ -2,12 +2,6 @@ using System.Collections.Generic;
 
 using DarkConfig;
 
-public class StatefulEffectConfig
-{
-    public string name;
-    public short CachedID { get; set; }
-}
-
 public static class StatefulEffectHelpers
 {
     public static short IDFromName( string statefulEffectName )

@@ -40,7 +40,7 @@ class TradingStall : Entity
 
     public UnitScript FindVendor()
     {
-        return gameBase.EntHand._lookupUnitNoRequest(vendorShortId);
+        return gameBase.EntHand._lookupUnitNoRequest(vendorShortId) as UnitScript;
     }
 
     public static string CreateSpecString(UnitScript vendor)

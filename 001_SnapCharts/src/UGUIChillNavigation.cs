@@ -71,8 +71,8 @@ public class UGUIChillNavigation : MonoBehaviour, IUICoreEvent {
       TextMachine.GetUI("options_menu_main"),
       optionsSprite,
       () => {
-        PlayerHud.Instance.ShowFriendsList(forceNoWait: true);
-        PlayerHud.Instance.ShowInventory(forceNoWait: true);
+        PlayerHud.Instance.ShowFriendsList(true);
+        PlayerHud.Instance.ShowInventory(true);
         PlayerHud.Instance.ForceShowOptionsMenu();
       }
     );
@@ -90,8 +90,8 @@ public class UGUIChillNavigation : MonoBehaviour, IUICoreEvent {
         TextMachine.GetUI("options_menu_Return_Home"),
         teleportNexusSprite,
         () => {
-          PlayerHud.Instance.ShowFriendsList(forceNoWait: true);
-          PlayerHud.Instance.ShowInventory(forceNoWait: true);
+          PlayerHud.Instance.ShowFriendsList(true);
+          PlayerHud.Instance.ShowInventory(true);
 
           // With no local player unit, the client asks directly to be sent to the nexus instead of
           // going through the unit.

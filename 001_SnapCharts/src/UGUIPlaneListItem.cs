@@ -43,7 +43,7 @@ public class UGUIPlaneListItem : UGUIItemBase
     /// <summary>
     /// Clears StoreId so this item reads as a plane slot rather than a buy slot.
     /// </summary>
-    public void Setup(int index, PlayerClassConfig classConfig, VariantConfig variantConfig, PlaneRecord plane, string characterId, bool isLocked, Action<UGUIEvent, int> cb) {
+    public void Setup(int index, PlayerClassConfig classConfig, VariantConfig variantConfig, PlaneRecord plane, string characterId, bool isLocked = false, Action<UGUIEvent, int> cb = null) {
         base.Setup(index, cb);
         StoreId = null;
         this.ClassConfig = classConfig;
@@ -70,7 +70,7 @@ public class UGUIPlaneListItem : UGUIItemBase
         NewPlaneIcon.enabled = false;
     }
 
-    public void SetupEmptySlot(int index, Action<UGUIEvent, int> cb) {
+    public void SetupEmptySlot(int index, Action<UGUIEvent, int> cb = null) {
         base.Setup(index, cb);
         StoreId = null;
         this.ClassConfig = null;
@@ -87,7 +87,7 @@ public class UGUIPlaneListItem : UGUIItemBase
     /// <summary>
     /// The null checks let a buy-slot prefab leave these icons out.
     /// </summary>
-    public void SetupBuySlot(int index, string storeId, StoreSection section, StoreProduct product, StoreShelveItem storeItem, Action<UGUIEvent, int> cb)
+    public void SetupBuySlot(int index, string storeId, StoreSection section, StoreProduct product, StoreShelveItem storeItem, Action<UGUIEvent, int> cb = null)
     {
         base.Setup(index, cb);
         StoreId = storeId;

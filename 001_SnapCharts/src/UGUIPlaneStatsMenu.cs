@@ -102,7 +102,7 @@ internal class UGUIPlaneStatsMenu : MonoBehaviour
         for (int i = 0; i < equipmentSlots.Count; i++)
         {
             var pos = new Inventory.InventoryPosition(equipmentSlots[i]);
-            equipmentUISlots[i].Setup(i, pos, equipmentContainer);
+            equipmentUISlots[i].Setup(i, pos, equipmentContainer, null);
         }
     }
 

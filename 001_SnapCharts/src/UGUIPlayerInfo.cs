@@ -149,7 +149,7 @@ public class UGUIPlayerInfo : MonoBehaviour {
 
 		// On the main connection currencies show and skills hide; on any other role it is the
 		// reverse.
-		if (GameClient.Instance.ConnectedServerRole == GameClient.ServerRole.MainConnection) {
+		if (GameClient.Instance.ConnectedServerRole == ServerRole.Nexus) {
 			UpdateCurrencies(record);
 			if (skillInfo != null) {
 				skillInfo.Hide();
@@ -236,7 +236,7 @@ public class UGUIPlayerInfo : MonoBehaviour {
 				// Formatting reads from the shared StoreManager.s_tmpCurrencies, so it is
 				// overwritten with this player's values first.
 				ObscuredDictionaryPlus.AssignDictionary(record.playerData.currencies, StoreManager.s_tmpCurrencies);
-				StoreManager.AppendCurrenciesToStringBuilder(StoreManager.s_tmpCurrencies, sb, "\n", null, "ff0000" /* red */, "ffffff" /* white */, showPlaneCurrencies:true);
+				StoreManager.AppendCurrenciesToStringBuilder(StoreManager.s_tmpCurrencies, sb, "\n", null, "ff0000" /* red */, "ffffff" /* white */);
 
 				foreach (KeyValuePair<string, ObscuredInt> kvp in record.playerData.currencies) {
 					lastShowCurrency[kvp.Key] = kvp.Value;

@@ -215,7 +215,7 @@ public class UGUIQuestGiver : UGUILeftMenuList
                     {
                         foreach (QuestGoalInstance goal in q.goals)
                         {
-                            float finish = goal.GetCompletionFactor(player, playerPlane);
+                            float finish = goal.GetCompletionFactor(player, playerPlane, 0.0f);
                             if (finish > 0.0f)
                             {
                                 acquired = true;

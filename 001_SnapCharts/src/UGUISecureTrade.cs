@@ -213,7 +213,7 @@ public class UGUISecureTrade : UGUILeftMenuList
             InventoryItem item = pair.item;
             Inventory.InventoryPosition pos = pair.position;
             // Only cargo items that the manager allows to be traded are listed.
-            if (pos.location == Inventory.InventoryLocation.CARGO)
+            if (pos.location == Inventory.InventoryLocation.Cargo)
             {
                 if (SecureTrade.Manager.IsPossibleToTrade(item))
                 {
@@ -221,7 +221,7 @@ public class UGUISecureTrade : UGUILeftMenuList
                     RectTransform itemRT = itemGameObject.GetComponentInChildren<RectTransform>();
                     ItemIcon itemIcon = itemGameObject.GetComponentInChildren<ItemIcon>();
                     this.AddItem(itemRT, lm.PageItems.GetComponent<RectTransform>());
-                    itemIcon.SetItemWithStandardScaling(item, scale: 1f, animateIn: false);
+                    itemIcon.SetItemWithStandardScaling(item, 1f);
                 }
             }
         }
@@ -386,7 +386,7 @@ public class UGUISecureTrade : UGUILeftMenuList
             ItemIcon itemIcon = itemSlots[j];
             InventoryItem item = part.Items[j];
 
-            itemIcon.SetItemWithStandardScaling(item, scale: 1f, animateIn: false);
+            itemIcon.SetItemWithStandardScaling(item, 1f);
         }
 
         for(; j < itemSlots.Count; j++)
@@ -527,7 +527,7 @@ public class UGUISecureTrade : UGUILeftMenuList
 
             if (item != null)
             {
-                selectedSlot.SetItemWithStandardScaling(item, scale: 1f, animateIn: false);
+                selectedSlot.SetItemWithStandardScaling(item, 1f);
             }
             else
             {

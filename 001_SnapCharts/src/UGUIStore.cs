@@ -226,7 +226,7 @@ public class UGUIStore : UGUILeftMenuList
 
                 // Sections that have show_within_other_section_in_ui set are not listed on their
                 // own; they are drawn inside their host section.
-                if (section.type == StoreSection.Type.SHELVE && string.IsNullOrEmpty(section.show_within_other_section_in_ui))
+                if (section.type == StoreSection.Type.NORMAL && string.IsNullOrEmpty(section.show_within_other_section_in_ui))
                 {
                     var button = InsertItemFromPrefab(this.ButtonPrefab, this.storeLeftMenu.ScrollContent).GetComponent<UGUIStoreListButtonItem>();
 
@@ -530,7 +530,7 @@ public class UGUIStore : UGUILeftMenuList
 
         Dictionary<string, int> money = StoreManager.CalculateEffectivePriceTag(player.playerData, priceTag, discount, ref count, ref effectiveDiscount);
         hasEnough = StoreManager.HasEnoughCurrency(player, money);
-        isBuyable = game.StoreManager.IsProductBuyable(product.id, player);
+        isBuyable = game.StoreManager.IsProductBuyable(product.id, player, false);
 
         return money;
     }

@@ -103,7 +103,7 @@ public class UIBadges : ContentTable<UIBadges.Entry>
 
     protected override UTask SetContent(int idx, Entry entry, GameObject contentEntry, int entryCount)
     {
-        Sprite sprite = this.SpriteCatalog.GetByName(entry.Sprite, (List<string>)null);
+        Sprite sprite = this.SpriteCatalog.GetByName(entry.Sprite);
 
         if (this.UseImage)
         {

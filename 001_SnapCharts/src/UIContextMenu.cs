@@ -81,7 +81,7 @@ public class UIContextMenu : MonoBehaviour
             + (option1 != null ? 1 : 0)
             + (option2 != null ? 1 : 0)
             + (option3 != null ? 1 : 0);
-		submenu.PrepareAndShowActionButtons(optionCount+1);
+		submenu.PrepareAndShowActionButtons(optionCount+1, true);
 
         if (!string.IsNullOrEmpty(option0))
         {
@@ -122,7 +122,7 @@ public class UIContextMenu : MonoBehaviour
         // One slot per array element plus cancel; empty entries keep their slot but get no action.
         // Result is cast from the index, so more than ten options yield values outside the named
         // enum members.
-        submenu.PrepareAndShowActionButtons(options.Length + 1);
+        submenu.PrepareAndShowActionButtons(options.Length + 1, true);
 
         for (int i = 0; i < options.Length; ++i)
         {

@@ -103,12 +103,11 @@ public class UnitReference
                 frozenRotation,
                 serverId,
                 team,
-                copper: false,
-                owner: serverId,
-                unitReference: this,
-                subterritory: null,
-                entOptions: frozenEntOptions,
-                calledFromSpawner: false
+                false,
+                serverId,
+                this,
+                null,
+                entOptions: frozenEntOptions
                 );
         }
         else
@@ -120,7 +119,7 @@ public class UnitReference
                 frozenRotation,
                 serverId,
                 team,
-                unitReference: this,
+                owningRef: this,
                 artReplacement: null,
                 entOptions: frozenEntOptions
                 );

@@ -102,34 +102,33 @@ public partial class UnitScript : GunWielder, IReplayable
     Vector3 GetDamageOffset() { return this.m_damageOffset.XYZ(); }
     void SetDamageOffset(Vector3 v)
     {
-        // Only X and Y are stored. The dirty flags are static, so any unit's change marks the art
-        // transform dirty for all units.
+        // Only X and Y are stored.
         this.m_damageOffset = v.XY();
-        UnitScript.isDirtyArtLocalPos = true;
+        isDirtyArtLocalPos = true;
     }
     void SetDamageOffsetZero()
     {
         this.m_damageOffset = Vector2.zero;
-        UnitScript.isDirtyArtLocalPos = true;
+        isDirtyArtLocalPos = true;
     }
 
     protected float GetRecoilY() { return this.m_recoilOffset.y; }
     protected void SetRecoilY(float v)
     {
         this.m_recoilOffset.y = v;
-        UnitScript.isDirtyArtLocalPos = true;
+        isDirtyArtLocalPos = true;
     }
     protected float GetManeuverRoll() { return this.maneuverRoll; }
     protected void SetManeuverRoll(float v)
     {
         this.maneuverRoll = v;
-        UnitScript.isDirtyArtLocalRot = true;
+        isDirtyArtLocalRot = true;
     }
     protected float GetDeathRoll() { return this.deathRoll; }
     protected void SetDeathRoll(float v)
     {
         this.deathRoll = v;
-        UnitScript.isDirtyArtLocalRot = true;
+        isDirtyArtLocalRot = true;
     }
 
     protected override void Awake()
@@ -500,7 +499,7 @@ public partial class UnitScript : GunWielder, IReplayable
                 {
                     foreach (var i in unitConfig.effectImmunities)
                     {
-                        _activeEffects.SetPermanentImmunity(i);
+                        _activeEffects.SetPermanentImmunity(i, 1f);
                     }
                 }
             }
@@ -529,7 +528,7 @@ public partial class UnitScript : GunWielder, IReplayable
             {
                 for (int i = 0; i < config.gunMounts.Length; i++)
                 {
-                    var mount = GunMountInfo.Get(this, config.gunMounts[i], configInstance, gunGroup : GunGroup.Main);
+                    var mount = GunMountInfo.Get(this, config.gunMounts[i], configInstance, group : GunGroup.Main);
 
                     AddGunMount(mount);
                 }

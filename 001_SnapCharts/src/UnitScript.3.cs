@@ -30,7 +30,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 
         // Spawn effects fire only on a transition between states, tracked through lastSpawnState,
         // not on every frame spent spawning.
-        SpawnState currentSpawnState = IsSpawning ? SpawnState.SPAWNING : SpawnState.DONE;
+        SpawnState currentSpawnState = IsSpawning ? SpawnState.SPAWNING : SpawnState.SPAWNING_FINISHED;
 		if (lastSpawnState != currentSpawnState) {
 			// Show spawn anim
 			if (DoesShowArt()) {

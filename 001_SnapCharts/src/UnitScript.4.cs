@@ -301,7 +301,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 		TeleportPostProcessing.IsTeleporting = teleportArrivingTimeLeft > 0;
 	}
 
-	private void UpdateTeleportEffect(float warmUpFactor, bool triggerWarp){
+	private void UpdateTeleportEffect(float warmUpFactor = 0f, bool triggerWarp = false){
 		if (_appliedEffects.ContainsKey(EffectTypeVisual.WarpToNexus)){
 			var ae = _appliedEffects[EffectTypeVisual.WarpToNexus];
 			if (!ae.IsNull){

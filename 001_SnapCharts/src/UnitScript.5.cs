@@ -199,7 +199,7 @@ public partial class UnitScript : GunWielder, IReplayable
     /// Bit k of fireActions holds the trigger for gun mount k, from the lowest bit upward. Only the
     /// first 32 mounts can be addressed.
     /// </summary>
-    protected void executeFireAction(uint fireActions, bool freeFire)
+    protected void executeFireAction(uint fireActions, bool freeFire = false)
     {
         uint mask = 1;
         // The status of statefulness, a property that requires at least one active gun!
@@ -903,7 +903,7 @@ public partial class UnitScript : GunWielder, IReplayable
         if (effect == EffectType.Confuse && _activeEffects._permanentImmunityFactors[(int)effect] > 0)
         { element *= SBConfig.Instance.GetGlobalConfig().stunImmunityDamageMultiplier; }
 
-        if (effect != EffectType.Undefined && effectDamage > 0)
+        if (effect != EffectType.None && effectDamage > 0)
         {
             //don't want to build a big string every time we do effect damage
             Jot.Msg("dmg", "Instant", this, effect, effectDamage, "*", GetElementSusceptibility(effect));

@@ -14,7 +14,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 {
 	#region applying effects
 
-	public void ApplyEffect(EffectType effect, float effectAmount, float effectTime)
+	public void ApplyEffect(EffectType effect, float effectAmount = 1f, float effectTime = 9999f)
 	{
 		// A zero damageReceivedMultiplier debug setting blocks every effect except WarpToNexus and
 		// Shielded, so warping and shielding still work in that mode. GetFloatPlayerDebugSetting

@@ -110,8 +110,6 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 	}
 
 	public static string storedSubterritoryName = string.Empty;
-	static Dictionary<string, object> s_configFieldCache = new Dictionary<string, object>(50);
-	static Dictionary<string, object> s_fieldCache = new Dictionary<string, object>(50);
 	static MemoryStream s_gunStream = new MemoryStream(2048);
 	static EncodingWriter s_gunWriter = new EncodingWriter(s_gunStream);
 	static Collider2D[] s_overWallResults = new Collider2D[20];
@@ -239,7 +237,8 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		Dash_Back_Outro,
 		Flak_Start,
 		Flak_End,
-		TeleportToTurret_Start
+		TeleportToTurret_Start,
+		Smooth
 	}
 
 	protected struct TimedCancel

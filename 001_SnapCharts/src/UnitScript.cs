@@ -563,7 +563,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 		// checked.
 		for (int e = 0; e < _activeEffects.Length; e++) {
 			// secondary effects cannot modify susceptibility
-			if (e == (int)EffectType.Shielding || e == (int)EffectType.Repulsion) {
+			if (e == (int)EffectType.Shielded || e == (int)EffectType.Repulsion) {
 				continue;
 			}
 			if (_activeEffects.IsActiveFor((EffectType)e)) {
@@ -772,12 +772,12 @@ public partial class UnitScript : GunWielder, IReplayable {
 			}
 
 			// The pilot skill trigger fires only on a real change, so setting the same value again
-			// does not trigger SpeedOn or SpeedOff twice.
+			// does not trigger OnSuperspeedStart or OnSuperspeedEnd twice.
 			if (oldFlags != _flags) {
 				Pilot p = GetPilot();
 
 				if (p != null) {
-					p.OnTrigger(value ? SkillTriggerType.SpeedOn : SkillTriggerType.SpeedOff, 0, true);
+					p.OnTrigger(value ? SkillTriggerType.OnSuperspeedStart : SkillTriggerType.OnSuperspeedEnd, 0, true);
 				}
 			}
 		}
@@ -847,7 +847,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 	public string playerCharacterId;
 
 	// states
-	protected States currentState = States.Flying;
+	protected States currentState = States.Default;
 	public bool ranOutOfSteamThisFrame = false;
 	public EffectType tookEffectDamageThisFrame;
 
@@ -867,7 +867,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 
 	AutoDespawnHolder autoDespawns = new AutoDespawnHolder();
 
-	States nextState = States.Flying;
+	States nextState = States.Default;
 	ManeuverConfig nextManeuver;
 	bool doPinata = true;
 

@@ -26,7 +26,7 @@ namespace Inventory
         }
 
         /// <param name="isAlternative">Alterantive equipment slot?</param>
-        public InventoryPosition(EquipmentSlot slot, bool isAlternative)
+        public InventoryPosition(EquipmentSlot slot, bool isAlternative = false)
         {
             this.location = isAlternative ? InventoryLocation.Equipped_Alternative : InventoryLocation.Equipped;
             this.slot = slot;

@@ -355,7 +355,7 @@ namespace Inventory {
 		/// A position can hold one lock at a time. The lock is removed, and OnLocksChanged raised
 		/// with false, when the task completes.
 		/// </summary>
-		public void Lock(InventoryPosition pos, UTask task, float estimatedDuration) {
+		public void Lock(InventoryPosition pos, UTask task, float estimatedDuration = 0.1f) {
 			if ( locks.ContainsKey(pos) ) {
 				throw new ArgumentException("Can't lock already-locked " + pos + " " + accountId + " " + characterId);
 			}
