@@ -1,4 +1,5 @@
 using UnityEngine;
+using Copper;
 
 /// <summary>
 /// A subset of ALInvAction - sent from client to server

@@ -9,4 +9,6 @@ public class ClassUnlock
     public UnlockCondition[] conditions = new UnlockCondition[0];
     /// <summary>A sprite under Resources/SkillIcons shown for the class in the skill tree.</summary>
     public string skillTreeIcon;
+    /// <summary>The rank at which the unlock is placed in the skill tree.</summary>
+    public int skillTreeRelevantRank;
 }

@@ -1,4 +1,5 @@
 using System;
+using Copper;
 using System.Collections.Generic;
 using VeldeNia.Common;
 using UnityEngine;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using Rewired;
+using Rewired.Integration.UnityUI;
 using VeldeNia.Common;
 
 /// <summary>

@@ -3,7 +3,6 @@ using DarkConfig;
 using PathologicalGames;
 using VeldeNia.Common;
 using UnityEngine;
-using BundleLink;
 using Rewired;
 using Smooth.Algebraics;
 

@@ -34,6 +34,7 @@ public class InventoryNotificationManager : MonoBehaviour
     public string PoolName = "UI";
 
     public int MaxVisible = 3;
+    public int MaxDiffDetail = 3;
     public float NotificationLifetime = 4f;
     public float FullNotificationLifetime = 6f;
     public float FadeOutTime = 0.5f;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
+using Smooth.Collections;
 using System;
 using VeldeNia;
 using System.Linq;
@@ -23,7 +24,7 @@ public class PlayerUIAutopilot : MonoBehaviour
     {
         if (GameClient.Instance != null)
         {
-            if (GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.WaitingForTutorial)
+            if (GameClient.Instance.ClientUIState == GameClient.ClientUIStateEnum.InitialTutorialDung)
             {
                 return true;
             }

@@ -116,6 +116,6 @@ public class ScheduledTime {
             min = doc["minute"].StringValue;
         }
 
-        return CrontabSchedule.Create(month, day, weekDay, hour, min);
+        return CrontabSchedule.Parse(string.Join(" ", min, hour, day, month, weekDay));
     }
 }

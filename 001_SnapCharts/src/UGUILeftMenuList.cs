@@ -132,10 +132,10 @@ public class UGUILeftMenuList : ListFocusManager
   /// <summary>
   /// Adds a copy of prefab under parent as the last item; its index is its place in items.
   /// </summary>
-  public RectTransform InsertItemFromPrefab(RectTransform prefab, RectTransform parent)
+  public RectTransform InsertItemFromPrefab(RectTransform prefab, Transform parent)
   {
     RectTransform item = Object.Instantiate(prefab);
-    AddItem(item, parent);
+    AddItem(item, (RectTransform)parent);
     return item;
   }
 

@@ -104,12 +104,11 @@ public class UnitReference
                 frozenRotation,
                 serverId,
                 team,
-                copper: false,
-                owner: serverId,
-                unitReference: this,
-                subterritory: null,
-                entOptions: frozenEntOptions,
-                calledFromSpawner: false
+                false,
+                serverId,
+                this,
+                null,
+                entOptions: frozenEntOptions
                 );
         }
         else
@@ -121,7 +120,7 @@ public class UnitReference
                 frozenRotation,
                 serverId,
                 team,
-                unitReference: this,
+                owningRef: this,
                 artReplacement: null,
                 entOptions: frozenEntOptions
                 );

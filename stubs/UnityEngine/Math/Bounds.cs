@@ -27,6 +27,12 @@ namespace UnityEngine
                       new Vector3(Mathf.Max(hi.x, point.x), Mathf.Max(hi.y, point.y), Mathf.Max(hi.z, point.z)));
         }
 
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.min);
+            Encapsulate(bounds.max);
+        }
+
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;

@@ -8,6 +8,8 @@ namespace UnityEngine
         readonly MaterialPropertyBlock m_PropertyBlock = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
+        /// <summary>Nothing is drawn, so a renderer covers only its own position.</summary>
+        public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
 

@@ -6,9 +6,10 @@ namespace VeldeNia.Common
 {
     /// <summary>
     /// A ring buffer of fixed capacity. Index 0 is the oldest entry and Count - 1 the newest; once
-    /// full, Add overwrites the oldest entry.
+    /// full, Add overwrites the oldest entry. Only its end may change: inserting or removing inside
+    /// it is not supported.
     /// </summary>
-    public class CircularList<T> : IEnumerable<T>
+    public class CircularList<T> : IList<T>
     {
         readonly T[] items;
         int head;
@@ -85,6 +86,29 @@ namespace VeldeNia.Common
         {
             return GetEnumerator();
         }
+
+        public bool IsReadOnly { get { return false; } }
+
+        public int IndexOf(T item)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < count; i++)
+                if (comparer.Equals(this[i], item))
+                    return i;
+            return -1;
+        }
+
+        public bool Contains(T item) { return IndexOf(item) >= 0; }
+
+        public void CopyTo(T[] array, int arrayIndex)
+        {
+            for (int i = 0; i < count; i++)
+                array[arrayIndex + i] = this[i];
+        }
+
+        public void Insert(int index, T item) { throw new NotSupportedException(); }
+        public void RemoveAt(int index) { throw new NotSupportedException(); }
+        public bool Remove(T item) { throw new NotSupportedException(); }
 
         void CheckIndex(int index)
         {
