@@ -1,0 +1,81 @@
+// Starts the game behind the licence check, for tests and tries: the steps of InitLoadingSequence
+// that follow the Steam step, through the same classes, then the frame loop. The licence check
+// itself is not run, so nothing here passes it; the host's start (host/) ends at it.
+//   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
+//   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
+using System;
+using System.IO;
+using System.Linq;
+using Copper;
+using DarkConfig;
+using PathologicalGames;
+using Steamworks;
+using UnityEngine;
+using VeldeNia.Common;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        int steamUser = Array.IndexOf(args, "-steamuser");
+        if (steamUser >= 0)
+            SteamStandIn.SignIn(ulong.Parse(args[steamUser + 1]), args[steamUser + 2]);
+
+        ConfigBake.Bake(Path.Combine(Application.dataPath, "Resources", "Configs"),
+            Path.Combine(Application.streamingAssetsPath, "configBinary"));
+        var init = SceneBuilder.BuildFirstScene();
+
+        // InitLoadingSequence.EarlyInitialization
+        DG.Tweening.DOTween.Init(true, true, DG.Tweening.LogBehaviour.ErrorsOnly).SetCapacity(400, 400);
+        Jot.Initialize();
+        Application.logMessageReceived += Utils.OnDebugLog;
+        StaticLayers.InitLayers();
+        BulletScript.SetupStaticBulletScript();
+
+        // The loading steps after the Steam step
+        var loader = GameLoader.Instance;
+        loader.Add(new DarkConfigLoader(loader));
+        loader.Add(new FuncLoadable(progress => { TextMachine.Init(); return UTask.CreateCompleted(); }));
+        loader.Add(new StaticConfigLoader(loader));
+        loader.Add(new FuncLoadable(progress =>
+        {
+            if (CommandLine.IsNoRender)
+                GlobalConfig.doesRender = false;
+            foreach (LogConfig config in SBConfig.Instance.GetGlobalConfig().debugLogs)
+            {
+                Jot.SetMsgEnabled(config.tag, true);
+                if (config.isInChat)
+                    Utils.MessagesLoggedToChat.Add(config.tag);
+            }
+            Jot.Callbacks += Utils.OnJotLog;
+            UnityEngine.Object.Instantiate(init.ControlsPrefab);
+            var menu = UnityEngine.Object.Instantiate(init.ConfigPrefab).GetComponent<GameConfigMenu>();
+            menu.onComplete += gameConfig => StartScripts(init, gameConfig);
+            return UTask.CreateCompleted();
+        }));
+        loader.StartLoading();
+        FrameLoop.Run();
+        return 0;
+    }
+
+    /// <summary>What the configuration menu's onComplete does in InitLoadingSequence.</summary>
+    static void StartScripts(InitLoadingSequence init, GameConfig gameConfig)
+    {
+        init.GameConfigInitialization(gameConfig);
+        if (GlobalConfig.doesRender || CommandLine.IsAutopilotHeadless)
+        {
+            UnityEngine.Object.Instantiate(init.MasterAudioPrefab);
+            UnityEngine.Object.Instantiate(init.PlaylistControllerPrefab);
+        }
+        var scripts = UnityEngine.Object.Instantiate(init.ScriptsPrefab);
+        if (GlobalConfig.doesRender)
+            UnityEngine.Object.Instantiate(init.UICameraPrefab);
+        scripts.GetComponentInChildren<GameServer>().Init(gameConfig);
+        scripts.GetComponentInChildren<GameClient>().Init(gameConfig);
+        scripts.GetComponentInChildren<QuestManager>().Init();
+        UnityEngine.Object.FindObjectOfType<SetupLogWatcher>().Init(gameConfig);
+        init.LaunchNetworking(gameConfig);
+        CodeStage.AntiCheat.Detectors.ObscuredCheatingDetector.StartDetection(GameClient.OnClientInputDown);
+        Jot.Out("Started behind the licence check as", gameConfig.peerRole);
+    }
+}
