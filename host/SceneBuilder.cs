@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using PathologicalGames;
+using Rewired;
 using UnityEngine;
 
 public static class SceneBuilder
@@ -16,11 +17,11 @@ public static class SceneBuilder
         "Human_Mirror", "AI_Mirror", "HitHuman_Mirror", "HitAI_Mirror", "Wall_Mirror",
     };
 
-    /// <summary>The pools the game looks up by name.</summary>
+    /// <summary>The pools the game looks up by name (PortraitParts is on the Scripts prefab).</summary>
     static readonly string[] PoolNames =
     {
         "AmbientEffects", "ClassPortraits", "ClientOnly", "Clouds", "Ground", "Items", "PFX", "Planes",
-        "PortraitParts", "Trails", "UI", "Units", "Walls",
+        "Trails", "UI", "Units", "Walls",
     };
 
     static Transform s_Prefabs;
@@ -55,8 +56,16 @@ public static class SceneBuilder
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
         Child(scripts, "LogWatcher", typeof(LogWatcher));
-        Child(scripts, "ChatManager", typeof(ChatManager));
+        var chat = Child(scripts, "ChatManager", typeof(ChatManager)).GetComponent<ChatManager>();
+        chat.inputField = Child(chat.gameObject, "ChatInput", typeof(RectTransform), typeof(UnityEngine.UI.InputField), typeof(UICoreControlGroup))
+            .GetComponent<UnityEngine.UI.InputField>();
+        chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
+        var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
+        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)) };
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
+        Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        // the server's portrait database reads the portrait parts, so their pool comes with the scripts
+        Child(scripts, "PortraitParts", typeof(SpawnPool));
         return scripts;
     }
 
@@ -68,11 +77,37 @@ public static class SceneBuilder
         return pools;
     }
 
-    /// <summary>Defines the project's layers, once.</summary>
-    public static void DefineLayers()
+    /// <summary>The action categories of the input data, by their ids.</summary>
+    static readonly string[] ActionCategories = { "Gameplay", "Chat", "Controls always available", "Manage hauled loot", "User Interface" };
+
+    /// <summary>The project's settings: its layers and its input data (Rewired's input manager asset,
+    /// whose ids RewiredConsts names), with empty default maps for keyboard and mouse.</summary>
+    static void DefineProjectSettings()
     {
         for (int i = 0; i < UserLayers.Length; i++)
             LayerMask.SetLayerName(8 + i, UserLayers[i]);
+        for (int i = 0; i < ActionCategories.Length; i++)
+            ReInput.DefineActionCategory(i, ActionCategories[i]);
+        foreach (var field in typeof(RewiredActions).GetFields())
+        {
+            var info = (Rewired.Dev.ActionIdFieldInfoAttribute)System.Attribute.GetCustomAttribute(field, typeof(Rewired.Dev.ActionIdFieldInfoAttribute));
+            bool isAxis = field.Name.Contains("Horizontal") || field.Name.Contains("Vertical");
+            ReInput.DefineAction((int)field.GetValue(null), field.Name, isAxis ? InputActionType.Axis : InputActionType.Button,
+                System.Array.IndexOf(ActionCategories, info.categoryName));
+        }
+        foreach (var controller in new[] { ControllerType.Keyboard, ControllerType.Mouse })
+        {
+            ReInput.DefineLayout(controller, 0, "Default");
+            ReInput.DefineLayout(controller, 1, "Absolute");
+        }
+        foreach (var field in typeof(RewiredMapCategory).GetFields())
+        {
+            int category = (int)field.GetValue(null);
+            ReInput.DefineMapCategory(category, field.Name);
+            foreach (var controller in new[] { ControllerType.Keyboard, ControllerType.Mouse })
+                for (int layout = 0; layout < 2; layout++)
+                    ReInput.DefineDefaultMap(controller, category, layout);
+        }
     }
 
     /// <summary>A prefab: kept under an inactive holder, so it sleeps until it is instantiated.</summary>
@@ -80,7 +115,7 @@ public static class SceneBuilder
     {
         if (s_Prefabs == null)
         {
-            DefineLayers();
+            DefineProjectSettings();
             var holder = new GameObject("Prefabs");
             holder.SetActive(false);
             s_Prefabs = holder.transform;

@@ -298,6 +298,18 @@ public class InitLoadingSequence : MonoBehaviour
 	{
 		if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Server)
 		{
+			// Listens on the first free port of the config's range, or on the port that
+			// -connecttolocalport names, for local clients to find.
+			var netconfig = gameConfig.GetNetConfig(PeerRole.Server);
+			if (CommandLine.OverrideConnectToLocalPort > 0)
+			{
+				netconfig.PortMin = CommandLine.OverrideConnectToLocalPort;
+				netconfig.PortMax = CommandLine.OverrideConnectToLocalPort;
+			}
+			GameServer.Instance.LocalPeer = Peer.StartServer(netconfig);
+			GameServer.Instance.EntHand.SetupDispatch(GameServer.Instance);
+			GameServer.Instance.EntHand.SetupMessageLogging();
+			Jot.Out(CurrentTimeString(), "Server listening on port", GameServer.Instance.LocalPeer.Port);
 		}
 		else if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Client)
 		{
