@@ -36,7 +36,9 @@ public static class SceneBuilder
         init.ScriptsPrefab = ScriptsPrefab();
         init.ConfigPrefab = Prefab("Config", typeof(GameConfigMenu));
         init.ControlsPrefab = Prefab("Controls", typeof(InputManager));
-        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(PlayerHud));
+        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(PlayerHud), typeof(SystemHud));
+        FillWithBlanks(init.UICameraPrefab.GetComponent<PlayerHud>(), 3);
+        FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
@@ -121,6 +123,32 @@ public static class SceneBuilder
             s_Prefabs = holder.transform;
         }
         return Child(s_Prefabs.gameObject, name, components);
+    }
+
+    /// <summary>The HUD's art and widgets, blank: each object field of the game's component that the
+    /// scene left empty gets a child holding an object of that type, filled in the same way to depth.</summary>
+    static void FillWithBlanks(Component component, int depth)
+    {
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        for (var type = component.GetType(); type.Assembly == typeof(GameClient).Assembly; type = type.BaseType)
+            foreach (var field in type.GetFields(flags | System.Reflection.BindingFlags.DeclaredOnly))
+            {
+                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.GetValue(component) != null)
+                    continue;
+                var fieldType = field.FieldType;
+                if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
+                    field.SetValue(component, System.Array.CreateInstance(fieldType.GetElementType(), 0));
+                else if (fieldType == typeof(GameObject))
+                    field.SetValue(component, Child(component.gameObject, field.Name, typeof(RectTransform)));
+                else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth > 0)
+                {
+                    var child = Child(component.gameObject, field.Name, typeof(RectTransform));
+                    var value = fieldType == typeof(Transform) || fieldType == typeof(RectTransform) ? child.transform : child.AddComponent(fieldType);
+                    field.SetValue(component, value);
+                    if (value is MonoBehaviour)
+                        FillWithBlanks(value, depth - 1);
+                }
+            }
     }
 
     static GameObject Child(GameObject parent, string name, params System.Type[] components)

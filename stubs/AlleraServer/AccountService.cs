@@ -58,6 +58,9 @@ namespace AlleraServer
         /// <summary>The service's address, "http://127.0.0.1:port".</summary>
         public string Url { get; private set; }
 
+        /// <summary>For tests: each call answered, as "METHOD path status", in order.</summary>
+        public readonly List<string> Answered = new List<string>();
+
         /// <summary>The region of every address on this machine, and of its nexus servers.</summary>
         public string Region = "UN.UN";
 
@@ -152,6 +155,7 @@ namespace AlleraServer
                 else
                     lock (m_Lock) reply = Route(request.HttpMethod, path, json ?? new JsonObject(), request.Headers[SessionHeader]);
             }
+            lock (m_Lock) Answered.Add(request.HttpMethod + " " + string.Join("/", path) + " " + reply.Status);
             response.StatusCode = reply.Status;
             response.ContentType = "application/json";
             Send(response, Encoding.UTF8.GetBytes((reply.Body ?? new JsonObject()).ToJsonString()));
