@@ -11,15 +11,14 @@ using Xunit;
 
 public class CopperTests
 {
-    // GeneratedDispatcher needs GameClient, GameServer and EntityHandler, which don't build yet, so
-    // the peers here use this dispatcher, written as the generator writes its cases: TimeSync's
-    // messages 1 to 3, one RPC and the RPC reply (52428) by hand, the rest through the reflection
-    // fallback that the generated Dispatch falls back on.
+    // The peers here carry handlers of the test's own, so they use this dispatcher, written as the
+    // generator writes its cases: one RPC and the RPC reply (52428) by hand, the rest through the
+    // reflection fallback that the generated Dispatch falls back on. TimeSync's messages go through
+    // GeneratedDispatcher itself.
     class TestDispatcher : CopperDispatcher
     {
         public const ushort ServerAddId = 40100;
 
-        TimeSync m_timesync;
         AddingServer m_addingServer;
 
         public TestDispatcher()
@@ -40,7 +39,6 @@ public class CopperTests
 
         public override void AddObject(object inst)
         {
-            if (inst is TimeSync) m_timesync = (TimeSync)inst;
             if (inst is AddingServer) m_addingServer = (AddingServer)inst;
             foreach (var meth in GenericDispatcher.GetInstanceMessageMethods(inst.GetType()))
                 m_genericDispatcher.AddMethod(inst, meth);
@@ -64,24 +62,6 @@ public class CopperTests
             ushort msgid = buf.ReadUInt16();
             switch (msgid)
             {
-                case 1:
-                {
-                    double localtime = buf.ReadDouble();
-                    int neighbor_rtt = buf.ReadInt32();
-                    m_timesync.RequestDelta(localtime, neighbor_rtt, info);
-                    return "RequestDelta";
-                }
-                case 2:
-                {
-                    double localtime = buf.ReadDouble();
-                    int neighbor_rtt = buf.ReadInt32();
-                    float delta = buf.ReadFloat();
-                    m_timesync.ReplyDelta(localtime, neighbor_rtt, delta, info);
-                    return "ReplyDelta";
-                }
-                case 3:
-                    m_timesync.ResyncSender(info);
-                    return "ResyncSender";
                 case ServerAddId:
                 {
                     int a = buf.ReadInt32();
@@ -358,11 +338,11 @@ public class CopperTests
     {
         var config = Config();
         var server = Peer.StartServer(config);
-        server.Dispatcher = new TestDispatcher();
+        server.Dispatcher = new GeneratedDispatcher();
         // The client's clock starts later, so the two game times differ by about this much.
         Thread.Sleep(300);
         var client = Peer.StartClient(config, HostAt(server.Port));
-        client.Dispatcher = new TestDispatcher();
+        client.Dispatcher = new GeneratedDispatcher();
         try
         {
             PumpUntil(() => client.TimeSync.HasPeerTime(client.ServerId) && server.TimeSync.HasPeerTime(client.Id), server, client);

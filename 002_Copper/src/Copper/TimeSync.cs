@@ -86,7 +86,7 @@ public class TimeSync
   /// <summary>Message 1: a peer asks for this peer's time; the reply echoes its fields.</summary>
   public void RequestDelta(double localtime, int neighbor_rtt, MessageInfo info)
   {
-    m_peer.SendToPeer(info.SenderId, s_sampleChannel, PackReplyDelta(localtime, neighbor_rtt, GameTime));
+    m_peer.SendToPeer(info.SenderId, s_sampleChannel, GeneratedDispatcher.Pack_ReplyDelta(localtime, neighbor_rtt, GameTime));
   }
 
   /// <summary>
@@ -102,7 +102,7 @@ public class TimeSync
     if (clock.samples.Count > 0 && Math.Abs(offset - clock.offset) > m_config.TimeSyncThresholdResync)
     {
       clock.samples.Clear();
-      m_peer.SendToPeer(info.SenderId, s_resyncChannel, PackResyncSender());
+      m_peer.SendToPeer(info.SenderId, s_resyncChannel, GeneratedDispatcher.Pack_ResyncSender());
     }
     if (clock.samples.Count == MaxSamples) clock.samples.RemoveAt(0);
     clock.samples.Add(new Sample { roundTrip = roundTrip, offset = offset });
@@ -136,7 +136,7 @@ public class TimeSync
       PeerClock clock = GetClock(peerId);
       if (now < clock.nextRequest) continue;
       clock.nextRequest = now + RequestIntervalSeconds;
-      m_peer.SendToPeer(peerId, s_sampleChannel, PackRequestDelta(now, (int)(clock.ping * 1000.0)));
+      m_peer.SendToPeer(peerId, s_sampleChannel, GeneratedDispatcher.Pack_RequestDelta(now, (int)(clock.ping * 1000.0)));
     }
   }
 
@@ -160,33 +160,6 @@ public class TimeSync
   private bool TryGetMeasured(PeerId peer, out PeerClock clock)
   {
     return m_clocks.TryGetValue(peer, out clock) && clock.samples.Count > 0;
-  }
-
-  // The three messages, laid out as the dispatcher reads them: the id, then the fields.
-  private static PackedMessage PackRequestDelta(double localtime, int neighborRtt)
-  {
-    NetBuffer buffer = CopperDispatcher.GetBuffer(14);
-    buffer.Write((ushort)1);
-    buffer.Write(localtime);
-    buffer.Write(neighborRtt);
-    return new PackedMessage { MsgId = 1, Name = "RequestDelta", Buffer = buffer };
-  }
-
-  private static PackedMessage PackReplyDelta(double localtime, int neighborRtt, float gameTime)
-  {
-    NetBuffer buffer = CopperDispatcher.GetBuffer(18);
-    buffer.Write((ushort)2);
-    buffer.Write(localtime);
-    buffer.Write(neighborRtt);
-    buffer.Write(gameTime);
-    return new PackedMessage { MsgId = 2, Name = "ReplyDelta", Buffer = buffer };
-  }
-
-  private static PackedMessage PackResyncSender()
-  {
-    NetBuffer buffer = CopperDispatcher.GetBuffer(2);
-    buffer.Write((ushort)3);
-    return new PackedMessage { MsgId = 3, Name = "ResyncSender", Buffer = buffer };
   }
 }
 }
