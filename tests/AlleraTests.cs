@@ -1,40 +1,36 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Text;
 using Allera;
 using AlleraServer;
 using Backend;
-using LitJson;
 using Steamworks;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The account service's client (Allera.Api, set up as SBABackendAllera sets it up) against the
-/// service's stand-in, driven by the frame loop.
+/// Persist's backend (SBABackendAllera, set up as Persist sets it up from the connection config)
+/// against the account service's stand-in, driven by the frame loop.
 /// </summary>
 public class AlleraTests : IDisposable
 {
-    class CoroutineContext : MonoBehaviour { }
-
     const string Key = "test-key";
     readonly AccountService service = new AccountService(0, Key);
-    readonly GameObject portable = new GameObject("Allera");
-    readonly Api api;
+    readonly SBABackendAllera api = new SBABackendAllera();
 
     public AlleraTests()
     {
         service.AddNexus("nexus-1", 7777, "319", 50);
-        api = new Api(service.Url, portable.AddComponent<CoroutineContext>());
-        api.SecretKey = Key;
+        var connection = new Dictionary<string, string> { { "allera_url", service.Url }, { "allera_key", Key } };
+        api.Setup(null, true);
+        api.SetConnectionConfig(connection, new GameConfig());
+        api.SetSecretConfig(connection, new GameConfig());
     }
 
     public void Dispose()
     {
         SteamStandIn.SignOut();
-        UnityEngine.Object.Destroy(portable);
+        UnityEngine.Object.Destroy(GameObject.Find("Allera"));
         FrameLoop.Frame();
         service.Dispose();
     }
@@ -82,7 +78,7 @@ public class AlleraTests : IDisposable
     {
         Assert.True(Fault(api.Login("Ann", "secret")).Contains("user_missing"));
 
-        var signup = Result(api.CreateUser("Ann", "secret", "ann@example.org", null, null));
+        var signup = Result(api.Signup("Ann", "secret", "ann@example.org", null, null));
         Assert.False(signup.IsQueueToken);
         Assert.True(signup.Account.UserId.IsValid);
         Assert.False(string.IsNullOrEmpty(signup.Account.SessionTicket));
@@ -94,7 +90,9 @@ public class AlleraTests : IDisposable
         var login = Result(api.Login("ann", "secret"));
         Assert.Equal(signup.Account.UserId, login.Account.UserId);
         Assert.Equal("Ann", login.Account.Username);
-        var nexus = Assert.Single(login.Account.NexusServers);
+        // as Persist hands the session to the backend once logged in
+        api.SetSessionTicket(login.Account.SessionTicket, login.Account.UserId);
+        var nexus = Assert.Single(Result(api.GetSelf()).NexusServers);
         Assert.Equal(new[] { "127.0.0.1:7777" }, nexus.ips);
         Assert.Equal(ServerRole.Nexus, nexus.role);
         Assert.Equal("319", nexus.protocolVersion);
@@ -108,42 +106,11 @@ public class AlleraTests : IDisposable
         SteamStandIn.SignIn(76561197960287930UL, "Pilot", 480);
         Assert.True(Fault(api.LoginExternalAuth(AuthBackends.STEAM, SteamTicket())).Contains("user_missing"));
 
-        var signup = Result(api.CreateUser("Pilot", "generated", "generated-steam@example.org", AuthBackends.STEAM, SteamTicket()));
-        Assert.Equal("76561197960287930", signup.Account.SteamId);
+        var signup = Result(api.Signup("Pilot", "generated", "generated-steam@example.org", AuthBackends.STEAM, SteamTicket()));
+        Assert.False(signup.IsQueueToken);
 
         var login = Result(api.LoginExternalAuth(AuthBackends.STEAM, SteamTicket()));
         Assert.Equal(signup.Account.UserId, login.Account.UserId);
         Assert.Equal("Pilot", login.Account.Username);
-    }
-
-    [Fact]
-    public void ASavedCharacterAndAGivenItemComeBackToTheAccount()
-    {
-        var account = Result(api.CreateUser("Bea", "secret", "bea@example.org", null, null)).Account;
-        // as Persist.OnLoginOrRegister hands the session to the backend
-        api.CurrentSessionId = account.SessionTicket;
-        api.CurrentUserId = account.UserId;
-
-        Assert.Equal(account.UserId, Result(api.GetSelf()).UserId);
-
-        var character = new Allera.Character { id = "plane-1", type = "fighter", name = "Bea's plane" };
-        character.items.Add(new AlleraPlafabExchange.Item { _id = "gun-1", _class = "gun", displayname = "Gun" });
-        character.characterdata["level"] = "3";
-        character.statistics["kills"] = 12;
-        Succeeds(api.SaveCharacter(account.UserId, character));
-
-        var loaded = Result(api.LoadCharacter(account.UserId, "plane-1"));
-        Assert.Equal("fighter", loaded.type);
-        Assert.Equal("Bea's plane", loaded.name);
-        Assert.Equal("gun", loaded.items.Single()._class);
-        Assert.Equal("3", loaded.characterdata["level"]);
-        Assert.Equal(12, loaded.statistics["kills"]);
-
-        var data = new JsonData();
-        data["item_id"] = "playerclass_bomber";
-        Succeeds(api.GiveUserItem(account.UserId, new Allera.Item { ItemId = "item-1", Tags = new[] { "unlock" }, Data = data }, "test"));
-        var item = Result(api.GetUserInventory(account.UserId)).Single();
-        Assert.True(item.HasTag("unlock"));
-        Assert.Equal("playerclass_bomber", item.Data.GetChildS("item_id"));
     }
 }

@@ -120,60 +120,6 @@ namespace Allera {
         }
         #endregion
 
-        #region characters and items
-        /// <summary>
-        /// Stores the character under its id on the account, replacing what was stored before.
-        /// </summary>
-        public UTask SaveCharacter(GeneralID accountId, Character character) {
-            return CallText<object>("PUT", CharacterPath(accountId, character.id), JsonMapper.ToJson(character), null);
-        }
-
-        public UTask<Character> LoadCharacter(GeneralID accountId, string characterId) {
-            return CallText("GET", CharacterPath(accountId, characterId), null, text => JsonMapper.ToObject<Character>(text));
-        }
-
-        /// <summary>
-        /// The items on the account.
-        /// </summary>
-        public UTask<List<Item>> GetUserInventory(GeneralID accountId) {
-            return Call("GET", UserPath(accountId) + "/items", null, data => {
-                var items = new List<Item>();
-                var list = data.GetChild("items");
-                for (int i = 0; list != null && i < list.Count; i++) {
-                    items.Add(ReadItem(list[i]));
-                }
-                return items;
-            });
-        }
-
-        /// <summary>
-        /// Puts the item on the account; the reason is kept with it.
-        /// </summary>
-        public UTask GiveUserItem(GeneralID accountId, Item item, string reason) {
-            var body = new JsonData();
-            body["itemid"] = item.ItemId;
-            body["tags"] = StringArray(item.Tags);
-            body["data"] = item.Data;
-            body["reason"] = reason;
-            return Call<object>("POST", UserPath(accountId) + "/items", body, null);
-        }
-        #endregion
-
-        #region payments
-        /// <summary>
-        /// Asks the service to check the purchase with the payment backend and book it; the task
-        /// faults ("unpaid") when the payment was not made.
-        /// </summary>
-        public UTask FinishPayment(GeneralID accountId, string payment, string transactionId, string packageId, JsonData serverPayload, JsonData clientPayload) {
-            var body = new JsonData();
-            body["package"] = packageId;
-            body["server_payload"] = serverPayload;
-            body["client_payload"] = clientPayload;
-            var path = string.Format("{0}/payments/{1}/{2}", UserPath(accountId), Uri.EscapeDataString(payment), Uri.EscapeDataString(transactionId));
-            return Call<object>("POST", path, body, null);
-        }
-        #endregion
-
         #region service
         public UTask<string> GetMyRegion() {
             return Call("GET", "/region", null, data => data.GetChildS("region", AlleraConst.REGION_UNKNOWN));
@@ -191,10 +137,6 @@ namespace Allera {
         #region requests
         static string UserPath(GeneralID userId) {
             return "/users/" + Uri.EscapeDataString(userId.ToBase64());
-        }
-
-        static string CharacterPath(GeneralID accountId, string characterId) {
-            return UserPath(accountId) + "/characters/" + Uri.EscapeDataString(characterId);
         }
 
         UTask<T> Call<T>(string method, string path, JsonData body, Func<JsonData, T> read) {
@@ -328,15 +270,6 @@ namespace Allera {
             };
         }
 
-        static Item ReadItem(JsonData data) {
-            var tags = data.GetChild("tags");
-            return new Item {
-                ItemId = data.GetChildS("itemid"),
-                Tags = tags == null ? null : Strings(tags),
-                Data = data.GetChild("data"),
-            };
-        }
-
         static string[] Strings(JsonData list) {
             var strings = new string[list.Count];
             for (int i = 0; i < strings.Length; i++) {
@@ -345,17 +278,6 @@ namespace Allera {
             return strings;
         }
 
-        static JsonData StringArray(string[] strings) {
-            if (strings == null) {
-                return null;
-            }
-            var list = new JsonData();
-            list.SetJsonType(JsonType.Array);
-            foreach (var s in strings) {
-                list.Add(s);
-            }
-            return list;
-        }
         #endregion
     }
 }
