@@ -5,6 +5,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Copper;
+using Inventory;
 using Lidgren.Network;
 using UnityEngine;
 using Xunit;
@@ -30,6 +31,13 @@ public class CopperTests
             AddSerializer(new InstantEffectRequestSerializer());
             AddSerializer(new FriendDataSerializer());
             AddSerializer(new RegisteredHostSerializer());
+            AddSerializer(new StandardInventorySerializer());
+            AddSerializer(new GeneratedDispatcher.ListEntitySpawnStructCopperSerializer());
+            AddSerializer(new GeneratedDispatcher.ListEntityKillStructCopperSerializer());
+            AddSerializer(new GeneratedDispatcher.ListEntityUpdateStructCopperSerializer());
+            AddSerializer(new GeneratedDispatcher.ListInstantLootCopperSerializer());
+            AddSerializer(new GeneratedDispatcher.ListQuestRewardDataCopperSerializer());
+            AddSerializer(new GeneratedDispatcher.ListStoreCurrencyPackageCopperSerializer());
         }
 
         void AddSerializer<T>(ICopperSerializer<T> serializer)
@@ -135,9 +143,12 @@ public class CopperTests
         [Message(MessageSemantic.Reliable)]
         public void ClientReceiveCargo(string text, int count, float scale, bool flag, Tone tone, byte[] blob, PeerId about,
             NetBuffer options, List<int> pickups, GeneralID account, GunFireSpec spec, List<GunFireSpec> volley,
-            InstantEffectRequest fx, FriendData friends, RegisteredHost host, MessageInfo info)
+            InstantEffectRequest fx, FriendData friends, RegisteredHost host, StandardInventory inventory, List<EntitySpawnStruct> spawns,
+            List<EntityKillStruct> kills, List<EntityUpdateStruct> updates, List<InstantLoot> loot, List<QuestRewardData> rewards,
+            List<StoreCurrencyPackage> packages, MessageInfo info)
         {
-            cargo = new object[] { text, count, scale, flag, tone, blob, about, options, pickups, account, spec, volley, fx, friends, host, info };
+            cargo = new object[] { text, count, scale, flag, tone, blob, about, options, pickups, account, spec, volley, fx, friends, host,
+                inventory, spawns, kills, updates, loot, rewards, packages, info };
         }
 
         [Message]
@@ -231,51 +242,129 @@ public class CopperTests
     public void MessagePackedOnTheClientReachesTheHandlerOnTheServerWithItsArgumentsIntact()
     {
         var receiver = new Receiver();
-        using (var pair = new Pair(Config(), receiver))
+        // Items and effects travel as their ids and are looked up in the config on arrival.
+        var previous = SBConfig.Instance;
+        SBConfig.Instance = new SBConfig();
+        try
         {
-            Assert.Equal(pair.client.Id, pair.serverConnected[0]);
-            Assert.Equal(pair.server.Id, pair.client.ServerId);
+            using (var pair = new Pair(Config(), receiver))
+            {
+                Assert.Equal(pair.client.Id, pair.serverConnected[0]);
+                Assert.Equal(pair.server.Id, pair.client.ServerId);
 
-            var options = NetBufferCopperSerializer.Pool.Get(8);
-            options.Write(true);
-            options.Write(-77);
-            var spec = new GunFireSpec { ownerId = 12, time = 3.5f, isPlayer = true, playerAuthority = new PeerId(99), ownerPos = new Vector2(1.25f, -8f),
-                ownerRotation = 90f, mountIndex = 2, mountId = 0xABCDEF01, mountRotation = -45f, jitterSeed = 127, targetShortId = 31, multiple = 3, idCounter = 400 };
-            var fx = new InstantEffectRequest { shortID = 5, fxID = -2, offset = new Vector3(1f, 2f, 3f), scale = 0.5f, serverTime = 17.25f };
-            var friends = new FriendData();
-            var friendId = new GeneralIDGenerator().MakeID(GeneralIDType.User);
-            friends.relations[friendId] = FriendType.Soulmate;
-            friends.relations[GeneralID.FromBase64("CFFFFFFFFFFFFFFFFFFFFF")] = FriendType.Blocked;
-            var host = HostAt(1234);
-            host.tags.Add("nexus");
+                var options = NetBufferCopperSerializer.Pool.Get(8);
+                options.Write(true);
+                options.Write(-77);
+                var spec = new GunFireSpec { ownerId = 12, time = 3.5f, isPlayer = true, playerAuthority = new PeerId(99), ownerPos = new Vector2(1.25f, -8f),
+                    ownerRotation = 90f, mountIndex = 2, mountId = 0xABCDEF01, mountRotation = -45f, jitterSeed = 127, targetShortId = 31, multiple = 3, idCounter = 400 };
+                var fx = new InstantEffectRequest { shortID = 5, fxID = -2, offset = new Vector3(1f, 2f, 3f), scale = 0.5f, serverTime = 17.25f };
+                var friends = new FriendData();
+                var friendId = new GeneralIDGenerator().MakeID(GeneralIDType.User);
+                friends.relations[friendId] = FriendType.Soulmate;
+                friends.relations[GeneralID.FromBase64("CFFFFFFFFFFFFFFFFFFFFF")] = FriendType.Blocked;
+                var host = HostAt(1234);
+                host.tags.Add("nexus");
 
-            pair.client.SendToServer(new DeliveryChannel(Reliability.ReliableOrdered, 2), pair.client.Dispatcher.PackGeneric("ClientReceiveCargo",
-                "héllo", -5, 2.75f, true, Tone.Angry, new byte[] { 0, 1, 255 }, pair.client.Id, options, new List<int> { 3, -1, 7 }, friendId,
-                spec, new List<GunFireSpec> { spec, default(GunFireSpec) }, fx, friends, host));
-            PumpUntil(() => receiver.cargo != null, pair.server, pair.client);
+                var items = SBConfig.Instance.GetAllItems();
+                items["repair_kit"] = new ItemConfig { id = "repair_kit", slot = EquipmentSlot.Health, uses = 1 };
+                items["gun_pea"] = new ItemConfig { id = "gun_pea", slot = EquipmentSlot.MainGun };
+                var inventory = new StandardInventory(new GeneralID(7, 9), "plane-1", 4, InventoryOwner.Plane);
+                inventory.Add(new InventoryItem(InventoryId.Create("item-a"), items["repair_kit"], 2) { soulboundInstance = true }, new InventoryPosition(InventoryLocation.Cargo, 2));
+                inventory.Add(new InventoryItem(InventoryId.Create("item-b"), items["gun_pea"]), new InventoryPosition(EquipmentSlot.MainGun));
+                inventory.Add(new InventoryItem(InventoryId.Create("item-c"), items["gun_pea"]), new InventoryPosition(EquipmentSlot.MainGun, true));
+                inventory.Add(new InventoryItem(InventoryId.Create("item-d"), items["repair_kit"]), new InventoryPosition(InventoryLocation.Permanent, 0));
+                inventory._accumulatedItems["gun_pea"] = 3;
 
-            var got = receiver.cargo;
-            Assert.Equal("héllo", got[0]);
-            Assert.Equal(-5, got[1]);
-            Assert.Equal(2.75f, got[2]);
-            Assert.Equal(true, got[3]);
-            Assert.Equal(Tone.Angry, got[4]);
-            Assert.Equal(new byte[] { 0, 1, 255 }, (byte[])got[5]);
-            Assert.Equal(pair.client.Id, got[6]);
-            var gotOptions = (NetBuffer)got[7];
-            Assert.Equal(33, gotOptions.LengthBits);
-            Assert.True(gotOptions.ReadBoolean());
-            Assert.Equal(-77, gotOptions.ReadInt32());
-            Assert.Equal(new List<int> { 3, -1, 7 }, got[8]);
-            Assert.Equal(friendId, got[9]);
-            Assert.Equal(spec, got[10]);
-            Assert.Equal(new List<GunFireSpec> { spec, default(GunFireSpec) }, got[11]);
-            Assert.Equal(fx, got[12]);
-            Assert.Equal(friends.relations, ((FriendData)got[13]).relations);
-            var gotHost = (RegisteredHost)got[14];
-            Assert.Equal(host.ToString(), gotHost.ToString());
-            Assert.Equal(pair.client.Id, ((MessageInfo)got[15]).SenderId);
-            Assert.Equal(1, pair.server.Stats.GetRecvHistory()["ClientReceiveCargo"].GetCountSince(0));
+                var glow = new StatefulEffectConfig { name = "glow", CachedID = 12 };
+                SBConfig.Instance.statefulEffects = new Dictionary<short, StatefulEffectConfig> { { glow.CachedID, glow } };
+                // Every field but the alpha alone, each a whole number of its scale.
+                var fields = FieldUpdate.Get();
+                fields.ApplyPosition(new Vector2(1.5f, -2.25f)); fields.ApplyVelocity(new Vector2(0.5f, -3f)); fields.ApplyRotation(90.5f);
+                fields.ApplyHealth(0.75f); fields.ApplyEnergy(0.25f); fields.ApplyAmmo(17); fields.ApplyAim(-45.25f);
+                fields.ApplyState(UnitScript.States.Himmelman_1); fields.ApplyColor(new Color(0.5f, 0.25f, 0.75f, 1f)); fields.ApplyName("Ace");
+                fields.ApplyFlags(0x2A); fields.ApplyGuns(new byte[] { 1, 2, 3 }); fields.ApplyScale(1.5f); fields.ApplyVariant("crimson");
+                fields.ApplyEffectState1(new StatefulEffectInstance { config = glow, Source = StatefulEffectInstance.SourceType.Ai });
+                fields.ApplyEffectState2(new StatefulEffectInstance { config = glow });
+                fields.ApplyDecoration(new Decoration { color1 = new Color32(176, 32, 32, 255), livery = "stripes", normalTrailId = 3, superTrailId = 4 });
+                fields.ApplyGunRange(300.5f); fields.ApplyBulletSpeed(12.25f);
+                var faded = FieldUpdate.Get();
+                faded.ApplyColor(new Color(1f, 1f, 1f, 0.5f));
+                var spawn = new EntitySpawnStruct { spawnTime = 4.5f, prefabId = 301, shortId = 77, templateHash = -1234, familyRootTemplateHash = 4321,
+                    parentShortId = 76, teamIndex = 2, playerAuthority = pair.client.Id, artReplacement = 5, fields = faded };
+                var kill = new EntityKillStruct(7.5f, 77, new KillInfo(KillReason.DestroyedFromDamage, new Vector2(120.5f, -33f), BulletHitResult.Shield, 45f));
+                var update = new EntityUpdateStruct { shortId = 77, timeOverride = 6.25f, fields = fields };
+                var loot = new List<InstantLoot> { new InstantLoot { planeXp = 50, pilotXp = 20, unlocks = new[] { "biplane" }, quests = new[] { "drone_patrol", "escort" },
+                    currency_id = "gold", currency_amount = 25, popupSetpiece = "chest", conversation = "thanks", buff = "haste" } };
+                var rewards = new List<QuestRewardData> { new QuestRewardData { type = QuestRewardType.Item, id = "gun_pea", data = 1, slot = EquipmentSlot.MainGun,
+                    probWeight = 0.25f, probCategory = "rare" } };
+                // The payment is not sent: the client asked for the packages of its own payment.
+                var packages = new List<StoreCurrencyPackage> { new StoreCurrencyPackage { id = "gold_100", currency_val = 100, currency_id = "gold", money = 0.99f,
+                    extra_text = "+10%" } };
+
+                pair.client.SendToServer(new DeliveryChannel(Reliability.ReliableOrdered, 2), pair.client.Dispatcher.PackGeneric("ClientReceiveCargo",
+                    "héllo", -5, 2.75f, true, Tone.Angry, new byte[] { 0, 1, 255 }, pair.client.Id, options, new List<int> { 3, -1, 7 }, friendId,
+                    spec, new List<GunFireSpec> { spec, default(GunFireSpec) }, fx, friends, host, inventory, new List<EntitySpawnStruct> { spawn },
+                    new List<EntityKillStruct> { kill }, new List<EntityUpdateStruct> { update }, loot, rewards, packages));
+                PumpUntil(() => receiver.cargo != null, pair.server, pair.client);
+
+                var got = receiver.cargo;
+                Assert.Equal("héllo", got[0]);
+                Assert.Equal(-5, got[1]);
+                Assert.Equal(2.75f, got[2]);
+                Assert.Equal(true, got[3]);
+                Assert.Equal(Tone.Angry, got[4]);
+                Assert.Equal(new byte[] { 0, 1, 255 }, (byte[])got[5]);
+                Assert.Equal(pair.client.Id, got[6]);
+                var gotOptions = (NetBuffer)got[7];
+                Assert.Equal(33, gotOptions.LengthBits);
+                Assert.True(gotOptions.ReadBoolean());
+                Assert.Equal(-77, gotOptions.ReadInt32());
+                Assert.Equal(new List<int> { 3, -1, 7 }, got[8]);
+                Assert.Equal(friendId, got[9]);
+                Assert.Equal(spec, got[10]);
+                Assert.Equal(new List<GunFireSpec> { spec, default(GunFireSpec) }, got[11]);
+                Assert.Equal(fx, got[12]);
+                Assert.Equal(friends.relations, ((FriendData)got[13]).relations);
+                var gotHost = (RegisteredHost)got[14];
+                Assert.Equal(host.ToString(), gotHost.ToString());
+
+                // The inventory's Equals compares items by id and leaves out the alternatives and the owner.
+                var gotInventory = (StandardInventory)got[15];
+                Assert.Equal(inventory, gotInventory);
+                Assert.Equal(inventory.EquippedAlternative, gotInventory.EquippedAlternative);
+                Assert.Equal(new object[] { new GeneralID(7, 9), "plane-1", InventoryOwner.Plane, 2, true },
+                    new object[] { gotInventory.AccountId, gotInventory.CharacterId, gotInventory.Owner, gotInventory.Cargo[2].uses, gotInventory.Cargo[2].soulboundInstance });
+
+                // A FieldUpdate has no Equals; once its fields are compared, the struct around it compares as a whole.
+                Func<FieldUpdate, object[]> fieldsOf = f => new object[] { f.fieldMask, f.fieldPosition, f.fieldVelocity, f.fieldRotation, f.fieldHealth, f.fieldEnergy,
+                    f.fieldAmmo, f.fieldAim, f.fieldState, f.fieldColor, f.fieldName, f.fieldFlags, f.fieldGuns, f.fieldEffectState1.config, f.fieldEffectState1.Source,
+                    f.fieldEffectState2.config, f.fieldEffectState2.Source, f.fieldScale, f.fieldDecoration, f.fieldGunRange, f.fieldBulletSpeed, f.fieldVariant };
+                var gotSpawn = Assert.Single((List<EntitySpawnStruct>)got[16]);
+                Assert.Equal(new object[] { FieldUpdate.FIELDMASK_ALPHA, 0.5f }, new object[] { gotSpawn.fields.fieldMask, gotSpawn.fields.fieldColor.a });
+                spawn.fields = gotSpawn.fields;
+                Assert.Equal(spawn, gotSpawn);
+                var gotKill = Assert.Single((List<EntityKillStruct>)got[17]);
+                Assert.Equal(new object[] { 7.5f, 77, KillReason.DestroyedFromDamage, BulletHitResult.Shield },
+                    new object[] { gotKill.time, gotKill.shortId, gotKill.killInfo.killReason, gotKill.killInfo.bulletHitResult });
+                // The kill's position and rotation go as 16 and 8 bits of their range, so they come back to within a step.
+                Assert.InRange(gotKill.killInfo.pos.x, 120.5f - 0.07f, 120.5f + 0.07f);
+                Assert.InRange(gotKill.killInfo.pos.y, -33f - 0.07f, -33f + 0.07f);
+                Assert.InRange(gotKill.killInfo.rotation, 45f - 1.5f, 45f + 1.5f);
+                var gotUpdate = Assert.Single((List<EntityUpdateStruct>)got[18]);
+                Assert.Equal(fieldsOf(fields), fieldsOf(gotUpdate.fields));
+                update.fields = gotUpdate.fields;
+                Assert.Equal(update, gotUpdate);
+                Assert.Equivalent(loot, got[19], true);
+                Assert.Equivalent(rewards, got[20], true);
+                Assert.Equivalent(packages, got[21], true);
+
+                Assert.Equal(pair.client.Id, ((MessageInfo)got[22]).SenderId);
+                Assert.Equal(1, pair.server.Stats.GetRecvHistory()["ClientReceiveCargo"].GetCountSince(0));
+            }
+        }
+        finally
+        {
+            SBConfig.Instance = previous;
         }
     }
 
