@@ -63,11 +63,19 @@ class AbuseReporterPanel : MonoBehaviour {
     }
 
     void Update() {
+        HandleFormKeys(CancelReport, SubmitReport);
+    }
+
+    /// <summary>
+    /// Escape cancels, Return submits, Tab and Shift-Tab move between the form's fields; the bug
+    /// report form (BugReporterPanel) shares it.
+    /// </summary>
+    public static void HandleFormKeys(Action cancel, Action submit) {
         var es = EventSystem.current;
         if (Input.GetKeyDown(KeyCode.Escape)) {
-            CancelReport();
+            cancel();
         } else if (Input.GetKeyDown(KeyCode.Return)) {
-            SubmitReport();
+            submit();
         }
         // es is read before this null check, so a scene without an EventSystem throws here.
         if (es.currentSelectedGameObject == null) return;
