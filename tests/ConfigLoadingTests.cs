@@ -5,12 +5,11 @@ using UnityEngine;
 using Xunit;
 
 // The start's own loading steps over the shipped config, and the GameConfig of the configuration
-// menu. Out of the test build (see Game.Tests.csproj) until SBConfig.cs, InitLoader.cs,
-// GameConfig.cs and GameConfigMenu.cs build.
+// menu.
 public class ConfigLoadingTests
 {
-    [Fact]
-    public void ShippedConfigLoadsThroughTheLoaderStepsIntoSBConfig()
+    /// <summary>The shipped config, baked and loaded through the start's loader steps.</summary>
+    internal static GameLoader LoadShippedConfig()
     {
         ConfigBake.Bake(Path.Combine(Application.dataPath, "Resources", "Configs"),
             Path.Combine(Application.streamingAssetsPath, "configBinary"));
@@ -20,6 +19,13 @@ public class ConfigLoadingTests
         loader.StartLoading();
         for (int i = 0; i < 10; i++)
             FrameLoop.Frame();
+        return loader;
+    }
+
+    [Fact]
+    public void ShippedConfigLoadsThroughTheLoaderStepsIntoSBConfig()
+    {
+        var loader = LoadShippedConfig();
 
         Assert.Equal(1f, loader.Progress);
         var sb = SBConfig.Instance;

@@ -3,8 +3,6 @@ using UnityEngine;
 using Xunit;
 
 // The client's own piece: what the server's messages set on it and the callbacks it hands out.
-// Out of the test build (see Game.Tests.csproj) until the GameClient pieces and the game classes
-// they stand among build.
 public class GameClientTests
 {
     [Fact]

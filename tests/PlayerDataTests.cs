@@ -4,8 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // The player's records as the account service keeps them: each storable character saved into an
-// Allera character record and loaded back. Out of the test build (see Game.Tests.csproj) until
-// Pilot.cs, PlaneRecord.cs, PlayerData.cs and the game classes they stand among build.
+// Allera character record and loaded back.
 public class PlayerDataTests
 {
     static readonly GeneralID Account = new GeneralID(7, 9);

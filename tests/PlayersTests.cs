@@ -5,8 +5,7 @@ using UnityEngine;
 using Xunit;
 
 // The players' own types: the directory of connected players, the buff list's stacking and
-// expiry, the social list. Out of the test build (see Game.Tests.csproj) until PlayerRecord.cs,
-// BuffInstance.cs, RemotePlayerCache.cs and the game classes they stand among build.
+// expiry, the social list.
 public class PlayersTests
 {
     [Fact]

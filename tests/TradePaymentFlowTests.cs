@@ -1,32 +1,17 @@
 using System.Collections.Generic;
-using System.IO;
 using Copper;
 using LitJson;
 using SecureTrade;
 using UnityEngine;
 using Xunit;
 
-// A currency purchase and the rules of a secure-trade offer, over the shipped config. Out of the
-// test build (see Game.Tests.csproj) until GameServer.cs, GameClient.cs, PlayerRecord.cs,
-// SBConfig.cs, PaymentServer.cs, PaymentClient.cs and SecureTrade/Manager.cs build.
+// A currency purchase and the rules of a secure-trade offer, over the shipped config.
 public class TradePaymentFlowTests
 {
-    static void LoadShippedConfig()
-    {
-        ConfigBake.Bake(Path.Combine(Application.dataPath, "Resources", "Configs"),
-            Path.Combine(Application.streamingAssetsPath, "configBinary"));
-        var loader = new GameObject("GameLoader").AddComponent<GameLoader>();
-        loader.Add(new DarkConfigLoader(loader));
-        loader.Add(new StaticConfigLoader(loader));
-        loader.StartLoading();
-        for (int i = 0; i < 10; i++)
-            FrameLoop.Frame();
-    }
-
     [Fact]
     public void CurrencyPurchaseEndsUnpaid()
     {
-        LoadShippedConfig();
+        ConfigLoadingTests.LoadShippedConfig();
         new GameObject("Phantasm").AddComponent<PhantasmBinding>();
         var server = new GameObject("GameServer").AddComponent<GameServer>();
         var package = new StoreCurrencyPackage { id = "gold_100_steam", currency_val = 100, currency_id = "gold", money = 0.99f, payment = "steam" };
@@ -76,7 +61,7 @@ public class TradePaymentFlowTests
     [Fact]
     public void SecureTradeOfferRules()
     {
-        LoadShippedConfig();
+        ConfigLoadingTests.LoadShippedConfig();
         var seller = new Trader(1, 50, 4);
         var buyer = new Trader(2, 100, 2);
         var kit = seller.Load("repair_kit", 0);

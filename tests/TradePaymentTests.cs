@@ -4,7 +4,7 @@ using Xunit;
 
 /// <summary>
 /// The services around bug and error reports: the log post and the record of network problems.
-/// The payment and secure-trade tests wait in TradePaymentFlowTests.cs (see Game.Tests.csproj).
+/// The payment and secure-trade tests are in TradePaymentFlowTests.cs.
 /// </summary>
 public class TradePaymentTests
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 using VeldeNia.Common;
 using Xunit;
 
-// The world's own types that build now: teams and their physics layers, the timed effects units
+// The world's own types: teams and their physics layers, the timed effects units
 // lend each other, the chat rate limit, the ASCII map markers, the terrain tile sprites and the
 // livery textures.
 public class WorldTests
