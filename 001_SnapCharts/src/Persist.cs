@@ -192,10 +192,11 @@ public class Persist : MonoBehaviour
         Jot.Msg("persist", "using backend", SBConfig.Instance.GetGlobalConfig().backend);
         backend = Backend.SBABackend.Create(SBConfig.Instance.GetGlobalConfig());
         backend.Setup( SBConfig.Instance.GetItemConfig, isCustom);
-        // The loader callback returns false after applying the selected connection entry.
+        // The loader callback returns false after applying the selected connection entry (its URL and key).
         Config.Load("connection", query => {
-            var node = query[gameConfig.ConnectionConfig];
-            backend.SetConnectionConfig(node.As<Dictionary<string, string>>(), gameConfig);
+            var node = query[gameConfig.ConnectionConfig].As<Dictionary<string, string>>();
+            backend.SetConnectionConfig(node, gameConfig);
+            backend.SetSecretConfig(node, gameConfig);
             return false;
         });
     }
