@@ -36,8 +36,16 @@ public static class SceneBuilder
         init.ScriptsPrefab = ScriptsPrefab();
         init.ConfigPrefab = Prefab("Config", typeof(GameConfigMenu));
         init.ControlsPrefab = Prefab("Controls", typeof(InputManager));
-        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(PlayerHud), typeof(SystemHud));
-        FillWithBlanks(init.UICameraPrefab.GetComponent<PlayerHud>(), 3);
+        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(PlayerHud), typeof(SystemHud), typeof(UICoreFocusManager));
+        var hud = init.UICameraPrefab.GetComponent<PlayerHud>();
+        hud.genericLeftMenuPrefab = LeftMenuPrefab();
+        hud.scrollingLoginPrefab = MenuPrefab(typeof(UGUILoginMenu));
+        hud.scrollingLoginRegisterPrefab = MenuPrefab(typeof(UGUILoginRegisterMenu));
+        hud.scrollingLoginResetPrefab = MenuPrefab(typeof(UGUILoginResetMenu));
+        hud.scrollingSlotPrefab = MenuPrefab(typeof(UGUISlotSelectMenu));
+        hud.scrollingPlanePrefab = MenuPrefab(typeof(UGUIPlaneSelectMenu));
+        hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
+        FillWithBlanks(hud, 3);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
@@ -54,6 +62,11 @@ public static class SceneBuilder
         var client = Child(scripts, "GameClient", typeof(GameClient)).GetComponent<GameClient>();
         client.MeshAssets = ScriptableObject.CreateInstance<MeshAssetContainer>();
         client.TextureAssets = ScriptableObject.CreateInstance<TextureAssetContainer>();
+        // the level the client's world is seen in: its main camera
+        client.LevelObject = Child(scripts, "Level", typeof(PerfMonitor));
+        var camera = Child(client.LevelObject, "Main Camera", typeof(Camera), typeof(CameraScript), typeof(Moments.Recorder));
+        camera.tag = "MainCamera";
+        FillWithBlanks(camera.GetComponent<CameraScript>(), 1);
         Child(scripts, "GameServer", typeof(GameServer));
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
@@ -65,10 +78,61 @@ public static class SceneBuilder
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
         prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)) };
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
+        Child(scripts, "PhantasmBinding", typeof(PhantasmBinding));
         Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
-        // the server's portrait database reads the portrait parts, so their pool comes with the scripts
-        Child(scripts, "PortraitParts", typeof(SpawnPool));
+        // the server's portrait database reads the portrait parts, so their pool comes with the scripts;
+        // one blank base part, the least a portrait is made of
+        var part = Prefab("PortraitBase", typeof(SpriteRenderer), typeof(PortraitPart)).GetComponent<PortraitPart>();
+        part.PartId = 1;
+        Child(scripts, "PortraitParts", typeof(SpawnPool)).GetComponent<SpawnPool>().preloadPrefabs.Add(part.transform);
         return scripts;
+    }
+
+    /// <summary>The left menu the scrolling menus open in: a title, the scroll content the items go
+    /// into, the button texts and the control group their controls join.</summary>
+    static GameObject LeftMenuPrefab()
+    {
+        var prefab = Prefab("GenericLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup));
+        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        return prefab;
+    }
+
+    /// <summary>The component each item prefab of a menu carries, by the menu's field name.</summary>
+    static readonly Dictionary<string, System.Type> MenuItems = new Dictionary<string, System.Type>
+    {
+        { "TextItemPrefab", typeof(UGUILoginTextItem) }, { "ButtonItemPrefab", typeof(UGUIButtonItem) },
+        { "ShortItemPrefab", typeof(UGUIButtonItem) }, { "PortraitItemPrefab", typeof(UGUILoginPortraitItem) },
+        { "ListItemPrefab", typeof(UGUIPlaneListItem) }, { "BuyPrefab", typeof(UGUIPlaneListItem) },
+    };
+
+    /// <summary>A scrolling menu: the menu's component with its item prefabs, each item selectable
+    /// through a UICoreControl (on its input field, else on a button of its own); a header holds
+    /// the parts the menus look up by name.</summary>
+    static GameObject MenuPrefab(System.Type menu)
+    {
+        var prefab = Prefab(menu.Name, typeof(RectTransform), menu);
+        foreach (var field in menu.GetFields())
+        {
+            System.Type item;
+            if (field.Name == "HeaderPrefab")
+            {
+                var header = Prefab("Header", typeof(RectTransform));
+                Child(header, "IconHolder", typeof(RectTransform));
+                Child(header, "Description", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+                Child(header, "Shadow", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+                Child(header, "IconNewPlane", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+                field.SetValue(prefab.GetComponent(menu), header.transform);
+            }
+            else if (MenuItems.TryGetValue(field.Name, out item))
+            {
+                var itemPrefab = Prefab(field.Name, typeof(RectTransform), item);
+                FillWithBlanks(itemPrefab.GetComponent(item), 1);
+                var input = itemPrefab.GetComponentInChildren<UnityEngine.UI.InputField>(true);
+                (input != null ? input.gameObject : Child(itemPrefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button))).AddComponent<UICoreControl>();
+                field.SetValue(prefab.GetComponent(menu), itemPrefab.transform);
+            }
+        }
+        return prefab;
     }
 
     static GameObject VisualPoolsPrefab(string name)

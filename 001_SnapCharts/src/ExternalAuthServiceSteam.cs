@@ -3,7 +3,8 @@ using VeldeNia.Common;
 using Steamworks;
 
 /// <summary>
-/// Steam sign-in: the session ticket comes from the local Steam user.
+/// Steam sign-in: the session ticket comes from the local Steam user; without a Steam user logged
+/// on, the game's own password login is used.
 /// </summary>
 public class ExternalAuthServiceSteam : IExternalAuthService
 {
@@ -11,7 +12,7 @@ public class ExternalAuthServiceSteam : IExternalAuthService
     {
         get
         {
-            return true;
+            return SteamUser.BLoggedOn();
         }
     }
 
@@ -78,8 +79,12 @@ public class ExternalAuthServiceSteam : IExternalAuthService
         return UTask<string>.CreateCompletedT( SteamFriends.GetPersonaName() );
     }
 
+    /// <summary>
+    /// A Steam user without an account is signed up at once, under the persona name, with the
+    /// generated mail and password.
+    /// </summary>
     public bool IsAutoFillingRegistration()
     {
-        return false;
+        return true;
     }
 }

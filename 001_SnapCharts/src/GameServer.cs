@@ -183,6 +183,8 @@ public partial class GameServer : GameBase
 	private SpatialGridList<UnitScript> islandQuestEnemies;
 
 	public WorldMaker worldMaker;
+	private int numBossesInitial;
+	private int numBossesRemaining;
 	public PortraitDatabase portraitDatabase;
 
 	private List<SpawnRequest> spawnRequests = new List<SpawnRequest>(20);
@@ -255,6 +257,26 @@ public partial class GameServer : GameBase
 
         trader = new TradeServer(this);
         paymentServer = new PaymentServer(this, PaymentPlugins.Create(this));
+        UpdateStartedByProcId();
+	}
+
+	/// <summary>
+	/// Once the server listens: a player whose peer leaves is deregistered.
+	/// </summary>
+	public void SetupServerListeners()
+	{
+		LocalPeer.OnDisconnected += OnPlayerDisconnected;
+	}
+
+	private void OnPlayerDisconnected(PeerId pid, string reason)
+	{
+		Jot.Out("Player disconnected", pid, reason);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+		if (playerRecord != null)
+		{
+			deregisterPlayer(playerRecord, pid);
+		}
+		EntHand.CleanupOnPeerDisconnect(pid);
 	}
 
 	private void SetDefaultDebugSettings()
@@ -356,13 +378,24 @@ public partial class GameServer : GameBase
 	{
 	}
 
+	private string procId;
+
+	/// <summary>
+	/// The process id this server was started with (-procid, else ALLERA_PROCID), or one the
+	/// backend generates.
+	/// </summary>
 	private void UpdateStartedByProcId()
 	{
+		procId = !string.IsNullOrEmpty(CommandLine.ProcId) ? CommandLine.ProcId : EnvVars.ProcId;
+		if (string.IsNullOrEmpty(procId))
+		{
+			procId = Persist.backendClient.GenerateProcId();
+		}
 	}
 
 	public string GetProcId()
 	{
-		return null;
+		return procId;
 	}
 
 	public void SendCoachStatusUpdate()
@@ -371,6 +404,10 @@ public partial class GameServer : GameBase
 
 	public void SendMessageToAllPlayers(string text)
 	{
+		foreach (var pid in PlayerDir.AllPlayerRecords.Keys)
+		{
+			LocalPeer.SendToPeer(pid, ChannelIndex.Chat, GeneratedDispatcher.Pack_ClientReceiveText(text, GameClient.ClientTextType.ServerSays));
+		}
 	}
 
 	public int countPlayers()
@@ -454,8 +491,25 @@ public partial class GameServer : GameBase
 
 	#endregion
 
+	/// <summary>
+	/// Undoes AcceptPlayerConnection: the player's plane, viewpoint, short id space and record go.
+	/// </summary>
 	private void deregisterPlayer(PlayerRecord playerRecord, PeerId pid)
 	{
+		Jot.Out("Deregistering player", playerRecord.GetPlayerNameOrDefault("?"), playerRecord.accountId, pid);
+		if (playerRecord.entity != null)
+		{
+			flagUnitForKilling(playerRecord.entity, new KillInfo(KillReason.Disconnected));
+		}
+		if (playerRecord.runId != null)
+		{
+			scribing.TrackRunEnd(pid, "disconnected", playerRecord.runId);
+		}
+		ClearQuestGuidanceTargetForPlayer(pid, false);
+		trader.CloseStallOwnedBy(pid);
+		EntHand.Viewpoints.Remove(pid);
+		EntHand.shortIdSystem.DeregisterPlayer(pid);
+		PlayerDir.AllPlayerRecords.Remove(pid);
 	}
 
 	#region unit queries
@@ -956,17 +1010,106 @@ public partial class GameServer : GameBase
 
 	#region connection
 
+	/// <summary>
+	/// The account service tells who the ticket belongs to; a client of another version or with a
+	/// ticket the service doesn't know is disconnected with a reason the client shows.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSetSessionTicket(string sessionTicket, string clientVersion, string username, Copper.MessageInfo info)
 	{
+		PeerId pid = info.SenderId;
+		Jot.Out("Session ticket from", username, pid, "client version", clientVersion);
+		if (clientVersion != GameVersion.buildNumber())
+		{
+			LocalPeer.Disconnect(pid, "Client version too old", true);
+			return;
+		}
+		var accountTask = Persist.backendClient.GetSessionAccount(sessionTicket);
+		accountTask.OnComplete += _ =>
+		{
+			if (!LocalPeer.IsConnectedTo(pid))
+			{
+				return;
+			}
+			if (accountTask.IsFaulted)
+			{
+				Jot.Out("Refusing", username, pid, accountTask.Fault.Message);
+				LocalPeer.Disconnect(pid, "DC01", true);
+				return;
+			}
+			Allera.Account account = accountTask.Result;
+			AcceptPlayerConnection(pid, NewPlayerData(account));
+			PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+			playerRecord.sessionTicket = sessionTicket;
+			playerRecord.clientVersion = clientVersion;
+		};
 	}
 
+	/// <summary>
+	/// What a player starts with: a pilot with a random portrait, an empty storage and the slots
+	/// the account's items give.
+	/// </summary>
+	private PlayerData NewPlayerData(Allera.Account account)
+	{
+		var playerData = new PlayerData();
+		playerData.accountId = account.UserId;
+		playerData.playerName = account.Username;
+		playerData.email = account.Email;
+		playerData.steamId = account.SteamId;
+		playerData.playerCharacterId = Persist.backendClient.GenerateCharacterId();
+		playerData.storageCharacterId = Persist.backendClient.GenerateCharacterId();
+		playerData.storageInv = new Inventory.StandardInventory(account.UserId, playerData.storageCharacterId, Persist.BASE_STORAGE_CAPACITY, Inventory.InventoryOwner.Storage);
+		playerData.pilot = new Pilot(account.UserId, true, false);
+		var rng = Rng.Create(account.UserId.GetHashCode());
+		playerData.pilot.portrait = Portrait.GenerateRandomPortrait(portraitDatabase, ref rng);
+		Persist.UpdatePlayerDataByAccountItems(playerData);
+		return playerData;
+	}
+
+	/// <summary>
+	/// Registers the player (its record, short id space and viewpoint at the start) and welcomes
+	/// it with the world and its data.
+	/// </summary>
 	private void AcceptPlayerConnection(PeerId pid, PlayerData playerData)
 	{
+		PlayerDir.RegisterPlayer(pid);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+		playerRecord.playerData = playerData;
+		playerRecord.accountId = playerData.accountId;
+		Jot.Out("Accepted player", playerData.playerName, playerData.accountId, pid);
+
+		int clientHostSpace = EntHand.shortIdSystem.RegisterPlayer(pid);
+		EntHand.Viewpoints.Add(EntHand, pid, GetPlayerStartPosition());
+
+		var grid = worldMaker.subTerritoryGrid;
+		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientWelcomeMessage(
+			currentTerrainConfig.name, grid.CellSize, grid.WorldRadius, WorldLayout.wallsPerCell,
+			currentTerrainConfig.role, GetProcId(), GameConfigName, EntHand.GetScenario(),
+			clientHostSpace, playerData, PhantasmBinding.WorldId, numBossesInitial, numBossesRemaining));
+		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetClientMapInfo(worldMaker.GetClientMapInfo()));
+
+		foreach (var kp in playerData.accumulatedItems)
+		{
+			scribing.TrackDescribeAccumulatedIventoryItems(kp.Key, kp.Value, playerData.accountId, playerData.storageCharacterId);
+		}
+		playerData.lastDescribed = DateTime.UtcNow;
 	}
 
+	/// <summary>
+	/// A unit about to be killed leaves its player's record and the loot it still held.
+	/// </summary>
 	private void deregisterUnit(Entity entity)
 	{
+		PeerId pid = PlayerDir.GetPeerId(entity.gameObject);
+		if (pid.IsValid)
+		{
+			PlayerDir.GetPlayerRecord(pid).ClearUnit();
+		}
+		lootBagItemsStillAvailable.Remove(entity.shortId);
+		for (int i = entity.questTargetFor.Count - 1; i >= 0; --i)
+		{
+			ClearQuestGuidanceTargetForPlayer(entity, entity.questTargetFor[i]);
+		}
 	}
 
 	#endregion

@@ -309,6 +309,7 @@ public class InitLoadingSequence : MonoBehaviour
 			GameServer.Instance.LocalPeer = Peer.StartServer(netconfig);
 			GameServer.Instance.EntHand.SetupDispatch(GameServer.Instance);
 			GameServer.Instance.EntHand.SetupMessageLogging();
+			GameServer.Instance.SetupServerListeners();
 			Jot.Out(CurrentTimeString(), "Server listening on port", GameServer.Instance.LocalPeer.Port);
 		}
 		else if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Client)

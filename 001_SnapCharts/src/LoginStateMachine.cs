@@ -74,7 +74,9 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
         string username;
         string password;
 
-        if (GameClient.Instance.autopilot != null)
+        // The autopilot's and the command line's credentials are tried until the service refuses
+        // them; after that the menu shows why.
+        if (GameClient.Instance.autopilot != null && nextErrorName == null)
         {
             username = null;
             password = null;
@@ -85,7 +87,7 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
             }
         }
 
-        if (!string.IsNullOrEmpty(CommandLine.LoginAs) && !string.IsNullOrEmpty(CommandLine.Password))
+        if (nextErrorName == null && !string.IsNullOrEmpty(CommandLine.LoginAs) && !string.IsNullOrEmpty(CommandLine.Password))
         {
             OnLoginResult(CommandLine.LoginAs, CommandLine.Password, LoginOutcome.Success);
             return;

@@ -128,7 +128,7 @@ public class PlayerAutopilot
 
 		Backend.IApiClient backend = GameClient.Instance.Persist.backendClient;
 
-		// Runs only when a mail is given; otherwise finishedCallback is never called.
+		// Signs the user up first only when a mail is given.
 		if (!string.IsNullOrEmpty(mail))
 		{
 			var tLogin = backend.Login(username, password);
@@ -156,6 +156,10 @@ public class PlayerAutopilot
 					finishedCallback();
 				}
 			};
+		}
+		else
+		{
+			finishedCallback();
 		}
 	}
 

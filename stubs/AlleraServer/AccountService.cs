@@ -183,9 +183,11 @@ namespace AlleraServer
                     // the stand-in sends no mail
                     return FindByName(Str(json, "username")) == null ? Error(404, "AccountNotFound") : Ok(null);
             }
+            Account account;
+            if (method == "GET" && path[0] == "sessions" && path.Length == 2)
+                return m_Sessions.TryGetValue(path[1], out account) ? Ok(AccountJson(account, path[1])) : Error(404, "session_invalid");
             if (path[0] != "users" || path.Length < 2) return Error(404, "not_found");
 
-            Account account;
             if (session == null || !m_Sessions.TryGetValue(session, out account) || account.Id != path[1])
                 return Error(401, "session_invalid");
             switch (method + " " + string.Join("/", path, 2, Math.Min(path.Length - 2, 2)))

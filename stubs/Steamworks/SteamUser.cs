@@ -4,6 +4,7 @@ namespace Steamworks
 {
     public static class SteamUser
     {
+        public static bool BLoggedOn() { return SteamStandIn.IsSignedIn; }
         /// <summary>Writes a ticket naming the signed-in user; with nobody signed in, HAuthTicket.Invalid and no bytes.</summary>
         public static HAuthTicket GetAuthSessionTicket(byte[] pTicket, int cbMaxTicket, out uint pcbTicket)
         {

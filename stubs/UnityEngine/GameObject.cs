@@ -10,6 +10,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_All = new List<GameObject>();
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
+        readonly HashSet<Type> m_Adding = new HashSet<Type>();
         string m_Tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
@@ -51,9 +52,12 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type componentType)
         {
+            // two components that require each other are added once each
+            m_Adding.Add(componentType);
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                    if (t != null && GetComponent(t) == null && !m_Adding.Contains(t)) AddComponent(t);
+            m_Adding.Remove(componentType);
             if (componentType == typeof(Transform)) return transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
             if (c is Transform)

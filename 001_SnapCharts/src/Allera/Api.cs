@@ -91,6 +91,14 @@ namespace Allera {
             return Call("GET", UserPath(CurrentUserId), null, ReadAccount);
         }
 
+        /// <summary>
+        /// The account a session ticket belongs to; a game server asks this of the tickets its
+        /// players send ("session_invalid" for a ticket the service didn't hand out).
+        /// </summary>
+        public UTask<Account> GetSessionAccount(string sessionTicket) {
+            return Call("GET", "/sessions/" + Uri.EscapeDataString(sessionTicket), null, ReadAccount);
+        }
+
         public UTask ResendEmailVerificationKey() {
             return Call<object>("POST", UserPath(CurrentUserId) + "/email/verification", null, null);
         }

@@ -29,6 +29,8 @@ namespace Backend {
 
 		UTask<Account>
 			GetSelf();
+		UTask<Account>
+			GetSessionAccount(string sessionTicket);
 
 		UTask<UploadSlot>
 			AllocateUserUploadSlot(string path, string tag, string comment, string mime);

@@ -42,6 +42,7 @@ namespace Backend
         public abstract UTask<Allera.AccountOrQueueToken> Signup(string username, string password, string email, string steamTicket, string netEaseTicket);
         public abstract UTask<Allera.AccountOrQueueToken> QueueCheck(Allera.QueueToken token);
         public abstract UTask<Allera.Account> GetSelf();
+        public abstract UTask<Allera.Account> GetSessionAccount(string sessionTicket);
         public abstract UTask SendAccountRecoveryEmail(string email);
         public abstract UTask SendAccountRecoveryUsername(string username);
         public abstract UTask<string> GetRegionByIp(string ip);
@@ -199,6 +200,11 @@ namespace Backend
         public override UTask<Allera.Account> GetSelf()
         {
             return client.GetSelf();
+        }
+
+        public override UTask<Allera.Account> GetSessionAccount(string sessionTicket)
+        {
+            return client.GetSessionAccount(sessionTicket);
         }
 
         public override UTask<string> GetRegionByIp(string ip)

@@ -279,6 +279,16 @@ namespace Backend
             }
             return DelayTask(backend.GetSelf());
         }
+        public override UTask<Account> GetSessionAccount(string sessionTicket)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<Account>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.GetSessionAccount(sessionTicket));
+        }
         public override UTask<string> GetRegionByIp(string ip)
         {
             Jot.Msg("backendmonkey", "GetRegionByIp", ip);
