@@ -37,7 +37,7 @@ public class ConfigTests
         TerrainConfig[] terrains = null;
         Config.Apply("territories", ref terrains);
         var world = terrains.Single(t => t.role == ServerRole.World);
-        Assert.Equal("lowlands", world.territories.Single().name);
+        Assert.Equal(new[] { "highlands", "lowlands" }, world.territories.Select(t => t.name));
         Assert.Equal(50f, world.GetElevation(new Vector3(0f, 300f, 5f)), 3);
 
         // Every unit's tier has gun defaults, or SBConfig.ApplyGunDefaultsToUnits stops at it.

@@ -255,6 +255,21 @@ public partial class GameServer : GameBase
 
         trader = new TradeServer(this);
         paymentServer = new PaymentServer(this, PaymentPlugins.Create(this));
+
+		// A dedicated server builds the world of its scenario, a map of the "territories" document.
+		if (gameConfig.peerRole == PeerRole.Server)
+		{
+			if (string.IsNullOrEmpty(gameConfig.Scenario))
+			{
+				gameConfig.Scenario = globals.defaultScenario;
+			}
+			ImportTerrainConfig(gameConfig.Scenario);
+			if (currentTerrainConfig != null)
+			{
+				worldMaker = new TerrainWorldMaker(this, currentTerrainConfig, UnityEngine.Random.Range(0, int.MaxValue));
+				worldMaker.Init();
+			}
+		}
 	}
 
 	private void SetDefaultDebugSettings()

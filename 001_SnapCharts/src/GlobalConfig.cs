@@ -17,6 +17,8 @@ public class GlobalConfig
     public int serverFPS = 30;
     public int clientFPS = 30;
     public string backend;
+    /// <summary>The scenario a server runs when -scenario names none: a map of the "territories" document.</summary>
+    public string defaultScenario;
     public double clientNetworkHeartbeatIntervalMs = 1.0;
     public float networkCutoff;
     public float nexusConnectTimeout;

@@ -35,6 +35,9 @@ public class TerrainConfig {
     /// <summary>The camera's side length here; 0 keeps the camera config's.</summary>
     public float cameraSideLengthOverride;
 
+    /// <summary>What a client that joins this map is told of it (none: the defaults).</summary>
+    public ClientMapInfo clientMapInfo;
+
     /// <summary>0 when the map sets no elevation curve.</summary>
     public float DistanceToElevation(float distance) {
         if (elevationByDistance == null || elevationByDistance.keyframes == null || elevationByDistance.keyframes.Length == 0) {
