@@ -47,6 +47,10 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         FillWithBlanks(hud, 3);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
+        var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
+            typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
+        foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
+            FillWithBlanks(manager, 2);
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
@@ -84,7 +88,9 @@ public static class SceneBuilder
         // one blank base part, the least a portrait is made of
         var part = Prefab("PortraitBase", typeof(SpriteRenderer), typeof(PortraitPart)).GetComponent<PortraitPart>();
         part.PartId = 1;
-        Child(scripts, "PortraitParts", typeof(SpawnPool)).GetComponent<SpawnPool>().preloadPrefabs.Add(part.transform);
+        var portraits = Child(scripts, "PortraitParts", typeof(SpawnPool)).GetComponent<SpawnPool>();
+        portraits.poolName = "PortraitParts";
+        portraits.preloadPrefabs.Add(part.transform);
         return scripts;
     }
 
@@ -202,17 +208,42 @@ public static class SceneBuilder
                 var fieldType = field.FieldType;
                 if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
                     field.SetValue(component, System.Array.CreateInstance(fieldType.GetElementType(), 0));
+                else if (fieldType == typeof(AnimationCurve))
+                    field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                else if (!typeof(Object).IsAssignableFrom(fieldType) && fieldType.IsClass && fieldType != typeof(string) && !fieldType.IsAbstract
+                    && (fieldType.IsSerializable || fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>)) && fieldType.GetConstructor(System.Type.EmptyTypes) != null)
+                    // as Unity's serializer leaves them: lists empty, serializable values made
+                    field.SetValue(component, System.Activator.CreateInstance(fieldType));
                 else if (fieldType == typeof(GameObject))
                     field.SetValue(component, Child(component.gameObject, field.Name, typeof(RectTransform)));
+                else if (PrefabOfType(field) != null && depth > 0)
+                {
+                    // a prefab field named after the game's component it carries ("DialogueMessagePrefab")
+                    var prefab = Prefab(field.Name, typeof(RectTransform), typeof(CanvasGroup), PrefabOfType(field));
+                    field.SetValue(component, prefab.transform);
+                    FillWithBlanks(prefab.GetComponent(PrefabOfType(field)), depth - 1);
+                }
                 else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth > 0)
                 {
                     var child = Child(component.gameObject, field.Name, typeof(RectTransform));
+                    if (typeof(MonoBehaviour).IsAssignableFrom(fieldType))
+                        // a widget's blank art: what it fades and draws its mesh into
+                        foreach (var art in new[] { typeof(CanvasGroup), typeof(MeshFilter) })
+                            child.AddComponent(art);
                     var value = fieldType == typeof(Transform) || fieldType == typeof(RectTransform) ? child.transform : child.AddComponent(fieldType);
                     field.SetValue(component, value);
                     if (value is MonoBehaviour)
                         FillWithBlanks(value, depth - 1);
                 }
             }
+    }
+
+    static System.Type PrefabOfType(System.Reflection.FieldInfo field)
+    {
+        if (!typeof(Transform).IsAssignableFrom(field.FieldType) || !field.Name.EndsWith("Prefab"))
+            return null;
+        var type = typeof(GameClient).Assembly.GetType(field.Name.Substring(0, field.Name.Length - "Prefab".Length), false, true);
+        return type != null && typeof(MonoBehaviour).IsAssignableFrom(type) && !type.IsAbstract ? type : null;
     }
 
     static GameObject Child(GameObject parent, string name, params System.Type[] components)

@@ -9,76 +9,108 @@ using System.Threading;
 using Xunit;
 
 // The start: the host's run ends at the licence check; behind it (tests/Start runs the steps that
-// follow the Steam step) a server comes up and listens, and a client comes up and signs in, until
-// the payment helper asks Steam and the check, run again, ends the run.
+// follow the Steam step) a server comes up and listens, and a client signs in and joins it.
 public class StartTests
 {
     [Fact]
     public void HostRunEndsAtTheLicenceCheck()
     {
-        var log = Run("Host.dll", "-server");
-        Assert.Contains("Application is not genuine", log);
-        Assert.DoesNotContain("DarkConfig Loaded", log);
+        using (var host = Game.Start("Host.dll", "-server"))
+        {
+            Assert.True(host.Process.WaitForExit(60000));
+            Assert.Contains("Application is not genuine", host.Log);
+            Assert.DoesNotContain("DarkConfig Loaded", host.Log);
+        }
     }
 
     [Fact]
     public void BehindTheCheckAServerListensOnItsLocalPort()
     {
         int port = FreeUdpPort();
-        var log = Run("Start.dll", "-server", "-connecttolocalport", port.ToString());
-        Assert.Contains("Server listening on port " + port, log);
-        Assert.True(log.IndexOf("Server listening") < log.IndexOf("Application is not genuine"));
+        using (var server = Game.Start("Start.dll", "-server", "-connecttolocalport", port.ToString()))
+        {
+            server.WaitFor("Server listening on port " + port);
+            Assert.DoesNotContain("Application is not genuine", server.Log);
+        }
     }
 
     [Fact]
-    public void BehindTheCheckAClientComesUpAndSignsInWithItsSteamTicket()
+    public void ANewSteamPlayerSignsUpJoinsTheServerAndReachesThePlaneSelection()
     {
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
         {
-            var log = Run("Start.dll", "-connecttolocal", "-connecttolocalport", FreeUdpPort().ToString(), "-steamuser", "7", "Pilot",
-                "ALLERA_URL=" + accounts.Url, "ALLERA_SECRET=test-key");
-            Assert.Contains("SetClientUIState LoggingIn", log);
-            Assert.Contains("Showing external login ticket_steam", log);
-            Assert.Contains("Application is not genuine", log);
-            lock (accounts.Answered)
-                Assert.Contains(accounts.Answered, call => call.StartsWith("POST login/external"));
+            string port = FreeUdpPort().ToString(), url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
+            using (var server = Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
+            {
+                server.WaitFor("Server listening");
+                using (var client = Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-steamuser", "7", "Pilot", url, key))
+                {
+                    client.WaitFor("SetClientUIState CharacterSelection");
+                    Assert.Contains("Welcome from", client.Log);
+                }
+                // the Steam user was signed up, and its ticket named it to the server
+                lock (accounts.Answered)
+                    Assert.Contains(accounts.Answered, call => call.StartsWith("POST users 200"));
+                Assert.Contains("Accepted player Pilot", server.Log);
+                server.WaitFor("Deregistering player Pilot");
+            }
         }
     }
 
-    /// <summary>Runs a program of the test's folder with the game's flags (NAME=VALUE sets the
-    /// environment) and a fresh persistent data folder; returns its output once it ends.</summary>
-    static string Run(string program, params string[] args)
+    /// <summary>A program of the test's folder, started with the game's flags (NAME=VALUE sets the
+    /// environment) and a fresh persistent data folder; disposing it ends it.</summary>
+    internal sealed class Game : IDisposable
     {
-        var info = new ProcessStartInfo("dotnet")
+        public Process Process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public string Log { get { lock (output) return output.ToString(); } }
+
+        public static Game Start(string program, params string[] args)
         {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
-        foreach (var arg in args)
-        {
-            int eq = arg.IndexOf('=');
-            if (eq > 0) info.Environment[arg.Substring(0, eq)] = arg.Substring(eq + 1);
-            else info.ArgumentList.Add(arg);
+            var info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
+            foreach (var arg in args)
+            {
+                int eq = arg.IndexOf('=');
+                if (eq > 0) info.Environment[arg.Substring(0, eq)] = arg.Substring(eq + 1);
+                else info.ArgumentList.Add(arg);
+            }
+            info.Environment["UNITY_PERSISTENT_DATA_PATH"] = Directory.CreateTempSubdirectory("start").FullName;
+            var game = new Game { Process = new Process { StartInfo = info } };
+            game.Process.OutputDataReceived += (s, e) => { lock (game.output) game.output.AppendLine(e.Data); };
+            game.Process.ErrorDataReceived += (s, e) => { lock (game.output) game.output.AppendLine(e.Data); };
+            game.Process.Start();
+            game.Process.BeginOutputReadLine();
+            game.Process.BeginErrorReadLine();
+            return game;
         }
-        info.Environment["UNITY_PERSISTENT_DATA_PATH"] = Directory.CreateTempSubdirectory("start").FullName;
-        var output = new StringBuilder();
-        using (var process = new Process { StartInfo = info })
+
+        /// <summary>Waits until the log holds the text (a minute at most).</summary>
+        public void WaitFor(string text)
         {
-            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            if (!process.WaitForExit(60000)) process.Kill();
-            Assert.True(process.HasExited);
-            process.WaitForExit();
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!Log.Contains(text))
+            {
+                Assert.True(DateTime.UtcNow < until && !Process.HasExited, "No \"" + text + "\" in:\n" + Log);
+                Thread.Sleep(100);
+            }
         }
-        lock (output) return output.ToString();
+
+        public void Dispose()
+        {
+            if (!Process.HasExited) Process.Kill();
+            Process.WaitForExit();
+            Process.Dispose();
+        }
     }
 
-    static int FreeUdpPort()
+    internal static int FreeUdpPort()
     {
         using (var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             return ((IPEndPoint)socket.Client.LocalEndPoint).Port;

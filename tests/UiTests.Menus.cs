@@ -6,62 +6,15 @@ using Xunit;
 
 public partial class UiTests
 {
-    static Text AddText(Transform parent, string name)
-    {
-        var text = new GameObject(name).AddComponent<Text>();
-        text.transform.SetParent(parent, false);
-        return text;
-    }
-
     /// <summary>
-    /// A list item prefab: an item with a child control that takes the selection.
+    /// Opens the reset menu the way LoginStateMachine does, from the scene's prefabs: a generic
+    /// left menu, the menu bound to it by Init, its control group focused on a new layer.
     /// </summary>
-    static RectTransform ButtonItemPrefab(string name)
+    static UGUILoginResetMenu OpenResetMenu(List<string> completions)
     {
-        var item = new GameObject(name).AddComponent<RectTransform>();
-        var button = new GameObject("Button").AddComponent<Button>();
-        button.gameObject.AddComponent<UICoreControl>();
-        button.transform.SetParent(item, false);
-        var ugui = item.gameObject.AddComponent<UGUIButtonItem>();
-        ugui.TitleField = AddText(item, "Title");
-        ugui.DescriptionField = AddText(item, "Description");
-        return item;
-    }
-
-    static RectTransform TextItemPrefab()
-    {
-        var item = new GameObject("TextItem").AddComponent<RectTransform>();
-        var input = new GameObject("Input").AddComponent<InputField>();
-        input.gameObject.AddComponent<UICoreControl>();
-        input.transform.SetParent(item, false);
-        var ugui = item.gameObject.AddComponent<UGUILoginTextItem>();
-        ugui.InputField = input;
-        ugui.DescriptionField = AddText(item, "Description");
-        ugui.PlaceholderField = AddText(item, "Placeholder");
-        ugui.WarningField = AddText(item, "Warning");
-        return item;
-    }
-
-    /// <summary>
-    /// Opens the reset menu the way LoginStateMachine does: a generic left menu, the menu bound
-    /// to it by Init, its control group focused on a new layer.
-    /// </summary>
-    static UGUILoginResetMenu OpenResetMenu(List<string> completions, List<Object> prefabs)
-    {
-        var leftMenuRoot = new GameObject("LeftMenu").AddComponent<RectTransform>();
-        var leftMenu = leftMenuRoot.gameObject.AddComponent<UGUIGenericLeftMenu>();
-        leftMenuRoot.gameObject.AddComponent<UICoreControlGroup>();
-        leftMenu.ScrollContent = new GameObject("ScrollContent").AddComponent<RectTransform>();
-        leftMenu.ScrollContent.SetParent(leftMenuRoot, false);
-        leftMenu.TitleUGUI = AddText(leftMenuRoot, "Title");
-        leftMenu.AdvanceButtonText = AddText(leftMenuRoot, "Advance");
-        leftMenu.CancelButtonText = AddText(leftMenuRoot, "Cancel");
-
-        var menu = new GameObject("ResetMenu").AddComponent<UGUILoginResetMenu>();
-        menu.TextItemPrefab = TextItemPrefab();
-        menu.ShortItemPrefab = ButtonItemPrefab("ShortItem");
-        menu.ButtonItemPrefab = ButtonItemPrefab("ButtonItem");
-        prefabs.AddRange(new Object[] { menu.TextItemPrefab.gameObject, menu.ShortItemPrefab.gameObject, menu.ButtonItemPrefab.gameObject });
+        var hud = SceneBuilder.BuildFirstScene().UICameraPrefab.GetComponent<PlayerHud>();
+        var leftMenu = Object.Instantiate(hud.genericLeftMenuPrefab).GetComponent<UGUIGenericLeftMenu>();
+        var menu = Object.Instantiate(hud.scrollingLoginResetPrefab).GetComponent<UGUILoginResetMenu>();
         menu.OnCompleted += (username, outcome) => completions.Add(outcome + ":" + username);
         menu.Init(leftMenu);
         UICoreFocusManager.Instance.AddToNewLayerAndFocus(menu.ControlGroup, false);
@@ -75,10 +28,9 @@ public partial class UiTests
         var events = new GameObject("events").AddComponent<EventSystem>();
         var focus = new GameObject("focus").AddComponent<UICoreFocusManager>();
         var completions = new List<string>();
-        var prefabs = new List<Object>();
 
         // Init fills the list into the left menu and the focus selects the first item.
-        var menu = OpenResetMenu(completions, prefabs);
+        var menu = OpenResetMenu(completions);
         UGUIGenericLeftMenu leftMenu = menu.LeftMenu;
         Assert.Same(menu, leftMenu.Controller);
         Assert.Equal("Forgot your password?", leftMenu.TitleUGUI.text);
@@ -107,7 +59,7 @@ public partial class UiTests
 
         // Back from an action item reports the cancel and closes the menu.
         completions.Clear();
-        menu = OpenResetMenu(completions, prefabs);
+        menu = OpenResetMenu(completions);
         leftMenu = menu.LeftMenu;
         menu.SelectItemAtIndex(2);
         Assert.Equal("Register", leftMenu.AdvanceButtonText.text);
@@ -118,9 +70,114 @@ public partial class UiTests
         FrameLoop.Frame();
         Assert.True(leftMenu == null);
 
-        prefabs.ForEach(Object.Destroy);
         Object.Destroy(focus.gameObject);
         Object.Destroy(events.gameObject);
         FrameLoop.Frame();
+    }
+}
+
+public class LoginMenuTests
+{
+    /// <summary>The login state machine's menus, worked as a player works them, against the account
+    /// service: a wrong password ends in the login menu's own error, a new player registers
+    /// through the register menu, and a forgotten name is asked for through the reset menu.</summary>
+    [Fact]
+    public void LoginMenusShowTheServicesErrorsRegisterAndRecoverTheName()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        TextMachine.Init();
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            var init = SceneBuilder.BuildFirstScene();
+            var client = new GameObject("client").AddComponent<GameClient>();
+            GameClient.Instance = client;
+            client.Persist = Persist.Create(false, client);
+            client.Persist.Init(new GameConfig { AlleraUrl = accounts.Url, AlleraSecret = "test-key" });
+            var events = new GameObject("events").AddComponent<EventSystem>();
+            var hud = Object.Instantiate(init.UICameraPrefab);
+            var portraits = Object.Instantiate(init.ScriptsPrefab.transform.Find("PortraitParts").gameObject);
+            FrameLoop.Frame();
+            var joined = new List<string>();
+            var login = new LoginStateMachine();
+            login.ExitFlowCallback = (ticket, name, id, servers) => joined.Add(name);
+            try
+            {
+                // A wrong password: the service refuses it and the login menu says so.
+                login.StartLogin();
+                var menu = Object.FindObjectOfType<UGUILoginMenu>();
+                Type(menu, 0, "bob");
+                Type(menu, 1, "secret");
+                menu.SelectItemAtIndex(2);
+                menu.LeftMenu.OnButtonAdvanceCb();
+                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                Assert.Equal(TextMachine.GetUI("login_error_account_not_found"), menu.items[0].GetComponent<UGUILoginTextItem>().WarningField.text);
+
+                // Registering through the register menu signs the player up and in.
+                menu.SelectItemAtIndex(4);
+                menu.LeftMenu.OnButtonAdvanceCb();
+                var register = Pump(() => Object.FindObjectOfType<UGUILoginRegisterMenu>());
+                Type(register, 0, "bob@example.com");
+                Type(register, 1, "bob");
+                Type(register, 2, "secret");
+                Type(register, 3, "secret");
+                register.SelectItemAtIndex(5);
+                register.LeftMenu.OnButtonAdvanceCb();
+                Pump(() => joined.Count > 0 ? joined : null);
+                Assert.Equal(new[] { "bob" }, joined);
+
+                // The next login with a wrong password is told so on the password field.
+                login.StartLogin();
+                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                Type(menu, 0, "bob");
+                Type(menu, 1, "wrong");
+                menu.SelectItemAtIndex(2);
+                menu.LeftMenu.OnButtonAdvanceCb();
+                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                Assert.Equal(TextMachine.GetUI("login_error_wrong_password"), menu.items[1].GetComponent<UGUILoginTextItem>().WarningField.text);
+
+                // Asking for a forgotten name through the reset menu returns to the login menu.
+                menu.SelectItemAtIndex(3);
+                menu.LeftMenu.OnButtonAdvanceCb();
+                var reset = Pump(() => Object.FindObjectOfType<UGUILoginResetMenu>());
+                Type(reset, 0, "bob");
+                reset.SelectItemAtIndex(1);
+                reset.LeftMenu.OnButtonAdvanceCb();
+                Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                lock (accounts.Answered)
+                    Assert.Contains("POST recovery/username 200", accounts.Answered);
+                Assert.Equal(new[] { "bob" }, joined);
+            }
+            finally
+            {
+                foreach (var menu in Object.FindObjectsOfType<UGUIGenericLeftMenu>())
+                    Object.Destroy(menu.gameObject);
+                Object.Destroy(hud);
+                Object.Destroy(portraits);
+                Object.Destroy(events.gameObject);
+                Object.Destroy(client.Persist.gameObject);
+                Object.Destroy(client.gameObject);
+                GameClient.Instance = null;
+                FrameLoop.Frame();
+            }
+        }
+    }
+
+    static void Type(UGUILeftMenuList menu, int item, string text)
+    {
+        menu.items[item].GetComponentInChildren<InputField>().text = text;
+    }
+
+    /// <summary>Runs frames until found is there (ten seconds at most).</summary>
+    static T Pump<T>(System.Func<T> found) where T : class
+    {
+        var until = System.DateTime.UtcNow.AddSeconds(10);
+        for (T result = null; ; )
+        {
+            FrameLoop.Frame();
+            if ((result = found()) != null && !(result is Object && !(result as Object)))
+                return result;
+            Assert.True(System.DateTime.UtcNow < until);
+            System.Threading.Thread.Sleep(10);
+        }
     }
 }
