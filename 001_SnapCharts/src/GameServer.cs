@@ -659,9 +659,19 @@ public partial class GameServer : GameBase
 		return UnityEngine.Random.value * 360f;
 	}
 
+	/// <summary>
+	/// A unit of the template somewhere within radius of origin, kept freeze-dried in the enemy
+	/// grid until a player comes near; null off the map.
+	/// </summary>
 	public UnitReference spawnOne(string templateName, Vector2 origin, float radius, string territoryName = null, SpawningTerritory subterritory = null, GameObject prefab = null)
 	{
-		return null;
+		AssertServer();
+		Vector3 position = spawnPosition(origin, radius);
+		if (isOffMap(position))
+		{
+			return null;
+		}
+		return new UnitReference(this, templateName, null, position, spawnRotation(position), territoryName, subterritory, prefab);
 	}
 
 	#endregion

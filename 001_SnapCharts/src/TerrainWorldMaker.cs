@@ -21,14 +21,35 @@ public class TerrainWorldMaker : WorldMaker
     readonly List<SpawningTerritory> spawningTerritories = new List<SpawningTerritory>();
     Vector2 playerStart;
 
+    /// <summary>
+    /// A spawn site of a unit's spawn rule on this map: how many of the unit its territories hold
+    /// (one per averageDistanceBetween squared of their area, at most the rule's maxOnMap) and
+    /// how many are there now.
+    /// </summary>
+    class SiteSpawns
+    {
+        public UnitConfig unit;
+        public SpawnRuleDef rule;
+        public SpawnSite site;
+        public List<SpawningTerritory> territories;
+        public int target;
+        public int count;
+    }
+
+    readonly List<SiteSpawns> sites = new List<SiteSpawns>();
+    readonly List<UnitReference> bosses = new List<UnitReference>();
+    readonly HashSet<UnitReference> bossesKilled = new HashSet<UnitReference>();
+    bool isDoingInitialSpawn;
+    Rng spawnRng;
+
+    static readonly Predicate<UnitReference> s_anyUnit = unit => true;
+
     public TerrainWorldMaker(GameServer server, TerrainConfig terrain, int seed)
     {
         this.server = server;
         this.terrain = terrain;
         this.seed = seed;
     }
-
-    public IList<SpawningTerritory> SpawningTerritories { get { return spawningTerritories; } }
 
     public override void Init()
     {
@@ -84,13 +105,139 @@ public class TerrainWorldMaker : WorldMaker
             "player start", playerStart);
     }
 
+    /// <summary>
+    /// Places every unit whose spawn rule names a territory of this map, site by site, one site a
+    /// frame; its final bosses are the island's bosses.
+    /// </summary>
     public override IEnumerator StartSpawning()
     {
-        yield break;
+        isDoingInitialSpawn = true;
+        spawnRng = Rng.Create(seed, 1);
+        foreach (UnitConfig unit in SBConfig.Instance.GetAllUnitConfigs())
+        {
+            SpawnRuleDef rule = unit.GetSpawnRule(SBConfig.Instance);
+            if (rule == null || rule.spawnSites == null || rule.spawnType == SpawnTypeEnum.none)
+            {
+                continue;
+            }
+            foreach (SpawnSite site in rule.spawnSites)
+            {
+                var territories = spawningTerritories.FindAll(t => t.territoryConfigName == site.territory);
+                if (territories.Count == 0)
+                {
+                    continue;
+                }
+                float spacing = Mathf.Max(site.averageDistanceBetween, 1f);
+                int target = Mathf.Max(1, Mathf.RoundToInt(territories.Sum(t => t.area) / (spacing * spacing)));
+                if (rule.maxOnMap >= 0)
+                {
+                    target = Mathf.Min(target, rule.maxOnMap);
+                }
+                sites.Add(new SiteSpawns { unit = unit, rule = rule, site = site, territories = territories, target = target });
+            }
+        }
+
+        foreach (SiteSpawns spawns in sites)
+        {
+            // A try fails where the place is taken, so a crowded site gets fewer than its target.
+            for (int tries = 0; spawns.count < spawns.target && tries < spawns.target * 10; tries++)
+            {
+                SpawnOne(spawns);
+            }
+            foreach (SpawningTerritory territory in spawns.territories)
+            {
+                territory.initialSpawnCount = spawns.count;
+            }
+            Jot.Out("Spawned", spawns.count, spawns.unit.templateName, "in", spawns.site.territory, "of", spawns.target);
+            yield return null;
+        }
+        isDoingInitialSpawn = false;
     }
 
+    /// <summary>
+    /// A unit at a free place of the site, away from the other units by the site's
+    /// minDistanceBetween; null where that place is taken.
+    /// </summary>
+    UnitReference SpawnOne(SiteSpawns spawns)
+    {
+        SpawningTerritory territory = spawns.territories[spawnRng.GetNext(spawns.territories.Count)];
+        Vector3 position = territory.GetRandomPointInside(ref spawnRng);
+        if (IsWallOn(position) || server.ExistsUnitWithinBall(s_anyUnit, position, spawns.site.minDistanceBetween) != null)
+        {
+            return null;
+        }
+        UnitReference unit = server.spawnOne(spawns.unit.templateName, position, 0f, territory.territoryConfigName, territory);
+        if (unit != null)
+        {
+            spawns.count++;
+            if (spawns.rule.spawnType == SpawnTypeEnum.finalBoss)
+            {
+                bosses.Add(unit);
+            }
+        }
+        return unit;
+    }
+
+    /// <summary>
+    /// Once the first spawn is done, each step brings one site that lost units (not final
+    /// bosses) one unit closer to its target.
+    /// </summary>
     public override void Update(float elapsed)
     {
+        if (isDoingInitialSpawn)
+        {
+            return;
+        }
+        foreach (SiteSpawns spawns in sites)
+        {
+            if (spawns.count < spawns.target && spawns.rule.spawnType != SpawnTypeEnum.finalBoss)
+            {
+                SpawnOne(spawns);
+                return;
+            }
+        }
+    }
+
+    public override bool IsDoingInitialSpawn()
+    {
+        return isDoingInitialSpawn;
+    }
+
+    public override int BossesInitial { get { return bosses.Count; } }
+
+    public override int BossesRemaining { get { return bosses.Count - bossesKilled.Count; } }
+
+    /// <summary>
+    /// A unit of a site leaves it; when a final boss goes, the players are told how many remain,
+    /// and once none does, that the island quest is completed.
+    /// </summary>
+    public override void RemoveUnit(UnitScript unitScript)
+    {
+        SiteSpawns spawns = sites.Find(s => s.unit.templateName == unitScript.templateName && s.site.territory == unitScript.spawnTerritory);
+        if (spawns == null)
+        {
+            return;
+        }
+        spawns.count--;
+        if (bosses.Contains(unitScript.Reference) && bossesKilled.Add(unitScript.Reference))
+        {
+            server.LocalPeer.SendToAll(ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetNumBossesRemaining(BossesRemaining));
+            if (BossesRemaining == 0)
+            {
+                server.LocalPeer.SendToAll(ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveIslandQuestNotification((int)QuestNotifyType.Completed));
+            }
+        }
+    }
+
+    public override void AddUnitsToIslandQuestList(IList<UnitScript> questUnits)
+    {
+        foreach (UnitReference boss in bosses)
+        {
+            if (boss.Instance != null && !bossesKilled.Contains(boss))
+            {
+                questUnits.Add(boss.Instance);
+            }
+        }
     }
 
     public override ClientMapInfo GetClientMapInfo()

@@ -72,6 +72,10 @@ public abstract class WorldMaker
         return false;
     }
 
+    /// <summary>The final bosses the world spawned at its start, and those still alive.</summary>
+    public virtual int BossesInitial { get { return 0; } }
+    public virtual int BossesRemaining { get { return 0; } }
+
     public virtual void RemoveUnit(UnitScript unitScript) { }
 
     public string GetTerritoryName(Vector2 pos)
