@@ -324,9 +324,9 @@ public partial class GameServer : GameBase
 
 			fixedUpdateAccumulator += Time.fixedDeltaTime;
 
-			// The first tick that finds a full server period in the accumulator runs one local
-			// step and clears firstFixedUpdate. After that, this block never runs again.
-			if( firstFixedUpdate && fixedUpdateAccumulator > (1f/(globals.serverFPS)) )
+			// Each tick that finds a full server period in the accumulator runs one local step;
+			// the first one clears firstFixedUpdate.
+			if( fixedUpdateAccumulator > (1f/(globals.serverFPS)) )
 			{
 				// Force dampening: if the game lags for a while, the accumulator
 				//  will tend to zoom off into crazy give. We don't want that!
@@ -618,6 +618,19 @@ public partial class GameServer : GameBase
 			using (AnomalyScript.Detector.Block(req.templateName))
 			{
 				AssertServer();
+				// The offset turns with the source when it is relative, as does the spawned unit.
+				float baseRotation = req.isAngleRelative ? req.sourceRotation : 0f;
+				Vector3 position = req.sourcePosition + OffsetConfig.PosFromAngle(baseRotation + req.angle, req.distance);
+				for (int i = 0; i < req.number; ++i)
+				{
+					GameObject spawned = EntHand.CreateEntity(req.templateName, position, 0f, baseRotation + req.addRotationToSpawned, LocalPeer.Id, req.team, EntityHandler.NO_UNIT_REF, req.artReplacement);
+					UnitScript child = spawned == null ? null : spawned.GetComponent<UnitScript>();
+					if (child != null && req.IsValid)
+					{
+						child.SetParent(req.sourceUnit);
+						req.sourceUnit.TrackChild(child);
+					}
+				}
 			}
 		}
 		SpawnRequest.Put(req);
@@ -1187,9 +1200,34 @@ public partial class GameServer : GameBase
 
 	#endregion
 
+	/// <summary>
+	/// The server's step: the world (its first spawn on the first step), the spawns the AI asked
+	/// for, the entities' server updates, then the kills flagged meanwhile.
+	/// </summary>
 	private void LocalFixedUpdate(float elapsed)
 	{
+		if (!IsServer || worldMaker == null)
+		{
+			return;
+		}
+		if (firstFixedUpdate)
+		{
+			StartCoroutine(worldMaker.StartSpawning());
+		}
+		using (AnomalyScript.Detector.Block("WorldMaker.Update"))
+		{
+			worldMaker.Update(elapsed);
+		}
+		// Spawns queued while these are serviced wait for the next step.
+		int queued = spawnRequests.Count;
+		for (int i = 0; i < queued; ++i)
+		{
+			ServiceSpawnRequest(spawnRequests[i]);
+		}
+		spawnRequests.RemoveRange(0, queued);
 
+		EntHand.LocalFixedUpdate(elapsed);
+		killFlaggedUnits();
 	}
 
 	void LateUpdate()
