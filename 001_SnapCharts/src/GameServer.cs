@@ -1178,8 +1178,24 @@ public partial class GameServer : GameBase
 		}
 	}
 
+	/// <summary>
+	/// Counts the unit in the territory under it, and tells its player when that changes.
+	/// </summary>
 	public void UpdateTerritoryForUnit(GameObject unit, Vector3 newPos)
 	{
+		AssertServer();
+		UnitScript unitScript = unit.GetComponent<UnitScript>();
+		string territoryName = worldMaker.GetCleanTerritoryName(newPos);
+		if (unitScript == null || unitScript.currentSubterritoryName == territoryName)
+		{
+			return;
+		}
+		unitScript.currentSubterritoryName = territoryName;
+		PeerId playerId = PlayerDir.GetPeerId(unit);
+		if (playerId.IsValid)
+		{
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ReceiveCurrentSubterritoryName(territoryName));
+		}
 	}
 
 	/// <summary>
@@ -1412,10 +1428,36 @@ public partial class GameServer : GameBase
 	{
 		result.Succeed(0);
     }
+	/// <summary>
+	/// Sends the player the terrain tiles within TILES_SEEN_RADIUS cells of position that it has
+	/// not been sent yet.
+	/// </summary>
 	void UpdatePlayerTilesSeen(PeerId pid, Vector3 position)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+		if (playerRecord == null || worldMaker == null)
+		{
+			return;
+		}
+		TerritoryTileConfigContainer territoryConfigs = SBConfig.Instance.GetTerritoryConfigs();
+		Point center = subTerritoryGrid.GetCellPt(position);
+		List<TerritoryTile> tiles = new List<TerritoryTile>();
+		foreach (Point offset in subTerritoryGrid.GetCircleNeighborhood(TILES_SEEN_RADIUS))
+		{
+			Point pt = center + offset;
+			if (subTerritoryGrid.IsWithinGrid(pt) && playerRecord.terrainTilesSeen.Add(pt))
+			{
+				tiles.Add(TerritoryTile.FromSpawningGridCell(pt, subTerritoryGrid.GetContents(pt), territoryConfigs));
+			}
+		}
+		if (tiles.Count > 0)
+		{
+			LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveTerrainTiles(WorldLayout.cellSize, subTerritoryGrid.WorldRadius, WorldLayout.wallsPerCell, tiles));
+		}
 	}
+
+	/// <summary>In cells: beyond the camera's view, so the ground is there before it is seen.</summary>
+	const int TILES_SEEN_RADIUS = 6;
 
 	#endregion viewpoints
 

@@ -56,7 +56,12 @@ public class GroundPlacement : GridPlacementBase<GroundPlacementEntry> {
 		sbConfig = SBConfig.Instance;
 	}
 
+	/// <summary>
+	/// On a login after the first: the ground of the last server's tiles goes until the new
+	/// server's tiles come.
+	/// </summary>
 	protected void Reinit() {
+		SetSpawnGrid(null);
 	}
 
 	 static Vector3 RayToGround(Ray ray, float groundHeight) {
