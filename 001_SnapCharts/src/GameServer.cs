@@ -346,9 +346,9 @@ public partial class GameServer : GameBase
 
 			fixedUpdateAccumulator += Time.fixedDeltaTime;
 
-			// The first tick that finds a full server period in the accumulator runs one local
-			// step and clears firstFixedUpdate. After that, this block never runs again.
-			if( firstFixedUpdate && fixedUpdateAccumulator > (1f/(globals.serverFPS)) )
+			// Each tick that finds a full server period in the accumulator runs one local step;
+			// the first one clears firstFixedUpdate.
+			if( fixedUpdateAccumulator > (1f/(globals.serverFPS)) )
 			{
 				// Force dampening: if the game lags for a while, the accumulator
 				//  will tend to zoom off into crazy give. We don't want that!
@@ -672,6 +672,19 @@ public partial class GameServer : GameBase
 			using (AnomalyScript.Detector.Block(req.templateName))
 			{
 				AssertServer();
+				// The offset turns with the source when it is relative, as does the spawned unit.
+				float baseRotation = req.isAngleRelative ? req.sourceRotation : 0f;
+				Vector3 position = req.sourcePosition + OffsetConfig.PosFromAngle(baseRotation + req.angle, req.distance);
+				for (int i = 0; i < req.number; ++i)
+				{
+					GameObject spawned = EntHand.CreateEntity(req.templateName, position, 0f, baseRotation + req.addRotationToSpawned, LocalPeer.Id, req.team, EntityHandler.NO_UNIT_REF, req.artReplacement);
+					UnitScript child = spawned == null ? null : spawned.GetComponent<UnitScript>();
+					if (child != null && req.IsValid)
+					{
+						child.SetParent(req.sourceUnit);
+						req.sourceUnit.TrackChild(child);
+					}
+				}
 			}
 		}
 		SpawnRequest.Put(req);
@@ -713,9 +726,19 @@ public partial class GameServer : GameBase
 		return UnityEngine.Random.value * 360f;
 	}
 
+	/// <summary>
+	/// A unit of the template somewhere within radius of origin, kept freeze-dried in the enemy
+	/// grid until a player comes near; null off the map.
+	/// </summary>
 	public UnitReference spawnOne(string templateName, Vector2 origin, float radius, string territoryName = null, SpawningTerritory subterritory = null, GameObject prefab = null)
 	{
-		return null;
+		AssertServer();
+		Vector3 position = spawnPosition(origin, radius);
+		if (isOffMap(position))
+		{
+			return null;
+		}
+		return new UnitReference(this, templateName, null, position, spawnRotation(position), territoryName, subterritory, prefab);
 	}
 
 	#endregion
@@ -1298,8 +1321,24 @@ public partial class GameServer : GameBase
 		}
 	}
 
+	/// <summary>
+	/// Counts the unit in the territory under it, and tells its player when that changes.
+	/// </summary>
 	public void UpdateTerritoryForUnit(GameObject unit, Vector3 newPos)
 	{
+		AssertServer();
+		UnitScript unitScript = unit.GetComponent<UnitScript>();
+		string territoryName = worldMaker.GetCleanTerritoryName(newPos);
+		if (unitScript == null || unitScript.currentSubterritoryName == territoryName)
+		{
+			return;
+		}
+		unitScript.currentSubterritoryName = territoryName;
+		PeerId playerId = PlayerDir.GetPeerId(unit);
+		if (playerId.IsValid)
+		{
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ReceiveCurrentSubterritoryName(territoryName));
+		}
 	}
 
 	/// <summary>
@@ -1320,9 +1359,34 @@ public partial class GameServer : GameBase
 
 	#endregion
 
+	/// <summary>
+	/// The server's step: the world (its first spawn on the first step), the spawns the AI asked
+	/// for, the entities' server updates, then the kills flagged meanwhile.
+	/// </summary>
 	private void LocalFixedUpdate(float elapsed)
 	{
+		if (!IsServer || worldMaker == null)
+		{
+			return;
+		}
+		if (firstFixedUpdate)
+		{
+			StartCoroutine(worldMaker.StartSpawning());
+		}
+		using (AnomalyScript.Detector.Block("WorldMaker.Update"))
+		{
+			worldMaker.Update(elapsed);
+		}
+		// Spawns queued while these are serviced wait for the next step.
+		int queued = spawnRequests.Count;
+		for (int i = 0; i < queued; ++i)
+		{
+			ServiceSpawnRequest(spawnRequests[i]);
+		}
+		spawnRequests.RemoveRange(0, queued);
 
+		EntHand.LocalFixedUpdate(elapsed);
+		killFlaggedUnits();
 	}
 
 	void LateUpdate()
@@ -1507,10 +1571,36 @@ public partial class GameServer : GameBase
 	{
 		result.Succeed(0);
     }
+	/// <summary>
+	/// Sends the player the terrain tiles within TILES_SEEN_RADIUS cells of position that it has
+	/// not been sent yet.
+	/// </summary>
 	void UpdatePlayerTilesSeen(PeerId pid, Vector3 position)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+		if (playerRecord == null || worldMaker == null)
+		{
+			return;
+		}
+		TerritoryTileConfigContainer territoryConfigs = SBConfig.Instance.GetTerritoryConfigs();
+		Point center = subTerritoryGrid.GetCellPt(position);
+		List<TerritoryTile> tiles = new List<TerritoryTile>();
+		foreach (Point offset in subTerritoryGrid.GetCircleNeighborhood(TILES_SEEN_RADIUS))
+		{
+			Point pt = center + offset;
+			if (subTerritoryGrid.IsWithinGrid(pt) && playerRecord.terrainTilesSeen.Add(pt))
+			{
+				tiles.Add(TerritoryTile.FromSpawningGridCell(pt, subTerritoryGrid.GetContents(pt), territoryConfigs));
+			}
+		}
+		if (tiles.Count > 0)
+		{
+			LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveTerrainTiles(WorldLayout.cellSize, subTerritoryGrid.WorldRadius, WorldLayout.wallsPerCell, tiles));
+		}
 	}
+
+	/// <summary>In cells: beyond the camera's view, so the ground is there before it is seen.</summary>
+	const int TILES_SEEN_RADIUS = 6;
 
 	#endregion viewpoints
 
