@@ -66,8 +66,10 @@ public static class SceneBuilder
         var client = Child(scripts, "GameClient", typeof(GameClient)).GetComponent<GameClient>();
         client.MeshAssets = ScriptableObject.CreateInstance<MeshAssetContainer>();
         client.TextureAssets = ScriptableObject.CreateInstance<TextureAssetContainer>();
-        // the level the client's world is seen in: its main camera
-        client.LevelObject = Child(scripts, "Level", typeof(PerfMonitor));
+        // the level the client's world is seen in: the placement of its ground, air and lights, its main camera
+        client.LevelObject = Child(scripts, "Level", typeof(PerfMonitor), typeof(GroundPlacement), typeof(AirPlacement), typeof(LightPlacement));
+        foreach (var placement in client.LevelObject.GetComponents<MonoBehaviour>())
+            FillWithBlanks(placement, 1);
         var camera = Child(client.LevelObject, "Main Camera", typeof(Camera), typeof(CameraScript), typeof(Moments.Recorder));
         camera.tag = "MainCamera";
         FillWithBlanks(camera.GetComponent<CameraScript>(), 1);
@@ -208,6 +210,10 @@ public static class SceneBuilder
                 var fieldType = field.FieldType;
                 if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
                     field.SetValue(component, System.Array.CreateInstance(fieldType.GetElementType(), 0));
+                else if (typeof(ScriptableObject).IsAssignableFrom(fieldType) && !fieldType.IsAbstract)
+                    field.SetValue(component, ScriptableObject.CreateInstance(fieldType));
+                else if (fieldType == typeof(Material))
+                    field.SetValue(component, new Material((Shader)null));
                 else if (fieldType == typeof(AnimationCurve))
                     field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
                 else if (!typeof(Object).IsAssignableFrom(fieldType) && fieldType.IsClass && fieldType != typeof(string) && !fieldType.IsAbstract

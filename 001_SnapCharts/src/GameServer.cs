@@ -183,8 +183,6 @@ public partial class GameServer : GameBase
 	private SpatialGridList<UnitScript> islandQuestEnemies;
 
 	public WorldMaker worldMaker;
-	private int numBossesInitial;
-	private int numBossesRemaining;
 	public PortraitDatabase portraitDatabase;
 
 	private List<SpawnRequest> spawnRequests = new List<SpawnRequest>(20);
@@ -1123,7 +1121,7 @@ public partial class GameServer : GameBase
 		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientWelcomeMessage(
 			currentTerrainConfig.name, grid.CellSize, grid.WorldRadius, WorldLayout.wallsPerCell,
 			currentTerrainConfig.role, GetProcId(), GameConfigName, EntHand.GetScenario(),
-			clientHostSpace, playerData, PhantasmBinding.WorldId, numBossesInitial, numBossesRemaining));
+			clientHostSpace, playerData, PhantasmBinding.WorldId, worldMaker.BossesInitial, worldMaker.BossesRemaining));
 		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetClientMapInfo(worldMaker.GetClientMapInfo()));
 
 		foreach (var kp in playerData.accumulatedItems)

@@ -16,8 +16,8 @@ namespace UnityEngine
             var sourceGo = original is GameObject ? (GameObject)original : original is Component ? ((Component)original).gameObject : null;
             if (sourceGo == null)
             {
-                var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, new Dictionary<object, object>());
+                var copy = original is Material ? new Material((Material)original) : (Object)Activator.CreateInstance(original.GetType(), true);
+                if (!(original is Material)) CopyFields(original, copy, new Dictionary<object, object>());
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
