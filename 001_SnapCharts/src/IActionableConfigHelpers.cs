@@ -36,9 +36,7 @@ public static class IActionableConfigHelpers
 			{
 				if(unitSpawnHashes == null)
 					unitSpawnHashes = new HashSet<int>();
-				// Hashes only stay comparable while unit and name keep a stable GetHashCode within
-				// one run.
-				unitSpawnHashes.Add(spawn.unit.GetHashCode());
+				unitSpawnHashes.Add(spawn.unit.GetReliableHash());
 			}
 		}
 	}
@@ -55,7 +53,7 @@ public static class IActionableConfigHelpers
 			{
 				if(cloudSpawnHashes == null)
 					cloudSpawnHashes = new HashSet<int>();
-				cloudSpawnHashes.Add(cloud.name.GetHashCode());
+				cloudSpawnHashes.Add(cloud.name.GetReliableHash());
 			}
 		}
 	}

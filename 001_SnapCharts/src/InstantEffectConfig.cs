@@ -34,7 +34,7 @@ public class InstantEffectConfig
     /// Without an override the ID is the name hash cut to 16 bits, so different names can share an
     /// ID.
     /// </summary>
-    public short ID { get { return IDOverride != 0 ? IDOverride : (short)name.GetHashCode(); } }
+    public short ID { get { return IDOverride != 0 ? IDOverride : (short)name.GetReliableHash(); } }
 }
 
 public class InstantEffectConfigContainer

@@ -257,9 +257,8 @@ public class PlayerClassConfig : NetIdentifiedConfig
 
     public bool DoesAllowManeuver(int maneuverID)
     {
-        // Matches by string hash code, so maneuverID must come from GetHashCode on the same
-        // runtime, and distinct names that share a hash also match.
-        return maneuver != null && maneuver.GetHashCode() == maneuverID;
+        // Matches by the name's reliable hash, so distinct names that share a hash also match.
+        return maneuver != null && maneuver.GetReliableHash() == maneuverID;
     }
 
 
@@ -269,7 +268,7 @@ public class PlayerClassConfig : NetIdentifiedConfig
     /// </summary>
     public bool DoesAllowSpawningUnit(string templateName)
     {
-        int templateNameHash = templateName.GetHashCode();
+        int templateNameHash = templateName.GetReliableHash();
 
         foreach (string tag in this.allowedItemTags)
         {
@@ -288,7 +287,7 @@ public class PlayerClassConfig : NetIdentifiedConfig
 
     public bool DoesAllowSpawningCloud(CloudConfig cloudConfig)
     {
-        int cloudNameHash = cloudConfig.name.GetHashCode();
+        int cloudNameHash = cloudConfig.name.GetReliableHash();
 
         foreach (string tag in this.allowedItemTags)
         {

@@ -39,8 +39,13 @@ public static class ReliableHash
 
     public static int GetReliableHash(this string str)
     {
-        // string.GetHashCode is not guaranteed stable across runtimes or processes.
-        return str == null ? 0 : str.GetHashCode();
+        // FNV-1a over the characters: the same string gives the same hash in every process and runtime.
+        if (str == null)
+            return 0;
+        int hash = unchecked((int)2166136261);
+        foreach (char c in str)
+            hash = unchecked((hash ^ c) * 16777619);
+        return hash;
     }
 
     public static int GetReliableHashNullCheck(this ReliablyHashable obj)

@@ -311,9 +311,9 @@ public class SBConfig
 	}
 
 	public void RegisterAction(IActionableConfig actionToRegister) {
-		// The key is the string hash code of ActionID. Two ids with the same hash code overwrite
+		// The key is the reliable hash of ActionID. Two ids with the same hash overwrite
 		// each other, and the last one registered wins.
-		int hashCode = actionToRegister.ActionID.GetHashCode();
+		int hashCode = actionToRegister.ActionID.GetReliableHash();
 		actionConfigs[hashCode] = actionToRegister;
 	}
 

@@ -7,7 +7,7 @@ public static class StatefulEffectHelpers
     public static short IDFromName( string statefulEffectName )
     {
         // Warning: Could theoretically collide.
-        return (short)statefulEffectName.GetHashCode();
+        return (short)statefulEffectName.GetReliableHash();
     }
 
     /// <summary>

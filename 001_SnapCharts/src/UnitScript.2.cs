@@ -898,9 +898,9 @@ public partial class UnitScript : GunWielder, IReplayable
     
     protected ManeuverConfig GetManeuverConfig(string maneuverName)
     {
-        // Looked up by the string's GetHashCode, so the action table must be keyed by the same
-        // hash. Returns null when the action is missing or is not a maneuver.
-        IActionableConfig action = SBConfig.Instance.GetActionWithIDHash(maneuverName.GetHashCode());
+        // Looked up by the string's reliable hash, as the action table is keyed. Returns null when
+        // the action is missing or is not a maneuver.
+        IActionableConfig action = SBConfig.Instance.GetActionWithIDHash(maneuverName.GetReliableHash());
         ManeuverConfig retConfig = action as ManeuverConfig;
         return retConfig;
     }

@@ -626,7 +626,7 @@ public partial class UnitScript : GunWielder, IReplayable
         {
             GameClient.Instance.TriggerClientEvent("maneuver_" + config.name, transform.position, shortId);
             gameBase.ClientPeer.SendToServer(ChannelIndex.BaseReliable,
-                GeneratedDispatcher.Pack_ServerUnitManeuver(shortId, config.ActionID.GetHashCode(), triggerAction, targetShortId, Time.fixedTime, gameBase.EntHand.GetServerGameTime())
+                GeneratedDispatcher.Pack_ServerUnitManeuver(shortId, config.ActionID.GetReliableHash(), triggerAction, targetShortId, Time.fixedTime, gameBase.EntHand.GetServerGameTime())
                 );
         }
 
