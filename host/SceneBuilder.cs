@@ -17,11 +17,11 @@ public static class SceneBuilder
         "Human_Mirror", "AI_Mirror", "HitHuman_Mirror", "HitAI_Mirror", "Wall_Mirror",
     };
 
-    /// <summary>The pools the game looks up by name (PortraitParts is on the Scripts prefab).</summary>
+    /// <summary>The pools the game looks up by name (PortraitParts and Units, which a server uses too, are on the Scripts prefab).</summary>
     static readonly string[] PoolNames =
     {
         "AmbientEffects", "ClassPortraits", "ClientOnly", "Clouds", "Ground", "Items", "PFX", "Planes",
-        "Trails", "UI", "Units", "Walls",
+        "Trails", "UI", "Walls",
     };
 
     static Transform s_Prefabs;
@@ -45,7 +45,9 @@ public static class SceneBuilder
         hud.scrollingSlotPrefab = MenuPrefab(typeof(UGUISlotSelectMenu));
         hud.scrollingPlanePrefab = MenuPrefab(typeof(UGUIPlaneSelectMenu));
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
-        FillWithBlanks(hud, 3);
+        hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
+        FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
+        FillWithBlanks(hud, 5);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
@@ -82,9 +84,13 @@ public static class SceneBuilder
             .GetComponent<UnityEngine.UI.InputField>();
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
-        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)) };
+        // the units: an enemy or any unit with no prefab of its own, and a player's plane
+        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
+        prefabs.genericPrefabIndex = 1;
+        prefabs.playerPlanePrefabIndex = 2;
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
         Child(scripts, "PhantasmBinding", typeof(PhantasmBinding));
+        FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
         Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
         // the server's portrait database reads the portrait parts, so their pool comes with the scripts;
         // one blank base part, the least a portrait is made of
@@ -93,7 +99,16 @@ public static class SceneBuilder
         var portraits = Child(scripts, "PortraitParts", typeof(SpawnPool)).GetComponent<SpawnPool>();
         portraits.poolName = "PortraitParts";
         portraits.preloadPrefabs.Add(part.transform);
+        // the entities a server or a client spawns
+        Child(scripts, "Units", typeof(SpawnPool));
         return scripts;
+    }
+
+    static GameObject UnitPrefab(string name, System.Type unit)
+    {
+        var prefab = Prefab(name, typeof(Rigidbody2D), unit);
+        FillWithBlanks(prefab.GetComponent(unit), 1);
+        return prefab;
     }
 
     /// <summary>The left menu the scrolling menus open in: a title, the scroll content the items go
@@ -148,6 +163,10 @@ public static class SceneBuilder
         var pools = Prefab(name);
         foreach (var pool in PoolNames)
             Child(pools, pool, typeof(SpawnPool));
+        // the art a plane or unit shows when its own is missing, as all of it is here
+        var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
+        FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
+        pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
         return pools;
     }
 
@@ -201,6 +220,12 @@ public static class SceneBuilder
     /// scene left empty gets a child holding an object of that type, filled in the same way to depth.</summary>
     static void FillWithBlanks(Component component, int depth)
     {
+        FillWithBlanks(component, component.gameObject, depth);
+    }
+
+    /// <summary>The fields of a component, or of a serializable value it holds, on its GameObject.</summary>
+    static void FillWithBlanks(object component, GameObject owner, int depth)
+    {
         var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
         for (var type = component.GetType(); type.Assembly == typeof(GameClient).Assembly; type = type.BaseType)
             foreach (var field in type.GetFields(flags | System.Reflection.BindingFlags.DeclaredOnly))
@@ -218,10 +243,15 @@ public static class SceneBuilder
                     field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
                 else if (!typeof(Object).IsAssignableFrom(fieldType) && fieldType.IsClass && fieldType != typeof(string) && !fieldType.IsAbstract
                     && (fieldType.IsSerializable || fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>)) && fieldType.GetConstructor(System.Type.EmptyTypes) != null)
+                {
                     // as Unity's serializer leaves them: lists empty, serializable values made
                     field.SetValue(component, System.Activator.CreateInstance(fieldType));
+                    if (depth > 0)
+                        FillWithBlanks(field.GetValue(component), owner, depth - 1);
+                }
                 else if (fieldType == typeof(GameObject))
-                    field.SetValue(component, Child(component.gameObject, field.Name, typeof(RectTransform)));
+                    // blank art: an object that draws nothing
+                    field.SetValue(component, Child(owner, field.Name, typeof(RectTransform), typeof(MeshRenderer)));
                 else if (PrefabOfType(field) != null && depth > 0)
                 {
                     // a prefab field named after the game's component it carries ("DialogueMessagePrefab")
@@ -231,7 +261,7 @@ public static class SceneBuilder
                 }
                 else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth > 0)
                 {
-                    var child = Child(component.gameObject, field.Name, typeof(RectTransform));
+                    var child = Child(owner, field.Name, typeof(RectTransform));
                     if (typeof(MonoBehaviour).IsAssignableFrom(fieldType))
                         // a widget's blank art: what it fades and draws its mesh into
                         foreach (var art in new[] { typeof(CanvasGroup), typeof(MeshFilter) })
@@ -239,7 +269,7 @@ public static class SceneBuilder
                     var value = fieldType == typeof(Transform) || fieldType == typeof(RectTransform) ? child.transform : child.AddComponent(fieldType);
                     field.SetValue(component, value);
                     if (value is MonoBehaviour)
-                        FillWithBlanks(value, depth - 1);
+                        FillWithBlanks((Component)value, depth - 1);
                 }
             }
     }

@@ -437,24 +437,140 @@ public partial class GameServer : GameBase
 
 	#region player planes
 
+	/// <summary>
+	/// The plane the player flies goes, and the chosen one takes off where it was.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestChangePlayerPlane(string characterId, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.entity == null)
+		{
+			return;
+		}
+		Vector3 position = playerRecord.entity.transform.position;
+		flagUnitForKilling(playerRecord.entity, new KillInfo(KillReason.ChangePlane));
+		SpawnPlayerPlane(playerRecord, info.SenderId, characterId, new PositionRotationSnapped(position, 0));
 	}
 
+	/// <summary>
+	/// The player's plane takes off at the hangar, where the world has one, else at the world's
+	/// start; asked to join another player, it is then taken to that player's plane.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestSpawnPlayerPlane(string characterId, bool isAtHangar, GeneralID targetAccountId, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.entity != null)
+		{
+			return;
+		}
+		Vector2? hangar = isAtHangar ? worldMaker.GetHangarPosition() : null;
+		var start = hangar.HasValue ? new PositionRotationSnapped(hangar.Value, 0) : worldMaker.GeneratePlayerStart();
+		if (!SpawnPlayerPlane(playerRecord, info.SenderId, characterId, start))
+		{
+			return;
+		}
+		PlayerRecord target = PlayerDir.GetPlayerRecordByAccountId(targetAccountId);
+		if (target != null && target.unit != null)
+		{
+			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientTeleportToCoordinatesAfterTime(
+				target.unit.transform.position.XY(), 361f, globals.teleportSafety));
+		}
 	}
 
+	/// <summary>
+	/// The player's plane of that character takes off; a character the player doesn't have, or
+	/// of a class that is locked, is refused with the reason the client shows.
+	/// </summary>
+	private bool SpawnPlayerPlane(PlayerRecord playerRecord, PeerId pid, string characterId, PositionRotationSnapped start)
+	{
+		PlayerData playerData = playerRecord.playerData;
+		PlaneRecord plane = playerData.GetPlaneRecord(characterId);
+		if (plane == null || plane.playerClassConfig == null || !playerData.HasUnlockedPlane(plane.playerClassConfig))
+		{
+			Jot.Out("Refusing to spawn", characterId, "for", playerData.playerName);
+			LocalPeer.Disconnect(pid, "Can't spawn that plane", true);
+			return false;
+		}
+		PlayerClassConfig classConfig = plane.playerClassConfig;
+		VariantConfig variant = classConfig.GetVariantById(plane.planeVariant) ?? classConfig.GetDefaultVariant();
+		NetBuffer entOptions = PlayerScript.CreateEntOptions(classConfig, variant, playerData.accountId, characterId, plane.decoration);
+
+		playerRecord.activeCharacterId = characterId;
+		playerRecord.activePlaneClassId = classConfig.id;
+		GameObject unit = EntHand.CreateEntity(SBConfig.Instance.FindUnitConfig(classConfig).templateName, start.position, 0f, start.rotation,
+			pid, Team.playerTeam, new UnitReference(), null, entOptions, true);
+		playerRecord.SetUnit(unit, unit.GetComponent<UnitScript>());
+		EntHand.Viewpoints.Follow(pid, unit);
+		worldMaker.OnPlayerSpawnedPlane(playerRecord, plane);
+
+		playerRecord.runId = Utils.GenerateRandomId();
+		scribing.TrackRunStart(playerData.accountId, characterId, playerRecord.pilotLevel, playerRecord.pilotXp, plane.level, plane.XP,
+			playerData.playerName, pid, classConfig.id, playerRecord.runId);
+		Jot.Out("Spawned", plane, "for", playerData.playerName, "at", start.position);
+		return true;
+	}
+
+	/// <summary>
+	/// A new plane of an unlocked class and variant in a free hangar slot, with the class's
+	/// starting items; the account service keeps it, and the client is handed it to fly.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestCreateCharacter(string classId, string variantId, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		PlayerData playerData = playerRecord.playerData;
+		PlayerClassConfig classConfig = SBConfig.Instance.GetPlayerClassConfig(classId);
+		if (classConfig == null || !playerData.HasUnlockedPlane(classConfig) || playerData.planes.Count >= playerData.numHangarSlots)
+		{
+			Jot.Out("Refusing plane", classId, "to", playerData.playerName);
+			LocalPeer.Disconnect(info.SenderId, "Can't spawn that plane", true);
+			return;
+		}
+		VariantConfig variant = classConfig.GetVariantById(variantId);
+		if (variant == null || !playerData.HasUnlockedVariant(variant))
+		{
+			Jot.Out("Refusing variant", classId, variantId, "to", playerData.playerName);
+			LocalPeer.Disconnect(info.SenderId, "Can't spawn that variant", true);
+			return;
+		}
+
+		var plane = new PlaneRecord(playerData.accountId);
+		plane.characterId = Persist.backendClient.GenerateCharacterId();
+		plane.planeClass = classConfig.id;
+		plane.planeVariant = variant.id;
+		plane.decoration = Decoration.GetPlaneOrDefaultDecoration(null, variant, SBConfig.Instance);
+		plane.FillUpIfNecessary();
+		plane.stdInv = new Inventory.StandardInventory(playerData.accountId, plane.characterId,
+			Persist.BASE_INV_CAPACITY + playerData.numAdditionalInventorySlots, Inventory.InventoryOwner.Plane);
+		foreach (StartingItem startingItem in classConfig.startingItems)
+		{
+			var item = new InventoryItem(InventoryId.Create(Persist.GenerateItemId()), SBConfig.Instance.GetItemConfig(startingItem.item));
+			plane.stdInv.Add(item, new Inventory.InventoryPosition(startingItem.slot));
+		}
+		playerData.planes.Add(plane);
+		Jot.Out("Created", classConfig.id, variant.id, plane.characterId, "for", playerData.playerName);
+
+		SaveCharacter(playerRecord, plane);
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientAddPlane(plane));
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerAcceptLegalNotice(string legalNoticeId, LegalNoticeAcceptance acceptance, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		playerRecord.playerData.legalNoticeAcceptances[legalNoticeId] = acceptance;
+		SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdateLegalNoticeAcceptances(playerRecord.playerData.legalNoticeAcceptances));
 	}
 
 	#endregion
@@ -505,7 +621,8 @@ public partial class GameServer : GameBase
 	#endregion
 
 	/// <summary>
-	/// Undoes AcceptPlayerConnection: the player's plane, viewpoint, short id space and record go.
+	/// Undoes AcceptPlayerConnection: the player's characters are kept with the account service,
+	/// and its plane, viewpoint, short id space and record go.
 	/// </summary>
 	private void deregisterPlayer(PlayerRecord playerRecord, PeerId pid)
 	{
@@ -518,6 +635,7 @@ public partial class GameServer : GameBase
 		{
 			scribing.TrackRunEnd(pid, "disconnected", playerRecord.runId);
 		}
+		SavePlayerData(playerRecord);
 		ClearQuestGuidanceTargetForPlayer(pid, false);
 		trader.CloseStallOwnedBy(pid);
 		EntHand.Viewpoints.Remove(pid);
@@ -855,22 +973,65 @@ public partial class GameServer : GameBase
 		}
 	}
 
+	/// <summary>
+	/// The classes unlocked by the levels the player's planes reached: every condition of the
+	/// unlock is met, and none of them is Always (checkForAlwaysUnlocks takes those).
+	/// </summary>
 	private void checkForPlaneUnlocks(Dictionary<string, int> highestLevels, ref List<string> classNamesUnlocked)
 	{
+		ClassUnlocks unlockConfig = SBConfig.Instance.GetClassUnlockConfig();
+		foreach (ClassUnlock unlock in unlockConfig.unlocks)
+		{
+			if (unlock.conditions.Length > 0
+				&& unlock.conditions.All(condition => condition.type != UnlockConditionType.Always && condition.IsConditionMet(highestLevels)))
+			{
+				classNamesUnlocked.Add(unlock.classToUnlock);
+			}
+		}
 	}
 
 	private void unlockPlaneClass(PlayerRecord playerRecord, PeerId playerId, string classId)
 	{
+		PlayerClassConfig classConfig = SBConfig.Instance.GetPlayerClassConfig(classId);
+		if (classConfig != null)
+		{
+			UnlockItemId(playerRecord, playerId, classConfig.unlockItemId);
+		}
 	}
 
+	/// <summary>
+	/// Puts the item on the player's account (the account service keeps it) and tells the client
+	/// of the slots it gives; returns the new item's id.
+	/// </summary>
 	public string GiveAccountInventoryItem(PlayerRecord playerRecord, PeerId playerId, string itemId, string reason)
 	{
-		return null;
+		return GiveAccountItem(playerRecord, playerId, itemId, null, reason);
 	}
 
+	/// <summary>
+	/// Unlocks the item id (a plane class, a variant...) unless the player has it already; returns
+	/// the new account item's id, or null.
+	/// </summary>
 	public string UnlockItemId(PlayerRecord playerRecord, PeerId playerId, string itemId)
 	{
-		return null;
+		if (string.IsNullOrEmpty(itemId) || Persist.CountUnlocks(playerRecord, itemId) > 0)
+		{
+			return null;
+		}
+		string accountItemId = GiveAccountItem(playerRecord, playerId, itemId, "unlock", "unlock");
+		LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerDataUnlocks(playerRecord.playerData.unlocks));
+		return accountItemId;
+	}
+
+	private string GiveAccountItem(PlayerRecord playerRecord, PeerId playerId, string itemId, string itemClass, string reason)
+	{
+		PlayerData playerData = playerRecord.playerData;
+		string accountItemId = Persist.GiveAccountInventoryItemHelper(playerRecord, itemId, itemClass, reason, Persist.GenerateItemId);
+		Persist.backendClient.GiveUserItem(playerRecord.accountId, playerRecord.sessionTicket, playerData.nonStandartItems.Last(), reason);
+		Jot.Out("Gave", itemId, "to", playerData.playerName, "for", reason);
+		LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerDataSlots(
+			playerData.numHangarSlots, playerData.numAdditionalStorageSlots, playerData.numAdditionalInventorySlots, playerData.numSkillLoadoutSlots));
+		return accountItemId;
 	}
 
 	#endregion
@@ -1074,11 +1235,92 @@ public partial class GameServer : GameBase
 				return;
 			}
 			Allera.Account account = accountTask.Result;
-			AcceptPlayerConnection(pid, NewPlayerData(account));
-			PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
-			playerRecord.sessionTicket = sessionTicket;
-			playerRecord.clientVersion = clientVersion;
+			var charactersTask = Persist.backendClient.GetCharacters(account.UserId, sessionTicket);
+			var itemsTask = Persist.backendClient.GetUserInventory(account.UserId, sessionTicket);
+			new UTaskCollection(new List<UTask> { charactersTask, itemsTask }).OnComplete += loaded =>
+			{
+				if (!LocalPeer.IsConnectedTo(pid))
+				{
+					return;
+				}
+				if (loaded.IsFaulted)
+				{
+					Jot.Out("Can't load the characters of", username, pid, loaded.Fault.Message);
+					LocalPeer.Disconnect(pid, "DC02", true);
+					return;
+				}
+				PlayerData playerData = NewPlayerData(account);
+				LoadPlayerData(playerData, charactersTask.Result, itemsTask.Result);
+				AcceptPlayerConnection(pid, playerData);
+				PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+				playerRecord.sessionTicket = sessionTicket;
+				playerRecord.clientVersion = clientVersion;
+
+				var classNamesUnlocked = new List<string>();
+				checkForAlwaysUnlocks(ref classNamesUnlocked);
+				checkForPlaneUnlocks(playerData.highestLevels, ref classNamesUnlocked);
+				foreach (string classId in classNamesUnlocked)
+				{
+					unlockPlaneClass(playerRecord, pid, classId);
+				}
+			};
 		};
+	}
+
+	/// <summary>
+	/// The player's characters as the account service keeps them (the player, its storage, its
+	/// pilot and its planes) and the account's items, which give the unlocks and slots.
+	/// </summary>
+	private void LoadPlayerData(PlayerData playerData, List<Allera.Character> characters, List<Allera.Item> items)
+	{
+		foreach (var character in characters)
+		{
+			if (character.type == Persist.TAG_PLAYER)
+			{
+				playerData.storablePlayer.LoadFrom(character);
+			}
+			else if (character.type == Persist.TAG_STORAGE)
+			{
+				playerData.storableStorage.LoadFrom(character);
+			}
+			else if (character.type == Persist.TAG_PILOT)
+			{
+				playerData.pilot.LoadFrom(character);
+			}
+			else if (character.type == Persist.TAG_PLANE)
+			{
+				var plane = new PlaneRecord(playerData.accountId);
+				plane.LoadFrom(character);
+				playerData.planes.Add(plane);
+			}
+		}
+		playerData.nonStandartItems = items;
+		Persist.UpdatePlayerDataByAccountItems(playerData);
+	}
+
+	/// <summary>
+	/// Keeps the character with the account service, in the name of the player's session.
+	/// </summary>
+	private void SaveCharacter(PlayerRecord playerRecord, Backend.IStorableCharacter storable)
+	{
+		var character = new Allera.Character();
+		storable.SaveInto(character);
+		Persist.backendClient.SaveCharacter(playerRecord.accountId, playerRecord.sessionTicket, character);
+	}
+
+	/// <summary>
+	/// All of the player's characters: the player, its storage, its pilot and its planes.
+	/// </summary>
+	private void SavePlayerData(PlayerRecord playerRecord)
+	{
+		PlayerData playerData = playerRecord.playerData;
+		SaveCharacter(playerRecord, playerData.storablePlayer);
+		SaveCharacter(playerRecord, playerData.storableStorage);
+		SaveCharacter(playerRecord, playerData.pilot);
+		foreach (PlaneRecord plane in playerData.planes)
+		{
+			SaveCharacter(playerRecord, plane);
+		}
 	}
 
 	/// <summary>
@@ -1096,6 +1338,7 @@ public partial class GameServer : GameBase
 		playerData.storageCharacterId = Persist.backendClient.GenerateCharacterId();
 		playerData.storageInv = new Inventory.StandardInventory(account.UserId, playerData.storageCharacterId, Persist.BASE_STORAGE_CAPACITY, Inventory.InventoryOwner.Storage);
 		playerData.pilot = new Pilot(account.UserId, true, false);
+		playerData.pilot.CharacterId = Persist.backendClient.GenerateCharacterId();
 		var rng = Rng.Create(account.UserId.GetHashCode());
 		playerData.pilot.portrait = Portrait.GenerateRandomPortrait(portraitDatabase, ref rng);
 		Persist.UpdatePlayerDataByAccountItems(playerData);

@@ -25,8 +25,8 @@ public abstract class NetIdentifiedConfig {
 				return hashOverride;
 			}
 
-			// Fold the 32 bit hash of the name down to a 16 bit id.
-			int longHash = humanReadableID.GetHashCode();
+			// Fold the 32 bit hash of the name down to a 16 bit id, the same in every process.
+			int longHash = humanReadableID.GetReliableHash();
 			if (longHash == 0) {
 				return 13911; // a hash of zero gets a fixed nonzero id
 			}

@@ -45,6 +45,8 @@ public class PlayerAutopilot
     }
     
 	string log;
+
+	float nextUIActionTime;
 	
 	List<Vector3> followPath;
 
@@ -77,8 +79,18 @@ public class PlayerAutopilot
 		};
 	}
 
+	/// <summary>
+	/// In the plane selection the autopilot takes what each menu offers first (the first slot,
+	/// class and variant), a second apart, as a player pressing advance would.
+	/// </summary>
 	public void UpdateUI()
 	{
+		if (GameClient.Instance.ClientUIState != GameClient.ClientUIStateEnum.CharacterSelection || UGUIGenericLeftMenu.ActiveOne == null || Time.time < nextUIActionTime)
+		{
+			return;
+		}
+		nextUIActionTime = Time.time + 1f;
+		UGUIGenericLeftMenu.ActiveOne.OnButtonAdvanceCb();
 	}
 
     void UpdateCheat()

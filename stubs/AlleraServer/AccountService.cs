@@ -1,5 +1,5 @@
 // Stand-in for the Allera account service (the game's web account and login server; not its code): a small
-// HTTP server on 127.0.0.1 that keeps accounts, sessions and uploads in memory and
+// HTTP server on 127.0.0.1 that keeps accounts, sessions, characters, account items and uploads in memory and
 // answers the calls of the game's Allera.Api from what each request carries. A Steam ticket is read with the
 // Steam stand-in (SteamStandIn.TryReadTicket). It never grants a purchase: payments answer "unpaid".
 // The host or a test starts it; its Url goes into the `connection` config's allera_url.
@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -27,6 +28,8 @@ namespace AlleraServer
         {
             public string Id, Username, Normname, Email, Password;
             public ulong SteamId;
+            public readonly Dictionary<string, JsonNode> Characters = new Dictionary<string, JsonNode>();
+            public readonly JsonArray Items = new JsonArray();
         }
 
         class Upload
@@ -205,6 +208,17 @@ namespace AlleraServer
                     m_Uploads[id] = new Upload { Mime = Str(json, "mime") };
                     var uploadUrl = Url + "/uploads/" + id;
                     return Ok(new JsonObject { ["upload_url"] = uploadUrl, ["finish_url"] = uploadUrl + "/finish", ["download_url"] = uploadUrl, ["uploadid"] = id });
+                case "GET characters": return Ok(new JsonObject { ["characters"] = new JsonArray(account.Characters.Values.Select(c => c.DeepClone()).ToArray()) });
+                case "GET items": return Ok(new JsonObject { ["items"] = account.Items.DeepClone() });
+                case "POST items":
+                    if (string.IsNullOrEmpty(Str(json, "itemid"))) return Error(400, "InvalidParams");
+                    account.Items.Add(json.DeepClone());
+                    return Ok(null);
+            }
+            if (path.Length == 4 && path[2] == "characters" && method == "PUT")
+            {
+                account.Characters[path[3]] = json.DeepClone();
+                return Ok(null);
             }
             if (path.Length == 5 && path[2] == "payments" && method == "POST") return Error(402, "unpaid");
             return Error(404, "not_found");

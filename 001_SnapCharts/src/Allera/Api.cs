@@ -128,6 +128,57 @@ namespace Allera {
         }
         #endregion
 
+        #region characters and items
+        // A game server keeps its players' characters and items with the account service, in the
+        // name of the player's session.
+
+        public UTask<List<Character>> GetCharacters(GeneralID accountId, string sessionTicket) {
+            return Call("GET", UserPath(accountId) + "/characters", null, data => {
+                var characters = new List<Character>();
+                var list = data.GetChild("characters");
+                for (int i = 0; list != null && i < list.Count; i++) {
+                    characters.Add(JsonMapper.ToObject<Character>(list[i].ToJson()));
+                }
+                return characters;
+            }, sessionTicket);
+        }
+
+        /// <summary>
+        /// Stores the character under its id on the account, replacing what was stored before.
+        /// </summary>
+        public UTask SaveCharacter(GeneralID accountId, string sessionTicket, Character character) {
+            return CallText<object>("PUT", UserPath(accountId) + "/characters/" + Uri.EscapeDataString(character.id), JsonMapper.ToJson(character), null, sessionTicket);
+        }
+
+        public UTask<List<Item>> GetUserInventory(GeneralID accountId, string sessionTicket) {
+            return Call("GET", UserPath(accountId) + "/items", null, data => {
+                var items = new List<Item>();
+                var list = data.GetChild("items");
+                for (int i = 0; list != null && i < list.Count; i++) {
+                    var tags = list[i].GetChild("tags");
+                    items.Add(new Item { ItemId = list[i].GetChildS("itemid"), Tags = tags == null ? null : Strings(tags), Data = list[i].GetChild("data") });
+                }
+                return items;
+            }, sessionTicket);
+        }
+
+        /// <summary>
+        /// Puts the item on the account; the reason is kept with it.
+        /// </summary>
+        public UTask GiveUserItem(GeneralID accountId, string sessionTicket, Item item, string reason) {
+            var body = new JsonData();
+            body["itemid"] = item.ItemId;
+            body["tags"] = new JsonData();
+            body["tags"].SetJsonType(JsonType.Array);
+            foreach (var tag in item.Tags) {
+                body["tags"].Add(tag);
+            }
+            body["data"] = item.Data;
+            body["reason"] = reason;
+            return Call<object>("POST", UserPath(accountId) + "/items", body, null, sessionTicket);
+        }
+        #endregion
+
         #region service
         public UTask<string> GetMyRegion() {
             return Call("GET", "/region", null, data => data.GetChildS("region", AlleraConst.REGION_UNKNOWN));
@@ -147,16 +198,17 @@ namespace Allera {
             return "/users/" + Uri.EscapeDataString(userId.ToBase64());
         }
 
-        UTask<T> Call<T>(string method, string path, JsonData body, Func<JsonData, T> read) {
+        UTask<T> Call<T>(string method, string path, JsonData body, Func<JsonData, T> read, string session = null) {
             return CallText(method, path, body == null ? null : body.ToJson(),
-                read == null ? (Func<string, T>)null : text => read(JsonMapper.ToObject(text)));
+                read == null ? (Func<string, T>)null : text => read(JsonMapper.ToObject(text)), session);
         }
 
         /// <summary>
-        /// Sends the request and reads the answer with read (null: the answer is not read). Any
-        /// failure, an answer that doesn't read included, faults the task with an AlleraException.
+        /// Sends the request, in the name of the session (else the current one), and reads the
+        /// answer with read (null: the answer is not read). Any failure, an answer that doesn't
+        /// read included, faults the task with an AlleraException.
         /// </summary>
-        UTask<T> CallText<T>(string method, string path, string body, Func<string, T> read) {
+        UTask<T> CallText<T>(string method, string path, string body, Func<string, T> read, string session = null) {
             var task = new UTask<T>(string.Format("allera {0} {1}", method, path));
             var download = new DownloadHandlerBuffer();
             var upload = body == null ? null : new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
@@ -166,8 +218,8 @@ namespace Allera {
             if (SecretKey != null) {
                 request.SetRequestHeader(KEY_HEADER, SecretKey);
             }
-            if (CurrentSessionId != null) {
-                request.SetRequestHeader(SESSION_HEADER, CurrentSessionId);
+            if ((session ?? CurrentSessionId) != null) {
+                request.SetRequestHeader(SESSION_HEADER, session ?? CurrentSessionId);
             }
             coroutineContext.StartCoroutine(WaitAndFinish(request, request.SendWebRequest(), download, task, read));
             return task;

@@ -32,6 +32,15 @@ namespace Backend {
 		UTask<Account>
 			GetSessionAccount(string sessionTicket);
 
+		UTask<System.Collections.Generic.List<Character>>
+			GetCharacters(GeneralID accountId, string sessionTicket);
+		UTask
+			SaveCharacter(GeneralID accountId, string sessionTicket, Character character);
+		UTask<System.Collections.Generic.List<Allera.Item>>
+			GetUserInventory(GeneralID accountId, string sessionTicket);
+		UTask
+			GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason);
+
 		UTask<UploadSlot>
 			AllocateUserUploadSlot(string path, string tag, string comment, string mime);
 

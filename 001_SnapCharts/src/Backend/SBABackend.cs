@@ -43,6 +43,10 @@ namespace Backend
         public abstract UTask<Allera.AccountOrQueueToken> QueueCheck(Allera.QueueToken token);
         public abstract UTask<Allera.Account> GetSelf();
         public abstract UTask<Allera.Account> GetSessionAccount(string sessionTicket);
+        public abstract UTask<List<Allera.Character>> GetCharacters(GeneralID accountId, string sessionTicket);
+        public abstract UTask SaveCharacter(GeneralID accountId, string sessionTicket, Allera.Character character);
+        public abstract UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket);
+        public abstract UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason);
         public abstract UTask SendAccountRecoveryEmail(string email);
         public abstract UTask SendAccountRecoveryUsername(string username);
         public abstract UTask<string> GetRegionByIp(string ip);
@@ -205,6 +209,26 @@ namespace Backend
         public override UTask<Allera.Account> GetSessionAccount(string sessionTicket)
         {
             return client.GetSessionAccount(sessionTicket);
+        }
+
+        public override UTask<List<Allera.Character>> GetCharacters(GeneralID accountId, string sessionTicket)
+        {
+            return client.GetCharacters(accountId, sessionTicket);
+        }
+
+        public override UTask SaveCharacter(GeneralID accountId, string sessionTicket, Allera.Character character)
+        {
+            return client.SaveCharacter(accountId, sessionTicket, character);
+        }
+
+        public override UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket)
+        {
+            return client.GetUserInventory(accountId, sessionTicket);
+        }
+
+        public override UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason)
+        {
+            return client.GiveUserItem(accountId, sessionTicket, item, reason);
         }
 
         public override UTask<string> GetRegionByIp(string ip)

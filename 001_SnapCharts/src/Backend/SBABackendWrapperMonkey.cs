@@ -289,6 +289,46 @@ namespace Backend
             }
             return DelayTask(backend.GetSessionAccount(sessionTicket));
         }
+        public override UTask<List<Character>> GetCharacters(GeneralID accountId, string sessionTicket)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<List<Character>>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.GetCharacters(accountId, sessionTicket));
+        }
+        public override UTask SaveCharacter(GeneralID accountId, string sessionTicket, Character character)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<object>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.SaveCharacter(accountId, sessionTicket, character));
+        }
+        public override UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<List<Allera.Item>>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.GetUserInventory(accountId, sessionTicket));
+        }
+        public override UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<object>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.GiveUserItem(accountId, sessionTicket, item, reason));
+        }
         public override UTask<string> GetRegionByIp(string ip)
         {
             Jot.Msg("backendmonkey", "GetRegionByIp", ip);

@@ -1,0 +1,86 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+// Characters and planes: a new player creates a plane, it takes off on the server and the client,
+// and the account service keeps it for the next join.
+public class PlanesTests
+{
+    [Fact]
+    public void ANewPlayersPlaneTakesOffAndIsThereAgainAfterARejoin()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            string port = StartTests.FreeUdpPort().ToString(), url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
+            string[] client = { "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "9", "Ace", url, key };
+            using (var server = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
+            {
+                server.WaitFor("Server listening");
+                using (var first = StartTests.Game.Start("Start.dll", client))
+                {
+                    // the autopilot takes the first slot, class and variant of the plane selection
+                    first.WaitFor("SetClientUIState PlayingGame");
+                    Assert.Contains("Created biplane default", server.Log);
+                }
+                server.WaitFor("Deregistering player Ace");
+                string spawned = Regex.Match(server.Log, @"Spawned PlaneRecord\((.*), biplane, default, 1, 0").Groups[1].Value;
+                Assert.NotEmpty(spawned);
+
+                using (var again = StartTests.Game.Start("Start.dll", client))
+                {
+                    again.WaitFor("SetClientUIState PlayingGame");
+                }
+                // the same character takes off again, with the class's starting gun
+                Assert.Equal(2, Regex.Matches(server.Log, "Spawned PlaneRecord\\(" + Regex.Escape(spawned) + ", biplane, default, 1, 0").Count);
+                Assert.Single(Regex.Matches(server.Log, "Created biplane"));
+                Assert.Matches(@"Gun: -?\d+:gun_pea:", server.Log.Substring(server.Log.LastIndexOf("Spawned")));
+            }
+        }
+    }
+}
+
+public class PlaneRulesTests
+{
+    /// <summary>The server's rules for a new plane: its class unlocked, its variant unlocked, a free
+    /// hangar slot; what passes gets the class's starting items.</summary>
+    [Fact]
+    public void APlaneOfALockedOrUnknownClassOrVariantOrBeyondTheHangarIsRefused()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            var scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            var server = scripts.GetComponentInChildren<GameServer>();
+            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            server.Init(config);
+            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
+            try
+            {
+                var pid = new Copper.PeerId(5);
+                server.PlayerDir.RegisterPlayer(pid);
+                var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA") };
+                playerData.unlocks.Add("unlock_biplane");
+                server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
+                var info = new Copper.MessageInfo(pid);
+
+                server.ServerRequestCreateCharacter("fighter", "default", info);
+                server.ServerRequestCreateCharacter("zeppelin", "default", info);
+                server.ServerRequestCreateCharacter("biplane", "crimson", info);
+                Assert.Empty(playerData.planes);
+
+                server.ServerRequestCreateCharacter("biplane", "default", info);
+                var plane = Assert.Single(playerData.planes);
+                Assert.Equal("gun_pea", plane.stdInv.Equipped[EquipmentSlot.MainGun].defId);
+
+                // one hangar slot, taken
+                server.ServerRequestCreateCharacter("biplane", "default", info);
+                Assert.Single(playerData.planes);
+            }
+            finally
+            {
+                server.LocalPeer.Shutdown("test");
+                UnityEngine.Object.Destroy(scripts);
+                UnityEngine.FrameLoop.Frame();
+            }
+        }
+    }
+}
