@@ -571,8 +571,18 @@ public partial class GameClient : GameBase  {
         LocalPeer.SendToServer(ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ServerReportDamageBoost(boostFactor, boostClock, Time.fixedTime, EntHand.GetServerGameTime()));
     }
 
+    /// <summary>
+    /// The server audits this player (failCount: the fails so far) or, with AuditLog.INVALID_ID, no
+    /// longer does; the system HUD shows it.
+    /// </summary>
     [Message(MessageSemantic.FromServerReliable)]
     public void ClientOnAuditChange(int failCount) {
+        Jot.Out("Audit change", failCount);
+        var systemHud = SystemHud.Instance;
+        if (systemHud != null && systemHud.auditsField != null) {
+            systemHud.auditsField.enabled = failCount != AuditLog.INVALID_ID;
+            systemHud.auditsField.text = "audit fails: " + failCount;
+        }
     }
 
      [Message(MessageSemantic.FromServerReliable)]

@@ -1915,9 +1915,18 @@ public partial class GameServer : GameBase
 		
 	}
 
+	/// <summary>
+	/// Gives the action its audit id, and writes it to the player's audit when one runs.
+	/// </summary>
 	int RecordAction(PlayerRecord actingPlayer, IAuditAction action)
 	{
-		return AuditLog.INVALID_ID+1;
+		int id = ++lastAuditId;
+		AuditLog log;
+		if (actingPlayer != null && auditLogs.TryGetValue(actingPlayer.accountId, out log))
+		{
+			log.Record(id, action);
+		}
+		return id;
 	}
 
 	#endregion
@@ -1976,9 +1985,46 @@ public partial class GameServer : GameBase
 
 	#region audit logs
 
+	// the audits running, by the audited player's account, in files of one logger; the last audit id
+	Dictionary<GeneralID, AuditLog> auditLogs = new Dictionary<GeneralID, AuditLog>();
+	AuditMassLogger auditLogger;
+	int lastAuditId = AuditLog.INVALID_ID;
+
+	/// <summary>
+	/// Starts ("start") or stops ("stop") the audit of a player, in the file that the tag names;
+	/// userid2, the other user the request names, goes into its first or last line. A player on
+	/// this server is told (ClientOnAuditChange: its fail count, or INVALID_ID once stopped).
+	/// </summary>
 	public void CreateAuditLog(GeneralID accountId, string action, string tag, string userid2 = null)
 	{
-		
+		AuditLog log;
+		auditLogs.TryGetValue(accountId, out log);
+		if (action == "start" && log == null)
+		{
+			if (auditLogger == null)
+			{
+				auditLogger = new AuditMassLogger();
+			}
+			log = auditLogs[accountId] = new AuditLog(auditLogger, accountId, tag, lastAuditId);
+		}
+		else if (action == "stop" && log != null)
+		{
+			auditLogs.Remove(accountId);
+		}
+		else
+		{
+			Jot.Warn("Audit", action, "of", accountId, "ignored; running:", log != null);
+			return;
+		}
+		log.Write(action, lastAuditId, 0f, 0f, userid2);
+		Jot.Out("Audit", action, accountId, tag, userid2, log.FilePath);
+
+		PlayerRecord player = PlayerDir.GetPlayerRecordByAccountId(accountId);
+		if (player != null)
+		{
+			LocalPeer.SendToPeer(player.peerId, ChannelIndex.BaseReliable,
+				GeneratedDispatcher.Pack_ClientOnAuditChange(action == "start" ? log.FailCount : AuditLog.INVALID_ID));
+		}
 	}
 
 	public void RequestCharacterAndItemsSnapshot(GeneralID accountId, string path, string tag, string comment)
@@ -2051,7 +2097,13 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerAuditBuffAction(int auditId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		// the client applied the buffs sent with this audit id
+		PlayerRecord player = PlayerDir.GetPlayerRecord(info.SenderId);
+		AuditLog log;
+		if (player != null && auditLogs.TryGetValue(player.accountId, out log))
+		{
+			log.Write("client", auditId, clientFixedTime, clientChosenServerTime, "buffs applied");
+		}
 	}
 
 	#endregion
@@ -2208,13 +2260,19 @@ public partial class GameServer : GameBase
 
 	public int PushInvAuditAction(PlayerRecord auditee, ALInvAction act)
     {
-        return AuditLog.INVALID_ID+1;
+        return RecordAction(auditee, act);
     }
 
     [Copper.MessageAttribute(Copper.MessageSemantic.Server)]
     public void ServerAuditInvAction( int actionId, float clientFixedTime, float clientChosenServerTime, ALInvAction ali, Copper.MessageInfo info)
     {
-		
+		// the client's report of an inventory action; one that differs from the server's is a fail it is told of
+		PlayerRecord player = PlayerDir.GetPlayerRecord(info.SenderId);
+		AuditLog log;
+		if (player != null && auditLogs.TryGetValue(player.accountId, out log) && !log.Report(actionId, ali, clientFixedTime, clientChosenServerTime))
+		{
+			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientOnAuditChange(log.FailCount));
+		}
     }
 
     [Copper.MessageRPC(typeof(bool))]

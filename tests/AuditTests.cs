@@ -1,0 +1,57 @@
+using System.IO;
+using System.Linq;
+using Copper;
+using UnityEngine;
+using Xunit;
+
+// The audit log: once an audit of a player starts, the server writes the player's inventory
+// actions, the client's reports of them and of the buffs it applied, to the audit's file.
+public class AuditTests
+{
+    [Fact]
+    public void AnAuditedPlayersActionsAndItsClientsReportsAreWrittenToTheAuditFile()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        var server = new GameObject("GameServer").AddComponent<GameServer>();
+        server.PlayerDir = new PlayerDir(true, server);
+        var account = new GeneralID(2, (ulong)System.Environment.TickCount64);
+        var peer = new PeerId(5);
+        var item = new InventoryItem(InventoryId.Create("repair_kit-1"), GameBase.GetItem("repair_kit"));
+        var pos = new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, 2);
+        System.Func<ALInvAction> add = () => new ALInvAction { InvAction = ALInvAction.InvActionEnum.Add, InvACharID = "plane-1", ItemA = item, InvPosA = pos };
+        try
+        {
+            server.CreateAuditLog(account, "start", "support", "staff-1");
+            server.PlayerDir.RegisterPlayer(peer);
+            var player = server.PlayerDir.GetPlayerRecord(peer);
+            player.accountId = account;
+
+            int id = server.PushInvAuditAction(player, add());
+            server.ServerAuditInvAction(id, 3.5f, 4f, add(), new MessageInfo(peer));
+            server.ServerAuditBuffAction(id + 1, 3.75f, 4.25f, new MessageInfo(peer));
+            // (the player left: nobody to tell)
+            server.PlayerDir.AllPlayerRecords.Remove(peer);
+            server.CreateAuditLog(account, "stop", "support", "staff-1");
+            int after = server.PushInvAuditAction(player, add());
+
+            string file = Path.Combine(Application.persistentDataPath, "auditing",
+                "audit_support_" + account.ToBase64().Replace('/', '_').Replace('+', '-') + ".csv");
+            var lines = File.ReadAllLines(file).Select(line => line.Substring(line.IndexOf(',') + 1)).ToArray();
+            Assert.Equal("unixTime,side,id,clientTime,clientChosenServerTime,action", File.ReadLines(file).First());
+            Assert.Equal(new[]
+            {
+                "start," + (id - 1) + ",0,0,staff-1",
+                "server," + id + ",0,0," + add(),
+                "client," + id + ",3.5,4," + add(),
+                "client," + (id + 1) + ",3.75,4.25,buffs applied",
+                "stop," + id + ",0,0,staff-1",
+            }, lines.Skip(1));
+            Assert.Equal(id + 1, after);
+        }
+        finally
+        {
+            Object.Destroy(server.gameObject);
+            FrameLoop.Frame();
+        }
+    }
+}
