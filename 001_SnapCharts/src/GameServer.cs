@@ -2027,14 +2027,71 @@ public partial class GameServer : GameBase
 		}
 	}
 
+	/// <summary>
+	/// For support: the player's characters, as the account service stores them (the player, its
+	/// storage, pilot and planes), and its account items, as this server holds them, uploaded as
+	/// JSON to an upload slot of the player's.
+	/// </summary>
 	public void RequestCharacterAndItemsSnapshot(GeneralID accountId, string path, string tag, string comment)
 	{
-		
+		PlayerRecord player = PlayerDir.GetPlayerRecordByAccountId(accountId);
+		if (player == null || player.playerData == null)
+		{
+			Jot.Warn("No player to snapshot", accountId);
+			return;
+		}
+		PlayerData data = player.playerData;
+		var storables = new List<Backend.IStorableCharacter> { data.storablePlayer, data.storableStorage, data.pilot };
+		storables.AddRange(data.planes.Cast<Backend.IStorableCharacter>());
+		var characters = new List<Allera.Character>();
+		foreach (var storable in storables.Where(it => it != null))
+		{
+			var character = new Allera.Character();
+			storable.SaveInto(character);
+			characters.Add(character);
+		}
+		string file = Path.GetTempFileName();
+		File.WriteAllText(file, LitJson.JsonMapper.ToJson(new Dictionary<string, object> {
+			{ "userid", accountId.ToString() }, { "name", data.playerName }, { "characters", characters }, { "items", data.nonStandartItems } }));
+		Jot.Out("Snapshot of", data.playerName, accountId, characters.Count, "characters");
+		WithUploadSlot(accountId, path, tag, comment, "application/json", slot =>
+			Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, "application/json", file, slot.upload_url, slot.finish_url, true));
 	}
 
+	/// <summary>
+	/// Has the player's client capture its screen (type: "screenshot" or "gif") and upload it to a
+	/// slot of the player's.
+	/// </summary>
 	public void RequestScreenCapture(GeneralID accountId, string path, string tag, string comment, string mime, string type)
 	{
-		
+		PlayerRecord player = PlayerDir.GetPlayerRecordByAccountId(accountId);
+		if (player == null)
+		{
+			Jot.Warn("No player to capture the screen of", accountId);
+			return;
+		}
+		Jot.Out("Screen capture of", player.GetPlayerNameOrDefault("?"), accountId, type);
+		WithUploadSlot(accountId, path, tag, comment, mime, slot => LocalPeer.SendToPeer(player.peerId, ChannelIndex.BaseReliable,
+			GeneratedDispatcher.Pack_ClientCaptureScreen(type, slot.uploadid, slot.upload_url, slot.finish_url)));
+	}
+
+	/// <summary>
+	/// Asks the account service for an upload slot of the player's, for this server to use.
+	/// </summary>
+	void WithUploadSlot(GeneralID accountId, string path, string tag, string comment, string mime, Action<Allera.UploadSlot> use)
+	{
+		var slot = Persist.backendClient.AllocateUserUploadSlot(accountId, path, tag, comment, mime);
+		slot.OnComplete += _ =>
+		{
+			if (slot.IsFaulted)
+			{
+				Jot.Error("failed to allocate user upload slot", accountId, tag, slot.Fault);
+			}
+			else
+			{
+				use(slot.Result);
+			}
+		};
 	}
 	#endregion
 

@@ -114,12 +114,19 @@ namespace Allera {
         /// download_url (see SBABackendHelper).
         /// </summary>
         public UTask<UploadSlot> AllocateUserUploadSlot(string path, string tag, string comment, string mime) {
+            return AllocateUserUploadSlot(CurrentUserId, path, tag, comment, mime);
+        }
+
+        /// <summary>
+        /// A slot of that user's; a game server asks with its key alone, for a player of its own.
+        /// </summary>
+        public UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime) {
             var body = new JsonData();
             body["path"] = path;
             body["tag"] = tag;
             body["comment"] = comment;
             body["mime"] = mime;
-            return Call("POST", UserPath(CurrentUserId) + "/uploads", body, data => new UploadSlot {
+            return Call("POST", UserPath(userId) + "/uploads", body, data => new UploadSlot {
                 upload_url = data.GetChildS("upload_url"),
                 finish_url = data.GetChildS("finish_url"),
                 download_url = data.GetChildS("download_url"),

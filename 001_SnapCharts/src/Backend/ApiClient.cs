@@ -43,6 +43,8 @@ namespace Backend {
 
 		UTask<UploadSlot>
 			AllocateUserUploadSlot(string path, string tag, string comment, string mime);
+		UTask<UploadSlot>
+			AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime);
 
 		UTask
 			IsReachable();

@@ -56,6 +56,7 @@ namespace Backend
         public abstract string GenerateProcId();
         public abstract void CheckForLongRunningTasks();
         public abstract UTask<Allera.UploadSlot> AllocateUserUploadSlot(string path, string tag, string comment, string mime);
+        public abstract UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime);
         public abstract UTask ResendEmailVerificationKey();
         public abstract UTask ChangeEmail(string email);
     }
@@ -264,6 +265,11 @@ namespace Backend
         public override UTask<Allera.UploadSlot> AllocateUserUploadSlot(string path, string tag, string comment, string mime)
         {
             return client.AllocateUserUploadSlot(path, tag, comment, mime);
+        }
+
+        public override UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime)
+        {
+            return client.AllocateUserUploadSlot(userId, path, tag, comment, mime);
         }
     }
 

@@ -495,5 +495,17 @@ namespace Backend
 
             return DelayTask(backend.AllocateUserUploadSlot(path, tag, comment, mime));
         }
+        public override UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime)
+        {
+            Jot.Msg("backendmonkey", "AllocateUserUploadSlot");
+            if (FailedByChance())
+            {
+                var ret = new UTask<UploadSlot>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+
+            return DelayTask(backend.AllocateUserUploadSlot(userId, path, tag, comment, mime));
+        }
     }
 }
