@@ -89,7 +89,7 @@ public static class SceneBuilder
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
-        Child(scripts, "PhantasmBinding", typeof(PhantasmBinding));
+        Child(scripts, "PhantasmBinding", typeof(PhantasmBinding), typeof(Phantasm));
         FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
         Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
         // the server's portrait database reads the portrait parts, so their pool comes with the scripts;

@@ -59,5 +59,15 @@ public static class EnvVars
         get { return GetArg("ALLERA_URL", string.Empty); }
     }
 
+    public static string PhantasmUrl
+    {
+        get { return GetArg("PHANTASM_URL", string.Empty); }
+    }
+
+    public static string SentryDsn
+    {
+        get { return GetArg("SENTRY_DSN", string.Empty); }
+    }
+
     #endregion
 }

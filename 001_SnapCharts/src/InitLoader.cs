@@ -311,6 +311,9 @@ public class InitLoadingSequence : MonoBehaviour
 			GameServer.Instance.EntHand.SetupMessageLogging();
 			GameServer.Instance.SetupServerListeners();
 			Jot.Out(CurrentTimeString(), "Server listening on port", GameServer.Instance.LocalPeer.Port);
+			// The server's analytics start once it listens; a client's start when it logs in (Persist).
+			bool isDev = gameConfig.ConnectionConfig == GameConfig.TEST_CONFIG || gameConfig.ConnectionConfig == GameConfig.BETA_CONFIG;
+			GameServer.scribing.Init(isDev, true, false, GameServer.Instance, null);
 		}
 		else if (gameConfig.peerRole.HasValue && gameConfig.peerRole.Value == PeerRole.Client)
 		{

@@ -192,11 +192,13 @@ public class Persist : MonoBehaviour
         Jot.Msg("persist", "using backend", SBConfig.Instance.GetGlobalConfig().backend);
         backend = Backend.SBABackend.Create(SBConfig.Instance.GetGlobalConfig());
         backend.Setup( SBConfig.Instance.GetItemConfig, isCustom);
-        // The loader callback returns false after applying the selected connection entry (its URL and key).
+        // The loader callback returns false after applying the selected connection entry (its URL and key, and the
+        // analytics endpoint).
         Config.Load("connection", query => {
             var node = query[gameConfig.ConnectionConfig].As<Dictionary<string, string>>();
             backend.SetConnectionConfig(node, gameConfig);
             backend.SetSecretConfig(node, gameConfig);
+            PhantasmBinding.Url = !string.IsNullOrEmpty(EnvVars.PhantasmUrl) ? EnvVars.PhantasmUrl : node.GetDefault("phantasm_url", null);
             return false;
         });
     }

@@ -48,6 +48,12 @@ public class PhantasmBinding : MonoBehaviour
 
     public Dictionary<string, int> fireIds;
 
+    /// <summary>
+    /// Where the events go when set: PHANTASM_URL from the environment, else the connection
+    /// config's phantasm_url (Persist sets it); else the test or production endpoint.
+    /// </summary>
+    public static string Url;
+
     void Awake()
     {
         GameServer.scribing = this;
@@ -70,7 +76,7 @@ public class PhantasmBinding : MonoBehaviour
         {
             DontDestroyOnLoad(this.gameObject);
         }
-        Phantasm.BaseApiUrl = useTestUrl ? Phantasm.TestBaseApiUrl : Phantasm.ProdBaseApiUrl;
+        Phantasm.BaseApiUrl = !string.IsNullOrEmpty(Url) ? Url : useTestUrl ? Phantasm.TestBaseApiUrl : Phantasm.ProdBaseApiUrl;
         Jot.Out("Using phantasm url", Phantasm.BaseApiUrl);
         // This flag is set before the availability check, so the check below depends only on the
         // AB switch and IsTracking. When tracking is off, the url is still set but no callback,
@@ -177,6 +183,15 @@ public class PhantasmBinding : MonoBehaviour
 
     public static void HeartbeatFieldCallback(Dictionary<string, object> addTo)
     {
+        // A heartbeat carries the players a server holds and a client's run, as the perf events do.
+        if (GameServer.Instance != null && GameServer.Instance.IsServer && GameServer.Instance.PlayerDir != null)
+        {
+            addTo["num_plyrs"] = GameServer.Instance.PlayerDir.AllPlayerRecords.Count;
+        }
+        if (GameServer.scribing != null && GameServer.scribing.clientRunId != null)
+        {
+            addTo["client_run_id"] = GameServer.scribing.clientRunId;
+        }
     }
 
     public static void SendCallback(Phantasm.Event eToModify)
@@ -816,6 +831,25 @@ public class PhantasmBinding : MonoBehaviour
 
     public void TrackClientEquipItem(InventoryItem item, GeneralID dst_user_id, string dst_charId, Inventory.InventoryPosition dst_pos)
     {
+        if (!IsAvailable)
+        {
+            return;
+        }
+
+        Phantasm.Event dict = Phantasm.GetDictionary( 40 );
+        dict.Add("item_id", item.id.ToString());
+        dict.Add("item_def_id", item.defId);
+        dict.Add("item_slot", item.slot);
+        dict.Add("item_tier", item.GetTier());
+
+        dict.Add("dst_user_id", dst_user_id.IsValid ? dst_user_id.ToString() : string.Empty);
+        dict.Add("dst_char_id", dst_charId);
+        dict.Add("dst_loc", dst_pos.location);
+        // Same slot-or-index rule as in TrackMoveItem.
+        dict.Add("dst_slot", dst_pos.location == Inventory.InventoryLocation.Equipped || dst_pos.location == Inventory.InventoryLocation.Equipped_Alternative ? dst_pos.slot.ToString() : dst_pos.index.ToString());
+        dict["client_run_id"] = clientRunId;
+
+        Phantasm.Track("client_item_equip", dict);
     }
 
     public void TrackPlaneLevelUp(GeneralID userId, string planeId, string className, int newLevel, float xPos, float yPos, string territory )
@@ -1118,6 +1152,34 @@ public class PhantasmBinding : MonoBehaviour
 
     public void TrackClientAttackHits(Entity unitFired, Entity unitHit, float basicDamageDealt, float elementalDamageDealt, string effect_caused, BulletHitResult hitResult, double spawnTime )
     {
+        if (!IsAvailable)
+        {
+            return;
+        }
+
+        // As the server's hits, these depend on the global scribeHits config flag.
+        if(!SBConfig.Instance.GetGlobalConfig().scribeHits)
+        {
+            return;
+        }
+
+        Phantasm.Event dict = Phantasm.GetDictionary( 30 );
+        if (unitFired != null)
+        {
+            dict.Add("unit_id_fired", (unitFired as UnitScript).guid);
+        }
+        if (unitHit != null)
+        {
+            dict.Add("unit_id_hit", (unitHit as UnitScript).guid);
+        }
+        dict.Add("basic_damage_dealt", basicDamageDealt);
+        dict.Add("elemental_damage_dealt", elementalDamageDealt);
+        dict.Add("effect_caused", effect_caused);
+        dict.Add("hit_result", hitResult.ToString());
+        dict.Add("spawn_time", spawnTime);
+        dict["client_run_id"] = clientRunId;
+
+        Phantasm.Track("client_attack_hits", dict);
     }
 
     public void TrackInstantLoot(GeneralID userId, string planeId, InstantLootType type, string lootId, int? lootValue, InstantLootSource lootSource, string lootSourceId)
@@ -1250,6 +1312,21 @@ public class PhantasmBinding : MonoBehaviour
 
     public void TrackClientSeeEnemy(int enemyShortId, string enemyTemplateName, string familyRootTemplateName, Vector2 position)
     {
+        if (!IsAvailable)
+        {
+            return;
+        }
+
+        Phantasm.Event dict = Phantasm.GetDictionary( 30 );
+        // The enemy's guid, as UnitScript makes it, so the event joins the server's enemy_spawns.
+        dict.Add("unit_id", worldId + ":" + enemyShortId);
+        dict.Add("type", enemyTemplateName);
+        dict.Add("family_root_type", familyRootTemplateName);
+        dict.Add("x_pos", position.x);
+        dict.Add("y_pos", position.y);
+        dict["client_run_id"] = clientRunId;
+
+        Phantasm.Track("client_see_enemies", dict);
     }
 
     public void TrackAppUpgradeEvent(string oldVersion, string newVersion)
