@@ -47,6 +47,10 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
+        // the bug report's form, whose field doesn't name its component
+        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), typeof(GameClient).Assembly.GetType("BugReporterPanel"));
+        FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
+        hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         FillWithBlanks(hud, 5);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
@@ -78,7 +82,8 @@ public static class SceneBuilder
         Child(scripts, "GameServer", typeof(GameServer));
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
-        Child(scripts, "LogWatcher", typeof(LogWatcher));
+        var logWatcher = Child(scripts, "LogWatcher", typeof(LogWatcher)).GetComponent<LogWatcher>();
+        Child(scripts, "BugReporter", typeof(BugReporter)).GetComponent<BugReporter>().logger = logWatcher;
         var chat = Child(scripts, "ChatManager", typeof(ChatManager)).GetComponent<ChatManager>();
         chat.inputField = Child(chat.gameObject, "ChatInput", typeof(RectTransform), typeof(UnityEngine.UI.InputField), typeof(UICoreControlGroup))
             .GetComponent<UnityEngine.UI.InputField>();

@@ -36,7 +36,9 @@ public static class SentryIntegration
         Debug.Log("Sentry Setup");
 
         exceptionCount = 0;
-        Unity3DRavenCS.Unity3DRavenCS.NewInstance("https://<public-key>:<secret-key>@sentry.io/<project-id>");
+        // SENTRY_DSN from the environment points the reports at a service, a local stand-in in tries
+        string dsn = EnvVars.SentryDsn;
+        Unity3DRavenCS.Unity3DRavenCS.NewInstance(!string.IsNullOrEmpty(dsn) ? dsn : "https://<public-key>:<secret-key>@sentry.io/<project-id>");
         client = Unity3DRavenCS.Unity3DRavenCS.instance;
         client.environment = "release";
         client.app_version = GameVersion.buildNumber();

@@ -41,6 +41,7 @@ public static class Program
         loader.Add(new DarkConfigLoader(loader));
         loader.Add(new FuncLoadable(progress => { TextMachine.Init(); return UTask.CreateCompleted(); }));
         loader.Add(new StaticConfigLoader(loader));
+        loader.Add(new FuncLoadable(progress => { ErrorTrackingIntegration.Setup(); return UTask.CreateCompleted(); }));
         loader.Add(new FuncLoadable(progress =>
         {
             if (CommandLine.IsNoRender)
