@@ -2054,7 +2054,7 @@ public partial class GameServer : GameBase
 		File.WriteAllText(file, LitJson.JsonMapper.ToJson(new Dictionary<string, object> {
 			{ "userid", accountId.ToString() }, { "name", data.playerName }, { "characters", characters }, { "items", data.nonStandartItems } }));
 		Jot.Out("Snapshot of", data.playerName, accountId, characters.Count, "characters");
-		WithUploadSlot(accountId, path, tag, comment, "application/json", slot =>
+		WithUploadSlot(player, path, tag, comment, "application/json", slot =>
 			Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, "application/json", file, slot.upload_url, slot.finish_url, true));
 	}
 
@@ -2071,16 +2071,18 @@ public partial class GameServer : GameBase
 			return;
 		}
 		Jot.Out("Screen capture of", player.GetPlayerNameOrDefault("?"), accountId, type);
-		WithUploadSlot(accountId, path, tag, comment, mime, slot => LocalPeer.SendToPeer(player.peerId, ChannelIndex.BaseReliable,
+		WithUploadSlot(player, path, tag, comment, mime, slot => LocalPeer.SendToPeer(player.peerId, ChannelIndex.BaseReliable,
 			GeneratedDispatcher.Pack_ClientCaptureScreen(type, slot.uploadid, slot.upload_url, slot.finish_url)));
 	}
 
 	/// <summary>
-	/// Asks the account service for an upload slot of the player's, for this server to use.
+	/// Asks the account service, in the player's session, for an upload slot of the player's, for
+	/// this server to use.
 	/// </summary>
-	void WithUploadSlot(GeneralID accountId, string path, string tag, string comment, string mime, Action<Allera.UploadSlot> use)
+	void WithUploadSlot(PlayerRecord player, string path, string tag, string comment, string mime, Action<Allera.UploadSlot> use)
 	{
-		var slot = Persist.backendClient.AllocateUserUploadSlot(accountId, path, tag, comment, mime);
+		GeneralID accountId = player.accountId;
+		var slot = Persist.backendClient.AllocateUserUploadSlot(accountId, player.sessionTicket, path, tag, comment, mime);
 		slot.OnComplete += _ =>
 		{
 			if (slot.IsFaulted)

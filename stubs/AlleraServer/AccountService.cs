@@ -1,7 +1,6 @@
 // Stand-in for the Allera account service (the game's web account and login server; not its code): a small
 // HTTP server on 127.0.0.1 that keeps accounts, sessions, characters, account items and uploads in memory and
-// answers the calls of the game's Allera.Api from what each request carries (a game server, with the key alone, may
-// ask for an upload slot of a player's). A Steam ticket is read with the
+// answers the calls of the game's Allera.Api from what each request carries. A Steam ticket is read with the
 // Steam stand-in (SteamStandIn.TryReadTicket). It never grants a purchase: payments answer "unpaid".
 // The host or a test starts it; its Url goes into the `connection` config's allera_url.
 using System;
@@ -196,13 +195,7 @@ namespace AlleraServer
                 return m_Sessions.TryGetValue(path[1], out account) ? Ok(AccountJson(account, path[1])) : Error(404, "session_invalid");
             if (path[0] != "users" || path.Length < 2) return Error(404, "not_found");
 
-            if (session == null && method == "POST" && path.Length == 3 && path[2] == "uploads")
-            {
-                // a game server's, with its key alone: a slot of one of its players
-                account = m_Accounts.Find(a => a.Id == path[1]);
-                if (account == null) return Error(404, "user_missing");
-            }
-            else if (session == null || !m_Sessions.TryGetValue(session, out account) || account.Id != path[1])
+            if (session == null || !m_Sessions.TryGetValue(session, out account) || account.Id != path[1])
                 return Error(401, "session_invalid");
             switch (method + " " + string.Join("/", path, 2, Math.Min(path.Length - 2, 2)))
             {

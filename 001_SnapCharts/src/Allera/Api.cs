@@ -114,13 +114,14 @@ namespace Allera {
         /// download_url (see SBABackendHelper).
         /// </summary>
         public UTask<UploadSlot> AllocateUserUploadSlot(string path, string tag, string comment, string mime) {
-            return AllocateUserUploadSlot(CurrentUserId, path, tag, comment, mime);
+            return AllocateUserUploadSlot(CurrentUserId, null, path, tag, comment, mime);
         }
 
         /// <summary>
-        /// A slot of that user's; a game server asks with its key alone, for a player of its own.
+        /// A slot of that user's, in the name of its session (else the current one); a game server
+        /// asks so for a player of its own.
         /// </summary>
-        public UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime) {
+        public UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime) {
             var body = new JsonData();
             body["path"] = path;
             body["tag"] = tag;
@@ -131,7 +132,7 @@ namespace Allera {
                 finish_url = data.GetChildS("finish_url"),
                 download_url = data.GetChildS("download_url"),
                 uploadid = data.GetChildS("uploadid"),
-            });
+            }, sessionTicket);
         }
         #endregion
 

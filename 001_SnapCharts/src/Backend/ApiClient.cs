@@ -44,7 +44,7 @@ namespace Backend {
 		UTask<UploadSlot>
 			AllocateUserUploadSlot(string path, string tag, string comment, string mime);
 		UTask<UploadSlot>
-			AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime);
+			AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime);
 
 		UTask
 			IsReachable();

@@ -56,7 +56,7 @@ namespace Backend
         public abstract string GenerateProcId();
         public abstract void CheckForLongRunningTasks();
         public abstract UTask<Allera.UploadSlot> AllocateUserUploadSlot(string path, string tag, string comment, string mime);
-        public abstract UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime);
+        public abstract UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime);
         public abstract UTask ResendEmailVerificationKey();
         public abstract UTask ChangeEmail(string email);
     }
@@ -267,9 +267,9 @@ namespace Backend
             return client.AllocateUserUploadSlot(path, tag, comment, mime);
         }
 
-        public override UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime)
+        public override UTask<Allera.UploadSlot> AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime)
         {
-            return client.AllocateUserUploadSlot(userId, path, tag, comment, mime);
+            return client.AllocateUserUploadSlot(userId, sessionTicket, path, tag, comment, mime);
         }
     }
 

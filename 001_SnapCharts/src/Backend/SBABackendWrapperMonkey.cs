@@ -495,7 +495,7 @@ namespace Backend
 
             return DelayTask(backend.AllocateUserUploadSlot(path, tag, comment, mime));
         }
-        public override UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string path, string tag, string comment, string mime)
+        public override UTask<UploadSlot> AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime)
         {
             Jot.Msg("backendmonkey", "AllocateUserUploadSlot");
             if (FailedByChance())
@@ -505,7 +505,7 @@ namespace Backend
                 return ret;
             }
 
-            return DelayTask(backend.AllocateUserUploadSlot(userId, path, tag, comment, mime));
+            return DelayTask(backend.AllocateUserUploadSlot(userId, sessionTicket, path, tag, comment, mime));
         }
     }
 }
