@@ -2050,9 +2050,12 @@ public partial class GameServer : GameBase
 			storable.SaveInto(character);
 			characters.Add(character);
 		}
+		// an item's data as its JSON text, as a character's data holds JSON texts
+		var items = data.nonStandartItems.Select(item => new Dictionary<string, object> {
+			{ "itemid", item.ItemId }, { "tags", item.Tags }, { "data", item.Data == null ? null : item.Data.ToJson() } }).ToList();
 		string file = Path.GetTempFileName();
 		File.WriteAllText(file, LitJson.JsonMapper.ToJson(new Dictionary<string, object> {
-			{ "userid", accountId.ToString() }, { "name", data.playerName }, { "characters", characters }, { "items", data.nonStandartItems } }));
+			{ "userid", accountId.ToString() }, { "name", data.playerName }, { "characters", characters }, { "items", items } }));
 		Jot.Out("Snapshot of", data.playerName, accountId, characters.Count, "characters");
 		WithUploadSlot(player, path, tag, comment, "application/json", slot =>
 			Backend.SBABackendHelper.ContinueUserUpload(this, Persist.backendClient, "application/json", file, slot.upload_url, slot.finish_url, true));
