@@ -42,8 +42,8 @@ public class CloudConfig : SyncableActionConfig, ICooldownConfig
     short hashName {
         get {
             // Folds the upper 16 bits into the lower ones before cutting to a short, so both
-            // halves of the hash count.
-            int h = name.GetHashCode();
+            // halves of the hash count; the same in every process.
+            int h = name.GetReliableHash();
             return (short)(h ^ (h >> 16));
         }
     }
