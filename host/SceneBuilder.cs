@@ -36,8 +36,9 @@ public static class SceneBuilder
         init.ScriptsPrefab = ScriptsPrefab();
         init.ConfigPrefab = Prefab("Config", typeof(GameConfigMenu));
         init.ControlsPrefab = Prefab("Controls", typeof(InputManager));
-        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(PlayerHud), typeof(SystemHud), typeof(UICoreFocusManager));
-        var hud = init.UICameraPrefab.GetComponent<PlayerHud>();
+        init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(SystemHud), typeof(UICoreFocusManager));
+        // the hud wakes after the widgets it hides as it wakes (the player info it syncs before it shows it)
+        var hud = Child(init.UICameraPrefab, "PlayerHud", typeof(PlayerHud)).GetComponent<PlayerHud>();
         hud.genericLeftMenuPrefab = LeftMenuPrefab();
         hud.scrollingLoginPrefab = MenuPrefab(typeof(UGUILoginMenu));
         hud.scrollingLoginRegisterPrefab = MenuPrefab(typeof(UGUILoginRegisterMenu));
@@ -47,12 +48,13 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
-        FillWithBlanks(hud, 5);
+        FillWithBlanks(hud, init.UICameraPrefab, 5);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
+        hud.transform.SetAsLastSibling();
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
@@ -85,7 +87,10 @@ public static class SceneBuilder
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
         // the units: an enemy or any unit with no prefab of its own, and a player's plane
-        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
+        var bullet = Prefab("bullet", typeof(BulletScript));
+        // the bullet's blank art: the sprite it tints, turns and scales
+        Child(bullet, "Sprite", typeof(SpriteRenderer));
+        prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
@@ -167,6 +172,8 @@ public static class SceneBuilder
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
         pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        // the flash a gun shows as it fires, which emits nothing
+        pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(Magic.DEFAULT_MUZZLE_FLASH).transform);
         return pools;
     }
 

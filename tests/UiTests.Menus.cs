@@ -12,7 +12,7 @@ public partial class UiTests
     /// </summary>
     static UGUILoginResetMenu OpenResetMenu(List<string> completions)
     {
-        var hud = SceneBuilder.BuildFirstScene().UICameraPrefab.GetComponent<PlayerHud>();
+        var hud = SceneBuilder.BuildFirstScene().UICameraPrefab.GetComponentInChildren<PlayerHud>(true);
         var leftMenu = Object.Instantiate(hud.genericLeftMenuPrefab).GetComponent<UGUIGenericLeftMenu>();
         var menu = Object.Instantiate(hud.scrollingLoginResetPrefab).GetComponent<UGUILoginResetMenu>();
         menu.OnCompleted += (username, outcome) => completions.Add(outcome + ":" + username);
