@@ -2309,11 +2309,28 @@ public class EntityHandler {
     }
 
 
+    /// <summary>
+    /// A unit a client made goes into the server's world as it made it, under its id and owned by
+    /// that client, whose updates move it; it goes when the client leaves.
+    /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerCreateUnit (int prefabIndex, short templateHash, int shortId, PeerId playerAuthority, int teamIndex,
         NetBuffer unitOptions, FieldUpdate fields, float spawnTime, short artReplacement, MessageInfo info)
     {
-
+        AssertServer();
+        var unitConfig = SBConfig.Instance.GetUnitConfig(templateHash);
+        var go = _spawnLocally(prefabIndex, unitConfig == null ? string.Empty : unitConfig.templateName, shortId, info.SenderId,
+            Team.fromIndex(teamIndex), unitOptions, fields, spawnTime, true, NO_UNIT_REF,
+            SBConfig.Instance.ArtReplacementsConfigs.Get(artReplacement, false));
+        if (go == null)
+        {
+            return;
+        }
+        if (!PeerOwnedEntities.ContainsKey(info.SenderId))
+        {
+            PeerOwnedEntities[info.SenderId] = new HashSet<Entity>();
+        }
+        PeerOwnedEntities[info.SenderId].Add(go.GetComponent<Entity>());
     }
 
     public void SpawnUnit (int prefabId, short templateHash, int shortId, PeerId playerAuthority, int teamIndex,
@@ -2434,18 +2451,47 @@ public class EntityHandler {
     }
 
     // Sent by server
+    /// <summary>
+    /// An action of a player's plane: superspeed runs on the server's plane for the step, as
+    /// UnitScript's rules allow it (its energy, not while chilling).
+    /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerUnitAction(int shortId, int action, Vector3 position, float rotation,
         int flags, string param, MessageInfo info)
     {
-
+        AssertServer();
+        var unit = GetPlayersUnit(shortId, info.SenderId);
+        if (unit != null && action == ACTION_SUPERSPEED)
+        {
+            unit.doSuperspeed(Time.fixedDeltaTime);
+        }
     }
 
+    /// <summary>
+    /// A maneuver of a player's plane runs on the server's plane by UnitScript's rules (a legal
+    /// change of state, off cooldown, the energy it costs), which pays for it; else it is refused.
+    /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerUnitManeuver(int maneuvererShortID, int maneuverHash, EquipmentSlot triggerAction,
         int targetShortId, float clientFixedTime, float clientChosenServerTime, MessageInfo info)
     {
+        AssertServer();
+        var unit = GetPlayersUnit(maneuvererShortID, info.SenderId);
+        var maneuver = SBConfig.Instance.GetActionWithIDHash(maneuverHash) as ManeuverConfig;
+        if (unit != null && maneuver != null && !unit.doManeuver(maneuver, triggerAction, targetShortId))
+        {
+            Jot.Out("Refused maneuver", maneuver.name, "of", unit, "energy", unit.getEnergy());
+        }
+    }
 
+    /// <summary>
+    /// The unit of that id, when the sender flies it.
+    /// </summary>
+    private UnitScript GetPlayersUnit(int shortId, PeerId sender)
+    {
+        var record = GetUnitIfAliveAndComplainIfNotKnown(shortId);
+        var unit = record == null ? null : record.entity as UnitScript;
+        return unit != null && unit.playerAuthority == sender ? unit : null;
     }
 
     [Message(MessageSemantic.Reliable)]
@@ -2462,10 +2508,22 @@ public class EntityHandler {
 
     }
 
+    /// <summary>
+    /// A client asks for units it heard of but doesn't have (int.MaxValue fills the free places):
+    /// each one the server has is added to the client's view, which keeps it while it sees it.
+    /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerQuery (int unitId1, int unitId2, int unitId3, int unitId4, MessageInfo info)
     {
-
+        AssertServer();
+        if (IsLoggingQueries)
+        {
+            LogNetwork("ServerQuery from", info.SenderId, unitId1.DumpId(), unitId2.DumpId(), unitId3.DumpId(), unitId4.DumpId());
+        }
+        foreach (var shortId in new[] { unitId1, unitId2, unitId3, unitId4 })
+        {
+            pvs.MakeEntityVisibleTemporarily(info.SenderId, shortId);
+        }
     }
 
     [Message(MessageSemantic.Reliable)]

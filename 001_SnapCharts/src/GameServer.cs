@@ -502,6 +502,8 @@ public partial class GameServer : GameBase
 		GameObject unit = EntHand.CreateEntity(SBConfig.Instance.FindUnitConfig(classConfig).templateName, start.position, 0f, start.rotation,
 			pid, Team.playerTeam, new UnitReference(), null, entOptions, true);
 		playerRecord.SetUnit(unit, unit.GetComponent<UnitScript>());
+		// the player's controls reach the plane through ServerReceivePlayerInput
+		unit.GetComponent<UnitScript>().setController(new AuditUnitStubController());
 		EntHand.Viewpoints.Follow(pid, unit);
 		worldMaker.OnPlayerSpawnedPlane(playerRecord, plane);
 
@@ -626,7 +628,7 @@ public partial class GameServer : GameBase
 	/// </summary>
 	private void deregisterPlayer(PlayerRecord playerRecord, PeerId pid)
 	{
-		Jot.Out("Deregistering player", playerRecord.GetPlayerNameOrDefault("?"), playerRecord.accountId, pid);
+		Jot.Out("Deregistering player", playerRecord.GetPlayerNameOrDefault("?"), playerRecord.accountId, pid, "at", playerRecord.unit == null ? "none" : playerRecord.unit.transform.position.ToString());
 		if (playerRecord.entity != null)
 		{
 			flagUnitForKilling(playerRecord.entity, new KillInfo(KillReason.Disconnected));
@@ -1909,10 +1911,26 @@ public partial class GameServer : GameBase
 
 	#region playerInput
 
+	/// <summary>
+	/// The player's controls of a step reach its plane here, whose controller then answers with them
+	/// (the slots pressed, what it fires, chill, teleport, the target); an input that fires goes to
+	/// the audit.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReceivePlayerInput(ALInputAction input, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		UnitScript unit = playerRecord == null ? null : playerRecord.entity as UnitScript;
+		AuditUnitStubController controller = unit == null ? null : unit.getController() as AuditUnitStubController;
+		if (controller == null)
+		{
+			return;
+		}
+		input.PushInputTo(controller);
+		if (input.IsInteresting)
+		{
+			RecordAction(playerRecord, input);
+		}
 	}
 
 	int RecordAction(PlayerRecord actingPlayer, IAuditAction action)
@@ -2060,10 +2078,15 @@ public partial class GameServer : GameBase
 	{
 	}
 
+	/// <summary>
+	/// The client's anti-cheat reports, by code: 3 a speed hack, 4 tampered memory, 5 the detector
+	/// not running.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
     public void ServerReceivePlayerInputOld(int packedInput, Copper.MessageInfo info)
     {
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Jot.Warn("Anti-cheat report", packedInput, "from", playerRecord == null ? info.SenderId.ToString() : playerRecord.GetPlayerNameOrDefault("?"));
     }
 
 	public static bool IsAlternativeEquipmentSlotAvailable(EquipmentSlot slot, PlayerData playerData)
