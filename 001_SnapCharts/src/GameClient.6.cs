@@ -698,6 +698,10 @@ public partial class GameClient : GameBase
         if (string.IsNullOrEmpty(text) && quickChatId == 0)
             return; // no text, no emote.  nothing to see here,
         ProximityChatImpl(senderShortId, userName, text, quickChatId, rank, offset);
+        if (autopilot != null)
+        {
+            autopilot.TryToReactToChat(senderShortId, userName, text);
+        }
     }
 
 

@@ -6,7 +6,8 @@ using VeldeNia.Common;
 using VeldeNia;
 
 /// <summary>
-/// Input state consumed by the player's unit under autopilot; most update hooks here do nothing.
+/// Input state consumed by the player's unit under autopilot, which the update hooks here set as
+/// a player would: the plane selection, flight, attacks, maneuvers, a teleport asked for in chat.
 /// </summary>
 public class PlayerAutopilot
 {
@@ -54,6 +55,20 @@ public class PlayerAutopilot
 
 	const int numWalls = 4;
 
+	/// <summary>
+	/// The territory tiles the server sent, and the walls' cells they make: numWalls across each
+	/// tile, true where there is a wall or no tile yet.
+	/// </summary>
+	SpatialGrid<TerritoryTile> spawnGrid;
+	bool[,] collisionGrid;
+
+	/// <summary>
+	/// The plane a player who called this pilot by name in chat flies, to teleport to.
+	/// </summary>
+	int teleportRequestShortId;
+
+	static readonly Point[] gridSteps = { new Point(1, 0), new Point(-1, 0), new Point(0, 1), new Point(0, -1) };
+
 	public PlayerAutopilot()
 	{
 		followPath = new List<Vector3>();
@@ -93,12 +108,102 @@ public class PlayerAutopilot
 		UGUIGenericLeftMenu.ActiveOne.OnButtonAdvanceCb();
 	}
 
+	/// <summary>
+	/// The teleport a chat asked for is pressed for one step, toward the plane of the player who
+	/// asked (the step's last word on the target); the flag is let go the next step.
+	/// </summary>
     void UpdateCheat()
     {
+		Teleport = teleportRequestShortId != 0;
+		if (Teleport)
+		{
+			ManeuverTargetShortId = teleportRequestShortId;
+			teleportRequestShortId = 0;
+		}
     }
 
+	/// <summary>
+	/// Each step of the player's plane: it attacks the nearest enemy it knows (both guns while the
+	/// enemy is in the main gun's range and no wall stands between), else it flies the path to a
+	/// tile of the map it picks at random, with superspeed while it has the energy; now and then
+	/// it presses its maneuver, as often as maneuverProbMap says for it.
+	/// </summary>
 	public void UpdatePlane()
 	{
+		UnitScript unit = UnitScript.localPlayerUnitScript;
+		if (unit == null)
+		{
+			return;
+		}
+
+		UnitScript enemy = null;
+		var known = new List<UnitScript>();
+		GameClient.Instance.EntHand.GetKnownActiveEntities(known);
+		foreach (UnitScript other in known)
+		{
+			if (unit.team.isEnemy(other.team) && !other.IsPleaseKillMe() && (enemy == null || (other.transform.position - Position).sqrMagnitude < (enemy.transform.position - Position).sqrMagnitude))
+			{
+				enemy = other;
+			}
+		}
+
+		Vector3 target;
+		if (enemy != null)
+		{
+			followPath.Clear();
+			target = enemy.transform.position;
+			GunMountInfo mainGun = unit.GetGunMounts().FirstOrDefault(mount => mount.group == GunGroup.Main);
+			Fire = mainGun != null && (target - Position).magnitude < mainGun.GetEffectiveRange() && !IsWallIn(Position, target);
+			SecondaryFire = Fire;
+			SuperSpeed = false;
+			ManeuverTargetShortId = enemy.shortId;
+			SetLog("attacking " + enemy.templateName + " " + enemy.shortId);
+		}
+		else
+		{
+			Fire = SecondaryFire = false;
+			if (followPath.Count > 0 && (followPath[0] - Position).magnitude < spawnGrid.CellSize)
+			{
+				followPath.RemoveAt(0);
+			}
+			if (followPath.Count == 0 && spawnGrid != null)
+			{
+				var tiles = spawnGrid.EnumCellInfos().Where(cell => cell.Cell != null).ToList();
+				Vector3 destination = tiles[Random.Range(0, tiles.Count)].Center;
+				if (CalculatePath(Position, destination))
+				{
+					SetLog("at " + Position + " flying to " + destination);
+				}
+			}
+			target = followPath.Count > 0 ? followPath[0] : Position + unit.transform.up;
+			SuperSpeed = followPath.Count > 1 && unit.getEnergy() > 0.5f;
+		}
+
+		Vector3 toTarget = target - Position;
+		float heading = Mathf.Atan2(toTarget.x, toTarget.y) * Mathf.Rad2Deg;
+		Throttle = 1f;
+		Rudder = Mathf.Clamp(Mathf.DeltaAngle(unit.currentRotation, heading) / 45f, -1f, 1f);
+		GunRotation = heading;
+
+		float probability = 0f;
+		InventoryItem armor = unit.GetInventory() == null ? null : unit.GetInventory().Equipped.GetDefault(EquipmentSlot.Armor);
+		ManeuverConfig maneuver = armor == null || armor.actions == null ? null : armor.actions.OfType<ManeuverConfig>().FirstOrDefault();
+		// "flat180" is "flat", "dash_back" "dashback"
+		if (maneuver != null)
+		{
+			maneuverProbMap.TryGetValue(new string(maneuver.name.Where(char.IsLetter).ToArray()), out probability);
+		}
+		Maneuver = Random.value < probability;
+		UpdateCheat();
+	}
+
+	void SetLog(string text)
+	{
+		if (text != log)
+		{
+			log = text;
+			Jot.Out("Autopilot", log);
+		}
 	}
 	
 	bool IsScenario(ServerRole role, string name = null)
@@ -193,27 +298,103 @@ public class PlayerAutopilot
 
 	public string Log()
 	{
-		return string.Empty;
+		return log;
 	}
 
+	/// <summary>
+	/// A player who calls this pilot by name in chat gets it teleported to their plane.
+	/// </summary>
 	public void TryToReactToChat(int senderShortId, string username, string text)
 	{
+		PlayerRecord record = GameClient.Instance.GetLocalPlayerRecord();
+		if (record != null && record.playerData != null && text != null && text.IndexOf(record.playerData.playerName, System.StringComparison.OrdinalIgnoreCase) >= 0)
+		{
+			teleportRequestShortId = senderShortId;
+			SetLog("teleporting to " + username);
+		}
 	}
 	
 	public void LocalOnDrawGizmos()
 	{
 	}
 
+	/// <summary>
+	/// The tiles grid, which the server's later tiles go into; the walls are read from it when a
+	/// path is planned.
+	/// </summary>
 	public void SetSpawnGrid(SpatialGrid<TerritoryTile> grid)
 	{
+		spawnGrid = grid;
+		followPath.Clear();
 	}
 	
 	void BuildCollisionGrid()
 	{
+		int size = spawnGrid.CellCount * numWalls;
+		collisionGrid = new bool[size, size];
+		for (int x = 0; x < size; x++)
+		{
+			for (int y = 0; y < size; y++)
+			{
+				TerritoryTile tile = spawnGrid.GetContents(new Point(x / numWalls, y / numWalls));
+				collisionGrid[x, y] = tile == null || tile.walls != null && tile.walls[x % numWalls, y % numWalls];
+			}
+		}
 	}
 	
+	/// <summary>
+	/// The shortest way between the walls' cells from one point to the other, over the tiles the
+	/// server sent, as followPath: a point a tile apart, and the end. False, and no path, when the
+	/// end is a wall or off the tiles, or can't be reached.
+	/// </summary>
 	bool CalculatePath(Vector3 from, Vector3 to)
 	{
-		return false;
+		followPath.Clear();
+		BuildCollisionGrid();
+		Point start = GetWallCell(from), end = GetWallCell(to);
+		if (!IsOpen(end))
+		{
+			return false;
+		}
+		var cameFrom = new Dictionary<Point, Point> { { start, start } };
+		var open = new Queue<Point>();
+		open.Enqueue(start);
+		while (open.Count > 0 && !cameFrom.ContainsKey(end))
+		{
+			Point cell = open.Dequeue();
+			foreach (Point step in gridSteps)
+			{
+				Point next = cell + step;
+				if (IsOpen(next) && !cameFrom.ContainsKey(next))
+				{
+					cameFrom[next] = cell;
+					open.Enqueue(next);
+				}
+			}
+		}
+		if (!cameFrom.ContainsKey(end))
+		{
+			return false;
+		}
+		int count = 0;
+		for (Point cell = end; cell != start; cell = cameFrom[cell], count++)
+		{
+			if (count % numWalls == 0)
+			{
+				followPath.Insert(0, spawnGrid.GetCellCorner(new Point(0, 0), new Vector2(cell.x + 0.5f, cell.y + 0.5f) / numWalls));
+			}
+		}
+		return true;
+	}
+
+	Point GetWallCell(Vector3 position)
+	{
+		Vector3 inGrid = spawnGrid.matrix.MultiplyPoint(position - spawnGrid.Center) * numWalls;
+		return new Point(Mathf.FloorToInt(inGrid.x), Mathf.FloorToInt(inGrid.y));
+	}
+
+	bool IsOpen(Point cell)
+	{
+		return cell.x >= 0 && cell.y >= 0 && cell.x < collisionGrid.GetLength(0) && cell.y < collisionGrid.GetLength(1) && !collisionGrid[cell.x, cell.y];
 	}
 }

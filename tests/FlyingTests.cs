@@ -1,0 +1,94 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// Flying: an autopilot flies its plane through the player's input, and the server's view of the
+// plane follows it; the server runs a maneuver by its rules.
+public class FlyingTests
+{
+    [Fact]
+    public void AnAutopilotFliesItsPlaneAndTheServersViewOfItMoves()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            string port = StartTests.FreeUdpPort().ToString(), url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
+            using (var server = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
+            {
+                server.WaitFor("Server listening");
+                // a new autopilot user: -mail signs the account up before it logs in
+                using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port,
+                    "-autopilot", "-loginas", "Ace", "-password", "secret", "-mail", "ace@example.org", url, key))
+                {
+                    client.WaitFor("Autopilot at");
+                    Thread.Sleep(8000);
+                }
+                server.WaitFor("Deregistering player Ace");
+                // where the server spawned the plane, and where its view of it was when the player left
+                Vector2 spawned = Position(server.Log, @"for Ace at \(");
+                Vector2 left = Position(server.Log, @"Deregistering player Ace .* at \(");
+                Assert.True(Vector2.Distance(spawned, left) > 1f, spawned + " " + left);
+            }
+        }
+    }
+
+    static Vector2 Position(string log, string before)
+    {
+        var match = Regex.Match(log, before + @"(-?[\d.]+), (-?[\d.]+)");
+        Assert.True(match.Success, log);
+        return new Vector2(float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>On the server, the player's plane takes its input (a pressed slot) and runs a
+    /// maneuver only for the player who flies it and with the energy it costs, which it pays.</summary>
+    [Fact]
+    public void TheServersPlaneTakesThePlayersInputAndRefusesAManeuverWithoutItsEnergy()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            var scripts = Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            var server = scripts.GetComponentInChildren<GameServer>();
+            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            server.Init(config);
+            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
+            try
+            {
+                // the server's first step, before the player comes
+                FrameLoop.Frame();
+                var pid = new Copper.PeerId(5);
+                server.PlayerDir.RegisterPlayer(pid);
+                var account = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA");
+                var playerData = new PlayerData { accountId = account, pilot = new Pilot(account, true, true) };
+                playerData.unlocks.Add("unlock_biplane");
+                server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
+                var info = new Copper.MessageInfo(pid);
+                server.ServerRequestCreateCharacter("biplane", "default", info);
+                server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
+                var plane = (UnitScript)server.PlayerDir.GetPlayerRecord(pid).entity;
+
+                var input = new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 1 << (int)EquipmentSlot.MainGun, false, false, 1, 0, SteerType.Relative);
+                server.ServerReceivePlayerInput(input, 0f, 0f, info);
+                Assert.True(plane.IsFiringMainGun);
+
+                // flat180, the biplane's armor maneuver, costs 40 of its 100 energy
+                int flat180 = "flat180".GetReliableHash();
+                plane.setEnergy(0.3f);
+                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
+                Assert.Equal(0.3f, plane.getEnergy(), 3);
+                plane.setEnergy(1f);
+                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, new Copper.MessageInfo(new Copper.PeerId(6)));
+                Assert.Equal(1f, plane.getEnergy(), 3);
+                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
+                Assert.Equal(0.6f, plane.getEnergy(), 3);
+            }
+            finally
+            {
+                server.LocalPeer.Shutdown("test");
+                Object.Destroy(scripts);
+                FrameLoop.Frame();
+            }
+        }
+    }
+}
