@@ -47,12 +47,21 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
+        hud.friendListPrefab = FriendListPrefab();
+        var abuseReporter = GameType("AbuseReporterPanel");
+        hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
+        FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
         FillWithBlanks(hud, 5);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
+        // the chat: its text in a scroll view, fading with its canvas group
+        var chat = Child(hudCanvas, "ChatPanel", typeof(RectTransform), typeof(CanvasGroup), typeof(ChatPanel)).GetComponent<ChatPanel>();
+        chat.CanvasGroup = chat.GetComponent<CanvasGroup>();
+        chat.ScrollRect = Child(chat.gameObject, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        chat.ChatText = Child(chat.ScrollRect.gameObject, "ChatText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
@@ -102,6 +111,41 @@ public static class SceneBuilder
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
         return scripts;
+    }
+
+    /// <summary>The friend list: its title, a scroll view whose content takes the category and player
+    /// rows, the info panel shown beside a row (spawned from the UI pool), its focus manager, and the
+    /// navigation row on top.</summary>
+    static GameObject FriendListPrefab()
+    {
+        var prefab = Prefab("FriendList", typeof(RectTransform), typeof(UGUIFriendList), typeof(UICoreControlGroup), typeof(ListFocusManager));
+        var list = prefab.GetComponent<UGUIFriendList>();
+        var scroll = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        scroll.content = list.ContentRoot = Child(scroll.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>();
+        list.ListItemPrefab = ListItemPrefab(GameType("UGUIFriendListItem"));
+        list.ListCategoryPrefab = ListItemPrefab(GameType("UGUIFriendListCategory"));
+        list.FriendPanelPrefab = (RectTransform)Prefab("FriendPanel", typeof(RectTransform), typeof(FriendInfoPanel)).transform;
+        FillWithBlanks(list.FriendPanelPrefab.GetComponent<FriendInfoPanel>(), 1);
+        list.FocusManager = prefab.GetComponent<ListFocusManager>();
+        list.ChillNavigation = Child(prefab, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        list.ChillNavigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
+        FillWithBlanks(list, 1);
+        return prefab;
+    }
+
+    /// <summary>A row of a list: the row's component, filled blank, selectable through a UICoreControl.</summary>
+    static RectTransform ListItemPrefab(System.Type item)
+    {
+        var prefab = Prefab(item.Name, typeof(RectTransform), item);
+        FillWithBlanks(prefab.GetComponent(item), 1);
+        Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button)).AddComponent<UICoreControl>();
+        return (RectTransform)prefab.transform;
+    }
+
+    /// <summary>A class of the game that is internal to it.</summary>
+    static System.Type GameType(string name)
+    {
+        return typeof(GameClient).Assembly.GetType(name, true);
     }
 
     static GameObject UnitPrefab(string name, System.Type unit)

@@ -72,6 +72,7 @@ public class StartTests
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                RedirectStandardInput = true,
                 UseShellExecute = false,
             };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
@@ -100,6 +101,13 @@ public class StartTests
                 Assert.True(DateTime.UtcNow < until && !Process.HasExited, "No \"" + text + "\" in:\n" + Log);
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>A client types the line into the chat and sends it (see tests/Start).</summary>
+        public void Type(string line)
+        {
+            Process.StandardInput.WriteLine(line);
+            Process.StandardInput.Flush();
         }
 
         public void Dispose()

@@ -758,7 +758,8 @@ public partial class GameClient : GameBase
         //Add Proximity Chat Text to the Chat Panel
         if (quickChatId == 0)
         {
-            ChatPanel.Instance.AddText(displayed, Color.white, userName, rank);
+            // Censored as the bubble is; the panel escapes it itself.
+            ChatPanel.Instance.AddText(TextCensor.SanitizeString(displayed), Color.white, userName, rank);
         }
         else if (cfg.isInChat)
         {

@@ -1641,6 +1641,11 @@ public partial class GameServer : GameBase
 					aiActivationControl.ServerUpdate(this);
 				}
 				ServerCalcBaseDifficulty();
+				foreach (PlayerRecord record in PlayerDir.AllPlayerRecords.Values)
+				{
+					record.chatRateLimiter.Update(Time.deltaTime);
+				}
+				SendServerStats();
 			}
 		}
 	}
@@ -1698,10 +1703,88 @@ public partial class GameServer : GameBase
 		return false;
 	}
 
+	/// <summary>
+	/// The commands a client does not know itself come here; they are for admins, and the player
+	/// is told when one is unknown or refused.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void SlashCommand( List<string> pieces, Copper.MessageInfo info )
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || pieces == null || pieces.Count == 0)
+		{
+			return;
+		}
+		SetupServerCommands();
+		if (!serverCommands.HasCommand(pieces[0]))
+		{
+			EntHand.SendTextToClient(info.SenderId, "/server_status/command_unknown");
+			return;
+		}
+		if (!IsPlayerAdmin(info.SenderId))
+		{
+			Jot.Out("Refusing", pieces[0], "to", playerRecord.GetPlayerNameOrDefault("?"));
+			EntHand.SendTextToClient(info.SenderId, "/server_status/command_not_allowed");
+			return;
+		}
+		Jot.Out("Slash command", string.Join(" ", pieces.ToArray()), "from", playerRecord.GetPlayerNameOrDefault("?"));
+		serverCommands.Context = playerRecord;
+		serverCommands.ProcessCommand(pieces);
+	}
 
+	// The server's commands; Context is the record of the player who sent one.
+	CommandParser serverCommands = new CommandParser();
+
+	/// <summary>
+	/// The commands the clients send the server: /serverperf (the server's frame stats, on or
+	/// off), /reset_self (a new pilot) and /reset_tutorial (the tutorials count as not flown).
+	/// </summary>
+	void SetupServerCommands()
+	{
+		if (serverCommands.Count > 0)
+		{
+			return;
+		}
+		serverCommands.OnError = text => EntHand.SendTextToClient(((PlayerRecord)serverCommands.Context).peerId, text);
+		serverCommands.OnPrint = serverCommands.OnError;
+		serverCommands.AddCommand("/serverperf", null, (cp, pieces) =>
+		{
+			var record = (PlayerRecord)cp.Context;
+			record.receivesServerStats = !record.receivesServerStats;
+		});
+		serverCommands.AddCommand("/reset_self", null, (cp, pieces) =>
+		{
+			var record = (PlayerRecord)cp.Context;
+			record.GetPilot().WipeLocally();
+			SaveCharacter(record, record.GetPilot());
+			LocalPeer.SendToPeer(record.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientWipePilot());
+		});
+		serverCommands.AddCommand("/reset_tutorial", null, (cp, pieces) =>
+		{
+			var record = (PlayerRecord)cp.Context;
+			record.playerData.finishedDungeonTypes.RemoveAll(type => type.Contains("Tutorial"));
+			SaveCharacter(record, record.playerData.storablePlayer);
+		});
+	}
+
+	/// <summary>
+	/// Each frame, the players who asked (/serverperf) get the server's frame stats.
+	/// </summary>
+	void SendServerStats()
+	{
+		PerfMonitor perf = PerfMonitor.Instance;
+		if (perf == null)
+		{
+			return;
+		}
+		foreach (PlayerRecord record in PlayerDir.AllPlayerRecords.Values)
+		{
+			if (record.receivesServerStats)
+			{
+				LocalPeer.SendToPeer(record.peerId, ChannelIndex.Debug, GeneratedDispatcher.Pack_ClientReceiveServerStats(
+					perf.frameCount, perf.lastFrameTime, perf.lastUpdateTime, perf.lastFixedTime, perf.lastGraphicsTime, perf.lastFrameWasGC));
+			}
+		}
 	}
 	#endregion
 
@@ -1709,59 +1792,132 @@ public partial class GameServer : GameBase
 
     public bool IsPlayerAdmin(PeerId playerId)
     {
-		return false;
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		return playerRecord != null && playerRecord.playerData != null && playerRecord.playerData.permissions.Has(PermissionEnum.Admin);
     }
 
 	#endregion
 
 	#region friends
 
+	/// <summary>
+	/// What the asking player may know of a player on this server: its name, plane and pilot; of
+	/// an account that is not here, that it is not.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestRemotePlayerData(GeneralID accountId, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord other = PlayerDir.GetPlayerRecordByAccountId(accountId);
+		if (other == null || other.playerData == null)
+		{
+			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveAbsenceOfRemotePlayerData(accountId));
+			return;
+		}
+		PlaneRecord plane = other.currentPlaneRecord;
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveRemotePlayerData(
+			other.entity == null ? 0 : other.entity.shortId, accountId, other.playerData.playerName, IsPlayerAdmin(other.peerId),
+			plane == null ? 0 : plane.level, other.playerData.pilot, plane == null ? null : plane.stdInv, null, false));
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestFriendData(Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.playerData == null)
+		{
+			return;
+		}
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveFriendData(playerRecord.playerData.friends));
 	}
 
+	/// <summary>
+	/// The player's relation to the other account, kept with the player's data.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerAddFriend( GeneralID friendId, FriendType relationship, Copper.MessageInfo info )
 	{
-
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.playerData == null || !friendId.IsValid || friendId == playerRecord.accountId)
+		{
+			return;
+		}
+		playerRecord.playerData.friends.relations[friendId] = relationship;
+		Jot.Out("Relation", relationship, "of", playerRecord.GetPlayerNameOrDefault("?"), "to", friendId);
+		SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
 	}
 
 	[Copper.MessageAttribute( Copper.MessageSemantic.Server )]
 	public void ServerDeleteFriend( GeneralID friendId, FriendType relationship, Copper.MessageInfo info )
 	{
-
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		FriendType kept;
+		if (playerRecord == null || playerRecord.playerData == null ||
+			!playerRecord.playerData.friends.relations.TryGetValue(friendId, out kept) || kept != relationship)
+		{
+			return;
+		}
+		playerRecord.playerData.friends.relations.Remove(friendId);
+		Jot.Out("Relation", relationship, "of", playerRecord.GetPlayerNameOrDefault("?"), "to", friendId, "removed");
+		SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
 	}
 
 	#endregion friends
 
 	#region profile
 
+	/// <summary>
+	/// The player's pilot takes the portrait the player chose, and keeps it.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReceivePortrait(Portrait portrait, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.GetPilot() == null || portrait == null)
+		{
+			return;
+		}
+		playerRecord.GetPilot().portrait = portrait;
+		SaveCharacter(playerRecord, playerRecord.GetPilot());
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerPortrait(portrait));
 	}
 	#endregion
 
 	#region ChatMessages
 
+	/// <summary>
+	/// A player's chat goes to the players near its plane, unless it chats faster than the chat
+	/// limit lets it.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerProximityChat(string text, short quickChatId, Copper.MessageInfo info)
 	{
-
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		if (playerRecord.chatRateLimiter.IsRateLimited(text, quickChatId == 0 ? string.Empty : quickChatId.ToString()))
+		{
+			Jot.Out("Chat too fast from", playerRecord.GetPlayerNameOrDefault("?"));
+			return;
+		}
+		SendProximityChat(info.SenderId, text, quickChatId, false);
 	}
 
+	/// <summary>
+	/// To the players whose viewpoints are near the sender's plane; the sender too with showToSelf.
+	/// </summary>
 	void SendProximityChat( PeerId senderId, string text, short quickChatId, bool showToSelf )
 	{
-
+		PlayerRecord sender = PlayerDir.GetPlayerRecord(senderId);
+		if (sender == null || sender.entity == null)
+		{
+			return;
+		}
+		Jot.Out("Proximity chat from", sender.GetPlayerNameOrDefault("?"), text, quickChatId);
+		EntHand.SendToNearbyPlayers(ChannelIndex.Chat, sender.entity.transform.position, showToSelf ? PeerId.None : senderId,
+			GeneratedDispatcher.Pack_ClientProximityChat(sender.entity.shortId, sender.accountId, sender.GetPlayerNameOrDefault(string.Empty),
+				text, quickChatId, showToSelf, sender.pilotLevel, Vector3.zero));
 	}
 	#endregion ChatMessages
 
@@ -1772,10 +1928,25 @@ public partial class GameServer : GameBase
 	{
 		
 	}
+	/// <summary>
+	/// A player with the permission becomes a spectator: its viewpoint stays where it is, and
+	/// moves where the player asks (ServerMoveViewpoint, ServerViewpointFollow).
+	/// </summary>
 	[Copper.MessageRPC(typeof(bool))]
 	public void ServerSpectate( Copper.RPCResult<bool> result, Copper.MessageInfo info )
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Viewpoint viewpoint = EntHand.Viewpoints[info.SenderId];
+		if (playerRecord == null || playerRecord.playerData == null || viewpoint == null || !playerRecord.playerData.permissions.Has(PermissionEnum.Spectate))
+		{
+			Jot.Out("Refusing to let", playerRecord == null ? "?" : playerRecord.GetPlayerNameOrDefault("?"), "spectate");
+			result.Succeed(false);
+			return;
+		}
+		playerRecord.isSpectator = true;
+		EntHand.Viewpoints.Move(info.SenderId, viewpoint.Position, true);
+		Jot.Out(playerRecord.GetPlayerNameOrDefault("?"), "spectates from", viewpoint.Position);
+		result.Succeed(true);
 	}
 	private void HandleNewViewpoint( Viewpoint newV )
 	{
@@ -1792,25 +1963,77 @@ public partial class GameServer : GameBase
 		UpdatePlayerTilesSeen( vp.Owner, vp.Position );
 	}
 
+	/// <summary>
+	/// A spectator's view goes where its camera is; the world around it is sent there.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerMoveViewpoint(Vector2 currentPos, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || !playerRecord.isSpectator)
+		{
+			return;
+		}
+		EntHand.Viewpoints.Move(info.SenderId, currentPos, true);
 	}
+
+	/// <summary>
+	/// Once the player's plane is gone, its view stays where the plane went down.
+	/// </summary>
 	[Copper.MessageAttribute (Copper.MessageSemantic.Server)]
 	public void ServerCreateViewpointUnitAtPosition (Vector2 position, Copper.MessageInfo info)
 	{
-
+		EntHand.Viewpoints.Move(info.SenderId, position, true);
 	}
+
+	/// <summary>
+	/// The player's view goes back to its plane.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRemoveViewportUnit (Copper.MessageInfo info)
 	{
-
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.unit == null)
+		{
+			return;
+		}
+		EntHand.Viewpoints.Follow(info.SenderId, playerRecord.unit);
 	}
+
+	/// <summary>
+	/// A spectator's view follows the plane of the player of that name, else a unit of that
+	/// template; the answer is its short id, 0 when there is none (the view stays free).
+	/// </summary>
 	[Copper.MessageRPC(typeof(int))]
 	public void ServerViewpointFollow( Copper.RPCResult<int> result, string unitOrPlayerName, Copper.MessageInfo info )
 	{
-		result.Succeed(0);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Entity followed = null;
+		if (playerRecord != null && playerRecord.isSpectator && unitOrPlayerName != null)
+		{
+			foreach (PlayerRecord other in PlayerDir.AllPlayerRecords.Values)
+			{
+				if (followed == null && other.entity != null && string.Equals(other.GetPlayerNameOrDefault(null), unitOrPlayerName, StringComparison.OrdinalIgnoreCase))
+				{
+					followed = other.entity;
+				}
+			}
+			foreach (NetworkUnitRecord record in EntHand._knownUnits.Values)
+			{
+				if (followed == null && record.entity != null && record.templateName == unitOrPlayerName)
+				{
+					followed = record.entity;
+				}
+			}
+		}
+		if (followed == null)
+		{
+			result.Succeed(0);
+			return;
+		}
+		EntHand.Viewpoints.Follow(info.SenderId, followed.gameObject);
+		Jot.Out(playerRecord.GetPlayerNameOrDefault("?"), "spectates", followed.shortId, unitOrPlayerName);
+		result.Succeed(followed.shortId);
     }
 	/// <summary>
 	/// Sends the player the terrain tiles within TILES_SEEN_RADIUS cells of position that it has
@@ -1936,24 +2159,77 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSetFloatPlayerDebugSetting(int enumIndex, float floatVal, Copper.MessageInfo info)
 	{
-		
+		ServerSetPlayerDebugSettingImpl(enumIndex, floatVal, info.SenderId);
 	}
 
+	/// <summary>
+	/// Sets one of the player's own debug settings and echoes it to the player's client.
+	/// </summary>
 	private void ServerSetPlayerDebugSettingImpl(int enumIndex, float floatVal, PeerId senderId, bool allowedOnTest = false, bool allowedOnBeta = false)
 	{
-		
+		if (!MaySetPlayerDebugSetting(enumIndex, senderId, allowedOnTest, allowedOnBeta))
+		{
+			return;
+		}
+		if (!floatPlayerDebugSettings.ContainsKey(senderId))
+		{
+			floatPlayerDebugSettings[senderId] = new Dictionary<DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredFloat>(new DebugSettingComparer());
+		}
+		floatPlayerDebugSettings[senderId][(DebugSetting)enumIndex] = floatVal;
+		Jot.Out("Player debug setting", (DebugSetting)enumIndex, floatVal, "for", senderId);
+		LocalPeer.SendToPeer(senderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetFloatPlayerDebugSetting(enumIndex, floatVal));
+	}
+
+	/// <summary>
+	/// Admins may set their debug settings; the others only those allowed on a test or beta
+	/// server, there.
+	/// </summary>
+	private bool MaySetPlayerDebugSetting(int enumIndex, PeerId senderId, bool allowedOnTest, bool allowedOnBeta)
+	{
+		bool allowed = IsPlayerAdmin(senderId) ||
+			allowedOnTest && ConnectionConfig == GameConfig.TEST_CONFIG ||
+			allowedOnBeta && ConnectionConfig == GameConfig.BETA_CONFIG;
+		if (!allowed || !Enum.IsDefined(typeof(DebugSetting), enumIndex))
+		{
+			Jot.Warn("Refusing debug setting", enumIndex, "to", senderId);
+			return false;
+		}
+		return true;
 	}
 	
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSetStringPlayerDebugSetting(int enumIndex, string stringVal, Copper.MessageInfo info)
 	{
-		
+		PeerId senderId = info.SenderId;
+		if (!MaySetPlayerDebugSetting(enumIndex, senderId, false, false))
+		{
+			return;
+		}
+		if (!stringPlayerDebugSettings.ContainsKey(senderId))
+		{
+			stringPlayerDebugSettings[senderId] = new Dictionary<DebugSetting, CodeStage.AntiCheat.ObscuredTypes.ObscuredString>(new DebugSettingComparer());
+		}
+		stringPlayerDebugSettings[senderId][(DebugSetting)enumIndex] = stringVal;
+		Jot.Out("Player debug setting", (DebugSetting)enumIndex, stringVal, "for", senderId);
+		LocalPeer.SendToPeer(senderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetStringPlayerDebugSetting(enumIndex, stringVal));
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerClearPlayerDebugSetting(DebugSetting setting, Copper.MessageInfo info)
 	{
-		
+		if (!MaySetPlayerDebugSetting((int)setting, info.SenderId, false, false))
+		{
+			return;
+		}
+		if (floatPlayerDebugSettings.ContainsKey(info.SenderId))
+		{
+			floatPlayerDebugSettings[info.SenderId].Remove(setting);
+		}
+		if (stringPlayerDebugSettings.ContainsKey(info.SenderId))
+		{
+			stringPlayerDebugSettings[info.SenderId].Remove(setting);
+		}
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientClearPlayerDebugSetting(setting, info.SenderId));
 	}
 	#endregion Player Debug Setting
 

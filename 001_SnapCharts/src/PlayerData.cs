@@ -71,6 +71,9 @@ public class PlayerData : IPlayerData
 
   public List<string> finishedDungeonTypes = new List<string>();
 
+  // What other accounts are to the player (friend, muted, blocked).
+  public FriendData friends = new FriendData();
+
   public Dictionary<string, ObscuredInt> currencies = new Dictionary<string, ObscuredInt>();
 
   public PlayerData() {
@@ -239,7 +242,7 @@ public class PlayerData : IPlayerData
 
     /// <summary>
     /// The player character holds what belongs to the player and to no plane, pilot or storage:
-    /// the name, levels, currencies, quests and the loot and dungeon history. Slots, unlocks and
+    /// the name, levels, currencies, quests, friends and the loot and dungeon history. Slots, unlocks and
     /// permissions come from the account's items instead.
     /// </summary>
     public void SaveInto(Allera.Character storage) {
@@ -260,6 +263,7 @@ public class PlayerData : IPlayerData
       storage.characterdata.SetSerialized("currentQuests", s_questsSerializer, playerData.currentQuests);
       storage.characterdata.SetSerialized("prevQuests", s_prevQuestsSerializer, playerData.prevQuests);
       storage.characterdata.SetSerialized("legalNoticeAcceptances", s_legalNoticesSerializer, playerData.legalNoticeAcceptances);
+      storage.characterdata.SetSerialized("friends", s_friendsSerializer, playerData.friends);
     }
 
     /// <summary>
@@ -285,11 +289,13 @@ public class PlayerData : IPlayerData
       playerData.currentQuests = data.GetSerialized("currentQuests", s_questsSerializer, playerData.currentQuests);
       playerData.prevQuests = data.GetSerialized("prevQuests", s_prevQuestsSerializer, playerData.prevQuests);
       playerData.legalNoticeAcceptances = data.GetSerialized("legalNoticeAcceptances", s_legalNoticesSerializer, playerData.legalNoticeAcceptances);
+      playerData.friends = data.GetSerialized("friends", s_friendsSerializer, playerData.friends);
     }
 
     static readonly PlayerQuestsSerializer s_questsSerializer = new PlayerQuestsSerializer();
     static readonly PrevQuestsSerializer s_prevQuestsSerializer = new PrevQuestsSerializer();
     static readonly LegalNoticeAcceptancesSerializer s_legalNoticesSerializer = new LegalNoticeAcceptancesSerializer();
+    static readonly FriendDataSerializer s_friendsSerializer = new FriendDataSerializer();
   }
 
   public class StorableStorage : IStorableCharacter {

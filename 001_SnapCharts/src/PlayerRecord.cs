@@ -23,6 +23,10 @@ public class PlayerRecord {
   public string runId;
   public ChatRateLimiter chatRateLimiter;
   public int watchingAI;
+  // Server only: a spectator's viewpoint moves where the player asks; /serverperf sends the
+  // server's frame stats.
+  public bool isSpectator;
+  public bool receivesServerStats;
 
   // Server only.
   public HashSet<Point> terrainTilesSeen;

@@ -5,7 +5,11 @@
 // player's machine; the host, a setting, a stand-in or a class of the program never do.
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
+// A client types each line it is given on its standard input into the chat and sends it, as a
+// player does.
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -94,5 +98,28 @@ public static class Program
         init.LaunchNetworking(gameConfig);
         CodeStage.AntiCheat.Detectors.ObscuredCheatingDetector.StartDetection(GameClient.OnClientInputDown);
         Jot.Out("Started behind the licence check as", gameConfig.peerRole);
+        if (gameConfig.peerRole == PeerRole.Client && GlobalConfig.doesRender)
+        {
+            var lines = new ConcurrentQueue<string>();
+            new System.Threading.Thread(() => { for (string line; (line = Console.ReadLine()) != null; ) lines.Enqueue(line); }) { IsBackground = true }.Start();
+            GameClient.Instance.StartCoroutine(TypeIntoChat(lines));
+        }
+    }
+
+    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame.</summary>
+    static IEnumerator TypeIntoChat(ConcurrentQueue<string> lines)
+    {
+        for (;;)
+        {
+            string line;
+            if (lines.TryDequeue(out line))
+            {
+                var chat = GameClient.Instance.chatManager;
+                chat.Show();
+                chat.inputField.text = line;
+                chat.ProcessAndDeactivateChatInput();
+            }
+            yield return null;
+        }
     }
 }

@@ -1,0 +1,171 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Copper;
+using UnityEngine;
+using Xunit;
+
+// Chat, friends and spectating through the server: a server in the test's process, whose state the
+// test reads, and two players (autopilot clients) who type into their chat.
+public class ChatTests
+{
+    /// <summary>The server, listening, and the players that joined it.</summary>
+    sealed class World : IDisposable
+    {
+        public GameServer Server;
+        readonly AlleraServer.AccountService accounts = new AlleraServer.AccountService(0, "test-key");
+        readonly GameObject scripts;
+        readonly string port = StartTests.FreeUdpPort().ToString();
+        readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
+
+        /// <summary>What the server logged.</summary>
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        void OnLog(string line, string stack, LogType type)
+        {
+            lock (log) log.AppendLine(line);
+        }
+
+        public World()
+        {
+            VeldeNia.Common.Jot.Callbacks += OnLog;
+            ConfigLoadingTests.LoadShippedConfig();
+            scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            Server = scripts.GetComponentInChildren<GameServer>();
+            var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            Server.Init(config);
+            var net = config.GetNetConfig(PeerRole.Server);
+            net.PortMin = net.PortMax = int.Parse(port);
+            Server.LocalPeer = Peer.StartServer(net);
+            Server.EntHand.SetupDispatch(Server);
+            Server.SetupServerListeners();
+        }
+
+        /// <summary>A new Steam player joins and its plane takes off.</summary>
+        public StartTests.Game Join(string steamId, string name, out PlayerRecord player)
+        {
+            var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot",
+                "-steamuser", steamId, name, "ALLERA_URL=" + accounts.Url, "ALLERA_SECRET=test-key");
+            PlayerRecord found = null;
+            Pump(client, () => (found = Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == name && p.entity != null)) != null
+                && client.Log.Contains("SetClientUIState PlayingGame"));
+            player = found;
+            return client;
+        }
+
+        /// <summary>Runs the server's frames until done (a minute at most).</summary>
+        public void Pump(StartTests.Game client, Func<bool> done)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until && !client.Process.HasExited, client.Log);
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>The player types the line until it has done what it should (it may need what the
+        /// client hears of the server first).</summary>
+        public void TypeUntil(StartTests.Game client, string line, Func<bool> done)
+        {
+            for (int tries = 0; !done(); tries++)
+            {
+                Assert.True(tries < 20, client.Log);
+                client.Type(line);
+                var until = DateTime.UtcNow.AddSeconds(1);
+                while (!done() && DateTime.UtcNow < until)
+                {
+                    FrameLoop.Frame();
+                    Thread.Sleep(10);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            VeldeNia.Common.Jot.Callbacks -= OnLog;
+            Server.LocalPeer.Shutdown("test");
+            UnityEngine.Object.Destroy(scripts);
+            FrameLoop.Frame();
+            accounts.Dispose();
+        }
+    }
+
+    [Fact]
+    public void ChatReachesThePlayersWhoseViewIsNearTheSender()
+    {
+        using (var world = new World())
+        {
+            PlayerRecord ace, bob;
+            using (var aceClient = world.Join("31", "Ace", out ace))
+            using (var bobClient = world.Join("32", "Bob", out bob))
+            {
+                aceClient.Type("hello there");
+                world.Pump(bobClient, () => bobClient.Log.Contains("Ace hello there"));
+
+                // Bob's view far away: Ace's chat doesn't reach him; back at his plane, it does.
+                world.Server.EntHand.Viewpoints.Move(bob.peerId, ace.entity.transform.position + new Vector3(500, 0, 0), true);
+                aceClient.Type("far from Bob");
+                world.Pump(bobClient, () => world.Log.Contains("Proximity chat from Ace far from Bob"));
+                world.Server.EntHand.Viewpoints.Follow(bob.peerId, bob.unit);
+                aceClient.Type("near Bob");
+                world.Pump(bobClient, () => bobClient.Log.Contains("Ace near Bob"));
+                Assert.DoesNotContain("far from Bob", bobClient.Log);
+                Assert.DoesNotContain("ClientProximityChat", aceClient.Log);
+            }
+        }
+    }
+
+    [Fact]
+    public void AFriendIsKeptWithThePlayersDataUntilDeleted()
+    {
+        using (var world = new World())
+        {
+            PlayerRecord ace, bob;
+            using (var bobClient = world.Join("42", "Bob", out bob))
+            {
+                using (var aceClient = world.Join("41", "Ace", out ace))
+                {
+                    // Ace befriends Bob by the name his client knows from Bob's data
+                    world.TypeUntil(aceClient, "/friend Bob", () => aceClient.Log.Contains("Bob is now your friend."));
+                    world.Pump(aceClient, () => ace.playerData.friends.relations.ContainsKey(bob.accountId));
+                    Assert.Equal(FriendType.Following, ace.playerData.friends.relations[bob.accountId]);
+                    world.TypeUntil(aceClient, "/unfriend Bob", () => ace.playerData.friends.relations.Count == 0);
+                    world.TypeUntil(aceClient, "/friend Bob", () => ace.playerData.friends.relations.Count == 1);
+                }
+                world.Pump(bobClient, () => world.Log.Contains("Deregistering player Ace"));
+                using (var again = world.Join("41", "Ace", out ace))
+                {
+                    Assert.Equal(FriendType.Following, ace.playerData.friends.relations[bob.accountId]);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void ASpectatorsViewFollowsTheNamedPlayersPlane()
+    {
+        using (var world = new World())
+        {
+            PlayerRecord ace, bob;
+            using (var aceClient = world.Join("51", "Ace", out ace))
+            using (var bobClient = world.Join("52", "Bob", out bob))
+            {
+                // Bob, no admin, may not spectate or use the server's commands
+                bobClient.Type("/spectate");
+                world.Pump(bobClient, () => world.Log.Contains("Refusing to let Bob spectate"));
+                bobClient.Type("/serverperf");
+                world.Pump(bobClient, () => bobClient.Log.Contains("/server_status/command_not_allowed"));
+                Assert.False(bob.isSpectator || bob.receivesServerStats);
+
+                bob.playerData.permissions.Grant(PermissionEnum.Spectate);
+                bobClient.Type("/spectate");
+                world.Pump(bobClient, () => bob.isSpectator);
+                world.TypeUntil(bobClient, "/follow Ace", () => world.Server.EntHand.Viewpoints[bob.peerId].FollowObject == ace.unit);
+                FrameLoop.Frame();
+                Assert.Equal(ace.unit.transform.position, world.Server.EntHand.Viewpoints[bob.peerId].Position);
+            }
+        }
+    }
+}
