@@ -52,6 +52,10 @@ public static class SceneBuilder
         hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
         FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
         FillWithBlanks(hud, 5);
+        // the friend list and the inventory the HUD has open: none yet
+        Object.DestroyImmediate(hud.friendList);
+        Object.DestroyImmediate(hud.wholeInventory);
+        hud.friendList = hud.wholeInventory = null;
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
@@ -87,7 +91,7 @@ public static class SceneBuilder
         Child(scripts, "GameServer", typeof(GameServer));
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
-        Child(scripts, "LogWatcher", typeof(LogWatcher));
+        var logWatcher = Child(scripts, "LogWatcher", typeof(LogWatcher)).GetComponent<LogWatcher>();
         var chat = Child(scripts, "ChatManager", typeof(ChatManager)).GetComponent<ChatManager>();
         chat.inputField = Child(chat.gameObject, "ChatInput", typeof(RectTransform), typeof(UnityEngine.UI.InputField), typeof(UICoreControlGroup))
             .GetComponent<UnityEngine.UI.InputField>();
@@ -97,7 +101,8 @@ public static class SceneBuilder
         prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
-        Child(scripts, "AbuseReporter", typeof(AbuseReporter));
+        // an abuse report posts the log that the log watcher keeps
+        Child(scripts, "AbuseReporter", typeof(AbuseReporter)).GetComponent<AbuseReporter>().logger = logWatcher;
         Child(scripts, "PhantasmBinding", typeof(PhantasmBinding));
         FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
         Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
@@ -121,6 +126,8 @@ public static class SceneBuilder
         var prefab = Prefab("FriendList", typeof(RectTransform), typeof(UGUIFriendList), typeof(UICoreControlGroup), typeof(ListFocusManager));
         var list = prefab.GetComponent<UGUIFriendList>();
         var scroll = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        // the list shows the rows within its height
+        ((RectTransform)scroll.transform).sizeDelta = new Vector2(300, 400);
         scroll.content = list.ContentRoot = Child(scroll.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>();
         list.ListItemPrefab = ListItemPrefab(GameType("UGUIFriendListItem"));
         list.ListCategoryPrefab = ListItemPrefab(GameType("UGUIFriendListCategory"));
@@ -137,6 +144,7 @@ public static class SceneBuilder
     static RectTransform ListItemPrefab(System.Type item)
     {
         var prefab = Prefab(item.Name, typeof(RectTransform), item);
+        ((RectTransform)prefab.transform).sizeDelta = new Vector2(300, 40);
         FillWithBlanks(prefab.GetComponent(item), 1);
         Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button)).AddComponent<UICoreControl>();
         return (RectTransform)prefab.transform;
