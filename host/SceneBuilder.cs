@@ -59,6 +59,15 @@ public static class SceneBuilder
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
+        // the speech bubbles, each showing its text
+        var bubbles = hudCanvas.GetComponent<SpeechBubbleManager>();
+        foreach (var field in typeof(SpeechBubbleManager).GetFields())
+            if (field.Name.EndsWith("Prefab"))
+            {
+                var bubble = Prefab(field.Name, typeof(RectTransform), typeof(SpeechBubbleIndex));
+                FillWithBlanks(bubble.GetComponent<SpeechBubbleIndex>(), 1);
+                field.SetValue(bubbles, bubble.transform);
+            }
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
         // the chat: its text in a scroll view, fading with its canvas group
