@@ -113,6 +113,19 @@ public class ChatTests
                 world.Pump(bobClient, () => bobClient.Log.Contains("Ace near Bob"));
                 Assert.DoesNotContain("far from Bob", bobClient.Log);
                 Assert.DoesNotContain("ClientProximityChat", aceClient.Log);
+
+                // Bob mutes Ace: Ace's chat doesn't reach him until he unmutes Ace
+                bobClient.Type("/mute Ace");
+                world.Pump(bobClient, () => bob.playerData.friends.relations.ContainsKey(ace.accountId));
+                world.TypeUntil(aceClient, "muted", () => world.Log.Contains("Proximity chat from Ace muted"));
+                bobClient.Type("/unmute Ace");
+                world.Pump(bobClient, () => bob.playerData.friends.relations.Count == 0);
+                world.TypeUntil(aceClient, "unmuted", () => bobClient.Log.Contains("Ace unmuted"));
+                Assert.DoesNotContain("Ace muted", bobClient.Log);
+
+                // Faster than the chat limit lets him, Ace's lines don't all go out
+                for (int i = 0; i < 6; i++) aceClient.Type("line " + i);
+                world.Pump(bobClient, () => world.Log.Contains("Chat too fast from Ace"));
             }
         }
     }

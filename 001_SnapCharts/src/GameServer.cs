@@ -1905,7 +1905,8 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// To the players whose viewpoints are near the sender's plane; the sender too with showToSelf.
+	/// To the players whose viewpoints are near the sender's plane, but those who muted the
+	/// sender; the sender too with showToSelf.
 	/// </summary>
 	void SendProximityChat( PeerId senderId, string text, short quickChatId, bool showToSelf )
 	{
@@ -1915,7 +1916,16 @@ public partial class GameServer : GameBase
 			return;
 		}
 		Jot.Out("Proximity chat from", sender.GetPlayerNameOrDefault("?"), text, quickChatId);
-		EntHand.SendToNearbyPlayers(ChannelIndex.Chat, sender.entity.transform.position, showToSelf ? PeerId.None : senderId,
+		var recipients = new List<PeerId>();
+		EntHand.GetNearbyPlayers(recipients, sender.entity.transform.position, 0, showToSelf ? PeerId.None : senderId);
+		recipients.RemoveAll(pid =>
+		{
+			PlayerRecord recipient = PlayerDir.GetPlayerRecord(pid);
+			FriendType relation;
+			return recipient != null && recipient.playerData != null &&
+				recipient.playerData.friends.relations.TryGetValue(sender.accountId, out relation) && relation == FriendType.Muted;
+		});
+		LocalPeer.SendToList(recipients, ChannelIndex.Chat,
 			GeneratedDispatcher.Pack_ClientProximityChat(sender.entity.shortId, sender.accountId, sender.GetPlayerNameOrDefault(string.Empty),
 				text, quickChatId, showToSelf, sender.pilotLevel, Vector3.zero));
 	}
