@@ -49,15 +49,37 @@ public static class SceneBuilder
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
         // the bug report's form, whose field doesn't name its component
-        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), typeof(GameClient).Assembly.GetType("BugReporterPanel"));
+        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"));
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
+        hud.friendListPrefab = FriendListPrefab();
+        var abuseReporter = GameType("AbuseReporterPanel");
+        hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
+        FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
+        // the friend list and the inventory the HUD has open: none yet
+        Object.DestroyImmediate(hud.friendList);
+        Object.DestroyImmediate(hud.wholeInventory);
+        hud.friendList = hud.wholeInventory = null;
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
+        // the speech bubbles, each showing its text
+        var bubbles = hudCanvas.GetComponent<SpeechBubbleManager>();
+        foreach (var field in typeof(SpeechBubbleManager).GetFields())
+            if (field.Name.EndsWith("Prefab"))
+            {
+                var bubble = Prefab(field.Name, typeof(RectTransform), typeof(SpeechBubbleIndex));
+                FillWithBlanks(bubble.GetComponent<SpeechBubbleIndex>(), 1);
+                field.SetValue(bubbles, bubble.transform);
+            }
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
+        // the chat: its text in a scroll view, fading with its canvas group
+        var chat = Child(hudCanvas, "ChatPanel", typeof(RectTransform), typeof(CanvasGroup), typeof(ChatPanel)).GetComponent<ChatPanel>();
+        chat.CanvasGroup = chat.GetComponent<CanvasGroup>();
+        chat.ScrollRect = Child(chat.gameObject, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        chat.ChatText = Child(chat.ScrollRect.gameObject, "ChatText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
         hud.transform.SetAsLastSibling();
         init.VisualPoolsPrefab = VisualPoolsPrefab("VisualPools");
         init.VisualPoolsMinimalPrefab = VisualPoolsPrefab("VisualPoolsMinimal");
@@ -98,7 +120,8 @@ public static class SceneBuilder
         prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
-        Child(scripts, "AbuseReporter", typeof(AbuseReporter));
+        // an abuse report posts the log that the log watcher keeps
+        Child(scripts, "AbuseReporter", typeof(AbuseReporter)).GetComponent<AbuseReporter>().logger = logWatcher;
         Child(scripts, "PhantasmBinding", typeof(PhantasmBinding), typeof(Phantasm));
         FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
         Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
@@ -112,6 +135,44 @@ public static class SceneBuilder
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
         return scripts;
+    }
+
+    /// <summary>The friend list: its title, a scroll view whose content takes the category and player
+    /// rows, the info panel shown beside a row (spawned from the UI pool), its focus manager, and the
+    /// navigation row on top.</summary>
+    static GameObject FriendListPrefab()
+    {
+        var prefab = Prefab("FriendList", typeof(RectTransform), typeof(UGUIFriendList), typeof(UICoreControlGroup), typeof(ListFocusManager));
+        var list = prefab.GetComponent<UGUIFriendList>();
+        var scroll = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        // the list shows the rows within its height
+        ((RectTransform)scroll.transform).sizeDelta = new Vector2(300, 400);
+        scroll.content = list.ContentRoot = Child(scroll.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>();
+        list.ListItemPrefab = ListItemPrefab(GameType("UGUIFriendListItem"));
+        list.ListCategoryPrefab = ListItemPrefab(GameType("UGUIFriendListCategory"));
+        list.FriendPanelPrefab = (RectTransform)Prefab("FriendPanel", typeof(RectTransform), typeof(FriendInfoPanel)).transform;
+        FillWithBlanks(list.FriendPanelPrefab.GetComponent<FriendInfoPanel>(), 1);
+        list.FocusManager = prefab.GetComponent<ListFocusManager>();
+        list.ChillNavigation = Child(prefab, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        list.ChillNavigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
+        FillWithBlanks(list, 1);
+        return prefab;
+    }
+
+    /// <summary>A row of a list: the row's component, filled blank, selectable through a UICoreControl.</summary>
+    static RectTransform ListItemPrefab(System.Type item)
+    {
+        var prefab = Prefab(item.Name, typeof(RectTransform), item);
+        ((RectTransform)prefab.transform).sizeDelta = new Vector2(300, 40);
+        FillWithBlanks(prefab.GetComponent(item), 1);
+        Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button)).AddComponent<UICoreControl>();
+        return (RectTransform)prefab.transform;
+    }
+
+    /// <summary>A class of the game that is internal to it.</summary>
+    static System.Type GameType(string name)
+    {
+        return typeof(GameClient).Assembly.GetType(name, true);
     }
 
     static GameObject UnitPrefab(string name, System.Type unit)
