@@ -84,8 +84,9 @@ public static class SceneBuilder
             .GetComponent<UnityEngine.UI.InputField>();
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
-        // the units: an enemy or any unit with no prefab of its own, and a player's plane
-        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
+        // the units: an enemy or any unit with no prefab of its own, a player's plane, and a loot bag
+        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)),
+            UnitPrefab("LootBag", typeof(LootBagScript)) };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));

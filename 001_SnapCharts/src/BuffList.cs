@@ -80,6 +80,19 @@ public class BuffList : IStatModifierProvider
     }
 
     /// <summary>
+    /// The server's own add, under the same rules; false when the buff is refused.
+    /// </summary>
+    public bool AddOnServer(BuffInstance buff)
+    {
+        if (!Add(buff))
+        {
+            return false;
+        }
+        OnChanged();
+        return true;
+    }
+
+    /// <summary>
     /// Adds the buff under the stacking rules; false when it is refused or already here.
     /// </summary>
     private bool Add(BuffInstance buff)
@@ -142,9 +155,9 @@ public class BuffList : IStatModifierProvider
     #endregion
 
     /// <summary>
-    /// Removes the buffs whose end time has passed.
+    /// Removes the buffs whose end time has passed; true when some did.
     /// </summary>
-    public void Update(DateTime utcNow)
+    public bool Update(DateTime utcNow)
     {
         var removed = false;
         for (int i = buffs.Count - 1; i >= 0; --i)
@@ -164,6 +177,7 @@ public class BuffList : IStatModifierProvider
         {
             OnChanged();
         }
+        return removed;
     }
 
     /// <summary>

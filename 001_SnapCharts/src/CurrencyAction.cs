@@ -4,8 +4,9 @@ using Rewired;
 using VeldeNia.Common;
 
 /// <summary>
-/// Grants a currency; consumption is always allowed and Perform and Consume do nothing on the
-/// client side.
+/// Grants inc_amount of a currency: the server adds it to the player's (Consume) and tells the
+/// client; performed on the client, the player's own plane shows it at once. Consumption is always
+/// allowed.
 /// </summary>
 public class CurrencyAction : IActionableConfig
 {
@@ -57,10 +58,19 @@ public class CurrencyAction : IActionableConfig
 
     public void Perform(UnitScript actor, EquipmentSlot trigger, float elapsed, int targetShortId)
     {
+        var record = IActionableConfigHelpers.GetLocalPlayerRecordOf(actor);
+        if (record != null)
+        {
+            record.playerData.IncCurrency(currency_id, inc_amount);
+            Messenger.Broadcast("update_currency");
+        }
     }
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        playerRecord.playerData.IncCurrency(currency_id, inc_amount);
+        Jot.Out("Currency", currency_id, inc_amount, "for", playerRecord.playerData.playerName, "now", playerRecord.playerData.GetCurrency(currency_id));
+        gameServer.updatePlayerScore(playerRecord.peerId, false, false, true);
     }
     public bool IsPossibleToConsume(UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord, out string error)
     {

@@ -2,7 +2,8 @@ using Rewired;
 using UnityEngine;
 
 /// <summary>
-/// Dungeon item; consumption is always allowed and Perform and Consume do nothing here.
+/// A dungeon's key: the server opens a portal to a dungeon of that type where the player flies
+/// (Consume); performing it does nothing. Consumption is always allowed.
 /// </summary>
 public class DungeonAction : IActionableConfig
 {
@@ -34,6 +35,10 @@ public class DungeonAction : IActionableConfig
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        if (us != null)
+        {
+            gameServer.SpawnPortal(us.transform.position, null, true, type);
+        }
     }
 
     public bool IsPossibleToConsume(UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord, out string error)

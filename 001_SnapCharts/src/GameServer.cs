@@ -1094,19 +1094,86 @@ public partial class GameServer : GameBase
 
 	#region skills
 
+	/// <summary>
+	/// The pilot takes the skill to that level (0 forgets it) by the pilot's rules: the points its
+	/// level gives, the skill's levels, the requirements of the skill's group, whose other skill
+	/// it gives up. A change the rules refuse is answered with the skill's id.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestSkillChange(string id, int targetLevel, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Pilot pilot = playerRecord == null ? null : playerRecord.GetPilot();
+		if (pilot == null)
+		{
+			return;
+		}
+		string error = pilot.GetSkillChangeError(id, targetLevel);
+		if (error != null)
+		{
+			Jot.Out("Refusing skill", id, targetLevel, "to", playerRecord.playerData.playerName, error);
+			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSkillChangeError(id));
+			return;
+		}
+		foreach (string otherId in SBConfig.Instance.skillTreeConfig.GetGroupForSkill(id).skills)
+		{
+			pilot.skills.Remove(otherId);
+		}
+		if (targetLevel > 0)
+		{
+			pilot.skills[id] = targetLevel;
+		}
+		Jot.Out("Skill", id, targetLevel, "for", playerRecord.playerData.playerName);
+		SendPilotSkills(playerRecord, info.SenderId);
 	}
 
+	/// <summary>
+	/// The pilot flies with another of its loadouts, one of the slots the account has.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestSkillLoadoutChange(int loadoutIndex, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null || playerRecord.GetPilot() == null || loadoutIndex < 0 || loadoutIndex >= playerRecord.playerData.GetNumSkillLoadoutSlots())
+		{
+			return;
+		}
+		Pilot pilot = playerRecord.GetPilot();
+		while (pilot.skillLoadouts.Count <= loadoutIndex)
+		{
+			pilot.skillLoadouts.Add(new Dictionary<string, int>());
+		}
+		pilot.skillLoadoutIndex = loadoutIndex;
+		SendPilotSkills(playerRecord, info.SenderId);
 	}
 
+	/// <summary>
+	/// The loadout forgets all its skills, and the pilot flies with it.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestSkillLoadoutWipe(int loadoutIndex, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Pilot pilot = playerRecord == null ? null : playerRecord.GetPilot();
+		if (pilot == null || loadoutIndex < 0 || loadoutIndex >= pilot.skillLoadouts.Count)
+		{
+			return;
+		}
+		pilot.skillLoadouts[loadoutIndex].Clear();
+		pilot.skillLoadoutIndex = loadoutIndex;
+		SendPilotSkills(playerRecord, info.SenderId);
+	}
+
+	/// <summary>
+	/// The pilot's skills count from now on; the account service keeps them and the client is
+	/// given the loadout flown.
+	/// </summary>
+	private void SendPilotSkills(PlayerRecord playerRecord, PeerId pid)
+	{
+		Pilot pilot = playerRecord.GetPilot();
+		pilot.RefreshSkills();
+		SaveCharacter(playerRecord, pilot);
+		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_UpdatePlayerSkills(pilot.skillLoadoutIndex, pilot.skills));
 	}
 
 	#endregion
@@ -1296,6 +1363,7 @@ public partial class GameServer : GameBase
 		}
 		playerData.nonStandartItems = items;
 		Persist.UpdatePlayerDataByAccountItems(playerData);
+		playerData.pilot.UpdateAfterPersisting(playerData);
 	}
 
 	/// <summary>
@@ -1626,6 +1694,7 @@ public partial class GameServer : GameBase
 		}
 		spawnRequests.RemoveRange(0, queued);
 
+		UpdatePlayerBuffs();
 		EntHand.LocalFixedUpdate(elapsed);
 		killFlaggedUnits();
 	}
@@ -1862,13 +1931,27 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void TriggerOtherPlayerSkill(SkillTriggerType trigger, float amount, int otherPlayerShortId, Copper.MessageInfo info)
 	{
-		
+		// a client saw another player's plane trigger a skill: its pilot here runs it and tells
+		// that player
+		var record = EntHand.GetUnitRecord(otherPlayerShortId);
+		var unit = record == null ? null : record.entity as PlayerScript;
+		Pilot pilot = unit == null ? null : unit.GetPilot();
+		if (pilot != null)
+		{
+			pilot.OnTrigger(trigger, amount);
+		}
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportPlayerSkillTrigger(SkillTriggerType trigger, float amount, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		// the client ran its pilot's trigger; the pilot here runs it too, without telling it back
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Pilot pilot = playerRecord == null ? null : playerRecord.GetPilot();
+		if (pilot != null)
+		{
+			pilot.OnTrigger(trigger, amount, true);
+		}
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
@@ -1884,6 +1967,13 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportItemPickup(PeerId playerId, InventoryItem item, Vector3 position, int lootbackShortId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		// health and energy the client applied itself are gone from the bag; the rest of its
+		// items went through ServerRequestAddInventoryItem
+		List<InventoryItem> available;
+		if (item != null && (item.slot == EquipmentSlot.Health || item.slot == EquipmentSlot.Energy) && lootBagItemsStillAvailable.TryGetValue(lootbackShortId, out available))
+		{
+			available.Remove(item);
+		}
 	}
 
 	#endregion
@@ -2046,6 +2136,47 @@ public partial class GameServer : GameBase
 
 	#endregion secure trade
 
+	#region buffs
+
+	/// <summary>
+	/// The player gets the buff, tied to the plane it flies; the client hears of it at once. A
+	/// buff beyond the stacks of its kind is refused by its stacking rule.
+	/// </summary>
+	public void GivePlayerBuff(PlayerRecord playerRecord, string buffId)
+	{
+		BuffConfig config = SBConfig.Instance.GetBuffConfig(buffId);
+		if (config == null)
+		{
+			Jot.Error("Unknown buff", buffId);
+			return;
+		}
+		var buff = new BuffInstance(config, DateTime.UtcNow, GetProcId(), playerRecord.activeCharacterId);
+		if (playerRecord.buffs.AddOnServer(buff))
+		{
+			Jot.Out("Gave", buff, "to", playerRecord.playerData.playerName);
+			LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientAddPlayerBuff(buff, AuditLog.INVALID_ID));
+		}
+	}
+
+	/// <summary>
+	/// Ends the buffs that ran out, plane or no plane, and gives each player whose buffs ended
+	/// the ones it has left.
+	/// </summary>
+	private void UpdatePlayerBuffs()
+	{
+		DateTime now = DateTime.UtcNow;
+		foreach (var pair in PlayerDir.AllPlayerRecords)
+		{
+			BuffList buffs = pair.Value.buffs;
+			if (buffs != null && buffs.Update(now))
+			{
+				LocalPeer.SendToPeer(pair.Key, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerBuffs(buffs, AuditLog.INVALID_ID));
+			}
+		}
+	}
+
+	#endregion
+
 	#region skill audit
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
@@ -2073,14 +2204,39 @@ public partial class GameServer : GameBase
 		return EquipmentSlotHelpers.HasAlternativeSlot(slot) && (hasUnlockedAlternativeEquipmentSlots || everybodyHasAlternativeEquipmentSlots);
 	}
 
+	/// <summary>
+	/// An item may go anywhere but into equipment; there it must be of that slot, allowed by the
+	/// class of the plane (or by its pilot's skills), and an alternative slot must be open to the
+	/// player.
+	/// </summary>
 	bool IsItemAllowedToEquip(InventoryItem item, PlayerData playerData, string destCharId, string log_itemCharId, Inventory.InventoryPosition log_itemPos, Inventory.InventoryPosition destPos)
 	{
-		return false;
+		if (item == null || (destPos.location != Inventory.InventoryLocation.Equipped && destPos.location != Inventory.InventoryLocation.Equipped_Alternative))
+		{
+			return true;
+		}
+		PlaneRecord plane = playerData.GetPlaneRecord(destCharId);
+		bool allowed = item.slot == destPos.slot && plane != null && plane.playerClassConfig != null
+			&& plane.playerClassConfig.DoesAllowItemTag(item.tag, playerData.pilot)
+			&& (destPos.location == Inventory.InventoryLocation.Equipped || IsAlternativeEquipmentSlotAvailable(item.slot, playerData));
+		if (!allowed)
+		{
+			Jot.Out("Not equipping", item, "from", log_itemCharId, log_itemPos, "to", destCharId, destPos, "for", playerData.playerName);
+		}
+		return allowed;
 	}
 
 	public int GetUpgradeCapUsedBy(PlaneRecord planeRecord, string statID)
 	{
-		return Int32.MaxValue;
+		return planeRecord.ClientGetUpgradeCapUsed(statID);
+	}
+
+	/// <summary>
+	/// The inventory of one of the player's characters (a plane or the storage), or null.
+	/// </summary>
+	Inventory.StandardInventory GetCharacterInventory(PlayerRecord playerRecord, string characterId)
+	{
+		return playerRecord == null || playerRecord.playerData == null ? null : playerRecord.playerData.GetInvAndStorableCharacter(characterId).Item1;
 	}
 
 	#region inventory
@@ -2088,36 +2244,151 @@ public partial class GameServer : GameBase
 	[Copper.MessageRPC(typeof(int))]
 	public void ServerInvSwapItems(Copper.RPCResult<int> result, string sourceCharId, Inventory.InventoryPosition sourcePos, string destCharId, Inventory.InventoryPosition destPos, Copper.MessageInfo info)
 	{
-		result.Succeed(AuditLog.INVALID_ID);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Inventory.StandardInventory source = GetCharacterInventory(playerRecord, sourceCharId);
+		Inventory.StandardInventory dest = GetCharacterInventory(playerRecord, destCharId);
+		if (source == null || dest == null || (source == dest && sourcePos == destPos) || !source.CanGetPosition(sourcePos) || !dest.CanGetPosition(destPos))
+		{
+			result.Succeed(AuditLog.INVALID_ID);
+			return;
+		}
+		InventoryItem item1 = source.Get(sourcePos);
+		InventoryItem item2 = dest.Get(destPos);
+		if (!IsItemAllowedToEquip(item1, playerRecord.playerData, destCharId, sourceCharId, sourcePos, destPos)
+			|| !IsItemAllowedToEquip(item2, playerRecord.playerData, sourceCharId, destCharId, destPos, sourcePos))
+		{
+			result.Succeed(AuditLog.INVALID_ID);
+			return;
+		}
+		source.Remove(sourcePos, true);
+		dest.Remove(destPos, true);
+		source.Add(item2, sourcePos);
+		dest.Add(item1, destPos);
+		result.Succeed(PushInvAuditAction(playerRecord, new ALInvAction
+		{
+			InvAction = ALInvAction.InvActionEnum.Swap,
+			InvACharID = sourceCharId,
+			ItemA = item1,
+			InvPosA = sourcePos,
+			InvBCharID = destCharId,
+			ItemB = item2,
+			InvPosB = destPos,
+		}));
 	}
 
 	[Copper.MessageRPC(typeof(int))]
 	public void ServerInvAccumulateItem(Copper.RPCResult<int> result, string characterId, Inventory.InventoryPosition pos, Copper.MessageInfo info)
 	{
-		result.Succeed(AuditLog.INVALID_ID);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Inventory.StandardInventory inv = GetCharacterInventory(playerRecord, characterId);
+		InventoryItem item = inv != null && inv.CanGetPosition(pos) ? inv.Get(pos) : null;
+		if (item == null || !item.slot.IsPermanentUpgrade())
+		{
+			result.Fail("No upgrade at " + pos);
+			return;
+		}
+		// an upgrade counts towards the cap of its stat on the plane's class
+		PlaneRecord plane = playerRecord.playerData.GetPlaneRecord(characterId);
+		string statId = item.GetStatIDOfUpgrade();
+		if (item.IsUpgrade() && plane != null && GetUpgradeCapUsedBy(plane, statId) >= plane.playerClassConfig.GetUpgradeCap(statId))
+		{
+			result.Fail("Upgrade cap reached for " + statId);
+			return;
+		}
+		inv.Accumulate(pos);
+		result.Succeed(PushInvAuditAction(playerRecord, new ALInvAction
+		{
+			InvAction = ALInvAction.InvActionEnum.Accumulate,
+			InvACharID = characterId,
+			ItemA = item,
+			InvPosA = pos,
+		}));
 	}
 
 	[Copper.MessageRPC(typeof (ConsumeItemResult))]
 	public void ServerInvConsumeItem(Copper.RPCResult<ConsumeItemResult> result, string characterId, Inventory.InventoryPosition pos, Copper.MessageInfo info)
 	{
-		result.Fail("not implemented");
+		ConsumeItem((consumed, error, item) =>
+		{
+			if (error != null)
+			{
+				result.Fail(error);
+			}
+			else
+			{
+				result.Succeed(consumed);
+			}
+		}, info.SenderId, characterId, pos);
 	}
 
+	/// <summary>
+	/// The player uses the item at that position: each of its actions takes effect (Consume), and
+	/// its last use uses it up. The callback gets the result, or the reason the item can't be used
+	/// (a text id), and the item while it stays.
+	/// </summary>
 	public void ConsumeItem(Action< ConsumeItemResult, string, InventoryItem > resultCallbackDeleteAndError, PeerId playerId, string characterId, Inventory.InventoryPosition pos )
 	{
 
 		Action< ConsumeItemResult, string, InventoryItem > resultCallback = resultCallbackDeleteAndError;
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		Inventory.StandardInventory inv = GetCharacterInventory(playerRecord, characterId);
+		InventoryItem item = inv != null && inv.CanGetPosition(pos) ? inv.Get(pos) : null;
+		PlaneRecord plane = playerRecord == null ? null : playerRecord.currentPlaneRecord;
+		UnitScript us = playerRecord == null ? null : playerRecord.entity as UnitScript;
+		string error = item == null || item.slot != EquipmentSlot.ConsumableAction ? "consumable_item_unusable" : null;
+		if (error != null || !item.IsConsumable(us, playerRecord, plane, out error))
+		{
+			resultCallback(null, error, item);
+			return;
+		}
+		for (int i = 0; i < item.ActionCount; ++i)
+		{
+			item.actions[i].Consume(this, us, item, playerRecord, plane);
+		}
+		bool deleteAfterUse = --item.uses <= 0;
+		if (deleteAfterUse)
+		{
+			inv.Remove(pos);
+		}
+		else
+		{
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdateInventoryItem(characterId, item));
+		}
+		int auditId = PushInvAuditAction(playerRecord, new ALInvAction
+		{
+			InvAction = ALInvAction.InvActionEnum.Consume,
+			InvACharID = characterId,
+			ItemA = item,
+			InvPosA = pos,
+			deleteAfterUse = deleteAfterUse,
+		});
         resultCallback(new ConsumeItemResult()
         {
-            AuditId = AuditLog.INVALID_ID,
-            DeleteAfterUse = false,
-        }, null, null /* null item because it is possibly about to be deleted */ );
+            AuditId = auditId,
+            DeleteAfterUse = deleteAfterUse,
+        }, null, deleteAfterUse ? null : item);
     }
 
     [Copper.MessageRPC(typeof(int))]
 	public void ServerInvRemoveItem(Copper.RPCResult<int> result, string characterId, Inventory.InventoryPosition pos, ItemDestination dest, Copper.MessageInfo info)
 	{
-		result.Succeed(AuditLog.INVALID_ID);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		Inventory.StandardInventory inv = GetCharacterInventory(playerRecord, characterId);
+		InventoryItem item = inv != null && inv.CanGetPosition(pos) ? inv.Get(pos) : null;
+		if (item == null)
+		{
+			result.Succeed(AuditLog.INVALID_ID);
+			return;
+		}
+		inv.Remove(pos);
+		Jot.Out("Removed", item, "of", playerRecord.playerData.playerName, "to", dest);
+		result.Succeed(PushInvAuditAction(playerRecord, new ALInvAction
+		{
+			InvAction = ALInvAction.InvActionEnum.Remove,
+			InvACharID = characterId,
+			ItemA = item,
+			InvPosA = pos,
+		}));
 	}
 
 	/// <summary>
@@ -2185,26 +2456,163 @@ public partial class GameServer : GameBase
         return false;
     }
 
+	/// <summary>
+	/// What of the loot bag is still there to be picked up, until the bag goes.
+	/// </summary>
+	public void SetLootBagItemsStillAvailable(int lootBagShortId, List<InventoryItem> items)
+	{
+		lootBagItemsStillAvailable[lootBagShortId] = items;
+	}
+
+	/// <summary>
+	/// The player picks up an item of a loot bag: one the bag still holds goes into the cargo of
+	/// the plane it flies, or, if it is devoured on pickup, is used at once; when the cargo is full
+	/// it stays in the bag and the player hears there is no room.
+	/// </summary>
     [Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestAddInventoryItem(PeerId playerId, InventoryId itemId, Vector3 pickedUpAt, int lootBagShortId, Copper.MessageInfo info = null)
 	{
-		
+		if (info != null)
+		{
+			playerId = info.SenderId;
+		}
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		List<InventoryItem> available;
+		if (playerRecord == null || playerRecord.currentPlaneRecord == null || !lootBagItemsStillAvailable.TryGetValue(lootBagShortId, out available))
+		{
+			return;
+		}
+		InventoryItem item = available.Find(it => it.id == itemId);
+		if (item == null)
+		{
+			Jot.Out("No", itemId, "left in loot bag", lootBagShortId, "for", playerRecord.playerData.playerName);
+			return;
+		}
+		if (item.devourOnPickup)
+		{
+			available.Remove(item);
+			// told first: the client performs the actions, then hears what the server made of them
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientConsumedItemOnPickup(item));
+			for (int i = 0; i < item.ActionCount; ++i)
+			{
+				item.actions[i].Consume(this, playerRecord.entity as UnitScript, item, playerRecord, playerRecord.currentPlaneRecord);
+			}
+			return;
+		}
+		if (playerRecord.currentPlaneRecord.stdInv.CargoFreeSpace == 0)
+		{
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientNoRoomForPickup());
+			return;
+		}
+		available.Remove(item);
+		ServerAddCargoItem(playerId, item, pickedUpAt, "pickup");
 	}
 
+	/// <summary>
+	/// Moves the item from an inventory (a plane's or a storage) into the cargo of another, of the
+	/// same player or of another one; both are told. Nothing moves when the item isn't there or the
+	/// cargo is full.
+	/// </summary>
 	public void ServerMoveItemFromInventoryToCargo(PlayerRecord srcPlayer, Inventory.StandardInventory srcInv, InventoryItem item, PlayerRecord dstPlayer, Inventory.StandardInventory dstInv, string transactionId)
 	{
-		
+		Inventory.InventoryPosition srcPos = srcInv.Find(item);
+		if (!srcPos.IsValid || dstInv.CargoFreeSpace == 0)
+		{
+			Jot.Out("Not moving", item, "from", srcInv.CharacterId, srcPos, "to", dstInv.CharacterId, dstInv.CargoFreeSpace);
+			if (srcPos.IsValid)
+			{
+				LocalPeer.SendToPeer(dstPlayer.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientCargoFull());
+			}
+			return;
+		}
+		srcInv.Remove(srcPos);
+		LocalPeer.SendToPeer(srcPlayer.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientRemoveInventoryItem(srcInv.CharacterId, srcPos));
+		Inventory.InventoryPosition dstPos = AddToCargo(dstPlayer, dstInv, item, -1, Vector3.zero, false);
+		scribing.TrackMoveItem(transactionId, item, Vector3.zero,
+			srcPlayer.accountId.ToString(), MoveVenue(srcInv), srcInv.CharacterId, srcPos, null,
+			dstPlayer.accountId.ToString(), MoveVenue(dstInv), dstInv.CharacterId, dstPos, null);
 	}
 
+	static PhantasmBinding.MoveItemVenue MoveVenue(Inventory.StandardInventory inv)
+	{
+		return inv.Owner == Inventory.InventoryOwner.Storage ? PhantasmBinding.MoveItemVenue.Storage : PhantasmBinding.MoveItemVenue.Plane;
+	}
+
+	/// <summary>
+	/// Gives the player the item: into the cargo of the plane it flies (the preferred slot when
+	/// that is free), or, when that is full or there is no plane, into its storage. With
+	/// sendAsReplace the client gets the whole inventory that took it.
+	/// </summary>
 	public void ServerAddCargoItemWithStorageOverflow(PeerId playerId, InventoryItem item, string reason, int preferredCargoIndex = -1, string tracking_transaction_id = null, bool sendAsReplace = false)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		PlaneRecord plane = playerRecord.currentPlaneRecord;
+		Inventory.StandardInventory inv = plane != null && plane.stdInv.CargoFreeSpace > 0 ? plane.stdInv : playerRecord.playerData.storageInv;
+		Inventory.InventoryPosition pos = AddToCargo(playerRecord, inv, item, inv == playerRecord.playerData.storageInv ? -1 : preferredCargoIndex, Vector3.zero, sendAsReplace);
+		if (!pos.IsValid)
+		{
+			Jot.Error("No room for", item, "given to", playerRecord.playerData.playerName, "for", reason);
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientCargoFull());
+			return;
+		}
+		scribing.TrackMoveItem(tracking_transaction_id ?? Utils.GenerateRandomId(), item, Vector3.zero,
+			null, PhantasmBinding.MoveItemVenue.Void, null, Inventory.InventoryPosition.Invalid, null,
+			playerRecord.accountId.ToString(), MoveVenue(inv), inv.CharacterId, pos, null);
 	}
 
+	/// <summary>
+	/// Puts the item into the cargo of the plane the player flies and tells the client where (and
+	/// where it was picked up, if it was); a full cargo takes nothing.
+	/// </summary>
 	void ServerAddCargoItem(PeerId playerId, InventoryItem item, Vector3 pickedUpAt, string reason, int preferredCargoIndex = -1 )
     {
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		if (!AddToCargo(playerRecord, playerRecord.currentPlaneRecord.stdInv, item, preferredCargoIndex, pickedUpAt, false).IsValid)
+		{
+			Jot.Out("No room for", item, "of", playerRecord.playerData.playerName, "for", reason);
+			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientCargoFull());
+		}
     }
+
+	/// <summary>
+	/// Puts the item into the inventory's cargo, in the preferred slot when that is free, else in
+	/// the first free one, and tells the player: the item and where it went (ClientInvAdd), or the
+	/// whole inventory (replace). Invalid when the cargo is full.
+	/// </summary>
+	Inventory.InventoryPosition AddToCargo(PlayerRecord playerRecord, Inventory.StandardInventory inv, InventoryItem item, int preferredCargoIndex, Vector3 pickedUpAt, bool sendAsReplace)
+	{
+		var pos = new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, preferredCargoIndex);
+		if (preferredCargoIndex < 0 || preferredCargoIndex >= inv.CargoCapacity || !inv.IsEmpty(pos))
+		{
+			pos = inv.GetFirstFreeSpaceCargoSpace();
+		}
+		if (!pos.IsValid)
+		{
+			return pos;
+		}
+		inv.Add(item, pos);
+		Jot.Out("Added", item, "to", inv.CharacterId, pos, "of", playerRecord.playerData.playerName);
+		if (!sendAsReplace)
+		{
+			int auditId = PushInvAuditAction(playerRecord, new ALInvAction
+			{
+				InvAction = ALInvAction.InvActionEnum.Add,
+				InvACharID = inv.CharacterId,
+				ItemA = item,
+				InvPosA = pos,
+			});
+			LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientInvAdd(inv.CharacterId, item, pos, pickedUpAt, auditId));
+		}
+		else if (inv.Owner == Inventory.InventoryOwner.Plane)
+		{
+			LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReplaceInventoryAndPickup(inv, new List<int> { pos.index }));
+		}
+		else
+		{
+			LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReplaceInventory(inv));
+		}
+		return pos;
+	}
 
 	public int PushInvAuditAction(PlayerRecord auditee, ALInvAction act)
     {
@@ -2220,7 +2628,13 @@ public partial class GameServer : GameBase
     [Copper.MessageRPC(typeof(bool))]
 	public void ServerInvApplySort(Copper.RPCResult<bool> result, string sourceCharId, int sortType, Copper.MessageInfo info)
     {
-		
+		// the client sorts its copy the same way once it hears the sort went through
+		Inventory.StandardInventory inv = GetCharacterInventory(PlayerDir.GetPlayerRecord(info.SenderId), sourceCharId);
+		if (inv != null)
+		{
+			inv.Sort((Inventory.InventorySortType)sortType);
+		}
+		result.Succeed(inv != null);
     }
 	#endregion inventory
 	#region quests

@@ -155,6 +155,18 @@ public static class IActionableConfigHelpers
 		return lowestReaction;
 	}
 
+	/// <summary>
+	/// The local player's record when the actor is the plane it flies on this client, else null:
+	/// what an action performed there changes of the player's own data.
+	/// </summary>
+	public static PlayerRecord GetLocalPlayerRecordOf(UnitScript actor)
+	{
+		if (actor == null || actor.gameBase.Bucket != EntityBucket.Client)
+			return null;
+		var record = GameClient.Instance.GetLocalPlayerRecord();
+		return record != null && record.entity != null && record.entity.shortId == actor.shortId ? record : null;
+	}
+
 	public static IActionableConfig Find(this IList<IActionableConfig> actions, string nameToFind)
 	{
 		for(int i = 0; i < actions.Count; ++i)

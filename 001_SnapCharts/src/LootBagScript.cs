@@ -284,6 +284,11 @@ public class LootBagScript : Entity
 			items.Add(item);
 		}
 		SetDrawnItems(items);
+		// the server keeps what of the bag is still there to be picked up
+		if (gameBase.IsServer)
+		{
+			GameServer.Instance.SetLootBagItemsStillAvailable(shortId, new List<InventoryItem>(items));
+		}
 	}
 
 	protected override void authoritativeUpdateProgress(float elapsed)

@@ -3,7 +3,9 @@ using VeldeNia.Common;
 using UnityEngine;
 
 /// <summary>
-/// Raises plane XP gain by a percentage for a duration; application happens elsewhere.
+/// Raises plane XP gain by a percentage for a duration (seconds) from now, in place of a running
+/// boost: the server sets it (Consume) and tells the client; performed on the client, the
+/// player's own plane shows it at once. The XP awards apply it.
 /// </summary>
 public class PlaneXpBoostAction : IActionableConfig
 {
@@ -56,10 +58,26 @@ public class PlaneXpBoostAction : IActionableConfig
 
     public void Perform(UnitScript actor, EquipmentSlot trigger, float elapsed, int targetShortId)
     {
+        var record = IActionableConfigHelpers.GetLocalPlayerRecordOf(actor);
+        if (record != null)
+        {
+            Apply(record.playerData);
+            Messenger.Broadcast("update_plane_xp_boost");
+        }
     }
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        var playerData = playerRecord.playerData;
+        Apply(playerData);
+        gameServer.LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerDataPlaneXpBoost(
+            playerData.planeXpAdditionalPercentage, playerData.planeXpAdditionalPercentageUntil));
+    }
+
+    private void Apply(PlayerData playerData)
+    {
+        playerData.planeXpAdditionalPercentage = additionalPercentage;
+        playerData.planeXpAdditionalPercentageUntil = Utils.GetUnixTime() + duration;
     }
     public bool IsLockingSlotUntilRelease()
     {

@@ -2,8 +2,8 @@ using Rewired;
 using UnityEngine;
 
 /// <summary>
-/// Grants the buff named by id; consumption is always allowed and Perform and Consume do nothing
-/// here.
+/// Grants the buff named by id: the server gives it to the player (Consume), and the client hears
+/// of it from there, so performing it adds nothing. Consumption is always allowed.
 /// </summary>
 public class PlayerBuffAction : IActionableConfig
 {
@@ -35,6 +35,7 @@ public class PlayerBuffAction : IActionableConfig
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        gameServer.GivePlayerBuff(playerRecord, id);
     }
     public bool IsPossibleToConsume(UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord, out string error)
     {

@@ -2,8 +2,9 @@ using Rewired;
 using UnityEngine;
 
 /// <summary>
-/// Binds or unbinds an item according to state; consumption is always allowed and Perform and
-/// Consume do nothing here.
+/// Binds or unbinds the item it comes with according to state: the server sets it (Consume) and
+/// tells the client of the item; performing it, with no item, does nothing. Consumption is always
+/// allowed.
 /// </summary>
 public class SoulboundAction : IActionableConfig
 {
@@ -36,6 +37,15 @@ public class SoulboundAction : IActionableConfig
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        if (item == null)
+        {
+            return;
+        }
+        item.soulboundInstance = state;
+        if (planeRecord != null && planeRecord.stdInv.IsItemInInventory(item))
+        {
+            gameServer.LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdateInventoryItem(planeRecord.characterId, item));
+        }
     }
 
     public bool IsPossibleToConsume(UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord, out string error)

@@ -3,7 +3,9 @@ using VeldeNia.Common;
 using UnityEngine;
 
 /// <summary>
-/// Unlocks item_id for the player; the text field is not read in this class.
+/// Unlocks item_id for the player: the server gives the account the unlock (Consume) and tells
+/// the client; performed on the client, the player's own plane has it at once. The text field is
+/// not read in this class.
 /// </summary>
 public class UnlockAction : IActionableConfig
 {
@@ -48,10 +50,16 @@ public class UnlockAction : IActionableConfig
 
     public void Perform(UnitScript actor, EquipmentSlot trigger, float elapsed, int targetShortId)
     {
+        var record = IActionableConfigHelpers.GetLocalPlayerRecordOf(actor);
+        if (record != null && !record.playerData.unlocks.Contains(item_id))
+        {
+            record.playerData.unlocks.Add(item_id);
+        }
     }
 
     public void Consume(GameServer gameServer, UnitScript us, InventoryItem item, PlayerRecord playerRecord, PlaneRecord planeRecord)
     {
+        gameServer.UnlockItemId(playerRecord, playerRecord.peerId, item_id);
     }
     public bool IsLockingSlotUntilRelease()
     {

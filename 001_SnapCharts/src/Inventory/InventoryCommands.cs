@@ -73,8 +73,8 @@ namespace Inventory
                     // The server approved, do the swap locally.
                     var item1 = source.Get(sourcePos);
                     var item2 = dest.Get(destPos);
-                    source.Remove(sourcePos);
-                    dest.Remove(destPos);
+                    source.Remove(sourcePos, true);
+                    dest.Remove(destPos, true);
                     source.Add(item2, sourcePos);
                     dest.Add(item1, destPos);
 
