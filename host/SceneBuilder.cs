@@ -164,10 +164,17 @@ public static class SceneBuilder
         var pools = Prefab(name);
         foreach (var pool in PoolNames)
             Child(pools, pool, typeof(SpawnPool));
-        // the art a plane or unit shows when its own is missing, as all of it is here
+        // the art a plane, unit or item shows when its own is missing, as all of it is here
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
         pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        pools.transform.Find("Items").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        // an item icon's overlays (better, worse or unusable than what is equipped, soulbound) and
+        // the effects of a better item picked up, blank
+        foreach (var overlay in new[] { "ArrowGreen", "ArrowRed", "ArrowUnusable", "ItemSoulboundEffect" })
+            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(overlay).transform);
+        foreach (var effect in new[] { "itemUpgradeGun", "itemUpgradeSecondary", "itemUpgradeEngine", "itemUpgradeArmor" })
+            pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(effect).transform);
         return pools;
     }
 
@@ -231,7 +238,8 @@ public static class SceneBuilder
         for (var type = component.GetType(); type.Assembly == typeof(GameClient).Assembly; type = type.BaseType)
             foreach (var field in type.GetFields(flags | System.Reflection.BindingFlags.DeclaredOnly))
             {
-                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.GetValue(component) != null)
+                // what the scene doesn't show (HideInInspector) is set at run time, not in the scene
+                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.IsDefined(typeof(HideInInspector), true) || field.GetValue(component) != null)
                     continue;
                 var fieldType = field.FieldType;
                 if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
@@ -242,6 +250,8 @@ public static class SceneBuilder
                     field.SetValue(component, new Material((Shader)null));
                 else if (fieldType == typeof(AnimationCurve))
                     field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                else if (fieldType == typeof(Gradient))
+                    field.SetValue(component, new Gradient());
                 else if (!typeof(Object).IsAssignableFrom(fieldType) && fieldType.IsClass && fieldType != typeof(string) && !fieldType.IsAbstract
                     && (fieldType.IsSerializable || fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>)) && fieldType.GetConstructor(System.Type.EmptyTypes) != null)
                 {

@@ -2501,6 +2501,7 @@ public partial class GameServer : GameBase
 		}
 		if (playerRecord.currentPlaneRecord.stdInv.CargoFreeSpace == 0)
 		{
+			Jot.Out("No room for", item, "of", playerRecord.playerData.playerName);
 			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientNoRoomForPickup());
 			return;
 		}

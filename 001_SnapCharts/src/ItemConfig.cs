@@ -138,7 +138,7 @@ public class ItemConfig
             float totalGunRange = 0.0f;
             foreach (var gun in guns)
             {
-                var cfg = gun.gunTypeConfig;
+                var cfg = gun.GetGunConfig(SBConfig.Instance);
                 float dps = cfg.getDPS();
                 totalDps += dps;
                 // Weighting by DPS makes stronger guns count more: DPS 10 with cooldown 1 and DPS
