@@ -1931,8 +1931,8 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void TriggerOtherPlayerSkill(SkillTriggerType trigger, float amount, int otherPlayerShortId, Copper.MessageInfo info)
 	{
-		// a client saw another player's plane trigger a skill: its pilot here runs it and tells
-		// that player
+		// on a client, a cloud of another player's plane reached a unit: that player's pilot
+		// here runs the trigger and tells that player
 		var record = EntHand.GetUnitRecord(otherPlayerShortId);
 		var unit = record == null ? null : record.entity as PlayerScript;
 		Pilot pilot = unit == null ? null : unit.GetPilot();
