@@ -113,11 +113,12 @@ public static class SceneBuilder
             .GetComponent<UnityEngine.UI.InputField>();
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
-        // the units: an enemy or any unit with no prefab of its own, and a player's plane
+        // the units: an enemy or any unit with no prefab of its own, a player's plane, and a loot bag
         var bullet = Prefab("bullet", typeof(BulletScript));
         // the bullet's blank art: the sprite it tints, turns and scales
         Child(bullet, "Sprite", typeof(SpriteRenderer));
-        prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
+        prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)),
+            UnitPrefab("LootBag", typeof(LootBagScript)) };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -234,12 +235,19 @@ public static class SceneBuilder
         var pools = Prefab(name);
         foreach (var pool in PoolNames)
             Child(pools, pool, typeof(SpawnPool));
-        // the art a plane or unit shows when its own is missing, as all of it is here
+        // the art a plane, unit or item shows when its own is missing, as all of it is here
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
         pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        pools.transform.Find("Items").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
         // the flash a gun shows as it fires, which emits nothing
         pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(Magic.DEFAULT_MUZZLE_FLASH).transform);
+        // an item icon's overlays (better, worse or unusable than what is equipped, soulbound) and
+        // the effects of a better item picked up, blank
+        foreach (var overlay in new[] { "ArrowGreen", "ArrowRed", "ArrowUnusable", "ItemSoulboundEffect" })
+            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(overlay).transform);
+        foreach (var effect in new[] { "itemUpgradeGun", "itemUpgradeSecondary", "itemUpgradeEngine", "itemUpgradeArmor" })
+            pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(effect).transform);
         return pools;
     }
 
@@ -303,7 +311,8 @@ public static class SceneBuilder
         for (var type = component.GetType(); type.Assembly == typeof(GameClient).Assembly; type = type.BaseType)
             foreach (var field in type.GetFields(flags | System.Reflection.BindingFlags.DeclaredOnly))
             {
-                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.GetValue(component) != null)
+                // what the scene doesn't show (HideInInspector) is set at run time, not in the scene
+                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.IsDefined(typeof(HideInInspector), true) || field.GetValue(component) != null)
                     continue;
                 var fieldType = field.FieldType;
                 if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
@@ -314,6 +323,8 @@ public static class SceneBuilder
                     field.SetValue(component, new Material((Shader)null));
                 else if (fieldType == typeof(AnimationCurve))
                     field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                else if (fieldType == typeof(Gradient))
+                    field.SetValue(component, new Gradient());
                 else if (!typeof(Object).IsAssignableFrom(fieldType) && fieldType.IsClass && fieldType != typeof(string) && !fieldType.IsAbstract
                     && (fieldType.IsSerializable || fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>)) && fieldType.GetConstructor(System.Type.EmptyTypes) != null)
                 {

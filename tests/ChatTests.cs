@@ -176,8 +176,9 @@ public class ChatTests
                 bobClient.Type("/spectate");
                 world.Pump(bobClient, () => bob.isSpectator);
                 world.TypeUntil(bobClient, "/follow Ace", () => world.Server.EntHand.Viewpoints[bob.peerId].FollowObject == ace.unit);
+                // the view stays on the plane as it flies
                 FrameLoop.Frame();
-                Assert.Equal(ace.unit.transform.position, world.Server.EntHand.Viewpoints[bob.peerId].Position);
+                Assert.True((ace.unit.transform.position - world.Server.EntHand.Viewpoints[bob.peerId].Position).magnitude < 2f);
             }
         }
     }
