@@ -923,34 +923,111 @@ public partial class GameServer : GameBase
 	{
 	}
 
+	/// <summary>
+	/// The dungeon of this server (its scenario) no longer counts as finished for the player.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void SendResetDungeonFinished(Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord != null && playerRecord.playerData.finishedDungeonTypes.Remove(EntHand.GetScenario()))
+		{
+			SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
+		}
 	}
 
+	/// <summary>
+	/// The player finished the dungeon of this server (its scenario); the account keeps it.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void SendMarkDungeonFinished(Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord != null && !playerRecord.playerData.HasFinishedDungeon(EntHand.GetScenario()))
+		{
+			playerRecord.playerData.finishedDungeonTypes.Add(EntHand.GetScenario());
+			SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
+		}
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeToOtherNexus(string procId, Copper.MessageInfo info)
 	{
+		SendPlayerToNexus(info.SenderId, nexus => nexus.procId == procId);
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeToNexus(Copper.MessageInfo info)
 	{
+		SendPlayerToNexus(info.SenderId, nexus => nexus.procId != GetProcId() && nexus.isReadyAndNotClosing && nexus.playersConnected < nexus.playersMax);
 	}
 
+	/// <summary>
+	/// The portal takes the player to its host unless it is unpowered, closing or full (a dungeon's
+	/// exit takes it even when full); the players of this server see one more player there.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeThroughPortal(int portalShortId, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		var portal = EntHand._lookupUnitNoRequest(portalShortId) as Portal;
+		bool open = portal != null && portal.IsPowered && portal.TargetHost != null
+			&& (portal.GetDuration() <= 0 || portal.GetTimeRemaining() > 0)
+			&& (portal.IsDungeonExit || portal.TargetHost.numPlayers < portal.TargetHost.maxPlayers);
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientPortalResult(portalShortId, playerRecord != null && open));
+		if (playerRecord == null || !open)
+		{
+			return;
+		}
+		portal.UpdateNumPlayers(portal.TargetHost.numPlayers + 1);
+		LocalPeer.SendToAll(ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceivePortalUpdate(portalShortId, portal.TargetHost.numPlayers));
+		SendPlayerToServer(playerRecord, portal.TargetHost);
 	}
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeToPlayerServer(GeneralID targetPlayer, Copper.MessageInfo info)
 	{
+	}
+
+	/// <summary>
+	/// The nexus servers are those the account service lists in the player's account; the first
+	/// that the choice takes is where the player goes.
+	/// </summary>
+	private void SendPlayerToNexus(PeerId pid, Predicate<Allera.ServerHost> choice)
+	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(pid);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		var accountTask = Persist.backendClient.GetSessionAccount(playerRecord.sessionTicket);
+		accountTask.OnComplete += _ =>
+		{
+			Allera.ServerHost nexus = accountTask.IsFaulted || accountTask.Result.NexusServers == null ? null : accountTask.Result.NexusServers.Find(choice);
+			if (nexus == null)
+			{
+				Jot.Out("No nexus for", playerRecord.GetPlayerNameOrDefault("?"));
+				return;
+			}
+			SendPlayerToServer(playerRecord, nexus.ToRegisteredHost());
+		};
+	}
+
+	/// <summary>
+	/// The player's characters are kept with the account service first; then its client leaves
+	/// for the host, which loads them when it joins.
+	/// </summary>
+	private void SendPlayerToServer(PlayerRecord playerRecord, Copper.RegisteredHost host)
+	{
+		Jot.Out("Sending", playerRecord.GetPlayerNameOrDefault("?"), "to", host);
+		PeerId pid = playerRecord.peerId;
+		SavePlayerData(playerRecord).OnComplete += _ =>
+		{
+			if (LocalPeer.IsConnectedTo(pid))
+			{
+				LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSwitchToServer(host));
+			}
+		};
 	}
 
 	#endregion
@@ -1301,26 +1378,29 @@ public partial class GameServer : GameBase
 	/// <summary>
 	/// Keeps the character with the account service, in the name of the player's session.
 	/// </summary>
-	private void SaveCharacter(PlayerRecord playerRecord, Backend.IStorableCharacter storable)
+	private UTask SaveCharacter(PlayerRecord playerRecord, Backend.IStorableCharacter storable)
 	{
 		var character = new Allera.Character();
 		storable.SaveInto(character);
-		Persist.backendClient.SaveCharacter(playerRecord.accountId, playerRecord.sessionTicket, character);
+		return Persist.backendClient.SaveCharacter(playerRecord.accountId, playerRecord.sessionTicket, character);
 	}
 
 	/// <summary>
-	/// All of the player's characters: the player, its storage, its pilot and its planes.
+	/// All of the player's characters: the player, its storage, its pilot and its planes; the
+	/// task completes when the account service has them all.
 	/// </summary>
-	private void SavePlayerData(PlayerRecord playerRecord)
+	private UTask SavePlayerData(PlayerRecord playerRecord)
 	{
 		PlayerData playerData = playerRecord.playerData;
-		SaveCharacter(playerRecord, playerData.storablePlayer);
-		SaveCharacter(playerRecord, playerData.storableStorage);
-		SaveCharacter(playerRecord, playerData.pilot);
+		var saves = new List<UTask>();
+		saves.Add(SaveCharacter(playerRecord, playerData.storablePlayer));
+		saves.Add(SaveCharacter(playerRecord, playerData.storableStorage));
+		saves.Add(SaveCharacter(playerRecord, playerData.pilot));
 		foreach (PlaneRecord plane in playerData.planes)
 		{
-			SaveCharacter(playerRecord, plane);
+			saves.Add(SaveCharacter(playerRecord, plane));
 		}
+		return new UTaskCollection(saves);
 	}
 
 	/// <summary>
@@ -1993,23 +2073,117 @@ public partial class GameServer : GameBase
 	#endregion
 
 	#region store
+	/// <summary>
+	/// The store's shelves as this server holds them (the Nexus server fills them).
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerEnterStore(string storeId, Copper.MessageInfo info)
 	{
-		
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveStoreContent(storeId, StoreManager.GetShelvesOfStore(storeId)));
 	}
+
+	/// <summary>
+	/// The player pays the product's price on the shelf (its discount and sub amounts applied) in
+	/// the game's currency and gets the product; the answer is the purchase's id, or the store
+	/// text of the reason it was refused.
+	/// </summary>
 	[Copper.MessageRPC(typeof(string))]
 	public void ServerPurchaseInStore( Copper.RPCResult<string> result, string storeId, string sectionId, string productId, string priceId, string postPurchaseAction, Copper.MessageInfo info )
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		StorePriceTag priceTag;
+		int discount;
+		if (playerRecord == null || !StoreManager.IsProductAvailable(storeId, sectionId, productId, priceId, out priceTag, out discount, true, true, StoreAlgorithms.UnixTimestamp()))
+		{
+			result.Fail("purchase_error_unknown");
+			return;
+		}
+		StoreManager.BuyableResult buyable = StoreManager.IsProductBuyable(productId, playerRecord, true);
+		if (buyable != StoreManager.BuyableResult.OK)
+		{
+			result.Fail(buyable == StoreManager.BuyableResult.NO_INVENTORY_SPACE ? "purchase_error_no_space" : "purchase_error_limit");
+			return;
+		}
+		int subCount = 0;
+		int effectiveDiscount = 0;
+		Dictionary<string, int> price = StoreManager.CalculateEffectivePriceTag(playerRecord.playerData, priceTag, discount, ref subCount, ref effectiveDiscount);
+		if (!StoreManager.HasEnoughCurrency(playerRecord, price))
+		{
+			Jot.Out("Refusing", productId, "to", playerRecord.playerData.playerName, "without the currency");
+			result.Fail("purchase_error_no_currency");
+			return;
+		}
+		foreach (var currency in price)
+		{
+			playerRecord.playerData.IncCurrency(currency.Key, -currency.Value);
+		}
+		string transactionUuid = Guid.NewGuid().ToString();
+		StoreManager.GiveProductServer(playerRecord, playerRecord.currentPlaneRecord, storeId, sectionId, productId, "store", transactionUuid, postPurchaseAction);
+		Jot.Out("Sold", productId, "to", playerRecord.playerData.playerName, "for", price.Values.Sum());
+		SavePlayerData(playerRecord);
+		updatePlayerScore(info.SenderId, false, false, true);
+		result.Succeed(transactionUuid);
+	}
+
+	/// <summary>
+	/// The item goes into the first free cargo slot of the plane, else of the storage; its
+	/// client is told where.
+	/// </summary>
+	public bool GiveItemToCargo(PlayerRecord playerRecord, PlaneRecord planeRecord, InventoryItem item)
+	{
+		foreach (var inv in new[] { planeRecord == null ? null : planeRecord.stdInv, playerRecord.playerData.storageInv })
+		{
+			Inventory.InventoryPosition pos = inv == null ? Inventory.InventoryPosition.Invalid : inv.GetFirstFreeSpaceCargoSpace();
+			if (pos.IsValid)
+			{
+				inv.Add(item, pos);
+				LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientInvAdd(inv.CharacterId, item, pos, Vector3.zero, 0));
+				return true;
+			}
+		}
+		return false;
 	}
 	#endregion store
 
 	#region secure trade
 
+	SecureTrade.Manager secureTrade = new SecureTrade.Manager();
+
+	/// <summary>
+	/// The sender asks the player of the plane shortId to trade; that player is asked, and answers
+	/// with ServerResponseSecureTrade.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerInitiateSecureTrade(int shortId, Copper.MessageInfo info)
 	{
+		PlayerRecord initiator = PlayerDir.GetPlayerRecord(info.SenderId);
+		PlayerRecord target = PlayerDir.AllPlayerRecords.Values.FirstOrDefault(it => it.entity != null && it.entity.shortId == shortId);
+		int initiatorShortId = GetSenderShortId(info);
+		if (initiator == null || target == null || initiatorShortId == 0 || initiatorShortId == shortId)
+		{
+			return;
+		}
+		secureTrade.Request(NewTradeParty(initiator), NewTradeParty(target));
+		LocalPeer.SendToPeer(target.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientRequestSecureTrade(initiator.playerData.playerName, initiatorShortId));
+	}
+
+	SecureTrade.Party NewTradeParty(PlayerRecord playerRecord)
+	{
+		return new SecureTrade.Party { ShortId = playerRecord.entity.shortId, Name = playerRecord.playerData.playerName, PeerId = playerRecord.peerId };
+	}
+
+	/// <summary>
+	/// The open trade between the two that the sender is a party of.
+	/// </summary>
+	SecureTrade.Trade FindSecureTrade(int initiatorShortId, int targetShortId, Copper.MessageInfo info)
+	{
+		SecureTrade.Trade trade = secureTrade.Find(initiatorShortId, targetShortId);
+		return trade != null && trade.AcceptedInitialRequest && trade.GetPartyByShortId(GetSenderShortId(info)) != null ? trade : null;
+	}
+
+	void SendToTraders(SecureTrade.Trade trade, PackedMessage message)
+	{
+		LocalPeer.SendToList(new List<PeerId> { trade.InitiatingParty.PeerId, trade.TargetParty.PeerId }, ChannelIndex.BaseReliable, message);
 	}
 	
 	int GetSenderShortId (Copper.MessageInfo info)
@@ -2024,24 +2198,121 @@ public partial class GameServer : GameBase
 		return 0;
 	}
 
+	/// <summary>
+	/// A side changes what it offers, from the version it saw; both sides see the new version.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSecureTradeOffer(int initiatorShortId, int targetShortId, int version, SecureTrade.Offer offer, Copper.MessageInfo info)
 	{
+		SecureTrade.Trade trade = FindSecureTrade(initiatorShortId, targetShortId, info);
+		if (trade == null || version != trade.Version || offer.PlayerShortId != GetSenderShortId(info))
+		{
+			return;
+		}
+		SecureTrade.Manager.ChangeOffer(trade, offer);
+		SendToTraders(trade, GeneratedDispatcher.Pack_ClientSecureTradeUpdate(initiatorShortId, targetShortId, trade.Version, trade.Offer));
 	}
 
+	/// <summary>
+	/// A side accepts the version it saw, or withdraws; once both accept, the exchange happens.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSecureTradeAccept(int initiatorShortId, int targetShortId, int version, bool accept, Copper.MessageInfo info)
 	{
+		SecureTrade.Trade trade = FindSecureTrade(initiatorShortId, targetShortId, info);
+		if (trade == null || version != trade.Version)
+		{
+			return;
+		}
+		int shortId = GetSenderShortId(info);
+		trade.GetOfferPartByShortId(shortId).Accepted = accept;
+		trade.GetPartyByShortId(shortId).LastAcceptedVersion = version;
+		if (trade.Offer.Initiator.Accepted && trade.Offer.Target.Accepted)
+		{
+			CompleteSecureTrade(trade);
+		}
+		else
+		{
+			SendToTraders(trade, GeneratedDispatcher.Pack_ClientSecureTradeUpdate(initiatorShortId, targetShortId, trade.Version, trade.Offer));
+		}
 	}
 
+	/// <summary>
+	/// The asked player takes up the request (the trade opens on both sides) or turns it down.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerResponseSecureTrade(int otherShortId, bool acceptRequest, Copper.MessageInfo info)
 	{
+		SecureTrade.Trade trade = secureTrade.Find(otherShortId, GetSenderShortId(info));
+		if (trade == null || trade.AcceptedInitialRequest)
+		{
+			return;
+		}
+		if (!acceptRequest || Time.time > trade.LastChangeTime + SBConfig.Instance.tradeConfig.timeout)
+		{
+			secureTrade.Trades.Remove(trade);
+			return;
+		}
+		trade.AcceptedInitialRequest = true;
+		LocalPeer.SendToPeer(trade.InitiatingParty.PeerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientOpenSecureTrade(trade.TargetParty.Name, trade.TargetParty.ShortId, trade.Offer));
+		LocalPeer.SendToPeer(trade.TargetParty.PeerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientOpenSecureTrade(trade.InitiatingParty.Name, trade.InitiatingParty.ShortId, trade.Offer));
 	}
 
+	/// <summary>
+	/// Either side ends the trade; nothing changes hands.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSecureTradeCancel(int initiatorShortId, int targetShortId, Copper.MessageInfo info)
 	{
+		SecureTrade.Trade trade = FindSecureTrade(initiatorShortId, targetShortId, info);
+		if (trade != null)
+		{
+			secureTrade.Trades.Remove(trade);
+			SendToTraders(trade, GeneratedDispatcher.Pack_ClientSecureTradeResult(initiatorShortId, targetShortId, false));
+		}
+	}
+
+	/// <summary>
+	/// When both sides can still fulfil the offer, each gives the other its currency and items and
+	/// pays its share of the fee; both are told whether it happened.
+	/// </summary>
+	void CompleteSecureTrade(SecureTrade.Trade trade)
+	{
+		secureTrade.Trades.Remove(trade);
+		var sides = new[] { PlayerDir.GetPlayerRecord(trade.InitiatingParty.PeerId), PlayerDir.GetPlayerRecord(trade.TargetParty.PeerId) };
+		var parts = new[] { trade.Offer.Initiator, trade.Offer.Target };
+		SecureTrade.Manager.FulfilResult result;
+		bool done = SecureTrade.Manager.CanFulfilOffer(sides[0], true, trade.Offer, out result) && SecureTrade.Manager.CanFulfilOffer(sides[1], false, trade.Offer, out result);
+		if (done)
+		{
+			var fee = trade.Offer.GetFeeInitiatorAndTarget();
+			var given = new[] { new List<InventoryItem>(), new List<InventoryItem>() };
+			for (int i = 0; i < 2; i++)
+			{
+				Inventory.StandardInventory inv = sides[i].currentPlaneRecord.stdInv;
+				foreach (InventoryItem item in parts[i].Items)
+				{
+					Inventory.InventoryPosition pos = inv.Find(item);
+					given[i].Add(inv.Get(pos));
+					inv.Remove(pos);
+					LocalPeer.SendToPeer(sides[i].peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientRemoveInventoryItem(inv.CharacterId, pos));
+				}
+				sides[i].playerData.IncCurrency(parts[i].CurrencyKey, -parts[i].CurrencyVal);
+				sides[1 - i].playerData.IncCurrency(parts[i].CurrencyKey, parts[i].CurrencyVal);
+				sides[i].playerData.IncCurrency(trade.Offer.FeeCurrencyKey, -(i == 0 ? fee.Item1 : fee.Item2));
+			}
+			for (int i = 0; i < 2; i++)
+			{
+				foreach (InventoryItem item in given[1 - i])
+				{
+					GiveItemToCargo(sides[i], sides[i].currentPlaneRecord, item);
+				}
+				SavePlayerData(sides[i]);
+				updatePlayerScore(sides[i].peerId, false, false, true);
+			}
+		}
+		Jot.Out("Secure trade between", trade.InitiatingParty.Name, "and", trade.TargetParty.Name, done ? "done" : "failed: " + result);
+		SendToTraders(trade, GeneratedDispatcher.Pack_ClientSecureTradeResult(trade.InitiatingParty.ShortId, trade.TargetParty.ShortId, done));
 	}
 
 	#endregion secure trade

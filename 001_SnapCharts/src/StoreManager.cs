@@ -37,10 +37,11 @@ public class StoreManager
         }
 
         runStoreUpdates=_runStoreUpdates;
-        if (!isServer)
-        {
-            ready = true;
-        }
+        // A client takes the shelves the server sends. A server keeps no stored shelves to wait
+        // for here: it starts with empty ones, and the store that it runs fills them on its first
+        // Update.
+        ready = true;
+        lastUpdateTime = float.MinValue;
     }
     
 	private void CheckConfig( StoreConfig config )
@@ -447,8 +448,7 @@ public class StoreManager
 
     public void Update()
     {
- 		// Update does nothing until Init has marked the manager ready. Init only sets ready for
- 		// non-server instances.
+ 		// Update does nothing until Init has marked the manager ready.
  		if (!ready) return;
  		if (!runStoreUpdates) return;
 
@@ -750,8 +750,57 @@ public class StoreManager
         return BuyableResult.OK;
     }
 
+    /// <summary>
+    /// Gives the product on the server: its account items and unlocks to the account, its items
+    /// to the plane's cargo (else the storage), its currencies, its actions on the player's unit;
+    /// then tells the client, which shows the same.
+    /// </summary>
     public void GiveProductServer(PlayerRecord playerRecord, PlaneRecord planeRecord, string storeId, string sectionId, string productId, string reason, string transactionUuid, string postPurchaseAction)
     {
+        game.AssertServer();
+        GameServer server = (GameServer)game;
+        StoreProduct product = env.config.GetProduct(productId);
+        Copper.PeerId playerId = playerRecord.peerId;
+
+        if (product.account_items!=null)
+        {
+            foreach( var it in product.account_items )
+            {
+                server.GiveAccountInventoryItem(playerRecord,playerId,it,reason);
+            }
+        }
+        if (product.unlocks!=null)
+        {
+            foreach( var it in product.unlocks )
+            {
+                server.UnlockItemId(playerRecord,playerId,it);
+            }
+        }
+        if (product.items!=null)
+        {
+            foreach( var it in product.items )
+            {
+                var item = new InventoryItem(InventoryId.Create(game.Persist.GenerateItemId()), SBConfig.Instance.GetItemConfig(it));
+                server.GiveItemToCargo(playerRecord,planeRecord,item);
+            }
+        }
+        if (product.currencies!=null)
+        {
+            foreach( var it in product.currencies )
+            {
+                playerRecord.playerData.IncCurrency(it.id,it.amount);
+            }
+        }
+        if (product.actions!=null)
+        {
+            UnitScript unit = playerRecord.entity as UnitScript;
+            foreach( var action in product.actions )
+            {
+                action.Perform(unit,EquipmentSlot.ConsumableAction,0,unit.shortId);
+            }
+        }
+        Jot.Msg("store","gave",productId,"to",playerRecord.accountId,"for",reason,transactionUuid);
+        game.LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientNotificationGiveProduct(playerRecord.accountId, planeRecord==null ? null : planeRecord.characterId, storeId, sectionId, productId));
     }
 
     string GenerateTmpItemId()

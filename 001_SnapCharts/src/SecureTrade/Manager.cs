@@ -27,6 +27,81 @@ namespace SecureTrade
         public string defaultCurrencyKey = "gold";
 
         /// <summary>
+        /// The server's trades: asked for, then open once the target agreed, until they end.
+        /// </summary>
+        public readonly List<Trade> Trades = new List<Trade>();
+
+        public Trade Find(int initiatorShortId, int targetShortId)
+        {
+            return Trades.Find(it => it.InitiatingParty.ShortId == initiatorShortId && it.TargetParty.ShortId == targetShortId);
+        }
+
+        /// <summary>
+        /// A new trade between the two, both sides empty and offering the default currency; one
+        /// already between them is dropped.
+        /// </summary>
+        public Trade Request(Party initiator, Party target)
+        {
+            Trades.RemoveAll(it => it.IsBetween(initiator.ShortId, target.ShortId));
+            var trade = new Trade { InitiatingParty = initiator, TargetParty = target, LastChangeTime = Time.time };
+            trade.Offer.Initiator.PlayerShortId = initiator.ShortId;
+            trade.Offer.Initiator.CurrencyKey = defaultCurrencyKey;
+            trade.Offer.Target.PlayerShortId = target.ShortId;
+            trade.Offer.Target.CurrencyKey = defaultCurrencyKey;
+            Trades.Add(trade);
+            return trade;
+        }
+
+        /// <summary>
+        /// One side's new offer: its currency amount and items, and the fee settings. Any change
+        /// withdraws both accepts and makes a new version, which the accepts must name.
+        /// </summary>
+        public static void ChangeOffer(Trade trade, Offer offer)
+        {
+            OfferPart part = trade.GetOfferPartByShortId(offer.PlayerShortId);
+            part.CurrencyVal = offer.CurrencyVal;
+            part.Items = offer.Items ?? new List<InventoryItem>();
+            trade.Offer.Fee = offer.Fee;
+            trade.Offer.FeeCurrency = offer.FeeCurrency;
+            trade.Offer.FeeCurrencyVal = CalculateFee(trade.Offer);
+            trade.Offer.Initiator.Accepted = false;
+            trade.Offer.Target.Accepted = false;
+            trade.Version++;
+            trade.LastChangeTime = Time.time;
+        }
+
+        /// <summary>
+        /// The market tax on what changes hands (the currencies, and each item at the value of the
+        /// first trade value it matches, else the default), in the fee's currency, at least the
+        /// minimum per transaction.
+        /// </summary>
+        public static int CalculateFee(OfferComplete offer)
+        {
+            var config = SBConfig.Instance.tradeConfig;
+            bool extra = offer.FeeCurrency == FeeCurrencyMode.EXTRA;
+            float value = 0;
+            foreach (var part in new[] { offer.Initiator, offer.Target })
+            {
+                value += part.CurrencyVal * (extra ? config.currencyMainToExtraMultiplier : 1f);
+                foreach (var item in part.Items)
+                {
+                    var tags = GameBase.GetItem(item.defId).extraTags;
+                    var itemValue = config.itemTradeValues == null ? null : config.itemTradeValues.FirstOrDefault(it =>
+                        (it.tier < 0 || it.tier == item.GetTier())
+                        && (!it.filterOnSoulbound || it.soulbound == item.soulbound)
+                        && (it.extraTags == null || (tags != null && tags.HasAll(it.extraTags))));
+                    if (itemValue != null)
+                        value += extra ? itemValue.valueExtra : itemValue.value;
+                    else
+                        value += extra ? config.defaultValueExtra : config.defaultValue;
+                }
+            }
+            int percent = extra ? config.marketTaxExtraPercentage100 : config.marketTaxPercentage100;
+            int minimum = extra ? config.minTaxPerTransactionInCurrencyExtra : config.minTaxPerTransactionInCurrency;
+            return Mathf.Max(minimum, Mathf.CeilToInt(value * percent / 100f));
+        }
+
+        /// <summary>
         /// Items whose uses are below the base item's uses cannot be traded, so only unused items
         /// of a tradable type pass.
         /// </summary>
