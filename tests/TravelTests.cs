@@ -1,0 +1,183 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Copper;
+using UnityEngine;
+using Xunit;
+
+// The Nexus server's store and the secure trade between two players, driven by the messages their
+// clients send; a player's switch to the nexus server of this machine.
+public class TravelTests
+{
+    /// <summary>A dedicated server of the scenario, listening, each message handled as it arrives;
+    /// disposing it stops it.</summary>
+    sealed class Server : IDisposable
+    {
+        public GameServer Game;
+        GameObject scripts;
+
+        public Server(string scenario, AlleraServer.AccountService accounts)
+        {
+            ConfigLoadingTests.LoadShippedConfig();
+            scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            Game = scripts.GetComponentInChildren<GameServer>();
+            var config = new GameConfig { peerRole = PeerRole.Server, Scenario = scenario, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            Game.Init(config);
+            Game.LocalPeer = Peer.StartServer(config.GetNetConfig(PeerRole.Server));
+            Game.EntHand.SetupDispatch(Game);
+        }
+
+        /// <summary>A player in a plane (its unit's short id) with its gold and two free cargo slots.</summary>
+        public PlayerRecord Join(int peer, int shortId, int gold)
+        {
+            var pid = new PeerId(peer);
+            Game.PlayerDir.RegisterPlayer(pid);
+            var record = Game.PlayerDir.GetPlayerRecord(pid);
+            record.sessionTicket = "session-" + peer;
+            var account = new GeneralID(2, (ulong)peer);
+            record.playerData = new PlayerData { accountId = account, playerName = "Pilot" + peer, playerCharacterId = "player-" + peer, storageCharacterId = "storage-" + peer };
+            record.playerData.pilot = new Pilot(account, true, false) { characterId = "pilot-" + peer };
+            record.playerData.SetCurrency("gold", gold);
+            var plane = new PlaneRecord(account) { characterId = "plane-" + peer };
+            plane.stdInv = new Inventory.StandardInventory(account, plane.characterId, 2, Inventory.InventoryOwner.Plane);
+            record.playerData.planes.Add(plane);
+            record.activeCharacterId = plane.characterId;
+            var unit = new GameObject("unit");
+            unit.SetActive(false);
+            record.SetUnit(unit, unit.AddComponent<PlayerScript>());
+            record.entity.shortId = shortId;
+            return record;
+        }
+
+        /// <summary>What the player's client sends, as the server's peer hands it on (a call with the
+        /// id the client's peer gives it).</summary>
+        public void Send(PlayerRecord from, PackedMessage message, bool isCall = false)
+        {
+            if (isCall)
+                new GeneratedDispatcher().RegisterOutgoingRPC(message);
+            message.Buffer.Position = 0;
+            Game.LocalPeer.Dispatcher.Dispatch(message.Buffer, new MessageInfo(from.peerId));
+        }
+
+        public void Dispose()
+        {
+            Game.LocalPeer.Shutdown("test");
+            UnityEngine.Object.Destroy(scripts);
+            FrameLoop.Frame();
+        }
+    }
+
+    static string[] Cargo(PlayerRecord player)
+    {
+        return player.currentPlaneRecord.stdInv.Cargo.Where(item => item != null).Select(item => item.defId).ToArray();
+    }
+
+    [Fact]
+    public void APlayerWithEnoughGoldBuysInTheNexusStoreAndOneWithoutIsRefused()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var server = new Server("Nexus", accounts))
+        {
+            // the Nexus server fills its shelves on its first step
+            server.Game.StoreManager.Update();
+            var shelf = Assert.Single(server.Game.StoreManager.GetShelvesOfStore("store_general"));
+            Assert.Equal("repair_kits", Assert.Single(shelf.items).product);
+
+            var rich = server.Join(5, 50, 120);
+            var poor = server.Join(6, 60, 49);
+            foreach (var player in new[] { rich, poor })
+                server.Send(player, GeneratedDispatcher.Pack_ServerPurchaseInStore("store_general", "supplies", "repair_kits", "normal", null), true);
+
+            Assert.Equal(70, rich.playerData.GetCurrency("gold"));
+            Assert.Equal(new[] { "repair_kit" }, Cargo(rich));
+            Assert.Equal(49, poor.playerData.GetCurrency("gold"));
+            Assert.Empty(Cargo(poor));
+        }
+    }
+
+    [Fact]
+    public void TwoPlayersTradeAnItemForGoldOnceBothAcceptAndACancelledTradeChangesNothing()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var server = new Server("skyreach", accounts))
+        {
+            var seller = server.Join(5, 50, 0);
+            var buyer = server.Join(6, 60, 100);
+            var kit = new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit"));
+            seller.currentPlaneRecord.stdInv.Add(kit, new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, 0));
+
+            // The seller asks, the buyer takes up the request, each side offers its part.
+            Action<bool> trade = acceptBoth =>
+            {
+                server.Send(seller, GeneratedDispatcher.Pack_ServerInitiateSecureTrade(60));
+                server.Send(buyer, GeneratedDispatcher.Pack_ServerResponseSecureTrade(50, true));
+                server.Send(seller, GeneratedDispatcher.Pack_ServerSecureTradeOffer(50, 60, 0, new SecureTrade.Offer
+                    { PlayerShortId = 50, CurrencyKey = "gold", Items = { kit } }));
+                server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeOffer(50, 60, 1, new SecureTrade.Offer
+                    { PlayerShortId = 60, CurrencyKey = "gold", CurrencyVal = 70 }));
+                server.Send(seller, GeneratedDispatcher.Pack_ServerSecureTradeAccept(50, 60, 2, true));
+                if (acceptBoth)
+                    server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeAccept(50, 60, 2, true));
+                else
+                    server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeCancel(50, 60));
+            };
+
+            Assert.Equal(new[] { "repair_kit" }, Cargo(seller));
+            trade(false);
+            Assert.Equal(new[] { "repair_kit" }, Cargo(seller));
+            Assert.Empty(Cargo(buyer));
+            Assert.Equal(0, seller.playerData.GetCurrency("gold"));
+            Assert.Equal(100, buyer.playerData.GetCurrency("gold"));
+
+            trade(true);
+            Assert.Empty(Cargo(seller));
+            Assert.Equal(new[] { "repair_kit" }, Cargo(buyer));
+            Assert.Equal(70, seller.playerData.GetCurrency("gold"));
+            Assert.Equal(30, buyer.playerData.GetCurrency("gold"));
+        }
+    }
+
+    /// <summary>A player idle in a combat zone is sent back to the nexus: the world server keeps its
+    /// plane with the account service, its client joins the nexus server that the service lists
+    /// for this machine, and the plane takes off there.</summary>
+    [Fact]
+    public void APlayerSentToTheNexusJoinsTheNexusServerOfThisMachineWithItsPlane()
+    {
+        // the client's data, where the idle time before the recall is a few seconds
+        string data = Directory.CreateTempSubdirectory("data").FullName;
+        string configs = Path.Combine(data, "Resources", "Configs");
+        foreach (string file in Directory.GetFiles(Path.Combine(Application.dataPath, "Resources"), "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(data, Path.GetRelativePath(Application.dataPath, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        string global = Path.Combine(configs, "global.bytes");
+        File.WriteAllText(global, Regex.Replace(File.ReadAllText(global), @"kickForCombatZoneIdleAfterSeconds: \d+", "kickForCombatZoneIdleAfterSeconds: 20"));
+
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            string url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
+            int nexusPort = StartTests.FreeUdpPort(), worldPort = StartTests.FreeUdpPort();
+            accounts.AddNexus("nexus", nexusPort, EntityHandler.gameProtocolVersion, 50);
+            using (var nexus = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", nexusPort.ToString(), "-scenario", "Nexus", url, key))
+            {
+                nexus.WaitFor("Server listening");
+                using (var world = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", worldPort.ToString(), url, key))
+                {
+                    world.WaitFor("Server listening");
+                    using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", worldPort.ToString(), "-autopilot", "-steamuser", "9", "Ace", url, key, "UNITY_DATA_PATH=" + data))
+                    {
+                        nexus.WaitFor("Spawned PlaneRecord");
+                        Assert.Contains("Switching to server RegisteredHost(nexus", client.Log);
+                    }
+                    string plane = Regex.Match(world.Log, @"Spawned PlaneRecord\(([^,]+),").Groups[1].Value;
+                    Assert.NotEmpty(plane);
+                    Assert.Contains("Spawned PlaneRecord(" + plane + ", biplane", nexus.Log);
+                    Assert.Contains("Deregistering player Ace", world.Log);
+                }
+            }
+        }
+    }
+}
