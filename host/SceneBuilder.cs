@@ -47,6 +47,20 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
+        hud.storeLeftMenuPrefab = StoreLeftMenuPrefab();
+        hud.scrollingStorePrefab = Prefab("UGUIStore", typeof(RectTransform), typeof(UGUIStore));
+        hud.scrollingStorePrefab.GetComponent<UGUIStore>().ButtonPrefab = StoreButtonPrefab("ButtonPrefab");
+        hud.secureTradeLeftMenuPrefab = SecureTradeLeftMenuPrefab();
+        // the item submenu with its action buttons (a product's prices and back), each chosen
+        // through its control, reused from one popup to the next; they stand beside the submenu,
+        // which the HUD hides before the submenu looks their controls up
+        hud.itemSubmenu = Child(init.UICameraPrefab, "itemSubmenu", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ItemSubmenu)).GetComponent<ItemSubmenu>();
+        hud.itemSubmenu.Actions = new List<ItemActionButton>();
+        for (int i = 0; i < 4; i++)
+            hud.itemSubmenu.Actions.Add(Child(init.UICameraPrefab, "ItemAction", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>());
+        foreach (var action in hud.itemSubmenu.Actions)
+            FillWithBlanks(action, 1);
+        FillWithBlanks(hud.itemSubmenu, 4);
         FillWithBlanks(hud, 5);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
@@ -120,6 +134,70 @@ public static class SceneBuilder
         return prefab;
     }
 
+    /// <summary>The store's left menu: the generic one with the store's parts (its currency, its
+    /// sections, a section's products), each kind of entry a store button.</summary>
+    static GameObject StoreLeftMenuPrefab()
+    {
+        var prefab = Prefab("StoreLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup), typeof(UGUIStoreLeftMenu));
+        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        var menu = prefab.GetComponent<UGUIStoreLeftMenu>();
+        menu.FallbackProductIcon = "UnknownArt";
+        menu.BannerPrefab = StoreButtonPrefab("BannerPrefab");
+        FillWithBlanks(Child(menu.BannerPrefab.gameObject, "Banner", typeof(RectTransform), typeof(UGUIStoreBanner)).GetComponent<UGUIStoreBanner>(), 1);
+        menu.SectionsPrefab = StoreButtonPrefab("SectionsPrefab");
+        menu.SpecialsSlotPrefab = StoreButtonPrefab("SpecialsSlotPrefab");
+        menu.SectionSlotPrefab = StoreButtonPrefab("SectionSlotPrefab");
+        FillWithBlanks(menu, 1);
+        return prefab;
+    }
+
+    /// <summary>A store list entry, selectable through its own control, with its product's icon.</summary>
+    static RectTransform StoreButtonPrefab(string name)
+    {
+        var prefab = Prefab(name, typeof(RectTransform), typeof(UGUIStoreListButtonItem), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        var item = prefab.GetComponent<UGUIStoreListButtonItem>();
+        item.TitleField = Child(prefab, "Title", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        item.DescriptionField = Child(prefab, "Description", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        FillWithBlanks(item, 1);
+        return (RectTransform)prefab.transform;
+    }
+
+    /// <summary>The secure trade's left menu with the trade on it: each side's currency and item slots
+    /// (as many as a side may offer) and accept button, the fee's buttons; the items page lists the
+    /// cargo's items.</summary>
+    static GameObject SecureTradeLeftMenuPrefab()
+    {
+        var prefab = Prefab("SecureTradeLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup),
+            typeof(UGUISecureTradeLeftMenu), typeof(UGUISecureTrade));
+        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        var menu = prefab.GetComponent<UGUISecureTradeLeftMenu>();
+        menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        FillWithBlanks(menu.ItemPrefab.GetComponent<ItemIcon>(), 1);
+        var page = Child(prefab, "PageTrade", typeof(RectTransform));
+        menu.PageTrade = page;
+        menu.YourOfferCurrency = Child(page, "YourOfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl)).GetComponent<TMPro.TMP_InputField>();
+        foreach (var part in new[] { "Your", "Other" })
+        {
+            var slots = new List<ItemIcon>();
+            for (int i = 0; i < 4; i++)
+            {
+                var slot = Child(page, part + "OfferItemSlot", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemIcon>();
+                FillWithBlanks(slot, 1);
+                slots.Add(slot);
+            }
+            typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferItemSlots").SetValue(menu, slots);
+        }
+        foreach (var button in new[] { "FeeTypeButton", "FeePayerButton", "YourAcceptButton", "OtherAcceptButton" })
+        {
+            var item = Child(page, button, typeof(RectTransform), typeof(UGUIGridButtonItem)).GetComponent<UGUIGridButtonItem>();
+            Child(item.gameObject, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+            FillWithBlanks(item, 1);
+            typeof(UGUISecureTradeLeftMenu).GetField(button).SetValue(menu, item);
+        }
+        FillWithBlanks(menu, 1);
+        return prefab;
+    }
+
     /// <summary>The component each item prefab of a menu carries, by the menu's field name.</summary>
     static readonly Dictionary<string, System.Type> MenuItems = new Dictionary<string, System.Type>
     {
@@ -167,6 +245,15 @@ public static class SceneBuilder
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
         pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        // and an item icon (the store's products, the trade's items)
+        pools.transform.Find("Items").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        // an item icon's overlays: a soulbound item's effect, its comparison with what is equipped
+        foreach (var overlay in new[] { "ItemSoulboundEffect", "ArrowGreen", "ArrowRed", "ArrowUnusable" })
+            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(overlay, typeof(RectTransform)).transform);
+        // the zone that opens on a player asking to trade
+        var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
+        tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
+        pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
         return pools;
     }
 
