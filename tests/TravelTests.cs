@@ -138,6 +138,36 @@ public class TravelTests
         }
     }
 
+    /// <summary>Any change to an offer withdraws both accepts under a new version, and the fee is the
+    /// market tax on the currency and the items' trade value, at least the minimum.</summary>
+    [Fact]
+    public void AChangedOfferWithdrawsBothAcceptsAndCostsTheMarketTax()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        var config = SBConfig.Instance.tradeConfig;
+        config.marketTaxPercentage100 = 10;
+        config.minTaxPerTransactionInCurrency = 5;
+        config.defaultValue = 20;
+        try
+        {
+            var trade = new SecureTrade.Manager().Request(new SecureTrade.Party { ShortId = 50 }, new SecureTrade.Party { ShortId = 60 });
+            trade.Offer.Initiator.Accepted = true;
+            trade.Offer.Target.Accepted = true;
+            var kit = new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit"));
+            SecureTrade.Manager.ChangeOffer(trade, new SecureTrade.Offer { PlayerShortId = 60, CurrencyVal = 71, Items = { kit } });
+            Assert.Equal(1, trade.Version);
+            Assert.False(trade.Offer.Initiator.Accepted || trade.Offer.Target.Accepted);
+            Assert.Equal(71, trade.Offer.Target.CurrencyVal);
+            Assert.Equal(10, trade.Offer.FeeCurrencyVal);
+            SecureTrade.Manager.ChangeOffer(trade, new SecureTrade.Offer { PlayerShortId = 60, CurrencyVal = 10 });
+            Assert.Equal(5, trade.Offer.FeeCurrencyVal);
+        }
+        finally
+        {
+            ConfigLoadingTests.LoadShippedConfig();
+        }
+    }
+
     /// <summary>A player idle in a combat zone is sent back to the nexus: the world server keeps its
     /// plane with the account service, its client joins the nexus server that the service lists
     /// for this machine, and the plane takes off there.</summary>
