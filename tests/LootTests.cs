@@ -133,7 +133,7 @@ public class LootTests : IDisposable
 
         Receive(GeneratedDispatcher.Pack_ServerInvConsumeItem(plane.characterId, Cargo(0)), true);
         Receive(GeneratedDispatcher.Pack_ServerInvConsumeItem(plane.characterId, Cargo(1)), true);
-        Assert.Equal(25, player.playerData.GetCurrency("coins"));
+        Assert.Equal(25, player.playerData.GetCurrency("gold"));
         Assert.Equal(1, player.buffs.GetBuffOrTagCount("armored"));
         Assert.True(plane.stdInv.IsEmpty(Cargo(0)) && plane.stdInv.IsEmpty(Cargo(1)));
 
