@@ -906,6 +906,7 @@ public partial class GameServer : GameBase
 				else
 				{
 					EntityHandler entityHandler = EntHand;
+					AdvanceQuestKills(victim);
 					deregisterUnit(victim);
 					entityHandler.LocalKillUnit(victim.shortId, victim.gameObject, victim.killInfo);
 				}
@@ -1356,6 +1357,7 @@ public partial class GameServer : GameBase
 		playerRecord.playerData = playerData;
 		playerRecord.accountId = playerData.accountId;
 		Jot.Out("Accepted player", playerData.playerName, playerData.accountId, pid);
+		QuestManager.Instance.ProcessInstancesFromPlayerData(playerRecord, true);
 
 		int clientHostSpace = EntHand.shortIdSystem.RegisterPlayer(pid);
 		EntHand.Viewpoints.Add(EntHand, pid, GetPlayerStartPosition());
@@ -2203,7 +2205,7 @@ public partial class GameServer : GameBase
 
 	void ServerAddCargoItem(PeerId playerId, InventoryItem item, Vector3 pickedUpAt, string reason, int preferredCargoIndex = -1 )
     {
-		
+		CompleteAutoCompleteQuests(PlayerDir.GetPlayerRecord(playerId));
     }
 
 	public int PushInvAuditAction(PlayerRecord auditee, ALInvAction act)
@@ -2224,38 +2226,395 @@ public partial class GameServer : GameBase
     }
 	#endregion inventory
 	#region quests
+	/// <summary>
+	/// The quest the player follows (an empty id: none); its guidance target is chosen again.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSetPlayerActiveQuest(string activeQuestId, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		playerRecord.playerData.activeQuestId = string.IsNullOrEmpty(activeQuestId) ? null : activeQuestId;
+		ClearQuestGuidanceTargetForPlayer(info.SenderId);
 	}
 	
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestGiverQuests(string giverId, Copper.MessageInfo info)
 	{
-		
+		QuestGiverConfig giver = QuestManager.Instance.GetQuestGiverConfig(giverId);
+		if (giver == null || PlayerDir.GetPlayerRecord(info.SenderId) == null)
+		{
+			return;
+		}
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveGiverQuests(giverId, GetGiverQuests(giver)));
 	}
+
+	/// <summary>
+	/// The player's plane docked at the giver: it gets its quests and the giver's, which open the
+	/// giver's menu.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerEnterQuestGiver(string giverId, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		SendPlayerQuests(playerRecord, new Dictionary<string, bool>());
+		ServerRequestGiverQuests(giverId, info);
 	}
 
+	/// <summary>
+	/// The player takes a quest the giver offers, if its replay rules and requirements let it
+	/// (the requirements unless the giver ignores them); its goals start at nothing.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerAcceptQuestAtGiver(string giverId, string questId, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		QuestGiverConfig giver = QuestManager.Instance.GetQuestGiverConfig(giverId);
+		if (playerRecord == null || giver == null || !GetGiverQuests(giver).ContainsKey(questId))
+		{
+			return;
+		}
+		QuestInstance quest = QuestManager.Instance.GetQuest(questId);
+		PlayerData playerData = playerRecord.playerData;
+		DateTime now = DateTime.UtcNow;
+		if (!giver.ignoreRequirements && !QuestManager.Instance.CanAcceptQuest(playerRecord, quest.config, questId, now))
+		{
+			Jot.Out("Quest refused", questId, "to", playerData.playerName);
+			return;
+		}
+		playerData.currentQuests[questId] = new PlayerQuestData
+		{
+			configId = quest.config.id, configHash = quest.config.GetReliableHash(), seed = quest.seed,
+			startTime = quest.startTime, endTime = quest.endTime, completeAtGiver = quest.completeAtGiver, playerStartTime = now,
+			goalProgress = new float[quest.goals.Length], triggeredEvents = new List<string>(),
+		};
+		Jot.Out("Quest accepted", questId, "by", playerData.playerName);
+		if (quest.activateOnAcquire)
+		{
+			playerData.activeQuestId = questId;
+			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceivePlayerActiveQuest(questId));
+		}
+		SendPlayerQuests(playerRecord, new Dictionary<string, bool>());
+		SaveCharacter(playerRecord, playerData.storablePlayer);
+		PlayQuestDialogue(playerRecord, quest, giver, "onStart");
 	}
 
+	/// <summary>
+	/// The player hands a quest in where it completes (the giver it names, else a giver that
+	/// offers it); a quest whose goals are not all met is refused.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerCheckQuestAtGiver(string giverId, string questId, Copper.MessageInfo info)
 	{
-		
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		QuestGiverConfig giver = QuestManager.Instance.GetQuestGiverConfig(giverId);
+		QuestInstance quest = QuestManager.Instance.GetQuest(questId);
+		PlayerQuestData playerQuest = playerRecord == null ? null : playerRecord.playerData.currentQuests.GetDefault(questId, null);
+		if (playerQuest == null || giver == null || quest == null)
+		{
+			return;
+		}
+		bool isHere = string.IsNullOrEmpty(quest.completeAtGiver) ? GetGiverQuests(giver).ContainsKey(questId) : quest.completeAtGiver == giverId;
+		if (!isHere || !quest.IsCompleted(playerRecord, playerRecord.currentPlaneRecord, playerQuest))
+		{
+			Jot.Out("Quest not completed", questId, "by", playerRecord.playerData.playerName);
+			return;
+		}
+		CompleteQuest(playerRecord, quest, giver);
 	}
 
+	/// <summary>
+	/// What the quest's reward table may give, as the player is shown it: each visible entry with
+	/// its chance if exact, with the name of the highest chance of questRewardVagueCategories that
+	/// it reaches if vague, and with neither if hidden.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestQuestRewards(string questId, Copper.MessageInfo info)
 	{
+		QuestInstance quest = QuestManager.Instance.GetQuest(questId);
+		LootTableDef table = SBConfig.Instance.GetLootTable(QUEST_REWARDS_LOOT_TABLE);
+		if (quest == null || table == null || table.lootTable == null)
+		{
+			return;
+		}
+		var rewards = new List<QuestRewardData>();
+		float totalWeight = table.lootTable.Sum(set => set.weight);
+		foreach (ItemSet set in table.lootTable.Where(set => set.items != null))
+		{
+			foreach (Item item in set.items.Where(item => item.publishVisibility))
+			{
+				var entries = new List<QuestRewardData>();
+				InstantLoot instant = item.instant;
+				if (instant == null)
+				{
+					entries.Add(new QuestRewardData { type = QuestRewardType.Item, id = item.id, slot = item.slot, data = item.tier + quest.rewardTier - 1 });
+				}
+				else
+				{
+					entries.Add(new QuestRewardData { type = QuestRewardType.PlaneXp, data = instant.planeXp });
+					entries.Add(new QuestRewardData { type = QuestRewardType.PilotXp, data = instant.pilotXp });
+					entries.Add(new QuestRewardData { type = QuestRewardType.Currency, id = instant.currency_id, data = instant.currency_amount });
+					entries.AddRange((instant.unlocks ?? new string[0]).Select(id => new QuestRewardData { type = QuestRewardType.Unlock, id = id }));
+					entries.AddRange((instant.quests ?? new string[0]).Select(id => new QuestRewardData { type = QuestRewardType.Quest, id = id }));
+					entries.RemoveAll(entry => entry.id == null && entry.data <= 0);
+				}
+				float chance = totalWeight > 0 ? set.weight / totalWeight : 0;
+				foreach (QuestRewardData entry in entries)
+				{
+					if (item.publishWeight == PublishWeight.Exact)
+					{
+						entry.probWeight = chance;
+					}
+					else if (item.publishWeight == PublishWeight.Vague)
+					{
+						entry.probCategory = SBConfig.Instance.GetQuestRewardVagueCategories().Where(c => c.Value <= chance)
+							.OrderByDescending(c => c.Value).Select(c => c.Key).FirstOrDefault();
+					}
+				}
+				rewards.AddRange(entries);
+			}
+		}
+		LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveQuestRewards(questId, rewards));
+	}
+
+	/// <summary>
+	/// The named loot table a quest's rewards are drawn from, at the quest's reward tier.
+	/// </summary>
+	public const string QUEST_REWARDS_LOOT_TABLE = "quest_rewards";
+
+	/// <summary>
+	/// The quests a giver offers: each of its permanent quests, always, and the quests each of its
+	/// tables rolled at its last scheduled time (the same for every player), for the table's
+	/// longest duration. The server's QuestManager knows them too.
+	/// </summary>
+	private Dictionary<string, GiverQuestData> GetGiverQuests(QuestGiverConfig giver)
+	{
+		var quests = new Dictionary<string, GiverQuestData>();
+		foreach (QuestTableEntryConfig entry in giver.permanentQuests ?? new QuestTableEntryConfig[0])
+		{
+			AddGiverQuest(quests, giver, entry.id, 0, DateTime.MinValue, DateTime.MaxValue);
+		}
+		DateTime now = DateTime.UtcNow;
+		foreach (var table in giver.questTables ?? new Dictionary<string, QuestTableConfig>())
+		{
+			DateTime rolled = table.Value.schedule.GetNextOccurrences(now - table.Value.maxDuration, now).LastOrDefault();
+			if (rolled == default(DateTime))
+			{
+				continue;
+			}
+			Rng rng = Rng.Create(ReliableHash.GetReliableHash(giver.id + table.Key), rolled.GetHashCode());
+			var entries = new List<QuestTableEntryConfig>(table.Value.quests);
+			for (int i = 0; i < table.Value.genCount && entries.Count > 0; i++)
+			{
+				QuestTableEntryConfig entry = entries.PickRandomWeighted(e => e.weight, ref rng);
+				entries.Remove(entry);
+				AddGiverQuest(quests, giver, entry.id, rng.GetNext(int.MaxValue), rolled, rolled + table.Value.maxDuration);
+			}
+		}
+		QuestManager.Instance.ProcessInstancesFromGiverQuests(giver.id, quests);
+		return quests;
+	}
+
+	private void AddGiverQuest(Dictionary<string, GiverQuestData> quests, QuestGiverConfig giver, string configId, int seed, DateTime startTime, DateTime endTime)
+	{
+		QuestConfig config = QuestManager.Instance.GetQuestConfig(configId);
+		if (config == null)
+		{
+			return;
+		}
+		QuestInstance quest = config.permanent ? new PermanentQuestInstance(config) : new QuestInstance(config, seed, startTime, endTime, giver.id);
+		quests[quest.id] = new GiverQuestData { configId = configId, configHash = config.GetReliableHash(), seed = seed, startTime = startTime, endTime = endTime };
+	}
+
+	/// <summary>
+	/// The player's quests, and the outcome of those that just ended (true: completed).
+	/// </summary>
+	private void SendPlayerQuests(PlayerRecord playerRecord, Dictionary<string, bool> completedOutcomes)
+	{
+		PlayerData playerData = playerRecord.playerData;
+		LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceivePlayerQuests(playerData.currentQuests, playerData.prevQuests, completedOutcomes));
+	}
+
+	/// <summary>
+	/// A unit destroyed counts for the kill goals of each player that hit it.
+	/// </summary>
+	private void AdvanceQuestKills(Entity victim)
+	{
+		UnitScript unit = victim as UnitScript;
+		if (unit == null || !victim.killInfo.reasonIsDestroyed())
+		{
+			return;
+		}
+		foreach (GeneralID accountId in unit.DamageHistory.Select(hit => hit.accountId).Distinct().ToList())
+		{
+			PlayerRecord playerRecord = PlayerDir.GetPlayerRecordByAccountId(accountId);
+			if (playerRecord != null)
+			{
+				AdvanceQuestGoals(playerRecord, QuestGoalType.Kill, goal => goal.IsRelevantUnit(unit));
+			}
+		}
+	}
+
+	/// <summary>
+	/// Each goal of that type of the player's quests that matches, and is for the plane class the
+	/// player flies if it names one, moves one closer to its target; the client is told, and the
+	/// quests that complete by themselves are completed.
+	/// </summary>
+	private void AdvanceQuestGoals(PlayerRecord playerRecord, QuestGoalType type, Predicate<QuestGoalInstance> matches)
+	{
+		PlaneRecord plane = playerRecord.currentPlaneRecord;
+		bool advanced = false;
+		foreach (var kp in playerRecord.playerData.currentQuests)
+		{
+			QuestInstance quest = QuestManager.Instance.GetQuest(kp.Key);
+			foreach (QuestGoalInstance goal in quest == null ? new QuestGoalInstance[0] : quest.goals)
+			{
+				float[] progress = kp.Value.goalProgress;
+				if (goal.type == type && progress[goal.index] < goal.target && matches(goal)
+					&& (string.IsNullOrEmpty(goal.planeClass) || plane != null && plane.planeClass == goal.planeClass))
+				{
+					progress[goal.index]++;
+					advanced = true;
+				}
+			}
+		}
+		if (advanced)
+		{
+			SendPlayerQuests(playerRecord, new Dictionary<string, bool>());
+		}
+		CompleteAutoCompleteQuests(playerRecord);
+	}
+
+	/// <summary>
+	/// The player's quests that complete as soon as their goals are met (autoComplete), met now.
+	/// </summary>
+	private void CompleteAutoCompleteQuests(PlayerRecord playerRecord)
+	{
+		var completed = playerRecord.playerData.currentQuests
+			.Select(kp => new { quest = QuestManager.Instance.GetQuest(kp.Key), playerQuest = kp.Value })
+			.Where(q => q.quest != null && q.quest.autoComplete && q.quest.IsCompleted(playerRecord, playerRecord.currentPlaneRecord, q.playerQuest))
+			.Select(q => q.quest).ToList();
+		// a quest's rewards may complete another one first
+		foreach (QuestInstance quest in completed.Where(quest => playerRecord.playerData.currentQuests.ContainsKey(quest.id)))
+		{
+			CompleteQuest(playerRecord, quest, null);
+		}
+	}
+
+	/// <summary>
+	/// A quest ends well: the items its collect goals take leave the plane's cargo, it goes to the
+	/// player's previous quests, the player gets the rewards drawn for it and its end dialogue,
+	/// and the goals of its other quests that wait for it advance.
+	/// </summary>
+	private void CompleteQuest(PlayerRecord playerRecord, QuestInstance quest, QuestGiverConfig giver)
+	{
+		PlayerData playerData = playerRecord.playerData;
+		PlaneRecord plane = playerRecord.currentPlaneRecord;
+		PlayerQuestData playerQuest = playerData.currentQuests[quest.id];
+		foreach (QuestGoalInstance goal in quest.goals.Where(goal => goal.DoesConsumeItems() && plane != null))
+		{
+			TakeQuestItems(playerRecord, plane, goal, goal.target - Mathf.RoundToInt(playerQuest.goalProgress[goal.index]));
+		}
+		playerData.currentQuests.Remove(quest.id);
+		var previous = new PlayerPreviousQuestData { lastTime = DateTime.UtcNow, successful = true };
+		playerData.prevQuests[quest.config.id] = previous;
+		playerData.prevQuests[quest.id] = previous;
+
+		LootTableDef table = SBConfig.Instance.GetLootTable(QUEST_REWARDS_LOOT_TABLE);
+		Rng rng = Rng.Create(DateTime.UtcNow);
+		SteambirdsLootTable.DrawnLoot rewards = SteambirdsLootTable.DrawLoot(table == null ? SteambirdsLootTable.EmptyLootTables : new List<LootTableDef> { table },
+			quest.rewardTier, playerRecord.entity as UnitScript, plane == null ? null : plane.stdInv, ref rng);
+		Jot.Out("Quest completed", quest.id, "by", playerData.playerName, "rewards", string.Join(", ", rewards.items), rewards.instants.Count, "instant");
+		foreach (string itemId in rewards.items)
+		{
+			var item = new InventoryItem(InventoryId.Create(Persist.GenerateItemId()), SBConfig.Instance.GetItemConfig(itemId));
+			if (quest.rewardDestination == QuestRewardDestination.InventoryOrStorageOrGround)
+			{
+				ServerAddCargoItemWithStorageOverflow(playerRecord.peerId, item, "quest");
+			}
+			else
+			{
+				ServerAddCargoItem(playerRecord.peerId, item, playerRecord.entity == null ? Vector3.zero : playerRecord.entity.transform.position, "quest");
+			}
+		}
+		foreach (InstantLoot instant in rewards.instants)
+		{
+			GiveInstantLoot(playerRecord, instant);
+		}
+		SendPlayerQuests(playerRecord, new Dictionary<string, bool> { { quest.id, true } });
+		LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveQuestCompletionInfo(quest.id, rewards.instants, rewards.items));
+		SaveCharacter(playerRecord, playerData.storablePlayer);
+		PlayQuestDialogue(playerRecord, quest, giver, "onComplete");
+		AdvanceQuestGoals(playerRecord, QuestGoalType.QuestComplete, goal => goal.questId == quest.config.id);
+	}
+
+	/// <summary>
+	/// Up to count of the goal's items leave the plane's cargo, and count for its progress.
+	/// </summary>
+	private void TakeQuestItems(PlayerRecord playerRecord, PlaneRecord plane, QuestGoalInstance goal, int count)
+	{
+		Inventory.StandardInventory inv = plane.stdInv;
+		for (int i = 0; i < inv.Cargo.Count && count > 0; i++)
+		{
+			if (inv.Cargo[i] != null && goal.item.IsMatch(inv.Cargo[i]))
+			{
+				var position = new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, i);
+				inv.Remove(position);
+				LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientRemoveInventoryItem(plane.characterId, position));
+				playerRecord.playerData.currentQuests[goal.quest.id].goalProgress[goal.index]++;
+				count--;
+			}
+		}
+	}
+
+	/// <summary>
+	/// What an instant loot gives at once: plane XP, unlocks, and its conversation.
+	/// </summary>
+	public void GiveInstantLoot(PlayerRecord playerRecord, InstantLoot instant)
+	{
+		if (instant.planeXp > 0 && playerRecord.currentPlaneRecord != null)
+		{
+			scoreXp(playerRecord.peerId, instant.planeXp);
+		}
+		foreach (string unlock in instant.unlocks ?? new string[0])
+		{
+			UnlockItemId(playerRecord, playerRecord.peerId, unlock);
+		}
+		if (!string.IsNullOrEmpty(instant.conversation))
+		{
+			TriggerConversation(playerRecord, instant.conversation);
+		}
+	}
+
+	/// <summary>
+	/// The dialogue of a quest's start ("onStart") or end ("onComplete"), its own or else its
+	/// giver's: of each entry one speech option is picked, and one that is a conversation starts
+	/// it on the player's client.
+	/// </summary>
+	private void PlayQuestDialogue(PlayerRecord playerRecord, QuestInstance quest, QuestGiverConfig giver, string key)
+	{
+		Dictionary<string, QuestDialogueConfig[]> dialogues = key == "onStart" ? quest.dialogueOnStart : quest.dialogueOnEnd;
+		QuestDialogueConfig[] dialogue = dialogues == null ? null : dialogues.GetDefault(key, null);
+		if (dialogue == null && giver != null && giver.dialogue != null)
+		{
+			dialogue = giver.dialogue.GetDefault(key, null);
+		}
+		Rng rng = Rng.Create(DateTime.UtcNow);
+		foreach (QuestDialogueConfig entry in dialogue ?? new QuestDialogueConfig[0])
+		{
+			SpeechOption speech = entry.speechOptions.PickRandomWeighted(option => option.weight, ref rng);
+			if (speech != null && (speech.format & AISpeechFormat.Conversation) > 0)
+			{
+				TriggerConversation(playerRecord, speech.barkKey);
+			}
+		}
 	}
 
 	private Dictionary<PeerId, Entity> playerGuidanceTargets = new Dictionary<PeerId, Entity>();

@@ -90,6 +90,8 @@ public partial class UnitScript : GunWielder, IReplayable {
 	public string currentSubterritoryName = string.Empty;
 
 	protected List<DamageInfo> damageHistory = new List<DamageInfo>();
+	/// <summary>The hits the unit took from players and their allies (kept on the server).</summary>
+	public List<DamageInfo> DamageHistory { get { return damageHistory; } }
 
 	protected ObscuredBool m_isPlayingDeathAnimation = false; //DEBUG ANIMATION
 	protected ActiveEffectsList _activeEffects = new ActiveEffectsList();
