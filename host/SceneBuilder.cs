@@ -47,7 +47,14 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
+        hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
+        // a conversation is its own control group, which tells it when it is put away
+        hud.conversationPrefab = Prefab("Conversation", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ConversationUI));
+        hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
+        FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         FillWithBlanks(hud, 5);
+        // the quest card's goal row is a template, asleep until the card copies it
+        hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
@@ -85,7 +92,8 @@ public static class SceneBuilder
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
         // the units: an enemy or any unit with no prefab of its own, and a player's plane
-        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)) };
+        prefabs.prefabTable = new[] { Prefab("bullet", typeof(BulletScript)), UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)),
+            QuestGiverPrefab("harbor_master") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         Child(scripts, "AbuseReporter", typeof(AbuseReporter));
@@ -111,6 +119,17 @@ public static class SceneBuilder
         return prefab;
     }
 
+    /// <summary>A quest giver's building, named after its giver: a trigger that the local plane docks in.</summary>
+    static GameObject QuestGiverPrefab(string giverId)
+    {
+        var building = typeof(GameClient).Assembly.GetType("TDYR.QuestGiverBuilding");
+        var prefab = Prefab(giverId, typeof(CircleCollider2D), building);
+        prefab.GetComponent<CircleCollider2D>().isTrigger = true;
+        building.GetField("giverId").SetValue(prefab.GetComponent(building), giverId);
+        FillWithBlanks(prefab.GetComponent(building), 1);
+        return prefab;
+    }
+
     /// <summary>The left menu the scrolling menus open in: a title, the scroll content the items go
     /// into, the button texts and the control group their controls join.</summary>
     static GameObject LeftMenuPrefab()
@@ -126,6 +145,7 @@ public static class SceneBuilder
         { "TextItemPrefab", typeof(UGUILoginTextItem) }, { "ButtonItemPrefab", typeof(UGUIButtonItem) },
         { "ShortItemPrefab", typeof(UGUIButtonItem) }, { "PortraitItemPrefab", typeof(UGUILoginPortraitItem) },
         { "ListItemPrefab", typeof(UGUIPlaneListItem) }, { "BuyPrefab", typeof(UGUIPlaneListItem) },
+        { "ButtonPrefab", typeof(UGUIQuestListButtonItem) },
     };
 
     /// <summary>A scrolling menu: the menu's component with its item prefabs, each item selectable
@@ -259,8 +279,10 @@ public static class SceneBuilder
                     field.SetValue(component, prefab.transform);
                     FillWithBlanks(prefab.GetComponent(PrefabOfType(field)), depth - 1);
                 }
-                else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth > 0)
+                else if (typeof(Component).IsAssignableFrom(fieldType) && (!fieldType.IsAbstract || fieldType == typeof(TMPro.TMP_Text)) && depth > 0)
                 {
+                    if (fieldType == typeof(TMPro.TMP_Text))
+                        fieldType = typeof(TMPro.TextMeshProUGUI);
                     var child = Child(owner, field.Name, typeof(RectTransform));
                     if (typeof(MonoBehaviour).IsAssignableFrom(fieldType))
                         // a widget's blank art: what it fades and draws its mesh into

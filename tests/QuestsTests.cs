@@ -1,10 +1,11 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
-// Quests: a player takes the harbour master's quest, shoots down what it asks and hands it in
-// for its reward.
+// Quests and conversations: a player takes the harbour master's quest, shoots down what it asks
+// and hands it in for its reward; a conversation the server starts plays on the client.
 public class QuestsTests
 {
     /// <summary>Through the server's handlers, as a client calls them, and its step: the giver
@@ -74,6 +75,49 @@ public class QuestsTests
                 UnityEngine.Object.Destroy(controls);
                 FrameLoop.Frame();
             }
+        }
+    }
+
+    /// <summary>The client's side of a conversation the server starts (ClientStartConversation):
+    /// the conversation of the config opens, shows its text lines one after the other as the
+    /// player continues, and closes after the last.</summary>
+    [Fact]
+    public void AConversationTheServerStartsPlaysOnTheClient()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        TextMachine.Init();
+        var init = SceneBuilder.BuildFirstScene();
+        var client = new GameObject("client").AddComponent<GameClient>();
+        GameClient.Instance = client;
+        var events = new GameObject("events").AddComponent<EventSystem>();
+        var hud = UnityEngine.Object.Instantiate(init.UICameraPrefab);
+        LoginMenuTests.Pump(() => PlayerHud.Instance);
+        try
+        {
+            client.ClientStartConversation("harbor_master_briefing", false);
+            var conversation = UnityEngine.Object.FindObjectOfType<ConversationUI>();
+            Func<string, ConversationUI> shows = line => conversation.GetComponentsInChildren<TMPro.TMP_Text>(true)
+                .Any(text => text.text == TextMachine.GetConversationText(line)) ? conversation : null;
+            // the player reads each line a moment before it continues
+            Action continueAfterAMoment = () =>
+            {
+                var until = DateTime.UtcNow.AddSeconds(1);
+                LoginMenuTests.Pump(() => DateTime.UtcNow > until ? conversation : null);
+                conversation.Continue();
+            };
+            LoginMenuTests.Pump(() => shows("harbor_master_briefing_1"));
+            continueAfterAMoment();
+            LoginMenuTests.Pump(() => shows("harbor_master_briefing_2"));
+            continueAfterAMoment();
+            LoginMenuTests.Pump(() => conversation ? null : hud);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(hud);
+            UnityEngine.Object.Destroy(events.gameObject);
+            UnityEngine.Object.Destroy(client.gameObject);
+            GameClient.Instance = null;
+            FrameLoop.Frame();
         }
     }
 }

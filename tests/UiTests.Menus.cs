@@ -168,7 +168,7 @@ public class LoginMenuTests
     }
 
     /// <summary>Runs frames until found is there (ten seconds at most).</summary>
-    static T Pump<T>(System.Func<T> found) where T : class
+    internal static T Pump<T>(System.Func<T> found) where T : class
     {
         var until = System.DateTime.UtcNow.AddSeconds(10);
         for (T result = null; ; )

@@ -1114,23 +1114,77 @@ public partial class GameServer : GameBase
 
 	#region conversations
 
+	/// <summary>
+	/// A conversation the client may ask for itself (clientTriggerable) starts on its screen.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestConversation(string conversationId, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		ConversationConfig conversation = SBConfig.Instance.conversationsFile.GetConversation(conversationId);
+		if (playerRecord != null && conversation != null && conversation.clientTriggerable)
+		{
+			TriggerConversation(playerRecord, conversationId);
+		}
 	}
 
+	/// <summary>
+	/// The player's client opens the conversation of the conversations config (ConversationUI),
+	/// after any it is showing.
+	/// </summary>
 	public void TriggerConversation(PlayerRecord playerRecord, string conversationId)
 	{
+		Jot.Out("Conversation", conversationId, "for", playerRecord.GetPlayerNameOrDefault("?"));
+		LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientStartConversation(conversationId));
 	}
 
+	/// <summary>
+	/// The safety and the hold each player's plane is under while its client shows a conversation.
+	/// </summary>
+	private Dictionary<PeerId, CancellationToken[]> conversationTokens = new Dictionary<PeerId, CancellationToken[]>();
+
+	/// <summary>
+	/// As on the client, the player's plane is safe and held while the conversation is shown; a
+	/// second report of one already shown changes nothing.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportConversationStart(string conversationId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		UnitScript unit = playerRecord == null ? null : playerRecord.entity as UnitScript;
+		if (unit == null || conversationTokens.ContainsKey(info.SenderId))
+		{
+			return;
+		}
+		var tokens = new[] { new CancellationToken(CancelStartState.Cancellable), new CancellationToken(CancelStartState.Cancellable) };
+		unit.makeSafeWhile(tokens[0], "modal conversation");
+		unit.makeStuckWhile(tokens[1], "modal conversation");
+		conversationTokens.Add(info.SenderId, tokens);
 	}
 
+	/// <summary>
+	/// The plane is let go at once and stays safe for the global conversationEndSafety more.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportConversationEnd(string conversationId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
+		CancellationToken[] tokens;
+		if (!conversationTokens.TryGetValue(info.SenderId, out tokens))
+		{
+			return;
+		}
+		conversationTokens.Remove(info.SenderId);
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		UnitScript unit = playerRecord == null ? null : playerRecord.entity as UnitScript;
+		if (unit != null)
+		{
+			unit.AddTimedTokenCancel(tokens[0], globals.conversationEndSafety);
+		}
+		else
+		{
+			tokens[0].EnsureCancelled();
+		}
+		tokens[1].EnsureCancelled();
 	}
 
 	#endregion
