@@ -38,6 +38,9 @@ public class TerrainConfig {
     /// <summary>What a client that joins this map is told of it (none: the defaults).</summary>
     public ClientMapInfo clientMapInfo;
 
+    /// <summary>The buildings a world of this map places: each entity by its prefab's name, at its position.</summary>
+    public System.Collections.Generic.Dictionary<string, UnityEngine.Vector2> buildings;
+
     /// <summary>0 when the map sets no elevation curve.</summary>
     public float DistanceToElevation(float distance) {
         if (elevationByDistance == null || elevationByDistance.keyframes == null || elevationByDistance.keyframes.Length == 0) {

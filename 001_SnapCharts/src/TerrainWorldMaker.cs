@@ -106,12 +106,17 @@ public class TerrainWorldMaker : WorldMaker
     }
 
     /// <summary>
-    /// Places every unit whose spawn rule names a territory of this map, site by site, one site a
-    /// frame; its final bosses are the island's bosses.
+    /// Places the map's buildings, then every unit whose spawn rule names a territory of this map,
+    /// site by site, one site a frame; its final bosses are the island's bosses.
     /// </summary>
     public override IEnumerator StartSpawning()
     {
         isDoingInitialSpawn = true;
+        foreach (var building in terrain.buildings ?? new Dictionary<string, Vector2>())
+        {
+            server.EntHand.CreateEntity(building.Key, building.Value, 0f, 0f, server.LocalPeer.Id, Team.playerTeam, EntityHandler.NO_UNIT_REF, null);
+            Jot.Out("Placed", building.Key, "at", building.Value);
+        }
         spawnRng = Rng.Create(seed, 1);
         foreach (UnitConfig unit in SBConfig.Instance.GetAllUnitConfigs())
         {
