@@ -70,7 +70,14 @@ public static class SceneBuilder
         foreach (var action in hud.itemSubmenu.Actions)
             FillWithBlanks(action, 1);
         FillWithBlanks(hud.itemSubmenu, 4);
+        hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
+        // a conversation is its own control group, which tells it when it is put away
+        hud.conversationPrefab = Prefab("Conversation", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ConversationUI));
+        hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
+        FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
+        // the quest card's goal row is a template, asleep until the card copies it
+        hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
         // the friend list and the inventory the HUD has open: none yet
         Object.DestroyImmediate(hud.friendList);
         Object.DestroyImmediate(hud.wholeInventory);
@@ -127,12 +134,12 @@ public static class SceneBuilder
             .GetComponent<UnityEngine.UI.InputField>();
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
-        // the units: an enemy or any unit with no prefab of its own, a player's plane, and a loot bag
+        // the units: an enemy or any unit with no prefab of its own, a player's plane, a loot bag, and a quest giver
         var bullet = Prefab("bullet", typeof(BulletScript));
         // the bullet's blank art: the sprite it tints, turns and scales
         Child(bullet, "Sprite", typeof(SpriteRenderer));
         prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)),
-            UnitPrefab("LootBag", typeof(LootBagScript)) };
+            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -194,6 +201,17 @@ public static class SceneBuilder
     {
         var prefab = Prefab(name, typeof(Rigidbody2D), unit);
         FillWithBlanks(prefab.GetComponent(unit), 1);
+        return prefab;
+    }
+
+    /// <summary>A quest giver's building, named after its giver: a trigger that the local plane docks in.</summary>
+    static GameObject QuestGiverPrefab(string giverId)
+    {
+        var building = typeof(GameClient).Assembly.GetType("TDYR.QuestGiverBuilding");
+        var prefab = Prefab(giverId, typeof(CircleCollider2D), building);
+        prefab.GetComponent<CircleCollider2D>().isTrigger = true;
+        building.GetField("giverId").SetValue(prefab.GetComponent(building), giverId);
+        FillWithBlanks(prefab.GetComponent(building), 1);
         return prefab;
     }
 
@@ -276,6 +294,7 @@ public static class SceneBuilder
         { "TextItemPrefab", typeof(UGUILoginTextItem) }, { "ButtonItemPrefab", typeof(UGUIButtonItem) },
         { "ShortItemPrefab", typeof(UGUIButtonItem) }, { "PortraitItemPrefab", typeof(UGUILoginPortraitItem) },
         { "ListItemPrefab", typeof(UGUIPlaneListItem) }, { "BuyPrefab", typeof(UGUIPlaneListItem) },
+        { "ButtonPrefab", typeof(UGUIQuestListButtonItem) },
     };
 
     /// <summary>A scrolling menu: the menu's component with its item prefabs, each item selectable
@@ -426,8 +445,10 @@ public static class SceneBuilder
                     field.SetValue(component, prefab.transform);
                     FillWithBlanks(prefab.GetComponent(PrefabOfType(field)), depth - 1);
                 }
-                else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth > 0)
+                else if (typeof(Component).IsAssignableFrom(fieldType) && (!fieldType.IsAbstract || fieldType == typeof(TMPro.TMP_Text)) && depth > 0)
                 {
+                    if (fieldType == typeof(TMPro.TMP_Text))
+                        fieldType = typeof(TMPro.TextMeshProUGUI);
                     var child = Child(owner, field.Name, typeof(RectTransform));
                     if (typeof(MonoBehaviour).IsAssignableFrom(fieldType))
                         // a widget's blank art: what it fades and draws its mesh into
