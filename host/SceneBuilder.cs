@@ -82,6 +82,9 @@ public static class SceneBuilder
         Object.DestroyImmediate(hud.friendList);
         Object.DestroyImmediate(hud.wholeInventory);
         hud.friendList = hud.wholeInventory = null;
+        // the health bar over the other units
+        foreach (var stats in new[] { hud.unitStatsDisplay.enemyStatsPrefab, hud.unitStatsDisplay.otherStatsPrefab })
+            Child(stats.gameObject, "healthMeter", typeof(StraightStatMeter));
         FillWithBlanks(init.UICameraPrefab.GetComponent<SystemHud>(), 3);
         var hudCanvas = Child(init.UICameraPrefab, "HudCanvas", typeof(RectTransform), typeof(Canvas),
             typeof(DialogueManager), typeof(SpeechBubbleManager), typeof(InventoryNotificationManager));
@@ -134,11 +137,14 @@ public static class SceneBuilder
             .GetComponent<UnityEngine.UI.InputField>();
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
-        // the units: an enemy or any unit with no prefab of its own, a player's plane, a loot bag, and a quest giver
+        // the units: an enemy or any unit with no prefab of its own (run by its AI states), a player's
+        // plane, a loot bag, and a quest giver
         var bullet = Prefab("bullet", typeof(BulletScript));
         // the bullet's blank art: the sprite it tints, turns and scales
         Child(bullet, "Sprite", typeof(SpriteRenderer));
-        prefabs.prefabTable = new[] { bullet, UnitPrefab("generic", typeof(UnitScript)), UnitPrefab("player", typeof(PlayerScript)),
+        var generic = UnitPrefab("generic", typeof(UnitScript));
+        generic.AddComponent<AI>();
+        prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)),
             UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
@@ -327,6 +333,14 @@ public static class SceneBuilder
         return prefab;
     }
 
+    /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>
+    static readonly string[] ParticleNames =
+    {
+        "spark", "shieldHit", "bulletFizzle", "bashParticles", "bashStart", "fireHit", "fireHitBig", "iceHit", "iceHitBig",
+        "lightningHit", "lightningHitBig", "poisonHit", "poisonHitBig", "waterHit", "waterHitBig", "shieldHitFire",
+        "shieldHitFreeze", "shieldHitLightning", "shieldHitPoison", "shieldHitWater",
+    };
+
     static GameObject VisualPoolsPrefab(string name)
     {
         var pools = Prefab(name);
@@ -350,6 +364,17 @@ public static class SceneBuilder
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
         pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
+        // the other effects of a fight: an explosion, a dodged bullet, the XP a kill gives, and the
+        // particles played by name (each a blank effect)
+        var pfx = pools.transform.Find("PFX").GetComponent<SpawnPool>();
+        foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown" })
+            pfx.preloadPrefabs.Add(Prefab(effect).transform);
+        pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
+        pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);
+        var particles = Prefab("Particles");
+        pfx.preloadPrefabs.Add(particles.transform);
+        pools.AddComponent<AllParticlesHolder>().AllParticles = System.Array.ConvertAll(ParticleNames,
+            effect => new NamedParticles { Name = effect, Particles = new ExplicitParticlesHolder { Prefab = particles.transform } });
         return pools;
     }
 

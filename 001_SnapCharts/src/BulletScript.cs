@@ -762,8 +762,9 @@ public partial class BulletScript : MonoBehaviour
 
     /// <summary>
     /// A hit on a unit counts only on the side that decides it (IsCollisionAuthoritative). A server
-    /// bullet applies the damage itself; any other reports the hit to the server and shows what the
-    /// damage is predicted to be. The kill info carries that result for the hit effects.
+    /// bullet, or one that hits the player's own plane, applies the damage itself; any other shows
+    /// what the damage is predicted to be. A client reports its hits to the server. The kill info
+    /// carries that result for the hit effects.
     /// </summary>
     bool ExplodeBulletOn( Collider2D col, Vector2 point, Vector2 normal, float damage, out KillInfo killInfo ) {
         killInfo = new KillInfo();
@@ -773,7 +774,7 @@ public partial class BulletScript : MonoBehaviour
         }
 
         DamagePair damageTaken;
-        if ( this.bucket == EntityBucket.Server ) {
+        if ( this.bucket == EntityBucket.Server || targetScript.isLocalPlayerPlane ) {
             damageTaken = LocalApplyBulletDamage( targetScript, damage, owningUnit != null ? owningUnit.shortId : (int?)null,
                 effect, effectAmount, effectTime, effectDamage, doesShowHitFX );
         } else {

@@ -199,9 +199,26 @@ public class CloudScript : Entity {
         }
     }   
 
+    /// <summary>
+    /// The strength of the cloud's effect and how long a unit keeps it once buffed.
+    /// </summary>
     public void setEffect(float e, float t)
     {
+        _effect = e;
+        bufftime = t;
+    }
 
+    /// <summary>
+    /// The cloud's effect on a unit inside it: an enemy takes the enemy effect, anyone else the ally
+    /// effect.
+    /// </summary>
+    public void AffectUnit(UnitScript unitScript)
+    {
+        if (team.isEnemy(unitScript.team)) {
+            applyEnemyEffect(unitScript);
+        } else {
+            applyAllyEffect(unitScript);
+        }
     }
 
     public void setGrowtimeAndLifetime(float growtime, float lifetime) {

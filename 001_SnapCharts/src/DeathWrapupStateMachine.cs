@@ -91,8 +91,16 @@ public class DeathWrapupStateMachine : SimpleStateMachine<DeathWrapupEnum>
         this.ChangeState(DeathWrapupEnum.ShowingPilotSchool);
     }
 
+    /// <summary>
+    /// The summary's controller goes with the summary.
+    /// </summary>
     private void ExitShowingStats()
     {
+        if (controller != null)
+        {
+            GameObject.Destroy(controller);
+            controller = null;
+        }
     }
 
     private void EnterShowingPilotSchool()

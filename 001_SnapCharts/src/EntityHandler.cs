@@ -1404,10 +1404,29 @@ public class EntityHandler {
 		return result;
 	}
 
-	// Sent by players
+	/// <summary>
+	/// A player's bullet hit a unit, or an enemy's bullet hit the player's plane. A unit the server
+	/// runs takes the damage here, by the bullet's rules (its multiple carries the damage boost);
+	/// a player's plane has taken it on its own client. The other players near the target see the
+	/// hit, and those that see the shooter lose the bullet.
+	/// </summary>
 	[Message(MessageSemantic.Reliable)]
 	public void ServerReportBulletHit (BulletId bulletId, int targetId, byte multiple, float damage, EffectType effect, float effectAmount, float effectTime, float effectDamage, int owningUnitId, KillInfo killInfo, bool shouldKillBullet, float clientFixedTime, float clientChosenServerTime, MessageInfo info)
 	{
+		AssertServer();
+		var target = _lookupUnitNoRequest(targetId) as UnitScript;
+		if (target != null && target.isAuthoritative() && !target.isDeathRequested)
+		{
+			BulletScript.LocalApplyBulletDamage(target, damage * multiple, owningUnitId, effect, effectAmount, effectTime, effectDamage);
+		}
+		if (target != null)
+		{
+			SendToNearbyPlayers(ChannelIndex.BaseReliable, target.transform.position, info.SenderId, GeneratedDispatcher.Pack_ClientShowDamage(killInfo, GetServerGameTime()));
+		}
+		if (shouldKillBullet)
+		{
+			SendToPlayersThatCanSeeEntity(ChannelIndex.BaseReliable, owningUnitId, GeneratedDispatcher.Pack_ClientKillBullet(bulletId, killInfo, GetServerGameTime()), info.SenderId);
+		}
 	}
 	
 	public void ReportBulletHit(BulletId bulletId, int targetId, int multiple, float damage, EffectType effect, float effectAmount, float effectTime, float effectDamage, int owningUnitId, KillInfo killInfo, bool shouldKillBullet, float clientFixedTime, float clientChosenServerTime)
@@ -1973,7 +1992,7 @@ public class EntityHandler {
 	{
 	    AssertServer();
         s_tmpNearbyPeers.Clear();
-        var result = pvs.GetViewpointsThatCanSeeEntity(entityShortId, ref s_tmpNearbyPeers);
+        var result = pvs.GetViewpointsThatCanSeeEntity(entityShortId, ref s_tmpNearbyPeers, exceptPlayer);
         Peer.SendToList(s_tmpNearbyPeers, dchan, packed);
 	    return result;
 	}
@@ -2500,12 +2519,32 @@ public class EntityHandler {
         float effectAmount, float effectTime, float effectDamage, Vector3 pos, MessageInfo info)
     {
         AssertServer();
+        // the maneuver's damage is its effect's, on a unit the server runs
+        var target = _lookupUnitNoRequest(targetId) as UnitScript;
+        if (target == null || !target.isAuthoritative() || target.isDeathRequested || target.isSafe())
+        {
+            return;
+        }
+        target.takeDamage(0f, effect, effectDamage, GetUnitRecord(damageSourceId, true), false, DamageSource.Bash);
+        if (effect != EffectType.None)
+        {
+            target.ApplyEffect(effect, effectAmount, effectTime);
+        }
     }
 
+    /// <summary>
+    /// A player's own entity ends (its plane destroyed, a loot bag it collected): the server kills
+    /// it for everyone, for the reason the player gives.
+    /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerRequestKill(int shortId, int reason, float posX, float posY, MessageInfo info)
     {
-
+        var entity = _lookupUnitNoRequest(shortId);
+        if (entity == null || (entity.playerAuthority != info.SenderId && !(entity is LootBagScript && entity.IsVisibleBy(info.SenderId))))
+        {
+            return;
+        }
+        GameServer.Instance.flagUnitForKilling(entity, new KillInfo((KillReason)reason, new Vector2(posX, posY)));
     }
 
     /// <summary>
@@ -2531,7 +2570,16 @@ public class EntityHandler {
         Vector3 spawnOrigin, float ownerHeading, float spawnAngle, float spawnDist,
         bool isSpawnRelativeToOwnerHeading, MessageInfo info)
     {
-
+        // the allies join the family of the player's plane, on the green team
+        var owner = _lookupUnitNoRequest(ownerShortID) as UnitScript;
+        if (owner == null || owner.playerAuthority != info.SenderId)
+        {
+            return;
+        }
+        SpawnRequest request = SpawnRequest.Get(owner, allyTemplate, allyCount, spawnAngle, spawnDist, isSpawnRelativeToOwnerHeading, null, Team.greenTeam);
+        request.sourcePosition = spawnOrigin;
+        request.sourceRotation = ownerHeading;
+        GameServer.Instance.QueueSpawnFromAI(request);
     }
 
     

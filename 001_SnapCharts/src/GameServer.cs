@@ -919,6 +919,148 @@ public partial class GameServer : GameBase
 
 	#endregion
 
+	#region combat
+
+	/// <summary>Seconds a dropped loot bag stays in the world.</summary>
+	const float LOOT_BAG_LIFETIME = 30f;
+
+	/// <summary>
+	/// A destroyed unit pays out: one that still drops its pinata gives every player that damaged it
+	/// its XP (its max hit points times its xpMultiplier), and those whose share of the damage
+	/// reaches its damageThreshold a draw of its loot table, in bags only they see, and tells them
+	/// so when its config shows post-fight details. A final boss shakes every player's camera.
+	/// </summary>
+	private void ServerUnitDestroyed(Entity entity)
+	{
+		UnitScript unit = entity as UnitScript;
+		if (unit == null)
+		{
+			return;
+		}
+		UnitConfig unitConfig = unit.unitConfig;
+		SpawnRuleDef spawnRule = unitConfig.GetSpawnRule(SBConfig.Instance);
+		if (spawnRule != null && spawnRule.spawnType == SpawnTypeEnum.finalBoss)
+		{
+			LocalPeer.SendToAll(ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientCameraShake(5f, 1f));
+		}
+		if (!unit.DoesPinata)
+		{
+			return;
+		}
+		var damageByAccount = new Dictionary<GeneralID, float>();
+		foreach (DamageInfo hit in unit.GetDamageHistory())
+		{
+			if (hit.accountId.IsValid)
+			{
+				damageByAccount[hit.accountId] = damageByAccount.GetDefault(hit.accountId, 0f) + hit.damage;
+			}
+		}
+		int xp = Mathf.RoundToInt(unit.maxHitPoints * unitConfig.xpMultiplier);
+		LootTableDef lootTable = string.IsNullOrEmpty(unitConfig.lootTableId) ? null : SBConfig.Instance.GetLootTable(unitConfig.lootTableId);
+		foreach (var pair in PlayerDir.AllPlayerRecords)
+		{
+			float damage;
+			PlayerRecord playerRecord = pair.Value;
+			if (!damageByAccount.TryGetValue(playerRecord.accountId, out damage) || playerRecord.currentPlaneRecord == null)
+			{
+				continue;
+			}
+			float damageShare = Mathf.Min(1f, damage / unit.maxHitPoints);
+			int awarded = scoreXp(pair.Key, xp);
+			scribing.TrackPlaneXpAwards(playerRecord.accountId.ToString(), playerRecord.activeCharacterId, unit.guid, unit.templateName, awarded, playerRecord.currentPlaneRecord.XP, false);
+			Jot.Out("Killed", unit.templateName, unit.shortId, "gave", playerRecord.GetPlayerNameOrDefault("?"), awarded, "xp for", damageShare, "of its damage");
+			if (lootTable != null && damageShare >= unitConfig.damageThreshold)
+			{
+				DropLoot(unit, lootTable, playerRecord, pair.Key);
+			}
+			if (unitConfig.showPostFightDetails)
+			{
+				LocalPeer.SendToPeer(pair.Key, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientPostFightDetails(unitConfig.hash, unit.shortId,
+					unit.transform.position.XY(), damageShare, unitConfig.damageThreshold, awarded));
+			}
+		}
+	}
+
+	/// <summary>
+	/// A draw of the loot table for the player, each item in a bag of its own that drifts from the
+	/// unit and that only that player sees.
+	/// </summary>
+	private void DropLoot(UnitScript unit, LootTableDef lootTable, PlayerRecord playerRecord, PeerId pid)
+	{
+		var rng = Rng.Create(unit.shortId, (int)pid.Value);
+		var loot = SteambirdsLootTable.DrawLoot(new List<LootTableDef> { lootTable }, unit.unitConfig.cappedTier, unit,
+			playerRecord.currentPlaneRecord.stdInv, ref rng);
+		foreach (string itemId in loot.items)
+		{
+			var item = new InventoryItem(InventoryId.Create(Persist.GenerateItemId()), SBConfig.Instance.GetItemConfig(itemId));
+			GameObject bag = EntHand.SingleClientCreateEntity("LootBag", unit.transform.position, 3f, UnityEngine.Random.value * 360f,
+				LocalPeer.Id, Team.playerTeam, pid, null, LootBagScript.GenerateEntOptions(item, LOOT_BAG_LIFETIME));
+			if (bag != null)
+			{
+				Jot.Out("Dropped", itemId, "for", playerRecord.GetPlayerNameOrDefault("?"));
+			}
+		}
+	}
+
+	/// <summary>
+	/// The player's plane is lost with its items: its XP goes to the pilot by the pilot score's
+	/// conversion, the pilot levels by the pilot XP targets, and the client is shown the death
+	/// summary. The account service keeps the pilot.
+	/// </summary>
+	private void PlayerPlaneLost(PlayerRecord playerRecord, PeerId pid, UnitScript unit)
+	{
+		PlaneRecord plane = playerRecord.currentPlaneRecord;
+		if (plane == null || unit == null)
+		{
+			return;
+		}
+		PlayerData playerData = playerRecord.playerData;
+		int pilotLevelBefore = playerRecord.pilotLevel;
+		int pilotXpDelta = PilotXpFromPlaneXp(pilotLevelBefore, plane.XP);
+		playerRecord.pilotXp += pilotXpDelta;
+		while (!pilotXpLevelTargets.IsMaxLevel(playerRecord.pilotLevel) && playerRecord.pilotXp >= pilotXpLevelTargets.XpFromLevel(playerRecord.pilotLevel + 1))
+		{
+			playerRecord.LevelUpPilot();
+			scribing.TrackPilotLevelUp(playerData.accountId, playerRecord.pilotLevel, null, 0);
+		}
+		playerData.pilot.TrackPilotXPGained(pilotXpDelta);
+		scribing.TrackPilotXpAwards(playerData.accountId, plane.characterId, pilotXpDelta, playerRecord.pilotXp);
+		scribing.TrackPlayerDeath(playerData.accountId, plane.characterId, plane.planeClass, plane.level, unit.transform.position.x, unit.transform.position.y,
+			unit.currentSubterritoryName, unit.enemyTypeMostRecentlyDamagedBy, unit.rootAncestorOfEnemyTypeMostRecentlyDamagedBy);
+		ScribeLostItems(playerData.accountId, unit, plane);
+		if (playerRecord.runId != null)
+		{
+			scribing.TrackRunEnd(pid, "died", playerRecord.runId);
+			playerRecord.runId = null;
+		}
+		Jot.Out("Lost", plane, "of", playerData.playerName, "pilot xp", pilotXpDelta, "level", pilotLevelBefore, "to", playerRecord.pilotLevel);
+
+		playerData.RemovePlaneRecord(plane.characterId);
+		playerRecord.activeCharacterId = null;
+		SaveCharacter(playerRecord, playerData.pilot);
+		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientDeathSummaryInformation(plane.XP, plane.level,
+			TextMachine.GetPlaneClassName(plane.planeClass), pilotLevelBefore, playerRecord.pilotLevel, pilotXpDelta, playerRecord.pilotXp));
+		updatePlayerScore(pid);
+	}
+
+	/// <summary>
+	/// Tells the players that watch the AI unit (ServerWatchAI) what it is doing.
+	/// </summary>
+	public void SendAIDebug(int shortId, string text)
+	{
+		foreach (var watcher in aiWatchers)
+		{
+			if (watcher.Value == shortId)
+			{
+				LocalPeer.SendToPeer(watcher.Key, ChannelIndex.Debug, GeneratedDispatcher.Pack_ClientReceiveAIDebug(shortId, text));
+			}
+		}
+	}
+
+	private Dictionary<PeerId, int> aiWatchers = new Dictionary<PeerId, int>();
+
+	#endregion
+
 	#region travel
 
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
@@ -1160,9 +1302,53 @@ public partial class GameServer : GameBase
 		return xpAmount;
 	}
 
+	/// <summary>
+	/// Gives the player's plane the XP that the caps allow and levels it up by the plane XP targets:
+	/// a level its class never reached before is kept as the class's highest, and unlocks the
+	/// classes that wait on it. The account service keeps the plane; the client is told unless
+	/// updateClient is false. Returns the XP given.
+	/// </summary>
 	public int scoreXp(PeerId playerId, int xpAmount, bool capXp = true, float postMaxLevelLimitMultiplier = 1f, bool updateClient = true)
 	{
-		return 0;
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		PlaneRecord plane = playerRecord == null ? null : playerRecord.currentPlaneRecord;
+		if (plane == null || xpAmount <= 0)
+		{
+			return 0;
+		}
+		int awarded = GetXpActuallyAwarded(playerRecord, xpAmount, capXp, postMaxLevelLimitMultiplier);
+		plane.XP += awarded;
+		bool leveledUp = false;
+		while (!planeXpLevelTargets.IsMaxLevel(plane.level) && plane.XP >= planeXpLevelTargets.XpFromLevel(plane.level + 1))
+		{
+			playerRecord.LevelUpPlane();
+			leveledUp = true;
+		}
+		PlayerData playerData = playerRecord.playerData;
+		if (leveledUp)
+		{
+			Jot.Out("Plane", plane.characterId, "of", playerData.playerName, "reached level", plane.level);
+			Vector3 position = GetPlayerPosition(playerId);
+			scribing.TrackPlaneLevelUp(playerData.accountId, plane.characterId, plane.planeClass, plane.level, position.x, position.y, null);
+			if (plane.level > playerData.GetHighestLevelReached(plane.planeClass))
+			{
+				playerData.highestLevels[plane.planeClass] = plane.level;
+				SaveCharacter(playerRecord, playerData.storablePlayer);
+				LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdateHighestLevels(playerData.highestLevels));
+				var classNamesUnlocked = new List<string>();
+				checkForPlaneUnlocks(playerData.highestLevels, ref classNamesUnlocked);
+				foreach (string classId in classNamesUnlocked)
+				{
+					unlockPlaneClass(playerRecord, playerId, classId);
+				}
+			}
+		}
+		SaveCharacter(playerRecord, plane);
+		if (updateClient)
+		{
+			updatePlayerScore(playerId, false, leveledUp);
+		}
+		return awarded;
 	}
 
 	public int PilotXpFromPlaneXp(int pilotLevel, int planeXp)
@@ -1586,9 +1772,19 @@ public partial class GameServer : GameBase
 	private void deregisterUnit(Entity entity)
 	{
 		PeerId pid = PlayerDir.GetPeerId(entity.gameObject);
+		KillReason reason = entity.killInfo.killReason;
 		if (pid.IsValid)
 		{
+			// as the client has it: a plane that only changed or left is kept, else it is lost
+			if (reason != KillReason.ChangePlane && reason != KillReason.Disconnected)
+			{
+				PlayerPlaneLost(PlayerDir.GetPlayerRecord(pid), pid, entity as UnitScript);
+			}
 			PlayerDir.GetPlayerRecord(pid).ClearUnit();
+		}
+		else if (entity.killInfo.reasonIsDestroyed())
+		{
+			ServerUnitDestroyed(entity);
 		}
 		lootBagItemsStillAvailable.Remove(entity.shortId);
 		for (int i = entity.questTargetFor.Count - 1; i >= 0; --i)
@@ -2140,10 +2336,20 @@ public partial class GameServer : GameBase
 
 	#region viewpoints
 
+	/// <summary>
+	/// The player watches the AI unit: it is told what the unit does now and whenever it changes
+	/// state.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerWatchAI(int shortId, Copper.MessageInfo info)
 	{
-		
+		aiWatchers[info.SenderId] = shortId;
+		Entity unit = EntHand._lookupUnitNoRequest(shortId);
+		AI ai = unit == null ? null : unit.GetComponent<AI>();
+		if (ai != null && ai.CurrentState != null)
+		{
+			SendAIDebug(shortId, ai.DebugText());
+		}
 	}
 	/// <summary>
 	/// A player with the permission becomes a spectator: its viewpoint stays where it is, and
@@ -2292,7 +2498,13 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportPlaneLevel(int level, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		// the server's record of the plane is the one that counts: a client that reports another
+		// level is told the right one
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord != null && playerRecord.currentPlaneRecord != null && playerRecord.currentPlaneRecord.level != level)
+		{
+			updatePlayerScore(info.SenderId);
+		}
 	}
 	
 	#endregion
@@ -2328,7 +2540,18 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportDamageBoost(float boostFactor, float boostClock, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		UnitScript unit = PlayerUnit(info.SenderId);
+		if (unit != null)
+		{
+			unit.receiveExternalDamageBoost(boostFactor, boostClock);
+		}
+	}
+
+	/// <summary>The player's plane as the server has it, or null.</summary>
+	private UnitScript PlayerUnit(PeerId playerId)
+	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(playerId);
+		return playerRecord == null ? null : playerRecord.entity as UnitScript;
 	}
 
 	#endregion
@@ -2353,16 +2576,37 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportPlayerEffect(EffectType effect, float effectAmount, float effectDuration, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		UnitScript unit = PlayerUnit(info.SenderId);
+		if (unit != null)
+		{
+			unit.ApplyEffect(effect, effectAmount, effectDuration);
+		}
 	}
+
+	/// <summary>
+	/// The cloud's effect on the unit, as if the server had seen it inside the cloud.
+	/// </summary>
 	public void ServerReportCloudEffect(int cloudShortId, int unitShortId, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		CloudScript cloud = EntHand._lookupUnitNoRequest(cloudShortId) as CloudScript;
+		UnitScript unit = EntHand._lookupUnitNoRequest(unitShortId) as UnitScript;
+		if (cloud != null && unit != null)
+		{
+			cloud.AffectUnit(unit);
+		}
 	}
+
+	/// <summary>
+	/// The heal the player's client took from a cloud, taken by the server's copy of its plane too.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerReportCloudHeal(int cloudShortId, int unitShortId, float effect, float heal, float clientFixedTime, float clientChosenServerTime, Copper.MessageInfo info)
 	{
-		
+		UnitScript unit = PlayerUnit(info.SenderId);
+		if (unit != null && unit.shortId == unitShortId && EntHand._lookupUnitNoRequest(cloudShortId) is HealCloudScript)
+		{
+			unit.healDamage(heal);
+		}
 	}
 	#endregion effects
 
@@ -2408,14 +2652,33 @@ public partial class GameServer : GameBase
 
 	#endregion
 
+	/// <summary>
+	/// The players that see the unit play the instant effect on it.
+	/// </summary>
 	public override void TriggerInstantEffect (UnitScript fxUnit, string effectName, Vector3 offset = default(Vector3), float scale = 1)
 	{
+		InstantEffectConfig fx = SBConfig.Instance.instantEffects.byName.GetDefault(effectName);
+		if (fx == null || fxUnit == null)
+		{
+			return;
+		}
+		EntHand.SendToPlayersThatCanSeeEntity(ChannelIndex.Chat, fxUnit.shortId, GeneratedDispatcher.Pack_ClientInstantEffect(
+			new InstantEffectRequest { shortID = fxUnit.shortId, fxID = fx.ID, offset = offset, scale = scale, serverTime = EntHand.GetServerGameTime() }));
 	}
 
+	/// <summary>
+	/// An instant effect a player played on its plane, played for the other players that see it.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerShowInstantEffect(InstantEffectRequest req, Copper.MessageInfo info)
 	{
-		
+		UnitScript unit = PlayerUnit(info.SenderId);
+		if (unit == null || unit.shortId != req.shortID)
+		{
+			return;
+		}
+		req.serverTime = EntHand.GetServerGameTime();
+		EntHand.SendToPlayersThatCanSeeEntity(ChannelIndex.Chat, req.shortID, GeneratedDispatcher.Pack_ClientInstantEffect(req), info.SenderId);
 	}
 
 	#region Player Debug Setting

@@ -146,6 +146,10 @@ public bool showAimHelperMove;
 
     public string spawnRuleId;
     public SpawnRuleDef spawnRuleOverrides;
+
+    // the AI states the unit runs (a set of namedUnitStates) and the loot it drops (a named loot table)
+    public string aiStates;
+    public string lootTableId;
     private bool _hasCachedSpawnRule = false;
     private SpawnRuleDef _cachedSpawnRule;
 

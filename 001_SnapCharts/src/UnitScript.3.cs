@@ -571,6 +571,12 @@ public partial class UnitScript : GunWielder, IReplayable {
         if (team == Team.playerTeam) {
             gameServer.UpdateTerritoryForUnit(gameObject, transform.position);
         }
+
+        // A unit the server runs dies on the server, once its hit points or its countdown run out;
+        // hit points that end at exactly zero leave no reason, and count as destroyed.
+        if (isAuthoritativeNoMirror() && IsPleaseKillMe() && !isDeathRequested) {
+            gameServer.flagUnitForKilling(this, new KillInfo(killInfo.killReason == KillReason.Unknown ? KillReason.Destroyed : killInfo.killReason, currentPos));
+        }
     }
 
     public void makeInvulnerable(float seconds)

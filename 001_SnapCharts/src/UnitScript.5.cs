@@ -859,6 +859,14 @@ public partial class UnitScript : GunWielder, IReplayable
         // do nothing, all the pinata stuff is now serverside in GameServer.
     }
 
+    /// <summary>Whether the unit's death pays out its XP and loot (a self-destruct doesn't).</summary>
+    public bool DoesPinata { get { return doPinata; } }
+
+    public IList<DamageInfo> GetDamageHistory()
+    {
+        return damageHistory;
+    }
+
     public bool IsPleaseKillMe()
     {
         // A unit is marked for removal when its hit points, max hit points or die countdown reach
