@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+// Combat, the server's end: a scout that wakes near a player's plane runs its AI states, and the
+// hits the player reports wear it down by the server's rules until its death pays out XP and loot.
+public class CombatTests
+{
+    [Fact]
+    public void AScoutThatSeesAPlayerGoesFromPatrolToAttackAndFires()
+    {
+        WithPlaneAndScout((server, pid, scout) =>
+        {
+            var ai = scout.GetComponent<AI>();
+            Assert.Equal("patrol", ai.CurrentState.name);
+            Step(() => ai.CurrentState.name == "attack");
+            Step(() => scout.IsFiringMainGun);
+        });
+    }
+
+    [Fact]
+    public void AScoutKilledByAPlayersReportedHitsPaysItsXpAndDropsItsLoot()
+    {
+        WithPlaneAndScout((server, pid, scout) =>
+        {
+            var record = server.PlayerDir.GetPlayerRecord(pid);
+            int shortId = scout.shortId, planeId = record.entity.shortId;
+            var info = new Copper.MessageInfo(pid);
+            for (int i = 0; i < 3; i++)
+            {
+                server.EntHand.ServerReportBulletHit(new BulletId(planeId, i), shortId, 1, 10f, EffectType.None, 0f, 0f, 0f, planeId,
+                    new KillInfo(KillReason.BulletDestroyed, scout.currentPos), true, 0f, 0f, info);
+                Assert.Equal(1f - (i + 1) / 3f, scout.getHealth(), 3);
+            }
+            Step(() => server.EntHand._lookupUnitNoRequest(shortId) == null);
+
+            // the scout's 30 hit points are worth 30 XP, under the cap of half the plane's level span
+            Assert.Equal(30, record.currentPlaneRecord.XP);
+            var bags = new List<LootBagScript>();
+            server.EntHand.GetKnownEntities(bags);
+            var bag = Assert.Single(bags);
+            Assert.Contains(bag.drawnItems[0].defId, new[] { "repair_kit", "gun_twin" });
+            Assert.True(bag.IsVisibleBy(pid));
+            Assert.False(bag.IsVisibleBy(new Copper.PeerId(6)));
+        });
+    }
+
+    /// <summary>A server behind its world, a player with a biplane at the world's start and, a few
+    /// units off, a scout that has woken for it.</summary>
+    static void WithPlaneAndScout(Action<GameServer, Copper.PeerId, UnitScript> test)
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        {
+            var scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            var server = scripts.GetComponentInChildren<GameServer>();
+            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            server.Init(config);
+            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
+            try
+            {
+                FrameLoop.Frame();
+                var pid = new Copper.PeerId(5);
+                server.PlayerDir.RegisterPlayer(pid);
+                var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerName = "Ace" };
+                playerData.unlocks.Add("unlock_biplane");
+                playerData.pilot = new Pilot(playerData.accountId, true, false);
+                var record = server.PlayerDir.GetPlayerRecord(pid);
+                record.playerData = playerData;
+                record.accountId = playerData.accountId;
+                var info = new Copper.MessageInfo(pid);
+                server.EntHand.Viewpoints.Add(server.EntHand, pid, server.worldMaker.GetPlayerStartPosition());
+                server.ServerRequestCreateCharacter("biplane", "default", info);
+                server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
+
+                var scoutRef = server.spawnOne("scout_drone", record.unit.transform.position + new Vector3(6f, 0f), 0f);
+                Step(() => !scoutRef.IsFreezeDried && scoutRef.IsObjectActive);
+                test(server, pid, scoutRef.Instance);
+            }
+            finally
+            {
+                server.LocalPeer.Shutdown("test");
+                UnityEngine.Object.Destroy(scripts);
+                FrameLoop.Frame();
+            }
+        }
+    }
+
+    static void Step(Func<bool> until)
+    {
+        for (var end = DateTime.Now.AddSeconds(10); !until(); System.Threading.Thread.Sleep(10))
+        {
+            Assert.True(DateTime.Now < end, "timed out");
+            FrameLoop.Frame();
+        }
+    }
+}
