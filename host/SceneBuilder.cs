@@ -75,6 +75,7 @@ public static class SceneBuilder
         hud.conversationPrefab = Prefab("Conversation", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ConversationUI));
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
+        hud.pilotSchoolPrefab = PilotSchoolPrefab();
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the quest card's goal row is a template, asleep until the card copies it
         hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
@@ -333,6 +334,63 @@ public static class SceneBuilder
         return prefab;
     }
 
+    /// <summary>The pilot school a death leads to: its parts, the overlays and menus it focuses, the
+    /// skill tree's layout and the navigation items after the tree.</summary>
+    static GameObject PilotSchoolPrefab()
+    {
+        var prefab = SchoolPart("PilotSchool", typeof(PilotSchoolUI));
+        prefab.AddComponent<UICoreControlGroup>();
+        var school = prefab.GetComponent<PilotSchoolUI>();
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        foreach (var overlay in new[] { "IntroOverlay", "LoadoutOverlay", "FilterOverlay" })
+        {
+            var value = typeof(PilotSchoolUI).GetField(overlay, flags).GetValue(school);
+            (value is Component ? ((Component)value).gameObject : (GameObject)value).AddComponent<UICoreControlGroup>();
+        }
+        ((RectTransform)typeof(PilotSchoolUI).GetField("SkillTreeContainer", flags).GetValue(school)).gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+        foreach (var item in new[] { "LoadoutNavItem", "FilterNavItem", "LoadoutWipeNavItem" })
+            ((RectTransform)typeof(PilotSchoolUI).GetField(item, flags).GetValue(school)).gameObject.AddComponent<UICoreControl>();
+        return prefab;
+    }
+
+    /// <summary>The pilot school's parts, by the fields that hold their prefabs.</summary>
+    static readonly Dictionary<string, System.Type> SchoolParts = new Dictionary<string, System.Type>
+    {
+        { "SkillCollectionPrefab", typeof(PilotSkillCollectionUI) }, { "SkillGroupPrefab", typeof(PilotSkillGroupUI) },
+        { "SkillNodePrefab", typeof(PilotSkillNodeUI) }, { "SkillNodePlaceholderPrefab", typeof(UGUIButtonItem) },
+        { "TimelineNodePrefab", typeof(PilotTimelineNodeUI) }, { "SkillRequirementPrefab", typeof(PilotSkillRequirementUI) },
+        { "SkillInfoPrefab", typeof(PilotSkillInfoUI) }, { "NotificationPrefab", typeof(PilotSchoolNotificationUI) },
+        { "IntroUnlockPrefab", typeof(TMPro.TextMeshProUGUI) }, { "LoadoutButtonPrefab", typeof(UGUIButtonItem) }, { "FilterButtonPrefab", typeof(UGUIButtonItem) },
+    };
+
+    /// <summary>A part of the pilot school: its component with its texts (of the text class the scene
+    /// uses), its layout, its own parts' prefabs and blank art for the rest; a part the school
+    /// navigates to is a list item with its control.</summary>
+    static GameObject SchoolPart(string name, System.Type part)
+    {
+        var prefab = Prefab(name, typeof(RectTransform), part);
+        var component = prefab.GetComponent(part);
+        foreach (var field in part.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+        {
+            System.Type nested;
+            if (field.FieldType == typeof(TMPro.TMP_Text))
+                field.SetValue(component, Child(prefab, field.Name, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TMP_Text>());
+            else if (field.FieldType == typeof(UnityEngine.UI.LayoutGroup))
+                field.SetValue(component, prefab.AddComponent<UnityEngine.UI.VerticalLayoutGroup>());
+            else if (SchoolParts.TryGetValue(field.Name, out nested))
+                field.SetValue(component, SchoolPart(field.Name, nested).transform);
+        }
+        if (part == typeof(PilotSkillNodeUI))
+            prefab.AddComponent<UGUIButtonItem>();
+        // the tree's placeholders, hidden, keep only their place in the list
+        if (name == "SkillNodePlaceholderPrefab")
+            prefab.GetComponent<UGUIBase>().HasNoControlOnlyIndex = true;
+        else if (prefab.GetComponent<UGUIBase>() != null)
+            Child(prefab, "Control", typeof(RectTransform), typeof(UICoreControl));
+        FillWithBlanks((Component)component, 2);
+        return prefab;
+    }
+
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>
     static readonly string[] ParticleNames =
     {
@@ -364,10 +422,24 @@ public static class SceneBuilder
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
         pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
-        // the other effects of a fight: an explosion, a dodged bullet, the XP a kill gives, and the
-        // particles played by name (each a blank effect)
+        // the death summary's header and lines
+        var header = Prefab("DeathHeader", typeof(RectTransform));
+        foreach (var part in new[] { "Description", "DescriptionEnemy" })
+            Child(header, part, typeof(RectTransform), typeof(UnityEngine.UI.Text));
+        Child(header, "IconHolder", typeof(RectTransform));
+        var line = Prefab("DeathItem", typeof(RectTransform), typeof(UGUIButtonItem));
+        foreach (var part in new[] { "Description", "Value" })
+            Child(line, part, typeof(RectTransform), typeof(UnityEngine.UI.Text));
+        var special = Prefab("DeathSpecial", typeof(RectTransform), typeof(UGUIButtonItem));
+        Child(special, "Description", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+        foreach (var item in new[] { line, special })
+            Child(item, "Control", typeof(RectTransform), typeof(UICoreControl));
+        foreach (var prefab in new[] { header, line, special })
+            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(prefab.transform);
+        // the other effects of a fight: an explosion, the pilot bailing out, a dodged bullet, the XP
+        // a kill gives, and the particles played by name (each a blank effect)
         var pfx = pools.transform.Find("PFX").GetComponent<SpawnPool>();
-        foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown" })
+        foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
         pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);

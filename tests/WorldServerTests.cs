@@ -18,9 +18,9 @@ public class WorldServerTests
             Assert.False(server.Process.HasExited);
             Assert.Contains("World skyreach World territories lowlands (tier 1, ", log);
             Assert.Contains("highlands (tier 2, ", log);
-            // The spawn rule's site holds six, and the first step spawns them once the server listens.
-            Assert.Contains("Spawned 6 scout_drone in lowlands of 6", log);
-            Assert.True(log.IndexOf("Server listening") < log.IndexOf("Spawned 6"));
+            // The spawn rule holds a hundred, and the first step spawns them once the server listens.
+            Assert.Contains("Spawned 100 scout_drone in lowlands of 100", log);
+            Assert.True(log.IndexOf("Server listening") < log.IndexOf("Spawned 100"));
             Assert.DoesNotContain("Exception", log);
         }
     }

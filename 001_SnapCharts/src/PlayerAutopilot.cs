@@ -96,16 +96,27 @@ public class PlayerAutopilot
 
 	/// <summary>
 	/// In the plane selection the autopilot takes what each menu offers first (the first slot,
-	/// class and variant), a second apart, as a player pressing advance would.
+	/// class and variant), and after a death it reads on through the death summary and leaves the
+	/// pilot school, a second apart, as a player pressing advance (or back) would.
 	/// </summary>
 	public void UpdateUI()
 	{
-		if (GameClient.Instance.ClientUIState != GameClient.ClientUIStateEnum.CharacterSelection || UGUIGenericLeftMenu.ActiveOne == null || Time.time < nextUIActionTime)
+		var state = GameClient.Instance.ClientUIState;
+		if (state != GameClient.ClientUIStateEnum.CharacterSelection && state != GameClient.ClientUIStateEnum.StaringAtDeathLocation || Time.time < nextUIActionTime)
 		{
 			return;
 		}
-		nextUIActionTime = Time.time + 1f;
-		UGUIGenericLeftMenu.ActiveOne.OnButtonAdvanceCb();
+		PilotSchoolUI pilotSchool = PlayerHud.Instance.currentPilotSchool;
+		if (pilotSchool != null)
+		{
+			nextUIActionTime = Time.time + 1f;
+			pilotSchool.OnButtonCancel();
+		}
+		else if (UGUIGenericLeftMenu.ActiveOne != null)
+		{
+			nextUIActionTime = Time.time + 1f;
+			UGUIGenericLeftMenu.ActiveOne.OnButtonAdvanceCb();
+		}
 	}
 
 	/// <summary>
