@@ -53,7 +53,7 @@ public class AI : ProximityAwareUnitController
 		markers.Clear();
 		received.Clear();
 		delayedEvents.Clear();
-		thinkTime = 0f;
+		thinkTime = thinkClock = 0f;
 		current = null;
 		// only the unit's authoritative copy (the server's) runs its states
 		if (aiStates.states.Count > 0 && unitScript.isAuthoritative())
@@ -105,7 +105,7 @@ public class AI : ProximityAwareUnitController
 			}
 		}
 
-		UnitScript target = Move(RuleOf(s => s.moveRule), elapsed);
+		Move(RuleOf(s => s.moveRule), elapsed);
 		ActionRule action = RuleOf(s => s.actionRule);
 		_fireActions = fireNow;
 		fireNow = 0;
@@ -258,8 +258,8 @@ public class AI : ProximityAwareUnitController
 			case ConditionCode.NoEnemyNear: return proximity.NearestEnemy(null, Range(c.value)) == null;
 			case ConditionCode.AllyNear: return proximity.NearestAlly(null, Range(c.value)) != null;
 			case ConditionCode.NoAllyNear: return proximity.NearestAlly(null, Range(c.value)) == null;
-			case ConditionCode.TypeNear: return proximity.NearestAlly(GetUnitTypes(c.name), Range(c.value)) != null;
-			case ConditionCode.NoTypeNear: return proximity.NearestAlly(GetUnitTypes(c.name), Range(c.value)) == null;
+			case ConditionCode.TypeNear: return proximity.NearestUnit(c.name, Range(c.value)) != null;
+			case ConditionCode.NoTypeNear: return proximity.NearestUnit(c.name, Range(c.value)) == null;
 			case ConditionCode.HealthBelow: return unitScript.getHealth() < c.value;
 			case ConditionCode.HealthAbove: return unitScript.getHealth() > c.value;
 			case ConditionCode.NearMarker: return markers.ContainsKey(c.name) && Distance(markers[c.name]) <= c.value;
@@ -338,8 +338,8 @@ public class AI : ProximityAwareUnitController
 
 	#region moving and aiming
 
-	/// <summary>Steers by the move rule and aims by its rotate code; returns the unit moved against.</summary>
-	UnitScript Move(MoveRule rule, float elapsed)
+	/// <summary>Steers by the move rule and aims by its rotate code.</summary>
+	void Move(MoveRule rule, float elapsed)
 	{
 		directMoving = false;
 		float rudder = 0f, throttle = 0f;
@@ -412,7 +412,6 @@ public class AI : ProximityAwareUnitController
 		_rudder.setTarget(rudder);
 		_throttle.setTarget(throttle);
 		Aim(rule, target, elapsed);
-		return target;
 	}
 
 	/// <summary>Full rudder from 30 degrees off.</summary>

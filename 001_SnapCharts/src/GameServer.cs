@@ -2653,7 +2653,8 @@ public partial class GameServer : GameBase
 	#endregion
 
 	/// <summary>
-	/// The players that see the unit play the instant effect on it.
+	/// The players that see the unit play the instant effect on it (a player's own plane has played
+	/// it already).
 	/// </summary>
 	public override void TriggerInstantEffect (UnitScript fxUnit, string effectName, Vector3 offset = default(Vector3), float scale = 1)
 	{
@@ -2663,7 +2664,8 @@ public partial class GameServer : GameBase
 			return;
 		}
 		EntHand.SendToPlayersThatCanSeeEntity(ChannelIndex.Chat, fxUnit.shortId, GeneratedDispatcher.Pack_ClientInstantEffect(
-			new InstantEffectRequest { shortID = fxUnit.shortId, fxID = fx.ID, offset = offset, scale = scale, serverTime = EntHand.GetServerGameTime() }));
+			new InstantEffectRequest { shortID = fxUnit.shortId, fxID = fx.ID, offset = offset, scale = scale, serverTime = EntHand.GetServerGameTime() }),
+			fxUnit.playerAuthority);
 	}
 
 	/// <summary>
