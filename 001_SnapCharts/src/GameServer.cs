@@ -948,7 +948,7 @@ public partial class GameServer : GameBase
 			return;
 		}
 		var damageByAccount = new Dictionary<GeneralID, float>();
-		foreach (DamageInfo hit in unit.GetDamageHistory())
+		foreach (DamageInfo hit in unit.DamageHistory)
 		{
 			if (hit.accountId.IsValid)
 			{

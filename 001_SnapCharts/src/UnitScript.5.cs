@@ -862,11 +862,6 @@ public partial class UnitScript : GunWielder, IReplayable
     /// <summary>Whether the unit's death pays out its XP and loot (a self-destruct doesn't).</summary>
     public bool DoesPinata { get { return doPinata; } }
 
-    public IList<DamageInfo> GetDamageHistory()
-    {
-        return damageHistory;
-    }
-
     public bool IsPleaseKillMe()
     {
         // A unit is marked for removal when its hit points, max hit points or die countdown reach
