@@ -2,6 +2,7 @@
 // InitLoadingSequence's fields name (plain GameObjects with the game's components and blank art),
 // and the root object with InitLoadingSequence. The host and the tests share this file.
 using System.Collections.Generic;
+using System.Linq;
 using DarkTonic.MasterAudio;
 using PathologicalGames;
 using Rewired;
@@ -77,6 +78,16 @@ public static class SceneBuilder
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
         FillWithBlanks(hud, init.UICameraPrefab, 5);
+        // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
+        var corner = hud.cornerEquipment;
+        for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
+        {
+            corner.equipmentButtons.Add(Child(corner.gameObject, "Equipment", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
+            corner.equipmentAlternativeButtons.Add(Child(corner.gameObject, "Alternative", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
+            corner.equipmentCooldownMeters.Add(Child(corner.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+        }
+        foreach (var icon in corner.equipmentButtons.Concat(corner.equipmentAlternativeButtons))
+            FillWithBlanks(icon, 1);
         // the quest card's goal row is a template, asleep until the card copies it
         hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
         // the friend list and the inventory the HUD has open: none yet

@@ -1005,7 +1005,7 @@ public partial class GameServer : GameBase
 	/// <summary>
 	/// The player's plane is lost with its items: its XP goes to the pilot by the pilot score's
 	/// conversion, the pilot levels by the pilot XP targets, and the client is shown the death
-	/// summary. The account service keeps the pilot.
+	/// summary. The account service keeps the pilot, and forgets the plane.
 	/// </summary>
 	private void PlayerPlaneLost(PlayerRecord playerRecord, PeerId pid, UnitScript unit)
 	{
@@ -1037,6 +1037,7 @@ public partial class GameServer : GameBase
 
 		playerData.RemovePlaneRecord(plane.characterId);
 		playerRecord.activeCharacterId = null;
+		Persist.backendClient.DeleteCharacter(playerRecord.accountId, playerRecord.sessionTicket, plane.characterId);
 		SaveCharacter(playerRecord, playerData.pilot);
 		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientDeathSummaryInformation(plane.XP, plane.level,
 			TextMachine.GetPlaneClassName(plane.planeClass), pilotLevelBefore, playerRecord.pilotLevel, pilotXpDelta, playerRecord.pilotXp));

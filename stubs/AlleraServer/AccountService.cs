@@ -224,6 +224,8 @@ namespace AlleraServer
                 account.Characters[path[3]] = json.DeepClone();
                 return Ok(null);
             }
+            if (path.Length == 4 && path[2] == "characters" && method == "DELETE")
+                return account.Characters.Remove(path[3]) ? Ok(null) : Error(404, "character_missing");
             if (path.Length == 5 && path[2] == "payments" && method == "POST") return Error(402, "unpaid");
             return Error(404, "not_found");
         }

@@ -158,6 +158,10 @@ namespace Allera {
             return CallText<object>("PUT", UserPath(accountId) + "/characters/" + Uri.EscapeDataString(character.id), JsonMapper.ToJson(character), null, sessionTicket);
         }
 
+        public UTask DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId) {
+            return CallText<object>("DELETE", UserPath(accountId) + "/characters/" + Uri.EscapeDataString(characterId), null, null, sessionTicket);
+        }
+
         public UTask<List<Item>> GetUserInventory(GeneralID accountId, string sessionTicket) {
             return Call("GET", UserPath(accountId) + "/items", null, data => {
                 var items = new List<Item>();

@@ -36,6 +36,8 @@ namespace Backend {
 			GetCharacters(GeneralID accountId, string sessionTicket);
 		UTask
 			SaveCharacter(GeneralID accountId, string sessionTicket, Character character);
+		UTask
+			DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId);
 		UTask<System.Collections.Generic.List<Allera.Item>>
 			GetUserInventory(GeneralID accountId, string sessionTicket);
 		UTask

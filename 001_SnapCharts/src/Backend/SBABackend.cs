@@ -45,6 +45,7 @@ namespace Backend
         public abstract UTask<Allera.Account> GetSessionAccount(string sessionTicket);
         public abstract UTask<List<Allera.Character>> GetCharacters(GeneralID accountId, string sessionTicket);
         public abstract UTask SaveCharacter(GeneralID accountId, string sessionTicket, Allera.Character character);
+        public abstract UTask DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId);
         public abstract UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket);
         public abstract UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason);
         public abstract UTask SendAccountRecoveryEmail(string email);
@@ -220,6 +221,11 @@ namespace Backend
         public override UTask SaveCharacter(GeneralID accountId, string sessionTicket, Allera.Character character)
         {
             return client.SaveCharacter(accountId, sessionTicket, character);
+        }
+
+        public override UTask DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId)
+        {
+            return client.DeleteCharacter(accountId, sessionTicket, characterId);
         }
 
         public override UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket)

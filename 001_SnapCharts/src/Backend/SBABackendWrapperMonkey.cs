@@ -309,6 +309,16 @@ namespace Backend
             }
             return DelayTask(backend.SaveCharacter(accountId, sessionTicket, character));
         }
+        public override UTask DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<object>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.DeleteCharacter(accountId, sessionTicket, characterId));
+        }
         public override UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket)
         {
             if (FailedByChance())
