@@ -14,7 +14,8 @@ public class ChatTests
     {
         public GameServer Server;
         readonly AlleraServer.AccountService accounts = new AlleraServer.AccountService(0, "test-key");
-        readonly GameObject scripts;
+        readonly GameObject scripts, controls;
+        readonly bool doesRender;
         readonly string port = StartTests.FreeUdpPort().ToString();
         readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
 
@@ -30,10 +31,17 @@ public class ChatTests
         {
             VeldeNia.Common.Jot.Callbacks += OnLog;
             ConfigLoadingTests.LoadShippedConfig();
-            scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
+            var init = SceneBuilder.BuildFirstScene();
+            controls = UnityEngine.Object.Instantiate(init.ControlsPrefab);
+            scripts = UnityEngine.Object.Instantiate(init.ScriptsPrefab);
             Server = scripts.GetComponentInChildren<GameServer>();
             var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
             Server.Init(config);
+            // the client and the quest manager beside the server, as a dedicated server has them
+            doesRender = GlobalConfig.doesRender;
+            GlobalConfig.doesRender = false;
+            scripts.GetComponentInChildren<GameClient>().Init(config);
+            scripts.GetComponentInChildren<QuestManager>().Init();
             var net = config.GetNetConfig(PeerRole.Server);
             net.PortMin = net.PortMax = int.Parse(port);
             Server.LocalPeer = Peer.StartServer(net);
@@ -86,7 +94,9 @@ public class ChatTests
         {
             VeldeNia.Common.Jot.Callbacks -= OnLog;
             Server.LocalPeer.Shutdown("test");
+            GlobalConfig.doesRender = doesRender;
             UnityEngine.Object.Destroy(scripts);
+            UnityEngine.Object.Destroy(controls);
             FrameLoop.Frame();
             accounts.Dispose();
         }
