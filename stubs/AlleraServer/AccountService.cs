@@ -9,16 +9,14 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 using Steamworks;
 
 namespace AlleraServer
 {
-    public class AccountService : IDisposable
+    public class AccountService : LocalHttpServer
     {
         const string KeyHeader = "X-Allera-Key";
         const string SessionHeader = "X-Allera-Session";
@@ -47,8 +45,6 @@ namespace AlleraServer
             public Reply(int status, JsonNode body) { Status = status; Body = body; }
         }
 
-        readonly HttpListener m_Listener = new HttpListener();
-        readonly Thread m_Thread;
         readonly string m_Key;
         readonly object m_Lock = new object();
         readonly List<Account> m_Accounts = new List<Account>();
@@ -69,18 +65,7 @@ namespace AlleraServer
         public AccountService(int port, string key)
         {
             m_Key = key;
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Url = "http://127.0.0.1:" + port;
-            m_Listener.Prefixes.Add(Url + "/");
-            m_Listener.Start();
-            m_Thread = new Thread(Serve) { IsBackground = true, Name = "AlleraServer" };
-            m_Thread.Start();
+            Url = Listen(port, "", "AlleraServer");
         }
 
         /// <summary>Lists a nexus server of this machine (127.0.0.1:port) in the accounts' nexus servers.</summary>
@@ -106,24 +91,7 @@ namespace AlleraServer
             }
         }
 
-        public void Dispose()
-        {
-            m_Listener.Close();
-        }
-
-        void Serve()
-        {
-            while (m_Listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = m_Listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception) { context.Response.Abort(); }
-            }
-        }
-
-        void Answer(HttpListenerContext context)
+        protected override void Answer(HttpListenerContext context)
         {
             var request = context.Request;
             var response = context.Response;

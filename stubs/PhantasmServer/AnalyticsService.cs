@@ -5,17 +5,13 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace PhantasmServer
 {
-    public class AnalyticsService : IDisposable
+    public class AnalyticsService : LocalHttpServer
     {
-        readonly HttpListener m_Listener = new HttpListener();
-
         /// <summary>The events' base address, "http://127.0.0.1:port/a".</summary>
         public string Url { get; private set; }
 
@@ -25,17 +21,7 @@ namespace PhantasmServer
         /// <summary>Starts serving on 127.0.0.1:port (0: a free port).</summary>
         public AnalyticsService(int port)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Url = "http://127.0.0.1:" + port + "/a";
-            m_Listener.Prefixes.Add(Url + "/");
-            m_Listener.Start();
-            new Thread(Serve) { IsBackground = true, Name = "PhantasmServer" }.Start();
+            Url = Listen(port, "/a", "PhantasmServer");
         }
 
         /// <summary>The names of the events received so far.</summary>
@@ -44,36 +30,25 @@ namespace PhantasmServer
             lock (Events) return Events.ConvertAll(e => (string)e["name"]);
         }
 
-        public void Dispose()
+        protected override void Answer(HttpListenerContext context)
         {
-            m_Listener.Close();
-        }
-
-        void Serve()
-        {
-            while (m_Listener.IsListening)
+            var request = context.Request;
+            var response = context.Response;
+            response.StatusCode = 400;
+            try
             {
-                HttpListenerContext context;
-                try { context = m_Listener.GetContext(); }
-                catch (Exception) { return; }
-                var request = context.Request;
-                var response = context.Response;
-                response.StatusCode = 400;
-                try
+                var payload = request.Url.Query.TrimStart('?');
+                var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.Replace('-', '+').Replace('_', '/')));
+                var evt = JsonNode.Parse(json) as JsonObject;
+                if (request.HttpMethod == "GET" && evt != null && evt["name"] != null)
                 {
-                    var payload = request.Url.Query.TrimStart('?');
-                    var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.Replace('-', '+').Replace('_', '/')));
-                    var evt = JsonNode.Parse(json) as JsonObject;
-                    if (request.HttpMethod == "GET" && evt != null && evt["name"] != null)
-                    {
-                        evt["app"] = request.Url.AbsolutePath.TrimEnd('/').Substring(request.Url.AbsolutePath.TrimEnd('/').LastIndexOf('/') + 1);
-                        lock (Events) Events.Add(evt);
-                        response.StatusCode = 200;
-                    }
+                    evt["app"] = request.Url.AbsolutePath.TrimEnd('/').Substring(request.Url.AbsolutePath.TrimEnd('/').LastIndexOf('/') + 1);
+                    lock (Events) Events.Add(evt);
+                    response.StatusCode = 200;
                 }
-                catch (Exception) { }
-                response.Close();
             }
+            catch (Exception) { }
+            response.Close();
         }
     }
 }

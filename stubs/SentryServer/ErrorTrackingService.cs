@@ -6,15 +6,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace SentryServer
 {
-    public class ErrorTrackingService : IDisposable
+    public class ErrorTrackingService : LocalHttpServer
     {
-        readonly HttpListener m_Listener = new HttpListener();
         readonly string m_Key;
 
         /// <summary>The project's DSN, "http://KEY@127.0.0.1:port/1".</summary>
@@ -27,49 +24,28 @@ namespace SentryServer
         public ErrorTrackingService(int port, string key)
         {
             m_Key = key;
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Dsn = "http://" + key + "@127.0.0.1:" + port + "/1";
-            m_Listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            m_Listener.Start();
-            new Thread(Serve) { IsBackground = true, Name = "SentryServer" }.Start();
+            Dsn = Listen(port, "", "SentryServer").Replace("http://", "http://" + key + "@") + "/1";
         }
 
-        public void Dispose()
+        protected override void Answer(HttpListenerContext context)
         {
-            m_Listener.Close();
-        }
-
-        void Serve()
-        {
-            while (m_Listener.IsListening)
+            var request = context.Request;
+            var response = context.Response;
+            var auth = request.Headers["X-Sentry-Auth"] ?? "";
+            if (request.HttpMethod != "POST" || request.Url.AbsolutePath.Trim('/') != "api/1/store")
+                response.StatusCode = 404;
+            else if (!auth.StartsWith("Sentry ") || !auth.Contains("sentry_key=" + m_Key))
+                response.StatusCode = 403;
+            else
             {
-                HttpListenerContext context;
-                try { context = m_Listener.GetContext(); }
-                catch (Exception) { return; }
-                var request = context.Request;
-                var response = context.Response;
-                var auth = request.Headers["X-Sentry-Auth"] ?? "";
-                if (request.HttpMethod != "POST" || request.Url.AbsolutePath.Trim('/') != "api/1/store")
-                    response.StatusCode = 404;
-                else if (!auth.StartsWith("Sentry ") || !auth.Contains("sentry_key=" + m_Key))
-                    response.StatusCode = 403;
-                else
-                {
-                    JsonObject evt = null;
-                    try { evt = JsonNode.Parse(new StreamReader(request.InputStream).ReadToEnd()) as JsonObject; }
-                    catch (Exception) { }
-                    response.StatusCode = evt == null || evt["event_id"] == null ? 400 : 200;
-                    if (response.StatusCode == 200)
-                        lock (Events) Events.Add(evt);
-                }
-                response.Close();
+                JsonObject evt = null;
+                try { evt = JsonNode.Parse(new StreamReader(request.InputStream).ReadToEnd()) as JsonObject; }
+                catch (Exception) { }
+                response.StatusCode = evt == null || evt["event_id"] == null ? 400 : 200;
+                if (response.StatusCode == 200)
+                    lock (Events) Events.Add(evt);
             }
+            response.Close();
         }
     }
 }
