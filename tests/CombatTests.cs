@@ -50,40 +50,27 @@ public class CombatTests
     /// units off, a scout that has woken for it.</summary>
     static void WithPlaneAndScout(Action<GameServer, Copper.PeerId, UnitScript> test)
     {
-        ConfigLoadingTests.LoadShippedConfig();
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var harness = new InProcessServer(null, accounts))
         {
-            var scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
-            var server = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-            server.Init(config);
-            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
-            try
-            {
-                FrameLoop.Frame();
-                var pid = new Copper.PeerId(5);
-                server.PlayerDir.RegisterPlayer(pid);
-                var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerName = "Ace" };
-                playerData.unlocks.Add("unlock_biplane");
-                playerData.pilot = new Pilot(playerData.accountId, true, false);
-                var record = server.PlayerDir.GetPlayerRecord(pid);
-                record.playerData = playerData;
-                record.accountId = playerData.accountId;
-                var info = new Copper.MessageInfo(pid);
-                server.EntHand.Viewpoints.Add(server.EntHand, pid, server.worldMaker.GetPlayerStartPosition());
-                server.ServerRequestCreateCharacter("biplane", "default", info);
-                server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
+            var server = harness.Game;
+            FrameLoop.Frame();
+            var pid = new Copper.PeerId(5);
+            server.PlayerDir.RegisterPlayer(pid);
+            var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerName = "Ace" };
+            playerData.unlocks.Add("unlock_biplane");
+            playerData.pilot = new Pilot(playerData.accountId, true, false);
+            var record = server.PlayerDir.GetPlayerRecord(pid);
+            record.playerData = playerData;
+            record.accountId = playerData.accountId;
+            var info = new Copper.MessageInfo(pid);
+            server.EntHand.Viewpoints.Add(server.EntHand, pid, server.worldMaker.GetPlayerStartPosition());
+            server.ServerRequestCreateCharacter("biplane", "default", info);
+            server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
 
-                var scoutRef = server.spawnOne("scout_drone", record.unit.transform.position + new Vector3(6f, 0f), 0f);
-                Step(() => !scoutRef.IsFreezeDried && scoutRef.IsObjectActive);
-                test(server, pid, scoutRef.Instance);
-            }
-            finally
-            {
-                server.LocalPeer.Shutdown("test");
-                UnityEngine.Object.Destroy(scripts);
-                FrameLoop.Frame();
-            }
+            var scoutRef = server.spawnOne("scout_drone", record.unit.transform.position + new Vector3(6f, 0f), 0f);
+            Step(() => !scoutRef.IsFreezeDried && scoutRef.IsObjectActive);
+            test(server, pid, scoutRef.Instance);
         }
     }
 

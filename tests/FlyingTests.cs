@@ -45,50 +45,37 @@ public class FlyingTests
     [Fact]
     public void TheServersPlaneTakesThePlayersInputAndRefusesAManeuverWithoutItsEnergy()
     {
-        ConfigLoadingTests.LoadShippedConfig();
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var harness = new InProcessServer(null, accounts))
         {
-            var scripts = Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
-            var server = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-            server.Init(config);
-            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
-            try
-            {
-                // the server's first step, before the player comes
-                FrameLoop.Frame();
-                var pid = new Copper.PeerId(5);
-                server.PlayerDir.RegisterPlayer(pid);
-                var account = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA");
-                var playerData = new PlayerData { accountId = account, pilot = new Pilot(account, true, true) };
-                playerData.unlocks.Add("unlock_biplane");
-                server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
-                var info = new Copper.MessageInfo(pid);
-                server.ServerRequestCreateCharacter("biplane", "default", info);
-                server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
-                var plane = (UnitScript)server.PlayerDir.GetPlayerRecord(pid).entity;
+            var server = harness.Game;
+            // the server's first step, before the player comes
+            FrameLoop.Frame();
+            var pid = new Copper.PeerId(5);
+            server.PlayerDir.RegisterPlayer(pid);
+            var account = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA");
+            var playerData = new PlayerData { accountId = account, pilot = new Pilot(account, true, true) };
+            playerData.unlocks.Add("unlock_biplane");
+            server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
+            var info = new Copper.MessageInfo(pid);
+            server.ServerRequestCreateCharacter("biplane", "default", info);
+            server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
+            var plane = (UnitScript)server.PlayerDir.GetPlayerRecord(pid).entity;
 
-                var input = new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 1 << (int)EquipmentSlot.MainGun, false, false, 1, 0, SteerType.Relative);
-                server.ServerReceivePlayerInput(input, 0f, 0f, info);
-                Assert.True(plane.IsFiringMainGun);
+            var input = new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 1 << (int)EquipmentSlot.MainGun, false, false, 1, 0, SteerType.Relative);
+            server.ServerReceivePlayerInput(input, 0f, 0f, info);
+            Assert.True(plane.IsFiringMainGun);
 
-                // flat180, the biplane's armor maneuver, costs 40 of its 100 energy
-                int flat180 = "flat180".GetReliableHash();
-                plane.setEnergy(0.3f);
-                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
-                Assert.Equal(0.3f, plane.getEnergy(), 3);
-                plane.setEnergy(1f);
-                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, new Copper.MessageInfo(new Copper.PeerId(6)));
-                Assert.Equal(1f, plane.getEnergy(), 3);
-                server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
-                Assert.Equal(0.6f, plane.getEnergy(), 3);
-            }
-            finally
-            {
-                server.LocalPeer.Shutdown("test");
-                Object.Destroy(scripts);
-                FrameLoop.Frame();
-            }
+            // flat180, the biplane's armor maneuver, costs 40 of its 100 energy
+            int flat180 = "flat180".GetReliableHash();
+            plane.setEnergy(0.3f);
+            server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
+            Assert.Equal(0.3f, plane.getEnergy(), 3);
+            plane.setEnergy(1f);
+            server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, new Copper.MessageInfo(new Copper.PeerId(6)));
+            Assert.Equal(1f, plane.getEnergy(), 3);
+            server.EntHand.ServerUnitManeuver(plane.shortId, flat180, EquipmentSlot.Armor, 0, 0f, 0f, info);
+            Assert.Equal(0.6f, plane.getEnergy(), 3);
         }
     }
 }

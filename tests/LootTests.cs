@@ -9,24 +9,18 @@ using Xunit;
 public class LootTests : IDisposable
 {
     readonly AlleraServer.AccountService accounts = new AlleraServer.AccountService(0, "test-key");
-    readonly GameObject scripts;
+    readonly InProcessServer harness;
     readonly GameServer server;
     readonly Copper.PeerId pid = new Copper.PeerId(5);
     readonly PlayerRecord player;
     readonly PlaneRecord plane;
-    ushort callId;
 
     /// <summary>A player who flies a new biplane (its starting gun equipped, its cargo empty).</summary>
     public LootTests()
     {
-        ConfigLoadingTests.LoadShippedConfig();
-        scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
-        server = scripts.GetComponentInChildren<GameServer>();
-        scripts.GetComponentInChildren<GameClient>().enabled = false;
-        var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-        server.Init(config);
-        server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
-        server.EntHand.SetupDispatch(server);
+        harness = new InProcessServer(null, accounts);
+        server = harness.Game;
+        server.transform.root.GetComponentInChildren<GameClient>().enabled = false;
         FrameLoop.Frame();
 
         server.PlayerDir.RegisterPlayer(pid);
@@ -45,20 +39,14 @@ public class LootTests : IDisposable
 
     public void Dispose()
     {
-        server.LocalPeer.Shutdown("test");
-        UnityEngine.Object.Destroy(scripts);
-        FrameLoop.Frame();
+        harness.Dispose();
         accounts.Dispose();
     }
 
-    /// <summary>The player's message, as the server's peer hands it on; a call gets its id as the
-    /// client's peer writes it.</summary>
+    /// <summary>The player's message, as the server's peer hands it on.</summary>
     void Receive(Copper.PackedMessage message, bool isCall = false)
     {
-        if (isCall)
-            message.Buffer.Write(++callId);
-        message.Buffer.Position = 0;
-        server.LocalPeer.Dispatcher.Dispatch(message.Buffer, new Copper.MessageInfo(pid));
+        harness.Send(player, message, isCall);
     }
 
     /// <summary>A loot bag of the item, dropped in the world.</summary>

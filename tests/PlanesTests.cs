@@ -45,42 +45,29 @@ public class PlaneRulesTests
     [Fact]
     public void APlaneOfALockedOrUnknownClassOrVariantOrBeyondTheHangarIsRefused()
     {
-        ConfigLoadingTests.LoadShippedConfig();
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var harness = new InProcessServer(null, accounts))
         {
-            var scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
-            var server = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-            server.Init(config);
-            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
-            try
-            {
-                var pid = new Copper.PeerId(5);
-                server.PlayerDir.RegisterPlayer(pid);
-                var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA") };
-                playerData.unlocks.Add("unlock_biplane");
-                server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
-                var info = new Copper.MessageInfo(pid);
+            var server = harness.Game;
+            var pid = new Copper.PeerId(5);
+            server.PlayerDir.RegisterPlayer(pid);
+            var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA") };
+            playerData.unlocks.Add("unlock_biplane");
+            server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
+            var info = new Copper.MessageInfo(pid);
 
-                server.ServerRequestCreateCharacter("fighter", "default", info);
-                server.ServerRequestCreateCharacter("zeppelin", "default", info);
-                server.ServerRequestCreateCharacter("biplane", "crimson", info);
-                Assert.Empty(playerData.planes);
+            server.ServerRequestCreateCharacter("fighter", "default", info);
+            server.ServerRequestCreateCharacter("zeppelin", "default", info);
+            server.ServerRequestCreateCharacter("biplane", "crimson", info);
+            Assert.Empty(playerData.planes);
 
-                server.ServerRequestCreateCharacter("biplane", "default", info);
-                var plane = Assert.Single(playerData.planes);
-                Assert.Equal("gun_pea", plane.stdInv.Equipped[EquipmentSlot.MainGun].defId);
+            server.ServerRequestCreateCharacter("biplane", "default", info);
+            var plane = Assert.Single(playerData.planes);
+            Assert.Equal("gun_pea", plane.stdInv.Equipped[EquipmentSlot.MainGun].defId);
 
-                // one hangar slot, taken
-                server.ServerRequestCreateCharacter("biplane", "default", info);
-                Assert.Single(playerData.planes);
-            }
-            finally
-            {
-                server.LocalPeer.Shutdown("test");
-                UnityEngine.Object.Destroy(scripts);
-                UnityEngine.FrameLoop.Frame();
-            }
+            // one hangar slot, taken
+            server.ServerRequestCreateCharacter("biplane", "default", info);
+            Assert.Single(playerData.planes);
         }
     }
 }

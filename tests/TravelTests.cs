@@ -10,64 +10,6 @@ using Xunit;
 // clients send; a player's switch to the nexus server of this machine.
 public class TravelTests
 {
-    /// <summary>A dedicated server of the scenario, listening, each message handled as it arrives;
-    /// disposing it stops it.</summary>
-    sealed class Server : IDisposable
-    {
-        public GameServer Game;
-        GameObject scripts;
-
-        public Server(string scenario, AlleraServer.AccountService accounts)
-        {
-            ConfigLoadingTests.LoadShippedConfig();
-            scripts = UnityEngine.Object.Instantiate(SceneBuilder.BuildFirstScene().ScriptsPrefab);
-            Game = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = PeerRole.Server, Scenario = scenario, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-            Game.Init(config);
-            Game.LocalPeer = Peer.StartServer(config.GetNetConfig(PeerRole.Server));
-            Game.EntHand.SetupDispatch(Game);
-        }
-
-        /// <summary>A player in a plane (its unit's short id) with its gold and two free cargo slots.</summary>
-        public PlayerRecord Join(int peer, int shortId, int gold)
-        {
-            var pid = new PeerId(peer);
-            Game.PlayerDir.RegisterPlayer(pid);
-            var record = Game.PlayerDir.GetPlayerRecord(pid);
-            record.sessionTicket = "session-" + peer;
-            var account = new GeneralID(2, (ulong)peer);
-            record.playerData = new PlayerData { accountId = account, playerName = "Pilot" + peer, playerCharacterId = "player-" + peer, storageCharacterId = "storage-" + peer };
-            record.playerData.pilot = new Pilot(account, true, false) { characterId = "pilot-" + peer };
-            record.playerData.SetCurrency("gold", gold);
-            var plane = new PlaneRecord(account) { characterId = "plane-" + peer };
-            plane.stdInv = new Inventory.StandardInventory(account, plane.characterId, 2, Inventory.InventoryOwner.Plane);
-            record.playerData.planes.Add(plane);
-            record.activeCharacterId = plane.characterId;
-            var unit = new GameObject("unit");
-            unit.SetActive(false);
-            record.SetUnit(unit, unit.AddComponent<PlayerScript>());
-            record.entity.shortId = shortId;
-            return record;
-        }
-
-        /// <summary>What the player's client sends, as the server's peer hands it on (a call with the
-        /// id the client's peer gives it).</summary>
-        public void Send(PlayerRecord from, PackedMessage message, bool isCall = false)
-        {
-            if (isCall)
-                new GeneratedDispatcher().RegisterOutgoingRPC(message);
-            message.Buffer.Position = 0;
-            Game.LocalPeer.Dispatcher.Dispatch(message.Buffer, new MessageInfo(from.peerId));
-        }
-
-        public void Dispose()
-        {
-            Game.LocalPeer.Shutdown("test");
-            UnityEngine.Object.Destroy(scripts);
-            FrameLoop.Frame();
-        }
-    }
-
     static string[] Cargo(PlayerRecord player)
     {
         return player.currentPlaneRecord.stdInv.Cargo.Where(item => item != null).Select(item => item.defId).ToArray();
@@ -77,7 +19,7 @@ public class TravelTests
     public void APlayerWithEnoughGoldBuysInTheNexusStoreAndOneWithoutIsRefused()
     {
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
-        using (var server = new Server("Nexus", accounts))
+        using (var server = new InProcessServer("Nexus", accounts))
         {
             // the Nexus server fills its shelves on its first step
             server.Game.StoreManager.Update();
@@ -100,7 +42,7 @@ public class TravelTests
     public void TwoPlayersTradeAnItemForGoldOnceBothAcceptAndACancelledTradeChangesNothing()
     {
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
-        using (var server = new Server("skyreach", accounts))
+        using (var server = new InProcessServer("skyreach", accounts))
         {
             var seller = server.Join(5, 50, 0);
             var buyer = server.Join(6, 60, 100);
