@@ -9,8 +9,9 @@ using Xunit;
 // test reads, and two players (autopilot clients) who type into their chat.
 public class ChatTests
 {
-    /// <summary>The server, listening, and the players that joined it.</summary>
-    sealed class World : IDisposable
+    /// <summary>The server, listening, with the client and quest manager beside it, and the players that
+    /// joined it (the quests tests use it too).</summary>
+    internal sealed class World : IDisposable
     {
         public GameServer Server;
         readonly AlleraServer.AccountService accounts = new AlleraServer.AccountService(0, "test-key");

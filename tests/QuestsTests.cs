@@ -14,68 +14,45 @@ public class QuestsTests
     [Fact]
     public void AQuestGoesFromAcceptToRewardThroughTheServer()
     {
-        ConfigLoadingTests.LoadShippedConfig();
-        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var world = new ChatTests.World())
         {
-            var init = SceneBuilder.BuildFirstScene();
-            var controls = UnityEngine.Object.Instantiate(init.ControlsPrefab);
-            var scripts = UnityEngine.Object.Instantiate(init.ScriptsPrefab);
-            var server = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = Copper.PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
-            server.Init(config);
-            // the client and the quest manager beside the server, as a dedicated server has them
-            bool doesRender = GlobalConfig.doesRender;
-            GlobalConfig.doesRender = false;
-            scripts.GetComponentInChildren<GameClient>().Init(config);
-            scripts.GetComponentInChildren<QuestManager>().Init();
-            server.LocalPeer = Copper.Peer.StartServer(config.GetNetConfig(Copper.PeerRole.Server));
+            var server = world.Server;
             FrameLoop.Frame();
-            try
+            var pid = new Copper.PeerId(5);
+            server.PlayerDir.RegisterPlayer(pid);
+            var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerCharacterId = "player" };
+            playerData.storageInv = new Inventory.StandardInventory(playerData.accountId, "storage", 10, Inventory.InventoryOwner.Storage);
+            var player = server.PlayerDir.GetPlayerRecord(pid);
+            player.playerData = playerData;
+            player.accountId = playerData.accountId;
+            var info = new Copper.MessageInfo(pid);
+
+            server.ServerEnterQuestGiver("harbor_master", info);
+            string questId = Assert.Single(QuestManager.Instance.GetGiverQuests("harbor_master"));
+            server.ServerAcceptQuestAtGiver("harbor_master", questId, info);
+            var progress = playerData.currentQuests[questId].goalProgress;
+
+            server.ServerCheckQuestAtGiver("harbor_master", questId, info);
+            Assert.Contains(questId, playerData.currentQuests.Keys);
+
+            // three scout drones that the player hit are destroyed on the server's step
+            var drones = Enumerable.Range(0, 3).Select(i => server.EntHand.CreateEntity("scout_drone", new Vector3(i, -200, 0), 0f, 0f,
+                server.LocalPeer.Id, Team.aiTeam, EntityHandler.NO_UNIT_REF, null).GetComponent<UnitScript>()).ToList();
+            foreach (var drone in drones)
             {
-                var pid = new Copper.PeerId(5);
-                server.PlayerDir.RegisterPlayer(pid);
-                var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerCharacterId = "player" };
-                playerData.storageInv = new Inventory.StandardInventory(playerData.accountId, "storage", 10, Inventory.InventoryOwner.Storage);
-                var player = server.PlayerDir.GetPlayerRecord(pid);
-                player.playerData = playerData;
-                player.accountId = playerData.accountId;
-                var info = new Copper.MessageInfo(pid);
-
-                server.ServerEnterQuestGiver("harbor_master", info);
-                string questId = Assert.Single(QuestManager.Instance.GetGiverQuests("harbor_master"));
-                server.ServerAcceptQuestAtGiver("harbor_master", questId, info);
-                var progress = playerData.currentQuests[questId].goalProgress;
-
-                server.ServerCheckQuestAtGiver("harbor_master", questId, info);
-                Assert.Contains(questId, playerData.currentQuests.Keys);
-
-                // three scout drones that the player hit are destroyed on the server's step
-                var drones = Enumerable.Range(0, 3).Select(i => server.EntHand.CreateEntity("scout_drone", new Vector3(i, -200, 0), 0f, 0f,
-                    server.LocalPeer.Id, Team.aiTeam, EntityHandler.NO_UNIT_REF, null).GetComponent<UnitScript>()).ToList();
-                foreach (var drone in drones)
-                {
-                    // the enemies' AI is not there yet: a dummy controller holds them still
-                    drone.setController(drone.gameObject.AddComponent<DummyUnitController>());
-                    drone.takeDamage(100f, EffectType.None, 0f, null, false, DamageSource.Bullet, playerData.accountId, "plane");
-                    server.flagUnitForKilling(drone, new KillInfo(KillReason.DestroyedFromDamage));
-                }
-                for (var until = DateTime.UtcNow.AddSeconds(10); progress[0] < 3 && DateTime.UtcNow < until;)
-                    FrameLoop.Frame();
-                Assert.Equal(3f, progress[0]);
-
-                server.ServerCheckQuestAtGiver("harbor_master", questId, info);
-                Assert.Empty(playerData.currentQuests);
-                Assert.True(playerData.prevQuests["drone_patrol"].successful);
-                Assert.Contains("unlock_biplane_crimson", playerData.unlocks);
+                // the enemies' AI is not there yet: a dummy controller holds them still
+                drone.setController(drone.gameObject.AddComponent<DummyUnitController>());
+                drone.takeDamage(100f, EffectType.None, 0f, null, false, DamageSource.Bullet, playerData.accountId, "plane");
+                server.flagUnitForKilling(drone, new KillInfo(KillReason.DestroyedFromDamage));
             }
-            finally
-            {
-                GlobalConfig.doesRender = doesRender;
-                server.LocalPeer.Shutdown("test");
-                UnityEngine.Object.Destroy(scripts);
-                UnityEngine.Object.Destroy(controls);
+            for (var until = DateTime.UtcNow.AddSeconds(10); progress[0] < 3 && DateTime.UtcNow < until;)
                 FrameLoop.Frame();
-            }
+            Assert.Equal(3f, progress[0]);
+
+            server.ServerCheckQuestAtGiver("harbor_master", questId, info);
+            Assert.Empty(playerData.currentQuests);
+            Assert.True(playerData.prevQuests["drone_patrol"].successful);
+            Assert.Contains("unlock_biplane_crimson", playerData.unlocks);
         }
     }
 
