@@ -112,14 +112,16 @@ public class ChatTests
             using (var aceClient = world.Join("31", "Ace", out ace))
             using (var bobClient = world.Join("32", "Bob", out bob))
             {
+                // Bob's view at Ace's plane (the autopilots may fly them apart)
+                world.Server.EntHand.Viewpoints.Follow(bob.peerId, ace.unit);
                 aceClient.Type("hello there");
                 world.Pump(bobClient, () => bobClient.Log.Contains("Ace hello there"));
 
-                // Bob's view far away: Ace's chat doesn't reach him; back at his plane, it does.
+                // Bob's view far away: Ace's chat doesn't reach him; back at Ace's plane, it does.
                 world.Server.EntHand.Viewpoints.Move(bob.peerId, ace.entity.transform.position + new Vector3(500, 0, 0), true);
                 aceClient.Type("far from Bob");
                 world.Pump(bobClient, () => world.Log.Contains("Proximity chat from Ace far from Bob"));
-                world.Server.EntHand.Viewpoints.Follow(bob.peerId, bob.unit);
+                world.Server.EntHand.Viewpoints.Follow(bob.peerId, ace.unit);
                 aceClient.Type("near Bob");
                 world.Pump(bobClient, () => bobClient.Log.Contains("Ace near Bob"));
                 Assert.DoesNotContain("far from Bob", bobClient.Log);
