@@ -40,7 +40,7 @@ public static class SceneBuilder
         init.UICameraPrefab = Prefab("UICamera", typeof(Camera), typeof(SystemHud), typeof(UICoreFocusManager));
         // the hud wakes after the widgets it hides as it wakes (the player info it syncs before it shows it)
         var hud = Child(init.UICameraPrefab, "PlayerHud", typeof(PlayerHud)).GetComponent<PlayerHud>();
-        hud.genericLeftMenuPrefab = LeftMenuPrefab();
+        hud.genericLeftMenuPrefab = LeftMenuPrefab("GenericLeftMenu");
         hud.scrollingLoginPrefab = MenuPrefab(typeof(UGUILoginMenu));
         hud.scrollingLoginRegisterPrefab = MenuPrefab(typeof(UGUILoginRegisterMenu));
         hud.scrollingLoginResetPrefab = MenuPrefab(typeof(UGUILoginResetMenu));
@@ -202,10 +202,19 @@ public static class SceneBuilder
     /// <summary>A row of a list: the row's component, filled blank, selectable through a UICoreControl.</summary>
     static RectTransform ListItemPrefab(System.Type item)
     {
-        var prefab = Prefab(item.Name, typeof(RectTransform), item);
-        ((RectTransform)prefab.transform).sizeDelta = new Vector2(300, 40);
+        var prefab = ItemPrefab(item.Name, item);
+        prefab.sizeDelta = new Vector2(300, 40);
+        return prefab;
+    }
+
+    /// <summary>A menu's item: its component, filled blank; its input field, or else a button child,
+    /// is its control.</summary>
+    static RectTransform ItemPrefab(string name, System.Type item)
+    {
+        var prefab = Prefab(name, typeof(RectTransform), item);
         FillWithBlanks(prefab.GetComponent(item), 1);
-        Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button)).AddComponent<UICoreControl>();
+        var input = prefab.GetComponentInChildren<UnityEngine.UI.InputField>(true);
+        (input != null ? input.gameObject : Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button))).AddComponent<UICoreControl>();
         return (RectTransform)prefab.transform;
     }
 
@@ -225,7 +234,7 @@ public static class SceneBuilder
     /// <summary>A quest giver's building, named after its giver: a trigger that the local plane docks in.</summary>
     static GameObject QuestGiverPrefab(string giverId)
     {
-        var building = typeof(GameClient).Assembly.GetType("TDYR.QuestGiverBuilding");
+        var building = GameType("TDYR.QuestGiverBuilding");
         var prefab = Prefab(giverId, typeof(CircleCollider2D), building);
         prefab.GetComponent<CircleCollider2D>().isTrigger = true;
         building.GetField("giverId").SetValue(prefab.GetComponent(building), giverId);
@@ -235,9 +244,9 @@ public static class SceneBuilder
 
     /// <summary>The left menu the scrolling menus open in: a title, the scroll content the items go
     /// into, the button texts and the control group their controls join.</summary>
-    static GameObject LeftMenuPrefab()
+    static GameObject LeftMenuPrefab(string name, params System.Type[] parts)
     {
-        var prefab = Prefab("GenericLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup));
+        var prefab = Prefab(name, new[] { typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup) }.Concat(parts).ToArray());
         FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
         return prefab;
     }
@@ -246,8 +255,7 @@ public static class SceneBuilder
     /// sections, a section's products), each kind of entry a store button.</summary>
     static GameObject StoreLeftMenuPrefab()
     {
-        var prefab = Prefab("StoreLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup), typeof(UGUIStoreLeftMenu));
-        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        var prefab = LeftMenuPrefab("StoreLeftMenu", typeof(UGUIStoreLeftMenu));
         var menu = prefab.GetComponent<UGUIStoreLeftMenu>();
         menu.FallbackProductIcon = "UnknownArt";
         menu.BannerPrefab = StoreButtonPrefab("BannerPrefab");
@@ -275,9 +283,7 @@ public static class SceneBuilder
     /// cargo's items.</summary>
     static GameObject SecureTradeLeftMenuPrefab()
     {
-        var prefab = Prefab("SecureTradeLeftMenu", typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup),
-            typeof(UGUISecureTradeLeftMenu), typeof(UGUISecureTrade));
-        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        var prefab = LeftMenuPrefab("SecureTradeLeftMenu", typeof(UGUISecureTradeLeftMenu), typeof(UGUISecureTrade));
         var menu = prefab.GetComponent<UGUISecureTradeLeftMenu>();
         menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
         FillWithBlanks(menu.ItemPrefab.GetComponent<ItemIcon>(), 1);
@@ -334,13 +340,7 @@ public static class SceneBuilder
                 field.SetValue(prefab.GetComponent(menu), header.transform);
             }
             else if (MenuItems.TryGetValue(field.Name, out item))
-            {
-                var itemPrefab = Prefab(field.Name, typeof(RectTransform), item);
-                FillWithBlanks(itemPrefab.GetComponent(item), 1);
-                var input = itemPrefab.GetComponentInChildren<UnityEngine.UI.InputField>(true);
-                (input != null ? input.gameObject : Child(itemPrefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button))).AddComponent<UICoreControl>();
-                field.SetValue(prefab.GetComponent(menu), itemPrefab.transform);
-            }
+                field.SetValue(prefab.GetComponent(menu), ItemPrefab(field.Name, item));
         }
         return prefab;
     }
@@ -415,6 +415,8 @@ public static class SceneBuilder
         var pools = Prefab(name);
         foreach (var pool in PoolNames)
             Child(pools, pool, typeof(SpawnPool));
+        var pfx = pools.transform.Find("PFX").GetComponent<SpawnPool>();
+        var ui = pools.transform.Find("UI").GetComponent<SpawnPool>();
         // the art a plane, unit or item shows when its own is missing, as all of it is here
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
@@ -422,13 +424,13 @@ public static class SceneBuilder
         // and an item icon (the store's products, the trade's items)
         pools.transform.Find("Items").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
         // the flash a gun shows as it fires, which emits nothing
-        pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(Magic.DEFAULT_MUZZLE_FLASH).transform);
+        pfx.preloadPrefabs.Add(Prefab(Magic.DEFAULT_MUZZLE_FLASH).transform);
         // an item icon's overlays (better, worse or unusable than what is equipped, soulbound) and
         // the effects of a better item picked up, blank
         foreach (var overlay in new[] { "ArrowGreen", "ArrowRed", "ArrowUnusable", "ItemSoulboundEffect" })
-            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(overlay, typeof(RectTransform)).transform);
+            ui.preloadPrefabs.Add(Prefab(overlay, typeof(RectTransform)).transform);
         foreach (var effect in new[] { "itemUpgradeGun", "itemUpgradeSecondary", "itemUpgradeEngine", "itemUpgradeArmor" })
-            pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(Prefab(effect).transform);
+            pfx.preloadPrefabs.Add(Prefab(effect).transform);
         // the zone that opens on a player asking to trade
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
@@ -446,10 +448,9 @@ public static class SceneBuilder
         foreach (var item in new[] { line, special })
             Child(item, "Control", typeof(RectTransform), typeof(UICoreControl));
         foreach (var prefab in new[] { header, line, special })
-            pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(prefab.transform);
+            ui.preloadPrefabs.Add(prefab.transform);
         // the other effects of a fight: an explosion, the pilot bailing out, a dodged bullet, the XP
         // a kill gives, and the particles played by name (each a blank effect)
-        var pfx = pools.transform.Find("PFX").GetComponent<SpawnPool>();
         foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
@@ -525,6 +526,7 @@ public static class SceneBuilder
                 if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.IsDefined(typeof(HideInInspector), true) || field.GetValue(component) != null)
                     continue;
                 var fieldType = field.FieldType;
+                var prefabType = PrefabOfType(field);
                 if (fieldType.IsArray && typeof(Object).IsAssignableFrom(fieldType.GetElementType()))
                     field.SetValue(component, System.Array.CreateInstance(fieldType.GetElementType(), 0));
                 else if (typeof(ScriptableObject).IsAssignableFrom(fieldType) && !fieldType.IsAbstract)
@@ -546,12 +548,12 @@ public static class SceneBuilder
                 else if (fieldType == typeof(GameObject))
                     // blank art: an object that draws nothing
                     field.SetValue(component, Child(owner, field.Name, typeof(RectTransform), typeof(MeshRenderer)));
-                else if (PrefabOfType(field) != null && depth > 0)
+                else if (prefabType != null && depth > 0)
                 {
                     // a prefab field named after the game's component it carries ("DialogueMessagePrefab")
-                    var prefab = Prefab(field.Name, typeof(RectTransform), typeof(CanvasGroup), PrefabOfType(field));
+                    var prefab = Prefab(field.Name, typeof(RectTransform), typeof(CanvasGroup), prefabType);
                     field.SetValue(component, prefab.transform);
-                    FillWithBlanks(prefab.GetComponent(PrefabOfType(field)), depth - 1);
+                    FillWithBlanks(prefab.GetComponent(prefabType), depth - 1);
                 }
                 else if (typeof(Component).IsAssignableFrom(fieldType) && (!fieldType.IsAbstract || fieldType == typeof(TMPro.TMP_Text)) && depth > 0)
                 {

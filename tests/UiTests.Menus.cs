@@ -10,9 +10,8 @@ public partial class UiTests
     /// Opens the reset menu the way LoginStateMachine does, from the scene's prefabs: a generic
     /// left menu, the menu bound to it by Init, its control group focused on a new layer.
     /// </summary>
-    static UGUILoginResetMenu OpenResetMenu(List<string> completions)
+    static UGUILoginResetMenu OpenResetMenu(PlayerHud hud, List<string> completions)
     {
-        var hud = SceneBuilder.BuildFirstScene().UICameraPrefab.GetComponentInChildren<PlayerHud>(true);
         var leftMenu = Object.Instantiate(hud.genericLeftMenuPrefab).GetComponent<UGUIGenericLeftMenu>();
         var menu = Object.Instantiate(hud.scrollingLoginResetPrefab).GetComponent<UGUILoginResetMenu>();
         menu.OnCompleted += (username, outcome) => completions.Add(outcome + ":" + username);
@@ -28,9 +27,10 @@ public partial class UiTests
         var events = new GameObject("events").AddComponent<EventSystem>();
         var focus = new GameObject("focus").AddComponent<UICoreFocusManager>();
         var completions = new List<string>();
+        var hud = SceneBuilder.BuildFirstScene().UICameraPrefab.GetComponentInChildren<PlayerHud>(true);
 
         // Init fills the list into the left menu and the focus selects the first item.
-        var menu = OpenResetMenu(completions);
+        var menu = OpenResetMenu(hud, completions);
         UGUIGenericLeftMenu leftMenu = menu.LeftMenu;
         Assert.Same(menu, leftMenu.Controller);
         Assert.Equal("Forgot your password?", leftMenu.TitleUGUI.text);
@@ -59,7 +59,7 @@ public partial class UiTests
 
         // Back from an action item reports the cancel and closes the menu.
         completions.Clear();
-        menu = OpenResetMenu(completions);
+        menu = OpenResetMenu(hud, completions);
         leftMenu = menu.LeftMenu;
         menu.SelectItemAtIndex(2);
         Assert.Equal("Register", leftMenu.AdvanceButtonText.text);
@@ -104,12 +104,7 @@ public class LoginMenuTests
             {
                 // A wrong password: the service refuses it and the login menu says so.
                 login.StartLogin();
-                var menu = Object.FindObjectOfType<UGUILoginMenu>();
-                Type(menu, 0, "bob");
-                Type(menu, 1, "secret");
-                menu.SelectItemAtIndex(2);
-                menu.LeftMenu.OnButtonAdvanceCb();
-                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                var menu = LogIn(Object.FindObjectOfType<UGUILoginMenu>(), "bob", "secret");
                 Assert.Equal(TextMachine.GetUI("login_error_account_not_found"), menu.items[0].GetComponent<UGUILoginTextItem>().WarningField.text);
 
                 // Registering through the register menu signs the player up and in.
@@ -127,12 +122,7 @@ public class LoginMenuTests
 
                 // The next login with a wrong password is told so on the password field.
                 login.StartLogin();
-                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
-                Type(menu, 0, "bob");
-                Type(menu, 1, "wrong");
-                menu.SelectItemAtIndex(2);
-                menu.LeftMenu.OnButtonAdvanceCb();
-                menu = Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+                menu = LogIn(Pump(() => Object.FindObjectOfType<UGUILoginMenu>()), "bob", "wrong");
                 Assert.Equal(TextMachine.GetUI("login_error_wrong_password"), menu.items[1].GetComponent<UGUILoginTextItem>().WarningField.text);
 
                 // Asking for a forgotten name through the reset menu returns to the login menu.
@@ -165,6 +155,16 @@ public class LoginMenuTests
     static void Type(UGUILeftMenuList menu, int item, string text)
     {
         menu.items[item].GetComponentInChildren<InputField>().text = text;
+    }
+
+    /// <summary>Logs in on the login menu with the name and password; the login menu that shows after.</summary>
+    static UGUILoginMenu LogIn(UGUILoginMenu menu, string name, string password)
+    {
+        Type(menu, 0, name);
+        Type(menu, 1, password);
+        menu.SelectItemAtIndex(2);
+        menu.LeftMenu.OnButtonAdvanceCb();
+        return Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
     }
 
     /// <summary>Runs frames until found is there (ten seconds at most).</summary>
