@@ -187,7 +187,7 @@ public class AI : ProximityAwareUnitController
 			}
 		}
 		Jot.Msg("ai", unitScript, "enters", current.name);
-		GameServer.Instance.SendAIDebug(unitScript.shortId, DebugText());
+		GameServer.Instance.SendAIDebug(this);
 	}
 
 	void RunEntry(State state)
@@ -503,10 +503,10 @@ public class AI : ProximityAwareUnitController
 				variables[ev.name] = (int)ev.value;
 				break;
 			case EventCode.VariableAdd:
-				variables[ev.name] = variables.GetDefault(ev.name, 0) + (int)ev.value;
+				variables.IncValue(ev.name, (int)ev.value);
 				break;
 			case EventCode.VariableSubtract:
-				variables[ev.name] = variables.GetDefault(ev.name, 0) - (int)ev.value;
+				variables.IncValue(ev.name, -(int)ev.value);
 				break;
 			case EventCode.KillFamily:
 				Kill(unitScript.GetWholeFamily());

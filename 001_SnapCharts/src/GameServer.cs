@@ -1047,18 +1047,19 @@ public partial class GameServer : GameBase
 	/// <summary>
 	/// Tells the players that watch the AI unit (ServerWatchAI) what it is doing.
 	/// </summary>
-	public void SendAIDebug(int shortId, string text)
+	public void SendAIDebug(AI ai)
 	{
-		foreach (var watcher in aiWatchers)
+		int shortId = ai.unitScript.shortId;
+		string text = null;
+		foreach (PlayerRecord watcher in PlayerDir.AllPlayerRecords.Values)
 		{
-			if (watcher.Value == shortId)
+			if (watcher.watchingAI == shortId)
 			{
-				LocalPeer.SendToPeer(watcher.Key, ChannelIndex.Debug, GeneratedDispatcher.Pack_ClientReceiveAIDebug(shortId, text));
+				text = text ?? ai.DebugText();
+				LocalPeer.SendToPeer(watcher.peerId, ChannelIndex.Debug, GeneratedDispatcher.Pack_ClientReceiveAIDebug(shortId, text));
 			}
 		}
 	}
-
-	private Dictionary<PeerId, int> aiWatchers = new Dictionary<PeerId, int>();
 
 	#endregion
 
@@ -1692,27 +1693,36 @@ public partial class GameServer : GameBase
 	/// </summary>
 	private UTask SaveCharacter(PlayerRecord playerRecord, Backend.IStorableCharacter storable)
 	{
+		return Persist.backendClient.SaveCharacter(playerRecord.accountId, playerRecord.sessionTicket, ToCharacter(storable));
+	}
+
+	private static Allera.Character ToCharacter(Backend.IStorableCharacter storable)
+	{
 		var character = new Allera.Character();
 		storable.SaveInto(character);
-		return Persist.backendClient.SaveCharacter(playerRecord.accountId, playerRecord.sessionTicket, character);
+		return character;
 	}
 
 	/// <summary>
-	/// All of the player's characters: the player, its storage, its pilot and its planes; the
-	/// task completes when the account service has them all.
+	/// All of the player's characters: the player, its storage, its pilot and its planes.
+	/// </summary>
+	private static IEnumerable<Backend.IStorableCharacter> StorableCharacters(PlayerData playerData)
+	{
+		yield return playerData.storablePlayer;
+		yield return playerData.storableStorage;
+		yield return playerData.pilot;
+		foreach (PlaneRecord plane in playerData.planes)
+		{
+			yield return plane;
+		}
+	}
+
+	/// <summary>
+	/// Saves all of the player's characters; the task completes when the account service has them all.
 	/// </summary>
 	private UTask SavePlayerData(PlayerRecord playerRecord)
 	{
-		PlayerData playerData = playerRecord.playerData;
-		var saves = new List<UTask>();
-		saves.Add(SaveCharacter(playerRecord, playerData.storablePlayer));
-		saves.Add(SaveCharacter(playerRecord, playerData.storableStorage));
-		saves.Add(SaveCharacter(playerRecord, playerData.pilot));
-		foreach (PlaneRecord plane in playerData.planes)
-		{
-			saves.Add(SaveCharacter(playerRecord, plane));
-		}
-		return new UTaskCollection(saves);
+		return new UTaskCollection(StorableCharacters(playerRecord.playerData).Select(storable => SaveCharacter(playerRecord, storable)).ToList());
 	}
 
 	/// <summary>
@@ -2344,12 +2354,17 @@ public partial class GameServer : GameBase
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerWatchAI(int shortId, Copper.MessageInfo info)
 	{
-		aiWatchers[info.SenderId] = shortId;
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		playerRecord.watchingAI = shortId;
 		Entity unit = EntHand._lookupUnitNoRequest(shortId);
 		AI ai = unit == null ? null : unit.GetComponent<AI>();
 		if (ai != null && ai.CurrentState != null)
 		{
-			SendAIDebug(shortId, ai.DebugText());
+			SendAIDebug(ai);
 		}
 	}
 	/// <summary>
@@ -2837,15 +2852,7 @@ public partial class GameServer : GameBase
 			return;
 		}
 		PlayerData data = player.playerData;
-		var storables = new List<Backend.IStorableCharacter> { data.storablePlayer, data.storableStorage, data.pilot };
-		storables.AddRange(data.planes.Cast<Backend.IStorableCharacter>());
-		var characters = new List<Allera.Character>();
-		foreach (var storable in storables.Where(it => it != null))
-		{
-			var character = new Allera.Character();
-			storable.SaveInto(character);
-			characters.Add(character);
-		}
+		var characters = StorableCharacters(data).Where(it => it != null).Select(ToCharacter).ToList();
 		// an item's data as its JSON text, as a character's data holds JSON texts
 		var items = data.nonStandartItems.Select(item => new Dictionary<string, object> {
 			{ "itemid", item.ItemId }, { "tags", item.Tags }, { "data", item.Data == null ? null : item.Data.ToJson() } }).ToList();
@@ -3589,7 +3596,7 @@ public partial class GameServer : GameBase
 			Jot.Out("No room for", item, "of", playerRecord.playerData.playerName, "for", reason);
 			LocalPeer.SendToPeer(playerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientCargoFull());
 		}
-		CompleteAutoCompleteQuests(PlayerDir.GetPlayerRecord(playerId));
+		CompleteAutoCompleteQuests(playerRecord);
     }
 
 	/// <summary>

@@ -149,10 +149,6 @@ public class TerrainWorldMaker : WorldMaker
             {
                 SpawnOne(spawns);
             }
-            foreach (SpawningTerritory territory in spawns.territories)
-            {
-                territory.initialSpawnCount = spawns.count;
-            }
             Jot.Out("Spawned", spawns.count, spawns.unit.templateName, "in", spawns.site.territory, "of", spawns.target);
             yield return null;
         }
