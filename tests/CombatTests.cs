@@ -55,22 +55,11 @@ public class CombatTests
         {
             var server = harness.Game;
             FrameLoop.Frame();
-            var pid = new Copper.PeerId(5);
-            server.PlayerDir.RegisterPlayer(pid);
-            var playerData = new PlayerData { accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA"), playerName = "Ace" };
-            playerData.unlocks.Add("unlock_biplane");
-            playerData.pilot = new Pilot(playerData.accountId, true, false);
-            var record = server.PlayerDir.GetPlayerRecord(pid);
-            record.playerData = playerData;
-            record.accountId = playerData.accountId;
-            var info = new Copper.MessageInfo(pid);
-            server.EntHand.Viewpoints.Add(server.EntHand, pid, server.worldMaker.GetPlayerStartPosition());
-            server.ServerRequestCreateCharacter("biplane", "default", info);
-            server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
+            var record = harness.SpawnBiplane();
 
             var scoutRef = server.spawnOne("scout_drone", record.unit.transform.position + new Vector3(6f, 0f), 0f);
             Step(() => !scoutRef.IsFreezeDried && scoutRef.IsObjectActive);
-            test(server, pid, scoutRef.Instance);
+            test(server, record.peerId, scoutRef.Instance);
         }
     }
 

@@ -51,16 +51,9 @@ public class FlyingTests
             var server = harness.Game;
             // the server's first step, before the player comes
             FrameLoop.Frame();
-            var pid = new Copper.PeerId(5);
-            server.PlayerDir.RegisterPlayer(pid);
-            var account = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA");
-            var playerData = new PlayerData { accountId = account, pilot = new Pilot(account, true, true) };
-            playerData.unlocks.Add("unlock_biplane");
-            server.PlayerDir.GetPlayerRecord(pid).playerData = playerData;
-            var info = new Copper.MessageInfo(pid);
-            server.ServerRequestCreateCharacter("biplane", "default", info);
-            server.ServerRequestSpawnPlayerPlane(playerData.planes[0].characterId, false, GeneralID.None, info);
-            var plane = (UnitScript)server.PlayerDir.GetPlayerRecord(pid).entity;
+            var record = harness.SpawnBiplane();
+            var info = new Copper.MessageInfo(record.peerId);
+            var plane = (UnitScript)record.entity;
 
             var input = new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 1 << (int)EquipmentSlot.MainGun, false, false, 1, 0, SteerType.Relative);
             server.ServerReceivePlayerInput(input, 0f, 0f, info);

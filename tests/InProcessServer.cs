@@ -42,6 +42,23 @@ sealed class InProcessServer : IDisposable
         return record;
     }
 
+    /// <summary>A player (Ace, peer 5) who has created a biplane and spawned it at the world's start,
+    /// its view there.</summary>
+    public PlayerRecord SpawnBiplane()
+    {
+        var pid = new PeerId(5);
+        Game.PlayerDir.RegisterPlayer(pid);
+        var record = Game.PlayerDir.GetPlayerRecord(pid);
+        record.accountId = GeneralID.FromBase64("AgwWZKO20TZqKMrdIdd8GA");
+        record.playerData = new PlayerData { accountId = record.accountId, playerName = "Ace", pilot = new Pilot(record.accountId, true, false) };
+        record.playerData.unlocks.Add("unlock_biplane");
+        var info = new MessageInfo(pid);
+        Game.EntHand.Viewpoints.Add(Game.EntHand, pid, Game.worldMaker.GetPlayerStartPosition());
+        Game.ServerRequestCreateCharacter("biplane", "default", info);
+        Game.ServerRequestSpawnPlayerPlane(record.playerData.planes[0].characterId, false, GeneralID.None, info);
+        return record;
+    }
+
     /// <summary>What the player's client sends, as the server's peer hands it on (a call with the
     /// id the client's peer gives it).</summary>
     public void Send(PlayerRecord from, PackedMessage message, bool isCall = false)
