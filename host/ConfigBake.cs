@@ -31,8 +31,11 @@ public static class ConfigBake
             });
         }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(bundlePath)));
-        using (var bundle = File.Create(bundlePath))
+        // written beside it and moved into place, so programs started together each read a whole bundle
+        string written = bundlePath + "." + Environment.ProcessId;
+        using (var bundle = File.Create(written))
             new BinarySerializer().Serialize(files, bundle, BinarySerializer.CompressionEnum.None, BinarySerializer.EncryptionEnum.None);
+        File.Move(written, bundlePath, true);
     }
 
     /// <summary>FNV-1a over the file's bytes.</summary>

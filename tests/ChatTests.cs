@@ -14,7 +14,7 @@ public class ChatTests
     internal sealed class World : IDisposable
     {
         public GameServer Server;
-        readonly AlleraServer.AccountService accounts = new AlleraServer.AccountService(0, "test-key");
+        public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
         readonly GameObject scripts, controls;
         readonly bool doesRender;
         readonly string port = StartTests.FreeUdpPort().ToString();
@@ -36,7 +36,7 @@ public class ChatTests
             controls = UnityEngine.Object.Instantiate(init.ControlsPrefab);
             scripts = UnityEngine.Object.Instantiate(init.ScriptsPrefab);
             Server = scripts.GetComponentInChildren<GameServer>();
-            var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = accounts.Url, AlleraSecret = "test-key" };
+            var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
             Server.Init(config);
             // the client and the quest manager beside the server, as a dedicated server has them
             doesRender = GlobalConfig.doesRender;
@@ -54,7 +54,7 @@ public class ChatTests
         public StartTests.Game Join(string steamId, string name, out PlayerRecord player)
         {
             var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot",
-                "-steamuser", steamId, name, "ALLERA_URL=" + accounts.Url, "ALLERA_SECRET=test-key");
+                "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
             PlayerRecord found = null;
             Pump(client, () => (found = Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == name && p.entity != null)) != null
                 && client.Log.Contains("SetClientUIState PlayingGame"));
@@ -99,7 +99,7 @@ public class ChatTests
             UnityEngine.Object.Destroy(scripts);
             UnityEngine.Object.Destroy(controls);
             FrameLoop.Frame();
-            accounts.Dispose();
+            Accounts.Dispose();
         }
     }
 
@@ -175,17 +175,18 @@ public class ChatTests
         using (var world = new World())
         {
             PlayerRecord ace, bob;
+            // the service's operator makes Bob an admin (the account item tagged admin); Ace is none
+            world.Accounts.GiveItem("Bob", "admin", "admin");
             using (var aceClient = world.Join("51", "Ace", out ace))
             using (var bobClient = world.Join("52", "Bob", out bob))
             {
-                // Bob, no admin, may not spectate or use the server's commands
-                bobClient.Type("/spectate");
-                world.Pump(bobClient, () => world.Log.Contains("Refusing to let Bob spectate"));
-                bobClient.Type("/serverperf");
-                world.Pump(bobClient, () => bobClient.Log.Contains("/server_status/command_not_allowed"));
-                Assert.False(bob.isSpectator || bob.receivesServerStats);
+                // Ace, no admin, may not spectate or use the server's commands
+                aceClient.Type("/spectate");
+                world.Pump(aceClient, () => world.Log.Contains("Refusing to let Ace spectate"));
+                aceClient.Type("/serverperf");
+                world.Pump(aceClient, () => aceClient.Log.Contains("/server_status/command_not_allowed"));
+                Assert.False(ace.isSpectator || ace.receivesServerStats);
 
-                bob.playerData.permissions.Grant(PermissionEnum.Spectate);
                 bobClient.Type("/spectate");
                 world.Pump(bobClient, () => bob.isSpectator);
                 world.TypeUntil(bobClient, "/follow Ace", () => world.Server.EntHand.Viewpoints[bob.peerId].FollowObject == ace.unit);

@@ -24,12 +24,15 @@ public class StartTests
     }
 
     [Fact]
-    public void BehindTheCheckAServerListensOnItsLocalPort()
+    public void BehindTheCheckServersStartedTogetherListenOnTheirLocalPorts()
     {
-        int port = FreeUdpPort();
+        // each bakes the config bundle as it starts
+        int port = FreeUdpPort(), other = FreeUdpPort();
         using (var server = Game.Start("Start.dll", "-server", "-connecttolocalport", port.ToString()))
+        using (var second = Game.Start("Start.dll", "-server", "-connecttolocalport", other.ToString()))
         {
             server.WaitFor("Server listening on port " + port);
+            second.WaitFor("Server listening on port " + other);
             Assert.DoesNotContain("Application is not genuine", server.Log);
         }
     }

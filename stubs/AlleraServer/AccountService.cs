@@ -51,6 +51,8 @@ namespace AlleraServer
         readonly Dictionary<string, Account> m_Sessions = new Dictionary<string, Account>();
         readonly Dictionary<string, Upload> m_Uploads = new Dictionary<string, Upload>();
         readonly JsonArray m_Nexus = new JsonArray();
+        /// <summary>Account items given to accounts by name (lower case) before they exist.</summary>
+        readonly List<KeyValuePair<string, JsonObject>> m_Given = new List<KeyValuePair<string, JsonObject>>();
 
         /// <summary>The service's address, "http://127.0.0.1:port".</summary>
         public string Url { get; private set; }
@@ -89,6 +91,29 @@ namespace AlleraServer
                     ["playersmax"] = playersMax,
                 });
             }
+        }
+
+        /// <summary>As the service's operator does: gives the account of that name an account item with these
+        /// tags, now or, for a name not yet taken, when it signs up.</summary>
+        public void GiveItem(string username, string itemId, params string[] tags)
+        {
+            lock (m_Lock)
+            {
+                var item = new JsonObject { ["itemid"] = itemId, ["tags"] = new JsonArray(tags.Select(tag => (JsonNode)tag).ToArray()) };
+                m_Given.Add(new KeyValuePair<string, JsonObject>(username.ToLowerInvariant(), item));
+                HandOnGivenItems();
+            }
+        }
+
+        /// <summary>Moves the items given by name into the accounts that have that name.</summary>
+        void HandOnGivenItems()
+        {
+            m_Given.RemoveAll(given =>
+            {
+                var account = FindByName(given.Key);
+                if (account != null) account.Items.Add(given.Value);
+                return account != null;
+            });
         }
 
         protected override void Answer(HttpListenerContext context)
@@ -241,6 +266,7 @@ namespace AlleraServer
                 SteamId = steamId,
             };
             m_Accounts.Add(account);
+            HandOnGivenItems();
             return SignIn(account);
         }
 

@@ -6,7 +6,7 @@
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
 // A client types each line it is given on its standard input into the chat and sends it, as a
-// player does.
+// player does; a line "<KEY>" presses that key, "<KEY SECONDS>" holds it (see TypeIntoChat).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -59,7 +59,30 @@ public static class Program
             Jot.Callbacks += Utils.OnJotLog;
             UnityEngine.Object.Instantiate(init.ControlsPrefab);
             var menu = UnityEngine.Object.Instantiate(init.ConfigPrefab).GetComponent<GameConfigMenu>();
-            menu.onComplete += gameConfig => StartScripts(init, gameConfig);
+            menu.onComplete += gameConfig =>
+            {
+                UnityEngine.Object.Destroy(menu.gameObject);
+                StartScripts(init, gameConfig);
+            };
+            return UTask.CreateCompleted();
+        }));
+        loader.Add(new FuncLoadable(progress =>
+        {
+            foreach (var prefab in init.AdditionalClientPrefabs)
+                UnityEngine.Object.Instantiate(prefab);
+            return UTask.CreateCompleted();
+        }));
+        loader.Add(new FuncLoadable(progress =>
+        {
+            CodeStage.AntiCheat.Detectors.ObscuredCheatingDetector.StartDetection(GameClient.OnClientInputDown);
+            return UTask.CreateCompleted();
+        }));
+        loader.Add(new FuncLoadable(progress =>
+        {
+            if (SBConfig.Instance.GetGlobalConfig().detailedPeerAnomalyDetection)
+                Peer.AnomalyDetectorBlock = id => AnomalyScript.Detector.Block(id, 1, -1f);
+            if (SBConfig.Instance.GetGlobalConfig().detailedPVSAnomalyDetection)
+                PVS.PVSCollection<EntityKillStruct>.AnomalyDetectorBlock = id => AnomalyScript.Detector.Block(id, 1, -1f);
             return UTask.CreateCompleted();
         }));
         loader.StartLoading();
@@ -97,7 +120,8 @@ public static class Program
         scripts.GetComponentInChildren<QuestManager>().Init();
         UnityEngine.Object.FindObjectOfType<SetupLogWatcher>().Init(gameConfig);
         init.LaunchNetworking(gameConfig);
-        CodeStage.AntiCheat.Detectors.ObscuredCheatingDetector.StartDetection(GameClient.OnClientInputDown);
+        if (gameConfig.peerRole == PeerRole.Server)
+            AutomaticQualityAdjustment.SwitchToLowest();
         Jot.Out("Started behind the licence check as", gameConfig.peerRole);
         if (gameConfig.peerRole == PeerRole.Client && GlobalConfig.doesRender)
         {
@@ -107,7 +131,9 @@ public static class Program
         }
     }
 
-    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame.</summary>
+    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame; a line
+    /// "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
+    /// "&lt;KEY SECONDS&gt;" holds it down that long.</summary>
     static IEnumerator TypeIntoChat(ConcurrentQueue<string> lines)
     {
         for (;;)
@@ -115,6 +141,11 @@ public static class Program
             string line;
             if (lines.TryDequeue(out line))
             {
+                if (line.StartsWith("<") && line.EndsWith(">"))
+                {
+                    yield return Press(line.Substring(1, line.Length - 2).Split(' '));
+                    continue;
+                }
                 var chat = GameClient.Instance.chatManager;
                 chat.Show();
                 chat.inputField.text = line;
@@ -122,5 +153,16 @@ public static class Program
             }
             yield return null;
         }
+    }
+
+    /// <summary>Holds the key down from the next frame on, for a frame or the seconds given, as a player does.</summary>
+    static IEnumerator Press(string[] key)
+    {
+        var code = (KeyCode)Enum.Parse(typeof(KeyCode), key[0], true);
+        Input.SetKey(code, true);
+        yield return null;
+        if (key.Length > 1)
+            yield return new WaitForSeconds(float.Parse(key[1], System.Globalization.CultureInfo.InvariantCulture));
+        Input.SetKey(code, false);
     }
 }

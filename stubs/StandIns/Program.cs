@@ -1,0 +1,35 @@
+// Starts the stand-in servers of stubs/ for a try, until it is stopped: the account service (AlleraServer)
+// and the analytics (PhantasmServer) on the `connection` config's addresses, and the error tracking
+// (SentryServer), whose DSN it prints for SENTRY_DSN. As the account service's operator, it lists nexus
+// servers of this machine and gives named accounts the account item tagged admin.
+//   dotnet run --project stubs/StandIns -- [-nexus PORT]... [-admin NAME]...
+using System;
+using System.IO;
+using System.Threading;
+using DarkConfig;
+using UnityEngine;
+
+public static class Program
+{
+    const int ErrorTrackingPort = 8767;
+
+    public static int Main(string[] args)
+    {
+        var path = Path.Combine(Application.dataPath, "Resources", "Configs", "connection.bytes");
+        var connection = Config.LoadDocFromString(File.ReadAllText(path), "connection")["prod"];
+        var accounts = new AlleraServer.AccountService(new Uri(connection["allera_url"].StringValue).Port, connection["allera_key"].StringValue);
+        var analytics = new PhantasmServer.AnalyticsService(new Uri(connection["phantasm_url"].StringValue).Port);
+        var errors = new SentryServer.ErrorTrackingService(ErrorTrackingPort, "local-sentry-key");
+        for (int i = 0; i + 1 < args.Length; i++)
+        {
+            if (args[i] == "-nexus")
+                accounts.AddNexus("nexus-" + args[i + 1], int.Parse(args[i + 1]), EntityHandler.gameProtocolVersion, 50);
+            else if (args[i] == "-admin")
+                accounts.GiveItem(args[i + 1], "admin", "admin");
+        }
+        Console.WriteLine("Account service at " + accounts.Url + ", analytics at " + analytics.Url);
+        Console.WriteLine("SENTRY_DSN=" + errors.Dsn);
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+}
