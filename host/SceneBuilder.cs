@@ -77,6 +77,7 @@ public static class SceneBuilder
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
+        hud.upcomingEventsPrefab = UpcomingEventsPrefab();
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
@@ -459,7 +460,36 @@ public static class SceneBuilder
         pfx.preloadPrefabs.Add(particles.transform);
         pools.AddComponent<AllParticlesHolder>().AllParticles = System.Array.ConvertAll(ParticleNames,
             effect => new NamedParticles { Name = effect, Particles = new ExplicitParticlesHolder { Prefab = particles.transform } });
+        EventPoolPrefabs(pools);
         return pools;
+    }
+
+    /// <summary>The events and news list, its items from the UI pool, and the detail of the selected
+    /// event beside it.</summary>
+    static GameObject UpcomingEventsPrefab()
+    {
+        var prefab = Prefab("UpcomingEvents", typeof(RectTransform), typeof(UGUIUpcomingEventsList));
+        var detail = Child(prefab, "Detail", typeof(RectTransform), typeof(UGUIUpcomingEventDetail)).GetComponent<UGUIUpcomingEventDetail>();
+        FillWithBlanks(detail, 1);
+        prefab.GetComponent<UGUIUpcomingEventsList>().Detail = detail;
+        return prefab;
+    }
+
+    /// <summary>The pooled parts of events: an events list item (UI), and the lore text that the
+    /// client events and the scheduled events' starts and ends show by the player's plane (ClientOnly:
+    /// a zone whose effect, with its text, shows while the plane is in it, from PFX).</summary>
+    static void EventPoolPrefabs(GameObject pools)
+    {
+        pools.transform.Find("UI").GetComponent<SpawnPool>().preloadPrefabs.Add(ItemPrefab("UpcomingEventListItem", GameType("UGUIUpcomingEventListItem")));
+        var lore = Prefab("LoreTextClient", typeof(CircleCollider2D), typeof(LoreText));
+        var zone = lore.GetComponent<CircleCollider2D>();
+        zone.isTrigger = true;
+        zone.radius = 10;
+        lore.GetComponent<LoreText>().Trigger = zone;
+        pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(lore.transform);
+        var effect = Prefab("LoreTextEffect");
+        Child(effect, "Text", typeof(TMPro.TextMeshPro));
+        pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(effect.transform);
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

@@ -6,7 +6,8 @@
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
 // A client types each line it is given on its standard input into the chat and sends it, as a
-// player does; a line "<KEY>" presses that key, "<KEY SECONDS>" holds it (see TypeIntoChat).
+// player does; a line "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a
+// button of the left menu on top (see TypeIntoChat).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -133,7 +134,8 @@ public static class Program
 
     /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame; a line
     /// "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
-    /// "&lt;KEY SECONDS&gt;" holds it down that long.</summary>
+    /// "&lt;KEY SECONDS&gt;" holds it down that long; "&lt;click BUTTON&gt;" clicks the button (Advance,
+    /// Alternate or Cancel) of the left menu on top.</summary>
     static IEnumerator TypeIntoChat(ConcurrentQueue<string> lines)
     {
         for (;;)
@@ -141,6 +143,12 @@ public static class Program
             string line;
             if (lines.TryDequeue(out line))
             {
+                if (line.StartsWith("<click ") && line.EndsWith(">"))
+                {
+                    // a click on a button of the left menu on top
+                    typeof(UGUIGenericLeftMenu).GetMethod("OnButton" + line.Substring(7, line.Length - 8) + "Cb").Invoke(UGUIGenericLeftMenu.ActiveOne, null);
+                    continue;
+                }
                 if (line.StartsWith("<") && line.EndsWith(">"))
                 {
                     yield return Press(line.Substring(1, line.Length - 2).Split(' '));
