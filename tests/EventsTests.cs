@@ -32,4 +32,37 @@ public class EventsTests
             }
         }
     }
+
+    /// <summary>The events list shows the configured event with its details, and the server tells
+    /// its player when the event starts and ends (each minute, for half a minute).</summary>
+    [Fact]
+    public void AScheduledEventIsListedAndItsStartAndEndReachThePlayers()
+    {
+        using (var world = new ChatTests.World())
+        {
+            TextMachine.Init();
+            var init = SceneBuilder.BuildFirstScene();
+            var pools = Object.Instantiate(init.VisualPoolsPrefab);
+            var hud = Object.Instantiate(init.UICameraPrefab);
+            LoginMenuTests.Pump(() => PlayerHud.Instance);
+            int closed = 0;
+            PlayerHud.Instance.OpenUpcomingEvents(index => closed = index);
+            var list = Object.FindObjectOfType<UGUIUpcomingEventsList>();
+            Assert.Contains("Sky Festival", Assert.Single(list.items).GetComponentInChildren<Text>().text);
+            Assert.Equal("Sky Festival", list.Detail.Title.text);
+            Assert.Contains("Lanterns rise", list.Detail.Description.text);
+            list.LeftMenu.OnButtonCancelCb();
+            Assert.Equal(-1, closed);
+            Object.Destroy(hud);
+            Object.Destroy(pools);
+
+            PlayerRecord ace;
+            using (var client = world.Join("61", "Ace", out ace))
+            {
+                world.Pump(client, () => client.Log.Contains("EventStarted : sky_festival") || client.Log.Contains("EventEnded : sky_festival"));
+                world.Pump(client, () => client.Log.Contains("EventStarted : sky_festival") && client.Log.Contains("EventEnded : sky_festival"));
+                Assert.DoesNotContain("calling method ClientReceiveText", client.Log);
+            }
+        }
+    }
 }

@@ -244,6 +244,7 @@ public partial class GameServer : GameBase
 		EntHand.Viewpoints.OnViewpointMoved += this.HandleOnViewpointMoved;
 		EntHand.Viewpoints.OnViewpointAdded += this.HandleNewViewpoint;
 		EntHand.Viewpoints.OnViewpointRemoved += this.HandleRemovedViewpoint;
+		EntHand.scheduleRunner.OnEventsChanged += this.TellPlayersOfScheduledEvents;
 
         this.portraitDatabase = new PortraitDatabase(PathologicalGames.PoolManager.Pools["PortraitParts"]);
 
@@ -420,6 +421,20 @@ public partial class GameServer : GameBase
 		foreach (var pid in PlayerDir.AllPlayerRecords.Keys)
 		{
 			LocalPeer.SendToPeer(pid, ChannelIndex.Chat, GeneratedDispatcher.Pack_ClientReceiveText(text, GameClient.ClientTextType.ServerSays));
+		}
+	}
+
+	/// <summary>
+	/// The players of this server hear of each scheduled event that started or ended on its step.
+	/// </summary>
+	private void TellPlayersOfScheduledEvents(List<string> started, List<string> ended)
+	{
+		foreach (var pid in PlayerDir.AllPlayerRecords.Keys)
+		{
+			foreach (var name in started)
+				LocalPeer.SendToPeer(pid, ChannelIndex.Chat, GeneratedDispatcher.Pack_ClientReceiveText(name, GameClient.ClientTextType.EventStarted));
+			foreach (var name in ended)
+				LocalPeer.SendToPeer(pid, ChannelIndex.Chat, GeneratedDispatcher.Pack_ClientReceiveText(name, GameClient.ClientTextType.EventEnded));
 		}
 	}
 
