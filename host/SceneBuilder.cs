@@ -142,6 +142,7 @@ public static class SceneBuilder
         FillWithBlanks(camera.GetComponent<CameraScript>(), 1);
         Child(scripts, "GameServer", typeof(GameServer));
         Child(scripts, "QuestManager", typeof(QuestManager));
+        Child(scripts, "ClientEventManager", typeof(ClientEventManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
         var logWatcher = Child(scripts, "LogWatcher", typeof(LogWatcher)).GetComponent<LogWatcher>();
         Child(scripts, "BugReporter", typeof(BugReporter)).GetComponent<BugReporter>().logger = logWatcher;

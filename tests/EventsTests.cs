@@ -65,4 +65,25 @@ public class EventsTests
             }
         }
     }
+
+    /// <summary>Skyreach's welcome: a player's first biplane there fires the client event, whose lore
+    /// text is spawned by the plane; its once key is kept with the player's preferences.</summary>
+    [Fact]
+    public void SkyreachsClientEventWelcomesAPlayersFirstBiplane()
+    {
+        using (var world = new ChatTests.World())
+        {
+            PlayerRecord ace;
+            using (var client = world.Join("62", "Ace", out ace))
+            {
+                string prefs = Path.Combine(client.Process.StartInfo.Environment["UNITY_PERSISTENT_DATA_PATH"], "PlayerPrefs.txt");
+                world.Pump(client, () =>
+                {
+                    // the client may be writing them
+                    try { return File.ReadAllText(prefs).Contains("Ace_once_keys\t,skyreach_welcome"); }
+                    catch (IOException) { return false; }
+                });
+            }
+        }
+    }
 }

@@ -424,7 +424,7 @@ public class ClientEventManager : MonoBehaviour
 		}
 
 		// With trigger logging on, this set stays empty because Trigger then accepts every name.
-		if (!doesShowTriggerLogs)
+		if (!doesShowTriggerLogs && clientEvents != null)
 		{
 			foreach (var e in clientEvents)
 			{
