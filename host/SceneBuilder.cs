@@ -122,6 +122,7 @@ public static class SceneBuilder
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
         init.PlaylistControllerPrefab = Prefab("PlaylistController", typeof(PlaylistController));
         init.AdditionalClientPrefabs = new List<GameObject>();
+        init.AdditionalClientPrefabs.Add(AnomalyPrefab());
         return init;
     }
 
@@ -175,6 +176,13 @@ public static class SceneBuilder
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
         return scripts;
+    }
+
+    /// <summary>The anomaly detector's object: every role instantiates the additional client prefabs,
+    /// and its Update ticks AnomalyScript.Detector each frame.</summary>
+    static GameObject AnomalyPrefab()
+    {
+        return Prefab("Anomaly", typeof(AnomalyScript));
     }
 
     /// <summary>The friend list: its title, a scroll view whose content takes the category and player

@@ -60,6 +60,32 @@ public class StartTests
         }
     }
 
+    /// <summary>The scene's anomaly object, which every role instantiates with the additional client
+    /// prefabs, ticks the detector each frame: the blocks the game opened in a frame are recycled.</summary>
+    [Fact]
+    public void TheScenesAnomalyObjectRecyclesTheFramesBlocks()
+    {
+        var anomaly = SceneBuilder.BuildFirstScene().AdditionalClientPrefabs.Select(UnityEngine.Object.Instantiate).ToList();
+        var completed = (System.Collections.IList)typeof(AnomalyDetector)
+            .GetField("completedBlocks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .GetValue(AnomalyScript.Detector);
+        AnomalyDetector.IsDisabledTemporarily = false;
+        try
+        {
+            UnityEngine.FrameLoop.Frame();
+            for (int i = 0; i < 100; i++)
+                using (AnomalyScript.Detector.Block("GameServer.FixedUpdate")) { }
+            Assert.True(completed.Count >= 100);
+            UnityEngine.FrameLoop.Frame();
+            Assert.Equal(1, completed.Count);
+        }
+        finally
+        {
+            anomaly.ForEach(UnityEngine.Object.Destroy);
+            UnityEngine.FrameLoop.Frame();
+        }
+    }
+
     /// <summary>A program of the test's folder, started with the game's flags (NAME=VALUE sets the
     /// environment) and a fresh persistent data folder; disposing it ends it.</summary>
     internal sealed class Game : IDisposable
