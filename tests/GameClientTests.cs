@@ -51,6 +51,23 @@ public class GameClientTests
         }
     }
 
+    /// <summary>An honest client's HUD changes an obscured value's decoy on each of its passes (20 s
+    /// after it wakes, then every 10 s); the running detector answers, so the server hears no report.</summary>
+    [Fact]
+    public void AnHonestClientsIntegrityPassesReportNothingToTheServer()
+    {
+        using (var world = new ChatTests.World())
+        {
+            PlayerRecord ace;
+            using (var client = world.Join("31", "Ace", out ace))
+            {
+                var passes = client.Process.StartTime.AddSeconds(35);
+                world.Pump(client, () => System.DateTime.Now > passes);
+            }
+            Assert.DoesNotContain("Anti-cheat report", world.Log);
+        }
+    }
+
     static void Deliver(GeneratedDispatcher dispatcher, PackedMessage message)
     {
         message.Buffer.Position = 0;

@@ -1,5 +1,6 @@
 // Stand-ins for Anti-Cheat Toolkit's detectors (CodeStage.AntiCheat.Detectors): a detector registers its
-// callback and runs until stopped; it never fires.
+// callback and runs until stopped or until it fires, which it does once. ObscuredCheatingDetector fires when an
+// obscured value is read whose decoy was changed; SpeedHackDetector never fires.
 using System;
 using UnityEngine;
 
@@ -44,6 +45,17 @@ namespace CodeStage.AntiCheat.Detectors
 
         public static void StartDetection(Action callback) { GetOrCreate(ref s_Instance).Begin(callback); }
         public static void StopDetection() { if (s_Instance != null) s_Instance.End(); }
+
+        /// <summary>An obscured value was read; when its decoy differed, the running detector stops and calls back.</summary>
+        internal static void Check(bool isCheating)
+        {
+            if (!isCheating || Instance == null || !s_Instance.IsRunning)
+                return;
+            var callback = s_Instance.detectionCallback;
+            s_Instance.End();
+            if (callback != null)
+                callback();
+        }
     }
 
     public class SpeedHackDetector : ActDetectorBase

@@ -1,6 +1,8 @@
 // Stand-ins for Anti-Cheat Toolkit's obscured types (CodeStage.AntiCheat.ObscuredTypes): each holds its value
-// as it is, beside a decoy copy (fakeValue) that a memory scanner would find; changing the decoy leaves the value.
+// as it is, beside a decoy copy (fakeValue) that a memory scanner would find; changing the decoy leaves the value,
+// and reading a value whose decoy differs from it is cheating, which the running ObscuredCheatingDetector hears of.
 using System;
+using CodeStage.AntiCheat.Detectors;
 
 namespace CodeStage.AntiCheat.ObscuredTypes
 {
@@ -12,15 +14,17 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 
         ObscuredInt(int value) { hiddenValue = value; fakeValue = value; }
 
+        int Value { get { ObscuredCheatingDetector.Check(fakeValue != hiddenValue); return hiddenValue; } }
+
         public static implicit operator ObscuredInt(int value) { return new ObscuredInt(value); }
-        public static implicit operator int(ObscuredInt value) { return value.hiddenValue; }
-        public static ObscuredInt operator ++(ObscuredInt input) { return new ObscuredInt(input.hiddenValue + 1); }
-        public static ObscuredInt operator --(ObscuredInt input) { return new ObscuredInt(input.hiddenValue - 1); }
+        public static implicit operator int(ObscuredInt value) { return value.Value; }
+        public static ObscuredInt operator ++(ObscuredInt input) { return new ObscuredInt(input.Value + 1); }
+        public static ObscuredInt operator --(ObscuredInt input) { return new ObscuredInt(input.Value - 1); }
 
         public override bool Equals(object obj) { return obj is ObscuredInt && Equals((ObscuredInt)obj); }
-        public bool Equals(ObscuredInt obj) { return hiddenValue == obj.hiddenValue; }
-        public override int GetHashCode() { return hiddenValue.GetHashCode(); }
-        public override string ToString() { return hiddenValue.ToString(); }
+        public bool Equals(ObscuredInt obj) { return Value == obj.Value; }
+        public override int GetHashCode() { return Value.GetHashCode(); }
+        public override string ToString() { return Value.ToString(); }
     }
 
     [Serializable]
@@ -31,13 +35,15 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 
         ObscuredFloat(float value) { hiddenValue = value; fakeValue = value; }
 
+        float Value { get { ObscuredCheatingDetector.Check(!fakeValue.Equals(hiddenValue)); return hiddenValue; } }
+
         public static implicit operator ObscuredFloat(float value) { return new ObscuredFloat(value); }
-        public static implicit operator float(ObscuredFloat value) { return value.hiddenValue; }
+        public static implicit operator float(ObscuredFloat value) { return value.Value; }
 
         public override bool Equals(object obj) { return obj is ObscuredFloat && Equals((ObscuredFloat)obj); }
-        public bool Equals(ObscuredFloat obj) { return hiddenValue.Equals(obj.hiddenValue); }
-        public override int GetHashCode() { return hiddenValue.GetHashCode(); }
-        public override string ToString() { return hiddenValue.ToString(); }
+        public bool Equals(ObscuredFloat obj) { return Value.Equals(obj.Value); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
+        public override string ToString() { return Value.ToString(); }
     }
 
     [Serializable]
@@ -48,13 +54,15 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 
         ObscuredBool(bool value) { hiddenValue = value; fakeValue = value; }
 
+        bool Value { get { ObscuredCheatingDetector.Check(fakeValue != hiddenValue); return hiddenValue; } }
+
         public static implicit operator ObscuredBool(bool value) { return new ObscuredBool(value); }
-        public static implicit operator bool(ObscuredBool value) { return value.hiddenValue; }
+        public static implicit operator bool(ObscuredBool value) { return value.Value; }
 
         public override bool Equals(object obj) { return obj is ObscuredBool && Equals((ObscuredBool)obj); }
-        public bool Equals(ObscuredBool obj) { return hiddenValue == obj.hiddenValue; }
-        public override int GetHashCode() { return hiddenValue.GetHashCode(); }
-        public override string ToString() { return hiddenValue.ToString(); }
+        public bool Equals(ObscuredBool obj) { return Value == obj.Value; }
+        public override int GetHashCode() { return Value.GetHashCode(); }
+        public override string ToString() { return Value.ToString(); }
     }
 
     [Serializable]
@@ -65,12 +73,14 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 
         ObscuredString(string value) { hiddenValue = value; fakeValue = value; }
 
+        string Value { get { ObscuredCheatingDetector.Check(fakeValue != hiddenValue); return hiddenValue; } }
+
         public static implicit operator ObscuredString(string value) { return value == null ? null : new ObscuredString(value); }
-        public static implicit operator string(ObscuredString value) { return value == null ? null : value.hiddenValue; }
+        public static implicit operator string(ObscuredString value) { return value == null ? null : value.Value; }
 
         public override bool Equals(object obj) { return Equals(obj as ObscuredString); }
-        public bool Equals(ObscuredString obj) { return !ReferenceEquals(obj, null) && hiddenValue == obj.hiddenValue; }
-        public override int GetHashCode() { return hiddenValue.GetHashCode(); }
-        public override string ToString() { return hiddenValue; }
+        public bool Equals(ObscuredString obj) { return !ReferenceEquals(obj, null) && Value == obj.Value; }
+        public override int GetHashCode() { return Value.GetHashCode(); }
+        public override string ToString() { return Value; }
     }
 }
