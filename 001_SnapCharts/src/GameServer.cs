@@ -274,11 +274,12 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// Once the server listens: a player whose peer leaves is deregistered.
+	/// Once the server listens it runs: a player whose peer leaves is deregistered.
 	/// </summary>
 	public void SetupServerListeners()
 	{
 		LocalPeer.OnDisconnected += OnPlayerDisconnected;
+		State = ServerState.Running;
 	}
 
 	private void OnPlayerDisconnected(PeerId pid, string reason)
