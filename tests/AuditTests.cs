@@ -54,4 +54,47 @@ public class AuditTests
             FrameLoop.Frame();
         }
     }
+
+    /// <summary>While a player is audited, the server flies a mirror of its plane by its inputs, shown
+    /// to nobody, and writes how far the plane's track (where its client reports it) and the mirror's
+    /// part; the mirror goes with the audit.</summary>
+    [Fact]
+    public void AnAuditedPlayersPlaneIsComparedWithItsMirrorInTheAudit()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var harness = new InProcessServer(null, accounts))
+        {
+            var server = harness.Game;
+            FrameLoop.Frame();
+            var record = harness.SpawnBiplane();
+            string tag = "mirror" + System.Environment.TickCount64;
+            server.CreateAuditLog(record.accountId, "start", tag, "staff-1");
+            // full throttle: the mirror flies, while the plane stays where its client (none here) left it
+            server.ServerReceivePlayerInput(new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 0, false, false, 1, 0, SteerType.Absolute), 0f, 0f, new MessageInfo(record.peerId));
+            string file = Path.Combine(Application.persistentDataPath, "auditing",
+                "audit_" + tag + "_" + record.accountId.ToBase64().Replace('/', '_').Replace('+', '-') + ".csv");
+            var until = System.DateTime.UtcNow.AddSeconds(30);
+            while (!File.Exists(file) || !File.ReadAllText(file).Contains(",compare,"))
+            {
+                Assert.True(System.DateTime.UtcNow < until);
+                FrameLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            var units = new System.Collections.Generic.List<PlayerScript>();
+            server.EntHand.GetKnownActiveEntities(units);
+            var mirror = units.Single(unit => unit.IsMirror);
+            Assert.Equal(server.LocalPeer.Id, mirror.descriptor.isVisibleOnlyToViewpoint);
+            string compare = File.ReadLines(file).Single(line => line.Contains(",compare,"));
+            Assert.Matches(@" max=[1-9]", compare);
+
+            server.CreateAuditLog(record.accountId, "stop", tag, "staff-1");
+            until = System.DateTime.UtcNow.AddSeconds(5);
+            while (mirror.gameObject.activeSelf)
+            {
+                Assert.True(System.DateTime.UtcNow < until);
+                FrameLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+    }
 }

@@ -7,8 +7,9 @@ using Copper;
 
 /// <summary>
 /// The audit of one player, from its start to its stop: the actions the server records for it
-/// (inputs, maneuvers, inventory actions) and what its client reports back (the inventory actions
-/// and buff changes it applied), one line each, in a file of the server's AuditMassLogger
+/// (inputs, maneuvers, inventory actions), what its client reports back (the inventory actions
+/// and buff changes it applied) and how its plane's track compares with its mirror's, one line
+/// each, in a file of the server's AuditMassLogger
 /// (auditing/audit_TAG_ACCOUNT.csv under the persistent data path). An inventory action that the
 /// client reports otherwise than the server recorded it, or that the server never recorded, is a
 /// fail.

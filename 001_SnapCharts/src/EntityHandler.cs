@@ -1177,7 +1177,7 @@ public class EntityHandler {
 		    if (victimTarget != null)
 		    {
 		        var us = victimTarget.GetComponent<UnitScript>();
-		        if (us != null && us.team == Team.playerTeam)
+		        if (us != null && us.team == Team.playerTeam && !us.IsMirror)
 		        {
 		            var pid = PeerIdFromUnitScript(us);
 		            if (pid != PeerId.None)

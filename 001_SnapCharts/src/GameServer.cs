@@ -2043,6 +2043,7 @@ public partial class GameServer : GameBase
 		UpdatePlayerBuffs();
 		EntHand.LocalFixedUpdate(elapsed);
 		killFlaggedUnits();
+		UpdateAuditLinks();
 	}
 
 	void LateUpdate()
@@ -2837,6 +2838,97 @@ public partial class GameServer : GameBase
 			LocalPeer.SendToPeer(player.peerId, ChannelIndex.BaseReliable,
 				GeneratedDispatcher.Pack_ClientOnAuditChange(action == "start" ? log.FailCount : AuditLog.INVALID_ID));
 		}
+	}
+
+	// an audited player's plane beside its mirror, by the player's account: a copy that the server
+	// flies by the player's inputs (the plane's controller), in the mirror bucket, shown to nobody;
+	// the two tracks go to one processor, which compares them every AUDIT_COMPARE_PERIOD seconds
+	const float AUDIT_COMPARE_PERIOD = 5f;
+	Dictionary<GeneralID, AuditLink> auditLinks = new Dictionary<GeneralID, AuditLink>();
+	LinearTimeSeriesProcessor ltsProcessor;
+	float nextAuditCompareTime;
+
+	/// <summary>
+	/// Each step: an audited player's plane gets its mirror, which goes with the audit or the plane;
+	/// both tracks are captured, and each period compared over the period before, the result
+	/// written to the audit and the mirror put back where the plane is.
+	/// </summary>
+	void UpdateAuditLinks()
+	{
+		foreach (AuditLink link in auditLinks.Values.ToList())
+		{
+			if (!auditLogs.ContainsKey(link.PlayerRecord.accountId) || link.PlayerRecord.entity != link.ServerPlayerScript)
+			{
+				auditLinks.Remove(link.PlayerRecord.accountId);
+				link.ServerPlayerScript.ltsWriter = link.MirrorPlayerScript.ltsWriter = null;
+				ltsProcessor.CleanupShortId(link.ServerPlayerScript.shortId);
+				flagUnitForKilling(link.MirrorPlayerScript, new KillInfo(KillReason.RESETTING_STATE));
+			}
+		}
+		foreach (GeneralID accountId in auditLogs.Keys)
+		{
+			PlayerRecord player = PlayerDir.GetPlayerRecordByAccountId(accountId);
+			PlayerScript plane = player == null ? null : player.entity as PlayerScript;
+			if (plane != null && !auditLinks.ContainsKey(accountId))
+			{
+				auditLinks[accountId] = LinkMirror(player, plane);
+			}
+		}
+		if (ltsProcessor == null)
+		{
+			return;
+		}
+		bool isComparing = Time.time >= nextAuditCompareTime;
+		if (isComparing)
+		{
+			nextAuditCompareTime = Time.time + AUDIT_COMPARE_PERIOD;
+		}
+		foreach (AuditLink link in auditLinks.Values)
+		{
+			PlayerScript plane = link.ServerPlayerScript;
+			plane.CaptureInTimeSeries(Time.time);
+			link.MirrorPlayerScript.CaptureInTimeSeries(Time.time);
+			if (isComparing)
+			{
+				ltsProcessor.Compare(link.PlayerRecord.accountId, plane.shortId, 0f, AUDIT_COMPARE_PERIOD, plane.playerClass.id, result =>
+				{
+					link.LastCompareResult = result;
+					AuditLog log;
+					if (result != null && auditLogs.TryGetValue(result.accountId, out log))
+					{
+						log.Write("compare", lastAuditId, result.minTime, result.maxTime, result);
+					}
+				});
+				link.MirrorPlayerScript.MirrorForcePosition(plane.transform.position, plane.currentRotation);
+			}
+		}
+		ltsProcessor.Update();
+	}
+
+	/// <summary>
+	/// The mirror of the player's plane: spawned into the mirror bucket where the plane is, hidden
+	/// from every player, flying by the plane's controller; the plane's track is series 0 of its
+	/// short id, the mirror's series 1.
+	/// </summary>
+	AuditLink LinkMirror(PlayerRecord player, PlayerScript plane)
+	{
+		if (ltsProcessor == null)
+		{
+			ltsProcessor = new LinearTimeSeriesProcessor(GetProcId(), auditLogger);
+		}
+		// a unit takes the bucket of the game that spawns it
+		Bucket = EntityBucket.Mirror;
+		GameObject unit = EntHand.CreateEntity(plane.templateName, plane.transform.position, plane.currentVelocity.magnitude, plane.currentRotation,
+			player.peerId, Team.playerTeam, new UnitReference(), null,
+			PlayerScript.CreateEntOptions(plane.playerClass, plane.playerVariant, plane.playerAccountId, plane.playerCharacterId, plane._decoration), true);
+		Bucket = EntityBucket.Server;
+		PlayerScript mirror = unit.GetComponent<PlayerScript>();
+		mirror.SetHideFromAllBut(LocalPeer.Id);
+		mirror.setController(plane.getController());
+		plane.ltsWriter = ltsProcessor.CreateWriter(plane.shortId, 0);
+		mirror.ltsWriter = ltsProcessor.CreateWriter(plane.shortId, 1);
+		Jot.Out("Audit mirror", mirror.shortId, "of", plane, "for", player.GetPlayerNameOrDefault("?"));
+		return new AuditLink { ServerPlayerScript = plane, MirrorPlayerScript = mirror, PlayerRecord = player };
 	}
 
 	/// <summary>
