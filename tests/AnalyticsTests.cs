@@ -7,6 +7,51 @@ using Xunit;
 // analytics service that PHANTASM_URL names.
 public class AnalyticsTests
 {
+    /// <summary>The analytics of the server in the test's process go to a service of the test's,
+    /// once it starts them as it does when it listens, until disposed.</summary>
+    internal sealed class Recorder : IDisposable
+    {
+        readonly PhantasmServer.AnalyticsService service = new PhantasmServer.AnalyticsService(0);
+        /// <summary>Phantasm starts once in a process (its sending thread with it).</summary>
+        static bool s_started;
+
+        /// <summary>Events tracked before (kept from earlier runs, or left over) are not counted.</summary>
+        readonly double start = Phantasm.UnixTimestamp();
+
+        public Recorder(GameServer server)
+        {
+            PhantasmBinding.Url = Phantasm.BaseApiUrl = service.Url;
+            PhantasmBinding.IsTracking = true;
+            if (!s_started)
+                GameServer.scribing.Init(true, true, false, server, null);
+            s_started = true;
+        }
+
+        /// <summary>Runs frames until the service has as many events of each name as it is named;
+        /// the events by name, in the order they were tracked.</summary>
+        public ILookup<string, System.Text.Json.Nodes.JsonObject> WaitFor(params string[] names)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(30); names.GroupBy(n => n).Any(n => Tracked()[n.Key].Count() < n.Count()); Thread.Sleep(10))
+            {
+                Assert.True(DateTime.UtcNow < until, string.Join(", ", service.Names()));
+                UnityEngine.FrameLoop.Frame();
+            }
+            return Tracked();
+        }
+
+        ILookup<string, System.Text.Json.Nodes.JsonObject> Tracked()
+        {
+            lock (service.Events)
+                return service.Events.Where(e => (double)e["utc_client"] >= start).OrderBy(e => (double)e["utc_client"]).ToLookup(e => (string)e["name"]);
+        }
+
+        public void Dispose()
+        {
+            PhantasmBinding.IsTracking = false;
+            service.Dispose();
+        }
+    }
+
     [Fact]
     public void TheServersAndTheClientsEventsReachTheAnalyticsService()
     {

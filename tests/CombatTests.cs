@@ -27,6 +27,9 @@ public class CombatTests
             var record = server.PlayerDir.GetPlayerRecord(pid);
             int shortId = scout.shortId, planeId = record.entity.shortId;
             var info = new Copper.MessageInfo(pid);
+            using var analytics = new AnalyticsTests.Recorder(server);
+            // the player's client reports its plane's fire, then its hits
+            server.EntHand.GunFire(new GunFireSpec { ownerId = planeId }, info);
             for (int i = 0; i < 3; i++)
             {
                 server.EntHand.ServerReportBulletHit(new BulletId(planeId, i), shortId, 1, 10f, EffectType.None, 0f, 0f, 0f, planeId,
@@ -43,6 +46,16 @@ public class CombatTests
             Assert.Contains(bag.drawnItems[0].defId, new[] { "repair_kit", "gun_twin" });
             Assert.True(bag.IsVisibleBy(pid));
             Assert.False(bag.IsVisibleBy(new Copper.PeerId(6)));
+
+            // the analytics: the fire, the hits of that fire, the kill and the player's part in it
+            var events = analytics.WaitFor("weapon_fires", "attack_hits", "attack_hits", "attack_hits", "killed_enemies", "killed_enemy_contributions");
+            var fire = Assert.Single(events["weapon_fires"]);
+            Assert.Equal("pea_shooter", (string)fire["weapon_id"]);
+            Assert.All(events["attack_hits"], hit => Assert.Equal((int)fire["fire_id"], (int)hit["fire_id"]));
+            Assert.Equal("scout_drone", (string)Assert.Single(events["killed_enemies"])["killed_type"]);
+            var part = Assert.Single(events["killed_enemy_contributions"]);
+            Assert.Equal(3, (int)part["num_hits"]);
+            Assert.Equal(bag.drawnItems[0].defId, (string)part["dropped_item_def"]);
         });
     }
 

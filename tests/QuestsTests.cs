@@ -26,6 +26,7 @@ public class QuestsTests
             player.playerData = playerData;
             player.accountId = playerData.accountId;
             var info = new Copper.MessageInfo(pid);
+            using var analytics = new AnalyticsTests.Recorder(server);
 
             server.ServerEnterQuestGiver("harbor_master", info);
             string questId = Assert.Single(QuestManager.Instance.GetGiverQuests("harbor_master"));
@@ -53,6 +54,12 @@ public class QuestsTests
             Assert.Empty(playerData.currentQuests);
             Assert.True(playerData.prevQuests["drone_patrol"].successful);
             Assert.Contains("unlock_biplane_crimson", playerData.unlocks);
+
+            // the analytics: the quest from its start, its rewards and the listening server's perf
+            var events = analytics.WaitFor("quests", "quests", "quests", "instant_loot", "server_perf");
+            Assert.Equal(new[] { "Acquired", "GoalCompleted", "Completed" }, events["quests"].Select(e => (string)e["type"]));
+            Assert.Equal("harbor_master", (string)events["quests"].First()["quest_source"]);
+            Assert.Equal("unlock_biplane_crimson", (string)events["instant_loot"].Single(e => (string)e["type"] == "Unlock")["loot_id"]);
         }
     }
 

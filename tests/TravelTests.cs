@@ -28,6 +28,7 @@ public class TravelTests
 
             var rich = server.Join(5, 50, 120);
             var poor = server.Join(6, 60, 49);
+            using var analytics = new AnalyticsTests.Recorder(server.Game);
             foreach (var player in new[] { rich, poor })
                 server.Send(player, GeneratedDispatcher.Pack_ServerPurchaseInStore("store_general", "supplies", "repair_kits", "normal", null), true);
 
@@ -35,6 +36,10 @@ public class TravelTests
             Assert.Equal(new[] { "repair_kit" }, Cargo(rich));
             Assert.Equal(49, poor.playerData.GetCurrency("gold"));
             Assert.Empty(Cargo(poor));
+            // the analytics: what the purchase paid
+            var paid = Assert.Single(analytics.WaitFor("econ_transactions")["econ_transactions"]);
+            Assert.Equal(new object[] { "repair_kits", "gold", -50, 70, "store_general" }, new object[] { (string)paid["product_id"],
+                (string)paid["item_def_id"], (int)paid["amount"], (int)paid["amount_after"], (string)paid["party_id"] });
         }
     }
 
@@ -46,6 +51,7 @@ public class TravelTests
         {
             var seller = server.Join(5, 50, 0);
             var buyer = server.Join(6, 60, 100);
+            using var analytics = new AnalyticsTests.Recorder(server.Game);
             var kit = new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit"));
             seller.currentPlaneRecord.stdInv.Add(kit, new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, 0));
 
@@ -77,6 +83,10 @@ public class TravelTests
             Assert.Equal(new[] { "repair_kit" }, Cargo(buyer));
             Assert.Equal(70, seller.playerData.GetCurrency("gold"));
             Assert.Equal(30, buyer.playerData.GetCurrency("gold"));
+            // the analytics: what each side got and gave
+            var changes = analytics.WaitFor(Enumerable.Repeat("trade_transactions", 4).ToArray())["trade_transactions"]
+                .Select(e => (string)e["plane_id"] + " " + (string)e["item_def_id"] + " " + (int)e["amount"] + " " + (int)e["amount_after"]);
+            Assert.Equal(new[] { "plane-5 gold 70 70", "plane-5 repair_kit -1 0", "plane-6 gold -70 30", "plane-6 repair_kit 1 1" }, changes.OrderBy(c => c));
         }
     }
 

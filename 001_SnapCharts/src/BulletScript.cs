@@ -786,6 +786,8 @@ public partial class BulletScript : MonoBehaviour
             EntityHandler entityHandler = gameBase.EntHand;
             entityHandler.ReportBulletHit( bulletId, targetScript.shortId, multiple, damage, effect, effectAmount, effectTime, effectDamage,
                 OwningUnitId, killInfo, !isPiercing, Time.fixedTime, entityHandler.GetServerGameTime() );
+            GameServer.scribing.TrackClientAttackHits( owningUnit != null ? owningUnit.entity : null, targetScript, damageTaken.physical, damageTaken.elemental,
+                effect.ToString(), killInfo.bulletHitResult, spawnTime );
         }
         return true;
     }

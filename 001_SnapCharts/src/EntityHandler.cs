@@ -2454,6 +2454,17 @@ public class EntityHandler {
                 break;
             }
         }
+        else
+        {
+            // the player's report of its plane's fire: each gets the next fire id of the plane's
+            var unit = GetPlayersUnit(spec.ownerId, info.SenderId);
+            if (unit != null && spec.mountIndex < unit.GetGunMounts().Count)
+            {
+                int fireId = GameServer.scribing.fireIds.GetDefault(unit.guid, 0) + 1;
+                GameServer.scribing.fireIds[unit.guid] = fireId;
+                GameServer.scribing.TrackWeaponFires(unit.guid, unit.GetGunMounts()[spec.mountIndex].gunTemplateName, unit.playerAccountId.ToString(), fireId);
+            }
+        }
     }
 
     [Message(MessageSemantic.Reliable)]

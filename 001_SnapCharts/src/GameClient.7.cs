@@ -342,6 +342,8 @@ public partial class GameClient : GameBase  {
                 UnitScript.localPlayerUnitScript.Perform(item.actions, item.slot, Time.deltaTime, ref seq, 0, true, out didScratch);
                 t = invTransport.Consume(sourceInv, sourcePos, task);
                 t.OnComplete += removeAfterConsume => {
+                    var consumed = removeAfterConsume as UTask<bool>;
+                    GameServer.scribing.TrackClientConsumeItem(item, r.playerData.accountId, sourceInv.CharacterId, consumed != null && consumed.Result);
                     if (clientEventManager != null) {
                         clientEventManager.TriggerAtPlaneWithLocalPlayer("consume");
                     }

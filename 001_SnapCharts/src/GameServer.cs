@@ -274,11 +274,13 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// Once the server listens: a player whose peer leaves is deregistered.
+	/// Once the server listens: a player whose peer leaves is deregistered, and the server's perf
+	/// is measured every 5 seconds.
 	/// </summary>
 	public void SetupServerListeners()
 	{
 		LocalPeer.OnDisconnected += OnPlayerDisconnected;
+		new PerfView(PerfMonitor.Instance, 5f).OnPeriod += OnPerfMeasure;
 	}
 
 	private void OnPlayerDisconnected(PeerId pid, string reason)
@@ -387,8 +389,26 @@ public partial class GameServer : GameBase
 
 	#region server info
 
+	/// <summary>
+	/// The server's frames of the period, its units and players, and the traffic of the peers
+	/// connected (since they connected).
+	/// </summary>
 	private void OnPerfMeasure(PerfView perfView)
 	{
+		long packetsRecv = 0, packetsSent = 0, bytesRecv = 0, bytesSent = 0;
+		foreach (PeerId peer in LocalPeer.GetConnectedPeers())
+		{
+			var stats = LocalPeer.GetConnectionStats(peer);
+			packetsRecv += stats.ReceivedPackets;
+			packetsSent += stats.SentPackets;
+			bytesRecv += stats.ReceivedBytes;
+			bytesSent += stats.SentBytes;
+		}
+		PerfMonitor perf = perfView.perfMonitor;
+		scribing.TrackServerPerformance(Mathf.RoundToInt(perfView.framesInPeriod / perfView.periodDuration), perfView.worstFrameInPeriod,
+			perf.lastFrameTime, perf.lastUpdateTime, perf.lastFixedTime, perf.lastGraphicsTime, EntHand._knownUnits.Count,
+			PlayerDir.AllPlayerRecords.Count, PlayerDir.AllPlayerRecords.Values.Count(player => player.entity != null),
+			(int)packetsRecv, (int)packetsSent, (int)bytesRecv, (int)bytesSent, perfView.allFramesInPeriod, aiActivationControl.ActiveAIUnitCount);
 	}
 
 	private string procId;
@@ -938,6 +958,8 @@ public partial class GameServer : GameBase
 			return;
 		}
 		UnitConfig unitConfig = unit.unitConfig;
+		scribing.TrackKilledEnemy(unit.guid, unit.templateName, unit.spawnTerritory, unit.currentSubterritoryName, unit.familyGuid, unit.familyRootTemplateName,
+			unit.spawnTime, unit.mostRecentActivationTime, unit.GetWholeFamily().Count <= 1, unit.killInfo.killReason, unitConfig.cappedTier, GetIslandQuestEnemyConfig(unit) != null);
 		SpawnRuleDef spawnRule = unitConfig.GetSpawnRule(SBConfig.Instance);
 		if (spawnRule != null && spawnRule.spawnType == SpawnTypeEnum.finalBoss)
 		{
@@ -969,10 +991,12 @@ public partial class GameServer : GameBase
 			int awarded = scoreXp(pair.Key, xp);
 			scribing.TrackPlaneXpAwards(playerRecord.accountId.ToString(), playerRecord.activeCharacterId, unit.guid, unit.templateName, awarded, playerRecord.currentPlaneRecord.XP, false);
 			Jot.Out("Killed", unit.templateName, unit.shortId, "gave", playerRecord.GetPlayerNameOrDefault("?"), awarded, "xp for", damageShare, "of its damage");
+			string dropped = null;
 			if (lootTable != null && damageShare >= unitConfig.damageThreshold)
 			{
-				DropLoot(unit, lootTable, playerRecord, pair.Key);
+				dropped = DropLoot(unit, lootTable, playerRecord, pair.Key);
 			}
+			TrackKillContribution(unit, playerRecord, dropped, damageShare, damage, awarded);
 			if (unitConfig.showPostFightDetails)
 			{
 				LocalPeer.SendToPeer(pair.Key, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientPostFightDetails(unitConfig.hash, unit.shortId,
@@ -982,10 +1006,29 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// A draw of the loot table for the player, each item in a bag of its own that drifts from the
-	/// unit and that only that player sees.
+	/// The player's part in a kill: its hits, those of its clouds, and those of its last combat
+	/// session (its hits since its last pause longer than MAX_SECOND_GAP_IN_COMBAT_SESSION).
 	/// </summary>
-	private void DropLoot(UnitScript unit, LootTableDef lootTable, PlayerRecord playerRecord, PeerId pid)
+	private void TrackKillContribution(UnitScript unit, PlayerRecord playerRecord, string droppedItemDef, float damageShare, float damage, int xp)
+	{
+		List<DamageInfo> hits = unit.DamageHistory.Where(hit => hit.accountId == playerRecord.accountId).ToList();
+		List<DamageInfo> clouds = hits.Where(hit => hit.damageSource == DamageSource.Cloud).ToList();
+		int start = hits.Count - 1;
+		while (start > 0 && hits[start].hitTime - hits[start - 1].hitTime <= UnitScript.MAX_SECOND_GAP_IN_COMBAT_SESSION)
+		{
+			start--;
+		}
+		List<DamageInfo> session = hits.GetRange(start, hits.Count - start);
+		scribing.TrackKilledEnemyContribution(playerRecord.accountId, playerRecord.activeCharacterId, unit.guid, unit.templateName, droppedItemDef,
+			damageShare, damage, clouds.Sum(hit => hit.damage), unit.maxHitPoints, hits.Count, clouds.Count, hits[0].hitTime, hits[hits.Count - 1].hitTime,
+			session.Count, session[0].hitTime, session.Sum(hit => hit.damage), session[0].healthBeforeDamage, xp, hits.Sum(hit => hit.damageBeforeReduction), null);
+	}
+
+	/// <summary>
+	/// A draw of the loot table for the player, each item in a bag of its own that drifts from the
+	/// unit and that only that player sees; the first item drawn, if any.
+	/// </summary>
+	private string DropLoot(UnitScript unit, LootTableDef lootTable, PlayerRecord playerRecord, PeerId pid)
 	{
 		var rng = Rng.Create(unit.shortId, (int)pid.Value);
 		var loot = SteambirdsLootTable.DrawLoot(new List<LootTableDef> { lootTable }, unit.unitConfig.cappedTier, unit,
@@ -1000,6 +1043,7 @@ public partial class GameServer : GameBase
 				Jot.Out("Dropped", itemId, "for", playerRecord.GetPlayerNameOrDefault("?"));
 			}
 		}
+		return loot.items.FirstOrDefault();
 	}
 
 	/// <summary>
@@ -1774,7 +1818,23 @@ public partial class GameServer : GameBase
 		{
 			scribing.TrackDescribeAccumulatedIventoryItems(kp.Key, kp.Value, playerData.accountId, playerData.storageCharacterId);
 		}
+		// the items of the player's planes (equippable by their classes) and of its storage
+		foreach (PlaneRecord plane in playerData.planes)
+		{
+			DescribeInventory(playerData, plane.stdInv, SBConfig.Instance.GetPlayerClassConfig(plane.planeClass));
+		}
+		DescribeInventory(playerData, playerData.storageInv, null);
 		playerData.lastDescribed = DateTime.UtcNow;
+	}
+
+	private void DescribeInventory(PlayerData playerData, Inventory.StandardInventory inv, PlayerClassConfig playerClass)
+	{
+		m_tmpInvItemPairs.Clear();
+		inv.AllItems(m_tmpInvItemPairs);
+		foreach (Inventory.InvItemPair pair in m_tmpInvItemPairs.Where(pair => pair.item != null))
+		{
+			scribing.TrackDescribeInventory(pair.item, playerData.accountId, inv.CharacterId, pair.position, PhantasmBinding.GetEquippableCode(playerClass, pair.item));
+		}
 	}
 
 	/// <summary>
@@ -2944,11 +3004,13 @@ public partial class GameServer : GameBase
 			result.Fail("purchase_error_no_currency");
 			return;
 		}
+		string transactionUuid = Guid.NewGuid().ToString();
 		foreach (var currency in price)
 		{
 			playerRecord.playerData.IncCurrency(currency.Key, -currency.Value);
+			scribing.TrackEconomyTransaction(playerRecord.accountId, playerRecord.activeCharacterId, transactionUuid, productId, "currency", currency.Key, null,
+				-currency.Value, playerRecord.playerData.GetCurrency(currency.Key), "store", storeId, null, false);
 		}
-		string transactionUuid = Guid.NewGuid().ToString();
 		StoreManager.GiveProductServer(playerRecord, playerRecord.currentPlaneRecord, storeId, sectionId, productId, "store", transactionUuid, postPurchaseAction);
 		Jot.Out("Sold", productId, "to", playerRecord.playerData.playerName, "for", price.Values.Sum());
 		SavePlayerData(playerRecord);
@@ -3116,6 +3178,7 @@ public partial class GameServer : GameBase
 		bool done = SecureTrade.Manager.CanFulfilOffer(sides[0], true, trade.Offer, out result) && SecureTrade.Manager.CanFulfilOffer(sides[1], false, trade.Offer, out result);
 		if (done)
 		{
+			string tradeId = Utils.GenerateRandomId();
 			var fee = trade.Offer.GetFeeInitiatorAndTarget();
 			var given = new[] { new List<InventoryItem>(), new List<InventoryItem>() };
 			for (int i = 0; i < 2; i++)
@@ -3138,12 +3201,31 @@ public partial class GameServer : GameBase
 				{
 					GiveItemToCargo(sides[i], sides[i].currentPlaneRecord, item);
 				}
+				TrackTrade(sides[i], tradeId, 1, parts[1 - i].CurrencyKey, parts[1 - i].CurrencyVal, given[1 - i]);
+				TrackTrade(sides[i], tradeId, -1, parts[i].CurrencyKey, parts[i].CurrencyVal, given[i]);
+				TrackTrade(sides[i], tradeId, -1, trade.Offer.FeeCurrencyKey, i == 0 ? fee.Item1 : fee.Item2, new List<InventoryItem>());
 				SavePlayerData(sides[i]);
 				updatePlayerScore(sides[i].peerId, false, false, true);
 			}
 		}
 		Jot.Out("Secure trade between", trade.InitiatingParty.Name, "and", trade.TargetParty.Name, done ? "done" : "failed: " + result);
 		SendToTraders(trade, GeneratedDispatcher.Pack_ClientSecureTradeResult(trade.InitiatingParty.ShortId, trade.TargetParty.ShortId, done));
+	}
+
+	/// <summary>
+	/// What a side of a trade got (sign 1) or gave (sign -1), a currency and items, and how much
+	/// of each it holds afterwards.
+	/// </summary>
+	void TrackTrade(PlayerRecord side, string tradeId, int sign, string currency, int amount, List<InventoryItem> items)
+	{
+		if (amount != 0)
+		{
+			scribing.TrackTradeTransaction(side.accountId, side.activeCharacterId, tradeId, "currency", currency, null, sign * amount, side.playerData.GetCurrency(currency), null);
+		}
+		foreach (InventoryItem item in items)
+		{
+			scribing.TrackTradeTransaction(side.accountId, side.activeCharacterId, tradeId, "item", item.defId, item.id.ToString(), sign, Persist.CountItemDefId(side, item.defId), null);
+		}
 	}
 
 	#endregion secure trade
@@ -3739,6 +3821,7 @@ public partial class GameServer : GameBase
 			goalProgress = new float[quest.goals.Length], triggeredEvents = new List<string>(),
 		};
 		Jot.Out("Quest accepted", questId, "by", playerData.playerName);
+		TrackQuest(playerRecord, PhantasmBinding.QuestEventType.Acquired, quest, giver, null, false);
 		if (quest.activateOnAcquire)
 		{
 			playerData.activeQuestId = questId;
@@ -3925,6 +4008,10 @@ public partial class GameServer : GameBase
 				{
 					progress[goal.index]++;
 					advanced = true;
+					if (progress[goal.index] >= goal.target)
+					{
+						TrackQuest(playerRecord, PhantasmBinding.QuestEventType.GoalCompleted, quest, null, goal.index, quest.IsCompleted(playerRecord, plane, kp.Value));
+					}
 				}
 			}
 		}
@@ -3975,6 +4062,7 @@ public partial class GameServer : GameBase
 		SteambirdsLootTable.DrawnLoot rewards = SteambirdsLootTable.DrawLoot(table == null ? SteambirdsLootTable.EmptyLootTables : new List<LootTableDef> { table },
 			quest.rewardTier, playerRecord.entity as UnitScript, plane == null ? null : plane.stdInv, ref rng);
 		Jot.Out("Quest completed", quest.id, "by", playerData.playerName, "rewards", string.Join(", ", rewards.items), rewards.instants.Count, "instant");
+		TrackQuest(playerRecord, PhantasmBinding.QuestEventType.Completed, quest, giver, null, true);
 		foreach (string itemId in rewards.items)
 		{
 			var item = new InventoryItem(InventoryId.Create(Persist.GenerateItemId()), SBConfig.Instance.GetItemConfig(itemId));
@@ -3989,13 +4077,24 @@ public partial class GameServer : GameBase
 		}
 		foreach (InstantLoot instant in rewards.instants)
 		{
-			GiveInstantLoot(playerRecord, instant);
+			GiveInstantLoot(playerRecord, instant, PhantasmBinding.InstantLootSource.Quest, quest.id);
 		}
 		SendPlayerQuests(playerRecord, new Dictionary<string, bool> { { quest.id, true } });
 		LocalPeer.SendToPeer(playerRecord.peerId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveQuestCompletionInfo(quest.id, rewards.instants, rewards.items));
 		SaveCharacter(playerRecord, playerData.storablePlayer);
 		PlayQuestDialogue(playerRecord, quest, giver, "onComplete");
 		AdvanceQuestGoals(playerRecord, QuestGoalType.QuestComplete, goal => goal.questId == quest.config.id);
+	}
+
+	/// <summary>
+	/// A quest event of the player's, where its plane is; a quest of a giver comes from it.
+	/// </summary>
+	private void TrackQuest(PlayerRecord playerRecord, PhantasmBinding.QuestEventType type, QuestInstance quest, QuestGiverConfig giver, int? goalIndex, bool goalsCompleted)
+	{
+		Vector3 position = playerRecord.entity == null ? Vector3.zero : playerRecord.entity.transform.position;
+		scribing.TrackQuests(playerRecord.accountId, playerRecord.activeCharacterId, position.x, position.y, type,
+			giver == null ? (PhantasmBinding.QuestSourceType?)null : PhantasmBinding.QuestSourceType.Giver, giver == null ? null : giver.id,
+			quest.config.id, quest.id, goalIndex, goalsCompleted);
 	}
 
 	/// <summary>
@@ -4018,17 +4117,20 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// What an instant loot gives at once: plane XP, unlocks, and its conversation.
+	/// What an instant loot gives at once: plane XP, unlocks, and its conversation; source and
+	/// sourceId tell where it comes from (a quest and its id).
 	/// </summary>
-	public void GiveInstantLoot(PlayerRecord playerRecord, InstantLoot instant)
+	public void GiveInstantLoot(PlayerRecord playerRecord, InstantLoot instant, PhantasmBinding.InstantLootSource source, string sourceId)
 	{
 		if (instant.planeXp > 0 && playerRecord.currentPlaneRecord != null)
 		{
 			scoreXp(playerRecord.peerId, instant.planeXp);
+			scribing.TrackInstantLoot(playerRecord.accountId, playerRecord.activeCharacterId, PhantasmBinding.InstantLootType.PlaneXp, null, instant.planeXp, source, sourceId);
 		}
 		foreach (string unlock in instant.unlocks ?? new string[0])
 		{
 			UnlockItemId(playerRecord, playerRecord.peerId, unlock);
+			scribing.TrackInstantLoot(playerRecord.accountId, playerRecord.activeCharacterId, PhantasmBinding.InstantLootType.Unlock, unlock, null, source, sourceId);
 		}
 		if (!string.IsNullOrEmpty(instant.conversation))
 		{

@@ -192,6 +192,10 @@ public class Persist : MonoBehaviour
         Jot.Msg("persist", "using backend", SBConfig.Instance.GetGlobalConfig().backend);
         backend = Backend.SBABackend.Create(SBConfig.Instance.GetGlobalConfig());
         backend.Setup( SBConfig.Instance.GetItemConfig, isCustom);
+        backend.EvTrackTiming += t => {
+            if (GameServer.scribing != null)
+                GameServer.scribing.TrackBackendPerformance(t.Milliseconds, t.Successful, t.HttpCode, t.Length, t.Path, t.StartUtc);
+        };
         // The loader callback returns false after applying the selected connection entry (its URL and key, and the
         // analytics endpoint).
         Config.Load("connection", query => {

@@ -72,8 +72,8 @@ public partial class UnitScript : GunWielder, IReplayable {
 	public bool showAimHelperGun = false; // do we show where a bullet will go towards 
 	public bool showAimHelperMove = false; // do we show where our movement will take us towards 
 
-	double spawnTime;
-	double mostRecentActivationTime;
+	public double spawnTime;
+	public double mostRecentActivationTime;
 	RefCounter disableAttackRequests = new RefCounter();
 	public bool isLocalPlayerPlane = false;
 

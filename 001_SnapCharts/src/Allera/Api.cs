@@ -233,12 +233,23 @@ namespace Allera {
             if ((session ?? CurrentSessionId) != null) {
                 request.SetRequestHeader(SESSION_HEADER, session ?? CurrentSessionId);
             }
-            coroutineContext.StartCoroutine(WaitAndFinish(request, request.SendWebRequest(), download, task, read));
+            coroutineContext.StartCoroutine(WaitAndFinish(request, request.SendWebRequest(), download, task, read, path, DateTime.UtcNow));
             return task;
         }
 
-        static IEnumerator WaitAndFinish<T>(UnityWebRequest request, UnityWebRequestAsyncOperation asyncOp, DownloadHandlerBuffer download, UTask<T> task, Func<string, T> read) {
+        /// <summary>
+        /// Each request's timing, once it is answered or fails.
+        /// </summary>
+        public event Action<Timing> OnTiming;
+
+        IEnumerator WaitAndFinish<T>(UnityWebRequest request, UnityWebRequestAsyncOperation asyncOp, DownloadHandlerBuffer download, UTask<T> task, Func<string, T> read, string path, DateTime start) {
             yield return asyncOp;
+            if (OnTiming != null) {
+                OnTiming(new Timing {
+                    Milliseconds = (int)(DateTime.UtcNow - start).TotalMilliseconds, Successful = !request.isNetworkError && !request.isHttpError,
+                    HttpCode = (int)request.responseCode, Length = download.data == null ? 0 : download.data.Length, Path = path, StartUtc = start,
+                });
+            }
 
             if (request.isNetworkError || request.isHttpError) {
                 Jot.Warn("allera request failed", request.url, request.error, download.text);

@@ -33,8 +33,8 @@ namespace Backend
         public abstract void SetConnectionConfig(Dictionary<string, string> configs, GameConfig gameConfig);
         public abstract void SetSessionTicket(string sessionTicket, GeneralID userid);
 
-        public event Action<RequestTiming> EvTrackTiming;
-        protected void DeliverTrackTiming(RequestTiming t) { EvTrackTiming?.Invoke(t); }
+        public event Action<Allera.Timing> EvTrackTiming;
+        protected void DeliverTrackTiming(Allera.Timing t) { EvTrackTiming?.Invoke(t); }
 
         public abstract UTask IsReachable();
         public abstract UTask<Allera.AccountOrQueueToken> Login(string username, string password);
@@ -118,6 +118,7 @@ namespace Backend
             // Setup must run before this, or the client gets a null coroutine context and its
             // requests cannot start.
             client = new Allera.Api(url, coroutineContext);
+            client.OnTiming += DeliverTrackTiming;
             NetworkProblemReporter.NetworkName = url;
         }
 
