@@ -174,7 +174,15 @@ public static class SceneBuilder
         portraits.preloadPrefabs.Add(part.transform);
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
+        ScreenCaptureParts(scripts);
         return scripts;
+    }
+
+    /// <summary>What a screen capture needs besides the main camera's recorder: the dispatcher that
+    /// hands the recorder's saved GIF back to the main thread.</summary>
+    static void ScreenCaptureParts(GameObject scripts)
+    {
+        Child(scripts, "MainThreadDispatcher", typeof(MainThreadDispatcher));
     }
 
     /// <summary>The friend list: its title, a scroll view whose content takes the category and player

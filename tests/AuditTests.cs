@@ -54,4 +54,34 @@ public class AuditTests
             FrameLoop.Frame();
         }
     }
+
+    /// <summary>The server has a player's client capture its screen, as a screenshot and as a GIF of
+    /// what it recorded: each lands in an upload slot of the player's, its type that of its bytes.</summary>
+    [Fact]
+    public void TheServersScreenshotAndGifRequestsEachUploadAFileOfItsType()
+    {
+        using (var world = new ChatTests.World())
+        using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", world.Port, "-steamuser", "61", "Cam",
+            "ALLERA_URL=" + world.Accounts.Url, "ALLERA_SECRET=test-key"))
+        using (var http = new System.Net.Http.HttpClient())
+        {
+            PlayerRecord player = null;
+            world.Pump(client, () => (player = world.Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == "Cam")) != null
+                && client.Log.Contains("Starting gif recording"));
+            var magic = new System.Collections.Generic.Dictionary<string, string> { { "image/jpeg", "\xFF\xD8" }, { "image/gif", "GIF89a" } };
+            foreach (var type in new[] { ScreenCaptureHelper.TYPE_SCREENSHOT, ScreenCaptureHelper.TYPE_GIF })
+            {
+                int uploaded = world.Accounts.Answered.ToArray().Count(call => call.EndsWith("/finish 200"));
+                world.Server.RequestScreenCapture(player.accountId, "capture", "support", null, ScreenCaptureHelper.GetMimeOfType(type), type);
+                string id = null;
+                world.Pump(client, () => (id = world.Accounts.Answered.ToArray().Where(call => call.EndsWith("/finish 200")).Skip(uploaded)
+                    .Select(call => call.Split('/')[1]).FirstOrDefault()) != null);
+                var upload = http.GetAsync(world.Accounts.Url + "/uploads/" + id).Result;
+                string mime = upload.Content.Headers.ContentType.MediaType;
+                byte[] bytes = upload.Content.ReadAsByteArrayAsync().Result;
+                Assert.Equal(ScreenCaptureHelper.GetMimeOfType(type), mime);
+                Assert.StartsWith(magic[mime], System.Text.Encoding.Latin1.GetString(bytes));
+            }
+        }
+    }
 }

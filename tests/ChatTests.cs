@@ -17,7 +17,8 @@ public class ChatTests
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
         readonly GameObject scripts, controls;
         readonly bool doesRender;
-        readonly string port = StartTests.FreeUdpPort().ToString();
+        /// <summary>The server's port.</summary>
+        public readonly string Port = StartTests.FreeUdpPort().ToString();
         readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
 
         /// <summary>What the server logged.</summary>
@@ -44,7 +45,7 @@ public class ChatTests
             scripts.GetComponentInChildren<GameClient>().Init(config);
             scripts.GetComponentInChildren<QuestManager>().Init();
             var net = config.GetNetConfig(PeerRole.Server);
-            net.PortMin = net.PortMax = int.Parse(port);
+            net.PortMin = net.PortMax = int.Parse(Port);
             Server.LocalPeer = Peer.StartServer(net);
             Server.EntHand.SetupDispatch(Server);
             Server.SetupServerListeners();
@@ -53,7 +54,7 @@ public class ChatTests
         /// <summary>A new Steam player joins and its plane takes off.</summary>
         public StartTests.Game Join(string steamId, string name, out PlayerRecord player)
         {
-            var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot",
+            var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", Port, "-autopilot",
                 "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
             PlayerRecord found = null;
             Pump(client, () => (found = Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == name && p.entity != null)) != null

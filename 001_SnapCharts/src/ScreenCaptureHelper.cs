@@ -11,7 +11,7 @@ public static class ScreenCaptureHelper
         switch(type) 
         {
             case ScreenCaptureHelper.TYPE_GIF: return "image/gif";
-            case ScreenCaptureHelper.TYPE_SCREENSHOT: return "image/png";
+            case ScreenCaptureHelper.TYPE_SCREENSHOT: return "image/jpeg";
         }
 
         return "application/octet-stream";

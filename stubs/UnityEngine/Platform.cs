@@ -60,7 +60,8 @@ namespace UnityEngine
         public static int processorCount { get { return Environment.ProcessorCount; } }
         public static string processorType { get { return System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString(); } }
         public static int systemMemorySize { get { return (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes >> 20); } }
-        public static int graphicsMemorySize { get { return 0; } }
+        /// <summary>The memory of a graphics card that can record what it shows (the GIF recorder's needs).</summary>
+        public static int graphicsMemorySize { get { return 1024; } }
         public static string graphicsDeviceName { get { return "Null Device"; } }
         public static string graphicsDeviceVendor { get { return ""; } }
         public static string graphicsDeviceVersion { get { return "NULL 1.0 [1.0]"; } }
