@@ -27,4 +27,27 @@ public class RenderingUiTests
         Object.Destroy(events.gameObject);
         FrameLoop.Frame();
     }
+
+    /// <summary>The length of the reload's charging sound, which the unit's reload indicator times
+    /// itself by, reads from its sound group (blank art: a silent clip).</summary>
+    [Fact]
+    public void TheChargingSoundsLengthIsReadFromItsSoundGroup()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        var audio = Object.Instantiate(SceneBuilder.BuildFirstScene().MasterAudioPrefab);
+        var logged = new System.Collections.Generic.List<LogType>();
+        Application.LogCallback onLog = (text, stack, type) => logged.Add(type);
+        Application.logMessageReceived += onLog;
+        try
+        {
+            Assert.Equal(0f, Audio.GetSampleLength(SBConfig.Instance.GetSoundsConfig().FindReloadIsChargingSample(null)));
+            Assert.DoesNotContain(LogType.Exception, logged);
+        }
+        finally
+        {
+            Application.logMessageReceived -= onLog;
+            Object.Destroy(audio);
+            FrameLoop.Frame();
+        }
+    }
 }

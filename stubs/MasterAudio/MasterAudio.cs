@@ -1,5 +1,7 @@
-// Stand-in for Master Audio (DarkTonic.MasterAudio.MasterAudio): the stand-in has no sound groups, so it plays
-// nothing: a play call answers as for an unknown group (null result, false for fire-and-forget calls).
+// Stand-in for Master Audio (DarkTonic.MasterAudio.MasterAudio): a sound group the code names is made when it is
+// first asked for, a child of the MasterAudio object with one variation, an AudioSource with a silent clip. It
+// plays nothing: a play call answers as for a group that played nothing (null result, false for fire-and-forget
+// calls).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,8 +19,28 @@ namespace DarkTonic.MasterAudio
             public List<AudioInfo> Sources = new List<AudioInfo>();
         }
 
-        /// <summary>Null: no sound group of that name exists.</summary>
-        public static AudioGroupInfo GetGroupInfo(string soundGroupName) { return null; }
+        static MasterAudio s_Instance;
+        readonly Dictionary<string, AudioGroupInfo> m_Groups = new Dictionary<string, AudioGroupInfo>();
+
+        void Awake() { s_Instance = this; }
+
+        /// <summary>The named group; null without a name or a MasterAudio object.</summary>
+        public static AudioGroupInfo GetGroupInfo(string soundGroupName)
+        {
+            if (s_Instance == null || string.IsNullOrEmpty(soundGroupName)) return null;
+            AudioGroupInfo group;
+            if (!s_Instance.m_Groups.TryGetValue(soundGroupName, out group))
+            {
+                var variation = new GameObject(soundGroupName);
+                variation.transform.SetParent(s_Instance.transform, false);
+                var source = variation.AddComponent<AudioSource>();
+                source.clip = new AudioClip();
+                group = new AudioGroupInfo();
+                group.Sources.Add(new AudioInfo { Source = source });
+                s_Instance.m_Groups[soundGroupName] = group;
+            }
+            return group;
+        }
 
         public static PlaySoundResult PlaySound3DAtTransform(string sType, Transform sourceTrans, float volumePercentage = 1f, float? pitch = null,
             float delaySoundTime = 0f, string variationName = null, bool isChaining = false, bool isSingleSubscribedPlay = false)
