@@ -71,4 +71,30 @@ public class FlyingTests
             Assert.Equal(0.6f, plane.getEnergy(), 3);
         }
     }
+
+    /// <summary>A replay plays a recorded plane back where it was, turned as it was, with its
+    /// energy.</summary>
+    [Fact]
+    public void ARecordedPlaneIsPlayedBackWhereItWas()
+    {
+        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var harness = new InProcessServer(null, accounts))
+        {
+            FrameLoop.Frame();
+            var plane = (UnitScript)harness.SpawnBiplane().entity;
+            var replays = new Replays.ReplayController();
+            replays.RegisterReplayable(plane);
+            Vector3 position = plane.transform.position;
+            float rotation = plane.currentRotation, energy = plane.getEnergy();
+            replays.RecordWorldAt(1f);
+
+            plane.transform.position = position + new Vector3(10f, 5f);
+            plane.currentRotation = rotation + 90f;
+            plane.setEnergy(energy / 2);
+            replays.RewindWorldTo(1f);
+            Assert.Equal(position, plane.transform.position);
+            Assert.Equal(rotation, plane.currentRotation);
+            Assert.Equal(energy, plane.getEnergy());
+        }
+    }
 }

@@ -1428,7 +1428,7 @@ public class PlayerScript : UnitScript
 
 	public override void UpdateReplayBuffer(Replays.IReplayBuffer buff, bool isRecording)
 	{
-		buff.Update(ref _currentHitPoints);
+		base.UpdateReplayBuffer(buff, isRecording);
 		buff.Update(ref _currentEnergyPoints);
 		if (!isRecording)
 		{

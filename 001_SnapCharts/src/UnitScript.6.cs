@@ -1220,9 +1220,15 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		buff.Update(ref _currentHitPoints);
 		Vector3 pos = transform.position;
 		float rot = currentRotation;
-		// pos and rot are copies; on playback the values read into them are not applied here.
+		// pos and rot are copies; on playback the values read into them are applied to the unit.
 		buff.Update(ref pos);
 		buff.Update(ref rot);
+		if (!isRecording)
+		{
+			transform.position = pos;
+			currentRotation = rot;
+			transform.rotation = Quaternion.AngleAxis(currentRotation, Vector3.back);
+		}
 	}
 	
 	public void OnReplayHide()
