@@ -958,7 +958,7 @@ public partial class GameServer : GameBase
 			return;
 		}
 		UnitConfig unitConfig = unit.unitConfig;
-		scribing.TrackKilledEnemy(unit.guid, unit.templateName, unit.spawnTerritory, unit.currentSubterritoryName, unit.familyGuid, unit.familyRootTemplateName,
+		scribing.TrackKilledEnemy(unit.guid, unit.templateName, unit.spawnTerritory, worldMaker.GetCleanTerritoryName(unit.transform.position), unit.familyGuid, unit.familyRootTemplateName,
 			unit.spawnTime, unit.mostRecentActivationTime, unit.GetWholeFamily().Count <= 1, unit.killInfo.killReason, unitConfig.cappedTier, GetIslandQuestEnemyConfig(unit) != null);
 		SpawnRuleDef spawnRule = unitConfig.GetSpawnRule(SBConfig.Instance);
 		if (spawnRule != null && spawnRule.spawnType == SpawnTypeEnum.finalBoss)

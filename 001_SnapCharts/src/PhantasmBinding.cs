@@ -270,9 +270,9 @@ public class PhantasmBinding : MonoBehaviour
         }
         Phantasm.Set("scenario", server.EntHand.GetScenario());
 
-        // A fresh world id is made only when the server reports IsServer. Setting WorldId also
-        // pushes the "world_id" field.
-        if (server.IsServer)
+        // A fresh world id is made only when the server is one now (its peer listens as a server).
+        // Setting WorldId also pushes the "world_id" field.
+        if (server.IsServerNow)
         {
             WorldId = Utils.GenerateRandomId();
         }
