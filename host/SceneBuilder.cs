@@ -77,6 +77,7 @@ public static class SceneBuilder
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
+        OptionsMenuPrefab(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
@@ -164,7 +165,7 @@ public static class SceneBuilder
         Child(scripts, "AbuseReporter", typeof(AbuseReporter)).GetComponent<AbuseReporter>().logger = logWatcher;
         Child(scripts, "PhantasmBinding", typeof(PhantasmBinding), typeof(Phantasm));
         FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
-        Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        UIInputModule(Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem)));
         // the server's portrait database reads the portrait parts, so their pool comes with the scripts;
         // one blank base part, the least a portrait is made of
         var part = Prefab("PortraitBase", typeof(SpriteRenderer), typeof(PortraitPart)).GetComponent<PortraitPart>();
@@ -175,6 +176,72 @@ public static class SceneBuilder
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
         return scripts;
+    }
+
+    /// <summary>The options menu, and the stats window it opens: the pilot's and the plane's stats
+    /// (a label for each stat, a slot for each equipment), its cancel button the control that takes
+    /// the menu's keys.</summary>
+    static void OptionsMenuPrefab(PlayerHud hud)
+    {
+        hud.optionsPrefab = MenuPrefab(typeof(UGUIOptionsMenu));
+        var stats = LeftMenuPrefab("StatsWindow", GameType("UGUIStatsMenu"));
+        stats.GetComponent<UGUIGenericLeftMenu>().CancelButton.gameObject.AddComponent<UnityEngine.UI.Button>().gameObject.AddComponent<UICoreControl>();
+        foreach (var panel in new[] { GameType("UGUIPilotStatsMenu"), GameType("UGUIPlaneStatsMenu") })
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var component = Child(stats, panel.Name, typeof(RectTransform), panel).GetComponent(panel);
+            var labels = panel.GetField("statLabels", flags);
+            if (labels != null)
+            {
+                // a label named after each stat it shows, and the equipment's slots
+                var stat = System.Array.ConvertAll(new[] { "maxHitPoints", "healthRegenRate", "gunDamageMod", "maxTurnRate", "energyRegenRate", "maxSpeed", "superspeedFactor" },
+                    id => Child(component.gameObject, id, typeof(RectTransform), typeof(UGUIKeyValueItem)).GetComponent<UGUIKeyValueItem>());
+                var slots = System.Linq.Enumerable.Range(0, Inventory.StandardInventory.UsedEquipmentSlots.Count)
+                    .Select(i => Child(component.gameObject, "Equipment", typeof(RectTransform), typeof(UGUIInventoryItemListItem)).GetComponent<UGUIInventoryItemListItem>()).ToArray();
+                foreach (var part in stat.Cast<Component>().Concat(slots))
+                    FillWithBlanks(part, 2);
+                labels.SetValue(component, stat);
+                panel.GetField("equipmentUISlots", flags).SetValue(component, slots);
+            }
+            FillWithBlanks(component, 2);
+        }
+        typeof(UGUIOptionsMenu).GetField("statsWindowPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(hud.optionsPrefab.GetComponent<UGUIOptionsMenu>(), stats);
+    }
+
+    /// <summary>The rows of the options menu, by the names it spawns them by, each its own control;
+    /// and the effect a plane shows while it warps home (its warm-up's progress).</summary>
+    static void OptionsMenuRows(SpawnPool ui, SpawnPool pfx)
+    {
+        var rows = new Dictionary<string, System.Type>
+        {
+            { "ListItemButtonShort", typeof(UGUIButtonItem) }, { "ListItemToggle2", GameType("UGUIToggleItem") },
+            { "ListItemRedefineKey", GameType("UGUIRebindKeyItem") }, { "ListItemSelection", GameType("UGUISelectionItem") },
+        };
+        foreach (var row in rows)
+        {
+            var prefab = Prefab(row.Key, typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl), row.Value);
+            FillWithBlanks(prefab.GetComponent(row.Value), 1);
+            ui.preloadPrefabs.Add(prefab.transform);
+        }
+        var label = Prefab("ListItemLabel", typeof(RectTransform), typeof(UGUIListItemLabel));
+        FillWithBlanks(label.GetComponent<UGUIListItemLabel>(), 1);
+        ui.preloadPrefabs.Add(label.transform);
+        ui.preloadPrefabs.Add(Prefab("ListItemSpacer", typeof(RectTransform)).transform);
+        var warp = Prefab("warpToNexusEffect", typeof(FollowScript), typeof(Animator));
+        Child(warp, "warmUpProgress", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        pfx.preloadPrefabs.Add(warp.transform);
+    }
+
+    /// <summary>The event system's input module, which hands the menus' actions (moving, choosing,
+    /// going back) to the selected control.</summary>
+    static void UIInputModule(GameObject events)
+    {
+        var module = events.AddComponent<Rewired.Integration.UnityUI.RewiredStandaloneInputModule>();
+        module.horizontalAxis = "Menu Horizontal";
+        module.verticalAxis = "Menu Vertical";
+        module.submitButton = "Menu Select";
+        module.cancelButton = "Menu Back";
     }
 
     /// <summary>The friend list: its title, a scroll view whose content takes the category and player
@@ -449,6 +516,7 @@ public static class SceneBuilder
             Child(item, "Control", typeof(RectTransform), typeof(UICoreControl));
         foreach (var prefab in new[] { header, line, special })
             ui.preloadPrefabs.Add(prefab.transform);
+        OptionsMenuRows(ui, pfx);
         // the other effects of a fight: an explosion, the pilot bailing out, a dodged bullet, the XP
         // a kill gives, and the particles played by name (each a blank effect)
         foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01" })
@@ -466,7 +534,8 @@ public static class SceneBuilder
     static readonly string[] ActionCategories = { "Gameplay", "Chat", "Controls always available", "Manage hauled loot", "User Interface" };
 
     /// <summary>The project's settings: its layers and its input data (Rewired's input manager asset,
-    /// whose ids RewiredConsts names), with empty default maps for keyboard and mouse.</summary>
+    /// whose ids RewiredConsts names "Category_Action_Name" after the action "Action Name"), with the
+    /// default maps for keyboard and mouse.</summary>
     static void DefineProjectSettings()
     {
         for (int i = 0; i < UserLayers.Length; i++)
@@ -476,9 +545,13 @@ public static class SceneBuilder
         foreach (var field in typeof(RewiredActions).GetFields())
         {
             var info = (Rewired.Dev.ActionIdFieldInfoAttribute)System.Attribute.GetCustomAttribute(field, typeof(Rewired.Dev.ActionIdFieldInfoAttribute));
-            bool isAxis = field.Name.Contains("Horizontal") || field.Name.Contains("Vertical");
-            ReInput.DefineAction((int)field.GetValue(null), field.Name, isAxis ? InputActionType.Axis : InputActionType.Button,
-                System.Array.IndexOf(ActionCategories, info.categoryName));
+            string name = field.Name.Substring(field.Name.IndexOf('_') + 1).Replace('_', ' ');
+            // an axis's poles are named by their direction ("Move Right", "Move Left")
+            bool isAxis = name.Contains("Horizontal") || name.Contains("Vertical");
+            ReInput.DefineAction((int)field.GetValue(null), name, isAxis ? InputActionType.Axis : InputActionType.Button,
+                System.Array.IndexOf(ActionCategories, info.categoryName), true,
+                isAxis ? name.Replace("Horizontal", "Right").Replace("Vertical", "Up") : null,
+                isAxis ? name.Replace("Horizontal", "Left").Replace("Vertical", "Down") : null);
         }
         foreach (var controller in new[] { ControllerType.Keyboard, ControllerType.Mouse })
         {
@@ -486,13 +559,127 @@ public static class SceneBuilder
             ReInput.DefineLayout(controller, 1, "Absolute");
         }
         foreach (var field in typeof(RewiredMapCategory).GetFields())
-        {
-            int category = (int)field.GetValue(null);
-            ReInput.DefineMapCategory(category, field.Name);
+            ReInput.DefineMapCategory((int)field.GetValue(null), field.Name.Replace('_', ' '));
+        DefineDefaultMaps();
+    }
+
+    /// <summary>The keys of each action in the default maps, as a keyboard-and-mouse game has them: a
+    /// KeyCode's name (MouseN: the mouse's button), "-" before a key for the axis's negative pole;
+    /// after "Relative:" or "Absolute:" only in that steering's layout. The actions that nothing reads
+    /// (the chat's scrolling, the bug report's and the trade stall's keys, the modifier...) have none.</summary>
+    static readonly Dictionary<int, string> DefaultKeys = new Dictionary<int, string>
+    {
+        // the plane: turn with A and D or the arrows (leaning, W and S too), aim with the mouse or I J K L
+        // (a stick's aim), fire its guns with the mouse's buttons, its superspeed with Shift and its
+        // maneuver with Space (or Right Shift and Right Control)
+        { RewiredActions.Default_Move_Horizontal, "D -A" },
+        { RewiredActions.Default_Move_Horizontal_Fallback, "RightArrow -LeftArrow" },
+        { RewiredActions.Default_Move_Vertical, "Absolute: W -S" },
+        { RewiredActions.Default_Aim_Horizontal, "Absolute: L -J" },
+        { RewiredActions.Default_Aim_Vertical, "Absolute: I -K" },
+        { RewiredActions.Default_Fire, "Mouse0" },
+        { RewiredActions.Default_Secondary_Fire, "Mouse1" },
+        { RewiredActions.Default_Engine_Action, "LeftShift" },
+        { RewiredActions.Default_Engine_Action_Fallback, "RightShift" },
+        { RewiredActions.Default_Armor_Action, "Space" },
+        { RewiredActions.Default_Armor_Action_Fallback, "RightControl" },
+        { RewiredActions.Default_Return_Home, "H" },
+        { RewiredActions.Default_Teleport, "T" },
+        { RewiredActions.Default_Quick_Heal, "G" },
+        { RewiredActions.Default_Quick_Chat_A, "Z" },
+        { RewiredActions.Default_Quick_Chat_B, "X" },
+        { RewiredActions.Default_Quick_Chat_C, "C" },
+        { RewiredActions.Default_Quick_Chat_D, "V" },
+        { RewiredActions.Default_Secondary_Emote_1, "Keypad1" },
+        { RewiredActions.Default_Secondary_Emote_2, "Keypad2" },
+        { RewiredActions.Default_Secondary_Emote_3, "Keypad3" },
+        { RewiredActions.Default_Secondary_Emote_4, "Keypad4" },
+        { RewiredActions.Default_Secondary_Emote_5, "Keypad5" },
+        { RewiredActions.Default_Secondary_Emote_6, "Keypad6" },
+        { RewiredActions.Default_Secondary_Emote_7, "Keypad7" },
+        { RewiredActions.Default_Secondary_Emote_8, "Keypad8" },
+        { RewiredActions.Default_Secondary_Emote_9, "Keypad9" },
+        { RewiredActions.Default_Secondary_Emote_10, "Keypad0" },
+        // the inventory (and friends, return home...) with Tab, the cargo's slots with 1 to 8 (thrown
+        // overboard with F2 to F8 and F10)
+        { RewiredActions.Default_Chill, "Tab" },
+        { RewiredActions.Inventory_Swap_Alt_Weapon_Slot, "Relative: Q Absolute: R" },
+        { RewiredActions.Inventory_Drop_All, "Backspace" },
+        { RewiredActions.Inventory_Swap_Inventory_1, "Alpha1" },
+        { RewiredActions.Inventory_Swap_Inventory_2, "Alpha2" },
+        { RewiredActions.Inventory_Swap_Inventory_3, "Alpha3" },
+        { RewiredActions.Inventory_Swap_Inventory_4, "Alpha4" },
+        { RewiredActions.Inventory_Swap_Inventory_5, "Alpha5" },
+        { RewiredActions.Inventory_Swap_Inventory_6, "Alpha6" },
+        { RewiredActions.Inventory_Swap_Inventory_7, "Alpha7" },
+        { RewiredActions.Inventory_Swap_Inventory_8, "Alpha8" },
+        { RewiredActions.Inventory_Drop_Inventory_1, "F2" },
+        { RewiredActions.Inventory_Drop_Inventory_2, "F3" },
+        { RewiredActions.Inventory_Drop_Inventory_3, "F4" },
+        { RewiredActions.Inventory_Drop_Inventory_4, "F5" },
+        { RewiredActions.Inventory_Drop_Inventory_5, "F6" },
+        { RewiredActions.Inventory_Drop_Inventory_6, "F7" },
+        { RewiredActions.Inventory_Drop_Inventory_7, "F8" },
+        { RewiredActions.Inventory_Drop_Inventory_8, "F10" },
+        // the chat opens with Return (or /), sends with Return, its history with the arrows
+        { RewiredActions.System_Chat, "Return" },
+        { RewiredActions.System_Command, "Slash" },
+        { RewiredActions.Chat_Send, "Return" },
+        { RewiredActions.Chat_Previous, "UpArrow" },
+        { RewiredActions.Chat_Next, "DownArrow" },
+        { RewiredActions.System_Open_Friend_List, "F" },
+        { RewiredActions.System_Options, "Escape" },
+        { RewiredActions.System_Open_Help, "F1" },
+        { RewiredActions.System_Screenshot, "F9" },
+        { RewiredActions.System_Capture_Gif, "U" },
+        { RewiredActions.System_Change_Active_Mission, "Minus" },
+        { RewiredActions.System_Mission_Log, "Equals" },
+        // the menus: the arrows move, Return chooses, Escape goes back
+        { RewiredActions.UI_Menu_Vertical, "UpArrow -DownArrow" },
+        { RewiredActions.UI_Menu_Horizontal, "RightArrow -LeftArrow" },
+        { RewiredActions.UI_Menu_Select, "Return" },
+        { RewiredActions.UI_Menu_Back, "Escape" },
+        { RewiredActions.UI_Menu_Back_Invariant, "Escape" },
+        { RewiredActions.UI_Menu_Alternate, "Delete" },
+        { RewiredActions.UI_Menu_Tertiary, "Insert" },
+    };
+
+    /// <summary>The default maps of keyboard and mouse, of each map category and layout, with the
+    /// default keys of the actions that the game's input manager looks up in that category.</summary>
+    static void DefineDefaultMaps()
+    {
+        var rules = new GameObject("InputManager");
+        rules.SetActive(false);
+        var inputManager = rules.AddComponent<InputManager>();
+        foreach (var field in typeof(RewiredMapCategory).GetFields())
             foreach (var controller in new[] { ControllerType.Keyboard, ControllerType.Mouse })
-                for (int layout = 0; layout < 2; layout++)
-                    ReInput.DefineDefaultMap(controller, category, layout);
-        }
+                foreach (var layout in new[] { "Relative", "Absolute" })
+                {
+                    int category = (int)field.GetValue(null);
+                    var map = ReInput.DefineDefaultMap(controller, category, layout == "Relative" ? 0 : 1);
+                    foreach (var keys in DefaultKeys)
+                    {
+                        if (inputManager.GetMapCategoryOfAction(ReInput.mapping.GetAction(keys.Key)) != category)
+                            continue;
+                        bool inLayout = true;
+                        foreach (var key in keys.Value.Split(' '))
+                        {
+                            if (key.EndsWith(":"))
+                                inLayout = key == layout + ":";
+                            else if (inLayout)
+                            {
+                                var code = (KeyCode)System.Enum.Parse(typeof(KeyCode), key.TrimStart('-'));
+                                var pole = key.StartsWith("-") ? Pole.Negative : Pole.Positive;
+                                if (controller == ControllerType.Keyboard && code < KeyCode.Mouse0)
+                                    map.CreateElementMap(keys.Key, pole, code, ModifierKeyFlags.None);
+                                else if (controller == ControllerType.Mouse && code >= KeyCode.Mouse0)
+                                    // a mouse's buttons come after its three axes
+                                    map.CreateElementMap(keys.Key, pole, 3 + code - KeyCode.Mouse0, ControllerElementType.Button, AxisRange.Positive, false);
+                            }
+                        }
+                    }
+                }
+        Object.DestroyImmediate(rules);
     }
 
     /// <summary>A prefab: kept under an inactive holder, so it sleeps until it is instantiated.</summary>

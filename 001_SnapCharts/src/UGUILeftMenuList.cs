@@ -252,10 +252,16 @@ public class UGUILeftMenuList : ListFocusManager
   }
 
   /// <summary>
-  /// A main click chooses the clicked item through OnButtonChoose.
+  /// A main click chooses the clicked item through OnButtonChoose; an alternate click on an item
+  /// (the menu's alternate key) is the alternate button's.
   /// </summary>
   public override void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData)
   {
+    if (clickType == UICoreClickType.Alternate)
+    {
+      OnButtonAlternate();
+      return;
+    }
     base.OnCoreClick(obj, clickType, eventData);
     if (clickType == UICoreClickType.Main && !isBeingPutAway)
     {

@@ -135,16 +135,17 @@ namespace Rewired
             return type == ControllerType.Mouse && id >= 0 && id < MouseAxes ? s_MouseAxisNames[id] : "";
         }
 
-        /// <summary>The element's name: a key's name in words ("Left Shift"), or the mouse element's.</summary>
+        /// <summary>The element's name: a key's name in words ("Left Shift", "Keypad 1", "1" for Alpha1), or the mouse element's.</summary>
         public static string Name(ControllerType type, int id)
         {
             if (type == ControllerType.Mouse)
                 return id < s_MouseElementNames.Length ? s_MouseElementNames[id] : "Mouse Button " + (id - MouseAxes + 1);
             var raw = ((KeyCode)id).ToString();
+            if (raw.StartsWith("Alpha")) return raw.Substring(5);
             var sb = new StringBuilder();
             for (int i = 0; i < raw.Length; i++)
             {
-                if (i > 0 && char.IsUpper(raw[i]) && !char.IsUpper(raw[i - 1])) sb.Append(' ');
+                if (i > 0 && (char.IsUpper(raw[i]) || char.IsDigit(raw[i])) && char.IsLower(raw[i - 1])) sb.Append(' ');
                 sb.Append(raw[i]);
             }
             return sb.ToString();

@@ -79,13 +79,3 @@ namespace Rewired.Dev
         public string friendlyName { get; set; }
     }
 }
-
-namespace Rewired.Integration.UnityUI
-{
-    /// <summary>Stand-in for the project's modified copy of Rewired's UI input module: IgnoreAllEvents stops it
-    /// passing input to the UI.</summary>
-    public class RewiredStandaloneInputModule : MonoBehaviour
-    {
-        public static bool IgnoreAllEvents;
-    }
-}

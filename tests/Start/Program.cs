@@ -155,7 +155,8 @@ public static class Program
         }
     }
 
-    /// <summary>Holds the key down from the next frame on, for a frame or the seconds given, as a player does.</summary>
+    /// <summary>Holds the key down from the next frame on, for a frame or the seconds given, as a player does,
+    /// and lets a few frames pass before the next press (what a key opens is ready for the next).</summary>
     static IEnumerator Press(string[] key)
     {
         var code = (KeyCode)Enum.Parse(typeof(KeyCode), key[0], true);
@@ -164,5 +165,7 @@ public static class Program
         if (key.Length > 1)
             yield return new WaitForSeconds(float.Parse(key[1], System.Globalization.CultureInfo.InvariantCulture));
         Input.SetKey(code, false);
+        for (int frame = 0; frame < 5; frame++)
+            yield return null;
     }
 }

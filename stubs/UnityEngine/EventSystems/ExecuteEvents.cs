@@ -25,11 +25,13 @@ namespace UnityEngine.EventSystems
         static readonly EventFunction<ISelectHandler> s_SelectHandler = (h, e) => h.OnSelect(e);
         static readonly EventFunction<IDeselectHandler> s_DeselectHandler = (h, e) => h.OnDeselect(e);
         static readonly EventFunction<ISubmitHandler> s_SubmitHandler = (h, e) => h.OnSubmit(e);
+        static readonly EventFunction<ICancelHandler> s_CancelHandler = (h, e) => h.OnCancel(e);
 
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get { return s_PointerClickHandler; } }
         internal static EventFunction<ISelectHandler> selectHandler { get { return s_SelectHandler; } }
         internal static EventFunction<IDeselectHandler> deselectHandler { get { return s_DeselectHandler; } }
         public static EventFunction<ISubmitHandler> submitHandler { get { return s_SubmitHandler; } }
+        public static EventFunction<ICancelHandler> cancelHandler { get { return s_CancelHandler; } }
 
         // the handlers on the target: components of type T that are active and enabled
         static List<T> Handlers<T>(GameObject target) where T : IEventSystemHandler
