@@ -50,14 +50,22 @@ public class ChatTests
             Server.SetupServerListeners();
         }
 
-        /// <summary>A new Steam player joins and its plane takes off.</summary>
-        public StartTests.Game Join(string steamId, string name, out PlayerRecord player)
+        /// <summary>A new Steam player joins and its plane takes off: the autopilot's, or (a player at the
+        /// keys) a new plane of the first class and variant, chosen with Return in the plane selection.</summary>
+        public StartTests.Game Join(string steamId, string name, out PlayerRecord player, bool autopilot = true)
         {
-            var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot",
-                "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
+            var client = StartTests.Game.Start("Start.dll", new[] { "-connecttolocal", "-connecttolocalport", port, "-steamuser", steamId, name,
+                "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key" }.Concat(autopilot ? new[] { "-autopilot" } : new string[0]).ToArray());
             PlayerRecord found = null;
-            Pump(client, () => (found = Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == name && p.entity != null)) != null
-                && client.Log.Contains("SetClientUIState PlayingGame"));
+            Func<bool> joined = () => (found = Server.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.GetPlayerNameOrDefault(null) == name && p.entity != null)) != null
+                && client.Log.Contains("SetClientUIState PlayingGame");
+            if (!autopilot)
+            {
+                Pump(client, () => client.Log.Contains("SetClientUIState CharacterSelection"));
+                TypeUntil(client, "<Return>", () => client.Log.Contains("OPEN VARIANT SELECT"));
+                client.Type("<Return>");
+            }
+            Pump(client, joined);
             player = found;
             return client;
         }

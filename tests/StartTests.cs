@@ -65,6 +65,8 @@ public class StartTests
     internal sealed class Game : IDisposable
     {
         public Process Process;
+        /// <summary>Its persistent data folder (its PlayerPrefs and logs).</summary>
+        public string DataPath;
         readonly StringBuilder output = new StringBuilder();
 
         public string Log { get { lock (output) return output.ToString(); } }
@@ -85,8 +87,8 @@ public class StartTests
                 if (eq > 0) info.Environment[arg.Substring(0, eq)] = arg.Substring(eq + 1);
                 else info.ArgumentList.Add(arg);
             }
-            info.Environment["UNITY_PERSISTENT_DATA_PATH"] = Directory.CreateTempSubdirectory("start").FullName;
-            var game = new Game { Process = new Process { StartInfo = info } };
+            var game = new Game { Process = new Process { StartInfo = info }, DataPath = Directory.CreateTempSubdirectory("start").FullName };
+            info.Environment["UNITY_PERSISTENT_DATA_PATH"] = game.DataPath;
             game.Process.OutputDataReceived += (s, e) => { lock (game.output) game.output.AppendLine(e.Data); };
             game.Process.ErrorDataReceived += (s, e) => { lock (game.output) game.output.AppendLine(e.Data); };
             game.Process.Start();
