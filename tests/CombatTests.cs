@@ -28,8 +28,15 @@ public class CombatTests
             int shortId = scout.shortId, planeId = record.entity.shortId;
             var info = new Copper.MessageInfo(pid);
             using var analytics = new AnalyticsTests.Recorder(server);
+            // another player's view is near the plane, which sees its fire
+            var other = new Copper.PeerId(6);
+            server.EntHand.Viewpoints.Add(server.EntHand, other, record.unit.transform.position);
+            var batched = server.EntHand.batchedGunFires;
+            batched[other] = new List<GunFireSpec>();
             // the player's client reports its plane's fire, then its hits
             server.EntHand.GunFire(new GunFireSpec { ownerId = planeId }, info);
+            Assert.Equal(planeId, Assert.Single(batched[other]).ownerId);
+            Assert.False(batched.ContainsKey(pid) && batched[pid].Count > 0);
             for (int i = 0; i < 3; i++)
             {
                 server.EntHand.ServerReportBulletHit(new BulletId(planeId, i), shortId, 1, 10f, EffectType.None, 0f, 0f, 0f, planeId,

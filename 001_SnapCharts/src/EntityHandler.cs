@@ -2456,8 +2456,13 @@ public class EntityHandler {
         }
         else
         {
-            // the player's report of its plane's fire: each gets the next fire id of the plane's
+            // the player's report of its plane's fire: the other players near the plane see it, and
+            // each gets the next fire id of the plane's
             var unit = GetPlayersUnit(spec.ownerId, info.SenderId);
+            if (unit != null)
+            {
+                SendGunFireToNearbyPlayers(unit.transform.position, info.SenderId, spec);
+            }
             if (unit != null && spec.mountIndex < unit.GetGunMounts().Count)
             {
                 int fireId = GameServer.scribing.fireIds.GetDefault(unit.guid, 0) + 1;
