@@ -77,6 +77,8 @@ public static class SceneBuilder
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
+        ActionMenuCanvases(hud);
+        LegalNoticeModal(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
@@ -400,6 +402,68 @@ public static class SceneBuilder
             Child(prefab, "Control", typeof(RectTransform), typeof(UICoreControl));
         FillWithBlanks((Component)component, 2);
         return prefab;
+    }
+
+    /// <summary>The help, suicide and language change restart screens: each a canvas holding its menu
+    /// (its own control group, which hides itself as it wakes), the menu's texts and help lines, and
+    /// its action buttons (OK; or the choice and back) in the actions root, each chosen through its
+    /// own control.</summary>
+    static void ActionMenuCanvases(PlayerHud hud)
+    {
+        hud.helpCanvasPrefab = ActionMenuCanvas<HelpCanvas>(typeof(HelpMenu), 1);
+        hud.suicideCanvasPrefab = ActionMenuCanvas<SuicideCanvas>(typeof(SuicideSubmenu), 2);
+        hud.languageChangeRestartCanvasPrefab = ActionMenuCanvas<LanguageChangeRestartCanvas>(typeof(LanguageChangeRestartMenu), 2);
+    }
+
+    static T ActionMenuCanvas<T>(System.Type menuType, int actions) where T : Component
+    {
+        var canvas = Prefab(typeof(T).Name, typeof(RectTransform), typeof(T));
+        var menu = Child(canvas, menuType.Name, typeof(RectTransform), typeof(UICoreControlGroup), menuType).GetComponent(menuType);
+        typeof(T).GetFields()[0].SetValue(canvas.GetComponent<T>(), menu);
+        var root = Child(menu.gameObject, "ActionsRoot", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
+        menuType.GetField("ActionsRoot").SetValue(menu, root);
+        menuType.GetField("Actions").SetValue(menu, Enumerable.Range(0, actions).Select(i => ActionButton(root)).ToList());
+        menuType.GetField("actionPrefab").SetValue(menu, ActionButton(s_Prefabs.gameObject));
+        foreach (var help in new[] { "SelectHelp", "BackHelp" })
+            if (menuType.GetField(help) != null)
+                menuType.GetField(help).SetValue(menu, Child(menu.gameObject, help, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)));
+        FillWithBlanks(menu, 1);
+        return canvas.GetComponent<T>();
+    }
+
+    /// <summary>An action button of a menu: its texts, a button and the control it is chosen through.</summary>
+    static ItemActionButton ActionButton(GameObject parent)
+    {
+        var action = Child(parent, "Action", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>();
+        FillWithBlanks(action, 1);
+        return action;
+    }
+
+    /// <summary>The legal notice, hidden until shown: its title, a scroll view (its height the most
+    /// the notice takes) whose content holds the body's lines and the checkboxes (a box and its tick),
+    /// and the accept button.</summary>
+    static void LegalNoticeModal(PlayerHud hud)
+    {
+        var modal = Child(hud.gameObject, "LegalNoticeModal", typeof(RectTransform), typeof(LegalNoticeModalUI)).GetComponent<LegalNoticeModalUI>();
+        modal.ScrollRect = Child(modal.gameObject, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect), typeof(UnityEngine.UI.LayoutElement)).GetComponent<UnityEngine.UI.ScrollRect>();
+        ((RectTransform)modal.ScrollRect.transform).sizeDelta = new Vector2(500, 400);
+        modal.ScrollRect.content = Child(modal.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        modal.BodyContainer = Child(modal.ScrollRect.content.gameObject, "Body", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        modal.CheckboxContainer = Child(modal.ScrollRect.content.gameObject, "Checkboxes", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        var body = Prefab("LegalNoticeBody", typeof(RectTransform), typeof(LegalNoticeBodyUI));
+        FillWithBlanks(body.GetComponent<LegalNoticeBodyUI>(), 1);
+        modal.BodyPrefab = body.transform;
+        var checkbox = Prefab("LegalNoticeCheckbox", typeof(RectTransform), typeof(CanvasGroup), typeof(LegalNoticeCheckboxUI), typeof(UnityEngine.UI.Button));
+        FillWithBlanks(checkbox.GetComponent<LegalNoticeCheckboxUI>(), 1);
+        modal.CheckboxPrefab = checkbox.transform;
+        var accept = Child(modal.gameObject, "Accept", typeof(RectTransform), typeof(CanvasGroup), typeof(UnityEngine.UI.Button));
+        modal.AcceptButtonCanvasGroup = accept.GetComponent<CanvasGroup>();
+        modal.AcceptButtonText = Child(accept, "Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        FillWithBlanks(modal, 1);
+        // the scroll bar hidden, as the scroll view hides it while the notice fits
+        modal.scrollbar.gameObject.SetActive(false);
+        modal.gameObject.SetActive(false);
+        hud.LegalNoticeModal = modal;
     }
 
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>

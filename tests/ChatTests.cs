@@ -1,3 +1,4 @@
+extern alias Start;
 using System;
 using System.Linq;
 using System.Threading;
@@ -10,12 +11,15 @@ using Xunit;
 public class ChatTests
 {
     /// <summary>The server, listening, with the client and quest manager beside it, and the players that
-    /// joined it (the quests tests use it too).</summary>
+    /// joined it (the quests tests use it too). In local play the client beside the server is a
+    /// player's, with its HUD, that Play joins to the server (the HUD's screens' tests).</summary>
     internal sealed class World : IDisposable
     {
         public GameServer Server;
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
         readonly GameObject scripts, controls;
+        readonly GameObject[] localPlay = new GameObject[0];
+        readonly string persistentData;
         readonly bool doesRender;
         readonly string port = StartTests.FreeUdpPort().ToString();
         readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
@@ -28,7 +32,7 @@ public class ChatTests
             lock (log) log.AppendLine(line);
         }
 
-        public World()
+        public World(bool isLocalPlay = false)
         {
             VeldeNia.Common.Jot.Callbacks += OnLog;
             ConfigLoadingTests.LoadShippedConfig();
@@ -38,10 +42,22 @@ public class ChatTests
             Server = scripts.GetComponentInChildren<GameServer>();
             var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
             Server.Init(config);
-            // the client and the quest manager beside the server, as a dedicated server has them
+            // the client and the quest manager beside the server, as a dedicated server has them, or
+            // in local play a player's client behind the Steam step, with its visual pools and HUD
             doesRender = GlobalConfig.doesRender;
-            GlobalConfig.doesRender = false;
-            scripts.GetComponentInChildren<GameClient>().Init(config);
+            var clientConfig = config;
+            if (isLocalPlay)
+            {
+                // the player's preferences in a folder of its own
+                persistentData = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("localplay").FullName);
+                TextMachine.Init();
+                localPlay = new[] { Start::Program.SteamStepSucceeded(), UnityEngine.Object.Instantiate(init.VisualPoolsPrefab), UnityEngine.Object.Instantiate(init.UICameraPrefab) };
+                clientConfig = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key", ConnectToLocalServer = true };
+            }
+            else
+                GlobalConfig.doesRender = false;
+            scripts.GetComponentInChildren<GameClient>().Init(clientConfig);
             scripts.GetComponentInChildren<QuestManager>().Init();
             var net = config.GetNetConfig(PeerRole.Server);
             net.PortMin = net.PortMax = int.Parse(port);
@@ -62,13 +78,30 @@ public class ChatTests
             return client;
         }
 
-        /// <summary>Runs the server's frames until done (a minute at most).</summary>
+        /// <summary>In local play: a Steam user signs in on the client, which joins the server and takes
+        /// the first slot, class and variant that each of the plane selection's menus offers.</summary>
+        public void Play(ulong steamId, string name)
+        {
+            Steamworks.SteamStandIn.SignIn(steamId, name);
+            var client = GameClient.Instance;
+            client.LoginThenJoinLocalServer(Server.LocalPeer.Port);
+            UGUIGenericLeftMenu chosen = null;
+            Pump(null, () =>
+            {
+                var menu = PlayerHud.Instance.ActiveScrollingMenu;
+                if (menu != null && menu != chosen && client.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                    (chosen = menu).OnButtonAdvanceCb();
+                return client.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame;
+            });
+        }
+
+        /// <summary>Runs the server's frames (and in local play the client's) until done (a minute at most).</summary>
         public void Pump(StartTests.Game client, Func<bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(60);
             while (!done())
             {
-                Assert.True(DateTime.UtcNow < until && !client.Process.HasExited, client.Log);
+                Assert.True(DateTime.UtcNow < until && (client == null || !client.Process.HasExited), client == null ? Log : client.Log);
                 FrameLoop.Frame();
                 Thread.Sleep(10);
             }
@@ -98,7 +131,12 @@ public class ChatTests
             GlobalConfig.doesRender = doesRender;
             UnityEngine.Object.Destroy(scripts);
             UnityEngine.Object.Destroy(controls);
+            foreach (var part in localPlay)
+                UnityEngine.Object.Destroy(part);
+            Steamworks.SteamStandIn.SignOut();
             FrameLoop.Frame();
+            if (localPlay.Length > 0)
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentData);
             Accounts.Dispose();
         }
     }

@@ -49,7 +49,7 @@ public partial class UiTests
 
         Assert.Equal(1, refreshes);
         Assert.Equal("en", TextMachine.CurrentLocale.id);
-        Assert.Equal(new[] { "English" }, TextMachine.GetLocaleNames());
+        Assert.Equal(new[] { "English", "Deutsch" }, TextMachine.GetLocaleNames());
         Assert.Equal("Sign in", TextMachine.GetUI("login_sign_in"));
 
         // Format placeholders, and a format that does not fit its arguments.

@@ -92,8 +92,9 @@ public static class Program
 
     /// <summary>The state the Steam step leaves when it succeeds on a player's machine: the SteamManager
     /// object present and initialised. Its Awake, the licence check, is not run (the object stays
-    /// inactive), so the check is neither run nor passed here.</summary>
-    static void SteamStepSucceeded()
+    /// inactive), so the check is neither run nor passed here. (The local play tests' harness takes
+    /// the same step.)</summary>
+    public static GameObject SteamStepSucceeded()
     {
         var type = typeof(GameServer).Assembly.GetType("SteamManager");
         var steam = new GameObject("SteamManager");
@@ -101,6 +102,7 @@ public static class Program
         var manager = steam.AddComponent(type);
         type.GetField("s_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, manager);
         type.GetField("m_bInitialized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, true);
+        return steam;
     }
 
     /// <summary>What the configuration menu's onComplete does in InitLoadingSequence.</summary>

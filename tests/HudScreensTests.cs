@@ -1,0 +1,154 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The HUD's screens that a player's keys and commands open, on a player's client in local play:
+// each opens, shows its texts, and its items, chosen as the UI's input module chooses the selected
+// control, do what they say and close it.
+public class HudScreensTests
+{
+    static ChatTests.World Play(string name)
+    {
+        Application.logMessageReceived += (m, st, t) => { if (t == LogType.Exception || t == LogType.Error) System.IO.File.AppendAllText("/tmp/t28b/test.log", t + ": " + m + "\n" + st + "\n"); };
+        var world = new ChatTests.World(true);
+        world.Play(28250, name);
+        return world;
+    }
+
+    /// <summary>Presses the key for a frame, as a player does.</summary>
+    static void Press(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        FrameLoop.Frame();
+        Input.SetKey(key, false);
+        FrameLoop.Frame();
+    }
+
+    /// <summary>Moves the selection to the action and chooses it, as the UI's keys do.</summary>
+    static void Choose(ItemActionButton action)
+    {
+        EventSystem.current.SetSelectedGameObject(action.gameObject);
+        Choose();
+    }
+
+    /// <summary>Chooses the selected control (the select key on it).</summary>
+    static void Choose()
+    {
+        ExecuteEvents.Execute(EventSystem.current.currentSelectedGameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        FrameLoop.Frame();
+    }
+
+    /// <summary>Types the line into the chat and sends it.</summary>
+    static void Type(string line)
+    {
+        var chat = GameClient.Instance.chatManager;
+        chat.Show();
+        chat.inputField.text = line;
+        chat.ProcessAndDeactivateChatInput();
+        FrameLoop.Frame();
+    }
+
+    [Fact]
+    public void HelpOpensOnItsKeyAndClosesOnOk()
+    {
+        using (Play("Helped"))
+        {
+            Assert.Equal("Press F1 for help", PlayerHud.Instance.helpInstruction.text);
+            Press(KeyCode.F1);
+            var help = UnityEngine.Object.FindObjectOfType<HelpMenu>();
+            Assert.True(help.IsFocusedWithActionButtons);
+            Assert.Equal(TextMachine.GetUI("help_screen_text"), help.HelpText.text);
+            Assert.EndsWith(" OK", help.Actions[0].RightText.text);
+            Choose();
+            Assert.False(help.IsOpen);
+            Assert.Null(UICoreFocusManager.Instance.Focus);
+        }
+    }
+
+    [Fact]
+    public void DieAsksFirstAndDestroysThePlayersPlaneThroughTheServer()
+    {
+        using (var world = Play("Doomed"))
+        {
+            var plane = UnitScript.localPlayerUnitScript;
+            Type("/die");
+            var suicide = UnityEngine.Object.FindObjectOfType<SuicideSubmenu>();
+            Assert.True(suicide.IsFocusedWithActionButtons);
+            Assert.Equal("Self-destruct", suicide.Title.text);
+            // never mind: the menu closes, the plane flies on
+            Choose(suicide.Actions[1]);
+            Assert.False(suicide.IsOpen);
+            Assert.False(plane.IsPleaseKillMe());
+            Type("/die");
+            Assert.Equal("Destroy my plane", suicide.Actions[0].RightText.text);
+            Choose(suicide.Actions[0]);
+            Assert.False(suicide.IsOpen);
+            world.Pump(null, () => world.Log.Contains("Lost PlaneRecord"));
+            Assert.Contains("of Doomed", world.Log);
+            Assert.True(plane == null || plane.IsPleaseKillMe());
+        }
+    }
+
+    [Fact]
+    public void ALanguageChangeAsksToRestartAndClosesTheGameOrWaits()
+    {
+        using (Play("Polyglot"))
+        {
+            try
+            {
+                // what the options do when a player picks another language
+                TextMachine.SetSavedLocaleToIndex(1);
+                PlayerHud.Instance.ShowLanguageChangeRestartMenu(true);
+                var restart = UnityEngine.Object.FindObjectOfType<LanguageChangeRestartMenu>();
+                Assert.True(restart.IsFocusedWithActionButtons);
+                Assert.Equal("Language changed", restart.Title.text);
+                Assert.Equal("English", TextMachine.CurrentLocale.name);
+                // not yet: the menu closes and the game goes on
+                Choose(restart.Actions[1]);
+                Assert.False(restart.IsOpen);
+                Assert.False(FrameLoop.QuitRequested);
+                PlayerHud.Instance.ShowLanguageChangeRestartMenu(true);
+                Choose(restart.Actions[0]);
+                Assert.True(FrameLoop.QuitRequested);
+            }
+            finally
+            {
+                Application.CancelQuit();
+                TextMachine.SetSavedLocaleToIndex(0);
+            }
+        }
+    }
+
+    [Fact]
+    public void ALegalNoticeShowsUntilAcceptedWithEveryBoxTicked()
+    {
+        using (var world = Play("Lawful"))
+        {
+            var notice = PlayerHud.Instance.LegalNoticeModal;
+            Assert.True(notice.IsOpen());
+            Assert.Equal("Terms of play", notice.Title.text);
+            var boxes = notice.GetComponentsInChildren<LegalNoticeCheckboxUI>();
+            Assert.Equal(new[] { "I have read the terms of play and accept them.", "I agree that the game keeps my account data on its servers." },
+                boxes.Select(box => box.Label.text));
+            // a box left unticked: accepting sends nothing
+            boxes[0].Toggle();
+            notice.Accept();
+            Assert.Equal("Tick every box to accept", notice.AcceptButtonText.text);
+            boxes[1].Toggle();
+            Assert.Equal("Accept", notice.AcceptButtonText.text);
+            notice.Accept();
+            world.Pump(null, () => !notice.IsOpen());
+            var player = world.Server.PlayerDir.AllPlayerRecords.Values.Single(p => p.GetPlayerNameOrDefault(null) == "Lawful");
+            Assert.Equal(new[] { "terms" }, player.playerData.legalNoticeAcceptances.Keys);
+
+            // the next join doesn't show it again
+            GameClient.Instance.DisconnectFromServer();
+            world.Pump(null, () => world.Log.Contains("Deregistering player Lawful"));
+            world.Play(28250, "Lawful");
+            Assert.False(notice.IsOpen());
+            Assert.Contains("terms", GameClient.Instance.GetLocalPlayerRecord().playerData.legalNoticeAcceptances.Keys);
+        }
+    }
+}
