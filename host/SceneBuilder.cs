@@ -54,6 +54,7 @@ public static class SceneBuilder
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
+        WholeInventoryPrefab(hud);
         var abuseReporter = GameType("AbuseReporterPanel");
         hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
         FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
@@ -61,15 +62,14 @@ public static class SceneBuilder
         hud.scrollingStorePrefab = Prefab("UGUIStore", typeof(RectTransform), typeof(UGUIStore));
         hud.scrollingStorePrefab.GetComponent<UGUIStore>().ButtonPrefab = StoreButtonPrefab("ButtonPrefab");
         hud.secureTradeLeftMenuPrefab = SecureTradeLeftMenuPrefab();
-        // the item submenu with its action buttons (a product's prices and back), each chosen
-        // through its control, reused from one popup to the next; they stand beside the submenu,
-        // which the HUD hides before the submenu looks their controls up
+        // the item submenu (a product's prices and back; a context menu's choices) with its action
+        // buttons in its actions root, each chosen through its control, reused from one popup to
+        // the next, and more made from the action prefab when a popup needs them
         hud.itemSubmenu = Child(init.UICameraPrefab, "itemSubmenu", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ItemSubmenu)).GetComponent<ItemSubmenu>();
-        hud.itemSubmenu.Actions = new List<ItemActionButton>();
-        for (int i = 0; i < 4; i++)
-            hud.itemSubmenu.Actions.Add(Child(init.UICameraPrefab, "ItemAction", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>());
-        foreach (var action in hud.itemSubmenu.Actions)
-            FillWithBlanks(action, 1);
+        hud.itemSubmenu.ActionsRoot = Child(hud.itemSubmenu.gameObject, "ActionsRoot", typeof(RectTransform));
+        hud.itemSubmenu.Actions = Enumerable.Range(0, 4).Select(i => ActionButton(hud.itemSubmenu.ActionsRoot)).ToList();
+        hud.itemSubmenu.actionPrefab = ActionButton(s_Prefabs.gameObject);
+        hud.itemSubmenu.ControlGroup = hud.itemSubmenu.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.itemSubmenu, 4);
         hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
         // a conversation is its own control group, which tells it when it is put away
@@ -418,7 +418,8 @@ public static class SceneBuilder
     static T ActionMenuCanvas<T>(System.Type menuType, int actions) where T : Component
     {
         var canvas = Prefab(typeof(T).Name, typeof(RectTransform), typeof(T));
-        var menu = Child(canvas, menuType.Name, typeof(RectTransform), typeof(UICoreControlGroup), menuType).GetComponent(menuType);
+        var menu = (ListFocusManager)Child(canvas, menuType.Name, typeof(RectTransform), typeof(UICoreControlGroup), menuType).GetComponent(menuType);
+        menu.ControlGroup = menu.GetComponent<UICoreControlGroup>();
         typeof(T).GetFields()[0].SetValue(canvas.GetComponent<T>(), menu);
         var root = Child(menu.gameObject, "ActionsRoot", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         menuType.GetField("ActionsRoot").SetValue(menu, root);
@@ -464,6 +465,38 @@ public static class SceneBuilder
         modal.scrollbar.gameObject.SetActive(false);
         modal.gameObject.SetActive(false);
         hud.LegalNoticeModal = modal;
+    }
+
+    /// <summary>The whole inventory, its own control group: its panel (which slides in and out) holds
+    /// the inventory display (the equipment and alternative equipment slots with their cooldown
+    /// meters, and a root for the cargo slots made from the slot prefab) and the navigation row.</summary>
+    static void WholeInventoryPrefab(PlayerHud hud)
+    {
+        var prefab = Prefab("WholeInventory", typeof(RectTransform), typeof(UICoreControlGroup), typeof(PlayerHUDInventoryUI));
+        var panel = Child(prefab, "InventoryPanel", typeof(RectTransform));
+        typeof(PlayerHUDInventoryUI).GetField("InventoryPanel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(prefab.GetComponent<PlayerHUDInventoryUI>(), panel.transform);
+        var display = Child(panel, "Inventory", typeof(RectTransform), typeof(InventoryDisplay)).GetComponent<InventoryDisplay>();
+        foreach (var slots in new[] { display.equipmentButtons = new List<ItemIcon>(), display.equipmentAlternativeButtons = new List<ItemIcon>() })
+            for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
+                slots.Add(InventorySlot(display.gameObject));
+        foreach (var meters in new[] { display.equipmentCooldownMeters = new List<UnityEngine.UI.Slider>(), display.equipmentAlternativeCooldownMeters = new List<UnityEngine.UI.Slider>() })
+            for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
+                meters.Add(Child(display.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+        display.cargoButtonPrefab = InventorySlot(s_Prefabs.gameObject).gameObject;
+        display.cargoButtonRoot = Child(display.gameObject, "Cargo", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup)).transform;
+        FillWithBlanks(display, 1);
+        var navigation = Child(panel, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        navigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
+        hud.wholeInventoryPrefab = prefab;
+    }
+
+    /// <summary>An inventory slot: the icon of the item in it, chosen and dragged through its control.</summary>
+    static ItemIcon InventorySlot(GameObject parent)
+    {
+        var slot = Child(parent, "Slot", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl), typeof(UICoreInvSlot)).GetComponent<ItemIcon>();
+        FillWithBlanks(slot, 1);
+        return slot;
     }
 
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>

@@ -136,7 +136,11 @@ public class ChatTests
             Steamworks.SteamStandIn.SignOut();
             FrameLoop.Frame();
             if (localPlay.Length > 0)
+            {
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentData);
+                // the HUD's screens, gone with it, no longer follow the texts' refreshes
+                typeof(TextMachine).GetField("RefreshNecessary", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+            }
             Accounts.Dispose();
         }
     }

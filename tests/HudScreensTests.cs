@@ -7,11 +7,30 @@ using Xunit;
 // The HUD's screens that a player's keys and commands open, on a player's client in local play:
 // each opens, shows its texts, and its items, chosen as the UI's input module chooses the selected
 // control, do what they say and close it.
-public class HudScreensTests
+public class HudScreensTests : IDisposable
 {
+    /// <summary>The exceptions that the client and server log while a test runs: none.</summary>
+    readonly System.Collections.Generic.List<string> exceptions = new System.Collections.Generic.List<string>();
+
+    public HudScreensTests()
+    {
+        Application.logMessageReceived += OnLog;
+    }
+
+    void OnLog(string message, string stack, LogType type)
+    {
+        if (type == LogType.Exception)
+            exceptions.Add(message + "\n" + stack);
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        Assert.Empty(exceptions);
+    }
+
     static ChatTests.World Play(string name)
     {
-        Application.logMessageReceived += (m, st, t) => { if (t == LogType.Exception || t == LogType.Error) System.IO.File.AppendAllText("/tmp/t28b/test.log", t + ": " + m + "\n" + st + "\n"); };
         var world = new ChatTests.World(true);
         world.Play(28250, name);
         return world;
@@ -149,6 +168,38 @@ public class HudScreensTests
             world.Play(28250, "Lawful");
             Assert.False(notice.IsOpen());
             Assert.Contains("terms", GameClient.Instance.GetLocalPlayerRecord().playerData.legalNoticeAcceptances.Keys);
+        }
+    }
+
+    [Fact]
+    public void TheInventoryOpensEquipsAnItemFromTheCargoAndCloses()
+    {
+        using (var world = Play("Packer"))
+        {
+            var player = world.Server.PlayerDir.AllPlayerRecords.Values.Single(p => p.GetPlayerNameOrDefault(null) == "Packer");
+            var plane = player.currentPlaneRecord.stdInv;
+            // a better gun the player gets is equipped at once, the old one goes to the cargo
+            world.Server.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create("twin-1"), GameBase.GetItem("gun_twin")));
+            // what the key that opens the inventory does
+            PlayerHud.Instance.TryToOpenInventory();
+            var display = PlayerHud.Instance.wholeInventory.GetComponentInChildren<InventoryDisplay>();
+            var mainGun = display.equipmentButtons[InventoryDisplay.GetSlotIndex(EquipmentSlot.MainGun)];
+            world.Pump(null, () => display.cargoButtons[0].Item != null && mainGun.Item.defId == "gun_twin");
+            Assert.Equal("gun_pea", display.cargoButtons[0].Item.defId);
+
+            // the cargo slot's context menu: equip
+            EventSystem.current.SetSelectedGameObject(display.cargoButtons[0].gameObject);
+            Choose();
+            var menu = PlayerHud.Instance.itemSubmenu;
+            Assert.True(menu.IsFocusedWithActionButtons);
+            Assert.Equal("Equip", menu.Actions[0].RightText.text);
+            Choose(menu.Actions[0]);
+            world.Pump(null, () => plane.Equipped[EquipmentSlot.MainGun].defId == "gun_pea" && mainGun.Item.defId == "gun_pea");
+            Assert.Equal("gun_twin", display.cargoButtons[0].Item.defId);
+
+            // back closes it
+            EventSystem.current.currentSelectedGameObject.GetComponent<UICoreControl>().OnCancel(new BaseEventData(EventSystem.current));
+            world.Pump(null, () => !PlayerHud.Instance.IsWholeInventoryShowing());
         }
     }
 }
