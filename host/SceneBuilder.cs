@@ -55,6 +55,7 @@ public static class SceneBuilder
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
         WholeInventoryPrefab(hud);
+        hud.storageLeftMenuPrefab = StorageLeftMenuPrefab();
         var abuseReporter = GameType("AbuseReporterPanel");
         hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
         FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
@@ -159,7 +160,7 @@ public static class SceneBuilder
         var generic = UnitPrefab("generic", typeof(UnitScript));
         generic.AddComponent<AI>();
         prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)),
-            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master") };
+            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master"), StorageBuildingPrefab() };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -497,6 +498,33 @@ public static class SceneBuilder
         var slot = Child(parent, "Slot", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl), typeof(UICoreInvSlot)).GetComponent<ItemIcon>();
         FillWithBlanks(slot, 1);
         return slot;
+    }
+
+    /// <summary>The storage's left menu: the generic one with the storage on it, the areas its rows go
+    /// into (navigation, the storage's and the plane's item slots, the footer), the two inventories'
+    /// titles and its rows' prefabs (a button, an item slot, a toggle), each selectable through its control.</summary>
+    static GameObject StorageLeftMenuPrefab()
+    {
+        var prefab = LeftMenuPrefab("StorageLeftMenu", typeof(UGUIStorage));
+        var storage = prefab.GetComponent<UGUIStorage>();
+        storage.ControlGroup = prefab.GetComponent<UICoreControlGroup>();
+        foreach (var area in new[] { "navigationArea", "itemSlots", "rightItemSlots", "footerArea" })
+            typeof(UGUIStorage).GetField(area).SetValue(storage, Child(prefab, area, typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).transform);
+        storage.listButtonPrefab = ItemPrefab("ListButton", typeof(UGUIButtonItem));
+        storage.itemSlotPrefab = ItemPrefab("ItemSlot", typeof(UGUIStorageListButtonItem));
+        storage.toggleButtonPrefab = ItemPrefab("ToggleButton", GameType("UGUIToggleItem"));
+        FillWithBlanks(storage, 1);
+        return prefab;
+    }
+
+    /// <summary>The storage building: a trigger that the local plane docks in, which opens the storage.</summary>
+    static GameObject StorageBuildingPrefab()
+    {
+        var building = GameType("StorageBuilding");
+        var prefab = Prefab("storage", typeof(CircleCollider2D), building);
+        prefab.GetComponent<CircleCollider2D>().isTrigger = true;
+        FillWithBlanks(prefab.GetComponent(building), 1);
+        return prefab;
     }
 
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>

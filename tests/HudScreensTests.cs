@@ -202,4 +202,35 @@ public class HudScreensTests : IDisposable
             world.Pump(null, () => !PlayerHud.Instance.IsWholeInventoryShowing());
         }
     }
+
+    [Fact]
+    public void AtTheStorageAPlayerMovesAnItemFromTheCargoToTheStorage()
+    {
+        using (var world = Play("Keeper"))
+        {
+            var player = world.Server.PlayerDir.AllPlayerRecords.Values.Single(p => p.GetPlayerNameOrDefault(null) == "Keeper");
+            world.Server.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit")));
+            var cargo = GameClient.Instance.GetLocalPlayerRecord().currentPlaneRecord.stdInv;
+            world.Pump(null, () => cargo.CargoUsedCount > 0);
+            // the plane flies into the storage building and docks
+            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == GameClient.Instance);
+            UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
+            var storage = LoginMenuTests.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
+            Assert.Equal("Inventory", storage.LeftMenu.TitleUGUI.text);
+            var kit = storage.items.Select(row => row.GetComponent<UGUIStorageListButtonItem>()).Single(row => row != null && row.Item != null && row.Inventory == cargo);
+
+            // the kit's row: move it to the storage
+            EventSystem.current.SetSelectedGameObject(kit.Control.gameObject);
+            Choose();
+            var menu = PlayerHud.Instance.itemSubmenu;
+            Assert.Equal("Move to storage (16 free)", menu.Actions[0].RightText.text);
+            Choose(menu.Actions[0]);
+            world.Pump(null, () => player.playerData.storageInv.CargoUsedCount == 1 && GameClient.Instance.GetLocalPlayerRecord().playerData.storageInv.CargoUsedCount == 1);
+            Assert.Equal(0, player.currentPlaneRecord.stdInv.CargoUsedCount);
+
+            // closing the storage undocks the plane
+            storage.LeftMenu.OnButtonCancelCb();
+            world.Pump(null, () => storage == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked);
+        }
+    }
 }
