@@ -81,6 +81,7 @@ public static class SceneBuilder
         ActionMenuCanvases(hud);
         LegalNoticeModal(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
+        ChartTexts(init.UICameraPrefab);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
         for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
@@ -525,6 +526,15 @@ public static class SceneBuilder
         prefab.GetComponent<CircleCollider2D>().isTrigger = true;
         FillWithBlanks(prefab.GetComponent(building), 1);
         return prefab;
+    }
+
+    /// <summary>The HUD's charts (the debug display) write their labels into copies of a text prefab.</summary>
+    static void ChartTexts(GameObject hud)
+    {
+        var text = Prefab("ChartText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform;
+        foreach (var chart in hud.GetComponentsInChildren<MonoBehaviour>(true))
+            if (chart.GetType().GetField("textPrefab") != null)
+                chart.GetType().GetField("textPrefab").SetValue(chart, text);
     }
 
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>

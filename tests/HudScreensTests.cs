@@ -26,7 +26,7 @@ public class HudScreensTests : IDisposable
     public void Dispose()
     {
         Application.logMessageReceived -= OnLog;
-        Assert.Empty(exceptions);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
     static ChatTests.World Play(string name)
@@ -115,6 +115,8 @@ public class HudScreensTests : IDisposable
     {
         using (Play("Polyglot"))
         {
+            // (a licence check that an earlier test ran in this process may have asked to quit)
+            Application.CancelQuit();
             try
             {
                 // what the options do when a player picks another language
@@ -151,7 +153,7 @@ public class HudScreensTests : IDisposable
             var boxes = notice.GetComponentsInChildren<LegalNoticeCheckboxUI>();
             Assert.Equal(new[] { "I have read the terms of play and accept them.", "I agree that the game keeps my account data on its servers." },
                 boxes.Select(box => box.Label.text));
-            // a box left unticked: accepting sends nothing
+            // with a box left unticked, the notice stays and its button asks for every box
             boxes[0].Toggle();
             notice.Accept();
             Assert.Equal("Tick every box to accept", notice.AcceptButtonText.text);

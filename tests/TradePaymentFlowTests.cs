@@ -33,6 +33,8 @@ public class TradePaymentFlowTests
         for (int i = 0; i < 5; i++)
             FrameLoop.Frame();
         Assert.False(pay.IsCompleted);
+        Object.Destroy(server.gameObject);
+        FrameLoop.Frame();
     }
 
     class Trader : PlayerRecord
