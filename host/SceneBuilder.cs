@@ -54,6 +54,8 @@ public static class SceneBuilder
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
+        WholeInventoryPrefab(hud);
+        hud.storageLeftMenuPrefab = StorageLeftMenuPrefab();
         var abuseReporter = GameType("AbuseReporterPanel");
         hud.abuseReporterPrefab = (RectTransform)Prefab("AbuseReporter", typeof(RectTransform), abuseReporter).transform;
         FillWithBlanks(hud.abuseReporterPrefab.GetComponent(abuseReporter), 1);
@@ -61,15 +63,14 @@ public static class SceneBuilder
         hud.scrollingStorePrefab = Prefab("UGUIStore", typeof(RectTransform), typeof(UGUIStore));
         hud.scrollingStorePrefab.GetComponent<UGUIStore>().ButtonPrefab = StoreButtonPrefab("ButtonPrefab");
         hud.secureTradeLeftMenuPrefab = SecureTradeLeftMenuPrefab();
-        // the item submenu with its action buttons (a product's prices and back), each chosen
-        // through its control, reused from one popup to the next; they stand beside the submenu,
-        // which the HUD hides before the submenu looks their controls up
+        // the item submenu (a product's prices and back; a context menu's choices) with its action
+        // buttons in its actions root, each chosen through its control, reused from one popup to
+        // the next, and more made from the action prefab when a popup needs them
         hud.itemSubmenu = Child(init.UICameraPrefab, "itemSubmenu", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ItemSubmenu)).GetComponent<ItemSubmenu>();
-        hud.itemSubmenu.Actions = new List<ItemActionButton>();
-        for (int i = 0; i < 4; i++)
-            hud.itemSubmenu.Actions.Add(Child(init.UICameraPrefab, "ItemAction", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>());
-        foreach (var action in hud.itemSubmenu.Actions)
-            FillWithBlanks(action, 1);
+        hud.itemSubmenu.ActionsRoot = Child(hud.itemSubmenu.gameObject, "ActionsRoot", typeof(RectTransform));
+        hud.itemSubmenu.Actions = Enumerable.Range(0, 4).Select(i => ActionButton(hud.itemSubmenu.ActionsRoot)).ToList();
+        hud.itemSubmenu.actionPrefab = ActionButton(s_Prefabs.gameObject);
+        hud.itemSubmenu.ControlGroup = hud.itemSubmenu.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.itemSubmenu, 4);
         hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
         // a conversation is its own control group, which tells it when it is put away
@@ -79,7 +80,10 @@ public static class SceneBuilder
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
         hud.upcomingEventsPrefab = UpcomingEventsPrefab();
         OptionsMenuPrefab(hud);
+        ActionMenuCanvases(hud);
+        LegalNoticeModal(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
+        ChartTexts(init.UICameraPrefab);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
         for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
@@ -161,7 +165,7 @@ public static class SceneBuilder
         var generic = UnitPrefab("generic", typeof(UnitScript));
         generic.AddComponent<AI>();
         prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)),
-            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master") };
+            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master"), StorageBuildingPrefab() };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -485,6 +489,137 @@ public static class SceneBuilder
             Child(prefab, "Control", typeof(RectTransform), typeof(UICoreControl));
         FillWithBlanks((Component)component, 2);
         return prefab;
+    }
+
+    /// <summary>The help, suicide and language change restart screens: each a canvas holding its menu
+    /// (its own control group, which hides itself as it wakes), the menu's texts and help lines, and
+    /// its action buttons (OK; or the choice and back) in the actions root, each chosen through its
+    /// own control.</summary>
+    static void ActionMenuCanvases(PlayerHud hud)
+    {
+        hud.helpCanvasPrefab = ActionMenuCanvas<HelpCanvas>(typeof(HelpMenu), 1);
+        hud.suicideCanvasPrefab = ActionMenuCanvas<SuicideCanvas>(typeof(SuicideSubmenu), 2);
+        hud.languageChangeRestartCanvasPrefab = ActionMenuCanvas<LanguageChangeRestartCanvas>(typeof(LanguageChangeRestartMenu), 2);
+    }
+
+    static T ActionMenuCanvas<T>(System.Type menuType, int actions) where T : Component
+    {
+        var canvas = Prefab(typeof(T).Name, typeof(RectTransform), typeof(T));
+        var menu = (ListFocusManager)Child(canvas, menuType.Name, typeof(RectTransform), typeof(UICoreControlGroup), menuType).GetComponent(menuType);
+        menu.ControlGroup = menu.GetComponent<UICoreControlGroup>();
+        typeof(T).GetFields()[0].SetValue(canvas.GetComponent<T>(), menu);
+        var root = Child(menu.gameObject, "ActionsRoot", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
+        menuType.GetField("ActionsRoot").SetValue(menu, root);
+        menuType.GetField("Actions").SetValue(menu, Enumerable.Range(0, actions).Select(i => ActionButton(root)).ToList());
+        menuType.GetField("actionPrefab").SetValue(menu, ActionButton(s_Prefabs.gameObject));
+        foreach (var help in new[] { "SelectHelp", "BackHelp" })
+            if (menuType.GetField(help) != null)
+                menuType.GetField(help).SetValue(menu, Child(menu.gameObject, help, typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)));
+        FillWithBlanks(menu, 1);
+        return canvas.GetComponent<T>();
+    }
+
+    /// <summary>An action button of a menu: its texts, a button and the control it is chosen through.</summary>
+    static ItemActionButton ActionButton(GameObject parent)
+    {
+        var action = Child(parent, "Action", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>();
+        FillWithBlanks(action, 1);
+        return action;
+    }
+
+    /// <summary>The legal notice, hidden until shown: its title, a scroll view (its height the most
+    /// the notice takes) whose content holds the body's lines and the checkboxes (a box and its tick),
+    /// and the accept button.</summary>
+    static void LegalNoticeModal(PlayerHud hud)
+    {
+        var modal = Child(hud.gameObject, "LegalNoticeModal", typeof(RectTransform), typeof(LegalNoticeModalUI)).GetComponent<LegalNoticeModalUI>();
+        modal.ScrollRect = Child(modal.gameObject, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect), typeof(UnityEngine.UI.LayoutElement)).GetComponent<UnityEngine.UI.ScrollRect>();
+        ((RectTransform)modal.ScrollRect.transform).sizeDelta = new Vector2(500, 400);
+        modal.ScrollRect.content = Child(modal.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        modal.BodyContainer = Child(modal.ScrollRect.content.gameObject, "Body", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        modal.CheckboxContainer = Child(modal.ScrollRect.content.gameObject, "Checkboxes", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        var body = Prefab("LegalNoticeBody", typeof(RectTransform), typeof(LegalNoticeBodyUI));
+        FillWithBlanks(body.GetComponent<LegalNoticeBodyUI>(), 1);
+        modal.BodyPrefab = body.transform;
+        var checkbox = Prefab("LegalNoticeCheckbox", typeof(RectTransform), typeof(CanvasGroup), typeof(LegalNoticeCheckboxUI), typeof(UnityEngine.UI.Button));
+        FillWithBlanks(checkbox.GetComponent<LegalNoticeCheckboxUI>(), 1);
+        modal.CheckboxPrefab = checkbox.transform;
+        var accept = Child(modal.gameObject, "Accept", typeof(RectTransform), typeof(CanvasGroup), typeof(UnityEngine.UI.Button));
+        modal.AcceptButtonCanvasGroup = accept.GetComponent<CanvasGroup>();
+        modal.AcceptButtonText = Child(accept, "Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        FillWithBlanks(modal, 1);
+        // the scroll bar hidden, as the scroll view hides it while the notice fits
+        modal.scrollbar.gameObject.SetActive(false);
+        modal.gameObject.SetActive(false);
+        hud.LegalNoticeModal = modal;
+    }
+
+    /// <summary>The whole inventory, its own control group: its panel (which slides in and out) holds
+    /// the inventory display (the equipment and alternative equipment slots with their cooldown
+    /// meters, and a root for the cargo slots made from the slot prefab) and the navigation row.</summary>
+    static void WholeInventoryPrefab(PlayerHud hud)
+    {
+        var prefab = Prefab("WholeInventory", typeof(RectTransform), typeof(UICoreControlGroup), typeof(PlayerHUDInventoryUI));
+        var panel = Child(prefab, "InventoryPanel", typeof(RectTransform));
+        typeof(PlayerHUDInventoryUI).GetField("InventoryPanel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(prefab.GetComponent<PlayerHUDInventoryUI>(), panel.transform);
+        var display = Child(panel, "Inventory", typeof(RectTransform), typeof(InventoryDisplay)).GetComponent<InventoryDisplay>();
+        foreach (var slots in new[] { display.equipmentButtons = new List<ItemIcon>(), display.equipmentAlternativeButtons = new List<ItemIcon>() })
+            for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
+                slots.Add(InventorySlot(display.gameObject));
+        foreach (var meters in new[] { display.equipmentCooldownMeters = new List<UnityEngine.UI.Slider>(), display.equipmentAlternativeCooldownMeters = new List<UnityEngine.UI.Slider>() })
+            for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
+                meters.Add(Child(display.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+        display.cargoButtonPrefab = InventorySlot(s_Prefabs.gameObject).gameObject;
+        display.cargoButtonRoot = Child(display.gameObject, "Cargo", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup)).transform;
+        FillWithBlanks(display, 1);
+        var navigation = Child(panel, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        navigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
+        hud.wholeInventoryPrefab = prefab;
+    }
+
+    /// <summary>An inventory slot: the icon of the item in it, chosen and dragged through its control.</summary>
+    static ItemIcon InventorySlot(GameObject parent)
+    {
+        var slot = Child(parent, "Slot", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl), typeof(UICoreInvSlot)).GetComponent<ItemIcon>();
+        FillWithBlanks(slot, 1);
+        return slot;
+    }
+
+    /// <summary>The storage's left menu: the generic one with the storage on it, the areas its rows go
+    /// into (navigation, the storage's and the plane's item slots, the footer), the two inventories'
+    /// titles and its rows' prefabs (a button, an item slot, a toggle), each selectable through its control.</summary>
+    static GameObject StorageLeftMenuPrefab()
+    {
+        var prefab = LeftMenuPrefab("StorageLeftMenu", typeof(UGUIStorage));
+        var storage = prefab.GetComponent<UGUIStorage>();
+        storage.ControlGroup = prefab.GetComponent<UICoreControlGroup>();
+        foreach (var area in new[] { "navigationArea", "itemSlots", "rightItemSlots", "footerArea" })
+            typeof(UGUIStorage).GetField(area).SetValue(storage, Child(prefab, area, typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).transform);
+        storage.listButtonPrefab = ItemPrefab("ListButton", typeof(UGUIButtonItem));
+        storage.itemSlotPrefab = ItemPrefab("ItemSlot", typeof(UGUIStorageListButtonItem));
+        storage.toggleButtonPrefab = ItemPrefab("ToggleButton", GameType("UGUIToggleItem"));
+        FillWithBlanks(storage, 1);
+        return prefab;
+    }
+
+    /// <summary>The storage building: a trigger that the local plane docks in, which opens the storage.</summary>
+    static GameObject StorageBuildingPrefab()
+    {
+        var building = GameType("StorageBuilding");
+        var prefab = Prefab("storage", typeof(CircleCollider2D), building);
+        prefab.GetComponent<CircleCollider2D>().isTrigger = true;
+        FillWithBlanks(prefab.GetComponent(building), 1);
+        return prefab;
+    }
+
+    /// <summary>The HUD's charts (the debug display) write their labels into copies of a text prefab.</summary>
+    static void ChartTexts(GameObject hud)
+    {
+        var text = Prefab("ChartText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform;
+        foreach (var chart in hud.GetComponentsInChildren<MonoBehaviour>(true))
+            if (chart.GetType().GetField("textPrefab") != null)
+                chart.GetType().GetField("textPrefab").SetValue(chart, text);
     }
 
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>
