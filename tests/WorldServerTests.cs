@@ -22,6 +22,9 @@ public class WorldServerTests
             Assert.Contains("Spawned 100 scout_drone in lowlands of 100", log);
             Assert.True(log.IndexOf("Server listening") < log.IndexOf("Spawned 100"));
             Assert.DoesNotContain("Exception", log);
+            // the building its world places first is the server's own
+            Assert.Contains("Placed harbor_master", log);
+            Assert.DoesNotContain("Not connected to a server", log);
         }
     }
 

@@ -2025,6 +2025,8 @@ public partial class GameServer : GameBase
 		}
 		if (firstFixedUpdate)
 		{
+			// the world's first entities are the server's: the entity handler knows it is before its own step
+			EntHand.SetStateCaches();
 			StartCoroutine(worldMaker.StartSpawning());
 		}
 		using (AnomalyScript.Detector.Block("WorldMaker.Update"))
