@@ -140,6 +140,7 @@ public static class SceneBuilder
         camera.tag = "MainCamera";
         FillWithBlanks(camera.GetComponent<CameraScript>(), 1);
         Child(scripts, "GameServer", typeof(GameServer));
+        GroundPieces(scripts);
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
         var logWatcher = Child(scripts, "LogWatcher", typeof(LogWatcher)).GetComponent<LogWatcher>();
@@ -460,6 +461,18 @@ public static class SceneBuilder
         pools.AddComponent<AllParticlesHolder>().AllParticles = System.Array.ConvertAll(ParticleNames,
             effect => new NamedParticles { Name = effect, Particles = new ExplicitParticlesHolder { Prefab = particles.transform } });
         return pools;
+    }
+
+    /// <summary>The ground pieces that the territory tiles name by tag and shape, blank: one centre
+    /// piece of the "ground" tag, in the same list for the server's world, which picks them by ID, and
+    /// for the client's ground placement, which places them from the Ground pool.</summary>
+    static void GroundPieces(GameObject scripts)
+    {
+        var ground = ScriptableObject.CreateInstance<GroundAssetContainer>();
+        ground.AllAssets.Add(new GroundAsset { name = "ground_center", prefabAsset = Prefab("ground_center", typeof(MeshRenderer)),
+            kind = GroundAsset.Kind.Bottom, tag = "ground", tile = FourPieceTile.Center });
+        scripts.GetComponentInChildren<GameServer>(true).groundAssetsNoArt = ground;
+        scripts.GetComponentInChildren<GroundPlacement>(true).GroundAssets = ground;
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

@@ -1,7 +1,7 @@
 // Starts the game behind the licence check, for tests and tries: the steps of InitLoadingSequence
 // that follow the Steam step, through the same classes, then the frame loop. The licence check
 // itself is not run, so nothing here passes it; the host's start (host/) ends at it. The harness's
-// own call (SteamStepSucceeded) leaves the state that the Steam step leaves when it succeeds on a
+// own call (SteamStep.Succeeded) leaves the state that the Steam step leaves when it succeeds on a
 // player's machine; the host, a setting, a stand-in or a class of the program never do.
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Copper;
 using DarkConfig;
 using PathologicalGames;
@@ -27,7 +26,7 @@ public static class Program
         int steamUser = Array.IndexOf(args, "-steamuser");
         if (steamUser >= 0)
             SteamStandIn.SignIn(ulong.Parse(args[steamUser + 1]), args[steamUser + 2]);
-        SteamStepSucceeded();
+        SteamStep.Succeeded();
 
         ConfigBake.Bake(Path.Combine(Application.dataPath, "Resources", "Configs"),
             Path.Combine(Application.streamingAssetsPath, "configBinary"));
@@ -88,19 +87,6 @@ public static class Program
         loader.StartLoading();
         FrameLoop.Run();
         return 0;
-    }
-
-    /// <summary>The state the Steam step leaves when it succeeds on a player's machine: the SteamManager
-    /// object present and initialised. Its Awake, the licence check, is not run (the object stays
-    /// inactive), so the check is neither run nor passed here.</summary>
-    static void SteamStepSucceeded()
-    {
-        var type = typeof(GameServer).Assembly.GetType("SteamManager");
-        var steam = new GameObject("SteamManager");
-        steam.SetActive(false);
-        var manager = steam.AddComponent(type);
-        type.GetField("s_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, manager);
-        type.GetField("m_bInitialized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, true);
     }
 
     /// <summary>What the configuration menu's onComplete does in InitLoadingSequence.</summary>

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Copper;
+using Inventory;
+using UnityEngine;
+using Xunit;
+
+// The HUD of a client in play: its notices, its radar, its debug charts and the ground under its
+// plane, on a client that joins a server of this process as a player does.
+public class HudTests
+{
+    /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
+    /// which a Steam player signs up and joins a server of this process with the autopilot, until its
+    /// plane takes off; what both logged.</summary>
+    internal sealed class Client : IDisposable
+    {
+        public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
+        public readonly InProcessServer Server;
+        public readonly GameClient Game;
+        /// <summary>The player, as the server has it.</summary>
+        public readonly PlayerRecord Player;
+        readonly List<GameObject> scene = new List<GameObject>();
+        readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
+
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        void OnLog(string line, string stack, LogType type)
+        {
+            lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
+        }
+
+        public Client()
+        {
+            Application.logMessageReceived += OnLog;
+            Server = new InProcessServer("skyreach", Accounts);
+            Server.Game.SetupServerListeners();
+            // one program's scripts are either a server's or a client's
+            Server.Game.transform.root.GetComponentInChildren<GameClient>().enabled = false;
+            EndTextRefreshes();
+            TextMachine.Init();
+            Steamworks.SteamStandIn.SignIn(29201, "Pilot");
+            SteamStep.Succeeded();
+            // the client's part of the start (tests/Start)
+            var init = SceneBuilder.BuildFirstScene();
+            var config = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
+            foreach (var prefab in new[] { init.ControlsPrefab, init.VisualPoolsPrefab, init.ScriptsPrefab, init.UICameraPrefab })
+                scene.Add(UnityEngine.Object.Instantiate(prefab));
+            var scripts = scene[2];
+            Game = scripts.GetComponentInChildren<GameClient>();
+            scripts.GetComponentInChildren<GameServer>().enabled = false;
+            Game.Init(config);
+            scripts.GetComponentInChildren<QuestManager>().Init();
+            foreach (var prefab in init.AdditionalClientPrefabs)
+                scene.Add(UnityEngine.Object.Instantiate(prefab));
+            Game.SetAutopilot(true);
+            Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (Game.ClientUIState != GameClient.ClientUIStateEnum.PlayingGame)
+            {
+                Assert.True(DateTime.UtcNow < until, Log);
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+            Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
+        }
+
+        /// <summary>Runs frames until found is there (ten seconds at most).</summary>
+        public T Pump<T>(Func<T> found) where T : class
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            for (T result; (result = found()) == null || result is UnityEngine.Object && !(result as UnityEngine.Object); )
+            {
+                Assert.True(DateTime.UtcNow < until, Log);
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+            return found();
+        }
+
+        /// <summary>What the client sends the server, as it sends it.</summary>
+        public void Send(PackedMessage message)
+        {
+            Game.LocalPeer.SendToServer(ChannelIndex.BaseReliable, message);
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            Game.LocalPeer.Shutdown("test");
+            foreach (var o in scene)
+                UnityEngine.Object.Destroy(o);
+            Server.Dispose();
+            Accounts.Dispose();
+            Steamworks.SteamStandIn.SignOut();
+            EndTextRefreshes();
+        }
+
+        /// <summary>A program's HUD lives as long as it: the texts of one that ended refresh nothing.</summary>
+        static void EndTextRefreshes()
+        {
+            typeof(TextMachine).GetField("RefreshNecessary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        }
+    }
+
+    [Fact]
+    public void TheGroundUnderThePlaneIsPlacedFromTheTilesPieces()
+    {
+        using (var client = new Client())
+        {
+            client.Pump(() => UnityEngine.Object.FindObjectsOfType<MeshRenderer>().FirstOrDefault(piece => piece.name.StartsWith("ground_center")));
+            Assert.DoesNotContain("No ground asset", client.Log);
+        }
+    }
+}
