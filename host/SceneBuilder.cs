@@ -109,6 +109,7 @@ public static class SceneBuilder
                 FillWithBlanks(bubble.GetComponent<SpeechBubbleIndex>(), 1);
                 field.SetValue(bubbles, bubble.transform);
             }
+        Notifications(hud, hudCanvas.GetComponent<InventoryNotificationManager>());
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
         // the chat: its text in a scroll view, fading with its canvas group
@@ -456,6 +457,7 @@ public static class SceneBuilder
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
         pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);
+        pfx.preloadPrefabs.Add(ClassUnlockPrefab(pools.transform.Find("ClassPortraits").GetComponent<SpawnPool>()));
         var particles = Prefab("Particles");
         pfx.preloadPrefabs.Add(particles.transform);
         pools.AddComponent<AllParticlesHolder>().AllParticles = System.Array.ConvertAll(ParticleNames,
@@ -473,6 +475,42 @@ public static class SceneBuilder
             kind = GroundAsset.Kind.Bottom, tag = "ground", tile = FourPieceTile.Center });
         scripts.GetComponentInChildren<GameServer>(true).groundAssetsNoArt = ground;
         scripts.GetComponentInChildren<GroundPlacement>(true).GroundAssets = ground;
+    }
+
+    /// <summary>The HUD's notices: the inventory notice that the manager spawns from the UI pool (a
+    /// prefab, its icon holder in the part that a notice without an item hides), and how long the
+    /// level-up and pilot school notices stay, slide and fade, and how many of the latter show at once.</summary>
+    static void Notifications(PlayerHud hud, InventoryNotificationManager inventory)
+    {
+        var notice = Prefab("InventoryNotification", typeof(RectTransform), typeof(CanvasGroup), typeof(InventoryNotificationScript)).GetComponent<InventoryNotificationScript>();
+        notice.IconHolder = Child(Child(notice.gameObject, "Icon", typeof(RectTransform)), "IconHolder", typeof(RectTransform)).transform;
+        // the manager spawns it by the transform it keeps (set at run time on a live one)
+        notice.transform = (RectTransform)notice.gameObject.transform;
+        FillWithBlanks(notice, 2);
+        inventory.NotificationPrefab = notice;
+        var levelUp = hud.levelUpNotification;
+        levelUp.Lifetime = 4f;
+        levelUp.SlideInTime = levelUp.WhiteFlashTime = 0.3f;
+        levelUp.FadeOutTime = 0.5f;
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        var school = hud.pilotSchoolPrefab.GetComponent<PilotSchoolUI>();
+        typeof(PilotSchoolUI).GetField("NotificationMaxVisible", flags).SetValue(school, 3);
+        typeof(PilotSchoolUI).GetField("NotificationTimeout", flags).SetValue(school, 4f);
+        var schoolNotice = ((RectTransform)typeof(PilotSchoolUI).GetField("NotificationPrefab", flags).GetValue(school)).GetComponent<PilotSchoolNotificationUI>();
+        typeof(PilotSchoolNotificationUI).GetField("WhiteFlashTime", flags).SetValue(schoolNotice, 0.3f);
+        typeof(PilotSchoolNotificationUI).GetField("FadeOutTime", flags).SetValue(schoolNotice, 0.5f);
+    }
+
+    /// <summary>The card a plane class's unlock shows over the plane a while (its header, the class's
+    /// name and portrait), and the classes' portraits, blank.</summary>
+    static Transform ClassUnlockPrefab(SpawnPool portraits)
+    {
+        foreach (var planeClass in new[] { "biplane", "fighter" })
+            portraits.preloadPrefabs.Add(Prefab("portrait_" + planeClass, typeof(SpriteRenderer)).transform);
+        var card = Prefab("newClassUnlocked", typeof(RectTransform), typeof(NewClassUnlockScript), typeof(AutoDespawn));
+        card.GetComponent<AutoDespawn>().lifetime = 4f;
+        FillWithBlanks(card.GetComponent<NewClassUnlockScript>(), 1);
+        return card.transform;
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

@@ -106,6 +106,45 @@ public class HudTests
     }
 
     [Fact]
+    public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
+    {
+        using (var client = new Client())
+        {
+            var server = client.Server.Game;
+            var hud = PlayerHud.Instance;
+
+            // the player picks up a coin pouch from a bag
+            var pouch = new InventoryItem("coin_pouch", InventoryId.Create("pouch"));
+            var bag = server.EntHand.CreateEntity("LootBag", client.Player.unit.transform.position, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
+                EntityHandler.NO_UNIT_REF, null, LootBagScript.GenerateEntOptions(pouch, 30f)).GetComponent<LootBagScript>().shortId;
+            client.Send(GeneratedDispatcher.Pack_ServerRequestAddInventoryItem(client.Player.peerId, pouch.id, Vector3.one, bag));
+            var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
+            Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
+            Assert.Contains("Coin pouch", notice.Message.text);
+
+            // the plane reaches level 3, which unlocks the fighter
+            server.scoreXp(client.Player.peerId, 300, false);
+            var card = client.Pump(() => UnityEngine.Object.FindObjectOfType<NewClassUnlockScript>());
+            Assert.Equal("New plane unlocked", card.Header.text);
+            Assert.Equal("Fighter", card.ClassName.text);
+            var levelUp = hud.levelUpNotification;
+            Assert.True(levelUp.enabled);
+            Assert.Equal("Level 3!\nUnlocked: Fighter", levelUp.Message.text);
+
+            // in the pilot school, the pilot learns a skill
+            hud.OpenPilotSchool();
+            client.Player.playerData.pilot.SetLevel(2);
+            client.Send(GeneratedDispatcher.Pack_ServerRequestSkillChange("thick_hide", 1, 0f, 0f));
+            var learned = client.Pump(() => hud.currentPilotSchool.GetComponentsInChildren<PilotSchoolNotificationUI>()
+                .SelectMany(n => n.GetComponentsInChildren<TMPro.TMP_Text>()).FirstOrDefault(text => text.text == "Learned Thick hide 1"));
+
+            // each goes after a few seconds, without a complaint
+            client.Pump(() => notice.isActiveAndEnabled || card.isActiveAndEnabled || levelUp.enabled || learned.gameObject.activeInHierarchy ? null : notice);
+            Assert.DoesNotContain("wasn't spawned", client.Log);
+        }
+    }
+
+    [Fact]
     public void TheGroundUnderThePlaneIsPlacedFromTheTilesPieces()
     {
         using (var client = new Client())

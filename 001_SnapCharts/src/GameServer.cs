@@ -1217,9 +1217,10 @@ public partial class GameServer : GameBase
 	private void unlockPlaneClass(PlayerRecord playerRecord, PeerId playerId, string classId)
 	{
 		PlayerClassConfig classConfig = SBConfig.Instance.GetPlayerClassConfig(classId);
-		if (classConfig != null)
+		// the client hears of it with the join's or the level's update, which shows it as new
+		if (classConfig != null && !string.IsNullOrEmpty(classConfig.unlockItemId) && Persist.CountUnlocks(playerRecord, classConfig.unlockItemId) == 0)
 		{
-			UnlockItemId(playerRecord, playerId, classConfig.unlockItemId);
+			GiveAccountItem(playerRecord, playerId, classConfig.unlockItemId, "unlock", "unlock");
 		}
 	}
 
@@ -1652,6 +1653,7 @@ public partial class GameServer : GameBase
 				{
 					unlockPlaneClass(playerRecord, pid, classId);
 				}
+				LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerDataUnlocks(playerData.unlocks));
 			};
 		};
 	}
