@@ -123,6 +123,7 @@ public static class SceneBuilder
         init.MasterAudioPrefab = Prefab("MasterAudio", typeof(MasterAudio));
         init.PlaylistControllerPrefab = Prefab("PlaylistController", typeof(PlaylistController));
         init.AdditionalClientPrefabs = new List<GameObject>();
+        init.AdditionalClientPrefabs.Add(RadarPrefab());
         return init;
     }
 
@@ -511,6 +512,26 @@ public static class SceneBuilder
         card.GetComponent<AutoDespawn>().lifetime = 4f;
         FillWithBlanks(card.GetComponent<NewClassUnlockScript>(), 1);
         return card.transform;
+    }
+
+    /// <summary>The radar a client adds to the scene: for each kind of entity it points at, a marker
+    /// (its MarkerIndex with its titles and blank art) that it spawns from the PFX pool.</summary>
+    static GameObject RadarPrefab()
+    {
+        var prefab = Prefab("Radar", typeof(Radar));
+        var radar = prefab.GetComponent<Radar>();
+        foreach (var field in typeof(Radar).GetFields())
+            if (field.FieldType == typeof(Transform))
+            {
+                var marker = Prefab(field.Name, typeof(MarkerIndex));
+                FillWithBlanks(marker.GetComponent<MarkerIndex>(), 1);
+                field.SetValue(radar, marker.transform);
+            }
+        radar.playerFriendColor = Color.green;
+        radar.playerOtherColor = Color.white;
+        radar.targetDangerColor = Color.red;
+        radar.playerFriendMarkerScale = radar.playerOtherMarkerScale = radar.playerPreselectMarkerScale = radar.playerNeighborMarkerScaleFactor = 1f;
+        return prefab;
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

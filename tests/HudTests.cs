@@ -145,6 +145,29 @@ public class HudTests
     }
 
     [Fact]
+    public void TheRadarShowsAnotherPlayersPlaneAndTheUnitsNearThePlane()
+    {
+        using (var client = new Client())
+        {
+            // another player takes off at the start, where this one did, and a scout comes near the plane
+            client.Server.SpawnBiplane();
+            var server = client.Server.Game;
+            server.EntHand.CreateEntity("scout_drone", client.Player.unit.transform.position + new Vector3(20f, 0f, 0f), 0f, 0f,
+                server.LocalPeer.Id, Team.aiTeam, EntityHandler.NO_UNIT_REF, null);
+            int players = 0, quests, portals, enemies = 0, buildings, lootbags, dungeonMarkers;
+            client.Pump(() =>
+            {
+                Radar.Instance.GetCounts(out players, out quests, out portals, out enemies, out buildings, out lootbags, out dungeonMarkers);
+                return players == 1 && enemies > 0 ? Radar.Instance : null;
+            });
+            // each has its marker, the player's with the plane's art
+            var markers = Radar.Instance.GetComponentsInChildren<MarkerIndex>(true);
+            Assert.True(markers.Length >= 1 + enemies);
+            Assert.NotNull(markers.Single(marker => marker.name.StartsWith("playerPrefab")).GetComponentInChildren<ArtInfo>(true));
+        }
+    }
+
+    [Fact]
     public void TheGroundUnderThePlaneIsPlacedFromTheTilesPieces()
     {
         using (var client = new Client())
