@@ -77,6 +77,7 @@ public static class SceneBuilder
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
+        DebugCharts(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
@@ -532,6 +533,23 @@ public static class SceneBuilder
         radar.targetDangerColor = Color.red;
         radar.playerFriendMarkerScale = radar.playerOtherMarkerScale = radar.playerPreselectMarkerScale = radar.playerNeighborMarkerScaleFactor = 1f;
         return prefab;
+    }
+
+    /// <summary>The debug charts that the HUD shows with the debug info, under its chartsParent (beside
+    /// the HUD, so they wake before it hides them): each draws its bars into its mesh and its labels
+    /// from a text prefab.</summary>
+    static void DebugCharts(PlayerHud hud)
+    {
+        hud.chartsParent = Child(hud.transform.parent.gameObject, "Charts", typeof(RectTransform));
+        var text = Prefab("ChartText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform;
+        foreach (var field in typeof(PlayerHud).GetFields())
+            if (field.Name.EndsWith("Chart"))
+            {
+                var chart = Child(hud.chartsParent, field.Name, typeof(RectTransform), typeof(MeshFilter), typeof(MeshRenderer), field.FieldType);
+                ((RectTransform)chart.transform).sizeDelta = new Vector2(200, 60);
+                field.FieldType.GetField("textPrefab").SetValue(chart.GetComponent(field.FieldType), text);
+                field.SetValue(hud, chart.GetComponent(field.FieldType));
+            }
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

@@ -168,6 +168,27 @@ public class HudTests
     }
 
     [Fact]
+    public void TheDebugChartsShowWithTheDebugInfoAndHideWithTheHudOrWithoutIt()
+    {
+        using (var client = new Client())
+        {
+            var hud = PlayerHud.Instance;
+            client.Game.Preferences.DoesShowDebugInfo = false;
+            hud.Enable(true);
+            Assert.False(hud.chartsParent.activeInHierarchy);
+            client.Game.Preferences.DoesShowDebugInfo = true;
+            hud.Enable(true);
+            // the frame time chart draws its bars and labels them
+            var label = client.Pump(() => hud.updateTimeChart.GetComponentsInChildren<UnityEngine.UI.Text>().FirstOrDefault(text => text.text != ""));
+            Assert.True(hud.updateTimeChart.GetComponent<MeshFilter>().mesh.vertices.Length > 0);
+            Assert.DoesNotContain("at SnapCharts.", client.Log);
+            hud.Enable(false);
+            Assert.False(label.gameObject.activeInHierarchy);
+            client.Game.Preferences.DoesShowDebugInfo = false;
+        }
+    }
+
+    [Fact]
     public void TheGroundUnderThePlaneIsPlacedFromTheTilesPieces()
     {
         using (var client = new Client())
