@@ -82,8 +82,8 @@ public static class SceneBuilder
         OptionsMenuPrefab(hud);
         ActionMenuCanvases(hud);
         LegalNoticeModal(hud);
+        DebugCharts(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
-        ChartTexts(init.UICameraPrefab);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
         var corner = hud.cornerEquipment;
         for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
@@ -115,6 +115,7 @@ public static class SceneBuilder
                 FillWithBlanks(bubble.GetComponent<SpeechBubbleIndex>(), 1);
                 field.SetValue(bubbles, bubble.transform);
             }
+        Notifications(hud, hudCanvas.GetComponent<InventoryNotificationManager>());
         foreach (var manager in hudCanvas.GetComponents<MonoBehaviour>())
             FillWithBlanks(manager, 2);
         // the chat: its text in a scroll view, fading with its canvas group
@@ -129,6 +130,7 @@ public static class SceneBuilder
         init.PlaylistControllerPrefab = Prefab("PlaylistController", typeof(PlaylistController));
         init.AdditionalClientPrefabs = new List<GameObject>();
         init.AdditionalClientPrefabs.Add(AnomalyPrefab());
+        init.AdditionalClientPrefabs.Add(RadarPrefab());
         return init;
     }
 
@@ -147,6 +149,7 @@ public static class SceneBuilder
         camera.tag = "MainCamera";
         FillWithBlanks(camera.GetComponent<CameraScript>(), 1);
         Child(scripts, "GameServer", typeof(GameServer));
+        GroundPieces(scripts);
         Child(scripts, "QuestManager", typeof(QuestManager));
         Child(scripts, "ClientEventManager", typeof(ClientEventManager));
         Child(scripts, "SetupLogWatcher", typeof(SetupLogWatcher));
@@ -613,15 +616,6 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The HUD's charts (the debug display) write their labels into copies of a text prefab.</summary>
-    static void ChartTexts(GameObject hud)
-    {
-        var text = Prefab("ChartText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform;
-        foreach (var chart in hud.GetComponentsInChildren<MonoBehaviour>(true))
-            if (chart.GetType().GetField("textPrefab") != null)
-                chart.GetType().GetField("textPrefab").SetValue(chart, text);
-    }
-
     /// <summary>The particle effects the game plays by name (AllParticlesHolder).</summary>
     static readonly string[] ParticleNames =
     {
@@ -676,6 +670,7 @@ public static class SceneBuilder
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
         pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);
+        pfx.preloadPrefabs.Add(ClassUnlockPrefab(pools.transform.Find("ClassPortraits").GetComponent<SpawnPool>()));
         var particles = Prefab("Particles");
         pfx.preloadPrefabs.Add(particles.transform);
         pools.AddComponent<AllParticlesHolder>().AllParticles = System.Array.ConvertAll(ParticleNames,
@@ -710,6 +705,91 @@ public static class SceneBuilder
         var effect = Prefab("LoreTextEffect");
         Child(effect, "Text", typeof(TMPro.TextMeshPro));
         pools.transform.Find("PFX").GetComponent<SpawnPool>().preloadPrefabs.Add(effect.transform);
+    }
+
+    /// <summary>The ground pieces that the territory tiles name by tag and shape, blank: one centre
+    /// piece of the "ground" tag, in the same list for the server's world, which picks them by ID, and
+    /// for the client's ground placement, which places them from the Ground pool.</summary>
+    static void GroundPieces(GameObject scripts)
+    {
+        var ground = ScriptableObject.CreateInstance<GroundAssetContainer>();
+        ground.AllAssets.Add(new GroundAsset { name = "ground_center", prefabAsset = Prefab("ground_center", typeof(MeshRenderer)),
+            kind = GroundAsset.Kind.Bottom, tag = "ground", tile = FourPieceTile.Center });
+        scripts.GetComponentInChildren<GameServer>(true).groundAssetsNoArt = ground;
+        scripts.GetComponentInChildren<GroundPlacement>(true).GroundAssets = ground;
+    }
+
+    /// <summary>The HUD's notices: the inventory notice that the manager spawns from the UI pool (a
+    /// prefab, its icon holder in the part that a notice without an item hides), and how long the
+    /// level-up and pilot school notices stay, slide and fade, and how many of the latter show at once.</summary>
+    static void Notifications(PlayerHud hud, InventoryNotificationManager inventory)
+    {
+        var notice = Prefab("InventoryNotification", typeof(RectTransform), typeof(CanvasGroup), typeof(InventoryNotificationScript)).GetComponent<InventoryNotificationScript>();
+        notice.IconHolder = Child(Child(notice.gameObject, "Icon", typeof(RectTransform)), "IconHolder", typeof(RectTransform)).transform;
+        // the manager spawns it by the transform it keeps (set at run time on a live one)
+        notice.transform = (RectTransform)notice.gameObject.transform;
+        FillWithBlanks(notice, 2);
+        inventory.NotificationPrefab = notice;
+        var levelUp = hud.levelUpNotification;
+        levelUp.Lifetime = 4f;
+        levelUp.SlideInTime = levelUp.WhiteFlashTime = 0.3f;
+        levelUp.FadeOutTime = 0.5f;
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        var school = hud.pilotSchoolPrefab.GetComponent<PilotSchoolUI>();
+        typeof(PilotSchoolUI).GetField("NotificationMaxVisible", flags).SetValue(school, 3);
+        typeof(PilotSchoolUI).GetField("NotificationTimeout", flags).SetValue(school, 4f);
+        var schoolNotice = ((RectTransform)typeof(PilotSchoolUI).GetField("NotificationPrefab", flags).GetValue(school)).GetComponent<PilotSchoolNotificationUI>();
+        typeof(PilotSchoolNotificationUI).GetField("WhiteFlashTime", flags).SetValue(schoolNotice, 0.3f);
+        typeof(PilotSchoolNotificationUI).GetField("FadeOutTime", flags).SetValue(schoolNotice, 0.5f);
+    }
+
+    /// <summary>The card a plane class's unlock shows over the plane a while (its header, the class's
+    /// name and portrait), and the classes' portraits, blank.</summary>
+    static Transform ClassUnlockPrefab(SpawnPool portraits)
+    {
+        foreach (var planeClass in new[] { "biplane", "fighter" })
+            portraits.preloadPrefabs.Add(Prefab("portrait_" + planeClass, typeof(SpriteRenderer)).transform);
+        var card = Prefab("newClassUnlocked", typeof(RectTransform), typeof(NewClassUnlockScript), typeof(AutoDespawn));
+        card.GetComponent<AutoDespawn>().lifetime = 4f;
+        FillWithBlanks(card.GetComponent<NewClassUnlockScript>(), 1);
+        return card.transform;
+    }
+
+    /// <summary>The radar a client adds to the scene: for each kind of entity it points at, a marker
+    /// (its MarkerIndex with its titles and blank art) that it spawns from the PFX pool.</summary>
+    static GameObject RadarPrefab()
+    {
+        var prefab = Prefab("Radar", typeof(Radar));
+        var radar = prefab.GetComponent<Radar>();
+        foreach (var field in typeof(Radar).GetFields())
+            if (field.FieldType == typeof(Transform))
+            {
+                var marker = Prefab(field.Name, typeof(MarkerIndex));
+                FillWithBlanks(marker.GetComponent<MarkerIndex>(), 1);
+                field.SetValue(radar, marker.transform);
+            }
+        radar.playerFriendColor = Color.green;
+        radar.playerOtherColor = Color.white;
+        radar.targetDangerColor = Color.red;
+        radar.playerFriendMarkerScale = radar.playerOtherMarkerScale = radar.playerPreselectMarkerScale = radar.playerNeighborMarkerScaleFactor = 1f;
+        return prefab;
+    }
+
+    /// <summary>The debug charts that the HUD shows with the debug info, under its chartsParent (beside
+    /// the HUD, so they wake before it hides them): each draws its bars into its mesh and its labels
+    /// from a text prefab.</summary>
+    static void DebugCharts(PlayerHud hud)
+    {
+        hud.chartsParent = Child(hud.transform.parent.gameObject, "Charts", typeof(RectTransform));
+        var text = Prefab("ChartText", typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform;
+        foreach (var field in typeof(PlayerHud).GetFields())
+            if (field.Name.EndsWith("Chart"))
+            {
+                var chart = Child(hud.chartsParent, field.Name, typeof(RectTransform), typeof(MeshFilter), typeof(MeshRenderer), field.FieldType);
+                ((RectTransform)chart.transform).sizeDelta = new Vector2(200, 60);
+                field.FieldType.GetField("textPrefab").SetValue(chart.GetComponent(field.FieldType), text);
+                field.SetValue(hud, chart.GetComponent(field.FieldType));
+            }
     }
 
     /// <summary>The action categories of the input data, by their ids.</summary>

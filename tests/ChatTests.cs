@@ -1,4 +1,3 @@
-extern alias Start;
 using System;
 using System.Linq;
 using System.Threading;
@@ -53,7 +52,7 @@ public class ChatTests
                 persistentData = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("localplay").FullName);
                 TextMachine.Init();
-                localPlay = new[] { Start::Program.SteamStepSucceeded(), UnityEngine.Object.Instantiate(init.VisualPoolsPrefab), UnityEngine.Object.Instantiate(init.UICameraPrefab) };
+                localPlay = new[] { SteamStep.Succeeded(), UnityEngine.Object.Instantiate(init.VisualPoolsPrefab), UnityEngine.Object.Instantiate(init.UICameraPrefab) };
                 clientConfig = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key", ConnectToLocalServer = true };
             }
             else

@@ -1277,9 +1277,10 @@ public partial class GameServer : GameBase
 	private void unlockPlaneClass(PlayerRecord playerRecord, PeerId playerId, string classId)
 	{
 		PlayerClassConfig classConfig = SBConfig.Instance.GetPlayerClassConfig(classId);
-		if (classConfig != null)
+		// the client hears of it with the join's or the level's update, which shows it as new
+		if (classConfig != null && !string.IsNullOrEmpty(classConfig.unlockItemId) && Persist.CountUnlocks(playerRecord, classConfig.unlockItemId) == 0)
 		{
-			UnlockItemId(playerRecord, playerId, classConfig.unlockItemId);
+			GiveAccountItem(playerRecord, playerId, classConfig.unlockItemId, "unlock", "unlock");
 		}
 	}
 
@@ -1712,6 +1713,7 @@ public partial class GameServer : GameBase
 				{
 					unlockPlaneClass(playerRecord, pid, classId);
 				}
+				LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientUpdatePlayerDataUnlocks(playerData.unlocks));
 			};
 		};
 	}
@@ -2101,6 +2103,8 @@ public partial class GameServer : GameBase
 		}
 		if (firstFixedUpdate)
 		{
+			// the world's first entities are the server's: the entity handler knows it is before its own step
+			EntHand.SetStateCaches();
 			StartCoroutine(worldMaker.StartSpawning());
 		}
 		using (AnomalyScript.Detector.Block("WorldMaker.Update"))

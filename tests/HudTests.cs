@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Copper;
+using Inventory;
+using UnityEngine;
+using Xunit;
+
+// The HUD of a client in play: its notices, its radar, its debug charts and the ground under its
+// plane, on a client that joins a server of this process as a player does.
+public class HudTests
+{
+    /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
+    /// which a Steam player signs up and joins a server of this process with the autopilot, until its
+    /// plane takes off; what both logged.</summary>
+    internal sealed class Client : IDisposable
+    {
+        public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
+        public readonly InProcessServer Server;
+        public readonly GameClient Game;
+        /// <summary>The player, as the server has it.</summary>
+        public readonly PlayerRecord Player;
+        readonly List<GameObject> scene = new List<GameObject>();
+        readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
+
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        void OnLog(string line, string stack, LogType type)
+        {
+            lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
+        }
+
+        public Client()
+        {
+            Application.logMessageReceived += OnLog;
+            Server = new InProcessServer("skyreach", Accounts);
+            Server.Game.SetupServerListeners();
+            // one program's scripts are either a server's or a client's
+            Server.Game.transform.root.GetComponentInChildren<GameClient>().enabled = false;
+            EndTextRefreshes();
+            TextMachine.Init();
+            Steamworks.SteamStandIn.SignIn(29201, "Pilot");
+            SteamStep.Succeeded();
+            // the client's part of the start (tests/Start)
+            var init = SceneBuilder.BuildFirstScene();
+            var config = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
+            foreach (var prefab in new[] { init.ControlsPrefab, init.VisualPoolsPrefab, init.ScriptsPrefab, init.UICameraPrefab })
+                scene.Add(UnityEngine.Object.Instantiate(prefab));
+            var scripts = scene[2];
+            Game = scripts.GetComponentInChildren<GameClient>();
+            scripts.GetComponentInChildren<GameServer>().enabled = false;
+            Game.Init(config);
+            scripts.GetComponentInChildren<QuestManager>().Init();
+            foreach (var prefab in init.AdditionalClientPrefabs)
+                scene.Add(UnityEngine.Object.Instantiate(prefab));
+            Game.SetAutopilot(true);
+            Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (Game.ClientUIState != GameClient.ClientUIStateEnum.PlayingGame)
+            {
+                Assert.True(DateTime.UtcNow < until, Log);
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+            Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
+        }
+
+        /// <summary>Runs frames until found is there (ten seconds at most).</summary>
+        public T Pump<T>(Func<T> found) where T : class
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            for (T result; (result = found()) == null || result is UnityEngine.Object && !(result as UnityEngine.Object); )
+            {
+                Assert.True(DateTime.UtcNow < until, Log);
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+            return found();
+        }
+
+        /// <summary>What the client sends the server, as it sends it.</summary>
+        public void Send(PackedMessage message)
+        {
+            Game.LocalPeer.SendToServer(ChannelIndex.BaseReliable, message);
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            Game.LocalPeer.Shutdown("test");
+            foreach (var o in scene)
+                UnityEngine.Object.Destroy(o);
+            Server.Dispose();
+            Accounts.Dispose();
+            Steamworks.SteamStandIn.SignOut();
+            EndTextRefreshes();
+        }
+
+        /// <summary>A program's HUD lives as long as it: the texts of one that ended refresh nothing.</summary>
+        static void EndTextRefreshes()
+        {
+            typeof(TextMachine).GetField("RefreshNecessary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        }
+    }
+
+    [Fact]
+    public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
+    {
+        using (var client = new Client())
+        {
+            var server = client.Server.Game;
+            var hud = PlayerHud.Instance;
+
+            // the player picks up a coin pouch from a bag
+            var pouch = new InventoryItem("coin_pouch", InventoryId.Create("pouch"));
+            var bag = server.EntHand.CreateEntity("LootBag", client.Player.unit.transform.position, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
+                EntityHandler.NO_UNIT_REF, null, LootBagScript.GenerateEntOptions(pouch, 30f)).GetComponent<LootBagScript>().shortId;
+            client.Send(GeneratedDispatcher.Pack_ServerRequestAddInventoryItem(client.Player.peerId, pouch.id, Vector3.one, bag));
+            var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
+            Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
+            Assert.Contains("Coin pouch", notice.Message.text);
+
+            // the plane reaches level 3, which unlocks the fighter
+            server.scoreXp(client.Player.peerId, 300, false);
+            var card = client.Pump(() => UnityEngine.Object.FindObjectOfType<NewClassUnlockScript>());
+            Assert.Equal("New plane unlocked", card.Header.text);
+            Assert.Equal("Fighter", card.ClassName.text);
+            var levelUp = hud.levelUpNotification;
+            Assert.True(levelUp.enabled);
+            Assert.Equal("Level 3!\nUnlocked: Fighter", levelUp.Message.text);
+
+            // in the pilot school, the pilot learns a skill
+            hud.OpenPilotSchool();
+            client.Player.playerData.pilot.SetLevel(2);
+            client.Send(GeneratedDispatcher.Pack_ServerRequestSkillChange("thick_hide", 1, 0f, 0f));
+            var learned = client.Pump(() => hud.currentPilotSchool.GetComponentsInChildren<PilotSchoolNotificationUI>()
+                .SelectMany(n => n.GetComponentsInChildren<TMPro.TMP_Text>()).FirstOrDefault(text => text.text == "Learned Thick hide 1"));
+
+            // each goes after a few seconds, without a complaint
+            client.Pump(() => notice.isActiveAndEnabled || card.isActiveAndEnabled || levelUp.enabled || learned.gameObject.activeInHierarchy ? null : notice);
+            Assert.DoesNotContain("wasn't spawned", client.Log);
+        }
+    }
+
+    [Fact]
+    public void TheRadarShowsAnotherPlayersPlaneAndTheUnitsNearThePlane()
+    {
+        using (var client = new Client())
+        {
+            // another player takes off at the start, where this one did, and a scout comes near the plane
+            client.Server.SpawnBiplane();
+            var server = client.Server.Game;
+            server.EntHand.CreateEntity("scout_drone", client.Player.unit.transform.position + new Vector3(20f, 0f, 0f), 0f, 0f,
+                server.LocalPeer.Id, Team.aiTeam, EntityHandler.NO_UNIT_REF, null);
+            int players = 0, quests, portals, enemies = 0, buildings, lootbags, dungeonMarkers;
+            client.Pump(() =>
+            {
+                Radar.Instance.GetCounts(out players, out quests, out portals, out enemies, out buildings, out lootbags, out dungeonMarkers);
+                return players == 1 && enemies > 0 ? Radar.Instance : null;
+            });
+            // each has its marker, the player's with the plane's art
+            var markers = Radar.Instance.GetComponentsInChildren<MarkerIndex>(true);
+            Assert.True(markers.Length >= 1 + enemies);
+            Assert.NotNull(markers.Single(marker => marker.name.StartsWith("playerPrefab")).GetComponentInChildren<ArtInfo>(true));
+        }
+    }
+
+    [Fact]
+    public void TheDebugChartsShowWithTheDebugInfoAndHideWithTheHudOrWithoutIt()
+    {
+        using (var client = new Client())
+        {
+            var hud = PlayerHud.Instance;
+            client.Game.Preferences.DoesShowDebugInfo = false;
+            hud.Enable(true);
+            Assert.False(hud.chartsParent.activeInHierarchy);
+            client.Game.Preferences.DoesShowDebugInfo = true;
+            hud.Enable(true);
+            // the frame time chart draws its bars and labels them
+            var label = client.Pump(() => hud.updateTimeChart.GetComponentsInChildren<UnityEngine.UI.Text>().FirstOrDefault(text => text.text != ""));
+            Assert.True(hud.updateTimeChart.GetComponent<MeshFilter>().mesh.vertices.Length > 0);
+            Assert.DoesNotContain("at SnapCharts.", client.Log);
+            hud.Enable(false);
+            Assert.False(label.gameObject.activeInHierarchy);
+            client.Game.Preferences.DoesShowDebugInfo = false;
+        }
+    }
+
+    [Fact]
+    public void TheGroundUnderThePlaneIsPlacedFromTheTilesPieces()
+    {
+        using (var client = new Client())
+        {
+            client.Pump(() => UnityEngine.Object.FindObjectsOfType<MeshRenderer>().FirstOrDefault(piece => piece.name.StartsWith("ground_center")));
+            Assert.DoesNotContain("No ground asset", client.Log);
+        }
+    }
+}
