@@ -1,5 +1,5 @@
 // Stand-in for the project's modified copy of Rewired's UI input module (Rewired.Integration.UnityUI): on the
-// EventSystem's object, each frame it hands player 0's UI actions to the selected object as uGUI does: a move
+// current EventSystem's object, each frame it hands player 0's UI actions to the selected object as uGUI does: a move
 // selects the Selectable that its navigation finds (repeated while held), submit and cancel go to the
 // selected object's handlers. IgnoreAllEvents stops it. No pointer: the mouse's buttons reach the UI only
 // through actions.
@@ -28,7 +28,8 @@ namespace Rewired.Integration.UnityUI
         {
             var events = EventSystem.current;
             var player = ReInput.players.GetPlayer(0);
-            if (IgnoreAllEvents || events == null || events.currentSelectedGameObject == null || player == null) return;
+            // only the current event system's module works, as in Unity
+            if (IgnoreAllEvents || events == null || events.gameObject != gameObject || events.currentSelectedGameObject == null || player == null) return;
             var selected = events.currentSelectedGameObject;
             if (Move(player, selected.GetComponent<Selectable>())) return;
             if (player.GetButtonDown(ReInput.mapping.GetActionId(submitButton)))

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Instantiate: copies a GameObject with its children and components; references
-// that point inside the copied hierarchy point at the copies (Unity's serialization rules, not Unity's code).
+// that point inside the copied hierarchy point at the copies, the controls' persistent listeners too (Unity's
+// serialization rules, not Unity's code).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -91,6 +92,13 @@ namespace UnityEngine
                 {
                     // the stand-ins' own components copy all their state; the game's copy what Unity serializes
                     bool serialized = IsStubType(type) || (f.IsPublic && !f.IsNotSerialized) || f.IsDefined(typeof(SerializeField), true);
+                    // a control's event: the copy's own, with the original's persistent listeners
+                    var unityEvent = f.GetValue(from) as Events.UnityEventBase;
+                    if (unityEvent != null && f.IsInitOnly)
+                    {
+                        ((Events.UnityEventBase)f.GetValue(to)).CopyPersistentListeners(unityEvent, target => (Object)CopyValue(target, map, true));
+                        continue;
+                    }
                     if (!serialized || f.IsInitOnly || f.IsDefined(typeof(CompilerGeneratedAttribute), false) && !IsStubType(type)) continue;
                     f.SetValue(to, CopyValue(f.GetValue(from), map, IsStubType(type)));
                 }

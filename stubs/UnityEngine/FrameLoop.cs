@@ -45,14 +45,11 @@ namespace UnityEngine
                 Scheduler.Resume(Scheduler.Phase.Fixed);
                 Time.EndFixed();
             }
-            foreach (var b in Live())
-                if (!b.m_Started && b.m_Awoken && b.isActiveAndEnabled)
-                {
-                    b.m_Started = true;
-                    Messages.Send(b, "Start");
-                }
+            StartNew();
             Broadcast("Update");
             Scheduler.Resume(Scheduler.Phase.Update);
+            // what the updates made starts before the late updates, as Unity's delayed start does
+            StartNew();
             Broadcast("LateUpdate");
             Scheduler.Resume(Scheduler.Phase.EndOfFrame);
             ProcessDestroyQueue();
@@ -80,6 +77,16 @@ namespace UnityEngine
                 if (go && go.transform.parent == null) Object.DestroyImmediate(go);
             s_DestroyQueue.Clear();
             s_QuitRequested = false;
+        }
+
+        static void StartNew()
+        {
+            foreach (var b in Live())
+                if (!b.m_Started && b.m_Awoken && b.isActiveAndEnabled)
+                {
+                    b.m_Started = true;
+                    Messages.Send(b, "Start");
+                }
         }
 
         static IEnumerable<Behaviour> Live() { return s_Behaviours.ToArray().Where(b => b); }

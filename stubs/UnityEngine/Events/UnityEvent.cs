@@ -1,7 +1,10 @@
 // Stand-in for UnityEngine.Events: UnityAction and UnityEvent, the listener lists that uGUI controls raise
-// (not Unity's code). There are no inspector-made (persistent) listeners here, only runtime ones.
+// (not Unity's code). Besides the runtime listeners, an event holds the persistent ones that the scene sets
+// (UnityEditor.Events.UnityEventTools): a method of a target object, called first; Instantiate copies them
+// with the control, their targets inside the copy pointing at the copies.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -11,7 +14,34 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
+        struct PersistentCall
+        {
+            public Object target;
+            public MethodInfo method;
+        }
+
+        readonly List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
         public abstract void RemoveAllListeners();
+
+        internal void AddPersistentListener(Delegate call)
+        {
+            m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, method = call.Method });
+        }
+
+        /// <summary>The original's persistent listeners, their targets mapped to the copies (Instantiate).</summary>
+        internal void CopyPersistentListeners(UnityEventBase original, Func<Object, Object> copyOf)
+        {
+            foreach (var call in original.m_PersistentCalls)
+                m_PersistentCalls.Add(new PersistentCall { target = copyOf(call.target), method = call.method });
+        }
+
+        /// <summary>Calls the persistent listeners whose targets are alive, as Unity does before the runtime ones.</summary>
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (var call in m_PersistentCalls.ToArray())
+                if (call.target) call.method.Invoke(call.target, args);
+        }
     }
 
     [Serializable]
@@ -26,6 +56,7 @@ namespace UnityEngine.Events
         /// <summary>Calls every listener in the order they were added; a listener added meanwhile waits for the next call.</summary>
         public void Invoke()
         {
+            InvokePersistent();
             foreach (var call in m_Calls.ToArray()) call();
         }
     }
@@ -41,6 +72,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
+            InvokePersistent(arg0);
             foreach (var call in m_Calls.ToArray()) call(arg0);
         }
     }
