@@ -67,7 +67,7 @@ public static class SceneBuilder
         // buttons in its actions root, each chosen through its control, reused from one popup to
         // the next, and more made from the action prefab when a popup needs them
         hud.itemSubmenu = Child(init.UICameraPrefab, "itemSubmenu", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ItemSubmenu)).GetComponent<ItemSubmenu>();
-        hud.itemSubmenu.ActionsRoot = Child(hud.itemSubmenu.gameObject, "ActionsRoot", typeof(RectTransform));
+        hud.itemSubmenu.ActionsRoot = Child(hud.itemSubmenu.gameObject, "ActionsRoot", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         hud.itemSubmenu.Actions = Enumerable.Range(0, 4).Select(i => ActionButton(hud.itemSubmenu.ActionsRoot)).ToList();
         hud.itemSubmenu.actionPrefab = ActionButton(s_Prefabs.gameObject);
         hud.itemSubmenu.ControlGroup = hud.itemSubmenu.GetComponent<UICoreControlGroup>();
@@ -91,11 +91,16 @@ public static class SceneBuilder
             corner.equipmentButtons.Add(Child(corner.gameObject, "Equipment", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
             corner.equipmentAlternativeButtons.Add(Child(corner.gameObject, "Alternative", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
             corner.equipmentCooldownMeters.Add(Child(corner.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+            // a meter, not a control
+            corner.equipmentCooldownMeters[i].interactable = false;
         }
         foreach (var icon in corner.equipmentButtons.Concat(corner.equipmentAlternativeButtons))
             FillWithBlanks(icon, 1);
         // the quest card's goal row is a template, asleep until the card copies it
         hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
+        // the modals that show when they are told to
+        hud.InvalidEmailModal.gameObject.SetActive(false);
+        hud.BannedNoticeModal.gameObject.SetActive(false);
         // the friend list and the inventory the HUD has open: none yet
         Object.DestroyImmediate(hud.friendList);
         Object.DestroyImmediate(hud.wholeInventory);
@@ -271,7 +276,7 @@ public static class SceneBuilder
 
     /// <summary>The friend list: its title, a scroll view whose content takes the category and player
     /// rows, the info panel shown beside a row (spawned from the UI pool), its focus manager, and the
-    /// navigation row on top.</summary>
+    /// navigation row on top (its items side by side).</summary>
     static GameObject FriendListPrefab()
     {
         var prefab = Prefab("FriendList", typeof(RectTransform), typeof(UGUIFriendList), typeof(UICoreControlGroup), typeof(ListFocusManager));
@@ -285,7 +290,8 @@ public static class SceneBuilder
         list.FriendPanelPrefab = (RectTransform)Prefab("FriendPanel", typeof(RectTransform), typeof(FriendInfoPanel)).transform;
         FillWithBlanks(list.FriendPanelPrefab.GetComponent<FriendInfoPanel>(), 1);
         list.FocusManager = prefab.GetComponent<ListFocusManager>();
-        list.ChillNavigation = Child(prefab, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        list.ChillNavigation = Child(prefab, "Navigation", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        list.ChillNavigation.transform.localPosition = new Vector3(0, 230, 0);
         list.ChillNavigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
         FillWithBlanks(list, 1);
         return prefab;
@@ -522,32 +528,43 @@ public static class SceneBuilder
         return canvas.GetComponent<T>();
     }
 
-    /// <summary>An action button of a menu: its texts, a button and the control it is chosen through.</summary>
+    /// <summary>An action button of a menu (a row of its actions): its texts, a button and the control it is chosen through.</summary>
     static ItemActionButton ActionButton(GameObject parent)
     {
         var action = Child(parent, "Action", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>();
+        ((RectTransform)action.transform).sizeDelta = new Vector2(300, 40);
         FillWithBlanks(action, 1);
         return action;
     }
 
-    /// <summary>The legal notice, hidden until shown: its title, a scroll view (its height the most
-    /// the notice takes) whose content holds the body's lines and the checkboxes (a box and its tick),
-    /// and the accept button.</summary>
+    /// <summary>The legal notice, hidden until shown, a control group of its own: its title, a scroll view
+    /// (its height the most the notice takes; its scrolling tells the notice) whose content holds the
+    /// body's lines and the checkboxes (a box and its tick; its button ticks it), and the accept button
+    /// below, each box and the button chosen through its own control.</summary>
     static void LegalNoticeModal(PlayerHud hud)
     {
-        var modal = Child(hud.gameObject, "LegalNoticeModal", typeof(RectTransform), typeof(LegalNoticeModalUI)).GetComponent<LegalNoticeModalUI>();
+        var modal = Child(hud.gameObject, "LegalNoticeModal", typeof(RectTransform), typeof(LegalNoticeModalUI), typeof(UICoreControlGroup)).GetComponent<LegalNoticeModalUI>();
         modal.ScrollRect = Child(modal.gameObject, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect), typeof(UnityEngine.UI.LayoutElement)).GetComponent<UnityEngine.UI.ScrollRect>();
         ((RectTransform)modal.ScrollRect.transform).sizeDelta = new Vector2(500, 400);
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(modal.ScrollRect.onValueChanged, modal.Scrolled);
         modal.ScrollRect.content = Child(modal.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        modal.ScrollRect.content.sizeDelta = new Vector2(500, 0);
+        modal.ScrollRect.content.pivot = new Vector2(0.5f, 1);
         modal.BodyContainer = Child(modal.ScrollRect.content.gameObject, "Body", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
         modal.CheckboxContainer = Child(modal.ScrollRect.content.gameObject, "Checkboxes", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
         var body = Prefab("LegalNoticeBody", typeof(RectTransform), typeof(LegalNoticeBodyUI));
+        ((RectTransform)body.transform).sizeDelta = new Vector2(500, 30);
         FillWithBlanks(body.GetComponent<LegalNoticeBodyUI>(), 1);
         modal.BodyPrefab = body.transform;
-        var checkbox = Prefab("LegalNoticeCheckbox", typeof(RectTransform), typeof(CanvasGroup), typeof(LegalNoticeCheckboxUI), typeof(UnityEngine.UI.Button));
+        var checkbox = Prefab("LegalNoticeCheckbox", typeof(RectTransform), typeof(CanvasGroup), typeof(LegalNoticeCheckboxUI), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        ((RectTransform)checkbox.transform).sizeDelta = new Vector2(500, 40);
         FillWithBlanks(checkbox.GetComponent<LegalNoticeCheckboxUI>(), 1);
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(checkbox.GetComponent<UnityEngine.UI.Button>().onClick, checkbox.GetComponent<LegalNoticeCheckboxUI>().Toggle);
         modal.CheckboxPrefab = checkbox.transform;
-        var accept = Child(modal.gameObject, "Accept", typeof(RectTransform), typeof(CanvasGroup), typeof(UnityEngine.UI.Button));
+        var accept = Child(modal.gameObject, "Accept", typeof(RectTransform), typeof(CanvasGroup), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        accept.transform.localPosition = new Vector3(0, -230, 0);
+        ((RectTransform)accept.transform).sizeDelta = new Vector2(200, 40);
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(accept.GetComponent<UnityEngine.UI.Button>().onClick, modal.Accept);
         modal.AcceptButtonCanvasGroup = accept.GetComponent<CanvasGroup>();
         modal.AcceptButtonText = Child(accept, "Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
         FillWithBlanks(modal, 1);
@@ -558,21 +575,33 @@ public static class SceneBuilder
     }
 
     /// <summary>The whole inventory, its own control group: its panel (which slides in and out) holds
-    /// the inventory display (the equipment and alternative equipment slots with their cooldown
-    /// meters, and a root for the cargo slots made from the slot prefab) and the navigation row.</summary>
+    /// the inventory display (rows of the equipment and alternative equipment slots, of their cooldown
+    /// meters, and the cargo slots made from the slot prefab) and the navigation row.</summary>
     static void WholeInventoryPrefab(PlayerHud hud)
     {
         var prefab = Prefab("WholeInventory", typeof(RectTransform), typeof(UICoreControlGroup), typeof(PlayerHUDInventoryUI));
         var panel = Child(prefab, "InventoryPanel", typeof(RectTransform));
         typeof(PlayerHUDInventoryUI).GetField("InventoryPanel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             .SetValue(prefab.GetComponent<PlayerHUDInventoryUI>(), panel.transform);
-        var display = Child(panel, "Inventory", typeof(RectTransform), typeof(InventoryDisplay)).GetComponent<InventoryDisplay>();
+        var display = Child(panel, "Inventory", typeof(RectTransform), typeof(InventoryDisplay), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<InventoryDisplay>();
         foreach (var slots in new[] { display.equipmentButtons = new List<ItemIcon>(), display.equipmentAlternativeButtons = new List<ItemIcon>() })
+        {
+            var row = Child(display.gameObject, "Slots", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup));
             for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
-                slots.Add(InventorySlot(display.gameObject));
+                slots.Add(InventorySlot(row));
+        }
         foreach (var meters in new[] { display.equipmentCooldownMeters = new List<UnityEngine.UI.Slider>(), display.equipmentAlternativeCooldownMeters = new List<UnityEngine.UI.Slider>() })
+        {
+            var row = Child(display.gameObject, "Cooldowns", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup));
             for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
-                meters.Add(Child(display.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+            {
+                // a meter, not a control
+                var meter = Child(row, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>();
+                ((RectTransform)meter.transform).sizeDelta = new Vector2(60, 10);
+                meter.interactable = false;
+                meters.Add(meter);
+            }
+        }
         display.cargoButtonPrefab = InventorySlot(s_Prefabs.gameObject).gameObject;
         display.cargoButtonRoot = Child(display.gameObject, "Cargo", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup)).transform;
         FillWithBlanks(display, 1);
@@ -585,6 +614,7 @@ public static class SceneBuilder
     static ItemIcon InventorySlot(GameObject parent)
     {
         var slot = Child(parent, "Slot", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl), typeof(UICoreInvSlot)).GetComponent<ItemIcon>();
+        ((RectTransform)slot.transform).sizeDelta = new Vector2(60, 60);
         FillWithBlanks(slot, 1);
         return slot;
     }
@@ -597,11 +627,17 @@ public static class SceneBuilder
         var prefab = LeftMenuPrefab("StorageLeftMenu", typeof(UGUIStorage));
         var storage = prefab.GetComponent<UGUIStorage>();
         storage.ControlGroup = prefab.GetComponent<UICoreControlGroup>();
-        foreach (var area in new[] { "navigationArea", "itemSlots", "rightItemSlots", "footerArea" })
-            typeof(UGUIStorage).GetField(area).SetValue(storage, Child(prefab, area, typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).transform);
-        storage.listButtonPrefab = ItemPrefab("ListButton", typeof(UGUIButtonItem));
-        storage.itemSlotPrefab = ItemPrefab("ItemSlot", typeof(UGUIStorageListButtonItem));
-        storage.toggleButtonPrefab = ItemPrefab("ToggleButton", GameType("UGUIToggleItem"));
+        // the navigation on top, the plane's slots and the storage's side by side, the footer below
+        var areas = new Dictionary<string, Vector3> { { "navigationArea", new Vector3(0, 100) }, { "itemSlots", new Vector3(-310, 0) }, { "rightItemSlots", Vector3.zero }, { "footerArea", new Vector3(0, -800) } };
+        foreach (var area in areas)
+        {
+            var transform = Child(prefab, area.Key, typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).transform;
+            transform.localPosition = area.Value;
+            typeof(UGUIStorage).GetField(area.Key).SetValue(storage, transform);
+        }
+        storage.listButtonPrefab = ListItemPrefab(typeof(UGUIButtonItem));
+        storage.itemSlotPrefab = ListItemPrefab(typeof(UGUIStorageListButtonItem));
+        storage.toggleButtonPrefab = ListItemPrefab(GameType("UGUIToggleItem"));
         FillWithBlanks(storage, 1);
         return prefab;
     }

@@ -1975,10 +1975,17 @@ public class PlayerHud : MonoBehaviour {
 	public LegalNoticeModalUI LegalNoticeModal;
 
 	public void ShowLegalNotice(string legalNoticeId) {
+		bool wasOpen = LegalNoticeModal.IsOpen();
 		LegalNoticeModal.Show(legalNoticeId);
+		// The notice takes the player's input on a modal layer of its own until it is accepted.
+		if (!wasOpen)
+			UICoreFocusManager.Instance.AddToNewLayerAndFocus(LegalNoticeModal.GetComponent<UICoreControlGroup>(), true);
 	}
 
 	public void HideLegalNotice() {
+		UICoreControlGroup group = LegalNoticeModal.GetComponent<UICoreControlGroup>();
+		if (LegalNoticeModal.IsOpen() && group.focusManager != null)
+			group.PutAway();
 		LegalNoticeModal.Hide();
 	}
 
