@@ -10,15 +10,12 @@ using Xunit;
 public class ChatTests
 {
     /// <summary>The server, listening, with the client and quest manager beside it, and the players that
-    /// joined it (the quests tests use it too). In local play the client beside the server is a
-    /// player's, with its HUD, that Play joins to the server (the HUD's screens' tests).</summary>
+    /// joined it (the quests tests use it too).</summary>
     internal sealed class World : IDisposable
     {
         public GameServer Server;
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
         readonly GameObject scripts, controls;
-        readonly GameObject[] localPlay = new GameObject[0];
-        readonly string persistentData;
         readonly bool doesRender;
         /// <summary>The server's port.</summary>
         public readonly string Port = StartTests.FreeUdpPort().ToString();
@@ -32,7 +29,7 @@ public class ChatTests
             lock (log) log.AppendLine(line);
         }
 
-        public World(bool isLocalPlay = false)
+        public World()
         {
             VeldeNia.Common.Jot.Callbacks += OnLog;
             ConfigLoadingTests.LoadShippedConfig();
@@ -42,22 +39,10 @@ public class ChatTests
             Server = scripts.GetComponentInChildren<GameServer>();
             var config = new GameConfig { peerRole = PeerRole.Server, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
             Server.Init(config);
-            // the client and the quest manager beside the server, as a dedicated server has them, or
-            // in local play a player's client behind the Steam step, with its visual pools and HUD
+            // the client and the quest manager beside the server, as a dedicated server has them
             doesRender = GlobalConfig.doesRender;
-            var clientConfig = config;
-            if (isLocalPlay)
-            {
-                // the player's preferences in a folder of its own
-                persistentData = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("localplay").FullName);
-                TextMachine.Init();
-                localPlay = new[] { SteamStep.Succeeded(), UnityEngine.Object.Instantiate(init.VisualPoolsPrefab), UnityEngine.Object.Instantiate(init.UICameraPrefab) };
-                clientConfig = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key", ConnectToLocalServer = true };
-            }
-            else
-                GlobalConfig.doesRender = false;
-            scripts.GetComponentInChildren<GameClient>().Init(clientConfig);
+            GlobalConfig.doesRender = false;
+            scripts.GetComponentInChildren<GameClient>().Init(config);
             scripts.GetComponentInChildren<QuestManager>().Init();
             var net = config.GetNetConfig(PeerRole.Server);
             net.PortMin = net.PortMax = int.Parse(Port);
@@ -67,7 +52,8 @@ public class ChatTests
         }
 
         /// <summary>A new Steam player joins and its plane takes off: the autopilot's, or (a player at the
-        /// keys) a new plane of the first class and variant, chosen with Return in the plane selection.</summary>
+        /// keys, who first ticks the terms' boxes and accepts them) a new plane of the first class and
+        /// variant, chosen with Return in the plane selection.</summary>
         public StartTests.Game Join(string steamId, string name, out PlayerRecord player, bool autopilot = true)
         {
             var client = StartTests.Game.Start("Start.dll", new[] { "-connecttolocal", "-connecttolocalport", Port, "-steamuser", steamId, name,
@@ -78,6 +64,9 @@ public class ChatTests
             if (!autopilot)
             {
                 Pump(client, () => client.Log.Contains("SetClientUIState CharacterSelection"));
+                foreach (var key in new[] { "<Return>", "<DownArrow>", "<Return>", "<DownArrow>", "<Return>" })
+                    client.Type(key);
+                Pump(client, () => Server.PlayerDir.AllPlayerRecords.Values.Any(p => p.GetPlayerNameOrDefault(null) == name && p.playerData.legalNoticeAcceptances.Count > 0));
                 TypeUntil(client, "<Return>", () => client.Log.Contains("OPEN VARIANT SELECT"));
                 client.Type("<Return>");
             }
@@ -86,30 +75,13 @@ public class ChatTests
             return client;
         }
 
-        /// <summary>In local play: a Steam user signs in on the client, which joins the server and takes
-        /// the first slot, class and variant that each of the plane selection's menus offers.</summary>
-        public void Play(ulong steamId, string name)
-        {
-            Steamworks.SteamStandIn.SignIn(steamId, name);
-            var client = GameClient.Instance;
-            client.LoginThenJoinLocalServer(Server.LocalPeer.Port);
-            UGUIGenericLeftMenu chosen = null;
-            Pump(null, () =>
-            {
-                var menu = PlayerHud.Instance.ActiveScrollingMenu;
-                if (menu != null && menu != chosen && client.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
-                    (chosen = menu).OnButtonAdvanceCb();
-                return client.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame;
-            });
-        }
-
-        /// <summary>Runs the server's frames (and in local play the client's) until done (a minute at most).</summary>
+        /// <summary>Runs the server's frames until done (a minute at most).</summary>
         public void Pump(StartTests.Game client, Func<bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(60);
             while (!done())
             {
-                Assert.True(DateTime.UtcNow < until && (client == null || !client.Process.HasExited), client == null ? Log : client.Log);
+                Assert.True(DateTime.UtcNow < until && !client.Process.HasExited, client.Log);
                 FrameLoop.Frame();
                 Thread.Sleep(10);
             }
@@ -139,16 +111,7 @@ public class ChatTests
             GlobalConfig.doesRender = doesRender;
             UnityEngine.Object.Destroy(scripts);
             UnityEngine.Object.Destroy(controls);
-            foreach (var part in localPlay)
-                UnityEngine.Object.Destroy(part);
-            Steamworks.SteamStandIn.SignOut();
             FrameLoop.Frame();
-            if (localPlay.Length > 0)
-            {
-                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentData);
-                // the HUD's screens, gone with it, no longer follow the texts' refreshes
-                typeof(TextMachine).GetField("RefreshNecessary", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
-            }
             Accounts.Dispose();
         }
     }

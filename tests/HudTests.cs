@@ -13,8 +13,9 @@ using Xunit;
 public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
-    /// which a Steam player signs up and joins a server of this process with the autopilot, until its
-    /// plane takes off; what both logged.</summary>
+    /// which a Steam player signs up and joins a server of this process until its plane takes off: with
+    /// the autopilot, or a player at the keys, who accepts the terms (their legal notice) and chooses its
+    /// plane with Return (or stops at the terms); what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -23,6 +24,7 @@ public class HudTests
         /// <summary>The player, as the server has it.</summary>
         public readonly PlayerRecord Player;
         readonly List<GameObject> scene = new List<GameObject>();
+        readonly string persistentData = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
         readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
 
         public string Log { get { lock (log) return log.ToString(); } }
@@ -32,9 +34,11 @@ public class HudTests
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
         }
 
-        public Client()
+        public Client(bool autopilot = true, bool untilTerms = false)
         {
             Application.logMessageReceived += OnLog;
+            // the player's preferences in a folder of its own
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("client").FullName);
             Server = new InProcessServer("skyreach", Accounts);
             Server.Game.SetupServerListeners();
             // one program's scripts are either a server's or a client's
@@ -42,35 +46,82 @@ public class HudTests
             EndTextRefreshes();
             TextMachine.Init();
             Steamworks.SteamStandIn.SignIn(29201, "Pilot");
-            SteamStep.Succeeded();
+            scene.Add(SteamStep.Succeeded());
             // the client's part of the start (tests/Start)
             var init = SceneBuilder.BuildFirstScene();
             var config = new GameConfig { peerRole = PeerRole.Client, AlleraUrl = Accounts.Url, AlleraSecret = "test-key" };
             foreach (var prefab in new[] { init.ControlsPrefab, init.VisualPoolsPrefab, init.ScriptsPrefab, init.UICameraPrefab })
                 scene.Add(UnityEngine.Object.Instantiate(prefab));
-            var scripts = scene[2];
+            // the player's keys: the default maps, as on a machine with none saved (this process's
+            // preferences may hold an earlier test's)
+            InputManager.Instance.ResetControlsToDefaults();
+            var scripts = scene[3];
             Game = scripts.GetComponentInChildren<GameClient>();
             scripts.GetComponentInChildren<GameServer>().enabled = false;
             Game.Init(config);
             scripts.GetComponentInChildren<QuestManager>().Init();
             foreach (var prefab in init.AdditionalClientPrefabs)
                 scene.Add(UnityEngine.Object.Instantiate(prefab));
-            Game.SetAutopilot(true);
+            Game.SetAutopilot(autopilot);
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while (Game.ClientUIState != GameClient.ClientUIStateEnum.PlayingGame)
+            // the terms, then the plane selection's menus: its new slot, first class and first variant
+            // (a menu may not take the first press as it opens)
+            var pressed = DateTime.MinValue;
+            Pump(() =>
             {
-                Assert.True(DateTime.UtcNow < until, Log);
-                FrameLoop.Frame();
-                Thread.Sleep(10);
-            }
+                var terms = PlayerHud.Instance.LegalNoticeModal.IsOpen();
+                if (untilTerms && terms)
+                    return Game;
+                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                {
+                    pressed = DateTime.UtcNow;
+                    if (terms)
+                        Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
+                    else if (PlayerHud.Instance.ActiveScrollingMenu != null)
+                        Press(KeyCode.Return);
+                }
+                return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
+            }, 60);
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
         }
 
-        /// <summary>Runs frames until found is there (ten seconds at most).</summary>
-        public T Pump<T>(Func<T> found) where T : class
+        /// <summary>The player presses the keys one after the other, each for a frame, a moment apart.</summary>
+        public static void Press(params KeyCode[] keys)
         {
-            var until = DateTime.UtcNow.AddSeconds(10);
+            foreach (var key in keys)
+            {
+                Input.SetKey(key, true);
+                FrameLoop.Frame();
+                Input.SetKey(key, false);
+                Wait();
+            }
+        }
+
+        /// <summary>The player types the line into the chat and sends it (as tests/Start types a line).</summary>
+        public static void Type(string line)
+        {
+            var chat = GameClient.Instance.chatManager;
+            chat.Show();
+            chat.inputField.text = line;
+            chat.ProcessAndDeactivateChatInput();
+            Wait();
+        }
+
+        /// <summary>Runs frames for a moment (what a key opens is ready for the next).</summary>
+        public static void Wait()
+        {
+            var until = DateTime.UtcNow.AddSeconds(0.2);
+            while (DateTime.UtcNow < until)
+            {
+                FrameLoop.Frame();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>Runs frames until found is there (ten seconds at most, or as long as given).</summary>
+        public T Pump<T>(Func<T> found, int seconds = 10) where T : class
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
             for (T result; (result = found()) == null || result is UnityEngine.Object && !(result as UnityEngine.Object); )
             {
                 Assert.True(DateTime.UtcNow < until, Log);
@@ -91,10 +142,17 @@ public class HudTests
             Application.logMessageReceived -= OnLog;
             Game.LocalPeer.Shutdown("test");
             foreach (var o in scene)
+            {
+                // its tweens end with it
+                foreach (var part in o.GetComponentsInChildren<Transform>(true))
+                    DG.Tweening.DOTween.Kill(part);
                 UnityEngine.Object.Destroy(o);
+            }
             Server.Dispose();
             Accounts.Dispose();
             Steamworks.SteamStandIn.SignOut();
+            FrameLoop.Frame();
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentData);
             EndTextRefreshes();
         }
 
