@@ -73,8 +73,11 @@ public static class SceneBuilder
         hud.itemSubmenu.ControlGroup = hud.itemSubmenu.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.itemSubmenu, 4);
         hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
-        // a conversation is its own control group, which tells it when it is put away
+        QuestLogPrefab(hud);
+        // a conversation is its own control group, which tells it when it is put away, advanced by
+        // its continue button's control
         hud.conversationPrefab = Prefab("Conversation", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ConversationUI));
+        Child(hud.conversationPrefab, "Continue", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
         hud.conversationPrefab.GetComponent<ConversationUI>().ControlGroup = hud.conversationPrefab.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
@@ -91,16 +94,12 @@ public static class SceneBuilder
             corner.equipmentButtons.Add(Child(corner.gameObject, "Equipment", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
             corner.equipmentAlternativeButtons.Add(Child(corner.gameObject, "Alternative", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
             corner.equipmentCooldownMeters.Add(Child(corner.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
-            // a meter, not a control
-            corner.equipmentCooldownMeters[i].interactable = false;
         }
         foreach (var icon in corner.equipmentButtons.Concat(corner.equipmentAlternativeButtons))
             FillWithBlanks(icon, 1);
         // the quest card's goal row is a template, asleep until the card copies it
         hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
-        // the modals that show when they are told to
-        hud.InvalidEmailModal.gameObject.SetActive(false);
-        hud.BannedNoticeModal.gameObject.SetActive(false);
+        OutOfTheKeysWay(hud);
         // the friend list and the inventory the HUD has open: none yet
         Object.DestroyImmediate(hud.friendList);
         Object.DestroyImmediate(hud.wholeInventory);
@@ -498,6 +497,22 @@ public static class SceneBuilder
             Child(prefab, "Control", typeof(RectTransform), typeof(UICoreControl));
         FillWithBlanks((Component)component, 2);
         return prefab;
+    }
+
+    /// <summary>The quest log, a scrolling menu whose rows are quest buttons.</summary>
+    static void QuestLogPrefab(PlayerHud hud)
+    {
+        hud.scrollingQuestLogPrefab = MenuPrefab(typeof(UGUIQuestLog));
+    }
+
+    /// <summary>What the menus' keys don't move to: the corner's cooldown meters (no controls), and the
+    /// modals that show only when told to.</summary>
+    static void OutOfTheKeysWay(PlayerHud hud)
+    {
+        foreach (var meter in hud.cornerEquipment.equipmentCooldownMeters)
+            meter.interactable = false;
+        hud.InvalidEmailModal.gameObject.SetActive(false);
+        hud.BannedNoticeModal.gameObject.SetActive(false);
     }
 
     /// <summary>The help, suicide and language change restart screens: each a canvas holding its menu

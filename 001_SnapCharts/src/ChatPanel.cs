@@ -40,6 +40,11 @@ public class ChatPanel : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        // the input side lives with the game's scripts, not in the HUD, so it is found as the client finds it
+        if (chatManager == null)
+        {
+            chatManager = FindObjectOfType<ChatManager>();
+        }
     }
 
     void OnDestroy()
