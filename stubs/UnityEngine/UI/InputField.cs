@@ -1,5 +1,6 @@
 // Stand-in for the uGUI InputField: it holds its text, caret and focus; code or a test types (sets text)
-// and focuses it. Setting new text raises onValueChanged; losing focus raises onEndEdit (not Unity's code).
+// and focuses it (a focused field is the selected object). Setting new text raises onValueChanged; losing focus
+// raises onEndEdit (not Unity's code).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -50,10 +51,13 @@ namespace UnityEngine.UI
             if (!shift) m_AnchorPos = m_FocusPos;
         }
 
+        /// <summary>Focuses the field, which takes the selection, as uGUI's does.</summary>
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable()) return;
             m_Focused = true;
+            var es = EventSystem.current;
+            if (es != null && !es.alreadySelecting && es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
         }
 
         public void DeactivateInputField()
