@@ -196,4 +196,93 @@ public class HudScreensTests
             client.Pump(() => storage == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? cargo : null);
         });
     }
+
+    [Fact]
+    public void TheQuestLogOpensOnItsKeyAndFromTheOptionsListsThePlayersQuestsAndCloses()
+    {
+        Play(client =>
+        {
+            // the plane docks at the harbour master, whose quest the player accepts; its conversation
+            // goes on with the select key until it ends; back closes the giver
+            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("harbor_master") && b.gameBase == GameClient.Instance);
+            UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
+            client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIQuestGiver>());
+            HudTests.Client.Wait();
+            Press(KeyCode.Return);
+            for (int i = 0; i < 10 && UnityEngine.Object.FindObjectOfType<ConversationUI>() != null; i++)
+                Press(KeyCode.Return);
+            HudTests.Client.Wait();
+            Press(KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+
+            // its key
+            Press(KeyCode.Equals);
+            var log = UnityEngine.Object.FindObjectOfType<UGUIQuestLog>();
+            Assert.Equal("Missions", log.LeftMenu.TitleUGUI.text);
+            Assert.Contains("Drone patrol (level 1)", log.LeftMenu.GetComponentsInChildren<UGUIQuestListButtonItem>().Select(row => row.TitleField.text));
+            Press(KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+            // the options' quests (the third row below the first) and crafting quests (the fourth: none)
+            Press(KeyCode.Escape, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            log = UnityEngine.Object.FindObjectOfType<UGUIQuestLog>();
+            Assert.Contains("Drone patrol (level 1)", log.LeftMenu.GetComponentsInChildren<UGUIQuestListButtonItem>().Select(row => row.TitleField.text));
+            Press(KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+            Press(KeyCode.Escape, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            log = UnityEngine.Object.FindObjectOfType<UGUIQuestLog>();
+            Assert.Equal("Crafting", log.LeftMenu.TitleUGUI.text);
+            Assert.Empty(log.LeftMenu.GetComponentsInChildren<UGUIQuestListButtonItem>());
+            // (no row to go back from: the log's key closes it)
+            Press(KeyCode.Equals);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+        });
+    }
+
+    [Fact]
+    public void QuickChatsAreSaidByTheirKeysAndFromTheOptionsList()
+    {
+        Play(client =>
+        {
+            // Z says the first, C the third, in the chat and to the players near
+            Press(KeyCode.Z, KeyCode.C);
+            client.Pump(() => client.Log.Contains("Proximity chat from Pilot") ? client : null);
+            Assert.Contains("Pilot: Hello!", ChatPanel.Instance.ChatText.text);
+            Assert.Contains("Pilot: Help!", ChatPanel.Instance.ChatText.text);
+            // the options' quick chat (the fifth row below the first), its list of them: the fourth;
+            // back leaves the list, the quick chat and the options
+            Press(KeyCode.Escape, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return, KeyCode.Return);
+            Assert.Equal(new[] { "Hello", "Follow me", "Help", "Thanks" }, PlayerHud.Instance.ActiveScrollingMenu.GetComponentsInChildren<UGUIButtonItem>().Select(row => row.GetComponentInChildren<UnityEngine.UI.Text>().text));
+            Press(KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            Assert.Contains("Pilot: Thanks!", ChatPanel.Instance.ChatText.text);
+            Press(KeyCode.Escape, KeyCode.Escape, KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+        });
+    }
+
+    [Fact]
+    public void TheBugReportFormTakesTheKeysFromTheOptionsBehindIt()
+    {
+        Play(client =>
+        {
+            // the options' bug report (the eleventh row below the first): its form's subject takes
+            // the keys, so back closes the form alone
+            Press(KeyCode.Escape);
+            for (int row = 0; row < 11; row++)
+                Press(KeyCode.DownArrow);
+            Press(KeyCode.Return);
+            Assert.True(BugForm());
+            Assert.Equal("subject", EventSystem.current.currentSelectedGameObject.name);
+            Press(KeyCode.Escape);
+            client.Pump(() => BugForm() ? null : client);
+            Assert.NotNull(PlayerHud.Instance.ActiveScrollingMenu);
+            Press(KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+        });
+    }
+
+    /// <summary>Whether the bug report form shows.</summary>
+    static bool BugForm()
+    {
+        return UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Any(part => part.GetType().Name == "BugReporterPanel");
+    }
 }

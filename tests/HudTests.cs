@@ -13,9 +13,9 @@ using Xunit;
 public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
-    /// which a Steam player signs up and joins a server of this process until its plane takes off: with
-    /// the autopilot, or a player at the keys, who accepts the terms (their legal notice) and chooses its
-    /// plane with Return (or stops at the terms); what both logged.</summary>
+    /// which a Steam player signs up, accepts the terms (their legal notice) by its keys (or stops at
+    /// them) and joins a server of this process until its plane takes off: chosen by the autopilot, or
+    /// by a player at the keys with Return; what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -41,8 +41,10 @@ public class HudTests
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("client").FullName);
             Server = new InProcessServer("skyreach", Accounts);
             Server.Game.SetupServerListeners();
-            // one program's scripts are either a server's or a client's
+            // one program's scripts are either a server's or a client's; the quest manager (one
+            // instance a process) is the client's
             Server.Game.transform.root.GetComponentInChildren<GameClient>().enabled = false;
+            Server.Game.transform.root.GetComponentInChildren<QuestManager>().enabled = false;
             EndTextRefreshes();
             TextMachine.Init();
             Steamworks.SteamStandIn.SignIn(29201, "Pilot");
@@ -72,12 +74,12 @@ public class HudTests
                 var terms = PlayerHud.Instance.LegalNoticeModal.IsOpen();
                 if (untilTerms && terms)
                     return Game;
-                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                if (DateTime.UtcNow > pressed.AddSeconds(1) && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
                 {
                     pressed = DateTime.UtcNow;
                     if (terms)
                         Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
-                    else if (PlayerHud.Instance.ActiveScrollingMenu != null)
+                    else if (!autopilot && PlayerHud.Instance.ActiveScrollingMenu != null)
                         Press(KeyCode.Return);
                 }
                 return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
@@ -85,16 +87,18 @@ public class HudTests
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
         }
 
-        /// <summary>The player presses the keys one after the other, each for a frame, a moment apart.</summary>
+        /// <summary>The player presses the keys one after the other, each for a frame, a moment apart (and
+        /// the moment after the last).</summary>
         public static void Press(params KeyCode[] keys)
         {
             foreach (var key in keys)
             {
+                Wait();
                 Input.SetKey(key, true);
                 FrameLoop.Frame();
                 Input.SetKey(key, false);
-                Wait();
             }
+            Wait();
         }
 
         /// <summary>The player types the line into the chat and sends it (as tests/Start types a line).</summary>
