@@ -446,10 +446,13 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// The players of this server hear of each scheduled event that started or ended on its step.
+	/// The players of this server hear of each scheduled event that started or ended on its step,
+	/// and the analytics of the server's.
 	/// </summary>
 	private void TellPlayersOfScheduledEvents(List<string> started, List<string> ended)
 	{
+		started.ForEach(name => scribing.TrackScheduledEvent(name, true, null));
+		ended.ForEach(name => scribing.TrackScheduledEvent(name, false, null));
 		foreach (var pid in PlayerDir.AllPlayerRecords.Keys)
 		{
 			foreach (var name in started)

@@ -55,7 +55,6 @@ public class ScheduleRunner
                         newEvents.Add(e.Key);
 
                         Jot.Out("Starting event", e.Key);
-                        GameServer.scribing.TrackScheduledEvent(e.Key, true, null);
                     }
                 }
             }
@@ -66,7 +65,6 @@ public class ScheduleRunner
                     removedEvents.Add(event_);
 
                     Jot.Out("Ending event", event_);
-                    GameServer.scribing.TrackScheduledEvent(event_, false, null);
                 }
             }
         }
