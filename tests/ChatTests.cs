@@ -52,7 +52,7 @@ public class ChatTests
         }
 
         /// <summary>A new Steam player joins and its plane takes off: the autopilot's, or (a player at the
-        /// keys, who first ticks the terms' boxes and accepts them) a new plane of the first class and
+        /// keys, who then ticks the terms' boxes and accepts them) a new plane of the first class and
         /// variant, chosen with Return in the plane selection.</summary>
         public StartTests.Game Join(string steamId, string name, out PlayerRecord player, bool autopilot = true)
         {
@@ -64,13 +64,17 @@ public class ChatTests
             if (!autopilot)
             {
                 Pump(client, () => client.Log.Contains("SetClientUIState CharacterSelection"));
-                foreach (var key in new[] { "<Return>", "<DownArrow>", "<Return>", "<DownArrow>", "<Return>" })
-                    client.Type(key);
-                Pump(client, () => Server.PlayerDir.AllPlayerRecords.Values.Any(p => p.GetPlayerNameOrDefault(null) == name && p.playerData.legalNoticeAcceptances.Count > 0));
                 TypeUntil(client, "<Return>", () => client.Log.Contains("OPEN VARIANT SELECT"));
                 client.Type("<Return>");
             }
             Pump(client, joined);
+            if (!autopilot)
+            {
+                // the terms then take the keys: both boxes ticked, then Accept
+                foreach (var key in new[] { "<Return>", "<DownArrow>", "<Return>", "<DownArrow>", "<Return>" })
+                    client.Type(key);
+                Pump(client, () => found.playerData.legalNoticeAcceptances.Count > 0);
+            }
             player = found;
             return client;
         }

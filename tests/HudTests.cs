@@ -13,9 +13,9 @@ using Xunit;
 public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
-    /// which a Steam player signs up, accepts the terms (their legal notice) by its keys (or stops at
-    /// them) and joins a server of this process until its plane takes off: chosen by the autopilot, or
-    /// by a player at the keys with Return; what both logged.</summary>
+    /// which a Steam player signs up and joins a server of this process until its plane takes off:
+    /// chosen by the autopilot, or by a player at the keys with Return; then the player accepts the
+    /// terms (their legal notice) by its keys (or leaves them open); what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -66,24 +66,27 @@ public class HudTests
                 scene.Add(UnityEngine.Object.Instantiate(prefab));
             Game.SetAutopilot(autopilot);
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
-            // the terms, then the plane selection's menus: its new slot, first class and first variant
-            // (a menu may not take the first press as it opens)
+            // the plane selection's menus: its new slot, first class and first variant (a menu may not
+            // take the first press as it opens)
             var pressed = DateTime.MinValue;
             Pump(() =>
             {
-                var terms = PlayerHud.Instance.LegalNoticeModal.IsOpen();
-                if (untilTerms && terms)
-                    return Game;
-                if (DateTime.UtcNow > pressed.AddSeconds(1) && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && PlayerHud.Instance.ActiveScrollingMenu != null
+                    && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
                 {
                     pressed = DateTime.UtcNow;
-                    if (terms)
-                        Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
-                    else if (!autopilot && PlayerHud.Instance.ActiveScrollingMenu != null)
-                        Press(KeyCode.Return);
+                    Press(KeyCode.Return);
                 }
                 return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
             }, 60);
+            // the terms, shown since the welcome, take the keys once the menus are gone (the plane
+            // chills meanwhile): both boxes ticked, then Accept; the plane flies on
+            if (!untilTerms)
+            {
+                Pump(() => UICoreFocusManager.Instance.Focus == PlayerHud.Instance.LegalNoticeModal.GetComponent<UICoreControlGroup>() ? Game : null);
+                Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
+                Pump(() => PlayerHud.Instance.LegalNoticeModal.IsOpen() || UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Default ? null : Game, 60);
+            }
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
         }
 

@@ -1977,9 +1977,9 @@ public class PlayerHud : MonoBehaviour {
 	public void ShowLegalNotice(string legalNoticeId) {
 		bool wasOpen = LegalNoticeModal.IsOpen();
 		LegalNoticeModal.Show(legalNoticeId);
-		// The notice takes the player's input on a modal layer of its own until it is accepted.
+		// The notice takes the player's input once the menus open beside it are put away.
 		if (!wasOpen)
-			UICoreFocusManager.Instance.AddToNewLayerAndFocus(LegalNoticeModal.GetComponent<UICoreControlGroup>(), true);
+			UICoreFocusManager.Instance.AddToExistingTopLayer(LegalNoticeModal.GetComponent<UICoreControlGroup>(), false);
 	}
 
 	public void HideLegalNotice() {
