@@ -2462,12 +2462,13 @@ public class EntityHandler {
             if (unit != null)
             {
                 SendGunFireToNearbyPlayers(unit.transform.position, info.SenderId, spec);
-            }
-            if (unit != null && spec.mountIndex < unit.GetGunMounts().Count)
-            {
-                int fireId = GameServer.scribing.fireIds.GetDefault(unit.guid, 0) + 1;
-                GameServer.scribing.fireIds[unit.guid] = fireId;
-                GameServer.scribing.TrackWeaponFires(unit.guid, unit.GetGunMounts()[spec.mountIndex].gunTemplateName, unit.playerAccountId.ToString(), fireId);
+                var mounts = unit.GetGunMounts();
+                if (spec.mountIndex < mounts.Count)
+                {
+                    int fireId = GameServer.scribing.fireIds.GetDefault(unit.guid, 0) + 1;
+                    GameServer.scribing.fireIds[unit.guid] = fireId;
+                    GameServer.scribing.TrackWeaponFires(unit.guid, mounts[spec.mountIndex].gunTemplateName, unit.playerAccountId.ToString(), fireId);
+                }
             }
         }
     }
