@@ -13,8 +13,6 @@ public class HudScreensTests
     {
         using (var client = new HudTests.Client(false, untilTerms))
         {
-            // the plane away from the buildings beside the start, which it would dock at meanwhile
-            UnitScript.localPlayerUnitScript.transform.position = new Vector3(-200f, 250f, 0f);
             test(client);
             var exceptions = System.Text.RegularExpressions.Regex.Matches(client.Log, @"(?m)^Exception: .*(\n\s+at .*)*");
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
