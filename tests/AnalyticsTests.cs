@@ -39,10 +39,13 @@ public class AnalyticsTests
             return Tracked();
         }
 
+        /// <summary>An event sent twice (the same payload: each game started in this process starts
+        /// another Phantasm heartbeat thread, and those can both send a queued event) counts once.</summary>
         ILookup<string, System.Text.Json.Nodes.JsonObject> Tracked()
         {
             lock (service.Events)
-                return service.Events.Where(e => (double)e["utc_client"] >= start).OrderBy(e => (double)e["utc_client"]).ToLookup(e => (string)e["name"]);
+                return service.Events.Where(e => (double)e["utc_client"] >= start).DistinctBy(e => e.ToJsonString())
+                    .OrderBy(e => (double)e["utc_client"]).ToLookup(e => (string)e["name"]);
         }
 
         public void Dispose()
