@@ -73,7 +73,7 @@ public static class SceneBuilder
         hud.itemSubmenu.ControlGroup = hud.itemSubmenu.GetComponent<UICoreControlGroup>();
         FillWithBlanks(hud.itemSubmenu, 4);
         hud.scrollingQuestGiverPrefab = MenuPrefab(typeof(UGUIQuestGiver));
-        QuestLogPrefab(hud);
+        hud.scrollingQuestLogPrefab = MenuPrefab(typeof(UGUIQuestLog));
         // a conversation is its own control group, which tells it when it is put away, advanced by
         // its continue button's control
         hud.conversationPrefab = Prefab("Conversation", typeof(RectTransform), typeof(UICoreControlGroup), typeof(ConversationUI));
@@ -93,13 +93,15 @@ public static class SceneBuilder
         {
             corner.equipmentButtons.Add(Child(corner.gameObject, "Equipment", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
             corner.equipmentAlternativeButtons.Add(Child(corner.gameObject, "Alternative", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>());
-            corner.equipmentCooldownMeters.Add(Child(corner.gameObject, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>());
+            corner.equipmentCooldownMeters.Add(CooldownMeter(corner.gameObject));
         }
         foreach (var icon in corner.equipmentButtons.Concat(corner.equipmentAlternativeButtons))
             FillWithBlanks(icon, 1);
         // the quest card's goal row is a template, asleep until the card copies it
         hud.questPopupUI.GoalPrefab.gameObject.SetActive(false);
-        OutOfTheKeysWay(hud);
+        // the modals that show only when told to, asleep till then (the menus' keys don't move to them)
+        hud.InvalidEmailModal.gameObject.SetActive(false);
+        hud.BannedNoticeModal.gameObject.SetActive(false);
         // the friend list and the inventory the HUD has open: none yet
         Object.DestroyImmediate(hud.friendList);
         Object.DestroyImmediate(hud.wholeInventory);
@@ -499,22 +501,6 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The quest log, a scrolling menu whose rows are quest buttons.</summary>
-    static void QuestLogPrefab(PlayerHud hud)
-    {
-        hud.scrollingQuestLogPrefab = MenuPrefab(typeof(UGUIQuestLog));
-    }
-
-    /// <summary>What the menus' keys don't move to: the corner's cooldown meters (no controls), and the
-    /// modals that show only when told to.</summary>
-    static void OutOfTheKeysWay(PlayerHud hud)
-    {
-        foreach (var meter in hud.cornerEquipment.equipmentCooldownMeters)
-            meter.interactable = false;
-        hud.InvalidEmailModal.gameObject.SetActive(false);
-        hud.BannedNoticeModal.gameObject.SetActive(false);
-    }
-
     /// <summary>The help, suicide and language change restart screens: each a canvas holding its menu
     /// (its own control group, which hides itself as it wakes), the menu's texts and help lines, and
     /// its action buttons (OK; or the choice and back) in the actions root, each chosen through its
@@ -609,13 +595,7 @@ public static class SceneBuilder
         {
             var row = Child(display.gameObject, "Cooldowns", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup));
             for (int i = 0; i < InventoryDisplay.VISIBLE_SLOT_COUNT; i++)
-            {
-                // a meter, not a control
-                var meter = Child(row, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>();
-                ((RectTransform)meter.transform).sizeDelta = new Vector2(60, 10);
-                meter.interactable = false;
-                meters.Add(meter);
-            }
+                meters.Add(CooldownMeter(row));
         }
         display.cargoButtonPrefab = InventorySlot(s_Prefabs.gameObject).gameObject;
         display.cargoButtonRoot = Child(display.gameObject, "Cargo", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup)).transform;
@@ -623,6 +603,15 @@ public static class SceneBuilder
         var navigation = Child(panel, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
         navigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
         hud.wholeInventoryPrefab = prefab;
+    }
+
+    /// <summary>A slot's cooldown meter: a slider that the menus' keys don't move to (a meter, not a control).</summary>
+    static UnityEngine.UI.Slider CooldownMeter(GameObject parent)
+    {
+        var meter = Child(parent, "Cooldown", typeof(RectTransform), typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>();
+        ((RectTransform)meter.transform).sizeDelta = new Vector2(60, 10);
+        meter.interactable = false;
+        return meter;
     }
 
     /// <summary>An inventory slot: the icon of the item in it, chosen and dragged through its control.</summary>
