@@ -85,6 +85,7 @@ public static class SceneBuilder
         OptionsMenuPrefab(hud);
         ActionMenuCanvases(hud);
         LegalNoticeModal(hud);
+        EarlyAccessMessage(hud);
         DebugCharts(hud);
         FillWithBlanks(hud, init.UICameraPrefab, 5);
         // the corner's equipment: an icon, an alternative's icon and a cooldown meter for each slot it shows
@@ -301,9 +302,7 @@ public static class SceneBuilder
     /// <summary>A row of a list: the row's component, filled blank, selectable through a UICoreControl.</summary>
     static RectTransform ListItemPrefab(System.Type item)
     {
-        var prefab = ItemPrefab(item.Name, item);
-        prefab.sizeDelta = new Vector2(300, 40);
-        return prefab;
+        return ItemPrefab(item.Name, item);
     }
 
     /// <summary>A menu's item: its component, filled blank; its input field, or else a button child,
@@ -314,6 +313,7 @@ public static class SceneBuilder
         FillWithBlanks(prefab.GetComponent(item), 1);
         var input = prefab.GetComponentInChildren<UnityEngine.UI.InputField>(true);
         (input != null ? input.gameObject : Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button))).AddComponent<UICoreControl>();
+        ((RectTransform)prefab.transform).sizeDelta = new Vector2(300, 40);
         return (RectTransform)prefab.transform;
     }
 
@@ -341,12 +341,16 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The left menu the scrolling menus open in: a title, the scroll content the items go
-    /// into, the button texts and the control group their controls join.</summary>
+    /// <summary>The left menu the scrolling menus open in: a title, the scroll view whose content the
+    /// items go into (one under the other, so the arrows move between them), the button texts and the
+    /// control group their controls join.</summary>
     static GameObject LeftMenuPrefab(string name, params System.Type[] parts)
     {
         var prefab = Prefab(name, new[] { typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup) }.Concat(parts).ToArray());
-        FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        var menu = prefab.GetComponent<UGUIGenericLeftMenu>();
+        menu.ScrollRect = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        menu.ScrollRect.content = menu.ScrollContent = Child(menu.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        FillWithBlanks(menu, 1);
         return prefab;
     }
 
@@ -573,6 +577,21 @@ public static class SceneBuilder
         modal.scrollbar.gameObject.SetActive(false);
         modal.gameObject.SetActive(false);
         hud.LegalNoticeModal = modal;
+    }
+
+    /// <summary>The early access message on the nexus, hidden until shown: its title and its text, each
+    /// a text of the ui table by its key.</summary>
+    static void EarlyAccessMessage(PlayerHud hud)
+    {
+        hud.EarlyAccessMessage = Child(hud.gameObject, "EarlyAccessMessage", typeof(RectTransform), typeof(Animator)).GetComponent<Animator>();
+        foreach (var part in new[] { "Title", "Text" })
+        {
+            var text = Child(hud.EarlyAccessMessage.gameObject, part, typeof(RectTransform), typeof(UnityEngine.UI.Text), typeof(UGUITextMachineText)).GetComponent<UGUITextMachineText>();
+            text.Section = "ui";
+            text.Key = "early_access_message_" + part.ToLower();
+            typeof(PlayerHud).GetField("EarlyAccessMessage" + part).SetValue(hud, text);
+        }
+        hud.EarlyAccessMessage.gameObject.SetActive(false);
     }
 
     /// <summary>The whole inventory, its own control group: its panel (which slides in and out) holds

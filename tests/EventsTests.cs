@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -9,7 +12,8 @@ using Xunit;
 public class EventsTests
 {
     /// <summary>A player who isn't the autopilot sees the events and news on the nexus after the early
-    /// access message, and closing them goes on to the plane selection.</summary>
+    /// access message, and closing them goes on to the plane selection, where the player's keys (the
+    /// terms shown since the join wait) build a plane; joining again, the arrows reach the new slot.</summary>
     [Fact]
     public void APlayerOnTheNexusGoesFromTheEventsToThePlaneSelection()
     {
@@ -19,16 +23,24 @@ public class EventsTests
             using (var nexus = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, "-scenario", "Nexus", url, key))
             {
                 nexus.WaitFor("Server listening");
-                using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-steamuser", "12", "Pilot", url, key))
-                {
-                    client.WaitFor("SetClientUIState EarlyAccessMessage");
-                    client.Type("<Space>");
-                    client.WaitFor("SetClientUIState EventsAndNews");
-                    client.Type("<click Cancel>");
-                    client.WaitFor("SetClientUIState CharacterSelection");
-                    // the nexus has no client events
-                    Assert.DoesNotContain("calling method ClientSetClientMapInfo", client.Log);
-                }
+                foreach (var arrows in new[] { new string[0], new[] { "<DownArrow>" } })
+                    using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-steamuser", "12", "Pilot", url, key))
+                    {
+                        client.WaitFor("SetClientUIState EarlyAccessMessage");
+                        client.Type("<Space>");
+                        client.WaitFor("SetClientUIState EventsAndNews");
+                        client.Type("<click Cancel>");
+                        client.WaitFor("SetClientUIState CharacterSelection");
+                        // (a moment to read the hangar, whose rows take the arrows once it has opened)
+                        Thread.Sleep(1000);
+                        foreach (var line in arrows.Concat(new[] { "<Return>", "<Return>", "<Return>" }))
+                            client.Type(line);
+                        client.WaitFor("SetClientUIState PlayingGame");
+                        // the nexus has no client events, and the hangar shows no text key
+                        Assert.DoesNotContain("calling method ClientSetClientMapInfo", client.Log);
+                        Assert.DoesNotContain("no ui text", client.Log);
+                    }
+                Assert.Equal(2, Regex.Matches(nexus.Log, "Created biplane default .* for Pilot").Count);
             }
         }
     }
@@ -49,6 +61,10 @@ public class EventsTests
             PlayerHud.Instance.OpenUpcomingEvents(index => closed = index);
             var list = Object.FindObjectOfType<UGUIUpcomingEventsList>();
             Assert.Contains("Sky Festival", Assert.Single(list.items).GetComponentInChildren<Text>().text);
+            // (over the early access message, whose title and text show)
+            PlayerHud.Instance.ShowEarlyAccessMessage(true);
+            Assert.Equal("Early access", PlayerHud.Instance.EarlyAccessMessageTitle.GetComponent<Text>().text);
+            Assert.StartsWith("This is an early access version", PlayerHud.Instance.EarlyAccessMessageText.GetComponent<Text>().text);
             Assert.Equal("Sky Festival", list.Detail.Title.text);
             Assert.Contains("Lanterns rise", list.Detail.Description.text);
             list.LeftMenu.OnButtonCancelCb();

@@ -137,8 +137,10 @@ public class UICoreControlGroup : MonoBehaviour, IUICoreEvent
 			}
 		else if( _lastSelectedControl != null && _lastSelectedControl.gameObject.activeInHierarchy )
 			{
-			// Does not take away a selection that is still active somewhere else.
-			if(EventSystem.current.currentSelectedGameObject == null || !EventSystem.current.currentSelectedGameObject.activeInHierarchy)
+			// Does not take away a selection that is still active somewhere else, unless it is a
+			// control of a group under the top layer (one this group's layer was opened over).
+			GameObject current = EventSystem.current.currentSelectedGameObject;
+			if(current == null || !current.activeInHierarchy || current.GetComponent<UICoreControl>() != null && !current.GetComponent<UICoreControl>().IsSelectable)
 				EventSystem.current.SetSelectedGameObject(_lastSelectedControl.gameObject);
 			}
 		else
