@@ -67,6 +67,10 @@ public class AuditTests
             var server = harness.Game;
             FrameLoop.Frame();
             var record = harness.SpawnBiplane();
+            var plane = (PlayerScript)record.entity;
+            // the plane as its client reports it (its default variant as null)
+            harness.Send(record, GeneratedDispatcher.Pack_UpdateUnitsBatch(new System.Collections.Generic.List<EntityUpdateStruct> {
+                new EntityUpdateStruct { shortId = (uint)plane.shortId, fields = plane.GetFullFields() } }, 0f));
             string tag = "mirror" + System.Environment.TickCount64;
             server.CreateAuditLog(record.accountId, "start", tag, "staff-1");
             // full throttle: the mirror flies, while the plane stays where its client (none here) left it

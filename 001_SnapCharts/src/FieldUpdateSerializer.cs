@@ -6,7 +6,8 @@ using UnityEngine;
 /// Writes the field mask, then only the fields it marks, in mask-bit order. Positions, velocities,
 /// angles, health, energy, scale and colour go as whole numbers of their FieldUpdate scale
 /// (1/1024 of a world unit for a position, 1/32 of a degree for a rotation ...); the effect states
-/// as their config id and source. Read takes a FieldUpdate from its pool.
+/// as their config id and source; a variant id of null (the default one) goes as the empty string
+/// and is read back as null. Read takes a FieldUpdate from its pool.
 /// </summary>
 public class FieldUpdateSerializer : ICopperSerializer<FieldUpdate>
 {
@@ -103,7 +104,7 @@ public class FieldUpdateSerializer : ICopperSerializer<FieldUpdate>
         if ((mask & FieldUpdate.FIELDMASK_DECORATION) != 0) s_decorationSerializer.Read(buf, out fu.fieldDecoration);
         if ((mask & FieldUpdate.FIELDMASK_GUNRANGE) != 0) fu.fieldGunRange = buf.ReadFloat();
         if ((mask & FieldUpdate.FIELDMASK_BULLETSPEED) != 0) fu.fieldBulletSpeed = buf.ReadFloat();
-        if ((mask & FieldUpdate.FIELDMASK_VARIANT) != 0) fu.fieldVariant = buf.ReadString();
+        if ((mask & FieldUpdate.FIELDMASK_VARIANT) != 0) fu.fieldVariant = buf.ReadStringWithNullEmpty();
         fu.fieldMask = mask;
     }
 
