@@ -57,7 +57,7 @@ public class AuditTests
 
     /// <summary>While a player is audited, the server flies a mirror of its plane by its inputs, shown
     /// to nobody, and writes how far the plane's track (where its client reports it) and the mirror's
-    /// part; the mirror goes with the audit.</summary>
+    /// part, and the player's maneuvers; the mirror goes with the audit.</summary>
     [Fact]
     public void AnAuditedPlayersPlaneIsComparedWithItsMirrorInTheAudit()
     {
@@ -75,6 +75,8 @@ public class AuditTests
             server.CreateAuditLog(record.accountId, "start", tag, "staff-1");
             // full throttle: the mirror flies, while the plane stays where its client (none here) left it
             server.ServerReceivePlayerInput(new ALInputAction(0, 0f, 1f, UnitScript.States.Default, 0, false, false, 1, 0, SteerType.Absolute), 0f, 0f, new MessageInfo(record.peerId));
+            var maneuver = new ALManeuver("flat180".GetReliableHash(), EquipmentSlot.Armor, 0);
+            harness.Send(record, GeneratedDispatcher.Pack_ServerUnitManeuver(plane.shortId, "flat180".GetReliableHash(), EquipmentSlot.Armor, 0, 0f, 0f));
             string file = Path.Combine(Application.persistentDataPath, "auditing",
                 "audit_" + tag + "_" + record.accountId.ToBase64().Replace('/', '_').Replace('+', '-') + ".csv");
             var until = System.DateTime.UtcNow.AddSeconds(30);
@@ -90,6 +92,7 @@ public class AuditTests
             Assert.Equal(server.LocalPeer.Id, mirror.descriptor.isVisibleOnlyToViewpoint);
             string compare = File.ReadLines(file).Single(line => line.Contains(",compare,"));
             Assert.Matches(@" max=[1-9]", compare);
+            Assert.Contains(File.ReadLines(file), line => line.Contains(",server,") && line.EndsWith("," + maneuver));
 
             server.CreateAuditLog(record.accountId, "stop", tag, "staff-1");
             until = System.DateTime.UtcNow.AddSeconds(5);

@@ -2506,6 +2506,7 @@ public class EntityHandler {
     /// <summary>
     /// A maneuver of a player's plane runs on the server's plane by UnitScript's rules (a legal
     /// change of state, off cooldown, the energy it costs), which pays for it; else it is refused.
+    /// Either way it goes to the player's audit.
     /// </summary>
     [Message(MessageSemantic.Reliable)]
     public void ServerUnitManeuver(int maneuvererShortID, int maneuverHash, EquipmentSlot triggerAction,
@@ -2514,7 +2515,12 @@ public class EntityHandler {
         AssertServer();
         var unit = GetPlayersUnit(maneuvererShortID, info.SenderId);
         var maneuver = SBConfig.Instance.GetActionWithIDHash(maneuverHash) as ManeuverConfig;
-        if (unit != null && maneuver != null && !unit.doManeuver(maneuver, triggerAction, targetShortId))
+        if (unit == null || maneuver == null)
+        {
+            return;
+        }
+        GameServer.Instance.RecordAction(gameBase.PlayerDir.GetPlayerRecord(info.SenderId), new ALManeuver(maneuverHash, triggerAction, targetShortId));
+        if (!unit.doManeuver(maneuver, triggerAction, targetShortId))
         {
             Jot.Out("Refused maneuver", maneuver.name, "of", unit, "energy", unit.getEnergy());
         }

@@ -2737,9 +2737,10 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// Gives the action its audit id, and writes it to the player's audit when one runs.
+	/// Gives the action (an input, a maneuver, an inventory action) its audit id, and writes it to
+	/// the player's audit when one runs.
 	/// </summary>
-	int RecordAction(PlayerRecord actingPlayer, IAuditAction action)
+	public int RecordAction(PlayerRecord actingPlayer, IAuditAction action)
 	{
 		int id = ++lastAuditId;
 		AuditLog log;
