@@ -49,9 +49,12 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
-        // the bug report's form, whose field doesn't name its component
-        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"));
+        // the bug report's form, whose field doesn't name its component: its subject over its
+        // message, so Tab moves from one to the other
+        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"), typeof(UnityEngine.UI.VerticalLayoutGroup));
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
+        foreach (var field in bugForm.GetComponentsInChildren<UnityEngine.UI.InputField>(true))
+            ((RectTransform)field.transform).sizeDelta = new Vector2(300, 40);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
         WholeInventoryPrefab(hud);
@@ -347,6 +350,8 @@ public static class SceneBuilder
     {
         var prefab = Prefab(name, new[] { typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup) }.Concat(parts).ToArray());
         FillWithBlanks(prefab.GetComponent<UGUIGenericLeftMenu>(), 1);
+        // the items one under the other, so a control's navigation finds the next
+        prefab.GetComponent<UGUIGenericLeftMenu>().ScrollContent.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
         return prefab;
     }
 
@@ -420,7 +425,7 @@ public static class SceneBuilder
         { "ButtonPrefab", typeof(UGUIQuestListButtonItem) },
     };
 
-    /// <summary>A scrolling menu: the menu's component with its item prefabs, each item selectable
+    /// <summary>A scrolling menu: the menu's component with its item prefabs, each a row selectable
     /// through a UICoreControl (on its input field, else on a button of its own); a header holds
     /// the parts the menus look up by name.</summary>
     static GameObject MenuPrefab(System.Type menu)
@@ -439,7 +444,7 @@ public static class SceneBuilder
                 field.SetValue(prefab.GetComponent(menu), header.transform);
             }
             else if (MenuItems.TryGetValue(field.Name, out item))
-                field.SetValue(prefab.GetComponent(menu), ItemPrefab(field.Name, item));
+                field.SetValue(prefab.GetComponent(menu), ListItemPrefab(item));
         }
         return prefab;
     }

@@ -1,6 +1,6 @@
 // Stand-in for the uGUI InputField: it holds its text, caret and focus; code or a test types (sets text)
-// and focuses it (a focused field is the selected object). Setting new text raises onValueChanged; losing focus
-// raises onEndEdit (not Unity's code).
+// and focuses it (a focused field is the selected object; it takes the focus in its next late update, as
+// uGUI's does). Setting new text raises onValueChanged; losing focus raises onEndEdit (not Unity's code).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -17,7 +17,7 @@ namespace UnityEngine.UI
         readonly OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         string m_Text = "";
         int m_CharacterLimit, m_AnchorPos, m_FocusPos;
-        bool m_Focused;
+        bool m_Focused, m_ShouldActivateNextUpdate;
 
         public SubmitEvent onEndEdit { get { return m_OnEndEdit; } }
         public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } }
@@ -51,17 +51,25 @@ namespace UnityEngine.UI
             if (!shift) m_AnchorPos = m_FocusPos;
         }
 
-        /// <summary>Focuses the field, which takes the selection, as uGUI's does.</summary>
+        /// <summary>Focuses the field in its next late update, where it takes the selection, as uGUI's does.</summary>
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable()) return;
+            m_ShouldActivateNextUpdate = true;
+        }
+
+        protected virtual void LateUpdate()
+        {
+            if (!m_ShouldActivateNextUpdate) return;
+            m_ShouldActivateNextUpdate = false;
             m_Focused = true;
             var es = EventSystem.current;
-            if (es != null && !es.alreadySelecting && es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
+            if (es != null && es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
         }
 
         public void DeactivateInputField()
         {
+            m_ShouldActivateNextUpdate = false;
             if (!m_Focused) return;
             m_Focused = false;
             m_OnEndEdit.Invoke(m_Text);
