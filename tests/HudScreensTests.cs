@@ -262,22 +262,44 @@ public class HudScreensTests
     [Fact]
     public void TheBugReportFormTakesTheKeysFromTheOptionsBehindIt()
     {
-        Play(client =>
-        {
-            // the options' bug report (the eleventh row below the first): its form's subject takes
-            // the keys, so back closes the form alone
-            Press(KeyCode.Escape);
-            for (int row = 0; row < 11; row++)
-                Press(KeyCode.DownArrow);
-            Press(KeyCode.Return);
-            Assert.True(BugForm());
-            Assert.Equal("subject", EventSystem.current.currentSelectedGameObject.name);
-            Press(KeyCode.Escape);
-            client.Pump(() => BugForm() ? null : client);
-            Assert.NotNull(PlayerHud.Instance.ActiveScrollingMenu);
-            Press(KeyCode.Escape);
-            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
-        });
+        using (var errors = new SentryServer.ErrorTrackingService(0, "test-key"))
+            Play(client =>
+            {
+                // the error tracking that SENTRY_DSN names when the reports are set up
+                Environment.SetEnvironmentVariable("SENTRY_DSN", errors.Dsn);
+                ErrorTrackingIntegration.Setup();
+                Environment.SetEnvironmentVariable("SENTRY_DSN", null);
+                try
+                {
+                    // the options' bug report (the eleventh row below the first): its form's subject
+                    // takes the keys, so back closes the form alone
+                    Press(KeyCode.Escape);
+                    for (int row = 0; row < 11; row++)
+                        Press(KeyCode.DownArrow);
+                    Press(KeyCode.Return);
+                    Assert.True(BugForm());
+                    Assert.Equal("subject", EventSystem.current.currentSelectedGameObject.name);
+                    Press(KeyCode.Escape);
+                    client.Pump(() => BugForm() ? null : client);
+                    Assert.NotNull(PlayerHud.Instance.ActiveScrollingMenu);
+                    // again: the subject and, after Tab, the message typed in, Return sends the report
+                    Press(KeyCode.Return);
+                    HudTests.Client.Type("Wing falls off");
+                    Press(KeyCode.Tab);
+                    HudTests.Client.Type("after a loop");
+                    Press(KeyCode.Return);
+                    var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Bug report")); }, 60);
+                    Assert.Matches(@"^Bug report from Pilot: Wing falls off \(.*\) after a loop$", (string)report["message"]);
+                    Press(KeyCode.Escape);
+                    Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+                }
+                finally
+                {
+                    // the errors after it go nowhere
+                    Application.logMessageReceived -= (Application.LogCallback)Delegate.CreateDelegate(typeof(Application.LogCallback),
+                        typeof(SentryIntegration).GetMethod("HandleLog", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+                }
+            });
     }
 
     /// <summary>Whether the bug report form shows.</summary>

@@ -13,9 +13,10 @@ using Xunit;
 public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
-    /// which a Steam player signs up and joins a server of this process until its plane takes off:
-    /// chosen by the autopilot, or by a player at the keys with Return; then the player accepts the
-    /// terms (their legal notice) by its keys (or leaves them open); what both logged.</summary>
+    /// which a Steam player signs up (or, with logIn, a player works the login menu) and joins a server
+    /// of this process until its plane takes off: chosen by the autopilot, or by a player at the keys
+    /// with Return; then the player accepts the terms (their legal notice) by its keys (or leaves them
+    /// open); what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -34,7 +35,7 @@ public class HudTests
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
         }
 
-        public Client(bool autopilot = true, bool untilTerms = false)
+        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null)
         {
             Application.logMessageReceived += OnLog;
             // the player's preferences in a folder of its own
@@ -47,7 +48,8 @@ public class HudTests
             Server.Game.transform.root.GetComponentInChildren<QuestManager>().enabled = false;
             EndTextRefreshes();
             TextMachine.Init();
-            Steamworks.SteamStandIn.SignIn(29201, "Pilot");
+            if (logIn == null)
+                Steamworks.SteamStandIn.SignIn(29201, "Pilot");
             scene.Add(SteamStep.Succeeded());
             // the client's part of the start (tests/Start)
             var init = SceneBuilder.BuildFirstScene();
@@ -66,6 +68,8 @@ public class HudTests
                 scene.Add(UnityEngine.Object.Instantiate(prefab));
             Game.SetAutopilot(autopilot);
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
+            if (logIn != null)
+                logIn(this);
             // the plane selection's menus: its new slot, first class and first variant (a menu may not
             // take the first press as it opens)
             var pressed = DateTime.MinValue;
@@ -104,13 +108,24 @@ public class HudTests
             Wait();
         }
 
-        /// <summary>The player types the line into the chat and sends it (as tests/Start types a line).</summary>
+        /// <summary>The player types the line into the chat and sends it, or into the input field that has
+        /// the focus if it isn't the chat's (as tests/Start types a line).</summary>
         public static void Type(string line)
         {
             var chat = GameClient.Instance.chatManager;
-            chat.Show();
-            chat.inputField.text = line;
-            chat.ProcessAndDeactivateChatInput();
+            var selected = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject;
+            var field = selected != null ? selected.GetComponent<UnityEngine.UI.InputField>() : null;
+            if (field != null && field != chat.inputField)
+            {
+                field.text = line;
+                field.onEndEdit.Invoke(field.text);
+            }
+            else
+            {
+                chat.Show();
+                chat.inputField.text = line;
+                chat.ProcessAndDeactivateChatInput();
+            }
             Wait();
         }
 

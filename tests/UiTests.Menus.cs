@@ -78,93 +78,80 @@ public partial class UiTests
 
 public class LoginMenuTests
 {
-    /// <summary>The login state machine's menus, worked as a player works them, against the account
-    /// service: a wrong password ends in the login menu's own error, a new player registers
-    /// through the register menu, and a forgotten name is asked for through the reset menu.</summary>
+    /// <summary>The login menus, worked as a player works them, by keys and by lines typed into the
+    /// focused field, against the account service: an unknown name and a wrong password end in the
+    /// login menu's own errors, a forgotten name is asked for through the reset menu, and a new player
+    /// registers through the register menu and joins the server.</summary>
     [Fact]
     public void LoginMenusShowTheServicesErrorsRegisterAndRecoverTheName()
     {
-        ConfigLoadingTests.LoadShippedConfig();
-        TextMachine.Init();
-        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+        using (var client = new HudTests.Client(false, true, c =>
         {
-            var init = SceneBuilder.BuildFirstScene();
-            var client = new GameObject("client").AddComponent<GameClient>();
-            GameClient.Instance = client;
-            client.Persist = Persist.Create(false, client);
-            client.Persist.Init(new GameConfig { AlleraUrl = accounts.Url, AlleraSecret = "test-key" });
-            var events = new GameObject("events").AddComponent<EventSystem>();
-            var hud = Object.Instantiate(init.UICameraPrefab);
-            var portraits = Object.Instantiate(init.ScriptsPrefab.transform.Find("PortraitParts").gameObject);
-            FrameLoop.Frame();
-            var joined = new List<string>();
-            var login = new LoginStateMachine();
-            login.ExitFlowCallback = (ticket, name, id, servers) => joined.Add(name);
-            try
+            // an account the service holds, signed up as an autopilot with -mail signs up
+            c.Game.Persist.backendClient.Signup("ace", "secret", "ace@example.com", null, null);
+            c.Pump(() => Answered(c, "POST users 200"));
+
+            // An unknown name: the service refuses it and the login menu says so, the focus on its
+            // login button.
+            c.Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+            Type("bob");
+            Press(KeyCode.Tab);
+            Type("secret");
+            Press(KeyCode.Return, KeyCode.Return);
+            c.Pump(() => Warned(0, "login_error_account_not_found"));
+
+            // A wrong password is told so on the password field.
+            Press(KeyCode.UpArrow, KeyCode.UpArrow);
+            Type("ace");
+            Press(KeyCode.Tab);
+            Type("wrong");
+            Press(KeyCode.Return, KeyCode.Return);
+            c.Pump(() => Warned(1, "login_error_wrong_password"));
+
+            // Asking for a forgotten name through the reset menu returns to the login menu.
+            Press(KeyCode.DownArrow, KeyCode.Return);
+            c.Pump(() => Object.FindObjectOfType<UGUILoginResetMenu>());
+            Type("ace");
+            Press(KeyCode.Return, KeyCode.Return);
+            c.Pump(() => Answered(c, "POST recovery/username 200"));
+            c.Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+
+            // Registering through the register menu (past its portrait) signs the player up and in.
+            Press(KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            c.Pump(() => Object.FindObjectOfType<UGUILoginRegisterMenu>());
+            foreach (var line in new[] { "bob@example.com", "bob", "secret" })
             {
-                // A wrong password: the service refuses it and the login menu says so.
-                login.StartLogin();
-                var menu = LogIn(Object.FindObjectOfType<UGUILoginMenu>(), "bob", "secret");
-                Assert.Equal(TextMachine.GetUI("login_error_account_not_found"), menu.items[0].GetComponent<UGUILoginTextItem>().WarningField.text);
-
-                // Registering through the register menu signs the player up and in.
-                menu.SelectItemAtIndex(4);
-                menu.LeftMenu.OnButtonAdvanceCb();
-                var register = Pump(() => Object.FindObjectOfType<UGUILoginRegisterMenu>());
-                Type(register, 0, "bob@example.com");
-                Type(register, 1, "bob");
-                Type(register, 2, "secret");
-                Type(register, 3, "secret");
-                register.SelectItemAtIndex(5);
-                register.LeftMenu.OnButtonAdvanceCb();
-                Pump(() => joined.Count > 0 ? joined : null);
-                Assert.Equal(new[] { "bob" }, joined);
-
-                // The next login with a wrong password is told so on the password field.
-                login.StartLogin();
-                menu = LogIn(Pump(() => Object.FindObjectOfType<UGUILoginMenu>()), "bob", "wrong");
-                Assert.Equal(TextMachine.GetUI("login_error_wrong_password"), menu.items[1].GetComponent<UGUILoginTextItem>().WarningField.text);
-
-                // Asking for a forgotten name through the reset menu returns to the login menu.
-                menu.SelectItemAtIndex(3);
-                menu.LeftMenu.OnButtonAdvanceCb();
-                var reset = Pump(() => Object.FindObjectOfType<UGUILoginResetMenu>());
-                Type(reset, 0, "bob");
-                reset.SelectItemAtIndex(1);
-                reset.LeftMenu.OnButtonAdvanceCb();
-                Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
-                lock (accounts.Answered)
-                    Assert.Contains("POST recovery/username 200", accounts.Answered);
-                Assert.Equal(new[] { "bob" }, joined);
+                Type(line);
+                Press(KeyCode.Tab);
             }
-            finally
-            {
-                foreach (var menu in Object.FindObjectsOfType<UGUIGenericLeftMenu>())
-                    Object.Destroy(menu.gameObject);
-                Object.Destroy(hud);
-                Object.Destroy(portraits);
-                Object.Destroy(events.gameObject);
-                Object.Destroy(client.Persist.gameObject);
-                Object.Destroy(client.gameObject);
-                GameClient.Instance = null;
-                FrameLoop.Frame();
-            }
-        }
+            Type("secret");
+            Press(KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+        }))
+            Assert.Equal("bob", client.Player.GetPlayerNameOrDefault(null));
     }
 
-    static void Type(UGUILeftMenuList menu, int item, string text)
+    static void Type(string line)
     {
-        menu.items[item].GetComponentInChildren<InputField>().text = text;
+        HudTests.Client.Type(line);
     }
 
-    /// <summary>Logs in on the login menu with the name and password; the login menu that shows after.</summary>
-    static UGUILoginMenu LogIn(UGUILoginMenu menu, string name, string password)
+    static void Press(params KeyCode[] keys)
     {
-        Type(menu, 0, name);
-        Type(menu, 1, password);
-        menu.SelectItemAtIndex(2);
-        menu.LeftMenu.OnButtonAdvanceCb();
-        return Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
+        HudTests.Client.Press(keys);
+    }
+
+    /// <summary>The login menu if its field shows that error.</summary>
+    static UGUILoginMenu Warned(int field, string error)
+    {
+        var menu = Object.FindObjectOfType<UGUILoginMenu>();
+        return menu != null && menu.items[field].GetComponent<UGUILoginTextItem>().WarningField.text == TextMachine.GetUI(error) ? menu : null;
+    }
+
+    /// <summary>The calls the account service answered, if it answered that one.</summary>
+    static List<string> Answered(HudTests.Client client, string call)
+    {
+        lock (client.Accounts.Answered)
+            return client.Accounts.Answered.Contains(call) ? client.Accounts.Answered : null;
     }
 
     /// <summary>Runs frames until found is there (ten seconds at most).</summary>

@@ -6,8 +6,9 @@
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
 // A client types each line it is given on its standard input into the chat and sends it, as a
-// player does; a line "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a
-// button of the left menu on top (see TypeIntoChat).
+// player does, or into the input field that has the focus if it isn't the chat's (a form's); a line
+// "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a button of the left
+// menu on top (see TypeIntoChat).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -18,6 +19,7 @@ using DarkConfig;
 using PathologicalGames;
 using Steamworks;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using VeldeNia.Common;
 
 public static class Program
@@ -118,7 +120,8 @@ public static class Program
         }
     }
 
-    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame; a line
+    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame, or types
+    /// it into the input field that has the focus if it isn't the chat's (a form's); a line
     /// "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
     /// "&lt;KEY SECONDS&gt;" holds it down that long; "&lt;click BUTTON&gt;" clicks the button (Advance,
     /// Alternate or Cancel) of the left menu on top.</summary>
@@ -141,9 +144,21 @@ public static class Program
                     continue;
                 }
                 var chat = GameClient.Instance.chatManager;
-                chat.Show();
-                chat.inputField.text = line;
-                chat.ProcessAndDeactivateChatInput();
+                var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+                var field = selected != null ? selected.GetComponent<UnityEngine.UI.InputField>() : null;
+                if (field != null && field != chat.inputField)
+                {
+                    // the focused field of a form (a login menu's, the bug report's) takes the line as a
+                    // player types it, and the keys go on working the form
+                    field.text = line;
+                    field.onEndEdit.Invoke(field.text);
+                }
+                else
+                {
+                    chat.Show();
+                    chat.inputField.text = line;
+                    chat.ProcessAndDeactivateChatInput();
+                }
             }
             yield return null;
         }
@@ -155,7 +170,9 @@ public static class Program
     {
         var code = (KeyCode)Enum.Parse(typeof(KeyCode), key[0], true);
         Input.SetKey(code, true);
+        // held through the whole next frame, its late updates too
         yield return null;
+        yield return new WaitForEndOfFrame();
         if (key.Length > 1)
             yield return new WaitForSeconds(float.Parse(key[1], System.Globalization.CultureInfo.InvariantCulture));
         Input.SetKey(code, false);
