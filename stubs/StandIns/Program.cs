@@ -1,7 +1,8 @@
 // Starts the stand-in servers of stubs/ for a try, until it is stopped: the account service (AlleraServer)
 // and the analytics (PhantasmServer) on the `connection` config's addresses, and the error tracking
 // (SentryServer), whose DSN it prints for SENTRY_DSN. As the account service's operator, it lists nexus
-// servers of this machine and gives named accounts the account item tagged admin.
+// servers of this machine and gives named accounts the account item tagged admin. It prints the calls the
+// account service answers and the messages of the events the error tracking is sent.
 //   dotnet run --project stubs/StandIns -- [-nexus PORT]... [-admin NAME]...
 using System;
 using System.IO;
@@ -29,7 +30,14 @@ public static class Program
         }
         Console.WriteLine("Account service at " + accounts.Url + ", analytics at " + analytics.Url);
         Console.WriteLine("SENTRY_DSN=" + errors.Dsn);
-        Thread.Sleep(Timeout.Infinite);
-        return 0;
+        // what the account service answers and the error tracking is sent, as it comes
+        for (int answered = 0, reported = 0; ; Thread.Sleep(500))
+        {
+            for (; answered < accounts.Answered.Count; answered++)
+                Console.WriteLine("Account service: " + accounts.Answered[answered]);
+            lock (errors.Events)
+                for (; reported < errors.Events.Count; reported++)
+                    Console.WriteLine("Error tracking: " + errors.Events[reported]["message"]);
+        }
     }
 }
