@@ -49,9 +49,12 @@ public static class SceneBuilder
         hud.scrollingVariantPrefab = MenuPrefab(typeof(UGUIPlaneVariantSelectMenu));
         hud.firstClassChoiceMenuPrefab = Prefab("FirstClassChoiceMenu", typeof(RectTransform), typeof(UGUIFirstClassChoiceMenu));
         FillWithBlanks(hud.firstClassChoiceMenuPrefab.GetComponent<UGUIFirstClassChoiceMenu>(), 2);
-        // the bug report's form, whose field doesn't name its component
-        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"));
+        // the bug report's form, whose field doesn't name its component: its subject over its
+        // message, so Tab moves from one to the other
+        var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"), typeof(UnityEngine.UI.VerticalLayoutGroup));
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
+        foreach (var field in bugForm.GetComponentsInChildren<UnityEngine.UI.InputField>(true))
+            ((RectTransform)field.transform).sizeDelta = new Vector2(300, 40);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
         WholeInventoryPrefab(hud);
@@ -424,7 +427,7 @@ public static class SceneBuilder
         { "ButtonPrefab", typeof(UGUIQuestListButtonItem) },
     };
 
-    /// <summary>A scrolling menu: the menu's component with its item prefabs, each item selectable
+    /// <summary>A scrolling menu: the menu's component with its item prefabs, each a row selectable
     /// through a UICoreControl (on its input field, else on a button of its own); a header holds
     /// the parts the menus look up by name.</summary>
     static GameObject MenuPrefab(System.Type menu)
