@@ -448,23 +448,79 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The pilot school a death leads to: its parts, the overlays and menus it focuses, the
-    /// skill tree's layout and the navigation items after the tree.</summary>
+    /// <summary>The pilot school a death leads to: its parts, its control group, the intro overlay with
+    /// its texts and its menu (its own group, with the control that takes its keys), the loadout and filter menus, and
+    /// the skill tree with the navigation items under it, one under the other (the root the school
+    /// scrolls to its selection).</summary>
     static GameObject PilotSchoolPrefab()
     {
         var prefab = SchoolPart("PilotSchool", typeof(PilotSchoolUI));
         prefab.AddComponent<UICoreControlGroup>();
         var school = prefab.GetComponent<PilotSchoolUI>();
-        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-        foreach (var overlay in new[] { "IntroOverlay", "LoadoutOverlay", "FilterOverlay" })
+        var intro = (ListFocusManager)SchoolField(school, "IntroOverlay");
+        intro.gameObject.AddComponent<UICoreControlGroup>();
+        Child(intro.gameObject, "Continue", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        foreach (var part in new[] { "IntroOverlay", "IntroChange", "IntroRank", "IntroNextRank", "IntroProgressBarBase", "IntroContinue", "IntroUnlockContainer" })
+            ((Component)SchoolField(school, part)).transform.SetParent(((CanvasGroup)SchoolField(school, "IntroOverlayGroup")).transform, false);
+        SchoolMenu(school, "Loadout", "LoadoutButtonContainer", "LoadoutBuyButton", "LoadoutWipeButton", "LoadoutBackButton");
+        SchoolMenu(school, "Filter", "FilterButtonContainer", "FilterBackButton");
+        var root = (RectTransform)SchoolField(school, "RootNavItem");
+        root.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+        foreach (var item in new[] { "SkillTreeContainer", "LoadoutNavItem", "FilterNavItem", "LoadoutWipeNavItem" })
         {
-            var value = typeof(PilotSchoolUI).GetField(overlay, flags).GetValue(school);
-            (value is Component ? ((Component)value).gameObject : (GameObject)value).AddComponent<UICoreControlGroup>();
+            var rect = (RectTransform)SchoolField(school, item);
+            rect.SetParent(root, false);
+            if (item == "SkillTreeContainer")
+                rect.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            else
+            {
+                rect.gameObject.AddComponent<UICoreControl>();
+                rect.sizeDelta = new Vector2(300, 40);
+            }
         }
-        ((RectTransform)typeof(PilotSchoolUI).GetField("SkillTreeContainer", flags).GetValue(school)).gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
-        foreach (var item in new[] { "LoadoutNavItem", "FilterNavItem", "LoadoutWipeNavItem" })
-            ((RectTransform)typeof(PilotSchoolUI).GetField(item, flags).GetValue(school)).gameObject.AddComponent<UICoreControl>();
         return prefab;
+    }
+
+    static object SchoolField(PilotSchoolUI school, string name)
+    {
+        return typeof(PilotSchoolUI).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(school);
+    }
+
+    /// <summary>A menu of the pilot school: its overlay is the menu's object, with the menu's control
+    /// group; its list's container and its own buttons lie in it one under the other.</summary>
+    static void SchoolMenu(PilotSchoolUI school, string name, params string[] parts)
+    {
+        var menu = (ListFocusManager)SchoolField(school, name + "Menu");
+        menu.gameObject.AddComponent<UICoreControlGroup>();
+        menu.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+        Object.DestroyImmediate((GameObject)SchoolField(school, name + "Overlay"));
+        typeof(PilotSchoolUI).GetField(name + "Overlay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(school, menu.gameObject);
+        foreach (var part in parts)
+        {
+            var rect = (RectTransform)SchoolField(school, part);
+            rect.SetParent(menu.transform, false);
+            if (part.EndsWith("Container"))
+                rect.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            else
+                SchoolButton(rect.gameObject, part.EndsWith("BackButton") ? "menu_back" : part == "LoadoutWipeButton" ? "pilot_school_loadout_wipe_heading" : null);
+        }
+    }
+
+    /// <summary>A button of a pilot school's menu: a list item with its key and value texts (the key
+    /// a text of the ui table, if given) and its control.</summary>
+    static void SchoolButton(GameObject button, string label = null)
+    {
+        FillWithBlanks(button.AddComponent<UGUIButtonItem>(), 1);
+        var texts = button.GetComponent<UGUIKeyValueTMPItem>() ?? button.AddComponent<UGUIKeyValueTMPItem>();
+        FillWithBlanks(texts, 1);
+        if (label != null)
+        {
+            var text = texts.KeyField.gameObject.AddComponent<UGUITextMachineText>();
+            text.Section = "ui";
+            text.Key = label;
+        }
+        Child(button, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        ((RectTransform)button.transform).sizeDelta = new Vector2(300, 40);
     }
 
     /// <summary>The pilot school's parts, by the fields that hold their prefabs.</summary>
@@ -474,12 +530,13 @@ public static class SceneBuilder
         { "SkillNodePrefab", typeof(PilotSkillNodeUI) }, { "SkillNodePlaceholderPrefab", typeof(UGUIButtonItem) },
         { "TimelineNodePrefab", typeof(PilotTimelineNodeUI) }, { "SkillRequirementPrefab", typeof(PilotSkillRequirementUI) },
         { "SkillInfoPrefab", typeof(PilotSkillInfoUI) }, { "NotificationPrefab", typeof(PilotSchoolNotificationUI) },
-        { "IntroUnlockPrefab", typeof(TMPro.TextMeshProUGUI) }, { "LoadoutButtonPrefab", typeof(UGUIButtonItem) }, { "FilterButtonPrefab", typeof(UGUIButtonItem) },
+        { "IntroUnlockPrefab", typeof(TMPro.TextMeshProUGUI) }, { "LoadoutButtonPrefab", typeof(UGUIKeyValueTMPItem) }, { "FilterButtonPrefab", typeof(UGUIKeyValueTMPItem) },
     };
 
     /// <summary>A part of the pilot school: its component with its texts (of the text class the scene
-    /// uses), its layout, its own parts' prefabs and blank art for the rest; a part the school
-    /// navigates to is a list item with its control.</summary>
+    /// uses), its layout, its own parts' prefabs and blank art for the rest; a skill node is a
+    /// control of the school itself, a menu's button a list item with its control; a collection's
+    /// groups lie side by side, a group's skills one under the other.</summary>
     static GameObject SchoolPart(string name, System.Type part)
     {
         var prefab = Prefab(name, typeof(RectTransform), part);
@@ -495,13 +552,24 @@ public static class SceneBuilder
                 field.SetValue(component, SchoolPart(field.Name, nested).transform);
         }
         if (part == typeof(PilotSkillNodeUI))
+        {
             prefab.AddComponent<UGUIButtonItem>();
+            prefab.AddComponent<UICoreControl>();
+            ((RectTransform)prefab.transform).sizeDelta = new Vector2(80, 80);
+        }
+        else if (part == typeof(UGUIKeyValueTMPItem))
+            SchoolButton(prefab);
         // the tree's placeholders, hidden, keep only their place in the list
         if (name == "SkillNodePlaceholderPrefab")
             prefab.GetComponent<UGUIBase>().HasNoControlOnlyIndex = true;
-        else if (prefab.GetComponent<UGUIBase>() != null)
-            Child(prefab, "Control", typeof(RectTransform), typeof(UICoreControl));
         FillWithBlanks((Component)component, 2);
+        if (part == typeof(PilotSkillCollectionUI) || part == typeof(PilotSkillGroupUI))
+        {
+            var content = (RectTransform)part.GetField("Content", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(component);
+            content.gameObject.AddComponent(part == typeof(PilotSkillCollectionUI) ? typeof(UnityEngine.UI.HorizontalLayoutGroup) : typeof(UnityEngine.UI.VerticalLayoutGroup));
+            if (part == typeof(PilotSkillGroupUI))
+                prefab.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+        }
         return prefab;
     }
 
@@ -708,7 +776,7 @@ public static class SceneBuilder
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
         pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
-        // the death summary's header and lines
+        // the death summary's header and lines (which only show: the summary takes the keys itself)
         var header = Prefab("DeathHeader", typeof(RectTransform));
         foreach (var part in new[] { "Description", "DescriptionEnemy" })
             Child(header, part, typeof(RectTransform), typeof(UnityEngine.UI.Text));
@@ -719,7 +787,7 @@ public static class SceneBuilder
         var special = Prefab("DeathSpecial", typeof(RectTransform), typeof(UGUIButtonItem));
         Child(special, "Description", typeof(RectTransform), typeof(UnityEngine.UI.Text));
         foreach (var item in new[] { line, special })
-            Child(item, "Control", typeof(RectTransform), typeof(UICoreControl));
+            item.GetComponent<UGUIButtonItem>().HasNoControlOnlyIndex = true;
         foreach (var prefab in new[] { header, line, special })
             ui.preloadPrefabs.Add(prefab.transform);
         OptionsMenuRows(ui, pfx);

@@ -42,7 +42,7 @@ public class HudScreensTests
     }
 
     [Fact]
-    public void DieAsksFirstAndDestroysThePlayersPlaneThroughTheServer()
+    public void DieAsksFirstThenTheDeathSummaryAndThePilotSchoolTakeTheKeysAndANewPlaneTakesOff()
     {
         Play(client =>
         {
@@ -60,13 +60,71 @@ public class HudScreensTests
             Press(KeyCode.Escape);
             Assert.False(suicide.IsOpen);
             Assert.False(plane.IsPleaseKillMe());
-            // destroy
+            // destroy: the plane's 200 XP take its pilot to level 2
+            client.Server.Game.scoreXp(client.Player.peerId, 200, false);
             HudTests.Client.Type("/die");
             Press(KeyCode.Return);
             Assert.False(suicide.IsOpen);
             client.Pump(() => client.Log.Contains("Lost PlaneRecord") ? client : null);
-            Assert.Contains("of Pilot", client.Log);
+            Assert.Contains("of Pilot pilot xp 200 level 1 to 2", client.Log);
+
+            // the death summary shows its lines one after the other; then Return goes on
+            var summary = client.Pump(() => UnityEngine.Object.FindObjectOfType<DeathSummary>()).LeftMenu;
+            client.Pump(() => Texts(summary).Contains("Rank") ? summary : null);
+            HudTests.Client.Wait();
+            HudTests.Client.Wait();
+            HudTests.Client.Wait();
+            Assert.Equal(new[] { "Shot down", "Shot down by self-destruct", "Plane", "Biplane", "Plane level", "2", "Pilot XP", "+200", "Rank up!", "Rank", "2", "Continue" },
+                Texts(summary).Where(text => text != ""));
+            Press(KeyCode.Return);
+            var school = client.Pump(() => PlayerHud.Instance.currentPilotSchool);
+            client.Pump(() => summary == null && UGUIGenericLeftMenu.ActiveOne == null ? school : null);
+
+            // its intro (the XP, the rank and the point it gives) closes on Return
+            var intro = school.transform.Find("IntroOverlayGroup").gameObject;
+            Assert.Contains("+200 pilot XP", Texts(intro));
+            Assert.Contains("+1 skill points", Texts(intro));
+            Press(KeyCode.Return);
+            client.Pump(() => intro.activeSelf ? null : school);
+            // the first skill, thick hide, is learned; heavy plating (to its right) is refused: its three points are more than the pilot has
+            Press(KeyCode.Return);
+            client.Pump(() => Notices(school).Contains("Learned Thick hide 1") ? school : null);
+            Assert.Equal(1, client.Player.playerData.pilot.skills["thick_hide"]);
+            Press(KeyCode.RightArrow, KeyCode.Return);
+            client.Pump(() => Notices(school).Contains("Not enough points for Heavy plating.") ? school : null);
+            // the loadouts (below the tree): the menu's wipe (below its two loadouts) forgets the skill, its second loadout is flown
+            Press(KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            client.Pump(() => Notices(school).Contains("Unlearned Thick hide 1") ? school : null);
+            Assert.Empty(client.Player.playerData.pilot.skills);
+            Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
+            client.Pump(() => Notices(school).Contains("Loadout 2") ? school : null);
+            Assert.Equal(1, client.Player.playerData.pilot.skillLoadoutIndex);
+            var keys = Texts(school.gameObject).Where(text => System.Text.RegularExpressions.Regex.IsMatch(text, @"\b[a-z]+_[a-z_]+\b"));
+            Assert.Empty(keys);
+
+            // back leaves it, and a new biplane takes off
+            Press(KeyCode.Escape);
+            client.Pump(() => school == null && client.Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? client : null);
+            Assert.Contains("Created biplane default", client.Log);
         });
+    }
+
+    /// <summary>The texts that show under the object, one after the other.</summary>
+    static string[] Texts(Component root)
+    {
+        return Texts(root.gameObject);
+    }
+
+    static string[] Texts(GameObject root)
+    {
+        return root.GetComponentsInChildren<Component>().Where(part => part is TMPro.TMP_Text || part is UnityEngine.UI.Text)
+            .Select(text => text is TMPro.TMP_Text ? ((TMPro.TMP_Text)text).text : ((UnityEngine.UI.Text)text).text).ToArray();
+    }
+
+    /// <summary>The pilot school's notices that show.</summary>
+    static string[] Notices(PilotSchoolUI school)
+    {
+        return school.GetComponentsInChildren<PilotSchoolNotificationUI>().SelectMany(notice => Texts(notice)).ToArray();
     }
 
     [Fact]

@@ -47,8 +47,33 @@ public class UGUILeftMenuList : ListFocusManager
     PlayOpenSound();
   }
 
+  /// <summary>
+  /// A menu with nothing to select (the death summary's lines) takes the menu keys itself while it
+  /// has the focus: select advances it, back cancels it.
+  /// </summary>
   protected virtual void Update()
   {
+    if (isBeingPutAway || ControlGroup == null || !ControlGroup.HasFocus || ControlGroup.HasAnyCoreControl)
+    {
+      return;
+    }
+    Rewired.Player player = Rewired.ReInput.players.GetPlayer(0);
+    if (player.GetButtonDown(RewiredActions.UI_Menu_Select))
+    {
+      OnButtonAdvance();
+    }
+    else if (player.GetButtonDown(RewiredActions.UI_Menu_Back))
+    {
+      OnButtonCancel();
+    }
+  }
+
+  /// <summary>
+  /// The menu goes with its list (the death summary's controller is destroyed as the summary ends).
+  /// </summary>
+  protected virtual void OnDestroy()
+  {
+    PutSelfAway();
   }
 
   #region buttons
