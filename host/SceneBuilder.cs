@@ -1098,8 +1098,10 @@ public static class SceneBuilder
         for (var type = component.GetType(); type.Assembly == typeof(GameClient).Assembly; type = type.BaseType)
             foreach (var field in type.GetFields(flags | System.Reflection.BindingFlags.DeclaredOnly))
             {
-                // what the scene doesn't show (HideInInspector) is set at run time, not in the scene
-                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.IsDefined(typeof(HideInInspector), true) || field.GetValue(component) != null)
+                // what the scene doesn't show (HideInInspector) is set at run time, not in the scene; so is
+                // a control group's focus manager (the UI camera's one, which the group is added to)
+                if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true) || field.IsDefined(typeof(HideInInspector), true) || field.GetValue(component) != null
+                    || field.FieldType == typeof(UICoreFocusManager))
                     continue;
                 var fieldType = field.FieldType;
                 var prefabType = PrefabOfType(field);

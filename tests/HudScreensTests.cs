@@ -106,6 +106,11 @@ public class HudScreensTests
             Press(KeyCode.Escape);
             client.Pump(() => school == null && client.Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? client : null);
             Assert.Contains("Created biplane default", client.Log);
+            // the HUD takes the keys as before: /die asks again, back never minds
+            HudTests.Client.Type("/die");
+            Assert.True(suicide.IsFocusedWithActionButtons);
+            Press(KeyCode.Escape);
+            Assert.False(suicide.IsOpen);
         });
     }
 
