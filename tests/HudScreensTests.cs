@@ -106,11 +106,19 @@ public class HudScreensTests
             Press(KeyCode.Escape);
             client.Pump(() => school == null && client.Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? client : null);
             Assert.Contains("Created biplane default", client.Log);
-            // the HUD takes the keys as before: /die asks again, back never minds
+            // the HUD takes the keys as before: /die asks again; back goes on from the summary (which goes),
+            // closes the intro and leaves the school
             HudTests.Client.Type("/die");
             Assert.True(suicide.IsFocusedWithActionButtons);
+            Press(KeyCode.Return);
+            summary = client.Pump(() => UnityEngine.Object.FindObjectOfType<DeathSummary>()).LeftMenu;
             Press(KeyCode.Escape);
-            Assert.False(suicide.IsOpen);
+            school = client.Pump(() => summary == null ? PlayerHud.Instance.currentPilotSchool : null);
+            intro = school.transform.Find("IntroOverlayGroup").gameObject;
+            Press(KeyCode.Escape);
+            client.Pump(() => intro.activeSelf ? null : school);
+            Press(KeyCode.Escape);
+            client.Pump(() => school == null && client.Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? client : null);
         });
     }
 
