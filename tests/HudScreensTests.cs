@@ -71,9 +71,8 @@ public class HudScreensTests
             // the death summary shows its lines one after the other; then Return goes on
             var summary = client.Pump(() => UnityEngine.Object.FindObjectOfType<DeathSummary>()).LeftMenu;
             client.Pump(() => Texts(summary).Contains("Rank") ? summary : null);
-            HudTests.Client.Wait();
-            HudTests.Client.Wait();
-            HudTests.Client.Wait();
+            for (int i = 0; i < 6; i++)
+                HudTests.Client.Wait();
             Assert.Equal(new[] { "Shot down", "Shot down by self-destruct", "Plane", "Biplane", "Plane level", "2", "Pilot XP", "+200", "Rank up!", "Rank", "2", "Continue" },
                 Texts(summary).Where(text => text != ""));
             Press(KeyCode.Return);
