@@ -111,6 +111,7 @@ public class PlayersTests
         var kept = next.FindFriendByName("ALICE");
         Assert.Equal(alice.accountId, kept.accountId);
         Assert.Equal(4, kept.lastSeenPlaneLevel);
+        Assert.NotNull(kept.pilot.portrait);
         var list = new List<RemotePlayerData>();
         next.GetFriends(ref list);
         Assert.Equal(new[] { "Alice" }, list.ConvertAll(p => p.playerName));

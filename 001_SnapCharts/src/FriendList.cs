@@ -364,6 +364,8 @@ public class FriendList
             player.lastSeenPlaneLevel = int.Parse(parts[3], CultureInfo.InvariantCulture);
             player.lastSeenPlaneClass = parts[4].Length > 0 ? parts[4] : null;
             player.playerName = parts[5];
+            // its list row shows a blank portrait until the server tells more of the player
+            player.pilot = new Pilot(player.accountId, false, false) { portrait = new Portrait() };
 
             if (!knownPlayers.ContainsKey(player.accountId))
             {
