@@ -177,8 +177,11 @@ public static class SceneBuilder
         Child(bullet, "Sprite", typeof(SpriteRenderer));
         var generic = UnitPrefab("generic", typeof(UnitScript));
         generic.AddComponent<AI>();
-        prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)),
-            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master"), StorageBuildingPrefab() };
+        // a loot bag: a trigger that the plane flying into it collects
+        var bag = UnitPrefab("LootBag", typeof(LootBagScript));
+        bag.AddComponent<CircleCollider2D>().isTrigger = true;
+        prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)), bag, QuestGiverPrefab("harbor_master"),
+            StorageBuildingPrefab() };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps

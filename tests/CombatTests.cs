@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -26,6 +27,15 @@ public class CombatTests
         {
             var record = server.PlayerDir.GetPlayerRecord(pid);
             int shortId = scout.shortId, planeId = record.entity.shortId;
+            // what the scouts drop, as a kill draws it for a player: among it the gold and the
+            // supplies a player uses
+            var drops = Enumerable.Range(0, 20).SelectMany(i =>
+            {
+                var rng = VeldeNia.Common.Rng.Create(i, 5);
+                return SteambirdsLootTable.DrawLoot(new List<LootTableDef> { SBConfig.Instance.GetLootTable("scout_drops") }, 1, scout, record.currentPlaneRecord.stdInv, ref rng).items;
+            }).ToList();
+            Assert.Contains("coin_pouch", drops);
+            Assert.Contains("armor_tonic", drops);
             var info = new Copper.MessageInfo(pid);
             using var analytics = new AnalyticsTests.Recorder(server);
             // another player's view is near the plane, which sees its fire
@@ -50,7 +60,7 @@ public class CombatTests
             var bags = new List<LootBagScript>();
             server.EntHand.GetKnownEntities(bags);
             var bag = Assert.Single(bags);
-            Assert.Contains(bag.drawnItems[0].defId, new[] { "repair_kit", "gun_twin" });
+            Assert.Contains(bag.drawnItems[0].defId, drops);
             Assert.True(bag.IsVisibleBy(pid));
             Assert.False(bag.IsVisibleBy(new Copper.PeerId(6)));
 

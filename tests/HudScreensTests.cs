@@ -8,7 +8,8 @@ using Xunit;
 // opens, shows its texts, and its items, chosen by the keys, do what they say and close it.
 public class HudScreensTests
 {
-    /// <summary>A player at the keys joins; the test plays; the client logged no exception.</summary>
+    /// <summary>A player at the keys joins; the test plays; the client logged no exception, and no
+    /// inventory in a slot the game doesn't use.</summary>
     static void Play(Action<HudTests.Client> test, bool untilTerms = false)
     {
         using (var client = new HudTests.Client(false, untilTerms))
@@ -16,6 +17,7 @@ public class HudScreensTests
             test(client);
             var exceptions = System.Text.RegularExpressions.Regex.Matches(client.Log, @"(?m)^Exception: .*(\n\s+at .*)*");
             Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+            Assert.DoesNotContain("rogue equipment slot", client.Log);
         }
     }
 

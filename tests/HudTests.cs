@@ -188,16 +188,16 @@ public class HudTests
     [Fact]
     public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
     {
-        using (var client = new Client())
+        using (var client = new Client(false))
         {
             var server = client.Server.Game;
             var hud = PlayerHud.Instance;
 
-            // the player picks up a coin pouch from a bag
+            // the player's plane flies into a bag of a coin pouch dropped for it ahead, and picks it up
             var pouch = new InventoryItem("coin_pouch", InventoryId.Create("pouch"));
-            var bag = server.EntHand.CreateEntity("LootBag", client.Player.unit.transform.position, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
-                EntityHandler.NO_UNIT_REF, null, LootBagScript.GenerateEntOptions(pouch, 30f)).GetComponent<LootBagScript>().shortId;
-            client.Send(GeneratedDispatcher.Pack_ServerRequestAddInventoryItem(client.Player.peerId, pouch.id, Vector3.one, bag));
+            var plane = client.Player.unit.transform;
+            server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
+                client.Player.peerId, null, LootBagScript.GenerateEntOptions(pouch, 30f));
             var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
             Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
             Assert.Contains("Coin pouch", notice.Message.text);
