@@ -171,7 +171,7 @@ public static class SceneBuilder
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
         // the units: an enemy or any unit with no prefab of its own (run by its AI states), a player's
-        // plane, a loot bag, and a quest giver
+        // plane, a loot bag, a quest giver and the buildings
         var bullet = Prefab("bullet", typeof(BulletScript));
         // the bullet's blank art: the sprite it tints, turns and scales
         Child(bullet, "Sprite", typeof(SpriteRenderer));
@@ -181,7 +181,7 @@ public static class SceneBuilder
         var bag = UnitPrefab("LootBag", typeof(LootBagScript));
         bag.AddComponent<CircleCollider2D>().isTrigger = true;
         prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)), bag, QuestGiverPrefab("harbor_master"),
-            StorageBuildingPrefab() };
+            BuildingPrefab("storage", "StorageBuilding"), BuildingPrefab("store", "StoreBuilding") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -739,11 +739,12 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The storage building: a trigger that the local plane docks in, which opens the storage.</summary>
-    static GameObject StorageBuildingPrefab()
+    /// <summary>A building (the storage, the store): a trigger that the local plane docks in, which
+    /// opens the building's screen.</summary>
+    static GameObject BuildingPrefab(string name, string component)
     {
-        var building = GameType("StorageBuilding");
-        var prefab = Prefab("storage", typeof(CircleCollider2D), building);
+        var building = GameType(component);
+        var prefab = Prefab(name, typeof(CircleCollider2D), building);
         prefab.GetComponent<CircleCollider2D>().isTrigger = true;
         FillWithBlanks(prefab.GetComponent(building), 1);
         return prefab;

@@ -8,11 +8,11 @@ using Xunit;
 // opens, shows its texts, and its items, chosen by the keys, do what they say and close it.
 public class HudScreensTests
 {
-    /// <summary>A player at the keys joins; the test plays; the client logged no exception, and no
-    /// inventory in a slot the game doesn't use.</summary>
-    static void Play(Action<HudTests.Client> test, bool untilTerms = false)
+    /// <summary>A player at the keys joins (skyreach, or the scenario given); the test plays; the
+    /// client logged no exception, and no inventory in a slot the game doesn't use.</summary>
+    static void Play(Action<HudTests.Client> test, bool untilTerms = false, string scenario = "skyreach")
     {
-        using (var client = new HudTests.Client(false, untilTerms))
+        using (var client = new HudTests.Client(false, untilTerms, scenario: scenario))
         {
             test(client);
             var exceptions = System.Text.RegularExpressions.Regex.Matches(client.Log, @"(?m)^Exception: .*(\n\s+at .*)*");
@@ -267,6 +267,39 @@ public class HudScreensTests
             Press(KeyCode.Escape);
             client.Pump(() => storage == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? cargo : null);
         });
+    }
+
+    [Fact]
+    public void AtTheNexusStoreAPlayerShortOfGoldIsRefusedAndBuysOnceItHasTheGold()
+    {
+        Play(client =>
+        {
+            var player = client.Player;
+            // the plane flies into the store building and docks: the store, with its title
+            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("store") && b.gameBase == GameClient.Instance);
+            UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
+            var store = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStore>());
+            Assert.Equal("General store", store.LeftMenu.TitleUGUI.text);
+            // its section (supplies), the repair kits, buy for their price: refused without the gold
+            HudTests.Client.Wait();
+            Press(KeyCode.Return, KeyCode.Return);
+            Assert.Equal("Buy for", PlayerHud.Instance.itemSubmenu.Actions[0].RightText.text);
+            Press(KeyCode.Return);
+            client.Pump(() => client.Log.Contains("Refusing repair_kits to Pilot without the currency") ? client : null);
+            Assert.Contains("You haven't enough currency for that.", ChatPanel.Instance.ChatText.text);
+
+            // with the gold (two coin pouches' worth), back to the store's sections and bought
+            player.playerData.IncCurrency("gold", 50);
+            client.Server.Game.updatePlayerScore(player.peerId, false, false, true);
+            Press(KeyCode.Escape, KeyCode.Return, KeyCode.Return, KeyCode.Return);
+            client.Pump(() => client.Log.Contains("Sold repair_kits to Pilot") ? client : null);
+            Assert.Equal("repair_kit", player.currentPlaneRecord.stdInv.Get(new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, 0)).defId);
+            Assert.Equal(0, player.playerData.GetCurrency("gold"));
+
+            // closing the store undocks the plane
+            Press(KeyCode.Escape, KeyCode.Escape);
+            client.Pump(() => store == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? client : null);
+        }, scenario: "Nexus");
     }
 
     [Fact]

@@ -14,9 +14,9 @@ public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
     /// which a Steam player signs up (or, with logIn, a player works the login menu) and joins a server
-    /// of this process until its plane takes off: chosen by the autopilot, or by a player at the keys
-    /// with Return; then the player accepts the terms (their legal notice) by its keys (or leaves them
-    /// open); what both logged.</summary>
+    /// of this process (skyreach, or the scenario given) until its plane takes off: chosen by the
+    /// autopilot, or by a player at the keys with Return; then the player accepts the terms (their
+    /// legal notice) by its keys (or leaves them open); what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -35,12 +35,12 @@ public class HudTests
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
         }
 
-        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null)
+        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null, string scenario = "skyreach")
         {
             Application.logMessageReceived += OnLog;
             // the player's preferences in a folder of its own
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("client").FullName);
-            Server = new InProcessServer("skyreach", Accounts);
+            Server = new InProcessServer(scenario, Accounts);
             Server.Game.SetupServerListeners();
             // one program's scripts are either a server's or a client's; the quest manager (one
             // instance a process) is the client's
@@ -70,16 +70,20 @@ public class HudTests
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
             if (logIn != null)
                 logIn(this);
-            // the plane selection's menus: its new slot, first class and first variant (a menu may not
-            // take the first press as it opens)
+            // (on the nexus the early access message, which any key passes, and the events list, which
+            // back closes) the plane selection's menus: its new slot, first class and first variant (a
+            // menu may not take the first press as it opens)
             var pressed = DateTime.MinValue;
             Pump(() =>
             {
-                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && PlayerHud.Instance.ActiveScrollingMenu != null
-                    && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                var state = Game.ClientUIState;
+                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
+                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
+                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
                 {
                     pressed = DateTime.UtcNow;
-                    Press(KeyCode.Return);
+                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
+                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Space : KeyCode.Escape);
                 }
                 return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
             }, 60);
