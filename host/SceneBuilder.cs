@@ -387,26 +387,36 @@ public static class SceneBuilder
         return (RectTransform)prefab.transform;
     }
 
-    /// <summary>The secure trade's left menu with the trade on it: each side's currency and item slots
-    /// (as many as a side may offer) and accept button, the fee's buttons; the items page lists the
-    /// cargo's items.</summary>
+    /// <summary>The secure trade's left menu with the trade on it, one row under the other (so the
+    /// arrows move between its controls): your currency and item slots (as many as a side may offer),
+    /// the other's (shown, not chosen), the fee's buttons and each side's accept button; the items
+    /// page lists the cargo's items, each chosen through its control.</summary>
     static GameObject SecureTradeLeftMenuPrefab()
     {
         var prefab = LeftMenuPrefab("SecureTradeLeftMenu", typeof(UGUISecureTradeLeftMenu), typeof(UGUISecureTrade));
         var menu = prefab.GetComponent<UGUISecureTradeLeftMenu>();
-        menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        // the trade is on the menu itself, which hears its controls' events without the menu's relay
+        prefab.GetComponent<UGUIGenericLeftMenu>().IsRelayingCoreEventsToController = false;
+        menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        ((RectTransform)menu.ItemPrefab.transform).sizeDelta = new Vector2(300, 40);
         FillWithBlanks(menu.ItemPrefab.GetComponent<ItemIcon>(), 1);
-        var page = Child(prefab, "PageTrade", typeof(RectTransform));
-        menu.PageTrade = page;
-        menu.YourOfferCurrency = Child(page, "YourOfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl)).GetComponent<TMPro.TMP_InputField>();
+        var page = menu.PageTrade = Child(prefab, "PageTrade", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
+        menu.PageItems = Child(prefab, "PageItems", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         foreach (var part in new[] { "Your", "Other" })
         {
+            var currency = Child(page, part + "OfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl));
+            ((RectTransform)currency.transform).sizeDelta = new Vector2(300, 40);
+            typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferCurrency").SetValue(menu, currency.GetComponent<TMPro.TMP_InputField>());
             var slots = new List<ItemIcon>();
             for (int i = 0; i < 4; i++)
             {
-                var slot = Child(page, part + "OfferItemSlot", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemIcon>();
-                FillWithBlanks(slot, 1);
-                slots.Add(slot);
+                var slot = Child(page, part + "OfferItemSlot", typeof(RectTransform), typeof(ItemIcon));
+                if (part == "Your")
+                    foreach (var control in new[] { typeof(UnityEngine.UI.Button), typeof(UICoreControl) })
+                        slot.AddComponent(control);
+                ((RectTransform)slot.transform).sizeDelta = new Vector2(300, 40);
+                FillWithBlanks(slot.GetComponent<ItemIcon>(), 1);
+                slots.Add(slot.GetComponent<ItemIcon>());
             }
             typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferItemSlots").SetValue(menu, slots);
         }
@@ -414,6 +424,7 @@ public static class SceneBuilder
         {
             var item = Child(page, button, typeof(RectTransform), typeof(UGUIGridButtonItem)).GetComponent<UGUIGridButtonItem>();
             Child(item.gameObject, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+            ((RectTransform)item.transform).sizeDelta = new Vector2(300, 40);
             FillWithBlanks(item, 1);
             typeof(UGUISecureTradeLeftMenu).GetField(button).SetValue(menu, item);
         }
@@ -779,9 +790,11 @@ public static class SceneBuilder
             ui.preloadPrefabs.Add(Prefab(overlay, typeof(RectTransform)).transform);
         foreach (var effect in new[] { "itemUpgradeGun", "itemUpgradeSecondary", "itemUpgradeEngine", "itemUpgradeArmor" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
-        // the zone that opens on a player asking to trade
+        // the zone that opens on a player asking to trade, as wide as the asker's view (the camera's
+        // side length, 40), so that players flying near each other stay in it
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
+        tradeTrigger.GetComponent<CircleCollider2D>().radius = 20;
         pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
         // the death summary's header and lines (which only show: the summary takes the keys itself)
         var header = Prefab("DeathHeader", typeof(RectTransform));

@@ -98,6 +98,27 @@ public class HudTests
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
         }
 
+        /// <summary>Another player at the keys (a program of its own) joins this client's server as a new
+        /// Steam player and takes off in a new plane of the first class and variant, its terms left
+        /// open (its plane waits).</summary>
+        public StartTests.Game Join(string steamId, string name)
+        {
+            var other = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", Server.Game.LocalPeer.Port.ToString(),
+                "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
+            var typed = DateTime.MinValue;
+            Pump(() =>
+            {
+                if (DateTime.UtcNow > typed.AddSeconds(1) && other.Log.Contains("SetClientUIState CharacterSelection"))
+                {
+                    typed = DateTime.UtcNow;
+                    other.Type("<Return>");
+                }
+                return other.Log.Contains("OPEN VARIANT SELECT") ? other : null;
+            }, 60);
+            other.Type("<Return>");
+            return Pump(() => other.Log.Contains("SetClientUIState PlayingGame") ? other : null, 60);
+        }
+
         /// <summary>The player presses the keys one after the other, each for a frame, a moment apart (and
         /// the moment after the last).</summary>
         public static void Press(params KeyCode[] keys)

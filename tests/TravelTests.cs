@@ -4,10 +4,11 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Copper;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
-// The Nexus server's store and the secure trade between two players, driven by the messages their
-// clients send; a player's switch to the nexus server of this machine.
+// The Nexus server's store, driven by the messages its players' clients send, and the secure trade
+// between two players at the keys; a player's switch to the nexus server of this machine.
 public class TravelTests
 {
     static string[] Cargo(PlayerRecord player)
@@ -43,50 +44,98 @@ public class TravelTests
         }
     }
 
+    /// <summary>Two players at the keys, flying near each other (circling by the start), trade through
+    /// /trade and the trade screen: one offers an item from its cargo, the other types its gold; once
+    /// both accept they change hands. A trade that one side closes changes nothing.</summary>
     [Fact]
-    public void TwoPlayersTradeAnItemForGoldOnceBothAcceptAndACancelledTradeChangesNothing()
+    public void TwoPlayersFlyingNearEachOtherTradeAnItemForGoldAtTheKeysAndAClosedTradeChangesNothing()
     {
-        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
-        using (var server = new InProcessServer("skyreach", accounts))
+        using (var client = new HudTests.Client(false, true))
+        using (var bobClient = client.Join("62", "Bob"))
         {
-            var seller = server.Join(5, 50, 0);
-            var buyer = server.Join(6, 60, 100);
-            using var analytics = new AnalyticsTests.Recorder(server.Game);
-            var kit = new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit"));
-            seller.currentPlaneRecord.stdInv.Add(kit, new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, 0));
+            var server = client.Server.Game;
+            var pilot = client.Player;
+            var bob = server.PlayerDir.AllPlayerRecords.Values.Single(p => p.GetPlayerNameOrDefault(null) == "Bob");
+            using var analytics = new AnalyticsTests.Recorder(server);
+            server.GiveItemToCargo(pilot, pilot.currentPlaneRecord, new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit")));
+            bob.playerData.IncCurrency("gold", 100);
+            server.updatePlayerScore(bob.peerId, false, false, true);
+            // both accept their terms at once and take off together
+            var terms = new[] { KeyCode.Return, KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return };
+            foreach (var key in terms)
+                bobClient.Type("<" + key + ">");
+            HudTests.Client.Press(terms);
 
-            // The seller asks, the buyer takes up the request, each side offers its part.
-            Action<bool> trade = acceptBoth =>
+            // the pilot asks Bob while circling (a turn held) near him; Bob, circling too, takes it up
+            int asked = 0;
+            Func<UGUISecureTradeLeftMenu> trade = () =>
             {
-                server.Send(seller, GeneratedDispatcher.Pack_ServerInitiateSecureTrade(60));
-                server.Send(buyer, GeneratedDispatcher.Pack_ServerResponseSecureTrade(50, true));
-                server.Send(seller, GeneratedDispatcher.Pack_ServerSecureTradeOffer(50, 60, 0, new SecureTrade.Offer
-                    { PlayerShortId = 50, CurrencyKey = "gold", Items = { kit } }));
-                server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeOffer(50, 60, 1, new SecureTrade.Offer
-                    { PlayerShortId = 60, CurrencyKey = "gold", CurrencyVal = 70 }));
-                server.Send(seller, GeneratedDispatcher.Pack_ServerSecureTradeAccept(50, 60, 2, true));
-                if (acceptBoth)
-                    server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeAccept(50, 60, 2, true));
-                else
-                    server.Send(buyer, GeneratedDispatcher.Pack_ServerSecureTradeCancel(50, 60));
+                Input.SetKey(KeyCode.D, true);
+                asked++;
+                var typed = DateTime.MinValue;
+                client.Pump(() =>
+                {
+                    if (DateTime.UtcNow > typed.AddSeconds(1))
+                    {
+                        typed = DateTime.UtcNow;
+                        HudTests.Client.Type("/trade Bob");
+                    }
+                    return Regex.Matches(ChatPanel.Instance.ChatText.text, "Asking for a trade").Count == asked ? client : null;
+                });
+                typed = DateTime.MinValue;
+                var opened = client.Pump(() =>
+                {
+                    if (DateTime.UtcNow > typed.AddSeconds(3))
+                    {
+                        typed = DateTime.UtcNow;
+                        bobClient.Type("<D 2>");
+                        bobClient.Type("/trade");
+                    }
+                    return UnityEngine.Object.FindObjectOfType<UGUISecureTradeLeftMenu>();
+                }, 30);
+                Input.SetKey(KeyCode.D, false);
+                HudTests.Client.Wait();
+                return opened;
             };
-
-            Assert.Equal(new[] { "repair_kit" }, Cargo(seller));
-            trade(false);
-            Assert.Equal(new[] { "repair_kit" }, Cargo(seller));
-            Assert.Empty(Cargo(buyer));
-            Assert.Equal(0, seller.playerData.GetCurrency("gold"));
-            Assert.Equal(100, buyer.playerData.GetCurrency("gold"));
-
-            trade(true);
-            Assert.Empty(Cargo(seller));
-            Assert.Equal(new[] { "repair_kit" }, Cargo(buyer));
-            Assert.Equal(70, seller.playerData.GetCurrency("gold"));
-            Assert.Equal(30, buyer.playerData.GetCurrency("gold"));
+            var menu = trade();
+            Assert.Equal("Trading with Bob", menu.TextDescription.text);
+            // the pilot's first item slot, its cargo's kit; Bob types 70 gold into his currency
+            HudTests.Client.Press(KeyCode.DownArrow, KeyCode.Return, KeyCode.DownArrow, KeyCode.Return);
+            Assert.Equal("repair_kit", menu.YourOfferItemSlots[0].Item.defId);
+            bobClient.Type("70");
+            bobClient.Type("<DownArrow>");
+            client.Pump(() => menu.OtherOfferCurrency.text == "70" ? menu : null);
+            // once the offers have stood a moment, each goes down to its accept and accepts
+            client.Pump(() => menu.YourAcceptButton.interactable ? menu : null);
+            var stood = DateTime.UtcNow.AddSeconds(1);
+            client.Pump(() => DateTime.UtcNow > stood ? menu : null);
+            foreach (var line in new[] { "<DownArrow>", "<DownArrow>", "<DownArrow>", "<DownArrow>", "<DownArrow>", "<Return>" })
+                bobClient.Type(line);
+            HudTests.Client.Press(Enumerable.Repeat(KeyCode.DownArrow, 6).ToArray());
+            Assert.Same(menu.YourAcceptButton.gameObject, EventSystem.current.currentSelectedGameObject.transform.parent.gameObject);
+            HudTests.Client.Press(KeyCode.Return);
+            client.Pump(() => client.Log.Contains("Secure trade between Pilot and Bob done") ? client : null);
+            Assert.Empty(Cargo(pilot));
+            Assert.Equal(new[] { "repair_kit" }, Cargo(bob));
+            Assert.Equal(70, pilot.playerData.GetCurrency("gold"));
+            Assert.Equal(30, bob.playerData.GetCurrency("gold"));
             // the analytics: what each side got and gave
             var changes = analytics.WaitFor(Enumerable.Repeat("trade_transactions", 4).ToArray())["trade_transactions"]
-                .Select(e => (string)e["plane_id"] + " " + (string)e["item_def_id"] + " " + (int)e["amount"] + " " + (int)e["amount_after"]);
-            Assert.Equal(new[] { "plane-5 gold 70 70", "plane-5 repair_kit -1 0", "plane-6 gold -70 30", "plane-6 repair_kit 1 1" }, changes.OrderBy(c => c));
+                .Select(e => (string)e["item_def_id"] + " " + (int)e["amount"] + " " + (int)e["amount_after"]);
+            Assert.Equal(new[] { "gold -70 30", "gold 70 70", "repair_kit -1 0", "repair_kit 1 1" }, changes.OrderBy(c => c));
+
+            // again, Bob offers 30 gold, and the pilot closes the trade: nothing changes hands
+            menu = trade();
+            bobClient.Type("30");
+            bobClient.Type("<DownArrow>");
+            client.Pump(() => menu.OtherOfferCurrency.text == "30" ? menu : null);
+            HudTests.Client.Press(KeyCode.Escape);
+            client.Pump(() => menu == null ? client : null);
+            HudTests.Client.Wait();
+            Assert.Equal(70, pilot.playerData.GetCurrency("gold"));
+            Assert.Equal(30, bob.playerData.GetCurrency("gold"));
+            Assert.Equal(new[] { "repair_kit" }, Cargo(bob));
+            Assert.DoesNotContain("List item without", bobClient.Log + client.Log);
         }
     }
 

@@ -6,9 +6,9 @@
 //   dotnet Start.dll [the game's flags: -server, -connecttolocal, -connecttolocalport N, ...]
 //   [-steamuser ID NAME]  (the test's own call: signs a user in to the Steam stand-in)
 // A client types each line it is given on its standard input into the chat and sends it, as a
-// player does, or into the input field that has the focus if it isn't the chat's (a form's); a line
-// "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a button of the left
-// menu on top (see TypeIntoChat).
+// player does, or into the input field that has the focus if it isn't the chat's (a form's, a trade's
+// currency); a line "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a
+// button of the left menu on top (see TypeIntoChat).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -121,8 +121,8 @@ public static class Program
     }
 
     /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame, or types
-    /// it into the input field that has the focus if it isn't the chat's (a form's); a line
-    /// "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
+    /// it into the input field that has the focus if it isn't the chat's (a form's, a trade's
+    /// currency); a line "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
     /// "&lt;KEY SECONDS&gt;" holds it down that long; "&lt;click BUTTON&gt;" clicks the button (Advance,
     /// Alternate or Cancel) of the left menu on top.</summary>
     static IEnumerator TypeIntoChat(ConcurrentQueue<string> lines)
@@ -146,12 +146,19 @@ public static class Program
                 var chat = GameClient.Instance.chatManager;
                 var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
                 var field = selected != null ? selected.GetComponent<UnityEngine.UI.InputField>() : null;
+                var textMeshField = selected != null ? selected.GetComponent<TMPro.TMP_InputField>() : null;
                 if (field != null && field != chat.inputField)
                 {
                     // the focused field of a form (a login menu's, the bug report's) takes the line as a
                     // player types it, and the keys go on working the form
                     field.text = line;
                     field.onEndEdit.Invoke(field.text);
+                }
+                else if (textMeshField != null)
+                {
+                    // and so does a trade's currency
+                    textMeshField.text = line;
+                    textMeshField.onEndEdit.Invoke(textMeshField.text);
                 }
                 else
                 {
