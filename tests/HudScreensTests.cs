@@ -299,6 +299,8 @@ public class HudScreensTests
             // closing the store undocks the plane
             Press(KeyCode.Escape, KeyCode.Escape);
             client.Pump(() => store == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? client : null);
+            // the store and the item panel beside its products show no text key
+            Assert.DoesNotMatch("no (ui|store|stores|storeSections|currencies) text", client.Log);
         }, scenario: "Nexus");
     }
 

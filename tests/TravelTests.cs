@@ -135,7 +135,10 @@ public class TravelTests
             Assert.Equal(70, pilot.playerData.GetCurrency("gold"));
             Assert.Equal(30, bob.playerData.GetCurrency("gold"));
             Assert.Equal(new[] { "repair_kit" }, Cargo(bob));
+            // the items page's entries kept their index, and the item panel beside an entry or a slot
+            // showed no text key
             Assert.DoesNotContain("List item without", bobClient.Log + client.Log);
+            Assert.DoesNotContain("no ui text", bobClient.Log + client.Log);
         }
     }
 
