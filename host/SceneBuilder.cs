@@ -171,14 +171,17 @@ public static class SceneBuilder
         chat.portraitParent = Child(chat.gameObject, "ChatPortrait", typeof(RectTransform)).GetComponent<RectTransform>();
         var prefabs = Child(scripts, "GlobalPrefabContainer", typeof(GlobalPrefabContainer)).GetComponent<GlobalPrefabContainer>();
         // the units: an enemy or any unit with no prefab of its own (run by its AI states), a player's
-        // plane, a loot bag, and a quest giver
+        // plane, a loot bag, a quest giver and the buildings
         var bullet = Prefab("bullet", typeof(BulletScript));
         // the bullet's blank art: the sprite it tints, turns and scales
         Child(bullet, "Sprite", typeof(SpriteRenderer));
         var generic = UnitPrefab("generic", typeof(UnitScript));
         generic.AddComponent<AI>();
-        prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)),
-            UnitPrefab("LootBag", typeof(LootBagScript)), QuestGiverPrefab("harbor_master"), StorageBuildingPrefab() };
+        // a loot bag: a trigger that the plane flying into it collects
+        var bag = UnitPrefab("LootBag", typeof(LootBagScript));
+        bag.AddComponent<CircleCollider2D>().isTrigger = true;
+        prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)), bag, QuestGiverPrefab("harbor_master"),
+            BuildingPrefab("storage", "StorageBuilding"), BuildingPrefab("store", "StoreBuilding") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -384,26 +387,36 @@ public static class SceneBuilder
         return (RectTransform)prefab.transform;
     }
 
-    /// <summary>The secure trade's left menu with the trade on it: each side's currency and item slots
-    /// (as many as a side may offer) and accept button, the fee's buttons; the items page lists the
-    /// cargo's items.</summary>
+    /// <summary>The secure trade's left menu with the trade on it, one row under the other (so the
+    /// arrows move between its controls): your currency and item slots (as many as a side may offer),
+    /// the other's (shown, not chosen), the fee's buttons and each side's accept button; the items
+    /// page lists the cargo's items, each chosen through its control.</summary>
     static GameObject SecureTradeLeftMenuPrefab()
     {
         var prefab = LeftMenuPrefab("SecureTradeLeftMenu", typeof(UGUISecureTradeLeftMenu), typeof(UGUISecureTrade));
         var menu = prefab.GetComponent<UGUISecureTradeLeftMenu>();
-        menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        // the trade is on the menu itself, which hears its controls' events without the menu's relay
+        prefab.GetComponent<UGUIGenericLeftMenu>().IsRelayingCoreEventsToController = false;
+        menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+        ((RectTransform)menu.ItemPrefab.transform).sizeDelta = new Vector2(300, 40);
         FillWithBlanks(menu.ItemPrefab.GetComponent<ItemIcon>(), 1);
-        var page = Child(prefab, "PageTrade", typeof(RectTransform));
-        menu.PageTrade = page;
-        menu.YourOfferCurrency = Child(page, "YourOfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl)).GetComponent<TMPro.TMP_InputField>();
+        var page = menu.PageTrade = Child(prefab, "PageTrade", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
+        menu.PageItems = Child(prefab, "PageItems", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         foreach (var part in new[] { "Your", "Other" })
         {
+            var currency = Child(page, part + "OfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl));
+            ((RectTransform)currency.transform).sizeDelta = new Vector2(300, 40);
+            typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferCurrency").SetValue(menu, currency.GetComponent<TMPro.TMP_InputField>());
             var slots = new List<ItemIcon>();
             for (int i = 0; i < 4; i++)
             {
-                var slot = Child(page, part + "OfferItemSlot", typeof(RectTransform), typeof(ItemIcon), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemIcon>();
-                FillWithBlanks(slot, 1);
-                slots.Add(slot);
+                var slot = Child(page, part + "OfferItemSlot", typeof(RectTransform), typeof(ItemIcon));
+                if (part == "Your")
+                    foreach (var control in new[] { typeof(UnityEngine.UI.Button), typeof(UICoreControl) })
+                        slot.AddComponent(control);
+                ((RectTransform)slot.transform).sizeDelta = new Vector2(300, 40);
+                FillWithBlanks(slot.GetComponent<ItemIcon>(), 1);
+                slots.Add(slot.GetComponent<ItemIcon>());
             }
             typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferItemSlots").SetValue(menu, slots);
         }
@@ -411,6 +424,7 @@ public static class SceneBuilder
         {
             var item = Child(page, button, typeof(RectTransform), typeof(UGUIGridButtonItem)).GetComponent<UGUIGridButtonItem>();
             Child(item.gameObject, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
+            ((RectTransform)item.transform).sizeDelta = new Vector2(300, 40);
             FillWithBlanks(item, 1);
             typeof(UGUISecureTradeLeftMenu).GetField(button).SetValue(menu, item);
         }
@@ -736,11 +750,12 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The storage building: a trigger that the local plane docks in, which opens the storage.</summary>
-    static GameObject StorageBuildingPrefab()
+    /// <summary>A building (the storage, the store): a trigger that the local plane docks in, which
+    /// opens the building's screen.</summary>
+    static GameObject BuildingPrefab(string name, string component)
     {
-        var building = GameType("StorageBuilding");
-        var prefab = Prefab("storage", typeof(CircleCollider2D), building);
+        var building = GameType(component);
+        var prefab = Prefab(name, typeof(CircleCollider2D), building);
         prefab.GetComponent<CircleCollider2D>().isTrigger = true;
         FillWithBlanks(prefab.GetComponent(building), 1);
         return prefab;
@@ -775,9 +790,11 @@ public static class SceneBuilder
             ui.preloadPrefabs.Add(Prefab(overlay, typeof(RectTransform)).transform);
         foreach (var effect in new[] { "itemUpgradeGun", "itemUpgradeSecondary", "itemUpgradeEngine", "itemUpgradeArmor" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
-        // the zone that opens on a player asking to trade
+        // the zone that opens on a player asking to trade, as wide as the asker's view (the camera's
+        // side length, 40), so that players flying near each other stay in it
         var tradeTrigger = Prefab("TradeTrigger", typeof(CircleCollider2D), typeof(TradeTrigger));
         tradeTrigger.GetComponent<CircleCollider2D>().isTrigger = true;
+        tradeTrigger.GetComponent<CircleCollider2D>().radius = 20;
         pools.transform.Find("ClientOnly").GetComponent<SpawnPool>().preloadPrefabs.Add(tradeTrigger.transform);
         // the death summary's header and lines (which only show: the summary takes the keys itself)
         var header = Prefab("DeathHeader", typeof(RectTransform));

@@ -14,9 +14,9 @@ public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
     /// which a Steam player signs up (or, with logIn, a player works the login menu) and joins a server
-    /// of this process until its plane takes off: chosen by the autopilot, or by a player at the keys
-    /// with Return; then the player accepts the terms (their legal notice) by its keys (or leaves them
-    /// open); what both logged.</summary>
+    /// of this process (skyreach, or the scenario given) until its plane takes off: chosen by the
+    /// autopilot, or by a player at the keys with Return; then the player accepts the terms (their
+    /// legal notice) by its keys (or leaves them open); what both logged.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -35,12 +35,12 @@ public class HudTests
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
         }
 
-        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null)
+        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null, string scenario = "skyreach")
         {
             Application.logMessageReceived += OnLog;
             // the player's preferences in a folder of its own
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("client").FullName);
-            Server = new InProcessServer("skyreach", Accounts);
+            Server = new InProcessServer(scenario, Accounts);
             Server.Game.SetupServerListeners();
             // one program's scripts are either a server's or a client's; the quest manager (one
             // instance a process) is the client's
@@ -70,16 +70,20 @@ public class HudTests
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
             if (logIn != null)
                 logIn(this);
-            // the plane selection's menus: its new slot, first class and first variant (a menu may not
-            // take the first press as it opens)
+            // (on the nexus the early access message, which any key passes, and the events list, which
+            // back closes) the plane selection's menus: its new slot, first class and first variant (a
+            // menu may not take the first press as it opens)
             var pressed = DateTime.MinValue;
             Pump(() =>
             {
-                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && PlayerHud.Instance.ActiveScrollingMenu != null
-                    && Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection)
+                var state = Game.ClientUIState;
+                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
+                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
+                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
                 {
                     pressed = DateTime.UtcNow;
-                    Press(KeyCode.Return);
+                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
+                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Space : KeyCode.Escape);
                 }
                 return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
             }, 60);
@@ -92,6 +96,27 @@ public class HudTests
                 Pump(() => PlayerHud.Instance.LegalNoticeModal.IsOpen() || UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Default ? null : Game, 60);
             }
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
+        }
+
+        /// <summary>Another player at the keys (a program of its own) joins this client's server as a new
+        /// Steam player and takes off in a new plane of the first class and variant, its terms left
+        /// open (its plane waits).</summary>
+        public StartTests.Game Join(string steamId, string name)
+        {
+            var other = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", Server.Game.LocalPeer.Port.ToString(),
+                "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
+            var typed = DateTime.MinValue;
+            Pump(() =>
+            {
+                if (DateTime.UtcNow > typed.AddSeconds(1) && other.Log.Contains("SetClientUIState CharacterSelection"))
+                {
+                    typed = DateTime.UtcNow;
+                    other.Type("<Return>");
+                }
+                return other.Log.Contains("OPEN VARIANT SELECT") ? other : null;
+            }, 60);
+            other.Type("<Return>");
+            return Pump(() => other.Log.Contains("SetClientUIState PlayingGame") ? other : null, 60);
         }
 
         /// <summary>The player presses the keys one after the other, each for a frame, a moment apart (and
@@ -188,16 +213,16 @@ public class HudTests
     [Fact]
     public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
     {
-        using (var client = new Client())
+        using (var client = new Client(false))
         {
             var server = client.Server.Game;
             var hud = PlayerHud.Instance;
 
-            // the player picks up a coin pouch from a bag
+            // the player's plane flies into a bag of a coin pouch dropped for it ahead, and picks it up
             var pouch = new InventoryItem("coin_pouch", InventoryId.Create("pouch"));
-            var bag = server.EntHand.CreateEntity("LootBag", client.Player.unit.transform.position, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
-                EntityHandler.NO_UNIT_REF, null, LootBagScript.GenerateEntOptions(pouch, 30f)).GetComponent<LootBagScript>().shortId;
-            client.Send(GeneratedDispatcher.Pack_ServerRequestAddInventoryItem(client.Player.peerId, pouch.id, Vector3.one, bag));
+            var plane = client.Player.unit.transform;
+            server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
+                client.Player.peerId, null, LootBagScript.GenerateEntOptions(pouch, 30f));
             var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
             Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
             Assert.Contains("Coin pouch", notice.Message.text);
