@@ -54,7 +54,7 @@ public static class SceneBuilder
         var bugForm = Prefab("BugReporterPanel", typeof(RectTransform), GameType("BugReporterPanel"), typeof(UnityEngine.UI.VerticalLayoutGroup));
         FillWithBlanks(bugForm.GetComponent("BugReporterPanel"), 1);
         foreach (var field in bugForm.GetComponentsInChildren<UnityEngine.UI.InputField>(true))
-            ((RectTransform)field.transform).sizeDelta = new Vector2(300, 40);
+            SizeAsRow(field.transform);
         hud.bugReporterPrefab = bugForm.GetComponent<RectTransform>();
         hud.friendListPrefab = FriendListPrefab();
         WholeInventoryPrefab(hud);
@@ -311,6 +311,12 @@ public static class SceneBuilder
         return ItemPrefab(item.Name, item);
     }
 
+    /// <summary>A row of a menu or list, at the size a vertical layout lays it out at.</summary>
+    static void SizeAsRow(Transform row)
+    {
+        ((RectTransform)row).sizeDelta = new Vector2(300, 40);
+    }
+
     /// <summary>A menu's item: its component, filled blank; its input field, or else a button child,
     /// is its control.</summary>
     static RectTransform ItemPrefab(string name, System.Type item)
@@ -319,7 +325,7 @@ public static class SceneBuilder
         FillWithBlanks(prefab.GetComponent(item), 1);
         var input = prefab.GetComponentInChildren<UnityEngine.UI.InputField>(true);
         (input != null ? input.gameObject : Child(prefab, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button))).AddComponent<UICoreControl>();
-        ((RectTransform)prefab.transform).sizeDelta = new Vector2(300, 40);
+        SizeAsRow(prefab.transform);
         return (RectTransform)prefab.transform;
     }
 
@@ -398,14 +404,14 @@ public static class SceneBuilder
         // the trade is on the menu itself, which hears its controls' events without the menu's relay
         prefab.GetComponent<UGUIGenericLeftMenu>().IsRelayingCoreEventsToController = false;
         menu.ItemPrefab = Prefab("ItemPrefab", typeof(RectTransform), typeof(ItemIcon), typeof(UGUIBase), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
-        ((RectTransform)menu.ItemPrefab.transform).sizeDelta = new Vector2(300, 40);
+        SizeAsRow(menu.ItemPrefab.transform);
         FillWithBlanks(menu.ItemPrefab.GetComponent<ItemIcon>(), 1);
         var page = menu.PageTrade = Child(prefab, "PageTrade", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         menu.PageItems = Child(prefab, "PageItems", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup));
         foreach (var part in new[] { "Your", "Other" })
         {
             var currency = Child(page, part + "OfferCurrency", typeof(RectTransform), typeof(TMPro.TMP_InputField), typeof(UICoreControl));
-            ((RectTransform)currency.transform).sizeDelta = new Vector2(300, 40);
+            SizeAsRow(currency.transform);
             typeof(UGUISecureTradeLeftMenu).GetField(part + "OfferCurrency").SetValue(menu, currency.GetComponent<TMPro.TMP_InputField>());
             var slots = new List<ItemIcon>();
             for (int i = 0; i < 4; i++)
@@ -414,7 +420,7 @@ public static class SceneBuilder
                 if (part == "Your")
                     foreach (var control in new[] { typeof(UnityEngine.UI.Button), typeof(UICoreControl) })
                         slot.AddComponent(control);
-                ((RectTransform)slot.transform).sizeDelta = new Vector2(300, 40);
+                SizeAsRow(slot.transform);
                 FillWithBlanks(slot.GetComponent<ItemIcon>(), 1);
                 slots.Add(slot.GetComponent<ItemIcon>());
             }
@@ -424,7 +430,7 @@ public static class SceneBuilder
         {
             var item = Child(page, button, typeof(RectTransform), typeof(UGUIGridButtonItem)).GetComponent<UGUIGridButtonItem>();
             Child(item.gameObject, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
-            ((RectTransform)item.transform).sizeDelta = new Vector2(300, 40);
+            SizeAsRow(item.transform);
             FillWithBlanks(item, 1);
             typeof(UGUISecureTradeLeftMenu).GetField(button).SetValue(menu, item);
         }
@@ -492,7 +498,7 @@ public static class SceneBuilder
             else
             {
                 rect.gameObject.AddComponent<UICoreControl>();
-                rect.sizeDelta = new Vector2(300, 40);
+                SizeAsRow(rect);
             }
         }
         return prefab;
@@ -537,7 +543,7 @@ public static class SceneBuilder
             text.Key = label;
         }
         Child(button, "Control", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl));
-        ((RectTransform)button.transform).sizeDelta = new Vector2(300, 40);
+        SizeAsRow(button.transform);
     }
 
     /// <summary>The pilot school's parts, by the fields that hold their prefabs.</summary>
@@ -622,7 +628,7 @@ public static class SceneBuilder
     static ItemActionButton ActionButton(GameObject parent)
     {
         var action = Child(parent, "Action", typeof(RectTransform), typeof(ItemActionButton), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).GetComponent<ItemActionButton>();
-        ((RectTransform)action.transform).sizeDelta = new Vector2(300, 40);
+        SizeAsRow(action.transform);
         FillWithBlanks(action, 1);
         return action;
     }
