@@ -57,7 +57,7 @@ namespace AlleraServer
         /// <summary>The service's address, "http://127.0.0.1:port".</summary>
         public string Url { get; private set; }
 
-        /// <summary>For tests: each call answered, as "METHOD path status", in order.</summary>
+        /// <summary>For tests: each call answered, as "METHOD path status", in order (lock it to read it).</summary>
         public readonly List<string> Answered = new List<string>();
 
         /// <summary>The region of every address on this machine, and of its nexus servers.</summary>
@@ -133,7 +133,7 @@ namespace AlleraServer
                 lock (m_Lock)
                 {
                     response.StatusCode = AnswerUpload(request.HttpMethod, path, bytes.ToArray(), request.ContentType, out data, out mime);
-                    Answered.Add(request.HttpMethod + " " + string.Join("/", path) + " " + response.StatusCode);
+                    lock (Answered) Answered.Add(request.HttpMethod + " " + string.Join("/", path) + " " + response.StatusCode);
                 }
                 if (data != null) response.ContentType = mime;
                 Send(response, data ?? new byte[0]);
@@ -153,7 +153,7 @@ namespace AlleraServer
                 else
                     lock (m_Lock) reply = Route(request.HttpMethod, path, json ?? new JsonObject(), request.Headers[SessionHeader]);
             }
-            lock (m_Lock) Answered.Add(request.HttpMethod + " " + string.Join("/", path) + " " + reply.Status);
+            lock (Answered) Answered.Add(request.HttpMethod + " " + string.Join("/", path) + " " + reply.Status);
             response.StatusCode = reply.Status;
             response.ContentType = "application/json";
             Send(response, Encoding.UTF8.GetBytes((reply.Body ?? new JsonObject()).ToJsonString()));

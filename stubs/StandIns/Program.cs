@@ -33,8 +33,9 @@ public static class Program
         // what the account service answers and the error tracking is sent, as it comes
         for (int answered = 0, reported = 0; ; Thread.Sleep(500))
         {
-            for (; answered < accounts.Answered.Count; answered++)
-                Console.WriteLine("Account service: " + accounts.Answered[answered]);
+            lock (accounts.Answered)
+                for (; answered < accounts.Answered.Count; answered++)
+                    Console.WriteLine("Account service: " + accounts.Answered[answered]);
             lock (errors.Events)
                 for (; reported < errors.Events.Count; reported++)
                     Console.WriteLine("Error tracking: " + errors.Events[reported]["message"]);
