@@ -137,20 +137,7 @@ public class HudTests
         /// the focus if it isn't the chat's (as tests/Start types a line).</summary>
         public static void Type(string line)
         {
-            var chat = GameClient.Instance.chatManager;
-            var selected = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject;
-            var field = selected != null ? selected.GetComponent<UnityEngine.UI.InputField>() : null;
-            if (field != null && field != chat.inputField)
-            {
-                field.text = line;
-                field.onEndEdit.Invoke(field.text);
-            }
-            else
-            {
-                chat.Show();
-                chat.inputField.text = line;
-                chat.ProcessAndDeactivateChatInput();
-            }
+            TypedLine.Type(line);
             Wait();
         }
 

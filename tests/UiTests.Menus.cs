@@ -94,18 +94,12 @@ public class LoginMenuTests
             // An unknown name: the service refuses it and the login menu says so, the focus on its
             // login button.
             c.Pump(() => Object.FindObjectOfType<UGUILoginMenu>());
-            Type("bob");
-            Press(KeyCode.Tab);
-            Type("secret");
-            Press(KeyCode.Return, KeyCode.Return);
+            LogIn("bob", "secret");
             c.Pump(() => Warned(0, "login_error_account_not_found"));
 
             // A wrong password is told so on the password field.
             Press(KeyCode.UpArrow, KeyCode.UpArrow);
-            Type("ace");
-            Press(KeyCode.Tab);
-            Type("wrong");
-            Press(KeyCode.Return, KeyCode.Return);
+            LogIn("ace", "wrong");
             c.Pump(() => Warned(1, "login_error_wrong_password"));
 
             // Asking for a forgotten name through the reset menu returns to the login menu.
@@ -138,6 +132,16 @@ public class LoginMenuTests
     static void Press(params KeyCode[] keys)
     {
         HudTests.Client.Press(keys);
+    }
+
+    /// <summary>Logs in on the login menu, its name field focused: the name, Tab, the password, then Return
+    /// on to Log in and Return.</summary>
+    static void LogIn(string name, string password)
+    {
+        Type(name);
+        Press(KeyCode.Tab);
+        Type(password);
+        Press(KeyCode.Return, KeyCode.Return);
     }
 
     /// <summary>The login menu if its field shows that error.</summary>

@@ -19,7 +19,6 @@ using DarkConfig;
 using PathologicalGames;
 using Steamworks;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using VeldeNia.Common;
 
 public static class Program
@@ -143,29 +142,7 @@ public static class Program
                     yield return Press(line.Substring(1, line.Length - 2).Split(' '));
                     continue;
                 }
-                var chat = GameClient.Instance.chatManager;
-                var selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-                var field = selected != null ? selected.GetComponent<UnityEngine.UI.InputField>() : null;
-                var textMeshField = selected != null ? selected.GetComponent<TMPro.TMP_InputField>() : null;
-                if (field != null && field != chat.inputField)
-                {
-                    // the focused field of a form (a login menu's, the bug report's) takes the line as a
-                    // player types it, and the keys go on working the form
-                    field.text = line;
-                    field.onEndEdit.Invoke(field.text);
-                }
-                else if (textMeshField != null)
-                {
-                    // and so does a trade's currency
-                    textMeshField.text = line;
-                    textMeshField.onEndEdit.Invoke(textMeshField.text);
-                }
-                else
-                {
-                    chat.Show();
-                    chat.inputField.text = line;
-                    chat.ProcessAndDeactivateChatInput();
-                }
+                TypedLine.Type(line);
             }
             yield return null;
         }
