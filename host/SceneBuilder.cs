@@ -817,9 +817,10 @@ public static class SceneBuilder
         foreach (var prefab in new[] { header, line, special })
             ui.preloadPrefabs.Add(prefab.transform);
         OptionsMenuRows(ui, pfx);
-        // the other effects of a fight: an explosion, the pilot bailing out, a dodged bullet, the XP
-        // a kill gives, and the particles played by name (each a blank effect)
-        foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01" })
+        // the other effects of a fight: an explosion, the pilot bailing out, the gem of a health or
+        // energy item picked up, a dodged bullet, the XP a kill gives, and the particles played by
+        // name (each a blank effect)
+        foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01", "healPickup", "steamPickup" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
         pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);

@@ -61,10 +61,12 @@ public class ControlsTests
                 Keys(world, client, "Escape", "Return");
                 world.Pump(client, () => world.Log.Contains("No nexus for Ace"));
 
-                // the stats window and back; vertical sync off and the next quality in graphics, half
-                // the volume in sound; then quit, which keeps the preferences
+                // the stats window and back; the main gun with a mouse automatic in controls, vertical
+                // sync off and the next quality in graphics, half the volume in sound; then quit, which
+                // keeps the preferences
                 Keys(world, client, "Escape", "DownArrow", "DownArrow", "Return", "Escape",
-                    "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return",
+                    "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return",
+                    "DownArrow", "DownArrow", "DownArrow", "Return", "DownArrow", "Return", "Escape", "DownArrow", "Return",
                     "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "DownArrow", "DownArrow", "Return", "DownArrow", "Return", "Escape",
                     "DownArrow", "DownArrow", "Return", "Return", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "DownArrow", "Return", "Escape",
                     "DownArrow", "DownArrow", "DownArrow");
@@ -72,9 +74,11 @@ public class ControlsTests
                 Assert.True(client.Process.WaitForExit(10000));
                 Assert.Contains("Quit requested", client.Log);
                 var prefs = File.ReadAllText(Path.Combine(client.DataPath, "PlayerPrefs.txt"));
+                Assert.Contains("pref-maingunshooting-rel\t1", prefs);
                 Assert.Contains("options_vsync\t0", prefs);
                 Assert.Contains("options_QualitySetting\t5", prefs);
                 Assert.Contains("pref-sfx-master\t0.5", prefs);
+                Assert.DoesNotMatch("no ui text for options_menu_(Manually|Automatic)", client.Log);
                 Assert.DoesNotMatch(@"at (UGUIOptionsMenu|UGUIStatsMenu|UGUIPilotStatsMenu|UGUIPlaneStatsMenu|UGUIInventoryItemListItem)\.", client.Log);
             }
         }

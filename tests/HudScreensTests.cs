@@ -214,18 +214,27 @@ public class HudScreensTests
         {
             var player = client.Player;
             var plane = player.currentPlaneRecord.stdInv;
-            // a better gun the player gets is equipped at once, the old one goes to the cargo
+            // a better gun the player gets is equipped at once, the old one goes to the cargo, after it
+            // a drone part and an energy cell
             client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create("twin-1"), GameBase.GetItem("gun_twin")));
             client.Pump(() => plane.Equipped[EquipmentSlot.MainGun].defId == "gun_twin" ? plane : null);
+            foreach (var supply in new[] { "drone_part", "energy_cell" })
+                client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create(supply), GameBase.GetItem(supply)));
+            client.Pump(() => plane.CargoUsedCount == 3 ? plane : null);
             // the chill key opens the friends list (or at once the inventory), whose navigation row opens the inventory
             Press(KeyCode.Tab);
             if (!PlayerHud.Instance.IsWholeInventoryShowing())
                 Press(KeyCode.UpArrow, KeyCode.Return);
             var display = PlayerHud.Instance.wholeInventory.GetComponentInChildren<InventoryDisplay>();
             Assert.Equal("gun_pea", display.cargoButtons[0].Item.defId);
+            // each item selected shows its panel, which names its slot: along the equipment from the
+            // main gun's slot and back, then along the cargo
+            Press(KeyCode.RightArrow, KeyCode.RightArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.LeftArrow, KeyCode.LeftArrow,
+                KeyCode.DownArrow, KeyCode.RightArrow, KeyCode.RightArrow, KeyCode.LeftArrow, KeyCode.LeftArrow);
+            Assert.DoesNotContain("no ui text", client.Log);
 
-            // from the main gun's slot down to the cargo's first: its menu equips it
-            Press(KeyCode.DownArrow, KeyCode.Return);
+            // on the cargo's first: its menu equips it
+            Press(KeyCode.Return);
             var menu = PlayerHud.Instance.itemSubmenu;
             Assert.True(menu.IsFocusedWithActionButtons);
             Assert.Equal("Equip", menu.Actions[0].RightText.text);

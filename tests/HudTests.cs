@@ -213,6 +213,16 @@ public class HudTests
             var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
             Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
             Assert.Contains("Coin pouch", notice.Message.text);
+            // then, damaged, into a repair kit's bag, which mends it and goes
+            var own = UnitScript.localPlayerUnitScript;
+            own.setHealth(0.5f);
+            var kit = new InventoryItem("repair_kit", InventoryId.Create("kit"));
+            server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
+                client.Player.peerId, null, LootBagScript.GenerateEntOptions(kit, 30f));
+            var bag = client.Pump(() => UnityEngine.Object.FindObjectsOfType<LootBagScript>()
+                .FirstOrDefault(b => b.gameBase == client.Game && b.drawnItems != null && b.drawnItems[0].defId == "repair_kit"));
+            client.Pump(() => own.getHealth() > 0.5f && !bag.isActiveAndEnabled ? own : null);
+            Assert.DoesNotContain("\nException: ", client.Log);
 
             // the plane reaches level 3, which unlocks the fighter
             server.scoreXp(client.Player.peerId, 300, false);
