@@ -15,8 +15,7 @@ public class HudScreensTests
         using (var client = new HudTests.Client(false, untilTerms, scenario: scenario))
         {
             test(client);
-            var exceptions = System.Text.RegularExpressions.Regex.Matches(client.Log, @"(?m)^Exception: .*(\n\s+at .*)*");
-            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+            client.AssertLoggedNoException();
             Assert.DoesNotContain("rogue equipment slot", client.Log);
         }
     }

@@ -30,6 +30,13 @@ public class HudTests
 
         public string Log { get { lock (log) return log.ToString(); } }
 
+        /// <summary>The client logged no exception; those it did are shown with their stacks.</summary>
+        public void AssertLoggedNoException()
+        {
+            var exceptions = System.Text.RegularExpressions.Regex.Matches(Log, @"(?m)^Exception: .*(\n\s+at .*)*");
+            Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+        }
+
         void OnLog(string line, string stack, LogType type)
         {
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
@@ -206,23 +213,21 @@ public class HudTests
             var hud = PlayerHud.Instance;
 
             // the player's plane flies into a bag of a coin pouch dropped for it ahead, and picks it up
-            var pouch = new InventoryItem("coin_pouch", InventoryId.Create("pouch"));
             var plane = client.Player.unit.transform;
-            server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
-                client.Player.peerId, null, LootBagScript.GenerateEntOptions(pouch, 30f));
+            Action<string> dropAhead = item => server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f,
+                server.LocalPeer.Id, Team.playerTeam, client.Player.peerId, null, LootBagScript.GenerateEntOptions(new InventoryItem(item, InventoryId.Create(item)), 30f));
+            dropAhead("coin_pouch");
             var notice = client.Pump(() => UnityEngine.Object.FindObjectOfType<InventoryNotificationScript>());
             Assert.Equal("<color=#FFFFFF>Collected</color>", notice.Title.text);
             Assert.Contains("Coin pouch", notice.Message.text);
             // then, damaged, into a repair kit's bag, which mends it and goes
             var own = UnitScript.localPlayerUnitScript;
             own.setHealth(0.5f);
-            var kit = new InventoryItem("repair_kit", InventoryId.Create("kit"));
-            server.EntHand.SingleClientCreateEntity("LootBag", plane.position + plane.up * 30f, 0f, 0f, server.LocalPeer.Id, Team.playerTeam,
-                client.Player.peerId, null, LootBagScript.GenerateEntOptions(kit, 30f));
+            dropAhead("repair_kit");
             var bag = client.Pump(() => UnityEngine.Object.FindObjectsOfType<LootBagScript>()
                 .FirstOrDefault(b => b.gameBase == client.Game && b.drawnItems != null && b.drawnItems[0].defId == "repair_kit"));
             client.Pump(() => own.getHealth() > 0.5f && !bag.isActiveAndEnabled ? own : null);
-            Assert.DoesNotContain("\nException: ", client.Log);
+            client.AssertLoggedNoException();
 
             // the plane reaches level 3, which unlocks the fighter
             server.scoreXp(client.Player.peerId, 300, false);
