@@ -6,12 +6,13 @@ using UnityEngine;
 using Xunit;
 
 // A player at the keys (a rendering client that isn't the autopilot, its keys pressed through the
-// Input stand-in): it chooses its plane with Return, flies and fires it by the default maps' keys,
-// rebinds, unbinds and resets them in the options, whose entries do what they say.
+// Input stand-in): it chooses its plane with Return, flies and fires it by the default maps' keys, aims
+// its gun with the mouse, rebinds, unbinds and resets the keys in the options, whose entries do what
+// they say.
 public class ControlsTests
 {
     [Fact]
-    public void APlayersKeysFlyAndFireThePlaneAndAreReboundUnboundAndReset()
+    public void APlayersKeysFlyAndFireThePlaneTheMouseAimsItsGunAndTheKeysAreReboundUnboundAndReset()
     {
         using (var world = new ChatTests.World())
         {
@@ -26,6 +27,13 @@ public class ControlsTests
                 world.TypeUntil(client, "<Mouse0 1>", () => plane.IsFiringMainGun);
                 world.TypeUntil(client, "<LeftShift 1>", () => plane.SuperSpeedActive);
                 world.TypeUntil(client, "<Space>", () => plane.getEnergy() < 0.8f);
+                // the mouse aims: the pointer at the screen's right, then its left, turns the gun from
+                // the heading toward it (east, 90, then west, 270), at most the plane's offset (30)
+                foreach (var pointer in new[] { new { x = 1920, toward = 90f }, new { x = 0, toward = 270f } })
+                {
+                    client.Type("<mouse " + pointer.x + " 540>");
+                    world.Pump(client, () => Mathf.Abs(Mathf.DeltaAngle(plane.getLimitedGunRotation(), Mathf.MoveTowardsAngle(plane.currentRotation, pointer.toward, 30f))) < 3f);
+                }
 
                 // the options' controls: firing rebound to K on its keyboard row, then its mouse row
                 // unbound with the alternate key (Delete) and the options closed: K fires, the mouse doesn't

@@ -90,7 +90,7 @@ public class HudTests
                 {
                     pressed = DateTime.UtcNow;
                     Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
-                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Space : KeyCode.Escape);
+                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Return : KeyCode.Escape);
                 }
                 return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
             }, 60);

@@ -429,6 +429,9 @@ public class PlayerHud : MonoBehaviour {
 			// SetBool is skipped when the object was just deactivated, because isActiveAndEnabled
 			// is then false.
 			EarlyAccessMessage.gameObject.SetActive(doesShow);
+			UICoreControlGroup notice = LegalNoticeModal.GetComponent<UICoreControlGroup>();
+			if (!doesShow && LegalNoticeModal.IsOpen() && notice.focusManager == null)
+				UICoreFocusManager.Instance.AddToExistingTopLayer(notice, false);
 			if (EarlyAccessMessage.isActiveAndEnabled) {
 				// if you hide before the object is alive it blows up
 				EarlyAccessMessage.SetBool("Visible", doesShow);
@@ -1977,8 +1980,9 @@ public class PlayerHud : MonoBehaviour {
 	public void ShowLegalNotice(string legalNoticeId) {
 		bool wasOpen = LegalNoticeModal.IsOpen();
 		LegalNoticeModal.Show(legalNoticeId);
-		// The notice takes the player's input once the menus open beside it are put away.
-		if (!wasOpen)
+		// The notice takes the player's input once the menus open beside it are put away, and once the
+		// early access message, which any key passes, is gone (ShowEarlyAccessMessage).
+		if (!wasOpen && !EarlyAccessMessage.gameObject.activeInHierarchy)
 			UICoreFocusManager.Instance.AddToExistingTopLayer(LegalNoticeModal.GetComponent<UICoreControlGroup>(), false);
 	}
 

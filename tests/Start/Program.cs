@@ -8,7 +8,7 @@
 // A client types each line it is given on its standard input into the chat and sends it, as a
 // player does, or into the input field that has the focus if it isn't the chat's (a form's, a trade's
 // currency); a line "<KEY>" presses that key, "<KEY SECONDS>" holds it, "<click BUTTON>" clicks a
-// button of the left menu on top (see TypeIntoChat).
+// button of the left menu on top, "<mouse X Y>" moves the pointer there (see TypeIntoChat).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -123,7 +123,8 @@ public static class Program
     /// it into the input field that has the focus if it isn't the chat's (a form's, a trade's
     /// currency); a line "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
     /// "&lt;KEY SECONDS&gt;" holds it down that long; "&lt;click BUTTON&gt;" clicks the button (Advance,
-    /// Alternate or Cancel) of the left menu on top.</summary>
+    /// Alternate or Cancel) of the left menu on top; "&lt;mouse X Y&gt;" moves the pointer to that point of the
+    /// screen (pixels, as Input.mousePosition).</summary>
     static IEnumerator TypeIntoChat(ConcurrentQueue<string> lines)
     {
         for (;;)
@@ -135,6 +136,13 @@ public static class Program
                 {
                     // a click on a button of the left menu on top
                     typeof(UGUIGenericLeftMenu).GetMethod("OnButton" + line.Substring(7, line.Length - 8) + "Cb").Invoke(UGUIGenericLeftMenu.ActiveOne, null);
+                    continue;
+                }
+                if (line.StartsWith("<mouse ") && line.EndsWith(">"))
+                {
+                    // the pointer moved to that point of the screen, in pixels
+                    var at = line.Substring(7, line.Length - 8).Split(' ');
+                    Input.mousePosition = new Vector3(float.Parse(at[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture), 0);
                     continue;
                 }
                 if (line.StartsWith("<") && line.EndsWith(">"))
