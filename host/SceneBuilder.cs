@@ -141,6 +141,8 @@ public static class SceneBuilder
         init.AdditionalClientPrefabs = new List<GameObject>();
         init.AdditionalClientPrefabs.Add(AnomalyPrefab());
         init.AdditionalClientPrefabs.Add(RadarPrefab());
+        // what clicks through the screens that open while the client runs in autopilot mode
+        init.AdditionalClientPrefabs.Add(Prefab("UIAutopilot", typeof(PlayerUIAutopilot)));
         return init;
     }
 
@@ -223,7 +225,7 @@ public static class SceneBuilder
     {
         hud.optionsPrefab = MenuPrefab(typeof(UGUIOptionsMenu));
         var stats = LeftMenuPrefab("StatsWindow", GameType("UGUIStatsMenu"));
-        stats.GetComponent<UGUIGenericLeftMenu>().CancelButton.gameObject.AddComponent<UnityEngine.UI.Button>().gameObject.AddComponent<UICoreControl>();
+        stats.GetComponent<UGUIGenericLeftMenu>().CancelButton.gameObject.AddComponent<UICoreControl>();
         foreach (var panel in new[] { GameType("UGUIPilotStatsMenu"), GameType("UGUIPlaneStatsMenu") })
         {
             var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
@@ -353,13 +355,16 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>The left menu the scrolling menus open in: a title, the scroll view whose content the
-    /// items go into (one under the other, so the arrows move between them), the button texts and the
-    /// control group their controls join.</summary>
+    /// <summary>The left menu the scrolling menus open in: its cancel button (the first button under it,
+    /// clicked backs out), a title, the scroll view whose content the items go into (one under the
+    /// other, so the arrows move between them), the button texts and the control group their
+    /// controls join.</summary>
     static GameObject LeftMenuPrefab(string name, params System.Type[] parts)
     {
         var prefab = Prefab(name, new[] { typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup) }.Concat(parts).ToArray());
         var menu = prefab.GetComponent<UGUIGenericLeftMenu>();
+        menu.CancelButton = Child(prefab, "CancelButton", typeof(RectTransform), typeof(UnityEngine.UI.Button)).GetComponent<RectTransform>();
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(menu.CancelButton.GetComponent<UnityEngine.UI.Button>().onClick, menu.OnButtonCancelCb);
         menu.ScrollRect = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
         menu.ScrollRect.content = menu.ScrollContent = Child(menu.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
         FillWithBlanks(menu, 1);

@@ -8,8 +8,9 @@ using Inventory;
 using UnityEngine;
 using Xunit;
 
-// The HUD of a client in play: its notices, its radar, its debug charts and the ground under its
-// plane, on a client that joins a server of this process as a player does.
+// The HUD of a client in play: its notices, its radar, its debug charts, the ground under its
+// plane and, in autopilot mode, what clicks through its screens, on a client that joins a server of
+// this process as a player does.
 public class HudTests
 {
     /// <summary>A client in this process with the scene's HUD, pools and additional client prefabs, on
@@ -292,6 +293,21 @@ public class HudTests
             hud.Enable(false);
             Assert.False(label.gameObject.activeInHierarchy);
             client.Game.Preferences.DoesShowDebugInfo = false;
+        }
+    }
+
+    [Fact]
+    public void AnAutopilotsPlaneDockedAtTheStorageIsTakenOutOfItsScreenByTheUiAutopilot()
+    {
+        using (var client = new Client())
+        {
+            // the client runs in autopilot mode (the command line's -autopilot, which this process hasn't)
+            GameObject.Find("UIAutopilot(Clone)").GetComponent<PlayerUIAutopilot>().enabled = true;
+            // the plane flies into the storage and docks; its screen opens, is closed, and the plane undocks
+            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == GameClient.Instance);
+            UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
+            var storage = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
+            client.Pump(() => storage == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? client : null, 60);
         }
     }
 

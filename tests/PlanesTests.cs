@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -11,14 +13,14 @@ public class PlanesTests
         using (var accounts = new AlleraServer.AccountService(0, "test-key"))
         {
             string port = StartTests.FreeUdpPort().ToString(), url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
-            string[] client = { "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "9", "Ace", url, key };
+            string[] client = { "-connecttolocal", "-connecttolocalport", port, "-steamuser", "9", "Ace", url, key };
             using (var server = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
             {
                 server.WaitFor("Server listening");
                 using (var first = StartTests.Game.Start("Start.dll", client))
                 {
-                    // the autopilot takes the first slot, class and variant of the plane selection
-                    first.WaitFor("SetClientUIState PlayingGame");
+                    // the player takes the new slot, first class and first variant of the plane selection
+                    TakeOffAtTheKeys(first);
                     Assert.Contains("Created biplane default", server.Log);
                 }
                 server.WaitFor("Deregistering player Ace");
@@ -27,13 +29,26 @@ public class PlanesTests
 
                 using (var again = StartTests.Game.Start("Start.dll", client))
                 {
-                    again.WaitFor("SetClientUIState PlayingGame");
+                    // and now its plane, the first slot
+                    TakeOffAtTheKeys(again);
                 }
                 // the same character takes off again, with the class's starting gun
                 Assert.Equal(2, Regex.Matches(server.Log, "Spawned PlaneRecord\\(" + Regex.Escape(spawned) + ", biplane, default, 1, 0").Count);
                 Assert.Single(Regex.Matches(server.Log, "Created biplane"));
                 Assert.Matches(@"Gun: -?\d+:gun_pea:", server.Log.Substring(server.Log.LastIndexOf("Spawned")));
             }
+        }
+    }
+
+    /// <summary>The player at the keys presses Return on each menu of the plane selection (a menu may not
+    /// take the first press as it opens) until its plane takes off.</summary>
+    static void TakeOffAtTheKeys(StartTests.Game client)
+    {
+        client.WaitFor("SetClientUIState CharacterSelection");
+        for (var until = DateTime.UtcNow.AddSeconds(60); !client.Log.Contains("SetClientUIState PlayingGame"); Thread.Sleep(1000))
+        {
+            Assert.True(DateTime.UtcNow < until, client.Log);
+            client.Type("<Return>");
         }
     }
 }
