@@ -183,7 +183,8 @@ public static class SceneBuilder
         var bag = UnitPrefab("LootBag", typeof(LootBagScript));
         bag.AddComponent<CircleCollider2D>().isTrigger = true;
         prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)), bag, QuestGiverPrefab("harbor_master"),
-            BuildingPrefab("storage", "StorageBuilding"), BuildingPrefab("store", "StoreBuilding") };
+            BuildingPrefab("storage", "StorageBuilding"), BuildingPrefab("store", "StoreBuilding"), BuildingPrefab("hangar", "Hangar"),
+            BuildingPrefab("pilot_school", "PilotSchoolBuilding") };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -761,8 +762,8 @@ public static class SceneBuilder
         return prefab;
     }
 
-    /// <summary>A building (the storage, the store): a trigger that the local plane docks in, which
-    /// opens the building's screen.</summary>
+    /// <summary>A building (the storage, the store, the hangar, the pilot school): a trigger that the
+    /// local plane docks in, which opens the building's screen.</summary>
     static GameObject BuildingPrefab(string name, string component)
     {
         var building = GameType(component);

@@ -313,6 +313,56 @@ public class HudScreensTests
     }
 
     [Fact]
+    public void AtTheNexusHangarAPlayerTakesAPlaneThatComesOutOfItUndocked()
+    {
+        Play(client =>
+        {
+            // the plane flies into the hangar and docks: the plane selection, where Return takes the
+            // first row, the player's biplane
+            var plane = UnitScript.localPlayerUnitScript;
+            var hangar = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("hangar") && b.gameBase == GameClient.Instance);
+            Assert.Equal("Hangar", hangar.Title);
+            plane.transform.position = hangar.transform.position;
+            client.Pump(() => PlayerHud.Instance.ActiveScrollingMenu);
+            HudTests.Client.Wait();
+            Press(KeyCode.Return);
+            // a new plane takes its place, out of the hangar and undocked
+            var taken = client.Pump(() => ReferenceEquals(UnitScript.localPlayerUnitScript, plane) ? null : UnitScript.localPlayerUnitScript);
+            client.Pump(() => taken.CurrentState == UnitScript.States.Default ? taken : null);
+            Assert.Contains("for Pilot at " + hangar.transform.position, client.Log);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+        }, scenario: "Nexus");
+    }
+
+    [Fact]
+    public void AtTheNexusPilotSchoolAPilotWithAPointLearnsASkillAndABeginnerHearsTheSergeant()
+    {
+        Play(client =>
+        {
+            // a level-1 pilot docks: the sergeant's bark, and no school
+            var plane = UnitScript.localPlayerUnitScript;
+            var school = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("pilot_school") && b.gameBase == GameClient.Instance);
+            Assert.Equal("Pilot school", school.Title);
+            plane.transform.position = school.transform.position;
+            client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The sergeant") ? client : null);
+            client.Pump(() => plane.CurrentState == UnitScript.States.Default ? plane : null);
+            Assert.Null(PlayerHud.Instance.currentPilotSchool);
+
+            // at level 2 the pilot has a point: the plane, still in the building, docks again and the
+            // school opens; Return learns the first skill, back closes it and the plane undocks
+            client.Player.LevelUpPilot();
+            client.Server.Game.updatePlayerScore(client.Player.peerId);
+            var ui = client.Pump(() => PlayerHud.Instance.currentPilotSchool);
+            HudTests.Client.Wait();
+            Press(KeyCode.Return);
+            client.Pump(() => client.Log.Contains("Skill thick_hide 1 for Pilot") ? client : null);
+            Press(KeyCode.Escape);
+            client.Pump(() => ui == null && plane.CurrentState != UnitScript.States.Docked ? plane : null);
+            Assert.DoesNotMatch("no (ui|barks) text", client.Log);
+        }, scenario: "Nexus");
+    }
+
+    [Fact]
     public void TheQuestLogOpensOnItsKeyAndFromTheOptionsListsThePlayersQuestsAndCloses()
     {
         Play(client =>
