@@ -364,8 +364,11 @@ public static class SceneBuilder
     {
         var prefab = Prefab(name, new[] { typeof(RectTransform), typeof(UGUIGenericLeftMenu), typeof(UICoreControlGroup) }.Concat(parts).ToArray());
         var menu = prefab.GetComponent<UGUIGenericLeftMenu>();
-        menu.CancelButton = Child(prefab, "CancelButton", typeof(RectTransform), typeof(UnityEngine.UI.Button)).GetComponent<RectTransform>();
-        UnityEditor.Events.UnityEventTools.AddPersistentListener(menu.CancelButton.GetComponent<UnityEngine.UI.Button>().onClick, menu.OnButtonCancelCb);
+        // (a button to click, which the arrows pass by)
+        var cancel = Child(prefab, "CancelButton", typeof(RectTransform), typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>();
+        cancel.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(cancel.onClick, menu.OnButtonCancelCb);
+        menu.CancelButton = (RectTransform)cancel.transform;
         menu.ScrollRect = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
         menu.ScrollRect.content = menu.ScrollContent = Child(menu.ScrollRect.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
         FillWithBlanks(menu, 1);

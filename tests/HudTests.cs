@@ -303,11 +303,13 @@ public class HudTests
         {
             // the client runs in autopilot mode (the command line's -autopilot, which this process hasn't)
             GameObject.Find("UIAutopilot(Clone)").GetComponent<PlayerUIAutopilot>().enabled = true;
-            // the plane flies into the storage and docks; its screen opens, is closed, and the plane undocks
+            // the plane flies into the storage and docks, which opens its screen; the screen is closed (at
+            // once, or after a few clicks) and the plane undocks
             var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == GameClient.Instance);
-            UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
-            var storage = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
-            client.Pump(() => storage == null && UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Docked ? client : null, 60);
+            var plane = UnitScript.localPlayerUnitScript;
+            plane.transform.position = building.transform.position;
+            client.Pump(() => plane.CurrentState == UnitScript.States.Dock_Intro || plane.CurrentState == UnitScript.States.Dock ? plane : null);
+            client.Pump(() => plane.CurrentState == UnitScript.States.Default && UnityEngine.Object.FindObjectOfType<UGUIStorage>() == null ? plane : null, 60);
         }
     }
 
