@@ -85,6 +85,11 @@ public static class SceneBuilder
         FillWithBlanks(hud.conversationPrefab.GetComponent<ConversationUI>(), 1);
         hud.pilotSchoolPrefab = PilotSchoolPrefab();
         hud.upcomingEventsPrefab = UpcomingEventsPrefab();
+        // the nexus selection's list, each nexus server a row with its name and its players
+        hud.nexusSelectionPrefab = Prefab("UGUINexusSelectionMenu", typeof(RectTransform), typeof(UGUINexusSelectionMenu));
+        hud.nexusSelectionPrefab.GetComponent<UGUINexusSelectionMenu>().ListItemPrefab = ListItemPrefab(GameType("UGUINexusSelectionListItem"));
+        hud.errorDialogPrefab = ErrorDialogPrefab();
+        hud.portraitSelectorPrefab = PortraitSelectorPrefab();
         OptionsMenuPrefab(hud);
         ActionMenuCanvases(hud);
         LegalNoticeModal(hud);
@@ -193,12 +198,16 @@ public static class SceneBuilder
         FillWithBlanks(Child(scripts, "AssetReferences", typeof(AssetReferences)).GetComponent<AssetReferences>(), 1);
         UIInputModule(Child(scripts, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem)));
         // the server's portrait database reads the portrait parts, so their pool comes with the scripts;
-        // one blank base part, the least a portrait is made of
-        var part = Prefab("PortraitBase", typeof(SpriteRenderer), typeof(PortraitPart)).GetComponent<PortraitPart>();
-        part.PartId = 1;
+        // two blank base parts (a base, the least a portrait is made of), so the portrait selector
+        // offers a pilot another portrait than its own
         var portraits = Child(scripts, "PortraitParts", typeof(SpawnPool)).GetComponent<SpawnPool>();
         portraits.poolName = "PortraitParts";
-        portraits.preloadPrefabs.Add(part.transform);
+        for (ushort id = 1; id <= 2; id++)
+        {
+            var part = Prefab("PortraitBase" + id, typeof(SpriteRenderer), typeof(PortraitPart)).GetComponent<PortraitPart>();
+            part.PartId = id;
+            portraits.preloadPrefabs.Add(part.transform);
+        }
         // the entities a server or a client spawns
         Child(scripts, "Units", typeof(SpawnPool));
         ScreenCaptureParts(scripts);
@@ -850,6 +859,39 @@ public static class SceneBuilder
         var detail = Child(prefab, "Detail", typeof(RectTransform), typeof(UGUIUpcomingEventDetail)).GetComponent<UGUIUpcomingEventDetail>();
         FillWithBlanks(detail, 1);
         prefab.GetComponent<UGUIUpcomingEventsList>().Detail = detail;
+        return prefab;
+    }
+
+    /// <summary>The error dialog, its own control group: its text and its Quit button (its label a
+    /// text of the ui table), chosen through its control.</summary>
+    static RectTransform ErrorDialogPrefab()
+    {
+        var prefab = Prefab("ErrorDialog", typeof(RectTransform), typeof(UICoreControlGroup), typeof(UGUIErrorDialog));
+        var dialog = prefab.GetComponent<UGUIErrorDialog>();
+        dialog.QuitButton = (RectTransform)Child(prefab, "QuitButton", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(UICoreControl)).transform;
+        SizeAsRow(dialog.QuitButton);
+        var label = Child(dialog.QuitButton.gameObject, "QuitButtonText", typeof(RectTransform), typeof(UnityEngine.UI.Text), typeof(UGUITextMachineText));
+        label.GetComponent<UGUITextMachineText>().Section = "ui";
+        label.GetComponent<UGUITextMachineText>().Key = "options_menu_quit";
+        dialog.QuitButtonText = label.GetComponent<UnityEngine.UI.Text>();
+        FillWithBlanks(dialog, 1);
+        return (RectTransform)prefab.transform;
+    }
+
+    /// <summary>The portrait selector, its own control group: its title, its buttons and their
+    /// texts, the selection's highlight, and a scroll view whose content takes a row for each
+    /// portrait (the portrait inside it), one under the other, each chosen through its control.</summary>
+    static GameObject PortraitSelectorPrefab()
+    {
+        var prefab = Prefab("PortraitSelector", typeof(RectTransform), typeof(UICoreControlGroup), typeof(UGUIPortraitSelector));
+        var selector = prefab.GetComponent<UGUIPortraitSelector>();
+        selector.ControlGroup = prefab.GetComponent<UICoreControlGroup>();
+        var scroll = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+        scroll.content = Child(scroll.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(UGUIPortraitSelector).GetField("scrollContent", flags).SetValue(selector, scroll.content);
+        typeof(UGUIPortraitSelector).GetField("portraitDisplayPrefab", flags).SetValue(selector, ListItemPrefab(typeof(UGUIPortraitSelectorItem)));
+        FillWithBlanks(selector, 1);
         return prefab;
     }
 

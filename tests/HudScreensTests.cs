@@ -467,6 +467,67 @@ public class HudScreensTests
             });
     }
 
+    /// <summary>A player idle on the Nexus (here for ten seconds, not global's half hour) is dropped
+    /// and shows the error dialog, with its text; Return on its Quit quits.</summary>
+    [Fact]
+    public void APlayerIdleOnTheNexusIsDroppedWithTheErrorDialogWhoseQuitQuits()
+    {
+        // (a licence check that an earlier test ran in this process may have asked to quit)
+        Application.CancelQuit();
+        try
+        {
+            using (var client = new HudTests.Client(false, scenario: "Nexus", configure: () => SBConfig.Instance.GetGlobalConfig().kickForNexusIdleAfterSeconds = 10))
+            {
+                var dialog = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIErrorDialog>(), 30);
+                Assert.Contains("Kicking idle player from game", client.Log);
+                Assert.Equal("You were idle for too long.", dialog.BodyText.text);
+                Assert.Equal("Quit the game", dialog.QuitButtonText.text);
+                Press(KeyCode.Return);
+                Assert.True(FrameLoop.QuitRequested);
+                client.AssertLoggedNoException();
+                Assert.DoesNotContain("no ui text", client.Log);
+            }
+        }
+        finally
+        {
+            Application.CancelQuit();
+        }
+    }
+
+    /// <summary>The options' change portrait opens the portrait selector, a row for each portrait; the
+    /// one chosen is the pilot's, kept for its next join.</summary>
+    [Fact]
+    public void TheOptionsChangePortraitOpensThePortraitSelectorWhosePortraitIsThePilotsOnTheNextJoin()
+    {
+        Play(client =>
+        {
+            // the options' interface (the ninth row below the first), its change portrait (the third)
+            Press(KeyCode.Escape);
+            for (int row = 0; row < 9; row++)
+                Press(KeyCode.DownArrow);
+            Press(KeyCode.Return, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Return);
+            var selector = client.Pump(() => PlayerHud.Instance.currentPortraitSelector);
+            Assert.Contains("Choose a portrait", Texts(selector));
+            // a row for each portrait, the pilot's own selected; the other one chosen
+            var rows = selector.GetComponentsInChildren<UGUIPortraitSelectorItem>();
+            Assert.Equal(2, rows.Length);
+            string own = client.Player.GetPilot().portrait.ToString();
+            Assert.Equal(own, EventSystem.current.currentSelectedGameObject.GetComponentInParent<UGUIPortraitSelectorItem>().portrait.ToString());
+            string other = rows.Single(row => row.portrait.ToString() != own).portrait.ToString();
+            Press(rows[0].portrait.ToString() == own ? KeyCode.DownArrow : KeyCode.UpArrow, KeyCode.Return);
+            client.Pump(() => client.Player.GetPilot().portrait.ToString() == other ? client : null);
+            Assert.True(selector == null);
+            Assert.DoesNotContain("no ui text", client.Log);
+
+            // the next join: the server loads the pilot, with that portrait, from the account service
+            client.Game.DisconnectFromServer();
+            client.Pump(() => client.Log.Contains("Deregistering player Pilot") ? client : null);
+            client.Game.LoginThenJoinLocalServer(client.Server.Game.LocalPeer.Port);
+            client.Pump(() => System.Text.RegularExpressions.Regex.Matches(client.Log, "Accepted player Pilot").Count == 2 ? client : null);
+            Assert.Equal(other, client.Server.Game.PlayerDir.GetPlayerRecord(client.Game.LocalPeer.Id).GetPilot().portrait.ToString());
+        });
+    }
+
     /// <summary>Whether the bug report form shows.</summary>
     static bool BugForm()
     {

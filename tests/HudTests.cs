@@ -17,7 +17,8 @@ public class HudTests
     /// which a Steam player signs up (or, with logIn, a player works the login menu) and joins a server
     /// of this process (skyreach, or the scenario given) until its plane takes off: chosen by the
     /// autopilot, or by a player at the keys with Return; then the player accepts the terms (their
-    /// legal notice) by its keys (or leaves them open); what both logged.</summary>
+    /// legal notice) by its keys (or leaves them open); what both logged. A test may set its own
+    /// config values (configure) before the client reads them.</summary>
     internal sealed class Client : IDisposable
     {
         public readonly AlleraServer.AccountService Accounts = new AlleraServer.AccountService(0, "test-key");
@@ -43,12 +44,14 @@ public class HudTests
             lock (log) log.AppendLine(type + ": " + line + (type == LogType.Exception ? "\n" + stack : ""));
         }
 
-        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null, string scenario = "skyreach")
+        public Client(bool autopilot = true, bool untilTerms = false, Action<Client> logIn = null, string scenario = "skyreach", Action configure = null)
         {
             Application.logMessageReceived += OnLog;
             // the player's preferences in a folder of its own
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Directory.CreateTempSubdirectory("client").FullName);
             Server = new InProcessServer(scenario, Accounts);
+            if (configure != null)
+                configure();
             Server.Game.SetupServerListeners();
             // one program's scripts are either a server's or a client's; the quest manager (one
             // instance a process) is the client's
@@ -182,7 +185,9 @@ public class HudTests
         public void Dispose()
         {
             Application.logMessageReceived -= OnLog;
-            Game.LocalPeer.Shutdown("test");
+            // (a client that was dropped has no peer left)
+            if (Game.LocalPeer != null)
+                Game.LocalPeer.Shutdown("test");
             foreach (var o in scene)
             {
                 // its tweens end with it

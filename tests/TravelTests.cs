@@ -8,7 +8,8 @@ using UnityEngine.EventSystems;
 using Xunit;
 
 // The Nexus server's store, driven by the messages its players' clients send, and the secure trade
-// between two players at the keys; a player's switch to the nexus server of this machine.
+// between two players at the keys; a player's switch to the nexus server of this machine, and to
+// another nexus server through the options' Switch nexus.
 public class TravelTests
 {
     static string[] Cargo(PlayerRecord player)
@@ -169,6 +170,37 @@ public class TravelTests
         finally
         {
             ConfigLoadingTests.LoadShippedConfig();
+        }
+    }
+
+    /// <summary>On the Nexus, with two nexus servers listed, the options' Switch nexus lists both; the
+    /// other one chosen, the server sends the player there, where its plane takes off.</summary>
+    [Fact]
+    public void SwitchNexusInTheOptionsListsTheNexusServersAndTakesThePlayerToTheOneChosen()
+    {
+        using (var client = new HudTests.Client(false, scenario: "Nexus"))
+        {
+            int otherPort = StartTests.FreeUdpPort();
+            client.Accounts.AddNexus("nexus-a", client.Server.Game.LocalPeer.Port, EntityHandler.gameProtocolVersion, 50);
+            client.Accounts.AddNexus("nexus-b", otherPort, EntityHandler.gameProtocolVersion, 50);
+            using (var other = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", otherPort.ToString(), "-scenario", "Nexus",
+                "ALLERA_URL=" + client.Accounts.Url, "ALLERA_SECRET=test-key"))
+            {
+                client.Pump(() => other.Log.Contains("Server listening") ? other : null, 60);
+                // the options' first row on the Nexus
+                HudTests.Client.Press(KeyCode.Escape, KeyCode.Return);
+                var menu = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUINexusSelectionMenu>());
+                client.Pump(() => menu.ItemCount == 2 ? menu : null);
+                Assert.Equal("Choose a nexus", menu.LeftMenu.TitleUGUI.text);
+                Assert.Equal(new[] { "nexus-a 0/50 pilots (recommended)", "nexus-b 0/50 pilots" }, menu.items.Select(row =>
+                    string.Join(" ", row.GetComponentsInChildren<TMPro.TMP_Text>().Select(text => text.text))));
+                HudTests.Client.Press(KeyCode.DownArrow, KeyCode.Return);
+                client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(nexus-b") ? client : null);
+                client.Pump(() => other.Log.Contains("Spawned PlaneRecord") ? other : null, 60);
+                Assert.Contains("Accepted player Pilot", other.Log);
+                client.AssertLoggedNoException();
+                Assert.DoesNotContain("no ui text", client.Log);
+            }
         }
     }
 

@@ -169,7 +169,7 @@ public partial class GameClient : GameBase
         }
         else if (reason == "Kicking idle player from game") {
 
-            PlayerHud.Instance.ShowErrorDialog(TextMachine.GetUI("error_dialog_idle_kicked"));
+            PlayerHud.Instance.ShowErrorDialog("error_dialog_idle_kicked");
             ErrorTrackingIntegration.LogError("Client disconnect: player was idle", String.Format("Host: {0}", (m_connectingToServer != null) ? m_connectingToServer.ToString() : "null"));
             ClearConnectionAttempt();
             return;
