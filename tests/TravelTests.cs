@@ -8,8 +8,8 @@ using UnityEngine.EventSystems;
 using Xunit;
 
 // The Nexus server's store, driven by the messages its players' clients send, and the secure trade
-// between two players at the keys; a player's switch to the nexus server of this machine, and to
-// another nexus server through the options' Switch nexus.
+// between two players at the keys; a player's switch to the nexus server of this machine, to
+// another nexus server through the options' Switch nexus, and to the server its friend plays on.
 public class TravelTests
 {
     static string[] Cargo(PlayerRecord player)
@@ -242,6 +242,43 @@ public class TravelTests
                     Assert.NotEmpty(plane);
                     Assert.Contains("Spawned PlaneRecord(" + plane + ", biplane", nexus.Log);
                     Assert.Contains("Deregistering player Ace", world.Log);
+                }
+            }
+        }
+    }
+
+    /// <summary>A player at the keys on the Nexus whose friend plays on skyreach: its friends list shows the
+    /// friend there, and /tp to it takes the player to skyreach (ServerSendMeToPlayerServer), where its
+    /// plane takes off.</summary>
+    [Fact]
+    public void APlayerOnTheNexusSeesItsFriendOnAnotherServerAndJoinsItThere()
+    {
+        using (var client = new HudTests.Client(false, scenario: "Nexus"))
+        {
+            string port = StartTests.FreeUdpPort().ToString(), url = "ALLERA_URL=" + client.Accounts.Url, key = "ALLERA_SECRET=test-key";
+            using (var world = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
+            {
+                // (this process's client and server run on meanwhile)
+                client.Pump(() => world.Log.Contains("Server listening") ? world : null, 60);
+                using (var ace = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "9", "Ace", url, key))
+                {
+                    client.Pump(() => world.Log.Contains("Spawned PlaneRecord") ? world : null, 60);
+                    // Ace, befriended before; the friends list (Tab) asks after it and shows it on skyreach
+                    var aceId = GeneralID.FromBase64(Regex.Match(world.Log, @"Accepted player Ace (\S+)").Groups[1].Value);
+                    GameClient.Instance.friendList.AddFriend(new RemotePlayerData { accountId = aceId, playerName = "Ace",
+                        pilot = new Pilot(aceId, false, false) { portrait = new Portrait() } });
+                    HudTests.Client.Press(KeyCode.Tab);
+                    client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().FirstOrDefault(text => text.text == "Ace - in skyreach"), 30);
+                    HudTests.Client.Press(KeyCode.Escape);
+                    TypedLine.Type("/tp Ace");
+                    client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(skyreach") ? client : null, 30);
+                    // on skyreach the player takes its plane, which takes off by Ace's
+                    client.Pump(() =>
+                    {
+                        if (client.Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection && PlayerHud.Instance.ActiveScrollingMenu != null)
+                            HudTests.Client.Press(KeyCode.Return);
+                        return world.Log.Contains("for Pilot at") ? client : null;
+                    }, 60);
                 }
             }
         }

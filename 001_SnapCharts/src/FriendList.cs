@@ -273,10 +273,18 @@ public class FriendList
 
     /// <summary>
     /// Every online player the client has data on counts as seen now, tickTime seconds after the
-    /// last call; players not seen for RECENT_SECONDS leave the recent list.
+    /// last call; players not seen for RECENT_SECONDS leave the recent list. A friend who isn't
+    /// online here is asked after again, so that the list shows where it plays.
     /// </summary>
     public void UpdateRecentFriends(float tickTime)
     {
+        foreach (var relation in relations)
+        {
+            if (IsFriendship(relation.Value))
+            {
+                remotePlayerCache.GetPlayerData(relation.Key);
+            }
+        }
         recentClock += tickTime;
         var changed = false;
         foreach (var player in remotePlayerCache.GetCachedPlayers().Values)

@@ -682,6 +682,7 @@ public partial class GameServer : GameBase
 		EntHand.Viewpoints.Remove(pid);
 		EntHand.shortIdSystem.DeregisterPlayer(pid);
 		PlayerDir.AllPlayerRecords.Remove(pid);
+		UpdateProc();
 	}
 
 	#region unit queries
@@ -1194,9 +1195,47 @@ public partial class GameServer : GameBase
 		SendPlayerToServer(playerRecord, portal.TargetHost);
 	}
 
+	/// <summary>
+	/// The player goes to the server that the account service says the target plays on, if it is
+	/// another one (the target's plane is then met on joining, ServerRequestSpawnPlayerPlane).
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeToPlayerServer(GeneralID targetPlayer, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		var target = Persist.backendClient.GetUserServer(targetPlayer);
+		target.OnComplete += _ =>
+		{
+			if (!target.IsFaulted && target.Result.Server != null && target.Result.Server.procId != GetProcId())
+			{
+				SendPlayerToServer(playerRecord, target.Result.Server.ToRegisteredHost());
+			}
+		};
+	}
+
+	/// <summary>
+	/// Tells the account service of this server (how to reach it) and of the players it holds now,
+	/// so that a player's friends elsewhere find where it plays.
+	/// </summary>
+	private void UpdateProc()
+	{
+		var host = new Allera.ServerHost
+		{
+			procId = GetProcId(),
+			procName = EntHand.GetScenario(),
+			role = currentTerrainConfig.role,
+			protocolVersion = EntityHandler.gameProtocolVersion,
+			ips = new[] { LocalPeer.EndPoint },
+			peerId = LocalPeer.Id,
+			isReady = true,
+			isReadyAndNotClosing = true,
+			playersConnected = PlayerDir.AllPlayerRecords.Count,
+		};
+		Persist.backendClient.UpdateProc(host, PlayerDir.AllPlayerRecords.Values.Select(player => player.accountId).ToList());
 	}
 
 	/// <summary>
@@ -1823,6 +1862,7 @@ public partial class GameServer : GameBase
 		playerRecord.playerData = playerData;
 		playerRecord.accountId = playerData.accountId;
 		Jot.Out("Accepted player", playerData.playerName, playerData.accountId, pid);
+		UpdateProc();
 		QuestManager.Instance.ProcessInstancesFromPlayerData(playerRecord, true);
 
 		int clientHostSpace = EntHand.shortIdSystem.RegisterPlayer(pid);
@@ -2300,7 +2340,8 @@ public partial class GameServer : GameBase
 
 	/// <summary>
 	/// What the asking player may know of a player on this server: its name, plane and pilot; of
-	/// an account that is not here, that it is not.
+	/// an account that plays on another server, its name and that server (as the account service
+	/// has it), which the player may join; of one that plays nowhere, that it is not here.
 	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestRemotePlayerData(GeneralID accountId, Copper.MessageInfo info)
@@ -2308,7 +2349,20 @@ public partial class GameServer : GameBase
 		PlayerRecord other = PlayerDir.GetPlayerRecordByAccountId(accountId);
 		if (other == null || other.playerData == null)
 		{
-			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveAbsenceOfRemotePlayerData(accountId));
+			var elsewhere = Persist.backendClient.GetUserServer(accountId);
+			elsewhere.OnComplete += _ =>
+			{
+				Allera.ServerHost server = elsewhere.IsFaulted ? null : elsewhere.Result.Server;
+				if (server == null || server.procId == GetProcId())
+				{
+					LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveAbsenceOfRemotePlayerData(accountId));
+					return;
+				}
+				// a plane level of 0 and a blank pilot: the client keeps the portrait it has of the player
+				LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveRemotePlayerData(
+					0, accountId, elsewhere.Result.Username, false, 0, new Pilot(accountId, false, false) { portrait = new Portrait() }, null,
+					server.procName, server.isReadyAndNotClosing));
+			};
 			return;
 		}
 		PlaneRecord plane = other.currentPlaneRecord;

@@ -51,6 +51,9 @@ namespace AlleraServer
         readonly Dictionary<string, Account> m_Sessions = new Dictionary<string, Account>();
         readonly Dictionary<string, Upload> m_Uploads = new Dictionary<string, Upload>();
         readonly JsonArray m_Nexus = new JsonArray();
+        /// <summary>The game servers by procid, as each told of itself, and the server each user plays on.</summary>
+        readonly Dictionary<string, JsonObject> m_Procs = new Dictionary<string, JsonObject>();
+        readonly Dictionary<string, string> m_UserProcs = new Dictionary<string, string>();
         /// <summary>Account items given to accounts by name (lower case) before they exist.</summary>
         readonly List<KeyValuePair<string, JsonObject>> m_Given = new List<KeyValuePair<string, JsonObject>>();
 
@@ -184,6 +187,17 @@ namespace AlleraServer
                     return FindByName(Str(json, "username")) == null ? Error(404, "AccountNotFound") : Ok(null);
             }
             Account account;
+            if (method == "PUT" && path[0] == "procs" && path.Length == 2)
+                return UpdateProc(path[1], json);
+            if (method == "GET" && path[0] == "users" && path.Length == 3 && path[2] == "server")
+            {
+                // a game server asks where a player's friend plays
+                account = m_Accounts.Find(a => a.Id == path[1]);
+                string procId;
+                if (account == null) return Error(404, "user_missing");
+                return Ok(new JsonObject { ["userid"] = account.Id, ["username"] = account.Username,
+                    ["server"] = m_UserProcs.TryGetValue(account.Id, out procId) ? m_Procs[procId].DeepClone() : null });
+            }
             if (method == "GET" && path[0] == "sessions" && path.Length == 2)
                 return m_Sessions.TryGetValue(path[1], out account) ? Ok(AccountJson(account, path[1])) : Error(404, "session_invalid");
             if (path[0] != "users" || path.Length < 2) return Error(404, "not_found");
@@ -221,6 +235,19 @@ namespace AlleraServer
                 return account.Characters.Remove(path[3]) ? Ok(null) : Error(404, "character_missing");
             if (path.Length == 5 && path[2] == "payments" && method == "POST") return Error(402, "unpaid");
             return Error(404, "not_found");
+        }
+
+        /// <summary>A game server tells of itself and of the users it holds now: they play there, and those it
+        /// listed before and lists no more play nowhere (unless another server has listed them since).</summary>
+        Reply UpdateProc(string procId, JsonObject proc)
+        {
+            proc["procid"] = procId;
+            m_Procs[procId] = proc;
+            foreach (var user in m_UserProcs.Where(user => user.Value == procId).ToList())
+                m_UserProcs.Remove(user.Key);
+            foreach (var user in proc["users"] as JsonArray ?? new JsonArray())
+                m_UserProcs[(string)user] = procId;
+            return Ok(null);
         }
 
         Reply Login(string username, string password)

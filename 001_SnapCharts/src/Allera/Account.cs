@@ -15,6 +15,11 @@ namespace Allera {
         /// </summary>
         public List<ServerHost> NexusServers = null;
         /// <summary>
+        /// The game server the user plays on, as the servers tell the service; null while it plays
+        /// on none.
+        /// </summary>
+        public ServerHost Server = null;
+        /// <summary>
         /// Zero until a value is assigned.
         /// </summary>
         public int LockedUntil = 0;

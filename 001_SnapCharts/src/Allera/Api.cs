@@ -191,6 +191,42 @@ namespace Allera {
         }
         #endregion
 
+        #region game servers
+        /// <summary>
+        /// Tells the service of this game server and of the users it holds now: a user plays where
+        /// the last server to list it says, until that server lists it no more.
+        /// </summary>
+        public UTask UpdateProc(ServerHost host, List<GeneralID> userIds) {
+            var body = new JsonData();
+            body["procname"] = host.procName;
+            body["role"] = host.role.ToString().ToLower();
+            body["protocolversion"] = host.protocolVersion;
+            body["ips"] = new JsonData();
+            body["ips"].SetJsonType(JsonType.Array);
+            foreach (var ip in host.ips) {
+                body["ips"].Add(ip);
+            }
+            body["peerid"] = host.peerId.ToString();
+            body["isready"] = host.isReady;
+            body["isreadyandnotclosing"] = host.isReadyAndNotClosing;
+            body["playersconnected"] = host.playersConnected;
+            body["users"] = new JsonData();
+            body["users"].SetJsonType(JsonType.Array);
+            foreach (var userId in userIds) {
+                body["users"].Add(userId.ToBase64());
+            }
+            return Call<object>("PUT", "/procs/" + Uri.EscapeDataString(host.procId), body, null);
+        }
+
+        /// <summary>
+        /// The user's name and the game server it plays on (Account.Server, null while it plays on
+        /// none); a game server asks this of a player's friend.
+        /// </summary>
+        public UTask<Account> GetUserServer(GeneralID userId) {
+            return Call("GET", UserPath(userId) + "/server", null, ReadAccount);
+        }
+        #endregion
+
         #region service
         public UTask<string> GetMyRegion() {
             return Call("GET", "/region", null, data => data.GetChildS("region", AlleraConst.REGION_UNKNOWN));
@@ -330,6 +366,10 @@ namespace Allera {
                 for (int i = 0; i < servers.Count; i++) {
                     account.NexusServers.Add(ReadServerHost(servers[i]));
                 }
+            }
+            var server = data.GetChild("server");
+            if (server != null && server.IsObject) {
+                account.Server = ReadServerHost(server);
             }
             return account;
         }

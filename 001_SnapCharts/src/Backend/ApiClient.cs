@@ -49,6 +49,11 @@ namespace Backend {
 			AllocateUserUploadSlot(GeneralID userId, string sessionTicket, string path, string tag, string comment, string mime);
 
 		UTask
+			UpdateProc(ServerHost host, System.Collections.Generic.List<GeneralID> userIds);
+		UTask<Account>
+			GetUserServer(GeneralID userId);
+
+		UTask
 			IsReachable();
 
 		UTask

@@ -48,6 +48,8 @@ namespace Backend
         public abstract UTask DeleteCharacter(GeneralID accountId, string sessionTicket, string characterId);
         public abstract UTask<List<Allera.Item>> GetUserInventory(GeneralID accountId, string sessionTicket);
         public abstract UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason);
+        public abstract UTask UpdateProc(Allera.ServerHost host, List<GeneralID> userIds);
+        public abstract UTask<Allera.Account> GetUserServer(GeneralID userId);
         public abstract UTask SendAccountRecoveryEmail(string email);
         public abstract UTask SendAccountRecoveryUsername(string username);
         public abstract UTask<string> GetRegionByIp(string ip);
@@ -237,6 +239,16 @@ namespace Backend
         public override UTask GiveUserItem(GeneralID accountId, string sessionTicket, Allera.Item item, string reason)
         {
             return client.GiveUserItem(accountId, sessionTicket, item, reason);
+        }
+
+        public override UTask UpdateProc(Allera.ServerHost host, List<GeneralID> userIds)
+        {
+            return client.UpdateProc(host, userIds);
+        }
+
+        public override UTask<Allera.Account> GetUserServer(GeneralID userId)
+        {
+            return client.GetUserServer(userId);
         }
 
         public override UTask<string> GetRegionByIp(string ip)

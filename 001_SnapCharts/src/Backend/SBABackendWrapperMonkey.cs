@@ -339,6 +339,26 @@ namespace Backend
             }
             return DelayTask(backend.GiveUserItem(accountId, sessionTicket, item, reason));
         }
+        public override UTask UpdateProc(ServerHost host, List<GeneralID> userIds)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<object>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.UpdateProc(host, userIds));
+        }
+        public override UTask<Account> GetUserServer(GeneralID userId)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<Account>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.GetUserServer(userId));
+        }
         public override UTask<string> GetRegionByIp(string ip)
         {
             Jot.Msg("backendmonkey", "GetRegionByIp", ip);

@@ -123,6 +123,9 @@ public class Peer
   /// <summary>The port the peer's socket is bound to.</summary>
   public int Port { get { return m_netPeer.Port; } }
 
+  /// <summary>The address and port the peer's socket is bound to, "address:port".</summary>
+  public string EndPoint { get { return new IPEndPoint(m_netPeer.Configuration.LocalAddress, Port).ToString(); } }
+
   public bool IsServer { get { return (Role & PeerRole.Server) == PeerRole.Server; } }
   public bool IsClient { get { return (Role & PeerRole.Client) == PeerRole.Client; } }
 
