@@ -187,9 +187,12 @@ public static class SceneBuilder
         // a loot bag: a trigger that the plane flying into it collects
         var bag = UnitPrefab("LootBag", typeof(LootBagScript));
         bag.AddComponent<CircleCollider2D>().isTrigger = true;
+        // a portal: a trigger, a few units wide, that the local plane flies into
+        var portal = BuildingPrefab("Portal", "TDYR.Portal");
+        portal.GetComponent<CircleCollider2D>().radius = 3;
         prefabs.prefabTable = new[] { bullet, generic, UnitPrefab("player", typeof(PlayerScript)), bag, QuestGiverPrefab("harbor_master"),
             BuildingPrefab("storage", "StorageBuilding"), BuildingPrefab("store", "StoreBuilding"), BuildingPrefab("hangar", "Hangar"),
-            BuildingPrefab("pilot_school", "PilotSchoolBuilding") };
+            BuildingPrefab("pilot_school", "PilotSchoolBuilding"), portal };
         prefabs.genericPrefabIndex = 1;
         prefabs.playerPlanePrefabIndex = 2;
         // an abuse report posts the log that the log watcher keeps
@@ -775,7 +778,8 @@ public static class SceneBuilder
     }
 
     /// <summary>A building (the storage, the store, the hangar, the pilot school): a trigger that the
-    /// local plane docks in, which opens the building's screen.</summary>
+    /// local plane docks in, which opens the building's screen; or a portal, whose trigger takes the
+    /// plane through.</summary>
     static GameObject BuildingPrefab(string name, string component)
     {
         var building = GameType(component);
@@ -804,6 +808,11 @@ public static class SceneBuilder
         var unknownArt = Prefab("UnknownArt", typeof(ArtInfo));
         FillWithBlanks(unknownArt.GetComponent<ArtInfo>(), 1);
         pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
+        // a portal's art, its carrier (blank, its signs holding their texts)
+        var portalArt = Prefab("PortalCarrierPrefab", typeof(ArtInfo), typeof(TDYR.PortalCarrierController));
+        FillWithBlanks(portalArt.GetComponent<ArtInfo>(), 1);
+        FillWithBlanks(portalArt.GetComponent<TDYR.PortalCarrierController>(), 1);
+        pools.transform.Find("Planes").GetComponent<SpawnPool>().preloadPrefabs.Add(portalArt.transform);
         // and an item icon (the store's products, the trade's items)
         pools.transform.Find("Items").GetComponent<SpawnPool>().preloadPrefabs.Add(unknownArt.transform);
         // the flash a gun shows as it fires, which emits nothing

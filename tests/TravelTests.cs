@@ -9,7 +9,8 @@ using Xunit;
 
 // The Nexus server's store, driven by the messages its players' clients send, and the secure trade
 // between two players at the keys; a player's switch to the nexus server of this machine, to
-// another nexus server through the options' Switch nexus, and to the server its friend plays on.
+// another nexus server through the options' Switch nexus, to the server its friend plays on, and
+// to the tutorial's and a dungeon's server and back.
 public class TravelTests
 {
     static string[] Cargo(PlayerRecord player)
@@ -282,5 +283,90 @@ public class TravelTests
                 }
             }
         }
+    }
+
+    /// <summary>A player on the Nexus at the keys types /tutorial: with no tutorial server listed the Nexus
+    /// server can't start one for it and the player stays; once the account service lists the tutorial's
+    /// server, the Nexus sends the player there and its plane takes off; the exit portal by the start takes
+    /// it home to the Nexus, the tutorial marked finished.</summary>
+    [Fact]
+    public void TutorialTypedOnTheNexusTakesThePlayerToTheTutorialServerWhoseExitPortalTakesItHome()
+    {
+        using (var client = new HudTests.Client(false, scenario: "Nexus"))
+        using (var tutorial = StartBesideTheNexus(client, "DungeonTutorialWalker", out int port))
+        {
+            client.Pump(() => tutorial.Log.Contains("Placed exit portal to RegisteredHost(nexus") ? tutorial : null, 60);
+            client.Send(GeneratedDispatcher.Pack_ServerSendMeToTutorial("DungeonTutorialWalker"));
+            client.Pump(() => client.Log.Contains("failed to start a tutorial instance for player Pilot") ? client : null);
+            client.Accounts.AddServer("tutorial", "DungeonTutorialWalker", "tutorial", port, EntityHandler.gameProtocolVersion, 50);
+            HudTests.Client.Type("/tutorial");
+            client.Pump(() => tutorial.Log.Contains("Spawned PlaneRecord") ? client : null, 60);
+            Assert.Contains("Sending Pilot to RegisteredHost(tutorial", client.Log);
+            Assert.True(FlyIntoTheExitPortal(client).playerData.hasFinishedAnyTutorial);
+            client.AssertLoggedNoException();
+        }
+    }
+
+    /// <summary>A player on the Nexus uses a dungeon key from its cargo: with the dungeon's server not
+    /// listed, the portal that opens by its plane stays shut; once it is listed, the next key's portal
+    /// takes the plane to the dungeon's server, whose exit portal by the start takes it home to the Nexus,
+    /// the dungeon marked finished.</summary>
+    [Fact]
+    public void ADungeonKeysPortalTakesThePlayerToTheDungeonServerWhoseExitPortalTakesItHome()
+    {
+        using (var client = new HudTests.Client(false, scenario: "Nexus"))
+        using (var dungeon = StartBesideTheNexus(client, "DungeonCloudKeep", out int port))
+        {
+            client.Pump(() => dungeon.Log.Contains("Placed exit portal to RegisteredHost(nexus") ? dungeon : null, 60);
+            var player = client.Player;
+            foreach (var key in new[] { "key-1", "key-2" })
+                client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create(key), GameBase.GetItem("cloud_keep_key")));
+            var cargo = client.Game.GetLocalPlayerRecord().currentPlaneRecord.stdInv;
+            client.Pump(() => cargo.CargoUsedCount == 2 ? cargo : null);
+            Func<TDYR.Portal> useKey = () =>
+            {
+                var position = new Inventory.InventoryPosition(Inventory.InventoryLocation.Cargo, cargo.Cargo.ToList().FindIndex(item => item != null));
+                client.Game.TryEquippingItem(cargo, position, cargo.Get(position), UnitScript.localPlayerUnitScript);
+                return client.Pump(() => UnityEngine.Object.FindObjectsOfType<TDYR.Portal>().LastOrDefault(p => p.gameBase == client.Game && p.IsDungeonPortal));
+            };
+            var shut = useKey();
+            Assert.Equal("Cloud Keep", shut.Title);
+            client.Game.SendPlayerThroughPortal(shut.shortId);
+            client.Pump(() => ChatPanel.Instance.ChatText.text.Contains(TextMachine.GetUI("error_portal")) ? client : null);
+
+            client.Accounts.AddServer("dungeon", "DungeonCloudKeep", "dungeon", port, EntityHandler.gameProtocolVersion, 50);
+            useKey();
+            client.Pump(() => dungeon.Log.Contains("Spawned PlaneRecord") ? client : null, 60);
+            Assert.Contains("Sending Pilot to RegisteredHost(dungeon", client.Log);
+            Assert.Contains("DungeonCloudKeep", FlyIntoTheExitPortal(client).playerData.finishedDungeonTypes);
+            client.AssertLoggedNoException();
+        }
+    }
+
+    /// <summary>A server of the map (its scenario) started on a port of its own beside the client's Nexus,
+    /// which the account service lists as the nexus its exit portal leads to.</summary>
+    static StartTests.Game StartBesideTheNexus(HudTests.Client client, string scenario, out int port)
+    {
+        client.Accounts.AddNexus("nexus", client.Server.Game.LocalPeer.Port, EntityHandler.gameProtocolVersion, 50);
+        port = StartTests.FreeUdpPort();
+        return StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port.ToString(), "-scenario", scenario,
+            "ALLERA_URL=" + client.Accounts.Url, "ALLERA_SECRET=test-key");
+    }
+
+    /// <summary>The player's plane flies into the exit portal by the start of the server it is on (and
+    /// stays in it until it goes through: the client's portal object, reused from its pool, may still wait
+    /// a few seconds after its last use); the player, home on the client's Nexus, as that server has it
+    /// once its data is loaded.</summary>
+    static PlayerRecord FlyIntoTheExitPortal(HudTests.Client client)
+    {
+        var exit = client.Pump(() => UnityEngine.Object.FindObjectsOfType<TDYR.Portal>().FirstOrDefault(p => p.gameBase == client.Game && p.IsDungeonExit), 30);
+        var plane = client.Pump(() => UnitScript.localPlayerUnitScript);
+        client.Pump(() =>
+        {
+            plane.transform.position = exit.transform.position;
+            return client.Game.ClientUIState == GameClient.ClientUIStateEnum.EnteringPortal ? client : null;
+        }, 30);
+        return client.Pump(() => client.Server.Game.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.playerData != null
+            && p.playerData.finishedDungeonTypes.Count > 0), 60);
     }
 }

@@ -9,6 +9,9 @@ public class DungeonAction : IActionableConfig
 {
     public string type = null;
 
+    /// <summary>How long a key's portal stays open.</summary>
+    const float PORTAL_SECONDS = 60f;
+
     private string name = null;
 
     
@@ -37,7 +40,14 @@ public class DungeonAction : IActionableConfig
     {
         if (us != null)
         {
-            gameServer.SpawnPortal(us.transform.position, null, true, type);
+            // The portal opens where the plane is, to the server that the account service runs for
+            // the dungeon (none: it stays shut), for as long as its countdown runs.
+            Vector3 position = us.transform.position;
+            gameServer.FindServer(type, ServerRole.Dungeon, host =>
+            {
+                float now = gameServer.EntHand.GetServerGameTime();
+                gameServer.SpawnPortal(position, host, true, type, now, now + PORTAL_SECONDS);
+            });
         }
     }
 

@@ -257,7 +257,12 @@ public partial class GameClient : GameBase
     {
         bool shouldGiveTutorial = IsInitialTutorialPossible(!ignoreCheck, true);
         if (ignoreCheck || shouldGiveTutorial)
+        {
+            // The basic tutorial of the class a new player starts with, as the first plane choice
+            // sends the player to.
+            requestedTutorialDungeon = SBConfig.Instance.GetPlayerClassConfig(globals.startingPlaneClass).basicTutorial;
             this.SetClientUIState(ClientUIStateEnum.InitialTutorialDung);
+        }
     }
 
     [Message(MessageSemantic.Normal)]

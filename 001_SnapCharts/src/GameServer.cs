@@ -1129,9 +1129,37 @@ public partial class GameServer : GameBase
 
 	#region travel
 
+	/// <summary>
+	/// The player goes to a server of the tutorial that the account service runs; without one the
+	/// player stays.
+	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerSendMeToTutorial(string tutorialDungeon, Copper.MessageInfo info)
 	{
+		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
+		if (playerRecord == null)
+		{
+			return;
+		}
+		FindServer(tutorialDungeon, ServerRole.Tutorial, host =>
+		{
+			if (host == null)
+			{
+				Jot.Error("failed to start a tutorial instance for player", playerRecord.GetPlayerNameOrDefault("?"));
+				return;
+			}
+			SendPlayerToServer(playerRecord, host);
+		});
+	}
+
+	/// <summary>
+	/// Asks the account service for a server of the scenario in the role (a dungeon's, a
+	/// tutorial's, a nexus); found is given its host, or null when the service has none.
+	/// </summary>
+	public void FindServer(string scenario, ServerRole role, Action<Copper.RegisteredHost> found)
+	{
+		var serverTask = Persist.backendClient.StartServer(new Allera.ServerStartInfo { scenario = scenario, role = role.ToString().ToLower() });
+		serverTask.OnComplete += _ => found(serverTask.IsFaulted ? null : serverTask.Result.ToRegisteredHost());
 	}
 
 	/// <summary>

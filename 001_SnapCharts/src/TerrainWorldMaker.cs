@@ -44,6 +44,9 @@ public class TerrainWorldMaker : WorldMaker
 
     static readonly Predicate<UnitReference> s_anyUnit = unit => true;
 
+    /// <summary>How far behind the players' start (towards the centre) a dungeon's exit portal stands.</summary>
+    const float EXIT_PORTAL_DISTANCE = 20f;
+
     public TerrainWorldMaker(GameServer server, TerrainConfig terrain, int seed)
     {
         this.server = server;
@@ -116,6 +119,17 @@ public class TerrainWorldMaker : WorldMaker
         {
             server.EntHand.CreateEntity(building.Key, building.Value, 0f, 0f, server.LocalPeer.Id, Team.playerTeam, EntityHandler.NO_UNIT_REF, null);
             Jot.Out("Placed", building.Key, "at", building.Value);
+        }
+        // A dungeon's or a tutorial's way home stands a short way behind the players' start: an
+        // exit portal to a nexus that the account service runs (none: it stays shut).
+        if (terrain.role == ServerRole.Dungeon || terrain.role == ServerRole.Tutorial)
+        {
+            Vector2 exit = playerStart - playerStart.normalized * EXIT_PORTAL_DISTANCE;
+            server.FindServer("Nexus", ServerRole.Nexus, nexus =>
+            {
+                server.SpawnPortal(exit, nexus, false, null, 0f, 0f, true, true);
+                Jot.Out("Placed exit portal to", nexus, "at", exit);
+            });
         }
         spawnRng = Rng.Create(seed, 1);
         foreach (UnitConfig unit in SBConfig.Instance.GetAllUnitConfigs())

@@ -54,6 +54,8 @@ namespace AlleraServer
         /// <summary>The game servers by procid, as each told of itself, and the server each user plays on.</summary>
         readonly Dictionary<string, JsonObject> m_Procs = new Dictionary<string, JsonObject>();
         readonly Dictionary<string, string> m_UserProcs = new Dictionary<string, string>();
+        /// <summary>The servers of a scenario in a role (a dungeon's, a tutorial's), apart from the nexus servers.</summary>
+        readonly JsonArray m_Servers = new JsonArray();
         /// <summary>Account items given to accounts by name (lower case) before they exist.</summary>
         readonly List<KeyValuePair<string, JsonObject>> m_Given = new List<KeyValuePair<string, JsonObject>>();
 
@@ -87,6 +89,31 @@ namespace AlleraServer
                     ["protocolversion"] = protocolVersion,
                     ["ips"] = new JsonArray("127.0.0.1:" + port),
                     ["peerid"] = (m_Nexus.Count + 1).ToString(CultureInfo.InvariantCulture),
+                    ["isready"] = true,
+                    ["isreadyandnotclosing"] = true,
+                    ["playersconnected"] = 0,
+                    ["playersconnectedorinfamily"] = 0,
+                    ["playersmax"] = playersMax,
+                });
+            }
+        }
+
+        /// <summary>Lists a server of this machine (127.0.0.1:port) that runs the scenario in the role ("dungeon",
+        /// "tutorial"): the service names it to a game server that asks for one (POST servers); it isn't a nexus.</summary>
+        public void AddServer(string procName, string scenario, string role, int port, string protocolVersion, int playersMax)
+        {
+            lock (m_Lock)
+            {
+                m_Servers.Add(new JsonObject
+                {
+                    ["procid"] = NewId(),
+                    ["procname"] = procName,
+                    ["scenario"] = scenario,
+                    ["role"] = role,
+                    ["region"] = Region,
+                    ["protocolversion"] = protocolVersion,
+                    ["ips"] = new JsonArray("127.0.0.1:" + port),
+                    ["peerid"] = port.ToString(CultureInfo.InvariantCulture),
                     ["isready"] = true,
                     ["isreadyandnotclosing"] = true,
                     ["playersconnected"] = 0,
@@ -181,6 +208,7 @@ namespace AlleraServer
                 case "POST login/external": return LoginExternal(Str(json, "auth"), Str(json, "ticket"));
                 case "POST users": return SignUp(json);
                 case "POST queue/check": return Error(404, "queue_missing");
+                case "POST servers": return StartServer(Str(json, "scenario"), Str(json, "role"));
                 case "POST recovery/username":
                     if (string.IsNullOrEmpty(Str(json, "username"))) return Error(400, "InvalidParams");
                     // the stand-in sends no mail
@@ -248,6 +276,15 @@ namespace AlleraServer
             foreach (var user in proc["users"] as JsonArray ?? new JsonArray())
                 m_UserProcs[(string)user] = procId;
             return Ok(null);
+        }
+
+        /// <summary>A game server asks for a server of the scenario in the role: the stand-in starts none, it names
+        /// one listed for them (for the nexus role, a nexus server), else answers server_missing.</summary>
+        Reply StartServer(string scenario, string role)
+        {
+            var server = role == "nexus" ? m_Nexus.FirstOrDefault()
+                : m_Servers.FirstOrDefault(s => (string)s["scenario"] == scenario && (string)s["role"] == role);
+            return server == null ? Error(404, "server_missing") : Ok(server.DeepClone());
         }
 
         Reply Login(string username, string password)

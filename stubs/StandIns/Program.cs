@@ -6,6 +6,7 @@
 //   dotnet run --project stubs/StandIns -- [-nexus PORT]... [-admin NAME]...
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DarkConfig;
 using UnityEngine;
@@ -25,6 +26,9 @@ public static class Program
         {
             if (args[i] == "-nexus")
                 accounts.AddNexus("nexus-" + args[i + 1], int.Parse(args[i + 1]), EntityHandler.gameProtocolVersion, 50);
+            // -tutorial PORT, -dungeon PORT: the tutorial's or the dungeon's server of this machine
+            else if (args[i] == "-tutorial" || args[i] == "-dungeon")
+                AddServer(accounts, args[i].Substring(1), int.Parse(args[i + 1]));
             else if (args[i] == "-admin")
                 accounts.GiveItem(args[i + 1], "admin", "admin");
         }
@@ -40,5 +44,15 @@ public static class Program
                 for (; reported < errors.Events.Count; reported++)
                     Console.WriteLine("Error tracking: " + errors.Events[reported]["message"]);
         }
+    }
+
+    /// <summary>Lists the server of this machine on the port as the server of the map of that role ("tutorial",
+    /// "dungeon"), under the map's name, its scenario.</summary>
+    static void AddServer(AlleraServer.AccountService accounts, string role, int port)
+    {
+        var path = Path.Combine(Application.dataPath, "Resources", "Configs", "territories.bytes");
+        var map = Config.LoadDocFromString(File.ReadAllText(path), "territories").Values
+            .First(m => m["role"].StringValue.Equals(role, StringComparison.OrdinalIgnoreCase));
+        accounts.AddServer(role + "-" + port, map["name"].StringValue, role, port, EntityHandler.gameProtocolVersion, 50);
     }
 }

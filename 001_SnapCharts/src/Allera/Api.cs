@@ -239,6 +239,14 @@ namespace Allera {
         public UTask IsReachable() {
             return Call<object>("GET", "/ping", null, null);
         }
+
+        /// <summary>
+        /// A game server of the scenario in the role (a dungeon's, a tutorial's) that the service
+        /// runs for the servers that ask ("server_missing" when it has none).
+        /// </summary>
+        public UTask<ServerHost> StartServer(ServerStartInfo info) {
+            return CallText("POST", "/servers", JsonMapper.ToJson(info), text => ReadServerHost(JsonMapper.ToObject(text)));
+        }
         #endregion
 
         #region requests

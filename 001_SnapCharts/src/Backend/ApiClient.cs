@@ -55,6 +55,8 @@ namespace Backend {
 
 		UTask
 			IsReachable();
+		UTask<ServerHost>
+			StartServer(ServerStartInfo info);
 
 		UTask
 			ResendEmailVerificationKey();

@@ -37,6 +37,7 @@ namespace Backend
         protected void DeliverTrackTiming(Allera.Timing t) { EvTrackTiming?.Invoke(t); }
 
         public abstract UTask IsReachable();
+        public abstract UTask<Allera.ServerHost> StartServer(Allera.ServerStartInfo info);
         public abstract UTask<Allera.AccountOrQueueToken> Login(string username, string password);
         public abstract UTask<Allera.AccountOrQueueToken> LoginExternalAuth(string externalAuthName, string externalAuthTicket);
         public abstract UTask<Allera.AccountOrQueueToken> Signup(string username, string password, string email, string steamTicket, string netEaseTicket);
@@ -214,6 +215,11 @@ namespace Backend
         public override UTask<Allera.Account> GetSessionAccount(string sessionTicket)
         {
             return client.GetSessionAccount(sessionTicket);
+        }
+
+        public override UTask<Allera.ServerHost> StartServer(Allera.ServerStartInfo info)
+        {
+            return client.StartServer(info);
         }
 
         public override UTask<List<Allera.Character>> GetCharacters(GeneralID accountId, string sessionTicket)

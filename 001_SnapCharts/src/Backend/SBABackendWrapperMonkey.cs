@@ -289,6 +289,16 @@ namespace Backend
             }
             return DelayTask(backend.GetSessionAccount(sessionTicket));
         }
+        public override UTask<ServerHost> StartServer(ServerStartInfo info)
+        {
+            if (FailedByChance())
+            {
+                var ret = new UTask<ServerHost>();
+                Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
+                return ret;
+            }
+            return DelayTask(backend.StartServer(info));
+        }
         public override UTask<List<Character>> GetCharacters(GeneralID accountId, string sessionTicket)
         {
             if (FailedByChance())
