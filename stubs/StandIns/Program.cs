@@ -1,9 +1,9 @@
 // Starts the stand-in servers of stubs/ for a try, until it is stopped: the account service (AlleraServer)
 // and the analytics (PhantasmServer) on the `connection` config's addresses, and the error tracking
-// (SentryServer), whose DSN it prints for SENTRY_DSN. As the account service's operator, it lists nexus
-// servers of this machine and gives named accounts the account item tagged admin. It prints the calls the
-// account service answers and the messages of the events the error tracking is sent.
-//   dotnet run --project stubs/StandIns -- [-nexus PORT]... [-admin NAME]...
+// (SentryServer), whose DSN it prints for SENTRY_DSN. As the account service's operator, it lists nexus,
+// tutorial and dungeon servers of this machine and gives named accounts the account item tagged admin. It
+// prints the calls the account service answers and the messages of the events the error tracking is sent.
+//   dotnet run --project stubs/StandIns -- [-nexus PORT]... [-tutorial PORT] [-dungeon PORT] [-admin NAME]...
 using System;
 using System.IO;
 using System.Linq;
