@@ -429,9 +429,7 @@ public class PlayerHud : MonoBehaviour {
 			// SetBool is skipped when the object was just deactivated, because isActiveAndEnabled
 			// is then false.
 			EarlyAccessMessage.gameObject.SetActive(doesShow);
-			UICoreControlGroup notice = LegalNoticeModal.GetComponent<UICoreControlGroup>();
-			if (!doesShow && LegalNoticeModal.IsOpen() && notice.focusManager == null)
-				UICoreFocusManager.Instance.AddToExistingTopLayer(notice, false);
+			FocusLegalNotice();
 			if (EarlyAccessMessage.isActiveAndEnabled) {
 				// if you hide before the object is alive it blows up
 				EarlyAccessMessage.SetBool("Visible", doesShow);
@@ -1978,12 +1976,19 @@ public class PlayerHud : MonoBehaviour {
 	public LegalNoticeModalUI LegalNoticeModal;
 
 	public void ShowLegalNotice(string legalNoticeId) {
-		bool wasOpen = LegalNoticeModal.IsOpen();
 		LegalNoticeModal.Show(legalNoticeId);
-		// The notice takes the player's input once the menus open beside it are put away, and once the
-		// early access message, which any key passes, is gone (ShowEarlyAccessMessage).
-		if (!wasOpen && !EarlyAccessMessage.gameObject.activeInHierarchy)
-			UICoreFocusManager.Instance.AddToExistingTopLayer(LegalNoticeModal.GetComponent<UICoreControlGroup>(), false);
+		FocusLegalNotice();
+	}
+
+	/// <summary>
+	/// An open notice not yet in the focus manager takes the player's input once the menus open
+	/// beside it are put away, but not under the early access message, which any key passes: it is
+	/// called again when the message goes.
+	/// </summary>
+	void FocusLegalNotice() {
+		UICoreControlGroup notice = LegalNoticeModal.GetComponent<UICoreControlGroup>();
+		if (LegalNoticeModal.IsOpen() && notice.focusManager == null && !EarlyAccessMessage.gameObject.activeInHierarchy)
+			UICoreFocusManager.Instance.AddToExistingTopLayer(notice, false);
 	}
 
 	public void HideLegalNotice() {
