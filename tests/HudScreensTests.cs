@@ -256,7 +256,7 @@ public class HudScreensTests
             var cargo = GameClient.Instance.GetLocalPlayerRecord().currentPlaneRecord.stdInv;
             client.Pump(() => cargo.CargoUsedCount > 0 ? cargo : null);
             // the plane flies into the storage building and docks
-            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == GameClient.Instance);
+            var building = HudTests.Client.Building("storage");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             var storage = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
             Assert.Equal("Inventory", storage.LeftMenu.TitleUGUI.text);
@@ -284,7 +284,7 @@ public class HudScreensTests
         {
             var player = client.Player;
             // the plane flies into the store building and docks: the store, with its title
-            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("store") && b.gameBase == GameClient.Instance);
+            var building = HudTests.Client.Building("store");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             var store = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStore>());
             Assert.Equal("General store", store.LeftMenu.TitleUGUI.text);
@@ -320,7 +320,7 @@ public class HudScreensTests
             // the plane flies into the hangar and docks: the plane selection, where Return takes the
             // first row, the player's biplane
             var plane = UnitScript.localPlayerUnitScript;
-            var hangar = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("hangar") && b.gameBase == GameClient.Instance);
+            var hangar = HudTests.Client.Building("hangar");
             Assert.Equal("Hangar", hangar.Title);
             plane.transform.position = hangar.transform.position;
             client.Pump(() => PlayerHud.Instance.ActiveScrollingMenu);
@@ -341,7 +341,7 @@ public class HudScreensTests
         {
             // a level-1 pilot docks: the sergeant's bark, and no school
             var plane = UnitScript.localPlayerUnitScript;
-            var school = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("pilot_school") && b.gameBase == GameClient.Instance);
+            var school = HudTests.Client.Building("pilot_school");
             Assert.Equal("Pilot school", school.Title);
             plane.transform.position = school.transform.position;
             client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The sergeant") ? client : null);
@@ -369,7 +369,7 @@ public class HudScreensTests
         {
             // the plane docks at the harbour master, whose quest the player accepts; its conversation
             // goes on with the select key until it ends; back closes the giver
-            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("harbor_master") && b.gameBase == GameClient.Instance);
+            var building = HudTests.Client.Building("harbor_master");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIQuestGiver>());
             HudTests.Client.Wait();

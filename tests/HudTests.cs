@@ -127,7 +127,8 @@ public class HudTests
                 return other.Log.Contains("OPEN VARIANT SELECT") ? other : null;
             }, 60);
             other.Type("<Return>");
-            return Pump(() => other.Log.Contains("SetClientUIState PlayingGame") ? other : null, 60);
+            WaitFor(other, "SetClientUIState PlayingGame");
+            return other;
         }
 
         /// <summary>The player presses the keys one after the other, each for a frame, a moment apart (and
@@ -174,6 +175,19 @@ public class HudTests
                 Thread.Sleep(10);
             }
             return found();
+        }
+
+        /// <summary>Runs frames until the other program logged the text (a minute at most): this process's
+        /// client and server run on meanwhile.</summary>
+        public void WaitFor(StartTests.Game other, string text)
+        {
+            Pump(() => other.Log.Contains(text) ? other : null, 60);
+        }
+
+        /// <summary>The building of that name that the world placed for this client (not the server's).</summary>
+        public static Building Building(string name)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith(name) && b.gameBase == GameClient.Instance);
         }
 
         /// <summary>What the client sends the server, as it sends it.</summary>
@@ -310,7 +324,7 @@ public class HudTests
             GameObject.Find("UIAutopilot(Clone)").GetComponent<PlayerUIAutopilot>().enabled = true;
             // the plane flies into the storage and docks, which opens its screen; the screen is closed (at
             // once, or after a few clicks) and the plane undocks
-            var building = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == GameClient.Instance);
+            var building = Client.Building("storage");
             var plane = UnitScript.localPlayerUnitScript;
             plane.transform.position = building.transform.position;
             client.Pump(() => plane.CurrentState == UnitScript.States.Dock_Intro || plane.CurrentState == UnitScript.States.Dock ? plane : null);

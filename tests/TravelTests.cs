@@ -187,7 +187,7 @@ public class TravelTests
             using (var other = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", otherPort.ToString(), "-scenario", "Nexus",
                 "ALLERA_URL=" + client.Accounts.Url, "ALLERA_SECRET=test-key"))
             {
-                client.Pump(() => other.Log.Contains("Server listening") ? other : null, 60);
+                client.WaitFor(other, "Server listening");
                 // the options' first row on the Nexus
                 HudTests.Client.Press(KeyCode.Escape, KeyCode.Return);
                 var menu = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUINexusSelectionMenu>());
@@ -197,7 +197,7 @@ public class TravelTests
                     string.Join(" ", row.GetComponentsInChildren<TMPro.TMP_Text>().Select(text => text.text))));
                 HudTests.Client.Press(KeyCode.DownArrow, KeyCode.Return);
                 client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(nexus-b") ? client : null);
-                client.Pump(() => other.Log.Contains("Spawned PlaneRecord") ? other : null, 60);
+                client.WaitFor(other, "Spawned PlaneRecord");
                 Assert.Contains("Accepted player Pilot", other.Log);
                 client.AssertLoggedNoException();
                 Assert.DoesNotContain("no ui text", client.Log);
@@ -259,11 +259,10 @@ public class TravelTests
             string port = StartTests.FreeUdpPort().ToString(), url = "ALLERA_URL=" + client.Accounts.Url, key = "ALLERA_SECRET=test-key";
             using (var world = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
             {
-                // (this process's client and server run on meanwhile)
-                client.Pump(() => world.Log.Contains("Server listening") ? world : null, 60);
+                client.WaitFor(world, "Server listening");
                 using (var ace = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "9", "Ace", url, key))
                 {
-                    client.Pump(() => world.Log.Contains("Spawned PlaneRecord") ? world : null, 60);
+                    client.WaitFor(world, "Spawned PlaneRecord");
                     // Ace, befriended before; the friends list (Tab) asks after it and shows it on skyreach
                     var aceId = GeneralID.FromBase64(Regex.Match(world.Log, @"Accepted player Ace (\S+)").Groups[1].Value);
                     GameClient.Instance.friendList.AddFriend(new RemotePlayerData { accountId = aceId, playerName = "Ace",
@@ -295,12 +294,12 @@ public class TravelTests
         using (var client = new HudTests.Client(false, scenario: "Nexus"))
         using (var tutorial = StartBesideTheNexus(client, "DungeonTutorialWalker", out int port))
         {
-            client.Pump(() => tutorial.Log.Contains("Placed exit portal to RegisteredHost(nexus") ? tutorial : null, 60);
+            client.WaitFor(tutorial, "Placed exit portal to RegisteredHost(nexus");
             client.Send(GeneratedDispatcher.Pack_ServerSendMeToTutorial("DungeonTutorialWalker"));
             client.Pump(() => client.Log.Contains("failed to start a tutorial instance for player Pilot") ? client : null);
             client.Accounts.AddServer("tutorial", "DungeonTutorialWalker", "tutorial", port, EntityHandler.gameProtocolVersion, 50);
             HudTests.Client.Type("/tutorial");
-            client.Pump(() => tutorial.Log.Contains("Spawned PlaneRecord") ? client : null, 60);
+            client.WaitFor(tutorial, "Spawned PlaneRecord");
             Assert.Contains("Sending Pilot to RegisteredHost(tutorial", client.Log);
             Assert.True(FlyIntoTheExitPortal(client).playerData.hasFinishedAnyTutorial);
             client.AssertLoggedNoException();
@@ -317,7 +316,7 @@ public class TravelTests
         using (var client = new HudTests.Client(false, scenario: "Nexus"))
         using (var dungeon = StartBesideTheNexus(client, "DungeonCloudKeep", out int port))
         {
-            client.Pump(() => dungeon.Log.Contains("Placed exit portal to RegisteredHost(nexus") ? dungeon : null, 60);
+            client.WaitFor(dungeon, "Placed exit portal to RegisteredHost(nexus");
             var player = client.Player;
             foreach (var key in new[] { "key-1", "key-2" })
                 client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create(key), GameBase.GetItem("cloud_keep_key")));
@@ -336,7 +335,7 @@ public class TravelTests
 
             client.Accounts.AddServer("dungeon", "DungeonCloudKeep", "dungeon", port, EntityHandler.gameProtocolVersion, 50);
             useKey();
-            client.Pump(() => dungeon.Log.Contains("Spawned PlaneRecord") ? client : null, 60);
+            client.WaitFor(dungeon, "Spawned PlaneRecord");
             Assert.Contains("Sending Pilot to RegisteredHost(dungeon", client.Log);
             Assert.Contains("DungeonCloudKeep", FlyIntoTheExitPortal(client).playerData.finishedDungeonTypes);
             client.AssertLoggedNoException();
