@@ -79,23 +79,7 @@ namespace AlleraServer
         public void AddNexus(string procName, int port, string protocolVersion, int playersMax)
         {
             lock (m_Lock)
-            {
-                m_Nexus.Add(new JsonObject
-                {
-                    ["procid"] = NewId(),
-                    ["procname"] = procName,
-                    ["role"] = "nexus",
-                    ["region"] = Region,
-                    ["protocolversion"] = protocolVersion,
-                    ["ips"] = new JsonArray("127.0.0.1:" + port),
-                    ["peerid"] = (m_Nexus.Count + 1).ToString(CultureInfo.InvariantCulture),
-                    ["isready"] = true,
-                    ["isreadyandnotclosing"] = true,
-                    ["playersconnected"] = 0,
-                    ["playersconnectedorinfamily"] = 0,
-                    ["playersmax"] = playersMax,
-                });
-            }
+                m_Nexus.Add(ServerJson(procName, "nexus", port, m_Nexus.Count + 1, protocolVersion, playersMax));
         }
 
         /// <summary>Lists a server of this machine (127.0.0.1:port) that runs the scenario in the role ("dungeon",
@@ -104,23 +88,30 @@ namespace AlleraServer
         {
             lock (m_Lock)
             {
-                m_Servers.Add(new JsonObject
-                {
-                    ["procid"] = NewId(),
-                    ["procname"] = procName,
-                    ["scenario"] = scenario,
-                    ["role"] = role,
-                    ["region"] = Region,
-                    ["protocolversion"] = protocolVersion,
-                    ["ips"] = new JsonArray("127.0.0.1:" + port),
-                    ["peerid"] = port.ToString(CultureInfo.InvariantCulture),
-                    ["isready"] = true,
-                    ["isreadyandnotclosing"] = true,
-                    ["playersconnected"] = 0,
-                    ["playersconnectedorinfamily"] = 0,
-                    ["playersmax"] = playersMax,
-                });
+                var server = ServerJson(procName, role, port, port, protocolVersion, playersMax);
+                server["scenario"] = scenario;
+                m_Servers.Add(server);
             }
+        }
+
+        /// <summary>A server of this machine (127.0.0.1:port) as the service lists it: ready, and no player on it yet.</summary>
+        JsonObject ServerJson(string procName, string role, int port, int peerId, string protocolVersion, int playersMax)
+        {
+            return new JsonObject
+            {
+                ["procid"] = NewId(),
+                ["procname"] = procName,
+                ["role"] = role,
+                ["region"] = Region,
+                ["protocolversion"] = protocolVersion,
+                ["ips"] = new JsonArray("127.0.0.1:" + port),
+                ["peerid"] = peerId.ToString(CultureInfo.InvariantCulture),
+                ["isready"] = true,
+                ["isreadyandnotclosing"] = true,
+                ["playersconnected"] = 0,
+                ["playersconnectedorinfamily"] = 0,
+                ["playersmax"] = playersMax,
+            };
         }
 
         /// <summary>As the service's operator does: gives the account of that name an account item with these
