@@ -731,7 +731,8 @@ public static class SceneBuilder
         display.cargoButtonPrefab = InventorySlot(s_Prefabs.gameObject).gameObject;
         display.cargoButtonRoot = Child(display.gameObject, "Cargo", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup)).transform;
         FillWithBlanks(display, 1);
-        var navigation = Child(panel, "Navigation", typeof(RectTransform), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        var navigation = Child(panel, "Navigation", typeof(RectTransform), typeof(UnityEngine.UI.HorizontalLayoutGroup), typeof(UGUIChillNavigation)).GetComponent<UGUIChillNavigation>();
+        navigation.transform.localPosition = new Vector3(0, -400, 0);
         navigation.itemPrefab = ListItemPrefab(typeof(UGUIChillNavigationItem)).GetComponent<UGUIChillNavigationItem>();
         hud.wholeInventoryPrefab = prefab;
     }

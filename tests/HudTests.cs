@@ -145,6 +145,21 @@ public class HudTests
             Wait();
         }
 
+        /// <summary>The player opens the friends list with the chill key, or, if that opened the inventory at
+        /// once (a frame before the key's release is reset), through the Friends entry of the navigation
+        /// row below its cargo.</summary>
+        public static void OpenFriendsList()
+        {
+            Press(KeyCode.Tab);
+            if (!PlayerHud.Instance.IsWholeInventoryShowing())
+                return;
+            Press(KeyCode.DownArrow, KeyCode.DownArrow);
+            var selected = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.GetComponentInParent<UGUIChillNavigationItem>();
+            if (selected.title.text != TextMachine.GetUI("options_menu_friend_list"))
+                Press(KeyCode.RightArrow);
+            Press(KeyCode.Return);
+        }
+
         /// <summary>The player types the line into the chat and sends it, or into the input field that has
         /// the focus if it isn't the chat's (as tests/Start types a line).</summary>
         public static void Type(string line)

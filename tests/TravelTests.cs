@@ -267,7 +267,7 @@ public class TravelTests
                     var aceId = GeneralID.FromBase64(Regex.Match(world.Log, @"Accepted player Ace (\S+)").Groups[1].Value);
                     GameClient.Instance.friendList.AddFriend(new RemotePlayerData { accountId = aceId, playerName = "Ace",
                         pilot = new Pilot(aceId, false, false) { portrait = new Portrait() } });
-                    HudTests.Client.Press(KeyCode.Tab);
+                    HudTests.Client.OpenFriendsList();
                     client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().FirstOrDefault(text => text.text == "Ace - in skyreach"), 30);
                     HudTests.Client.Press(KeyCode.Escape);
                     TypedLine.Type("/tp Ace");
