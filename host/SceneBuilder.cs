@@ -307,7 +307,7 @@ public static class SceneBuilder
         var scroll = Child(prefab, "Scroll", typeof(RectTransform), typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
         // the list shows the rows within its height
         ((RectTransform)scroll.transform).sizeDelta = new Vector2(300, 400);
-        scroll.content = list.ContentRoot = Child(scroll.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>();
+        scroll.content = list.ContentRoot = Child(scroll.gameObject, "Content", typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
         list.ListItemPrefab = ListItemPrefab(GameType("UGUIFriendListItem"));
         list.ListCategoryPrefab = ListItemPrefab(GameType("UGUIFriendListCategory"));
         list.FriendPanelPrefab = (RectTransform)Prefab("FriendPanel", typeof(RectTransform), typeof(FriendInfoPanel)).transform;

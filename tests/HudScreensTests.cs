@@ -256,7 +256,7 @@ public class HudScreensTests
             var cargo = GameClient.Instance.GetLocalPlayerRecord().currentPlaneRecord.stdInv;
             client.Pump(() => cargo.CargoUsedCount > 0 ? cargo : null);
             // the plane flies into the storage building and docks
-            var building = HudTests.Client.Building("storage");
+            var building = client.Building("storage");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             var storage = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
             Assert.Equal("Inventory", storage.LeftMenu.TitleUGUI.text);
@@ -284,7 +284,7 @@ public class HudScreensTests
         {
             var player = client.Player;
             // the plane flies into the store building and docks: the store, with its title
-            var building = HudTests.Client.Building("store");
+            var building = client.Building("store");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             var store = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStore>());
             Assert.Equal("General store", store.LeftMenu.TitleUGUI.text);
@@ -320,7 +320,7 @@ public class HudScreensTests
             // the plane flies into the hangar and docks: the plane selection, where Return takes the
             // first row, the player's biplane
             var plane = UnitScript.localPlayerUnitScript;
-            var hangar = HudTests.Client.Building("hangar");
+            var hangar = client.Building("hangar");
             Assert.Equal("Hangar", hangar.Title);
             plane.transform.position = hangar.transform.position;
             client.Pump(() => PlayerHud.Instance.ActiveScrollingMenu);
@@ -341,7 +341,7 @@ public class HudScreensTests
         {
             // a level-1 pilot docks: the sergeant's bark, and no school
             var plane = UnitScript.localPlayerUnitScript;
-            var school = HudTests.Client.Building("pilot_school");
+            var school = client.Building("pilot_school");
             Assert.Equal("Pilot school", school.Title);
             plane.transform.position = school.transform.position;
             client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The sergeant") ? client : null);
@@ -369,7 +369,7 @@ public class HudScreensTests
         {
             // the plane docks at the harbour master, whose quest the player accepts; its conversation
             // goes on with the select key until it ends; back closes the giver
-            var building = HudTests.Client.Building("harbor_master");
+            var building = client.Building("harbor_master");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIQuestGiver>());
             HudTests.Client.Wait();
@@ -424,39 +424,18 @@ public class HudScreensTests
         });
     }
 
-    [Fact]
-    public void TheBugReportFormTakesTheKeysFromTheOptionsBehindIt()
+    /// <summary>As Play, with the error tracking that SENTRY_DSN names when the reports are set up.</summary>
+    static void PlayReporting(Action<HudTests.Client, SentryServer.ErrorTrackingService> test)
     {
         using (var errors = new SentryServer.ErrorTrackingService(0, "test-key"))
             Play(client =>
             {
-                // the error tracking that SENTRY_DSN names when the reports are set up
                 Environment.SetEnvironmentVariable("SENTRY_DSN", errors.Dsn);
                 ErrorTrackingIntegration.Setup();
                 Environment.SetEnvironmentVariable("SENTRY_DSN", null);
                 try
                 {
-                    // the options' bug report (the eleventh row below the first): its form's subject
-                    // takes the keys, so back closes the form alone
-                    Press(KeyCode.Escape);
-                    for (int row = 0; row < 11; row++)
-                        Press(KeyCode.DownArrow);
-                    Press(KeyCode.Return);
-                    Assert.True(BugForm());
-                    Assert.Equal("subject", EventSystem.current.currentSelectedGameObject.name);
-                    Press(KeyCode.Escape);
-                    client.Pump(() => BugForm() ? null : client);
-                    Assert.NotNull(PlayerHud.Instance.ActiveScrollingMenu);
-                    // again: the subject and, after Tab, the message typed in, Return sends the report
-                    Press(KeyCode.Return);
-                    HudTests.Client.Type("Wing falls off");
-                    Press(KeyCode.Tab);
-                    HudTests.Client.Type("after a loop");
-                    Press(KeyCode.Return);
-                    var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Bug report")); }, 60);
-                    Assert.Matches(@"^Bug report from Pilot: Wing falls off \(.*\) after a loop$", (string)report["message"]);
-                    Press(KeyCode.Escape);
-                    Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+                    test(client, errors);
                 }
                 finally
                 {
@@ -465,6 +444,90 @@ public class HudScreensTests
                         typeof(SentryIntegration).GetMethod("HandleLog", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
                 }
             });
+    }
+
+    [Fact]
+    public void TheBugReportFormTakesTheKeysFromTheOptionsBehindIt()
+    {
+        PlayReporting((client, errors) =>
+        {
+            // the options' bug report (the eleventh row below the first): its form's subject
+            // takes the keys, so back closes the form alone
+            Press(KeyCode.Escape);
+            for (int row = 0; row < 11; row++)
+                Press(KeyCode.DownArrow);
+            Press(KeyCode.Return);
+            Assert.True(BugForm());
+            Assert.Equal("subject", EventSystem.current.currentSelectedGameObject.name);
+            Press(KeyCode.Escape);
+            client.Pump(() => BugForm() ? null : client);
+            Assert.NotNull(PlayerHud.Instance.ActiveScrollingMenu);
+            // again: the subject and, after Tab, the message typed in, Return sends the report
+            Press(KeyCode.Return);
+            HudTests.Client.Type("Wing falls off");
+            Press(KeyCode.Tab);
+            HudTests.Client.Type("after a loop");
+            Press(KeyCode.Return);
+            var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Bug report")); }, 60);
+            Assert.Matches(@"^Bug report from Pilot: Wing falls off \(.*\) after a loop$", (string)report["message"]);
+            Press(KeyCode.Escape);
+            Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+        });
+    }
+
+    /// <summary>Kit, another player, joins: the friends list's rows take the arrows, and Return on Kit's
+    /// row gives its menu's commands: add and remove friend, mute and unmute, block and unblock (a
+    /// blocked player stays among the recent ones), each kept by the server; report, whose form takes
+    /// the reason and sends it to the error tracking; trade, which Kit takes up with /trade; fly to,
+    /// which takes the plane to Kit's.</summary>
+    [Fact]
+    public void TheFriendsListsRowsGiveTheirMenusCommandsAtTheKeys()
+    {
+        PlayReporting((client, errors) =>
+        {
+            using (var kit = client.Join("71", "Kit"))
+            {
+                var kitRecord = client.Server.Game.PlayerDir.AllPlayerRecords.Values.Single(p => p.GetPlayerNameOrDefault(null) == "Kit");
+                var relations = client.Player.playerData.friends.relations;
+                client.Pump(() =>
+                {
+                    var recent = new System.Collections.Generic.List<RemotePlayerData>();
+                    GameClient.Instance.friendList.GetRecent(ref recent, 20);
+                    return recent.FirstOrDefault(player => player.playerName == "Kit");
+                }, 30);
+                foreach (var command in new[] { "Add friend", "Remove friend", "Mute", "Unmute", "Block", "Unblock" })
+                {
+                    HudTests.Client.FriendCommand("Kit", command);
+                    var kept = command == "Add friend" ? FriendType.Following : command == "Mute" ? FriendType.Muted : command == "Block" ? FriendType.Blocked : (FriendType?)null;
+                    client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept ? client : null);
+                }
+                // report: its kind, then the reason typed into its form
+                HudTests.Client.FriendCommand("Kit", "Report");
+                Press(KeyCode.Return);
+                HudTests.Client.Type("flies through walls");
+                Press(KeyCode.Return);
+                var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Abuse report")); }, 60);
+                Assert.StartsWith("Abuse report [cheat] of \"Kit\"\nFrom \"Pilot\":\n\nflies through walls\n", (string)report["message"]);
+                // trade: Kit takes it up, and the trade screen opens; back closes it (and the chat that
+                // the key opened as the list closed)
+                HudTests.Client.FriendCommand("Kit", "Trade");
+                var typed = DateTime.MinValue;
+                client.Pump(() =>
+                {
+                    if (DateTime.UtcNow > typed.AddSeconds(2))
+                    {
+                        typed = DateTime.UtcNow;
+                        kit.Type("/trade");
+                    }
+                    return UnityEngine.Object.FindObjectOfType<UGUISecureTradeLeftMenu>();
+                });
+                Press(KeyCode.Escape);
+                client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUISecureTradeLeftMenu>() ? null : client);
+                // fly to: the plane, far away by now, comes out by Kit's
+                HudTests.Client.FriendCommand("Kit", "Fly to");
+                client.Pump(() => Vector2.Distance(client.Player.unit.transform.position, kitRecord.unit.transform.position) < 10 ? client : null);
+            }
+        });
     }
 
     /// <summary>A player idle on the Nexus (here for ten seconds, not global's half hour) is dropped

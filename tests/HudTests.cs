@@ -109,12 +109,12 @@ public class HudTests
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
         }
 
-        /// <summary>Another player at the keys (a program of its own) joins this client's server as a new
-        /// Steam player and takes off in a new plane of the first class and variant, its terms left
-        /// open (its plane waits).</summary>
-        public StartTests.Game Join(string steamId, string name)
+        /// <summary>Another player at the keys (a program of its own) joins this client's server (or the one
+        /// of this machine at the port given) as a new Steam player and takes off in a new plane of the
+        /// first class and variant, its terms left open (its plane waits).</summary>
+        public StartTests.Game Join(string steamId, string name, int port = 0)
         {
-            var other = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", Server.Game.LocalPeer.Port.ToString(),
+            var other = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", (port == 0 ? Server.Game.LocalPeer.Port : port).ToString(),
                 "-steamuser", steamId, name, "ALLERA_URL=" + Accounts.Url, "ALLERA_SECRET=test-key");
             var typed = DateTime.MinValue;
             Pump(() =>
@@ -160,6 +160,34 @@ public class HudTests
             Press(KeyCode.Return);
         }
 
+        /// <summary>The player opens the menu of another player's row of the friends list (opening the list
+        /// if it isn't, and going down to the first row of that player): its commands.</summary>
+        public static List<string> FriendMenu(string player)
+        {
+            if (!PlayerHud.Instance.IsFriendsListShowing())
+                OpenFriendsList();
+            Func<bool> onRow = () => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.transform.parent
+                .GetComponentsInChildren<UnityEngine.UI.Text>().Any(text => text.text.StartsWith(player + " - "));
+            for (int row = 0; !onRow(); row++)
+            {
+                Assert.True(row < 10, "no row of " + player);
+                Press(KeyCode.DownArrow);
+            }
+            Press(KeyCode.Return);
+            return PlayerHud.Instance.itemSubmenu.Actions.Where(action => action.gameObject.activeSelf).Select(action => action.RightText.text).ToList();
+        }
+
+        /// <summary>The player chooses the command (its text) in the menu of another player's row of the
+        /// friends list.</summary>
+        public static void FriendCommand(string player, string command)
+        {
+            var commands = FriendMenu(player);
+            Assert.Contains(command, commands);
+            for (int i = 0; i < commands.IndexOf(command); i++)
+                Press(KeyCode.DownArrow);
+            Press(KeyCode.Return);
+        }
+
         /// <summary>The player types the line into the chat and sends it, or into the input field that has
         /// the focus if it isn't the chat's (as tests/Start types a line).</summary>
         public static void Type(string line)
@@ -199,10 +227,11 @@ public class HudTests
             Pump(() => other.Log.Contains(text) ? other : null, 60);
         }
 
-        /// <summary>The building of that name that the world placed for this client (not the server's).</summary>
-        public static Building Building(string name)
+        /// <summary>The building of that name that the world placed for this client (not the server's), once
+        /// it is placed.</summary>
+        public Building Building(string name)
         {
-            return UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith(name) && b.gameBase == GameClient.Instance);
+            return Pump(() => UnityEngine.Object.FindObjectsOfType<Building>().SingleOrDefault(b => b.name.StartsWith(name) && b.gameBase == GameClient.Instance));
         }
 
         /// <summary>What the client sends the server, as it sends it.</summary>
@@ -339,7 +368,7 @@ public class HudTests
             GameObject.Find("UIAutopilot(Clone)").GetComponent<PlayerUIAutopilot>().enabled = true;
             // the plane flies into the storage and docks, which opens its screen; the screen is closed (at
             // once, or after a few clicks) and the plane undocks
-            var building = Client.Building("storage");
+            var building = client.Building("storage");
             var plane = UnitScript.localPlayerUnitScript;
             plane.transform.position = building.transform.position;
             client.Pump(() => plane.CurrentState == UnitScript.States.Dock_Intro || plane.CurrentState == UnitScript.States.Dock ? plane : null);

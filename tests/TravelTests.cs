@@ -174,29 +174,33 @@ public class TravelTests
         }
     }
 
-    /// <summary>On the Nexus, with two nexus servers listed, the options' Switch nexus lists both; the
-    /// other one chosen, the server sends the player there, where its plane takes off.</summary>
+    /// <summary>On the Nexus, with two nexus servers listed, the options' Switch nexus lists both, with the
+    /// players each told the account service of, the fuller first (recommended); the other one chosen,
+    /// the server sends the player there, where its plane takes off.</summary>
     [Fact]
     public void SwitchNexusInTheOptionsListsTheNexusServersAndTakesThePlayerToTheOneChosen()
     {
         using (var client = new HudTests.Client(false, scenario: "Nexus"))
         {
             int otherPort = StartTests.FreeUdpPort();
-            client.Accounts.AddNexus("nexus-a", client.Server.Game.LocalPeer.Port, EntityHandler.gameProtocolVersion, 50);
-            client.Accounts.AddNexus("nexus-b", otherPort, EntityHandler.gameProtocolVersion, 50);
-            using (var other = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", otherPort.ToString(), "-scenario", "Nexus",
-                "ALLERA_URL=" + client.Accounts.Url, "ALLERA_SECRET=test-key"))
+            string port = client.Server.Game.LocalPeer.Port.ToString(), url = "ALLERA_URL=" + client.Accounts.Url, key = "ALLERA_SECRET=test-key";
+            client.Accounts.AddNexus("nexus-a", otherPort, EntityHandler.gameProtocolVersion, 50);
+            client.Accounts.AddNexus("nexus-b", client.Server.Game.LocalPeer.Port, EntityHandler.gameProtocolVersion, 50);
+            using (var other = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", otherPort.ToString(), "-scenario", "Nexus", url, key))
+            using (var kit = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "81", "Kit", url, key))
             {
                 client.WaitFor(other, "Server listening");
+                // Kit joins this nexus, which tells the account service of its two players
+                client.Pump(() => { lock (client.Accounts.Answered) return client.Accounts.Answered.Count(call => call.StartsWith("PUT procs/")) == 2 ? client : null; }, 60);
                 // the options' first row on the Nexus
                 HudTests.Client.Press(KeyCode.Escape, KeyCode.Return);
                 var menu = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUINexusSelectionMenu>());
                 client.Pump(() => menu.ItemCount == 2 ? menu : null);
                 Assert.Equal("Choose a nexus", menu.LeftMenu.TitleUGUI.text);
-                Assert.Equal(new[] { "nexus-a 0/50 pilots (recommended)", "nexus-b 0/50 pilots" }, menu.items.Select(row =>
+                Assert.Equal(new[] { "nexus-b 2/50 pilots (recommended)", "nexus-a 0/50 pilots" }, menu.items.Select(row =>
                     string.Join(" ", row.GetComponentsInChildren<TMPro.TMP_Text>().Select(text => text.text))));
                 HudTests.Client.Press(KeyCode.DownArrow, KeyCode.Return);
-                client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(nexus-b") ? client : null);
+                client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(nexus-a") ? client : null);
                 client.WaitFor(other, "Spawned PlaneRecord");
                 Assert.Contains("Accepted player Pilot", other.Log);
                 client.AssertLoggedNoException();
@@ -248,11 +252,10 @@ public class TravelTests
         }
     }
 
-    /// <summary>A player at the keys on the Nexus whose friend plays on skyreach: its friends list shows the
-    /// friend there, and /tp to it takes the player to skyreach (ServerSendMeToPlayerServer), where its
-    /// plane takes off.</summary>
-    [Fact]
-    public void APlayerOnTheNexusSeesItsFriendOnAnotherServerAndJoinsItThere()
+    /// <summary>A player at the keys on the Nexus whose friend Ace, at the keys too, plays on a skyreach
+    /// server: its friends list (Tab) asks after Ace and shows it there; the test goes on with the
+    /// client, the skyreach server, Ace and Ace's account.</summary>
+    static void WithAFriendOnSkyreach(Action<HudTests.Client, StartTests.Game, StartTests.Game, GeneralID> test)
     {
         using (var client = new HudTests.Client(false, scenario: "Nexus"))
         {
@@ -260,28 +263,70 @@ public class TravelTests
             using (var world = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port, url, key))
             {
                 client.WaitFor(world, "Server listening");
-                using (var ace = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", port, "-autopilot", "-steamuser", "9", "Ace", url, key))
+                using (var ace = client.Join("9", "Ace", int.Parse(port)))
                 {
-                    client.WaitFor(world, "Spawned PlaneRecord");
-                    // Ace, befriended before; the friends list (Tab) asks after it and shows it on skyreach
+                    // Ace, befriended before
                     var aceId = GeneralID.FromBase64(Regex.Match(world.Log, @"Accepted player Ace (\S+)").Groups[1].Value);
                     GameClient.Instance.friendList.AddFriend(new RemotePlayerData { accountId = aceId, playerName = "Ace",
                         pilot = new Pilot(aceId, false, false) { portrait = new Portrait() } });
                     HudTests.Client.OpenFriendsList();
                     client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().FirstOrDefault(text => text.text == "Ace - in skyreach"), 30);
-                    HudTests.Client.Press(KeyCode.Escape);
-                    TypedLine.Type("/tp Ace");
-                    client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(skyreach") ? client : null, 30);
-                    // on skyreach the player takes its plane, which takes off by Ace's
-                    client.Pump(() =>
-                    {
-                        if (client.Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection && PlayerHud.Instance.ActiveScrollingMenu != null)
-                            HudTests.Client.Press(KeyCode.Return);
-                        return world.Log.Contains("for Pilot at") ? client : null;
-                    }, 60);
+                    test(client, world, ace, aceId);
                 }
             }
         }
+    }
+
+    /// <summary>On skyreach the player takes its plane at the keys.</summary>
+    static void TakeThePlane(HudTests.Client client, StartTests.Game world)
+    {
+        client.Pump(() =>
+        {
+            if (client.Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection && PlayerHud.Instance.ActiveScrollingMenu != null)
+                HudTests.Client.Press(KeyCode.Return);
+            return world.Log.Contains("for Pilot at") ? client : null;
+        }, 60);
+    }
+
+    /// <summary>/tp to the friend on skyreach takes the player there (ServerSendMeToPlayerServer), where its
+    /// plane takes off by the friend's.</summary>
+    [Fact]
+    public void APlayerOnTheNexusSeesItsFriendOnAnotherServerAndJoinsItThere()
+    {
+        WithAFriendOnSkyreach((client, world, ace, aceId) =>
+        {
+            // Ace accepts its terms and flies away from the start at superspeed
+            foreach (var line in new[] { "<Return>", "<DownArrow>", "<Return>", "<DownArrow>", "<Return>", "<LeftShift 4>" })
+                ace.Type(line);
+            HudTests.Client.Press(KeyCode.Escape);
+            TypedLine.Type("/tp Ace");
+            client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(skyreach") ? client : null, 30);
+            TakeThePlane(client, world);
+            var aceUnit = client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnitScript>().FirstOrDefault(unit => unit.gameBase == client.Game && unit.playerAccountId == aceId));
+            var plane = client.Pump(() => UnitScript.localPlayerUnitScript);
+            Assert.True(Vector2.Distance(plane.transform.position, aceUnit.transform.position) < 15, plane.transform.position + " " + aceUnit.transform.position);
+        });
+    }
+
+    /// <summary>The friend's row in the friends list offers to join it on skyreach; once the friend has
+    /// quit, the row shows it offline, without the offer, and /tp to it goes nowhere.</summary>
+    [Fact]
+    public void AFriendWhoQuitsShowsOfflineInTheFriendsListAndIsJoinedNoMore()
+    {
+        WithAFriendOnSkyreach((client, world, ace, aceId) =>
+        {
+            // (back closes the menu and the list)
+            Assert.Contains("Join", HudTests.Client.FriendMenu("Ace"));
+            HudTests.Client.Press(KeyCode.Escape);
+            ace.Process.Kill();
+            client.WaitFor(world, "Deregistering player Ace");
+            HudTests.Client.OpenFriendsList();
+            client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().FirstOrDefault(text => text.text == "Ace - offline"), 30);
+            Assert.DoesNotContain("Join", HudTests.Client.FriendMenu("Ace"));
+            HudTests.Client.Press(KeyCode.Escape);
+            TypedLine.Type("/tp Ace");
+            client.Pump(() => client.Log.Contains("No player found named Ace") ? client : null);
+        });
     }
 
     /// <summary>A player on the Nexus at the keys types /tutorial: with no tutorial server listed the Nexus

@@ -128,6 +128,12 @@ public class ChatManager : MonoBehaviour
 		{
 			return;
 		}
+
+		// The abuse report's reason field keeps the keys.
+		if (PlayerHud.Instance != null && PlayerHud.Instance.IsAbuseReporterShowing())
+		{
+			return;
+		}
 		this.Show();
 	}
 

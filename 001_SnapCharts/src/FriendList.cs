@@ -159,7 +159,8 @@ public class FriendList
     }
 
     /// <summary>
-    /// Up to max of the players seen lately, the last seen first; blocked players are left out.
+    /// Up to max of the players seen lately, the last seen first (blocked players too, whose rows
+    /// offer to unblock them).
     /// </summary>
     public void GetRecent(ref List<RemotePlayerData> results, int max)
     {
@@ -173,7 +174,7 @@ public class FriendList
                 break;
             }
             var data = GetData(pair.Key);
-            if (data == null || IsBlocked(pair.Key))
+            if (data == null)
             {
                 continue;
             }

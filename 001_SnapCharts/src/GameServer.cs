@@ -493,8 +493,8 @@ public partial class GameServer : GameBase
 	}
 
 	/// <summary>
-	/// The player's plane takes off at the hangar, where the world has one, else at the world's
-	/// start; asked to join another player, it is then taken to that player's plane.
+	/// The player's plane takes off by the plane of the player it came to join, else at the hangar,
+	/// where the world has one, else at the world's start.
 	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestSpawnPlayerPlane(string characterId, bool isAtHangar, GeneralID targetAccountId, Copper.MessageInfo info)
@@ -504,18 +504,11 @@ public partial class GameServer : GameBase
 		{
 			return;
 		}
-		Vector2? hangar = isAtHangar ? worldMaker.GetHangarPosition() : null;
-		var start = hangar.HasValue ? new PositionRotationSnapped(hangar.Value, 0) : worldMaker.GeneratePlayerStart();
-		if (!SpawnPlayerPlane(playerRecord, info.SenderId, characterId, start))
-		{
-			return;
-		}
 		PlayerRecord target = PlayerDir.GetPlayerRecordByAccountId(targetAccountId);
-		if (target != null && target.unit != null)
-		{
-			LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientTeleportToCoordinatesAfterTime(
-				target.unit.transform.position.XY(), 361f, globals.teleportSafety));
-		}
+		Vector2? hangar = isAtHangar ? worldMaker.GetHangarPosition() : null;
+		var start = target != null && target.unit != null ? new PositionRotationSnapped(target.unit.transform.position, 0)
+			: hangar.HasValue ? new PositionRotationSnapped(hangar.Value, 0) : worldMaker.GeneratePlayerStart();
+		SpawnPlayerPlane(playerRecord, info.SenderId, characterId, start);
 	}
 
 	/// <summary>
@@ -2369,7 +2362,8 @@ public partial class GameServer : GameBase
 	/// <summary>
 	/// What the asking player may know of a player on this server: its name, plane and pilot; of
 	/// an account that plays on another server, its name and that server (as the account service
-	/// has it), which the player may join; of one that plays nowhere, that it is not here.
+	/// has it), which the player may join; of one that plays nowhere, its name and no server (it is
+	/// offline); of an account the service doesn't know, that it is not here.
 	/// </summary>
 	[Copper.MessageAttribute(Copper.MessageSemantic.Server)]
 	public void ServerRequestRemotePlayerData(GeneralID accountId, Copper.MessageInfo info)
@@ -2380,16 +2374,17 @@ public partial class GameServer : GameBase
 			var elsewhere = Persist.backendClient.GetUserServer(accountId);
 			elsewhere.OnComplete += _ =>
 			{
-				Allera.ServerHost server = elsewhere.IsFaulted ? null : elsewhere.Result.Server;
-				if (server == null || server.procId == GetProcId())
+				if (elsewhere.IsFaulted)
 				{
 					LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveAbsenceOfRemotePlayerData(accountId));
 					return;
 				}
+				// (the service may still name this server for a player that has just left it)
+				Allera.ServerHost server = elsewhere.Result.Server != null && elsewhere.Result.Server.procId != GetProcId() ? elsewhere.Result.Server : null;
 				// a plane level of 0 and a blank pilot: the client keeps the portrait it has of the player
 				LocalPeer.SendToPeer(info.SenderId, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientReceiveRemotePlayerData(
 					0, accountId, elsewhere.Result.Username, false, 0, new Pilot(accountId, false, false) { portrait = new Portrait() }, null,
-					server.procName, server.isReadyAndNotClosing));
+					server == null ? null : server.procName, server != null && server.isReadyAndNotClosing));
 			};
 			return;
 		}

@@ -266,7 +266,21 @@ namespace AlleraServer
                 m_UserProcs.Remove(user.Key);
             foreach (var user in proc["users"] as JsonArray ?? new JsonArray())
                 m_UserProcs[(string)user] = procId;
+            // a listed nexus server (this machine's, at its port) holds the players it told of
+            int players = (int?)proc["playersconnected"] ?? 0;
+            foreach (var nexus in m_Nexus.Where(nexus => Port(nexus) == Port(proc)))
+            {
+                nexus["playersconnected"] = players;
+                nexus["playersconnectedorinfamily"] = players;
+            }
             return Ok(null);
+        }
+
+        /// <summary>The port of a server's first address ("127.0.0.1:7778").</summary>
+        static string Port(JsonNode server)
+        {
+            var ips = server["ips"] as JsonArray;
+            return ips == null || ips.Count == 0 ? null : ((string)ips[0]).Split(':').Last();
         }
 
         /// <summary>A game server asks for a server of the scenario in the role: the stand-in starts none, it names
