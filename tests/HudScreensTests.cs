@@ -312,6 +312,14 @@ public class HudScreensTests
         }, scenario: "Nexus");
     }
 
+    /// <summary>Runs the frames of a few seconds, longer than a building's wait (2 s) before a plane that
+    /// undocked in it docks again.</summary>
+    static void StaysOut(HudTests.Client client)
+    {
+        var until = DateTime.UtcNow.AddSeconds(4);
+        client.Pump(() => DateTime.UtcNow > until ? client : null);
+    }
+
     [Fact]
     public void AtTheNexusHangarAPlayerTakesAPlaneThatComesOutOfItUndocked()
     {
@@ -330,6 +338,7 @@ public class HudScreensTests
             var taken = client.Pump(() => ReferenceEquals(UnitScript.localPlayerUnitScript, plane) ? null : UnitScript.localPlayerUnitScript);
             client.Pump(() => taken.CurrentState == UnitScript.States.Default ? taken : null);
             Assert.Contains("for Pilot at " + hangar.transform.position, client.Log);
+            StaysOut(client);
             Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
         }, scenario: "Nexus");
     }
@@ -339,25 +348,31 @@ public class HudScreensTests
     {
         Play(client =>
         {
-            // a level-1 pilot docks: the sergeant's bark, and no school
+            // a level-1 pilot docks: the sergeant's bark, and no school; the plane comes out of the
+            // building and stays out, so the bark comes once
             var plane = UnitScript.localPlayerUnitScript;
             var school = HudTests.Client.Building("pilot_school");
             Assert.Equal("Pilot school", school.Title);
             plane.transform.position = school.transform.position;
             client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The sergeant") ? client : null);
             client.Pump(() => plane.CurrentState == UnitScript.States.Default ? plane : null);
+            StaysOut(client);
             Assert.Null(PlayerHud.Instance.currentPilotSchool);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(ChatPanel.Instance.ChatText.text, "The sergeant"));
 
-            // at level 2 the pilot has a point: the plane, still in the building, docks again and the
-            // school opens; Return learns the first skill, back closes it and the plane undocks
+            // at level 2 the pilot has a point: the plane taxis into the building again and the school
+            // opens; Return learns the first skill, back closes it and the plane comes out and stays out
             client.Player.LevelUpPilot();
             client.Server.Game.updatePlayerScore(client.Player.peerId);
+            plane.transform.position = school.transform.position;
             var ui = client.Pump(() => PlayerHud.Instance.currentPilotSchool);
             HudTests.Client.Wait();
             Press(KeyCode.Return);
             client.Pump(() => client.Log.Contains("Skill thick_hide 1 for Pilot") ? client : null);
             Press(KeyCode.Escape);
-            client.Pump(() => ui == null && plane.CurrentState != UnitScript.States.Docked ? plane : null);
+            client.Pump(() => ui == null && plane.CurrentState == UnitScript.States.Default ? plane : null);
+            StaysOut(client);
+            Assert.Null(PlayerHud.Instance.currentPilotSchool);
             Assert.DoesNotMatch("no (ui|barks) text", client.Log);
         }, scenario: "Nexus");
     }
