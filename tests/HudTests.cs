@@ -240,12 +240,14 @@ public class HudTests
     }
 
     [Fact]
-    public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
+    public void TheWorldsMissionAPickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
     {
         using (var client = new Client(false))
         {
             var server = client.Server.Game;
             var hud = PlayerHud.Instance;
+            // the join's mission names the world
+            client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("New mission: Clear skyreach of its enemies") ? client : null);
 
             // the player's plane flies into a bag of a coin pouch dropped for it ahead, and picks it up
             var plane = client.Player.unit.transform;

@@ -1899,7 +1899,7 @@ public partial class GameServer : GameBase
 		var grid = worldMaker.subTerritoryGrid;
 		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientWelcomeMessage(
 			currentTerrainConfig.name, grid.CellSize, grid.WorldRadius, WorldLayout.wallsPerCell,
-			currentTerrainConfig.role, GetProcId(), GameConfigName, EntHand.GetScenario(),
+			currentTerrainConfig.role, GetProcId(), EntHand.GetScenario(), EntHand.GetScenario(),
 			clientHostSpace, playerData, PhantasmBinding.WorldId, worldMaker.BossesInitial, worldMaker.BossesRemaining));
 		LocalPeer.SendToPeer(pid, ChannelIndex.BaseReliable, GeneratedDispatcher.Pack_ClientSetClientMapInfo(worldMaker.GetClientMapInfo()));
 
