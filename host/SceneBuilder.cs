@@ -850,6 +850,8 @@ public static class SceneBuilder
         // name (each a blank effect)
         foreach (var effect in new[] { "Explosion", "planeExplosion", "planeExplosionSmall", "ExplosionShutDown", "Pilot_01", "healPickup", "steamPickup" })
             pfx.preloadPrefabs.Add(Prefab(effect).transform);
+        // the words over an item's bag that a full cargo can't take (the bag sets their text)
+        pfx.preloadPrefabs.Add(Prefab("InventoryFull", typeof(TMPro.TextMeshPro)).transform);
         pfx.preloadPrefabs.Add(Prefab("DodgedBulletFX", typeof(SpriteRenderer)).transform);
         pfx.preloadPrefabs.Add(Prefab("XPNumber", typeof(FollowScript)).transform);
         pfx.preloadPrefabs.Add(ClassUnlockPrefab(pools.transform.Find("ClassPortraits").GetComponent<SpawnPool>()));

@@ -264,6 +264,13 @@ public class HudTests
             var bag = client.Pump(() => UnityEngine.Object.FindObjectsOfType<LootBagScript>()
                 .FirstOrDefault(b => b.gameBase == client.Game && b.drawnItems != null && b.drawnItems[0].defId == "repair_kit"));
             client.Pump(() => own.getHealth() > 0.5f && !bag.isActiveAndEnabled ? own : null);
+            // with its cargo full, into a twin gun's bag: the bag stays, and the plane shows the cargo full
+            for (int i = 0; client.Player.currentPlaneRecord.stdInv.CargoFreeSpace > 0; i++)
+                server.GiveItemToCargo(client.Player, client.Player.currentPlaneRecord, new InventoryItem("repair_kit", InventoryId.Create("kit-" + i)));
+            client.Pump(() => client.Game.GetLocalPlayerRecord().currentPlaneRecord.stdInv.CargoFreeSpace == 0 ? client : null);
+            dropAhead("gun_twin");
+            var full = client.Pump(() => UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>().FirstOrDefault(text => text.name.StartsWith("InventoryFull")));
+            Assert.Equal("Cargo full", full.text);
             client.AssertLoggedNoException();
 
             // the plane reaches level 3, which unlocks the fighter
