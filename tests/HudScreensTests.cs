@@ -86,6 +86,8 @@ public class HudScreensTests
             Assert.Contains("+1 skill points", Texts(intro));
             Press(KeyCode.Return);
             client.Pump(() => intro.activeSelf ? null : school);
+            // a pilot's first school: the sergeant's word on it, which Return reads on
+            ReadConversation(client, "The sergeant", "intro_pilot_school_1", "intro_pilot_school_2");
             // the first skill, thick hide, is learned; heavy plating (to its right) is refused: its three points are more than the pilot has
             Press(KeyCode.Return);
             client.Pump(() => Notices(school).Contains("Learned Thick hide 1") ? school : null);
@@ -252,24 +254,29 @@ public class HudScreensTests
         Play(client =>
         {
             var player = client.Player;
-            client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create("kit-1"), GameBase.GetItem("repair_kit")));
+            client.Server.Game.GiveItemToCargo(player, player.currentPlaneRecord, new InventoryItem(InventoryId.Create("part-1"), GameBase.GetItem("drone_part")));
             var cargo = GameClient.Instance.GetLocalPlayerRecord().currentPlaneRecord.stdInv;
             client.Pump(() => cargo.CargoUsedCount > 0 ? cargo : null);
-            // the plane flies into the storage building and docks
+            // the plane flies into the storage building and docks: the storage, empty, and the sergeant's word on it
             var building = HudTests.Client.Building("storage");
             UnitScript.localPlayerUnitScript.transform.position = building.transform.position;
             var storage = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIStorage>());
             Assert.Equal("Inventory", storage.LeftMenu.TitleUGUI.text);
-            // from the storage's first slot right to the plane's first, the kit's row: move it to the storage
+            client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The sergeant") ? client : null);
+            // from the storage's first slot right to the plane's first, the drone part's row: move it to the storage
             HudTests.Client.Wait();
             Press(KeyCode.RightArrow);
             Assert.Equal(cargo, EventSystem.current.currentSelectedGameObject.GetComponentInParent<UGUIStorageListButtonItem>().Inventory);
             Press(KeyCode.Return);
             var menu = PlayerHud.Instance.itemSubmenu;
             Assert.Equal("Move to storage (16 free)", menu.Actions[0].RightText.text);
+            // (global leaves the sergeant's word on a stored mission item to no rank: here to the first)
+            SBConfig.Instance.GetGlobalConfig().showQuestItemStorageTutorialThroughRank = 1;
             Press(KeyCode.Return);
             client.Pump(() => player.playerData.storageInv.CargoUsedCount == 1 && GameClient.Instance.GetLocalPlayerRecord().playerData.storageInv.CargoUsedCount == 1 ? cargo : null);
             Assert.Equal(0, player.currentPlaneRecord.stdInv.CargoUsedCount);
+            // the sergeant says mission items are for their missions
+            ReadConversation(client, "The sergeant", "tutorial_quest_item_storage_1");
 
             // closing the storage undocks the plane
             Press(KeyCode.Escape);
@@ -312,6 +319,32 @@ public class HudScreensTests
         }, scenario: "Nexus");
     }
 
+    /// <summary>The conversation that shows its speaker by that name and the text of the line (a key of
+    /// the conversations' texts), once it shows.</summary>
+    internal static ConversationUI Conversation(HudTests.Client client, string speaker, string line, int seconds = 10)
+    {
+        Assert.NotEqual(line, TextMachine.GetConversationText(line));
+        return client.Pump(() => UnityEngine.Object.FindObjectsOfType<ConversationUI>().FirstOrDefault(conversation => Texts(conversation).Contains(speaker)
+            && Texts(conversation).Contains(TextMachine.GetConversationText(line))), seconds);
+    }
+
+    /// <summary>The conversation shows each line in turn, and Return, pressed a moment apart until the
+    /// line goes (a press while the line comes is ignored), reads on from it; after the last it closes.</summary>
+    static void ReadConversation(HudTests.Client client, string speaker, params string[] lines)
+    {
+        foreach (var line in lines)
+        {
+            var conversation = Conversation(client, speaker, line);
+            client.Pump(() =>
+            {
+                if (conversation && Texts(conversation).Contains(TextMachine.GetConversationText(line)))
+                    Press(KeyCode.Return);
+                return conversation && Texts(conversation).Contains(TextMachine.GetConversationText(line)) ? null : client;
+            });
+        }
+        client.Pump(() => UnityEngine.Object.FindObjectOfType<ConversationUI>() ? null : client);
+    }
+
     /// <summary>Runs the frames of a few seconds, longer than a building's wait (2 s) before a plane that
     /// undocked in it docks again.</summary>
     static void StaysOut(HudTests.Client client)
@@ -321,12 +354,15 @@ public class HudScreensTests
     }
 
     [Fact]
-    public void AtTheNexusHangarAPlayerTakesAPlaneThatComesOutOfItUndocked()
+    public void AtTheNexusHangarAPilotWithAPointTakesAPlaneThatComesOutOfItUndockedAndHearsTheSergeant()
     {
         Play(client =>
         {
-            // the plane flies into the hangar and docks: the plane selection, where Return takes the
-            // first row, the player's biplane
+            // a pilot with a skill point: its plane flies into the hangar and docks: the plane
+            // selection, where Return takes the first row, the player's biplane
+            client.Player.LevelUpPilot();
+            client.Server.Game.updatePlayerScore(client.Player.peerId);
+            client.Pump(() => client.Game.GetLocalPlayerRecord().GetPilot().skillPointsAvailable > 0 ? client : null);
             var plane = UnitScript.localPlayerUnitScript;
             var hangar = HudTests.Client.Building("hangar");
             Assert.Equal("Hangar", hangar.Title);
@@ -340,6 +376,8 @@ public class HudScreensTests
             Assert.Contains("for Pilot at " + hangar.transform.position, client.Log);
             StaysOut(client);
             Assert.Null(PlayerHud.Instance.ActiveScrollingMenu);
+            // the sergeant tells of the point to spend
+            Assert.Contains("The sergeant", ChatPanel.Instance.ChatText.text);
         }, scenario: "Nexus");
     }
 
@@ -482,8 +520,8 @@ public class HudScreensTests
             });
     }
 
-    /// <summary>A player idle on the Nexus (here for ten seconds, not global's half hour) is dropped
-    /// and shows the error dialog, with its text; Return on its Quit quits.</summary>
+    /// <summary>A player idle on the Nexus (here for twenty seconds, not global's half hour) is warned
+    /// ten seconds before, then dropped and shows the error dialog, with its text; Return on its Quit quits.</summary>
     [Fact]
     public void APlayerIdleOnTheNexusIsDroppedWithTheErrorDialogWhoseQuitQuits()
     {
@@ -491,8 +529,14 @@ public class HudScreensTests
         Application.CancelQuit();
         try
         {
-            using (var client = new HudTests.Client(false, scenario: "Nexus", configure: () => SBConfig.Instance.GetGlobalConfig().kickForNexusIdleAfterSeconds = 10))
+            using (var client = new HudTests.Client(false, scenario: "Nexus", configure: () =>
             {
+                SBConfig.Instance.GetGlobalConfig().kickForNexusIdleAfterSeconds = 20;
+                SBConfig.Instance.GetGlobalConfig().warnForNexusIdleNSecondsPrior = 10;
+            }))
+            {
+                // warned by the portal operator first
+                Conversation(client, "The portal operator", "idle_warning_disconnect_1", 30);
                 var dialog = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIErrorDialog>(), 30);
                 Assert.Contains("Kicking idle player from game", client.Log);
                 Assert.Equal("You were idle for too long.", dialog.BodyText.text);

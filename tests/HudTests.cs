@@ -81,23 +81,7 @@ public class HudTests
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
             if (logIn != null)
                 logIn(this);
-            // (on the nexus the early access message, which any key passes, and the events list, which
-            // back closes) the plane selection's menus: its new slot, first class and first variant (a
-            // menu may not take the first press as it opens)
-            var pressed = DateTime.MinValue;
-            Pump(() =>
-            {
-                var state = Game.ClientUIState;
-                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
-                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
-                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
-                {
-                    pressed = DateTime.UtcNow;
-                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
-                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Return : KeyCode.Escape);
-                }
-                return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
-            }, 60);
+            TakeOff(!autopilot);
             // the terms, shown since the welcome, take the keys once the menus are gone (the plane
             // chills meanwhile): both boxes ticked, then Accept; the plane flies on
             if (!untilTerms)
@@ -107,6 +91,28 @@ public class HudTests
                 Pump(() => PlayerHud.Instance.LegalNoticeModal.IsOpen() || UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Default ? null : Game, 60);
             }
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
+        }
+
+        /// <summary>Runs frames until the player's plane takes off, the player at the keys (if it is) passing
+        /// what comes before: on the nexus the early access message, which any key passes, and the events
+        /// list, which back closes; the plane selection's menus: its new slot, first class and first variant
+        /// (a menu may not take the first press as it opens).</summary>
+        public void TakeOff(bool atTheKeys = true)
+        {
+            var pressed = DateTime.MinValue;
+            Pump(() =>
+            {
+                var state = Game.ClientUIState;
+                if (atTheKeys && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
+                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
+                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
+                {
+                    pressed = DateTime.UtcNow;
+                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
+                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Return : KeyCode.Escape);
+                }
+                return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
+            }, 60);
         }
 
         /// <summary>Another player at the keys (a program of its own) joins this client's server as a new

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Copper;
@@ -205,45 +204,34 @@ public class TravelTests
         }
     }
 
-    /// <summary>A player idle in a combat zone is sent back to the nexus: the world server keeps its
-    /// plane with the account service, its client joins the nexus server that the service lists
-    /// for this machine, and the plane takes off there.</summary>
+    /// <summary>A player idle in a combat zone is warned by the portal operator, then sent back to the
+    /// nexus: the world server keeps its plane with the account service, its client joins the nexus
+    /// server that the service lists for this machine, and the plane takes off there, where the portal
+    /// operator tells why.</summary>
     [Fact]
     public void APlayerSentToTheNexusJoinsTheNexusServerOfThisMachineWithItsPlane()
     {
-        // the client's data, where the idle time before the recall is a few seconds
-        string data = Directory.CreateTempSubdirectory("data").FullName;
-        string configs = Path.Combine(data, "Resources", "Configs");
-        foreach (string file in Directory.GetFiles(Path.Combine(Application.dataPath, "Resources"), "*", SearchOption.AllDirectories))
+        // the idle time before the recall twenty seconds, the warning ten before
+        using (var client = new HudTests.Client(false, configure: () =>
         {
-            string copy = Path.Combine(data, Path.GetRelativePath(Application.dataPath, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
-        }
-        string global = Path.Combine(configs, "global.bytes");
-        File.WriteAllText(global, Regex.Replace(File.ReadAllText(global), @"kickForCombatZoneIdleAfterSeconds: \d+", "kickForCombatZoneIdleAfterSeconds: 20"));
-
-        using (var accounts = new AlleraServer.AccountService(0, "test-key"))
+            SBConfig.Instance.GetGlobalConfig().kickForCombatZoneIdleAfterSeconds = 20;
+            SBConfig.Instance.GetGlobalConfig().warnForCombatZoneIdleNSecondsPrior = 10;
+        }))
         {
-            string url = "ALLERA_URL=" + accounts.Url, key = "ALLERA_SECRET=test-key";
-            int nexusPort = StartTests.FreeUdpPort(), worldPort = StartTests.FreeUdpPort();
-            accounts.AddNexus("nexus", nexusPort, EntityHandler.gameProtocolVersion, 50);
-            using (var nexus = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", nexusPort.ToString(), "-scenario", "Nexus", url, key))
+            int port = StartTests.FreeUdpPort();
+            client.Accounts.AddNexus("nexus", port, EntityHandler.gameProtocolVersion, 50);
+            using (var nexus = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", port.ToString(), "-scenario", "Nexus",
+                "ALLERA_URL=" + client.Accounts.Url, "ALLERA_SECRET=test-key"))
             {
-                nexus.WaitFor("Server listening");
-                using (var world = StartTests.Game.Start("Start.dll", "-server", "-connecttolocalport", worldPort.ToString(), url, key))
-                {
-                    world.WaitFor("Server listening");
-                    using (var client = StartTests.Game.Start("Start.dll", "-connecttolocal", "-connecttolocalport", worldPort.ToString(), "-autopilot", "-steamuser", "9", "Ace", url, key, "UNITY_DATA_PATH=" + data))
-                    {
-                        nexus.WaitFor("Spawned PlaneRecord");
-                        Assert.Contains("Switching to server RegisteredHost(nexus", client.Log);
-                    }
-                    string plane = Regex.Match(world.Log, @"Spawned PlaneRecord\(([^,]+),").Groups[1].Value;
-                    Assert.NotEmpty(plane);
-                    Assert.Contains("Spawned PlaneRecord(" + plane + ", biplane", nexus.Log);
-                    Assert.Contains("Deregistering player Ace", world.Log);
-                }
+                HudScreensTests.Conversation(client, "The portal operator", "idle_warning_recall_1", 30);
+                client.Pump(() => client.Log.Contains("Deregistering player Pilot") ? client : null, 30);
+                client.TakeOff();
+                client.WaitFor(nexus, "Spawned PlaneRecord");
+                Assert.Contains("Switching to server RegisteredHost(nexus", client.Log);
+                string plane = Regex.Match(client.Log, @"Spawned PlaneRecord\(([^,]+),").Groups[1].Value;
+                Assert.NotEmpty(plane);
+                Assert.Contains("Spawned PlaneRecord(" + plane + ", biplane", nexus.Log);
+                client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("The portal operator") ? client : null);
             }
         }
     }
