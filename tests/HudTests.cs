@@ -81,23 +81,7 @@ public class HudTests
             Game.LoginThenJoinLocalServer(Server.Game.LocalPeer.Port);
             if (logIn != null)
                 logIn(this);
-            // (on the nexus the early access message, which any key passes, and the events list, which
-            // back closes) the plane selection's menus: its new slot, first class and first variant (a
-            // menu may not take the first press as it opens)
-            var pressed = DateTime.MinValue;
-            Pump(() =>
-            {
-                var state = Game.ClientUIState;
-                if (!autopilot && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
-                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
-                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
-                {
-                    pressed = DateTime.UtcNow;
-                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
-                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Return : KeyCode.Escape);
-                }
-                return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
-            }, 60);
+            TakeOff(!autopilot);
             // the terms, shown since the welcome, take the keys once the menus are gone (the plane
             // chills meanwhile): both boxes ticked, then Accept; the plane flies on
             if (!untilTerms)
@@ -107,6 +91,28 @@ public class HudTests
                 Pump(() => PlayerHud.Instance.LegalNoticeModal.IsOpen() || UnitScript.localPlayerUnitScript.CurrentState != UnitScript.States.Default ? null : Game, 60);
             }
             Player = Server.Game.PlayerDir.GetPlayerRecord(Game.LocalPeer.Id);
+        }
+
+        /// <summary>Runs frames until the player's plane takes off, the player at the keys (if it is) passing
+        /// what comes before: on the nexus the early access message, which any key passes, and the events
+        /// list, which back closes; the plane selection's menus: its new slot, first class and first variant
+        /// (a menu may not take the first press as it opens).</summary>
+        public void TakeOff(bool atTheKeys = true)
+        {
+            var pressed = DateTime.MinValue;
+            Pump(() =>
+            {
+                var state = Game.ClientUIState;
+                if (atTheKeys && DateTime.UtcNow > pressed.AddSeconds(1) && (PlayerHud.Instance.ActiveScrollingMenu != null
+                    && state == GameClient.ClientUIStateEnum.CharacterSelection || state == GameClient.ClientUIStateEnum.EarlyAccessMessage
+                    || state == GameClient.ClientUIStateEnum.EventsAndNews))
+                {
+                    pressed = DateTime.UtcNow;
+                    Press(state == GameClient.ClientUIStateEnum.CharacterSelection ? KeyCode.Return
+                        : state == GameClient.ClientUIStateEnum.EarlyAccessMessage ? KeyCode.Return : KeyCode.Escape);
+                }
+                return Game.ClientUIState == GameClient.ClientUIStateEnum.PlayingGame ? Game : null;
+            }, 60);
         }
 
         /// <summary>Another player at the keys (a program of its own) joins this client's server (or the one
@@ -269,12 +275,14 @@ public class HudTests
     }
 
     [Fact]
-    public void APickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
+    public void TheWorldsMissionAPickupALevelUpAClassUnlockAndASkillLearnedShowTheirNoticesWhichGo()
     {
         using (var client = new Client(false))
         {
             var server = client.Server.Game;
             var hud = PlayerHud.Instance;
+            // the join's mission names the world
+            client.Pump(() => ChatPanel.Instance.ChatText.text.Contains("New mission: Clear skyreach of its enemies") ? client : null);
 
             // the player's plane flies into a bag of a coin pouch dropped for it ahead, and picks it up
             var plane = client.Player.unit.transform;
@@ -291,7 +299,6 @@ public class HudTests
             var bag = client.Pump(() => UnityEngine.Object.FindObjectsOfType<LootBagScript>()
                 .FirstOrDefault(b => b.gameBase == client.Game && b.drawnItems != null && b.drawnItems[0].defId == "repair_kit"));
             client.Pump(() => own.getHealth() > 0.5f && !bag.isActiveAndEnabled ? own : null);
-            client.AssertLoggedNoException();
 
             // the plane reaches level 3, which unlocks the fighter
             server.scoreXp(client.Player.peerId, 300, false);
@@ -312,6 +319,18 @@ public class HudTests
             // each goes after a few seconds, without a complaint
             client.Pump(() => notice.isActiveAndEnabled || card.isActiveAndEnabled || levelUp.enabled || learned.gameObject.activeInHierarchy ? null : notice);
             Assert.DoesNotContain("wasn't spawned", client.Log);
+
+            // the school closed (back), the plane flies on with its cargo full (which the HUD warns of till it
+            // has room) into a twin gun's bag: the bag stays, and the plane shows the cargo full
+            Client.Press(KeyCode.Escape);
+            client.Pump(() => hud.currentPilotSchool == null ? client : null);
+            for (int i = 0; client.Player.currentPlaneRecord.stdInv.CargoFreeSpace > 0; i++)
+                server.GiveItemToCargo(client.Player, client.Player.currentPlaneRecord, new InventoryItem("repair_kit", InventoryId.Create("kit-" + i)));
+            client.Pump(() => client.Game.GetLocalPlayerRecord().currentPlaneRecord.stdInv.CargoFreeSpace == 0 ? client : null);
+            dropAhead("gun_twin");
+            var full = client.Pump(() => UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>().FirstOrDefault(text => text.name.StartsWith("InventoryFull")));
+            Assert.Equal("Cargo full", full.text);
+            client.AssertLoggedNoException();
         }
     }
 
