@@ -33,7 +33,7 @@ public class AnalyticsTests
         {
             for (var until = DateTime.UtcNow.AddSeconds(30); names.GroupBy(n => n).Any(n => Tracked()[n.Key].Count() < n.Count()); Thread.Sleep(10))
             {
-                Assert.True(DateTime.UtcNow < until, string.Join(", ", service.Names()));
+                Assert.True(DateTime.UtcNow < until, string.Join(", ", service.Names()) + "; " + Phantasm.GetInfos());
                 UnityEngine.FrameLoop.Frame();
             }
             return Tracked();
