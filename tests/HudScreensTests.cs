@@ -546,16 +546,16 @@ public class HudScreensTests
                 {
                     var recent = new System.Collections.Generic.List<RemotePlayerData>();
                     GameClient.Instance.friendList.GetRecent(ref recent, 20);
-                    return recent.FirstOrDefault(player => player.playerName == "Kit");
+                    return recent.FirstOrDefault(player => player.accountId == kitRecord.accountId);
                 }, 30);
                 foreach (var command in new[] { "Add friend", "Remove friend", "Mute", "Unmute", "Block", "Unblock" })
                 {
-                    HudTests.Client.FriendCommand("Kit", command);
+                    HudTests.Client.FriendCommand("Kit - online", command);
                     var kept = command == "Add friend" ? FriendType.Following : command == "Mute" ? FriendType.Muted : command == "Block" ? FriendType.Blocked : (FriendType?)null;
                     client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept ? client : null);
                 }
                 // report: its kind, then the reason typed into its form
-                HudTests.Client.FriendCommand("Kit", "Report");
+                HudTests.Client.FriendCommand("Kit - online", "Report");
                 Press(KeyCode.Return);
                 HudTests.Client.Type("flies through walls");
                 Press(KeyCode.Return);
@@ -563,7 +563,7 @@ public class HudScreensTests
                 Assert.StartsWith("Abuse report [cheat] of \"Kit\"\nFrom \"Pilot\":\n\nflies through walls\n", (string)report["message"]);
                 // trade: Kit takes it up, and the trade screen opens; back closes it (and the chat that
                 // the key opened as the list closed)
-                HudTests.Client.FriendCommand("Kit", "Trade");
+                HudTests.Client.FriendCommand("Kit - online", "Trade");
                 var typed = DateTime.MinValue;
                 client.Pump(() =>
                 {
@@ -577,7 +577,7 @@ public class HudScreensTests
                 Press(KeyCode.Escape);
                 client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUISecureTradeLeftMenu>() ? null : client);
                 // fly to: the plane, far away by now, comes out by Kit's
-                HudTests.Client.FriendCommand("Kit", "Fly to");
+                HudTests.Client.FriendCommand("Kit - online", "Fly to");
                 client.Pump(() => Vector2.Distance(client.Player.unit.transform.position, kitRecord.unit.transform.position) < 10 ? client : null);
             }
         });

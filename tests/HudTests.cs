@@ -166,28 +166,36 @@ public class HudTests
             Press(KeyCode.Return);
         }
 
-        /// <summary>The player opens the menu of another player's row of the friends list (opening the list
-        /// if it isn't, and going down to the first row of that player): its commands.</summary>
-        public static List<string> FriendMenu(string player)
+        /// <summary>The rows of the friends list, from the top (a category's title, or a player's name and
+        /// where it plays).</summary>
+        public static List<string> FriendRows()
+        {
+            return PlayerHud.Instance.friendList.GetComponent<UGUIFriendList>().ContentRoot.Cast<Transform>()
+                .Select(row => row.GetComponentInChildren<UnityEngine.UI.Text>().text).ToList();
+        }
+
+        /// <summary>The player opens the menu of a row of the friends list (opening the list if it isn't,
+        /// and going down to the first row that reads so): its commands. (This process's players of
+        /// earlier tests may be among the recent ones, under the same names.)</summary>
+        public static List<string> FriendMenu(string row)
         {
             if (!PlayerHud.Instance.IsFriendsListShowing())
                 OpenFriendsList();
             Func<bool> onRow = () => UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject.transform.parent
-                .GetComponentsInChildren<UnityEngine.UI.Text>().Any(text => text.text.StartsWith(player + " - "));
-            for (int row = 0; !onRow(); row++)
+                .GetComponentsInChildren<UnityEngine.UI.Text>().Any(text => text.text == row);
+            for (int down = 0; !onRow(); down++)
             {
-                Assert.True(row < 10, "no row of " + player);
+                Assert.True(down < 10, "no row " + row);
                 Press(KeyCode.DownArrow);
             }
             Press(KeyCode.Return);
             return PlayerHud.Instance.itemSubmenu.Actions.Where(action => action.gameObject.activeSelf).Select(action => action.RightText.text).ToList();
         }
 
-        /// <summary>The player chooses the command (its text) in the menu of another player's row of the
-        /// friends list.</summary>
-        public static void FriendCommand(string player, string command)
+        /// <summary>The player chooses the command (its text) in the menu of a row of the friends list.</summary>
+        public static void FriendCommand(string row, string command)
         {
-            var commands = FriendMenu(player);
+            var commands = FriendMenu(row);
             Assert.Contains(command, commands);
             for (int i = 0; i < commands.IndexOf(command); i++)
                 Press(KeyCode.DownArrow);

@@ -304,13 +304,18 @@ public class TravelTests
         WithAFriendOnSkyreach((client, world, ace, aceId) =>
         {
             // (back closes the menu and the list)
-            Assert.Contains("Join", HudTests.Client.FriendMenu("Ace"));
+            Assert.Contains("Join", HudTests.Client.FriendMenu("Ace - in skyreach"));
             HudTests.Client.Press(KeyCode.Escape);
             ace.Process.Kill();
             client.WaitFor(world, "Deregistering player Ace");
+            // its row among the friends, the first
             HudTests.Client.OpenFriendsList();
-            client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().FirstOrDefault(text => text.text == "Ace - offline"), 30);
-            Assert.DoesNotContain("Join", HudTests.Client.FriendMenu("Ace"));
+            client.Pump(() =>
+            {
+                var rows = HudTests.Client.FriendRows();
+                return rows[rows.IndexOf("Friends (1)") + 1] == "Ace - offline" ? client : null;
+            }, 30);
+            Assert.DoesNotContain("Join", HudTests.Client.FriendMenu("Ace - offline"));
             HudTests.Client.Press(KeyCode.Escape);
             TypedLine.Type("/tp Ace");
             client.Pump(() => client.Log.Contains("No player found named Ace") ? client : null);
