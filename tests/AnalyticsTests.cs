@@ -39,8 +39,8 @@ public class AnalyticsTests
             return Tracked();
         }
 
-        /// <summary>An event sent twice (the same payload: each game started in this process starts
-        /// another Phantasm heartbeat thread, and those can both send a queued event) counts once.</summary>
+        /// <summary>An event sent twice (the same payload: each login in this process reloads the
+        /// queue that Phantasm last saved, sent events and all) counts once.</summary>
         ILookup<string, System.Text.Json.Nodes.JsonObject> Tracked()
         {
             lock (service.Events)

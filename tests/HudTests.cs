@@ -260,17 +260,16 @@ public class HudTests
             // (a client that was dropped has no peer left)
             if (Game.LocalPeer != null)
                 Game.LocalPeer.Shutdown("test");
+            var parts = scene.SelectMany(o => o.GetComponentsInChildren<Transform>(true)).ToList();
             foreach (var o in scene)
-            {
-                // its tweens end with it
-                foreach (var part in o.GetComponentsInChildren<Transform>(true))
-                    DG.Tweening.DOTween.Kill(part);
                 UnityEngine.Object.Destroy(o);
-            }
             Server.Dispose();
             Accounts.Dispose();
             Steamworks.SteamStandIn.SignOut();
             FrameLoop.Frame();
+            // its tweens end with it, those of its last frame too (a notice that began to fade then)
+            foreach (var part in parts)
+                DG.Tweening.DOTween.Kill(part);
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentData);
             EndTextRefreshes();
         }

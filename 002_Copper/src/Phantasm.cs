@@ -222,8 +222,9 @@ public class Phantasm : MonoBehaviour
                 // Otherwise this throws, the catch swallows it and initialized stays false.
                 m_component.StartCoroutine( HeartbeatCoroutine() );
             }
-            else
+            else if ( !shouldRunThread )
             {
+                // One worker thread, as one coroutine: a later Init (each login) keeps it.
                 shouldRunThread = true;
 
                 // A background thread does not keep the process alive on exit. The thread stops
