@@ -265,17 +265,6 @@ public class TravelTests
         }
     }
 
-    /// <summary>On skyreach the player takes its plane at the keys.</summary>
-    static void TakeThePlane(HudTests.Client client, StartTests.Game world)
-    {
-        client.Pump(() =>
-        {
-            if (client.Game.ClientUIState == GameClient.ClientUIStateEnum.CharacterSelection && PlayerHud.Instance.ActiveScrollingMenu != null)
-                HudTests.Client.Press(KeyCode.Return);
-            return world.Log.Contains("for Pilot at") ? client : null;
-        }, 60);
-    }
-
     /// <summary>/tp to the friend on skyreach takes the player there (ServerSendMeToPlayerServer), where its
     /// plane takes off by the friend's.</summary>
     [Fact]
@@ -289,7 +278,8 @@ public class TravelTests
             HudTests.Client.Press(KeyCode.Escape);
             TypedLine.Type("/tp Ace");
             client.Pump(() => client.Log.Contains("Sending Pilot to RegisteredHost(skyreach") ? client : null, 30);
-            TakeThePlane(client, world);
+            // on skyreach the player takes its plane at the keys
+            client.TakeOff();
             var aceUnit = client.Pump(() => UnityEngine.Object.FindObjectsOfType<UnitScript>().FirstOrDefault(unit => unit.gameBase == client.Game && unit.playerAccountId == aceId));
             var plane = client.Pump(() => UnitScript.localPlayerUnitScript);
             Assert.True(Vector2.Distance(plane.transform.position, aceUnit.transform.position) < 15, plane.transform.position + " " + aceUnit.transform.position);
