@@ -388,10 +388,14 @@ public class TravelTests
     {
         var exit = client.Pump(() => UnityEngine.Object.FindObjectsOfType<TDYR.Portal>().FirstOrDefault(p => p.gameBase == client.Game && p.IsDungeonExit), 30);
         var plane = client.Pump(() => UnitScript.localPlayerUnitScript);
+        // (the client's log tells that it entered the portal: the state may pass within a frame)
+        int entered = Regex.Matches(client.Log, "SetClientUIState EnteringPortal").Count;
         client.Pump(() =>
         {
+            if (Regex.Matches(client.Log, "SetClientUIState EnteringPortal").Count > entered)
+                return client;
             plane.transform.position = exit.transform.position;
-            return client.Game.ClientUIState == GameClient.ClientUIStateEnum.EnteringPortal ? client : null;
+            return null;
         }, 30);
         return client.Pump(() => client.Server.Game.PlayerDir.AllPlayerRecords.Values.FirstOrDefault(p => p.playerData != null
             && p.playerData.finishedDungeonTypes.Count > 0), 60);
