@@ -394,8 +394,11 @@ public class HudTests
             GameObject.Find("UIAutopilot(Clone)").GetComponent<PlayerUIAutopilot>().enabled = true;
             // the plane flies into the storage and docks, which opens its screen; the screen is closed (at
             // once, or after a few clicks) and the plane undocks
-            var building = client.Building("storage");
+            // (the autopilot may have flown out of the client's sight of the storage: the plane is first
+            // brought to where the server placed it)
             var plane = UnitScript.localPlayerUnitScript;
+            plane.transform.position = UnityEngine.Object.FindObjectsOfType<Building>().Single(b => b.name.StartsWith("storage") && b.gameBase == client.Server.Game).transform.position;
+            var building = client.Building("storage");
             plane.transform.position = building.transform.position;
             client.Pump(() => plane.CurrentState == UnitScript.States.Dock_Intro || plane.CurrentState == UnitScript.States.Dock ? plane : null);
             client.Pump(() => plane.CurrentState == UnitScript.States.Default && UnityEngine.Object.FindObjectOfType<UGUIStorage>() == null ? plane : null, 60);
