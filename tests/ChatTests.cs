@@ -146,10 +146,10 @@ public class ChatTests
 
                 // Bob mutes Ace: Ace's chat doesn't reach him until he unmutes Ace
                 bobClient.Type("/mute Ace");
-                world.Pump(bobClient, () => bob.playerData.friends.relations.ContainsKey(ace.accountId));
+                world.Pump(bobClient, () => bob.playerData.friends.muted.Contains(ace.accountId));
                 world.TypeUntil(aceClient, "muted", () => world.Log.Contains("Proximity chat from Ace muted"));
                 bobClient.Type("/unmute Ace");
-                world.Pump(bobClient, () => bob.playerData.friends.relations.Count == 0);
+                world.Pump(bobClient, () => bob.playerData.friends.muted.Count == 0);
                 world.TypeUntil(aceClient, "unmuted", () => bobClient.Log.Contains("Ace unmuted"));
                 Assert.DoesNotContain("Ace muted", bobClient.Log);
 
@@ -176,11 +176,14 @@ public class ChatTests
                     Assert.Equal(FriendType.Following, ace.playerData.friends.relations[bob.accountId]);
                     world.TypeUntil(aceClient, "/unfriend Bob", () => ace.playerData.friends.relations.Count == 0);
                     world.TypeUntil(aceClient, "/friend Bob", () => ace.playerData.friends.relations.Count == 1);
+                    // muted, Bob stays a friend
+                    world.TypeUntil(aceClient, "/mute Bob", () => ace.playerData.friends.muted.Count == 1);
                 }
                 world.Pump(bobClient, () => world.Log.Contains("Deregistering player Ace"));
                 using (var again = world.Join("41", "Ace", out ace))
                 {
                     Assert.Equal(FriendType.Following, ace.playerData.friends.relations[bob.accountId]);
+                    Assert.Contains(bob.accountId, ace.playerData.friends.muted);
                 }
             }
         }

@@ -262,6 +262,7 @@ public class CopperTests
                 var friendId = new GeneralIDGenerator().MakeID(GeneralIDType.User);
                 friends.relations[friendId] = FriendType.Soulmate;
                 friends.relations[GeneralID.FromBase64("CFFFFFFFFFFFFFFFFFFFFF")] = FriendType.Blocked;
+                friends.muted.Add(friendId);
                 var host = HostAt(1234);
                 host.tags.Add("nexus");
 
@@ -325,6 +326,7 @@ public class CopperTests
                 Assert.Equal(new List<GunFireSpec> { spec, default(GunFireSpec) }, got[11]);
                 Assert.Equal(fx, got[12]);
                 Assert.Equal(friends.relations, ((FriendData)got[13]).relations);
+                Assert.Equal(friends.muted, ((FriendData)got[13]).muted);
                 var gotHost = (RegisteredHost)got[14];
                 Assert.Equal(host.ToString(), gotHost.ToString());
 

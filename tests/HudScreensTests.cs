@@ -548,11 +548,14 @@ public class HudScreensTests
                     GameClient.Instance.friendList.GetRecent(ref recent, 20);
                     return recent.FirstOrDefault(player => player.accountId == kitRecord.accountId);
                 }, 30);
-                foreach (var command in new[] { "Add friend", "Remove friend", "Mute", "Unmute", "Block", "Unblock" })
+                // a friend muted and unmuted stays a friend
+                foreach (var command in new[] { "Add friend", "Mute", "Unmute", "Remove friend", "Block", "Unblock" })
                 {
                     HudTests.Client.FriendCommand("Kit - online", command);
-                    var kept = command == "Add friend" ? FriendType.Following : command == "Mute" ? FriendType.Muted : command == "Block" ? FriendType.Blocked : (FriendType?)null;
-                    client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept ? client : null);
+                    var kept = command == "Block" ? FriendType.Blocked : command == "Add friend" || command == "Mute" || command == "Unmute" ? FriendType.Following : (FriendType?)null;
+                    client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept
+                        && client.Player.playerData.friends.muted.Contains(kitRecord.accountId) == (command == "Mute")
+                        && GameClient.Instance.friendList.IsFriendByAccountId(kitRecord.accountId) == (kept == FriendType.Following) ? client : null);
                 }
                 // report: its kind, then the reason typed into its form
                 HudTests.Client.FriendCommand("Kit - online", "Report");
@@ -599,7 +602,8 @@ public class HudScreensTests
             }))
             {
                 // warned by the portal operator first
-                Conversation(client, "The portal operator", "idle_warning_disconnect_1", 30);
+                var warning = Conversation(client, "The portal operator", "idle_warning_disconnect_1", 30);
+                Assert.Contains("Press any key", Texts(warning));
                 var dialog = client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUIErrorDialog>(), 30);
                 Assert.Contains("Kicking idle player from game", client.Log);
                 Assert.Equal("You were idle for too long.", dialog.BodyText.text);

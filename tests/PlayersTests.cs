@@ -96,11 +96,12 @@ public class PlayersTests
 
         friends.AddFriend(friends.FindPlayerByName("alice"));
         friends.BlockPlayer(bob.accountId);
+        friends.MutePlayer(alice.accountId);
         Assert.True(friends.IsFriendByAccountId(alice.accountId));
         Assert.True(friends.IsBlocked(bob.accountId));
         Assert.False(friends.IsMuted(bob.accountId));
         Assert.Equal("Bob", friends.BlockList());
-        Assert.Equal(2, changes);
+        Assert.Equal(3, changes);
         friends.friendsExpanded = false;
 
         // A new session, with nothing cached yet.
@@ -108,6 +109,7 @@ public class PlayersTests
         next.LoadFromString(friends.Serialize());
         Assert.False(next.friendsExpanded);
         Assert.True(next.IsBlocked(bob.accountId));
+        Assert.True(next.IsMuted(alice.accountId));
         var kept = next.FindFriendByName("ALICE");
         Assert.Equal(alice.accountId, kept.accountId);
         Assert.Equal(4, kept.lastSeenPlaneLevel);

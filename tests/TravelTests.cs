@@ -286,8 +286,9 @@ public class TravelTests
         });
     }
 
-    /// <summary>The friend's row in the friends list offers to join it on skyreach; once the friend has
-    /// quit, the row shows it offline, without the offer, and /tp to it goes nowhere.</summary>
+    /// <summary>The friend's row in the friends list, and the panel beside it, show it on skyreach, and the
+    /// row offers to join it there; once the friend has quit, they show it offline, the row without the
+    /// offer, and /tp to it goes nowhere.</summary>
     [Fact]
     public void AFriendWhoQuitsShowsOfflineInTheFriendsListAndIsJoinedNoMore()
     {
@@ -295,6 +296,7 @@ public class TravelTests
         {
             // (back closes the menu and the list)
             Assert.Contains("Join", HudTests.Client.FriendMenu("Ace - in skyreach"));
+            Assert.Equal("in skyreach", UnityEngine.Object.FindObjectOfType<FriendInfoPanel>().Status.text);
             HudTests.Client.Press(KeyCode.Escape);
             ace.Process.Kill();
             client.WaitFor(world, "Deregistering player Ace");
@@ -306,6 +308,7 @@ public class TravelTests
                 return rows[rows.IndexOf("Friends (1)") + 1] == "Ace - offline" ? client : null;
             }, 30);
             Assert.DoesNotContain("Join", HudTests.Client.FriendMenu("Ace - offline"));
+            Assert.Equal("offline", UnityEngine.Object.FindObjectOfType<FriendInfoPanel>().Status.text);
             HudTests.Client.Press(KeyCode.Escape);
             TypedLine.Type("/tp Ace");
             client.Pump(() => client.Log.Contains("No player found named Ace") ? client : null);

@@ -3,7 +3,8 @@ using Copper;
 using Lidgren.Network;
 
 /// <summary>
-/// The number of relations plus one (0 for null), then each account id and its FriendType.
+/// The number of relations and mutes plus one (0 for null), then each account id and its
+/// FriendType, a muted account with Muted.
 /// </summary>
 public class FriendDataSerializer : ICopperSerializer<FriendData>
 {
@@ -16,12 +17,18 @@ public class FriendDataSerializer : ICopperSerializer<FriendData>
             buf.WriteVariableUInt32(0);
             return;
         }
-        buf.WriteVariableUInt32((uint)(data.relations.Count + 1));
+        buf.WriteVariableUInt32((uint)(data.relations.Count + data.muted.Count + 1));
         foreach (var relation in data.relations)
         {
             var id = relation.Key;
             s_idSerializer.Write(buf, ref id);
             buf.WriteVariableInt32((int)relation.Value);
+        }
+        foreach (var muted in data.muted)
+        {
+            var id = muted;
+            s_idSerializer.Write(buf, ref id);
+            buf.WriteVariableInt32((int)FriendType.Muted);
         }
     }
 
@@ -43,7 +50,7 @@ public class FriendDataSerializer : ICopperSerializer<FriendData>
         {
             GeneralID id;
             s_idSerializer.Read(buf, out id);
-            data.relations[id] = (FriendType)buf.ReadVariableInt32();
+            data.Set(id, (FriendType)buf.ReadVariableInt32());
         }
     }
 
@@ -51,6 +58,6 @@ public class FriendDataSerializer : ICopperSerializer<FriendData>
     {
         if (data == null) return 1;
         // 16 bytes of id and up to 5 of type per relation
-        return 4 + data.relations.Count * (16 + 5);
+        return 4 + (data.relations.Count + data.muted.Count) * (16 + 5);
     }
 }

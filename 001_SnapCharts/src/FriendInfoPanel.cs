@@ -18,7 +18,7 @@ public class FriendInfoPanel : MonoBehaviour
     public void Show(RemotePlayerData rpd, float anchoredY)
     {
         Name.text = rpd.playerName;
-        Status.text = TextMachine.GetUI(rpd.IsOnline(GameClient.Instance) ? "friend_list_item_online" : "friend_list_item_offline");
+        Status.text = UGUIFriendListItem.StatusOf(rpd);
         if (string.IsNullOrEmpty(rpd.lastSeenPlaneClass))
         {
             Plane.text = string.Empty;

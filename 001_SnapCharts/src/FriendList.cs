@@ -1,15 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using VeldeNia.Common;
 
 /// <summary>
-/// The local player's social list: what other accounts are to the player (friend, muted, blocked;
-/// the server keeps these and sends them as FriendData, changes go to it at once), the players
-/// seen recently, and what is known of them so that friends show while offline. Serialize keeps
-/// the known players, the relations and the recent list for the next session.
+/// The local player's social list: what other accounts are to the player (friend or blocked, and
+/// muted beside either; the server keeps these and sends them as FriendData, changes go to it at
+/// once), the players seen recently, and what is known of them so that friends show while
+/// offline. Serialize keeps the known players, the relations and the recent list for the next
+/// session.
 /// </summary>
 public class FriendList
 {
@@ -24,7 +26,7 @@ public class FriendList
     public bool recentExpanded = true;
 
     private readonly RemotePlayerCache remotePlayerCache;
-    private readonly Dictionary<GeneralID, FriendType> relations = new Dictionary<GeneralID, FriendType>();
+    private readonly FriendData friends = new FriendData();
     private readonly Dictionary<GeneralID, RemotePlayerData> knownPlayers = new Dictionary<GeneralID, RemotePlayerData>();
     // When each recent player was last seen, on recentClock.
     private readonly Dictionary<GeneralID, float> recentPlayers = new Dictionary<GeneralID, float>();
@@ -41,19 +43,18 @@ public class FriendList
     public bool IsFriendByAccountId(GeneralID accountId)
     {
         FriendType relation;
-        return relations.TryGetValue(accountId, out relation) && IsFriendship(relation);
+        return friends.relations.TryGetValue(accountId, out relation) && IsFriendship(relation);
     }
 
     public bool IsBlocked(GeneralID accountId)
     {
         FriendType relation;
-        return relations.TryGetValue(accountId, out relation) && relation == FriendType.Blocked;
+        return friends.relations.TryGetValue(accountId, out relation) && relation == FriendType.Blocked;
     }
 
     public bool IsMuted(GeneralID accountId)
     {
-        FriendType relation;
-        return relations.TryGetValue(accountId, out relation) && relation == FriendType.Muted;
+        return friends.muted.Contains(accountId);
     }
 
     /// <summary>
@@ -78,7 +79,7 @@ public class FriendList
 
     public RemotePlayerData FindFriendByName(string name)
     {
-        foreach (var relation in relations)
+        foreach (var relation in friends.relations)
         {
             if (!IsFriendship(relation.Value))
             {
@@ -142,7 +143,7 @@ public class FriendList
     public void GetFriends(ref List<RemotePlayerData> results)
     {
         var friends = new List<RemotePlayerData>();
-        foreach (var relation in relations)
+        foreach (var relation in this.friends.relations)
         {
             var data = IsFriendship(relation.Value) ? GetData(relation.Key) : null;
             if (data != null)
@@ -185,12 +186,12 @@ public class FriendList
 
     public string BlockList()
     {
-        return ListOf(FriendType.Blocked);
+        return ListOf(friends.relations.Where(relation => relation.Value == FriendType.Blocked).Select(relation => relation.Key));
     }
 
     public string MuteList()
     {
-        return ListOf(FriendType.Muted);
+        return ListOf(friends.muted);
     }
 
     #endregion
@@ -206,7 +207,7 @@ public class FriendList
     public void RemoveFriend(RemotePlayerData player)
     {
         FriendType relation;
-        if (relations.TryGetValue(player.accountId, out relation) && IsFriendship(relation))
+        if (friends.relations.TryGetValue(player.accountId, out relation) && IsFriendship(relation))
         {
             RemoveRelation(player.accountId, relation);
         }
@@ -255,15 +256,20 @@ public class FriendList
     /// </summary>
     public void ReceiveFriendData(FriendData friendData)
     {
-        relations.Clear();
+        friends.relations.Clear();
+        friends.muted.Clear();
         if (friendData != null)
         {
             foreach (var relation in friendData.relations)
             {
-                relations[relation.Key] = relation.Value;
-                if (GetData(relation.Key) == null)
+                friends.relations[relation.Key] = relation.Value;
+            }
+            friends.muted.UnionWith(friendData.muted);
+            foreach (var accountId in friends.relations.Keys.Concat(friends.muted))
+            {
+                if (GetData(accountId) == null)
                 {
-                    remotePlayerCache.GetPlayerData(relation.Key);
+                    remotePlayerCache.GetPlayerData(accountId);
                 }
             }
         }
@@ -279,7 +285,7 @@ public class FriendList
     /// </summary>
     public void UpdateRecentFriends(float tickTime)
     {
-        foreach (var relation in relations)
+        foreach (var relation in friends.relations)
         {
             if (IsFriendship(relation.Value))
             {
@@ -321,8 +327,8 @@ public class FriendList
 
     /// <summary>
     /// One line for the sections' folding, then one line per known player: account id, relation
-    /// (0 for none), seconds since last seen (-1 when not recent), plane level, plane class and
-    /// name, separated by tabs.
+    /// (0 for none), seconds since last seen (-1 when not recent), plane level, plane class, name
+    /// and 1 when muted (else 0), separated by tabs.
     /// </summary>
     public string Serialize()
     {
@@ -332,7 +338,7 @@ public class FriendList
         foreach (var player in knownPlayers.Values)
         {
             FriendType relation;
-            relations.TryGetValue(player.accountId, out relation);
+            friends.relations.TryGetValue(player.accountId, out relation);
             float lastSeen;
             var age = recentPlayers.TryGetValue(player.accountId, out lastSeen) ? recentClock - lastSeen : -1f;
             sb.Append(player.accountId.ToBase64()).Append('\t')
@@ -340,7 +346,8 @@ public class FriendList
                 .Append(age.ToString(CultureInfo.InvariantCulture)).Append('\t')
                 .Append(player.lastSeenPlaneLevel).Append('\t')
                 .Append(Clean(player.lastSeenPlaneClass)).Append('\t')
-                .Append(Clean(player.playerName)).Append('\n');
+                .Append(Clean(player.playerName)).Append('\t')
+                .Append(IsMuted(player.accountId) ? 1 : 0).Append('\n');
         }
         return sb.ToString();
     }
@@ -362,7 +369,7 @@ public class FriendList
                 recentExpanded = parts[3] == "1";
                 continue;
             }
-            if (parts.Length < 6)
+            if (parts.Length < 7)
             {
                 throw new FormatException("Bad friend list line: " + line);
             }
@@ -380,9 +387,13 @@ public class FriendList
             {
                 knownPlayers[player.accountId] = player;
             }
-            if (relation != 0 && !relations.ContainsKey(player.accountId))
+            if (relation != 0 && !friends.relations.ContainsKey(player.accountId))
             {
-                relations[player.accountId] = relation;
+                friends.relations[player.accountId] = relation;
+            }
+            if (parts[6] == "1")
+            {
+                friends.muted.Add(player.accountId);
             }
             if (age >= 0 && age <= RECENT_SECONDS && !recentPlayers.ContainsKey(player.accountId))
             {
@@ -444,24 +455,20 @@ public class FriendList
 
     void OnPlayerDataChanged(RemotePlayerData player)
     {
-        if (knownPlayers.ContainsKey(player.accountId) || relations.ContainsKey(player.accountId))
+        if (knownPlayers.ContainsKey(player.accountId) || friends.relations.ContainsKey(player.accountId) || IsMuted(player.accountId))
         {
             Remember(player);
             Changed();
         }
     }
 
-    string ListOf(FriendType type)
+    string ListOf(IEnumerable<GeneralID> accountIds)
     {
         var names = new List<string>();
-        foreach (var relation in relations)
+        foreach (var accountId in accountIds)
         {
-            if (relation.Value != type)
-            {
-                continue;
-            }
-            var data = GetData(relation.Key);
-            names.Add(data != null && data.playerName != null ? data.playerName : relation.Key.ToString());
+            var data = GetData(accountId);
+            names.Add(data != null && data.playerName != null ? data.playerName : accountId.ToString());
         }
         names.Sort(StringComparer.OrdinalIgnoreCase);
         return string.Join(", ", names.ToArray());
@@ -469,14 +476,14 @@ public class FriendList
 
     void SetRelation(GeneralID accountId, FriendType relation)
     {
-        relations[accountId] = relation;
+        friends.Set(accountId, relation);
         SendToServer(GeneratedDispatcher.Pack_ServerAddFriend(accountId, relation));
         Changed();
     }
 
     void RemoveRelation(GeneralID accountId, FriendType relation)
     {
-        relations.Remove(accountId);
+        friends.Remove(accountId, relation);
         SendToServer(GeneratedDispatcher.Pack_ServerDeleteFriend(accountId, relation));
         Changed();
     }

@@ -2416,7 +2416,7 @@ public partial class GameServer : GameBase
 		{
 			return;
 		}
-		playerRecord.playerData.friends.relations[friendId] = relationship;
+		playerRecord.playerData.friends.Set(friendId, relationship);
 		Jot.Out("Relation", relationship, "of", playerRecord.GetPlayerNameOrDefault("?"), "to", friendId);
 		SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
 	}
@@ -2425,13 +2425,10 @@ public partial class GameServer : GameBase
 	public void ServerDeleteFriend( GeneralID friendId, FriendType relationship, Copper.MessageInfo info )
 	{
 		PlayerRecord playerRecord = PlayerDir.GetPlayerRecord(info.SenderId);
-		FriendType kept;
-		if (playerRecord == null || playerRecord.playerData == null ||
-			!playerRecord.playerData.friends.relations.TryGetValue(friendId, out kept) || kept != relationship)
+		if (playerRecord == null || playerRecord.playerData == null || !playerRecord.playerData.friends.Remove(friendId, relationship))
 		{
 			return;
 		}
-		playerRecord.playerData.friends.relations.Remove(friendId);
 		Jot.Out("Relation", relationship, "of", playerRecord.GetPlayerNameOrDefault("?"), "to", friendId, "removed");
 		SaveCharacter(playerRecord, playerRecord.playerData.storablePlayer);
 	}
@@ -2496,9 +2493,7 @@ public partial class GameServer : GameBase
 		recipients.RemoveAll(pid =>
 		{
 			PlayerRecord recipient = PlayerDir.GetPlayerRecord(pid);
-			FriendType relation;
-			return recipient != null && recipient.playerData != null &&
-				recipient.playerData.friends.relations.TryGetValue(sender.accountId, out relation) && relation == FriendType.Muted;
+			return recipient != null && recipient.playerData != null && recipient.playerData.friends.muted.Contains(sender.accountId);
 		});
 		LocalPeer.SendToList(recipients, ChannelIndex.Chat,
 			GeneratedDispatcher.Pack_ClientProximityChat(sender.entity.shortId, sender.accountId, sender.GetPlayerNameOrDefault(string.Empty),

@@ -38,6 +38,25 @@ internal class UGUIFriendListItem : UGUIBase
         }
 
 		Jot.Msg("rpd", "Player Is Online", rpd.IsOnline(GameClient.Instance), rpd);
+		Title = string.Format(TextMachine.GetUI("friend_list_item_format"), rpd.playerName, StatusOf(rpd));
+        remotePlayerData = rpd;
+
+        // The previous portrait is returned before a new one is taken, so each item holds at most
+        // one portrait.
+        if (portraitTransform != null) {
+            Portrait.PutPortraitTransform(portraitTransform);
+			portraitTransform = null;
+		}
+
+        SetupPortrait(rpd);
+	}
+
+	/// <summary>
+	/// Where the player plays, as its row and the panel beside it show it: online here, on which
+	/// server, or offline.
+	/// </summary>
+	public static string StatusOf(RemotePlayerData rpd)
+	{
 		string titleString = rpd.serverName;
 
 		// Being online takes precedence over any map, and an empty server name means offline.
@@ -65,17 +84,7 @@ internal class UGUIFriendListItem : UGUIBase
 			titleString = string.Format(TextMachine.GetUI("friend_list_item_server"), mapNameTextKey);
 		}
 
-		Title = string.Format(TextMachine.GetUI("friend_list_item_format"), rpd.playerName, titleString);
-        remotePlayerData = rpd;
-
-        // The previous portrait is returned before a new one is taken, so each item holds at most
-        // one portrait.
-        if (portraitTransform != null) {
-            Portrait.PutPortraitTransform(portraitTransform);
-			portraitTransform = null;
-		}
-
-        SetupPortrait(rpd);
+		return titleString;
 	}
 
     void SetupPortrait(RemotePlayerData rpd) {
