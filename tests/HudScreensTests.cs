@@ -548,22 +548,6 @@ public class HudScreensTests
                     GameClient.Instance.friendList.GetRecent(ref recent, 20);
                     return recent.FirstOrDefault(player => player.accountId == kitRecord.accountId);
                 }, 30);
-                // a friend muted and unmuted stays a friend
-                foreach (var command in new[] { "Add friend", "Mute", "Unmute", "Remove friend", "Block", "Unblock" })
-                {
-                    HudTests.Client.FriendCommand("Kit - online", command);
-                    var kept = command == "Block" ? FriendType.Blocked : command == "Add friend" || command == "Mute" || command == "Unmute" ? FriendType.Following : (FriendType?)null;
-                    client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept
-                        && client.Player.playerData.friends.muted.Contains(kitRecord.accountId) == (command == "Mute")
-                        && GameClient.Instance.friendList.IsFriendByAccountId(kitRecord.accountId) == (kept == FriendType.Following) ? client : null);
-                }
-                // report: its kind, then the reason typed into its form
-                HudTests.Client.FriendCommand("Kit - online", "Report");
-                Press(KeyCode.Return);
-                HudTests.Client.Type("flies through walls");
-                Press(KeyCode.Return);
-                var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Abuse report")); }, 60);
-                Assert.StartsWith("Abuse report [cheat] of \"Kit\"\nFrom \"Pilot\":\n\nflies through walls\n", (string)report["message"]);
                 // trade: Kit takes it up, and the trade screen opens; back closes it (and the chat that
                 // the key opened as the list closed)
                 HudTests.Client.FriendCommand("Kit - online", "Trade");
@@ -579,9 +563,34 @@ public class HudScreensTests
                 });
                 Press(KeyCode.Escape);
                 client.Pump(() => UnityEngine.Object.FindObjectOfType<UGUISecureTradeLeftMenu>() ? null : client);
-                // fly to: the plane, far away by now, comes out by Kit's
+                // fly to: the plane, flown away meanwhile, comes out by Kit's
                 HudTests.Client.FriendCommand("Kit - online", "Fly to");
                 client.Pump(() => Vector2.Distance(client.Player.unit.transform.position, kitRecord.unit.transform.position) < 10 ? client : null);
+                Press(KeyCode.Escape); // (the chat that the key opened as the list closed)
+                // Kit's row as it reads (Kit's waiting plane may by now have been shot down by the drones
+                // about the start, and the commands below need none)
+                Func<string> kitRow = () =>
+                {
+                    if (!PlayerHud.Instance.IsFriendsListShowing())
+                        HudTests.Client.OpenFriendsList();
+                    return HudTests.Client.FriendRows().First(row => row.StartsWith("Kit - "));
+                };
+                // a friend muted and unmuted stays a friend
+                foreach (var command in new[] { "Add friend", "Mute", "Unmute", "Remove friend", "Block", "Unblock" })
+                {
+                    HudTests.Client.FriendCommand(kitRow(), command);
+                    var kept = command == "Block" ? FriendType.Blocked : command == "Add friend" || command == "Mute" || command == "Unmute" ? FriendType.Following : (FriendType?)null;
+                    client.Pump(() => (relations.TryGetValue(kitRecord.accountId, out var relation) ? relation : (FriendType?)null) == kept
+                        && client.Player.playerData.friends.muted.Contains(kitRecord.accountId) == (command == "Mute")
+                        && GameClient.Instance.friendList.IsFriendByAccountId(kitRecord.accountId) == (kept == FriendType.Following) ? client : null);
+                }
+                // report: its kind, then the reason typed into its form
+                HudTests.Client.FriendCommand(kitRow(), "Report");
+                Press(KeyCode.Return);
+                HudTests.Client.Type("flies through walls");
+                Press(KeyCode.Return);
+                var report = client.Pump(() => { lock (errors.Events) return errors.Events.FirstOrDefault(e => ((string)e["message"]).StartsWith("Abuse report")); }, 60);
+                Assert.StartsWith("Abuse report [cheat] of \"Kit\"\nFrom \"Pilot\":\n\nflies through walls\n", (string)report["message"]);
             }
         });
     }
