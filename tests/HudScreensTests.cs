@@ -532,7 +532,7 @@ public class HudScreensTests
     /// row gives its menu's commands: add and remove friend, mute and unmute, block and unblock (a
     /// blocked player stays among the recent ones), each kept by the server; report, whose form takes
     /// the reason and sends it to the error tracking; trade, which Kit takes up with /trade; fly to,
-    /// which takes the plane to Kit's.</summary>
+    /// which takes the plane to Kit's, and a line typed into the chat then opened leaves the keys working.</summary>
     [Fact]
     public void TheFriendsListsRowsGiveTheirMenusCommandsAtTheKeys()
     {
@@ -566,7 +566,7 @@ public class HudScreensTests
                 // fly to: the plane, flown away meanwhile, comes out by Kit's
                 HudTests.Client.FriendCommand("Kit - online", "Fly to");
                 client.Pump(() => Vector2.Distance(client.Player.unit.transform.position, kitRecord.unit.transform.position) < 10 ? client : null);
-                Press(KeyCode.Escape); // (the chat that the key opened as the list closed)
+                HudTests.Client.Type("hello kit"); // (into the chat that the key opened as the list closed)
                 // Kit's row as it reads (Kit's waiting plane may by now have been shot down by the drones
                 // about the start, and the commands below need none)
                 Func<string> kitRow = () =>

@@ -5,7 +5,7 @@ public static class TypedLine
 {
     /// <summary>Types the line into the input field that has the focus if it isn't the chat's (a form's,
     /// a trade's currency), as a player types it, the keys going on to work the form; else opens the
-    /// chat, types the line and sends it.</summary>
+    /// chat unless it is open, types the line and sends it.</summary>
     public static void Type(string line)
     {
         var chat = GameClient.Instance.chatManager;
@@ -24,7 +24,8 @@ public static class TypedLine
         }
         else
         {
-            chat.Show();
+            if (!chat.chatInputActive)
+                chat.Show();
             chat.inputField.text = line;
             chat.ProcessAndDeactivateChatInput();
         }
