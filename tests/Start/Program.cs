@@ -119,7 +119,7 @@ public static class Program
         }
     }
 
-    /// <summary>Opens the chat, types the line and sends it (the chat's keys), a line a frame, or types
+    /// <summary>Opens the chat unless it is open, types the line and sends it (the chat's keys), a line a frame, or types
     /// it into the input field that has the focus if it isn't the chat's (a form's, a trade's
     /// currency); a line "&lt;KEY&gt;" presses that key instead (a KeyCode's name: "&lt;F1&gt;", "&lt;Mouse0&gt;"), and
     /// "&lt;KEY SECONDS&gt;" holds it down that long; "&lt;click BUTTON&gt;" clicks the button (Advance,
