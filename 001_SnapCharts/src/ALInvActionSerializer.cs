@@ -31,8 +31,7 @@ public class ALInvActionSerializer : ICopperSerializer<ALInvAction>
 			buf.Write( ali.InvBCharID );
 		}
 
-		// Consume adds a boolean that GetSize does not count, so the computed size is smaller than
-		// the bytes written for Consume actions.
+		// Consume adds a boolean, which GetSize counts for Consume actions.
 		if (ali.InvAction == ALInvAction.InvActionEnum.Consume)
 		{
 			buf.Write( ali.deleteAfterUse );
@@ -72,6 +71,11 @@ public class ALInvActionSerializer : ICopperSerializer<ALInvAction>
 		if (ali.InvAction == ALInvAction.InvActionEnum.Swap)
 		{
 			size += invItemS.GetSize( ref ali.ItemB ) + invPosS.GetSize( ref ali.InvPosB ) + ali.InvBCharID.GetCopperSerializedSize();
+		}
+
+		if (ali.InvAction == ALInvAction.InvActionEnum.Consume)
+		{
+			size += sizeof(bool);
 		}
 		
 		return size;
