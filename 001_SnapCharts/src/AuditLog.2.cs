@@ -59,8 +59,8 @@ public class ALInvAction : System.IEquatable<ALInvAction>, IAuditAction {
 	}
 	
 	/// <summary>
-	/// Hashing calls GetHashCode on ItemA, ItemB and both character IDs, so all four must be
-	/// non-null here. ToString, by contrast, accepts null items.
+	/// Hashing calls GetHashCode on ItemA, ItemB and both character IDs when they are set; a null
+	/// one contributes zero. ToString likewise accepts null items.
 	/// </summary>
 	public override int GetHashCode() {
 		// Arithmetic is unchecked, so overflow wraps rather than throwing. For example, 23 * 31 =
@@ -70,12 +70,12 @@ public class ALInvAction : System.IEquatable<ALInvAction>, IAuditAction {
 		// from hashing alike.
 		hash = hash * 31 + GetType().GetHashCode();
 		hash = hash * 31 + InvAction.GetHashCode();
-		hash = hash * 31 + ItemA.GetHashCode();
+		hash = hash * 31 + (ItemA != null ? ItemA.GetHashCode() : 0);
 		hash = hash * 31 + InvPosA.GetHashCode();
-		hash = hash * 31 + ItemB.GetHashCode();
+		hash = hash * 31 + (ItemB != null ? ItemB.GetHashCode() : 0);
 		hash = hash * 31 + InvPosB.GetHashCode();
-		hash = hash * 31 + InvACharID.GetHashCode();
-		hash = hash * 31 + InvBCharID.GetHashCode();
+		hash = hash * 31 + (InvACharID != null ? InvACharID.GetHashCode() : 0);
+		hash = hash * 31 + (InvBCharID != null ? InvBCharID.GetHashCode() : 0);
 		hash = hash * 31 + deleteAfterUse.GetHashCode();
 		return hash;
 	}
