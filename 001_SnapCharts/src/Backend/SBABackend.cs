@@ -383,7 +383,17 @@ namespace Backend
                 }
                 else
                 {
-                    var t1 = ContinueUserUpload(coroutineContenxt, api, mime, file, t0.Result.upload_url, t0.Result.finish_url, deleteOnComplete);
+                    UTask t1;
+                    try
+                    {
+                        t1 = ContinueUserUpload(coroutineContenxt, api, mime, file, t0.Result.upload_url, t0.Result.finish_url, deleteOnComplete);
+                    }
+                    catch (Exception e)
+                    {
+                        Jot.Error("failed to upload to user upload slot", tag, e);
+                        task.CompleteFault(e);
+                        return;
+                    }
                     t1.OnComplete += _1 =>
                     {
                         if (t1.IsFaulted)
