@@ -144,8 +144,8 @@ namespace Backend
         }
 
         /// <summary>
-        /// The untyped form only delays and always completes with a null result, so a fault from
-        /// the inner task is not passed on and no timeout is rolled.
+        /// The untyped form only delays, passing a fault from the inner task on and otherwise
+        /// completing with a null result; no timeout is rolled.
         /// </summary>
         UTask DelayTask(UTask task)
         {
@@ -154,6 +154,11 @@ namespace Backend
             {
                 Delay(() =>
                 {
+                    if (task.IsFaulted)
+                    {
+                        ret.CompleteFault(task.Fault);
+                        return;
+                    }
                     ret.CompleteResult(null);
                 });
             };
@@ -409,9 +414,9 @@ namespace Backend
           Jot.Msg("backendmonkey", "SendAccountRecoveryEmail", email);
           if (FailedByChance())
           {
-            // The task here starts out already completed before the delayed fault is applied,
-            // unlike the other failure paths.
-            var ret = UTask.CreateCompleted();
+            // The task here stays pending until the delayed fault is applied, like the other
+            // failure paths.
+            var ret = new UTask<object>();
             Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
             return ret;
           }
@@ -423,7 +428,7 @@ namespace Backend
           Jot.Msg("backendmonkey", "SendAccountRecoveryUsername", username);
           if (FailedByChance())
           {
-            var ret = UTask.CreateCompleted();
+            var ret = new UTask<object>();
             Delay(() => ret.CompleteFault(new AlleraException("A monkey clogged the wires.")));
             return ret;
           }
