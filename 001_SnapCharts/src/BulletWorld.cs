@@ -161,6 +161,7 @@ public class BulletWorld : StatsTracker.IStatsTrackerSource
 	{
 		// MaxValue makes every live bullet older than the cutoff.
 		ForgetOld(double.MaxValue);
+		lastForgotOldTime = 0;
 	}
 
 	public Bullet FindCollision(Vector2 pos, float radius, double t, out int bulletIdx)
