@@ -165,7 +165,7 @@ public class ClientEvent
 
         public int GetSize(ref ClientEvent o)
         {
-            var sum = o.trigger.GetCopperSerializedSize() + o.once_key.GetCopperSerializedSize() + (o.condition == null ? 0 : conditionSerializer.GetSize(ref o.condition));
+            var sum = o.trigger.GetCopperSerializedSize() + o.once_key.GetCopperSerializedSize() + sizeof(bool) + (o.condition == null ? 0 : conditionSerializer.GetSize(ref o.condition)) + sizeof(int);
 
             if (o.reactions != null)
             {
@@ -289,8 +289,8 @@ public class ClientMapInfo
                 }
             }
 
-            // Two booleans are written after the events, but only one bool size is added here.
-            sum += sizeof(bool);
+            // Two booleans are written after the events.
+            sum += sizeof(bool) * 2;
 
             return sum;
         }
