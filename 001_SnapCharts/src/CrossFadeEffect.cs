@@ -72,11 +72,9 @@ public class CrossFadeEffects : MonoBehaviour
 			if (opt.useEmission)
 			{
 				var emission = sys.emission;
-				var rate = emission.rateOverTime;
-				// Unlike the other options, emission takes the whole curve rather than a value
-				// evaluated at the amount.
-				rate.curve = opt.emission;
-				emission.rateOverTime = rate;
+				// Like the other options, emission takes a value evaluated at the amount (a constant
+				// rate).
+				emission.rateOverTime = opt.emission.Evaluate(amount);
 			}
 		}
 	}
