@@ -58,6 +58,7 @@ public class DamerauLevenshteinDistance<T> where T : IEquatable<T>
 
 		public bool IsEqual;
 		public int SubCost, InsertCost, DeleteCost, TransposeCost;
+		public int TransposeSubject, TransposeIdeal;
 
 		public override string ToString()
 		{
@@ -145,7 +146,9 @@ public class DamerauLevenshteinDistance<T> where T : IEquatable<T>
 					SubCost = GetDist(subjectIt - 1, idealIt - 1) + cost,
 					InsertCost = GetDist(subjectIt, idealIt - 1) + 1,
 					DeleteCost = GetDist(subjectIt - 1, idealIt) + 1,
-					TransposeCost = transposeCost
+					TransposeCost = transposeCost,
+					TransposeSubject = prev,
+					TransposeIdeal = lastChangePos
 				};
 
 				SetDist(subjectIt, idealIt, lev);
@@ -186,11 +189,17 @@ public class DamerauLevenshteinDistance<T> where T : IEquatable<T>
 					subjectChanges.Add(new DLChange<T>(type, subjectIt, ideal[idealIt]));
 					break;
 				case DLChangeType.Transpose:
-					// Consumes two cells in each direction, once here and once in the default step
-					// below.
-					subjectChanges.Add(new DLChange<T>(type, subjectIt - 1, subject[subjectIt]));
-					subjectIt--;
-					idealIt--;
+					// Jumps back to the first swapped cell, emitting the removes and adds between the
+					// swapped pair; the default step below then moves past it.
+					var fromSubject = node.TransposeSubject - 1;
+					var fromIdeal = node.TransposeIdeal - 1;
+					for (int i = idealIt - 1; i > fromIdeal; i--)
+						subjectChanges.Add(new DLChange<T>(DLChangeType.Add, i, ideal[i]));
+					subjectChanges.Add(new DLChange<T>(type, fromSubject, subject[subjectIt]));
+					for (int i = subjectIt - 1; i > fromSubject; i--)
+						subjectChanges.Add(new DLChange<T>(DLChangeType.Remove, i, subject[i]));
+					subjectIt = fromSubject;
+					idealIt = fromIdeal;
 					break;
 			}
 
