@@ -23,6 +23,7 @@ public class DistortionEffect : MonoBehaviour {
   }
 
   void UpdateDistortionTexture() {
+    RenderTexture previous = DistortionTexture;
     // A zero-sized camera cannot back a render texture. With a null targetTexture the distortion
     // camera renders to the screen.
     if (MainCamera.pixelWidth == 0 || MainCamera.pixelHeight == 0) {
@@ -35,5 +36,17 @@ public class DistortionEffect : MonoBehaviour {
       FX.MatUsed.SetTexture("_DistortTex", DistortionTexture);
     }
     DistortionCamera.targetTexture = DistortionTexture;
+    if (previous != null) {
+      Destroy(previous);
+    }
+  }
+
+  void OnDestroy() {
+    if (DistortionCamera != null && DistortionCamera.targetTexture == DistortionTexture) {
+      DistortionCamera.targetTexture = null;
+    }
+    if (DistortionTexture != null) {
+      Destroy(DistortionTexture);
+    }
   }
 } // DistortionEffect
