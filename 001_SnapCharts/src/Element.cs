@@ -99,14 +99,14 @@ public class Element {
 	}
 
 	/// <summary>
-	/// NaN is ignored for the target, yet in Instant mode it is still passed to force.
+	/// NaN is ignored for the target; in Instant mode the kept target is passed to force.
 	/// </summary>
 	public void setTarget(float target) {
 		if(!float.IsNaN(target)) {
 			this.target = target;
 		}
 		if(config.Mode == Mode.Instant) {
-			force(target);
+			force(this.target);
 		}
 	}
 
