@@ -1068,7 +1068,7 @@ public class Entity : MonoBehaviour
         }
         artObject.SetParent(artParent, false);
 
-        if (gameBase.Bucket == EntityBucket.Server && gameBase.globals.doesShowServerUnitsInLocalPlay)
+        if (gameBase != null && gameBase.Bucket == EntityBucket.Server && gameBase.globals.doesShowServerUnitsInLocalPlay)
         {
             ApplyArtTint(Color.grey);
         }
