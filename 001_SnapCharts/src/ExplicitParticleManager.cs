@@ -202,9 +202,9 @@ public class ExplicitParticleManager : MonoBehaviour {
                         // 0.5 rounds 4.6 up to 5 and is held at 4.
                         var numEmits = Math.Min(4, Math.Max(0, Mathf.RoundToInt(dist / emitDist)));
 
-                        // A step of one spacing pointing from the current position back toward the
-                        // last one.
-                        var dir = (lastPos - pos) / dist * emitDist;
+                        // A step of one spacing pointing from the last position toward the
+                        // current one.
+                        var dir = (pos - lastPos) / dist * emitDist;
                         for (int j = 0; j < numEmits; ++j) {
                             var emitPos = emitter.lastEmitLocation + dir * j;
                             emitter.globalSystem.transform.position = emitPos;
@@ -279,8 +279,9 @@ public class ExplicitParticleManager : MonoBehaviour {
 
             toRemove.Clear();
             if (emitters.Count > 0) {
-                // The modulo keeps the next starting index inside the smaller set.
-                skip = (skip + i) % emitters.Count;
+                // The next frame starts after the last entry visited; the modulo keeps it inside the
+                // smaller set, starting over at the first after the last.
+                skip = i % emitters.Count + 1;
             }
         }
     }
