@@ -136,6 +136,12 @@ public class ExplicitParticlesHolder
 		{
 			ins.Add(m_emitters[i]);
 		}
+
+		// Initial emitters are pooled by the manager once fired, so they are not tracked here.
+		if(EmitBy == ExplicitEmissionType.Initial)
+		{
+			m_emitters.Clear();
+		}
 	}
 
 	/// <summary>
