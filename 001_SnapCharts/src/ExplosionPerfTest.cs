@@ -58,7 +58,7 @@ public class ExplosionPerfTest : MonoBehaviour
         elapsedSinceLastSpawn += Time.deltaTime;
         // Catches up on all spawns owed this frame, so a rate of 100 at 20 ms frames gives about 2
         // per frame.
-        while (elapsedSinceLastSpawn > timePerExplosion)
+        while (timePerExplosion > 0f && elapsedSinceLastSpawn > timePerExplosion)
         {
             elapsedSinceLastSpawn -= timePerExplosion;
             // Random spin is around the forward axis and applied on top of the prefab's own
