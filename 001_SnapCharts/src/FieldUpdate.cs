@@ -287,10 +287,11 @@ public class FieldUpdate {
     if (previousUpdate != null && fieldColor == previousUpdate.fieldColor) {
       return;
     }
-    // Pure white (r, g and b all exactly 1) marks only the alpha bit, so Merge copies just the
-    // alpha. For example (1, 1, 1, 0.5) sends alpha 0.5 and the receiver keeps its current r, g
-    // and b.
-    if (col.r == 1f && col.g == 1f && col.b == 1f) {
+    // Pure white (r, g and b all exactly 1) with no previous update or after a white one marks
+    // only the alpha bit, so Merge copies just the alpha. For example (1, 1, 1, 0.5) sends alpha
+    // 0.5 and the receiver keeps its current r, g and b. After a coloured update white goes whole.
+    if (col.r == 1f && col.g == 1f && col.b == 1f && (previousUpdate == null ||
+        (previousUpdate.fieldColor.r == 1f && previousUpdate.fieldColor.g == 1f && previousUpdate.fieldColor.b == 1f))) {
       fieldMask |= FIELDMASK_ALPHA;
     }
     else {
@@ -461,8 +462,8 @@ public class FieldUpdate {
     if (older.HasField(FIELDMASK_ENERGY) && !HasField(FIELDMASK_ENERGY)) fieldEnergy = older.fieldEnergy;
     if (older.HasField(FIELDMASK_AMMO) && !HasField(FIELDMASK_AMMO)) fieldAmmo = older.fieldAmmo;
     if (older.HasField(FIELDMASK_SCALE) && !HasField(FIELDMASK_SCALE)) fieldScale = older.fieldScale;
-    if (older.HasField(FIELDMASK_ALPHA) && !HasField(FIELDMASK_ALPHA)) fieldColor.a = older.fieldColor.a;
-    if (older.HasField(FIELDMASK_COLOR) && !HasField(FIELDMASK_COLOR)) fieldColor = older.fieldColor;
+    if (older.HasField(FIELDMASK_ALPHA) && !HasField(FIELDMASK_ALPHA | FIELDMASK_COLOR)) fieldColor.a = older.fieldColor.a;
+    if (older.HasField(FIELDMASK_COLOR) && !HasField(FIELDMASK_COLOR)) { float a = HasField(FIELDMASK_ALPHA) ? fieldColor.a : older.fieldColor.a; fieldColor = older.fieldColor; fieldColor.a = a; }
     if (older.HasField(FIELDMASK_NAME) && !HasField(FIELDMASK_NAME)) fieldName = older.fieldName;
     if (older.HasField(FIELDMASK_FLAGS) && !HasField(FIELDMASK_FLAGS)) fieldFlags = older.fieldFlags;
     if (older.HasField(FIELDMASK_GUNS) && !HasField(FIELDMASK_GUNS)) fieldGuns = older.fieldGuns;
