@@ -50,7 +50,10 @@ public class FlyAroundCenter : MonoBehaviour
     public void SetActive(bool isActive)
     {
         enabled = isActive;
-        // Child is not null-checked here, unlike OnEnable and FixedUpdate.
-        TransformExtensions.ResetLocalSpace(this.Child.transform);
+        // Child is null-checked here, as in OnEnable and FixedUpdate.
+        if (this.Child != null)
+        {
+            TransformExtensions.ResetLocalSpace(this.Child.transform);
+        }
     }
 }
