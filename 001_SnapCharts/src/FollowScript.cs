@@ -39,13 +39,15 @@ public class FollowScript : MonoBehaviour
 
   public void SetFollow(GameObject obj) {
     follow = obj.transform;
-    // Runs immediately so the position is right this frame. The Transform overloads keep any
-    // earlier unit id, so its despawn check still applies.
+    followUnitShortId = 0;
+    // Runs immediately so the position is right this frame. The Transform overloads clear any
+    // earlier unit id, so no despawn check applies.
     Update();
   }
 
   public void SetFollow(Transform obj) {
     follow = obj;
+    followUnitShortId = 0;
     Update();
   }
   
