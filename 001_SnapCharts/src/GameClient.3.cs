@@ -104,10 +104,15 @@ public partial class GameClient : GameBase
         m_findingNexusGotResponse = false;
 
         // An existing session skips the login flow and connects directly with the server already
-        // set.
+        // set, or polls for a nexus when none is set.
         if (Persist.IsConnected())
         {
             Jot.Out("Skipping login since we're already logged in with " + Persist.GetSessionTicket());
+            if (m_connectingToServer == null)
+            {
+                AuthenticatedFindNexusAndJoinIt("status_connecting_nexus");
+                return;
+            }
             AuthenticatedConnectToServerInField();
             return;
         }
