@@ -517,9 +517,9 @@ public partial class GameClient : GameBase
             if (info == null)
             {
                 Jot.Warn("Received unknown instant", fx.fxID, "for", unit);
-                // This return skips the RemoveRange below, so the consumed entries, including this
-                // unknown one, stay in the queue for the next pass.
-                return;
+                // The unknown entry is already counted in used, so the RemoveRange below drops it
+                // along with the other consumed entries.
+                continue;
             }
 
             effectSequenceManager.StartSequence(info, unit, fx.offset, fx.scale);
