@@ -68,8 +68,11 @@ public partial class GameClient : GameBase  {
             }
         }
 
-        // This loop only reports failures. It has no null check on completedOutcomes, unlike the
-        // logging above, which does guard against null.
+        // This loop only reports failures. A null completedOutcomes is treated as empty, as the
+        // logging above allows.
+        if (completedOutcomes == null) {
+            completedOutcomes = new Dictionary<string, bool>();
+        }
         foreach (var kpair in completedOutcomes) {
             var id = kpair.Key;
             var success = kpair.Value;
