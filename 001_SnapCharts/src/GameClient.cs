@@ -430,11 +430,10 @@ public partial class GameClient : GameBase
     PlaneRecord planeRecord = record.currentPlaneRecord;
     if (planeRecord != null) inv = planeRecord.stdInv;
     InitBestItems();
-    // PlaneRecord.level is read even when planeRecord may be null, so this relies on a plane
-    // record existing on spawn.
+    // Without a plane record on spawn, the plane's level (and below its XP) read as 0.
     ClientReceiveRemotePlayerData(unitScript.shortId, record.playerData.accountId,
       record.playerData.playerName, record.playerData.permissions.Has(PermissionEnum.Admin),
-      planeRecord.level, record.playerData.pilot, inv, null, false);
+      planeRecord != null ? planeRecord.level : 0, record.playerData.pilot, inv, null, false);
     if (inv != null)
     {
       // MARK: sync
@@ -463,8 +462,8 @@ public partial class GameClient : GameBase
       record.activeCharacterId,
       record.pilotLevel,
       record.pilotXp,
-      planeRecord.level,
-      planeRecord.XP,
+      planeRecord != null ? planeRecord.level : 0,
+      planeRecord != null ? planeRecord.XP : 0,
       record.playerData.playerName,
       unitScript.playerAuthority,
       planeClassId,
