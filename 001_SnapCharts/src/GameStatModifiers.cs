@@ -190,7 +190,7 @@ public class GameStatModifiers
             if (planeConfig.permanentActionsBasedOnItems != null)
             {
                 // These actions are matched at the plane level fed with 0, not contextLevel.
-                var level = levelBySource(0, StatMod.LevelingSource.Plane); //because they have no tier
+                var level = levelBySource == null ? 0 : levelBySource(0, StatMod.LevelingSource.Plane); //because they have no tier
 
                 foreach (var actionListForSlot in planeConfig.permanentActionsBasedOnItems)
                 {
