@@ -480,7 +480,7 @@ public class GunMountInfo {
 			foreach(var i in syncedMounts) {
 				i.Sync();
 			}
-			if(_gmc.syncTo == null) {
+			if(string.IsNullOrEmpty(_gmc.syncTo)) {
 				Sync();
 			}
 		}
@@ -674,10 +674,10 @@ public class GunMountInfo {
 	/// for mounts that never signal.
 	/// </summary>
 	public bool EncodeSignalState(EncodingWriter writer, int index) {
-		if(damage < s_gunSignalMinDamage) {
+		if(_gmc.signalTime <= 0f && damage < s_gunSignalMinDamage) {
 			return false;
 		}
-		if(cooldown < s_gunSignalMinInterval) {
+		if(_gmc.signalTime <= 0f && cooldown < s_gunSignalMinInterval) {
 			return false;
 		}
 		writer.WriteVLI(index);
