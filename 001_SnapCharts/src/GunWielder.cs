@@ -236,7 +236,7 @@ public class GunWielder : Entity
         if (netMan == null || netMan.Peer == null)
             return bulletParamCache;
 
-        if (spec.mountIndex >= gunMounts.Count || spec.mountIndex < 0)
+        if (!spec.isPlayer && (spec.mountIndex >= gunMounts.Count || spec.mountIndex < 0))
             return bulletParamCache;
 
         GunMountInfo mount = null;
