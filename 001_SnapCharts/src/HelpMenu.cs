@@ -48,7 +48,7 @@ public class HelpMenu : ListFocusManager {
 		// SetupCancelCallback is not the one fired on blur.
 		this.OnBlur += OnCancelCallback;
 
-		TextMachine.RefreshNecessary += () => SetTexts();
+		TextMachine.RefreshNecessary += SetTexts;
 
         // The callback is read before ClearCallbacks runs inside RunProtectedCallbackAndClear, so
         // it still fires exactly once.
@@ -119,6 +119,10 @@ public class HelpMenu : ListFocusManager {
     	transform = GetComponent<RectTransform>();
 		gameObject.SetActive(false);
 		initialAnchoredPosition = transform.anchoredPosition;
+	}
+
+	private void OnDestroy() {
+		TextMachine.RefreshNecessary -= SetTexts;
 	}
 
     private void DeactivateAllButtons() {
