@@ -75,10 +75,10 @@ public class InfrequentTaskRepeater
             var now = Time.time;
             for (int i = 0; i < tasks.Count; ++i)
             {
-                // currentIndex is updated but never used to pick the task; the scan always starts
-                // at index 0.
-                currentIndex = (currentIndex + i) % tasks.Count;
-                var currentTask = tasks[i];
+                // The scan starts at currentIndex, so the task after the last one run is checked
+                // first.
+                int index = (currentIndex + i) % tasks.Count;
+                var currentTask = tasks[index];
                 // At most one due task runs per call; the break below stops the scan after it.
                 if (now > currentTask.nextTime)
                 {
@@ -99,6 +99,7 @@ public class InfrequentTaskRepeater
                     {
                         Jot.Error("Error while running task", currentTask.name, ":", ex);
                     }
+                    currentIndex = (index + 1) % tasks.Count;
                     break;
                 }
             }
