@@ -16,12 +16,25 @@ public class InvalidEmailModalUI : MonoBehaviour {
 	public Button ContinueButton;
 	public float Delay = 3f;
 
+	private readonly List<UTask<object>> pendingTasks = new List<UTask<object>>();
+
 	void Awake() {
 		ClearError();
 	}
 
 	public bool IsOpen() {
 		return gameObject.activeSelf;
+	}
+
+	void OnDisable() {
+		if (pendingTasks.Count == 0) return;
+		foreach (var pending in pendingTasks) {
+			pending.CompleteResult(null);
+		}
+		pendingTasks.Clear();
+		ContinueButton.interactable = true;
+		MailButton.interactable = true;
+		ResendButton.interactable = true;
 	}
 
 	/// <summary>
@@ -52,9 +65,11 @@ public class InvalidEmailModalUI : MonoBehaviour {
 		MailButton.interactable = false;
 		ResendButton.interactable = false;
 		var t = new UTask<object>(null);
+		pendingTasks.Add(t);
 		PlayerHud.Instance.ShowWorkInProgress(t);
 
 		yield return new WaitForSeconds(delay);
+		pendingTasks.Remove(t);
 		t.CompleteResult(null);
 
 		ContinueButton.interactable = true;
