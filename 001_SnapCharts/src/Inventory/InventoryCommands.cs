@@ -59,6 +59,14 @@ namespace Inventory
             RPCs.Add(rpc);
             ((Copper.RPCFuture<int>)rpc).OnResult += (fut) => 
             {
+                if (fut.IsFaulted)
+                {
+                    Jot.Msg("inv", "Failed to swap items due to", fut.Fault);
+                    task.CompleteResult(AuditLog.INVALID_ID);
+                    RPCs.Remove(rpc);
+                    return;
+                }
+
                 int auditId = fut.Result;
 
                 Jot.Msg("inv", "Result of swap", auditId, sourcePos, destPos);
@@ -306,6 +314,14 @@ namespace Inventory
             RPCs.Add(rpc);
             ((Copper.RPCFuture<int>)rpc).OnResult += (fut) =>
             {
+                if (fut.IsFaulted)
+                {
+                    Jot.Msg("inv", "Failed to remove item due to", fut.Fault);
+                    task.CompleteResult(AuditLog.INVALID_ID);
+                    RPCs.Remove(rpc);
+                    return;
+                }
+
                 int auditId = fut.Result;
 
                 Jot.Msg("inv", "Result of remove", auditId);
