@@ -376,7 +376,9 @@ namespace Inventory {
 		public void LockAll(UTask task) {
 			wholeInvLock = task;
 			wholeInvLock.OnComplete += (t) => {
-				wholeInvLock = null;
+				if ( wholeInvLock == task ) {
+					wholeInvLock = null;
+				}
 			};
 		}
 
