@@ -961,7 +961,10 @@ public class InventoryDisplay : MonoBehaviour, IUICoreEvent, IUICoreEventDrag {
             {
                 case Inventory.InventoryLocation.Cargo:
                     // Cargo button indices equal cargo list indices.
-                    item = cargo.Cargo[slotInfo.Item1];
+                    if (slotInfo.Item1 < cargo.Cargo.Count)
+                    {
+                        item = cargo.Cargo[slotInfo.Item1];
+                    }
                     break;
                 case Inventory.InventoryLocation.Equipped:
                 {
