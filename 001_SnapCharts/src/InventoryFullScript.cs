@@ -109,6 +109,7 @@ public class InventoryFullScript : MonoBehaviour
         }
 
         canvasTargetAlpha = 1;
+        canvasGroup.DOKill();
         DOTween.To(() => canvasGroup.alpha, x => canvasGroup.alpha = x, 1, timeFade);
 
         InventoryNotificationManager.Instance.NotifyFull();
@@ -146,10 +147,13 @@ public class InventoryFullScript : MonoBehaviour
         // Zeroing the lifetime keeps Show from bringing the warning back until Trigger runs again.
         timeToLive = 0f;
         canvasTargetAlpha = 0;
-        DOTween.To(() => canvasGroup.alpha, x => canvasGroup.alpha = x, 0.0f, timeFade).OnComplete(() =>
+        DOTween.To(() => canvasGroup.alpha, x => canvasGroup.alpha = x, 0.0f, timeFade).SetTarget(canvasGroup).OnComplete(() =>
         {
             // Deactivated only once the fade-out ends, so the fade stays visible.
-            gameObject.SetActive(false);
+            if (canvasTargetAlpha == 0f)
+            {
+                gameObject.SetActive(false);
+            }
         });
     }
 

@@ -10,6 +10,7 @@ namespace DG.Tweening
 {
     public static class TweenSettingsExtensions
     {
+        public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
         public static T SetId<T>(this T t, object objectId) where T : Tween { t.id = objectId; return t; }
         public static T SetId<T>(this T t, string stringId) where T : Tween { t.id = stringId; return t; }
         public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
