@@ -53,6 +53,7 @@ public class InventoryPips : MonoBehaviour
             // With no player or inventory the pips are cleared and the bits are set to 0, so an
             // empty cargo later compares as unchanged; the capacity check still forces a redraw.
             lastStatesInBits = 0;
+            lastCargoCapacity = -1;
             DisplaySlots(filledSlots);
             return;
         }
@@ -61,6 +62,7 @@ public class InventoryPips : MonoBehaviour
         if (inventory == null)
         {
             lastStatesInBits = 0;
+            lastCargoCapacity = -1;
             DisplaySlots(filledSlots);
             return;
         }
