@@ -124,6 +124,11 @@ public class ItemIcon : MonoBehaviour
         // left behind.
         if (ItemTrf != null)
         {
+            if (comparisonResult == ComparisonResultEnum.Unusable)
+            {
+                SetAnimatorsEnabled(true);
+                SetIconTint(Color.clear);
+            }
             poolItems.Despawn(ItemTrf);
             ItemTrf = null;
         }
@@ -214,6 +219,11 @@ public class ItemIcon : MonoBehaviour
         if (result == comparisonResult)
         {
             return;
+        }
+        if (comparisonResult == ComparisonResultEnum.Unusable)
+        {
+            SetAnimatorsEnabled(true);
+            SetIconTint(Color.clear);
         }
         comparisonResult = result;
 
