@@ -287,11 +287,14 @@ public class ItemPickupPanel : MonoBehaviour
             }
         }
 
+        // When every gun is hidden in the UI there is nothing to summarize.
+        if (gunTypesCache.Count == 0)
+            return;
+
         descriptionText.AppendLine();
 
-        // Reads the first entry without checking for an empty list. This is only reached when
-        // every gun is hidden in the UI. The header is skipped only when there is exactly one gun
-        // type and it has a count of 1.
+        // Reads the first entry, which exists because the empty case returned above. The header
+        // is skipped only when there is exactly one gun type and it has a count of 1.
         int count = gunTypesCache[0].Count;
         if (gunTypesCache.Count != 1 || count != 1)
         {
