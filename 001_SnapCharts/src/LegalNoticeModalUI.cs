@@ -209,7 +209,7 @@ public class LegalNoticeModalUI : MonoBehaviour
 
 	private void UpdateAcceptButton()
 	{
-		bool enableAccept = true;
+		bool enableAccept = this.haveScrolledToBottom;
 		if (enableAccept)
 		{
 			foreach (LegalNoticeCheckboxUI checkbox in this.checkboxes)
@@ -252,6 +252,11 @@ public class LegalNoticeModalUI : MonoBehaviour
 			{
 				return;
 			}
+		}
+
+		if (!this.haveScrolledToBottom)
+		{
+			return;
 		}
 
 		// Nothing here closes the modal; it stays open after sending the acceptance.
