@@ -193,8 +193,7 @@ public class LinearTimeSeriesProcessor : StatsTracker.IStatsTrackerSource {
                 if (synLts != null) {
                     LinearTimeSeries ts0 = synLts[0];
                     LinearTimeSeries ts1 = synLts[1];
-                    // If the id is known but a slot is null or empty, no callback is queued at
-                    // all.
+                    // If the id is known but a slot is null or empty, the callback gets null.
                     if (ts0 != null && ts1 != null && ts0.Entries.Count > 0 && ts1.Entries.Count > 0) {
                         CompareResult result = null;
                         // The window ends timeOff before the newest simulated sample and spans at
@@ -253,6 +252,10 @@ public class LinearTimeSeriesProcessor : StatsTracker.IStatsTrackerSource {
                                 });
                             }
                         }
+                    } else if (resultCallback != null) {
+                        worker.QueueForMainThread(() => {
+                            resultCallback.Invoke(null);
+                        });
                     }
                 } else {
                     if (resultCallback != null) {
