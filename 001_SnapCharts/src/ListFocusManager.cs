@@ -78,7 +78,7 @@ public class ListFocusManager : MonoBehaviour,
     get
     {
       // Any failure, such as no group or no selection, reads as -1. The index is the one stored in
-      // AddItem; removal does not renumber later items.
+      // AddItem; removal renumbers later items.
       try
       {
         return ControlGroup.SelectedControl.Index;
@@ -183,6 +183,27 @@ public class ListFocusManager : MonoBehaviour,
     RectTransform item = GetItemAtIndex(itemIdx);
     CleanupItem(item);
     items.RemoveAt(itemIdx);
+    for (int i = itemIdx; i < items.Count; i++)
+    {
+      if (items[i] == null)
+      {
+        continue;
+      }
+      UGUIBase ugui = items[i].GetComponent<UGUIBase>();
+      if (ugui == null)
+      {
+        continue;
+      }
+      //re-associate it with its new index, keeping the control's callback
+      if (ugui.HasNoControlOnlyIndex)
+      {
+        ugui.Setup(i, null);
+      }
+      else
+      {
+        ugui.Control.Index = i;
+      }
+    }
     if (item != null)
     {
       item.SetParent(null, false);
