@@ -230,14 +230,20 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
 
     void OnLoginFailed(UTask<AccountOrQueueToken> task)
     {
-        // A direct cast: a fault of any other type throws here instead of showing an error.
-        Backend.AlleraException error = (Backend.AlleraException)task.Fault;
+        // A fault of any other type gives a null error and is shown as an unknown error.
+        Backend.AlleraException error = task.Fault as Backend.AlleraException;
 
         string propName = null;
         string propValue = null;
 
         // The first matching code wins, so the order of these checks matters.
-        if (error.Contains("password_wrong"))
+        if (error == null)
+        {
+            Jot.Error("Login error:", task.Fault);
+            propName = "username";
+            propValue = TextMachine.GetUI("login_unknown_error");
+        }
+        else if (error.Contains("password_wrong"))
         {
             propName = "password";
             propValue = TextMachine.GetUI("login_error_wrong_password");
@@ -444,7 +450,7 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
 
     void OnRegisterFailed(UTask<AccountOrQueueToken> task)
     {
-        Backend.AlleraException error = (Backend.AlleraException)task.Fault;
+        Backend.AlleraException error = task.Fault as Backend.AlleraException;
         HandleRegisterError(error);
     }
 
