@@ -107,14 +107,18 @@ public class LootTableDef
     }
 
     /// <summary>
-    /// Requires lootTable to be non-null when there is something to add; the parameterless
-    /// constructor leaves it null.
+    /// A null lootTable, as the parameterless constructor leaves it, is treated as empty.
     /// </summary>
     void Append(ItemSet[] additionalItems)
     {
         if(additionalItems == null || additionalItems.Length == 0)
         {
             return;
+        }
+
+        if(lootTable == null)
+        {
+            lootTable = new ItemSet[0];
         }
 
         // allocate new array
@@ -289,7 +293,7 @@ public class LootTableDef
 
             if(!string.IsNullOrEmpty(c.quest))
             {
-                var prevQuests = playerRecord == null ? null : playerRecord.playerData.prevQuests;
+                var prevQuests = playerRecord == null || playerRecord.playerData == null ? null : playerRecord.playerData.prevQuests;
                 var questData = prevQuests == null ? null : prevQuests.GetDefault(c.quest);
                 var result = questData != null && questData.successful;
                 if(result)
