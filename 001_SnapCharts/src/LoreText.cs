@@ -187,7 +187,7 @@ public class LoreText : MonoBehaviour
 		// rng are set only in SetupImpl.
 		if (!string.IsNullOrEmpty(TextId))
 		{
-			Setup(TextId, Seed);
+			SetupImpl();
 		}
 	}
 
