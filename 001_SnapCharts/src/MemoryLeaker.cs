@@ -44,8 +44,8 @@ public class MemoryLeaker
         {
             for (int i = 0; i < -speed; ++i)
             {
-                d1.Remove(d1.Keys.First());
-                d2.Remove(d2.Keys.First());
+                if (d1.Count > 0) d1.Remove(d1.Keys.First());
+                if (d2.Count > 0) d2.Remove(d2.Keys.First());
                 if (d3.Count > 0) d3.RemoveAt(0);
                 if (d3.Count > 0) d3.RemoveAt(0);
             }
