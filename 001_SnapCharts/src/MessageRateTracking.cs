@@ -158,8 +158,8 @@ public class MessageRateTracking : StatsTracker.IStatsTrackerSource {
 
             /// <summary>
             /// Averages the gaps between messages over windows of more than 3 s. For example,
-            /// messages 0.5 s apart give DeltaSum 3.5 after 8 messages, so the rate is 1/(3.5/8),
-            /// about 2.29 per second. Avg keeps that value until the next window closes, so it is 0
+            /// messages 0.5 s apart give DeltaSum 3.5 after 8 messages (7 gaps), so the rate is
+            /// 1/(3.5/7), 2 per second. Avg keeps that value until the next window closes, so it is 0
             /// until a first window completes.
             /// </summary>
             public void Add(float time) {
@@ -174,7 +174,7 @@ public class MessageRateTracking : StatsTracker.IStatsTrackerSource {
                 LastTime = time;
                 // calc avg delta and reset
                 if (DeltaSum > AVG_TIMEOUT && Count > 0) {
-                    float avgDt = DeltaSum / Count;
+                    float avgDt = DeltaSum / (Count - 1);
                     LastAvgRate = 1.0f / avgDt;
                     Count = 0;
                     DeltaSum = 0;
