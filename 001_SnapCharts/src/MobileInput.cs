@@ -217,9 +217,9 @@ public class MobileInput : MonoBehaviour {
 		for (int i = 0; i < Input.touchCount; i++) {
 			Vector2 pos = Input.GetTouch(i).position;
 
-			// The steer/fire split is by horizontal position only, checked per touch every frame.
-			// A finger that drags across the line switches handler.
-			if (pos.x < Screen.width * 0.6f)
+			// The steer/fire split is by horizontal position, checked per touch every frame.
+			// The finger that owns steering stays with the steer handler wherever it moves.
+			if (pos.x < Screen.width * 0.6f || Input.GetTouch(i).fingerId == lastSteerTouch)
 			{
 				SteerTouch(Input.GetTouch(i));
 			}
