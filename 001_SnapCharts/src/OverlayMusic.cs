@@ -44,15 +44,14 @@ public class OverlayMusic : MonoBehaviour
         var beatsPerSecond = bpm / 60;
         var targetSample = target.timeSamples;
 
-        // At 44100 Hz, 2 channels and 120 bpm this is 44100 samples per beat; timeSamples counts
-        // per channel, so a stereo clip gets two real beats per computed beat.
-        var samplesPerBeat = (int) ((target.clip.frequency * target.clip.channels) / beatsPerSecond);
+        // At 44100 Hz and 120 bpm this is 22050 samples per beat; timeSamples counts per channel,
+        // so the channel count does not enter.
+        var samplesPerBeat = (int) (target.clip.frequency / beatsPerSecond);
         var beatCountInCurrentIteration = targetSample / samplesPerBeat;
         var offsetInCurrentBeat = targetSample - (beatCountInCurrentIteration * samplesPerBeat);
 
-        // The beat index comes from wall time since startup, not from the target's position; only
-        // the offset within the beat comes from the target.
-        var totalBeatCount = (int) (Time.realtimeSinceStartup * beatsPerSecond);
+        // The beat index and the offset within the beat both come from the target's position.
+        var totalBeatCount = beatCountInCurrentIteration;
         // A subject clip shorter than one beat gives zero here and the modulo below throws.
         var subjectTotalBeatCount = subject.clip.samples / samplesPerBeat;
         var subjectBeatCountInCurrentIteration = totalBeatCount % subjectTotalBeatCount;
