@@ -57,4 +57,18 @@ public class WorldServerTests
             FrameLoop.Frame();
         }
     }
+
+    [Fact]
+    public void AUnitBackInViewBeforeItsRemoveIsSentKeepsGettingUpdates()
+    {
+        var view = new PVS.ViewpointDescriptor<int>();
+        var unit = new PVS.EntityDescriptor { shortId = 7 };
+        view.AddEntity(unit);
+        view.AckAdds(1);
+        view.RemoveEntity(unit, 0);
+        view.AddEntity(unit);
+        Assert.Empty(view.batchedRemoves);
+        Assert.Empty(view.batchedAdds);
+        Assert.Contains(7, view.ackedEnts);
+    }
 }

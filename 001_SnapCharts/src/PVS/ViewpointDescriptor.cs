@@ -69,6 +69,7 @@ namespace PVS
                 if( removedIndex >= 0 )
                 {
                     batchedRemoves.RemoveAt( removedIndex );
+                    ackedEnts.Add( entId );
                 }
                 else
                 {
