@@ -237,9 +237,9 @@ public class PhantasmBinding : MonoBehaviour
 
         float now = (float)Phantasm.UnixTimestamp();
 
-        // The current time is the fallback when nothing is stored. A stored value of zero or less
-        // is treated as unset, replaced with now and written back.
-        float installTime = PlayerPrefsCache.Instance.GetFloat(gameInstallTimePref, now);
+        // Zero is the fallback when nothing is stored. A value of zero or less is treated as
+        // unset, replaced with now and written back.
+        float installTime = PlayerPrefsCache.Instance.GetFloat(gameInstallTimePref, 0f);
         if (installTime <= 0)
         {
             installTime = now;
@@ -248,9 +248,9 @@ public class PhantasmBinding : MonoBehaviour
         // Sent as text with three decimals, for example 12.5 becomes "12.500".
         Phantasm.Set("install_time", installTime.ToString("0.000"));
 
-        // The current build number is the fallback here. A stored null is replaced with the
-        // current build and written back.
-        string gameInstallVersion = PlayerPrefsCache.Instance.GetString(gameInstallVersionPref, GameVersion.buildNumber());
+        // Null is the fallback here. A null result is replaced with the current build and
+        // written back.
+        string gameInstallVersion = PlayerPrefsCache.Instance.GetString(gameInstallVersionPref, null);
         if (gameInstallVersion == null)
         {
             gameInstallVersion = GameVersion.buildNumber();
