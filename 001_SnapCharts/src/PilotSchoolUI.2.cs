@@ -95,7 +95,7 @@ public class PilotSkillCollectionUI : MonoBehaviour
 			}
 			// A rank of 0 counts as "not set yet", so a group whose relevant rank is 0 never moves
 			// rankStart or rankEnd off a real value.
-			if (this.rankStart == 0 || this.rankStart > groupRank)
+			if (groupRank != 0 && (this.rankStart == 0 || this.rankStart > groupRank))
 			{
 				this.rankStart = groupRank;
 			}
