@@ -33,6 +33,7 @@ public class PlaneSelectionStateMachine : SimpleStateMachine<PlaneSelectionEnum>
 	{
 		// Clears any pending auto-create so a plain showing doesn't reuse an earlier class id.
 		automaticallyCreatePlaneClassId = null;
+		automaticallyCreatePlaneVariantId = null;
 
 		if (IsIdle)
 			ChangeState(PlaneSelectionEnum.FetchingSlots);
