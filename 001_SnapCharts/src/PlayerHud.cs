@@ -136,9 +136,16 @@ public class PlayerHud : MonoBehaviour {
 		});
 
 		itemSubmenu.Init();
-		suicideSubmenu.Init();
-		languageChangeRestartMenu.Init();
-		helpMenu.Init();
+		// Without rendering, Awake returns before these menus are made.
+		if (suicideSubmenu != null) {
+			suicideSubmenu.Init();
+		}
+		if (languageChangeRestartMenu != null) {
+			languageChangeRestartMenu.Init();
+		}
+		if (helpMenu != null) {
+			helpMenu.Init();
+		}
 		helpInstruction.text = TextMachine.ReplacePlaceholders(TextMachine.GetUI("hud_help_instruction"));
 	}
 
@@ -566,13 +573,13 @@ public class PlayerHud : MonoBehaviour {
 			if ( itemSubmenu.IsOpen ) {
 				itemSubmenu.PutAway();
 			}
-			if ( suicideSubmenu.IsOpen ) {
+			if ( suicideSubmenu != null && suicideSubmenu.IsOpen ) {
 				suicideSubmenu.PutAway();
 			}
-			if ( languageChangeRestartMenu.IsOpen ) {
+			if ( languageChangeRestartMenu != null && languageChangeRestartMenu.IsOpen ) {
 				languageChangeRestartMenu.PutAway();
 			}
-			if (helpMenu.IsOpen ) {
+			if (helpMenu != null && helpMenu.IsOpen ) {
 				helpMenu.PutAway();
 			}
 
