@@ -40,6 +40,7 @@ class PoissonDisk
             firstPos = new Vector2(rng.GetNextFloat() * worldDimensions.x, rng.GetNextFloat() * worldDimensions.y);
         } while (!validator(firstPos));
 
+        var firstIdx = distributionOut.Count;
         processList.Add(firstPos);
         distributionOut.Add(firstPos);
         regions.Set(true, firstPos);
@@ -67,11 +68,17 @@ class PoissonDisk
                     continue;
                 }
 
-                // Only the sample's own cell is checked, not neighbours, so points in adjacent
-                // cells can be closer than separation.
+                // The sample's own cell is checked first, then the distance to every point placed
+                // so far, so points in adjacent cells also keep the separation.
                 if (regions.GetContents(newPos))
                 {
                     Jot.Out("region has point");
+                    continue;
+                }
+
+                if (HasPointWithinSeparation(distributionOut, firstIdx, newPos))
+                {
+                    Jot.Out("too close to a point");
                     continue;
                 }
 
@@ -80,6 +87,16 @@ class PoissonDisk
                 regions.Set(true, newPos);
             }
         }
+    }
+
+    bool HasPointWithinSeparation(List<Vector2> points, int from, Vector2 p)
+    {
+        for (int j = from; j < points.Count; ++j)
+        {
+            if ((points[j] - p).sqrMagnitude < separation * separation)
+                return true;
+        }
+        return false;
     }
 
     bool IsValidWorldPos(Vector2 p)
