@@ -128,7 +128,7 @@ public class Portrait
         var selectedBase = bases[rng.GetNext(bases.Count)];
         result.parts[PortraitSlotEnum.Base] = selectedBase.PartId;
 
-        var types = new List<PortraitSlotEnum>();
+        var types = new List<PortraitSlotEnum> { PortraitSlotEnum.Hat, PortraitSlotEnum.Mask, PortraitSlotEnum.Deco };
         // A derived Rng drives the shuffle, so the order draws from a separate random sequence.
         Rng sr = rng.DeriveRng();
         types.ShuffleInPlace(ref sr);
