@@ -281,7 +281,8 @@ public class QuestConfig : ReliablyHashable
                     // AfterTimeout with a zero timeout means a triggered quest can be acquired
                     // again as soon as the previous run ends.
                     existing.replayConfig = QuestReplay.AfterTimeout;
-                    existing.replayConfigTimeout = TimeSpan.Zero;
+                    if (!replayConfigTimeoutSpecified)
+                        existing.replayConfigTimeout = TimeSpan.Zero;
                     // The defaulted timeout is treated as explicitly specified, so the
                     // permanent-quest copy below carries it over as a deliberate value.
                     replayConfigTimeoutSpecified = true;
