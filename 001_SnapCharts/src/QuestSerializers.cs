@@ -88,6 +88,13 @@ using Lidgren.Network;
 								+ 8 // playerStartTime
 								+ 4 + 4 * (pqd.goalProgress == null ? 0 : pqd.goalProgress.Length) // length + values
 								+ 4; // triggeredEvents count
+			if( pqd.triggeredEvents != null )
+			{
+				foreach( string eve in pqd.triggeredEvents )
+				{
+					size += eve.GetCopperSerializedSize();
+				}
+			}
 			
 			
 			
