@@ -366,7 +366,7 @@ public class Radar : MonoBehaviour
 
 			if (!currentUnits.ContainsKey(ent))
 			{
-				AddUnitToRadar(ent);
+				AddUnitToRadar(ent, ent == previousGuidanceTarget ? RadarUnit.DisplayTypeEnum.Quest : (RadarUnit.DisplayTypeEnum?)null);
 			}
 		}
 
@@ -461,6 +461,10 @@ public class Radar : MonoBehaviour
 	void RemoveUnitFromRadar(RadarUnit runit)
 	{
 		var ent = runit.entity;
+		if (runit == teleportTarget)
+			teleportTarget = null;
+		if (runit == preselectTarget)
+			preselectTarget = null;
 		Discard(runit);
 		RadarUnit.PutRadarUnit(runit);
 		currentUnits.Remove(ent);
