@@ -197,9 +197,9 @@ public class RadarUnit
 
 	public void SetSubTitle(string subTitle)
 	{
-		// Keeps the current colour; unlike the two-argument form, this reads SubTitle before any
-		// null check.
-		SetSubTitle(subTitle, this.markerIndex.SubTitle.color);
+		// Keeps the current colour; a missing markerIndex or SubTitle is reported by the
+		// two-argument form.
+		SetSubTitle(subTitle, (this.markerIndex != null && this.markerIndex.SubTitle != null) ? this.markerIndex.SubTitle.color : Color.white);
 	}
 
 	public void SetSubTitle(string subTitle, Color col)
@@ -356,8 +356,8 @@ public class RadarUnit
 		Vector3 dir = this.pointingDirection.normalized.XYZ() * 3f;
 
 		DOTween.Kill(this, true);
-		// In fade mode without a ScaleTransform no tween is started, so CompleteHide never runs
-		// and isHiding stays true until a Show kills tweens.
+		// In fade mode without a ScaleTransform no tween is started, so the hide completes at
+		// once.
 		if (SBConfig.Instance.GetGlobalConfig().radarFadeNotSweep)
 		{
 			if (markerIndex != null && markerIndex.ScaleTransform != null)
@@ -366,6 +366,10 @@ public class RadarUnit
 				{
 					CompleteHide();
 				});
+			}
+			else
+			{
+				CompleteHide();
 			}
 		}
 		else
