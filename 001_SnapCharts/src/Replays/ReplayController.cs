@@ -107,9 +107,9 @@ namespace Replays
 			{
 				IReplayable orphan = orphanedMirrors[i];
 				float birthTime = orphanBirthTimes[i];
-				// An orphan is disposable once the rewind time is past its birth and the snapshot
+				// An orphan is disposable once the chosen snapshot is newer than its birth and the snapshot
 				// no longer contains it; callers destroy these, then call FlushDisposableMirrors.
-				bool shouldBeDisposed = (birthTime < timestamp) && !record.Replayables.Contains(orphan);
+				bool shouldBeDisposed = (birthTime < record.Timestamp) && !record.Replayables.Contains(orphan);
 				if (shouldBeDisposed)
 				{
 					disposableMirrors.Add(orphan);
