@@ -105,7 +105,7 @@ internal static class RewiredExtensions {
     private static string FindBindingName(int actionID, int actionMapCategory, ControllerType sourceType, Player.ControllerHelper.MapHelper maps)
     {
         IEnumerable<ControllerMap> mapsInCategory = maps.GetAllMapsInCategory(actionMapCategory, sourceType);
-        var map = mapsInCategory.FirstOrDefault(m => m.GetElementMapsWithAction(actionID) != null);
+        var map = mapsInCategory.FirstOrDefault(m => m.GetFirstElementMapWithAction(actionID) != null);
         if (map == null)
         {
             return null;
