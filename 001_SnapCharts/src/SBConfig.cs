@@ -1397,12 +1397,17 @@ public class SBConfig
 
 		Config.Load("skills",
 		             (d) => {
+            foreach (SkillConfig s in skillConfigs)
+              UnimportGuns(s);
+            var previousSkills = new Dictionary<string, SkillConfig>(registeredSkills);
+            skillConfigs.Clear();
+            registeredSkills.Clear();
             foreach (var child in d.Values) {
               string skillID = child["id"].StringValue;
               SkillConfig c = new SkillConfig();
               // TryGetValue sets c to null on a miss. Reify then creates a fresh config from that
               // null reference, because the new SkillConfig above is always discarded.
-              if (registeredSkills.TryGetValue(skillID, out c))
+              if (previousSkills.TryGetValue(skillID, out c))
               {
                 UnimportGuns(c);
               }
@@ -1430,6 +1435,8 @@ public class SBConfig
 		registeredBuffs.Clear();
 		Config.Load("buffs",
 		             (d) => {
+            buffConfigs.Clear();
+            registeredBuffs.Clear();
             foreach (var child in d.Values) {
               BuffConfig c = new BuffConfig();
               ConfigReifier.Reify(ref c, child, ConfigOptions.AllowExtraFields);
@@ -1445,6 +1452,8 @@ public class SBConfig
 		registeredBuffPools.Clear();
 		Config.Load("buffPools",
 		             (d) => {
+            buffPoolConfigs.Clear();
+            registeredBuffPools.Clear();
             foreach (var child in d.Values) {
               BuffPoolConfig c = new BuffPoolConfig();
               ConfigReifier.Reify(ref c, child, ConfigOptions.AllowExtraFields);
@@ -1460,6 +1469,8 @@ public class SBConfig
 		registeredBuffTags.Clear();
 		Config.Load("buffTags",
 		             (d) => {
+            buffTagConfigs.Clear();
+            registeredBuffTags.Clear();
             foreach (var child in d.Values) {
               BuffTagConfig c = new BuffTagConfig();
               ConfigReifier.Reify(ref c, child, ConfigOptions.AllowExtraFields);
@@ -1480,8 +1491,12 @@ public class SBConfig
 		List<string> fileNames = Config.FileManager.GetFilesByGlob("Quests/**");
 		foreach (string quest_group_to_import_fn in fileNames)
 		{
+			List<string> fileQuestIds = new List<string>();
 			Config.Load(quest_group_to_import_fn, (DocNode d) =>
 			{
+				foreach (var oldId in fileQuestIds)
+					questConfigDocs.Remove(oldId);
+				fileQuestIds.Clear();
 				foreach (var child in d.Values)
 				{
 					string id = child["id"].StringValue;
@@ -1489,6 +1504,7 @@ public class SBConfig
 					// questConfigDocs is cleared first so that a second ImportQuests call does not
 					// collide with its own earlier entries.
 					questConfigDocs.Add(id, child);
+					fileQuestIds.Add(id);
 				}
 				return true;
 			});
