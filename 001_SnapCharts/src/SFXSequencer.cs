@@ -60,6 +60,7 @@ internal class SFXSequencer : MonoBehaviour
     private void OnDisable()
     {
         player.Stop();
+        currentPosition = Sequence.Stopped;
     }
 
     private void Update()
