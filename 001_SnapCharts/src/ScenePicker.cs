@@ -34,6 +34,6 @@ public class ScenePicker : MonoBehaviour
     {
         int max = _scenePath.LastIndexOf('/') + 1;
         string sceneName = _scenePath.Substring(max, _scenePath.IndexOf('.') - max);
-        return SceneUtility.GetBuildIndexByScenePath(sceneName);
+        return SceneUtility.GetBuildIndexByScenePath(_scenePath);
     }
 }
