@@ -494,6 +494,10 @@ public static class SentryIntegration
                             client.CaptureException(message, stackTrace, tags, extra, recentLogs);
                         });
                     }
+                    else
+                    {
+                        client.CaptureException(message, stackTrace, tags, extra, recentLogs);
+                    }
                 }
                 else
                 {
