@@ -61,6 +61,11 @@ public class ServerTimeChart : MonoBehaviour {
 
     void Update () {
         targetFPS = SBConfig.Instance.GetGlobalConfig().serverFPS;
+        ylabel.label = string.Format("{0:0}", 1f/targetFPS*1000f);
+        ylabel.coords.y = 1f / targetFPS;
+        var line = (HorizontalLine)yline;
+        line.y = 1f/targetFPS;
+        yline = line;
         features.Clear();
         features.Add(ylabel);
         features.Add(yline);
@@ -93,6 +98,11 @@ public class ServerTimeChart : MonoBehaviour {
         config.barPaddingPct = 0;
         config.SetFromRectTransform(GetComponent<RectTransform>());
 
+        // cleanup
+        while (frames.Count > 0 && frames[0].frameNumber < maxFrame - targetFPS) {
+            frames.RemoveAt(0);
+        }
+
         if (!IsRendering) {
             // A hidden chart still renders empty data, so the mesh is cleared rather than left
             // stale.
@@ -102,11 +112,6 @@ public class ServerTimeChart : MonoBehaviour {
 
 
         SnapChart.RenderBarChart(transform, config, pts, mesh, features);
-
-        // cleanup
-        while (frames.Count > 0 && frames[0].frameNumber < maxFrame - targetFPS) {
-            frames.RemoveAt(0);
-        }
     }
 
     static List<SnapPoint> emptyPts = new List<SnapPoint>();
