@@ -37,7 +37,7 @@ namespace SnapCharts
 					targetFPS = 30f;
 				}
 			}
-			else
+			else if (Application.targetFrameRate > 0)
 			{
 				targetFPS = Application.targetFrameRate;
 			}
@@ -149,6 +149,10 @@ namespace SnapCharts
 					// FAST PATH to avoid GC.Alloc() calls.
 					// Render bar chart with empty points and no extra features.
 					SnapChart.RenderBarChart(transform, config, emptyPts, mesh, emptyFeatures);
+
+					// Drop the samples that are already off chart.
+					while (pts.Count > 0 && pts[0].coords.x < frameCount - 60)
+						pts.RemoveAt(0);
 				}
 				else
 				{
