@@ -98,12 +98,12 @@ public class SoundConfig {
 			size > enemyMidThreshold ? (isFar ? enemyFarMidBullet : enemyNearMidBullet) :
 			/* else */ (isFar ? enemyFarSmallBullet : enemyNearSmallBullet);
 
-		// The suffix order below is deliberate. A lifetime under 1.25 gets "_3", a lifetime under
-		// 2.5 gets the empty suffix, under 5 gets "_1", and anything else gets "_2".
-		result += lifetime < enemyBulletShortLifetime ? enemyBulletLongLifeSuffix :
-			lifetime < enemyBulletMidLifetime ? enemyBulletInstantSuffix :
-			lifetime < enemyBulletLongLifetime ? enemyBulletShortLifeSuffix :
-			enemyBulletMidLifeSuffix;
+		// A lifetime under 1.25 gets the empty suffix, a lifetime under 2.5 gets "_1",
+		// under 5 gets "_2", and anything else gets "_3".
+		result += lifetime < enemyBulletShortLifetime ? enemyBulletInstantSuffix :
+			lifetime < enemyBulletMidLifetime ? enemyBulletShortLifeSuffix :
+			lifetime < enemyBulletLongLifetime ? enemyBulletMidLifeSuffix :
+			enemyBulletLongLifeSuffix;
 
 		return result;
 	}
