@@ -255,9 +255,10 @@ public class SpatialGrid<T>
 
 	public Rect GetCellRect(Point point, float addSize=0)
 	{
-		// Rect takes a position as its corner, so this rect starts at the cell center rather than
-		// being centered on it, and it is not rotated with the grid.
-		return new Rect(GetCellCenter(point), Vector2.one * (this.CellSize + addSize));
+		// Rect takes a position as its corner, so the corner is moved back by half the size to
+		// center the rect on the cell; it is not rotated with the grid.
+		Vector2 rectSize = Vector2.one * (this.CellSize + addSize);
+		return new Rect(GetCellCenter(point) - rectSize * 0.5f, rectSize);
 	}
 	#endregion
 
@@ -372,9 +373,9 @@ public class SpatialGrid<T>
 		// ('clear' doesn't deallocate, so this stuff doesn't allocate)
 		escapeStack.Clear();
 		this.escapeVisited.Clear();
-		// The start cell is never put into escapeVisited, so it can be pushed and visited a second
-		// time from a neighbour.
+		// The start cell is marked visited up front, so a neighbour cannot push it a second time.
 		escapeStack.Add(cell);
+		this.escapeVisited.Add(cell);
 
 		// Fixed reference point at the far grid corner (numCells, numCells); neighbour order below
 		// is picked relative to it.
