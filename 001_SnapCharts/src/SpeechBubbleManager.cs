@@ -270,6 +270,10 @@ public class SpeechBubbleManager : MonoBehaviour
                 continue;
             }
 
+            if (!bubble.spawned) {
+                continue;
+            }
+
             // UI-layer bubbles are moved to the screen position of a point 1.7 units above the
             // unit each frame. The main camera's viewport point is mapped into the UI camera's
             // world space, with z set to 0.
