@@ -154,7 +154,7 @@ internal class SteambirdsAudioMixer : MonoBehaviour
         float normConstitution = player != null && !player.IsPlayingDeathAnim ? player.GetVisibleHitPoints() / player.maxHitPoints : 1;
 
         float cleanBlend = cleanBlendByHP.Evaluate(normConstitution);
-        orderedSnapshotRatios[0] = cleanBlend;
+        orderedSnapshotRatios[0] = orderedSnapshotRatios[2] > 0 ? 0 : cleanBlend;
         orderedSnapshotRatios[1] = 1 - cleanBlend;
 
         // The building weights are set only on the frame the location changes. On later frames the
