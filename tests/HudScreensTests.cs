@@ -668,4 +668,12 @@ public class HudScreensTests
     {
         return UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Any(part => part.GetType().Name == "BugReporterPanel");
     }
+
+    [Fact]
+    public void AShelfThatWantsEveryTagTakesOnlyTheProductsThatHaveThemAll()
+    {
+        var selection = new StoreSelection { with_tags_all = new[] { "dye", "rare" } };
+        Assert.False(selection.Matches("red", new System.Collections.Generic.List<string> { "dye" }));
+        Assert.True(selection.Matches("gold", new System.Collections.Generic.List<string> { "plain", "rare", "dye" }));
+    }
 }

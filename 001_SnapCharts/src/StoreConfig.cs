@@ -492,8 +492,8 @@ public class StoreSelection
 	public string[]				with_tags_all;
 
 	/// <summary>
-	/// with_id matches alone, even when the tags are empty. with_tags_all is checked the same way
-	/// as with_tags_any: any one shared tag is enough.
+	/// with_id matches alone, even when the tags are empty. with_tags_all matches only when every
+	/// listed tag is present; with_tags_any matches when any one tag is shared.
 	/// </summary>
 	public bool Matches( string id, List<string> tags )
 	{
@@ -508,12 +508,8 @@ public class StoreSelection
 		}
 
 		if( with_tags_all != null && with_tags_all.Length > 0) {
-			foreach (var with_tag_all in with_tags_all) {
-				foreach (var tag in tags) {
-					if(tag == with_tag_all) {
-						return true;
-					}
-				}
+			if( with_tags_all.All( tags.Contains ) ) {
+				return true;
 			}
 		}
 
