@@ -87,8 +87,8 @@ public class StorePopupUI {
             Hide();
         } else if (!itemSubmenu.IsOpen) {
             // Reopens the submenu if something else closed it while a product is still set,
-            // dropping the callback.
-            Show(storeId, product, discount, null, true);
+            // keeping the callback so the purchase can still complete.
+            Show(storeId, product, discount, callback, true);
         }
     }
 
@@ -307,8 +307,12 @@ public class StoreTryOnState {
     public StoreProduct body;
     public StoreProduct detail;
     public StoreProduct decal;
+    private Decoration baseDeco;
 
     public void TryOn(StoreProduct product) {
+        if (!HasProductsOn()) {
+            baseDeco = deco;
+        }
         string item = (product.items != null && product.items.Length > 0) ? product.items[0] : null;
         PlayerClassConfig pcc = null;
         VariantConfig vc = null;
@@ -346,6 +350,7 @@ public class StoreTryOnState {
     /// </summary>
     void UpdateDeco() {
         var newTryOns = new StoreTryOnState();
+        newTryOns.deco = baseDeco;
         if (body != null) { newTryOns.TryOn(body); }
         if (detail != null) { newTryOns.TryOn(detail); }
         if (decal != null) { newTryOns.TryOn(decal); }
