@@ -53,7 +53,7 @@ using Lidgren.Network;
 
 		public int GetSize( ref StoreShelveItem obj )
 		{
-			return 9 + obj.product.GetCopperSerializedSize();
+			return 17 + obj.product.GetCopperSerializedSize();
 		}
 
 		public void Read (NetBuffer buf, out StoreShelveItem obj)
@@ -131,8 +131,8 @@ using Lidgren.Network;
 			size += s.section_id.GetCopperSerializedSize ();
 			size += s.active_filler.GetCopperSerializedSize ();
 			size += 4; // s.filler_end_timestamp
+			size += 4; // s.items.Count, 0 when there are none
 				if (s.items  != null) {
-					size += 4;
 					foreach (var t in s.items) {
 						var ls = t;
 						size += storeShelveItemSerializer.GetSize (ref ls);		
