@@ -76,8 +76,8 @@ public class SystemHud : MonoBehaviour {
 
 		if (!isRendering || !GlobalConfig.doesRender)
 		{
-			// Assumes auditsField is assigned, unlike Start which checks it for null.
-			auditsField.text = string.Empty;
+			// auditsField is optional, as in Start.
+			if (auditsField != null) auditsField.text = string.Empty;
 			textField.text = string.Empty;
 			return;
 		}
