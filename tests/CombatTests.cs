@@ -101,4 +101,16 @@ public class CombatTests
             FrameLoop.Frame();
         }
     }
+
+    [Fact]
+    public void APausedCooldownKeepsItsTimeThroughALongFrameAndRunsOutOnceUnpaused()
+    {
+        var cooldowns = new TimedList<string, int>((a, b) => a == b, (a, b) => a == b);
+        cooldowns.Add("boost", 1f, true, 0);
+        Assert.False(cooldowns.Update(2f));
+        Assert.Equal(1f, cooldowns.TimeRemainingForItem("boost"));
+        cooldowns.Unpause(0);
+        Assert.True(cooldowns.Update(1f));
+        Assert.False(cooldowns.Contains("boost"));
+    }
 }

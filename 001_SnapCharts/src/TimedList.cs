@@ -42,18 +42,18 @@ public class TimedList<TItemId, TPauseId>
         for (int i = 0; i < timers.Count; i++)
         {
             NamedTimer timer = timers[i];
-            if (timer.EndTime <= clock)
-            {
-                ListExtensions.QuickRemoveWithChangedOrder(timers, i);
-                i--;
-                foundComplete = true;
-            }
-            else if (timer.IsPaused)
+            if (timer.IsPaused)
             {
                 // While paused, a timer's end time moves forward by the elapsed time, so its
                 // remaining time stays frozen.
                 timer.EndTime += elapsed;
                 timers[i] = timer;
+            }
+            if (timer.EndTime <= clock)
+            {
+                ListExtensions.QuickRemoveWithChangedOrder(timers, i);
+                i--;
+                foundComplete = true;
             }
         }
         return foundComplete;
