@@ -66,8 +66,14 @@ class TradingStall : Entity
             Jot.Error("stall expected valid vendor shortId, got unknown", str);
         }
 
-        // FindVendor is dereferenced directly, so a vendor missing from the lookup throws here.
-        Jot.Out("spawned stall for", FindVendor().name);
+        // A vendor missing from the lookup is reported instead of being dereferenced.
+        var vendor = FindVendor();
+        if (vendor == null)
+        {
+            Jot.Error("stall vendor not found", str);
+            return;
+        }
+        Jot.Out("spawned stall for", vendor.name);
     }
 
     protected override void Init(EntityParams initParams)
@@ -84,7 +90,8 @@ class TradingStall : Entity
             {
                 var textMesh = title.GetComponent<TextMesh>();
                 // The UI string is used as a format pattern with the vendor label as argument {0}.
-                textMesh.text = string.Format(TextMachine.GetUI("trade_stall_title", false), FindVendor().GetLabelText());
+                var vendor = FindVendor();
+                textMesh.text = string.Format(TextMachine.GetUI("trade_stall_title", false), vendor != null ? vendor.GetLabelText() : string.Empty);
             }
         }
     }
