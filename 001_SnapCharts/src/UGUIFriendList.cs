@@ -562,7 +562,7 @@ public class UGUIFriendList : MonoBehaviour
 			}
 			else
 			{
-				oldListItems.Add(item);
+				oldListItems.Insert(0, item);
 			}
 		}
 
