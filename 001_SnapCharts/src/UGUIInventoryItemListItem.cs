@@ -33,6 +33,10 @@ public class UGUIInventoryItemListItem : MonoBehaviour
 		ParentIndex = index;
 		Position = pos;
 		m_cb = cb;
+		if (m_inv != null)
+		{
+			m_inv.OnLocksChanged -= OnLockChanged;
+		}
 		m_inv = inv;
 		m_descFormatKey = descFormatKey;
 		Refresh(inventoryItem);
