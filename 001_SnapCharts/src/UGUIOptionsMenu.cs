@@ -413,14 +413,14 @@ public class UGUIOptionsMenu : UGUILeftMenuList
         // non-empty stack whose top menu ends with a BindControl entry.
         MenuEntry lastEntry = menuStack.Peek().Menu.Entries[menuStack.Peek().Menu.Entries.Count - 1];
         ControllerType controllerType = lastEntry.BindingInfo.Controller;
-        string deviceType = controllerType == ControllerType.Joystick ? "gamepad" : controllerType == ControllerType.Mouse ? "mouse" : "keyboard";
+        string deviceType = controllerType == ControllerType.Joystick ? "gamepad" : "keyboard";
 		SteerType resolvedSteerType = (InputManager.Instance != null) ? InputManager.Instance.ActiveSteerType : SteerType.Relative;
-		string steerTypeToken = resolvedSteerType != SteerType.Relative ? "abs" : "rel";
-        // For example, the keyboard with relative steering and category "Default UI" gives
-        // "keyboard_controls_rel_default_ui".
-        string menuId = deviceType + "_controls_" + steerTypeToken + "_" + actionTextSection.Replace(" ", "_").ToLower();
+		string steerTypeToken = resolvedSteerType != SteerType.Relative ? "absolute_mech_controls" : "relative_plane_controls";
+        // For example, the keyboard with relative steering prefers
+        // "keyboard_controls_relative_plane_controls" when that submenu holds the action.
+        string menuId = deviceType + "_controls_" + steerTypeToken;
 
-		Submenu menu = FindSubmenuByID(menuId);
+		Submenu menu = FindControlsSubmenuForAction(deviceType + "_controls", menuId, actionToHighlight.id);
 		string currentMenuId = menuStack.Count > 0 ? menuStack.Peek().ID : null;
 		if (menu != null && currentMenuId != menu.ID) //If we're in a different menu, switch to that menu
 		{
@@ -452,6 +452,20 @@ public class UGUIOptionsMenu : UGUILeftMenuList
 				return; //No need to check more or something unintentional will happen
 			}
 		}
+	}
+
+	private Submenu FindControlsSubmenuForAction(string rootId, string preferredId, int actionId)
+	{
+		Submenu found = null;
+		for (int menuIndex = 0; menuIndex < menus.Count; menuIndex++)
+		{
+			Submenu candidate = menus[menuIndex];
+			if (candidate.ID == null || !candidate.ID.StartsWith(rootId + "_")) { continue; }
+			if (!candidate.Entries.Any(e => e.Action == ActionType.BindControl && e.BindingInfo.ActionId == actionId)) { continue; }
+			if (candidate.ID == preferredId) { return candidate; }
+			if (found == null) { found = candidate; }
+		}
+		return found;
 	}
 
 	#endregion
