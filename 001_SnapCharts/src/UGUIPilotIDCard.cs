@@ -53,7 +53,7 @@ internal class UGUIPilotIDCard : MonoBehaviour
 		Portrait portrait = playerToDisplay.GetPortraitOrNull();
 		// The portrait is built only once; later records update the text but never replace the
 		// first portrait.
-		if(portrait != null && this.portraitInstance == null)
+		if(portrait != null && this.portraitInstance == null && PlayerHud.Instance != null)
 		{
 			// Instantiate the portrait
 			this.portraitInstance = portrait.GetPortraitTransform(PlayerHud.Instance.portraitDatabase);
