@@ -17,6 +17,8 @@ internal class UGUIPilotStatsMenu : MonoBehaviour
 	[SerializeField] private Transform skillsContainer;
 	[SerializeField] private UGUIKeyValueItem skillItemPrefab;
 
+	private readonly List<GameObject> spawnedRows = new List<GameObject>();
+
 	private void Awake()
 	{
 		this.skillsHeader.text = TextMachine.GetUI("stats_menu_skills");
@@ -64,6 +66,14 @@ internal class UGUIPilotStatsMenu : MonoBehaviour
 	
 	private void PopulateSkillsAndBuffs(PlayerRecord playerRecord)
 	{
+		foreach(GameObject row in this.spawnedRows)
+		{
+			if(row != null)
+			{
+				UnityEngine.Object.Destroy(row);
+			}
+		}
+		this.spawnedRows.Clear();
 		// Despite its name this flag means nothing was listed; each added row clears it.
 		bool foundSomething = true;
 		// The prefab is hidden so that if it sits in the scene it is not shown as a row; each
@@ -90,6 +100,7 @@ internal class UGUIPilotStatsMenu : MonoBehaviour
 				int level = skills[key];
 				UGUIKeyValueItem skillItem = (UGUIKeyValueItem)UnityEngine.Object.Instantiate(this.skillItemPrefab);
 				skillItem.gameObject.SetActive(true);
+				this.spawnedRows.Add(skillItem.gameObject);
 				skillItem.Key = sk.GetTitle(level);
 				skillItem.Description = skillItem.Value = null;
 				skillItem.transform.SetParent(this.skillsContainer, false);
@@ -116,6 +127,7 @@ internal class UGUIPilotStatsMenu : MonoBehaviour
 		{
 			UGUIKeyValueItem buffItem = (UGUIKeyValueItem)UnityEngine.Object.Instantiate(this.skillItemPrefab);
 			buffItem.gameObject.SetActive(true);
+			this.spawnedRows.Add(buffItem.gameObject);
 			// A buff that stacks is shown once with its count.
 			if(stack.count > 1)
 			{
@@ -139,6 +151,7 @@ internal class UGUIPilotStatsMenu : MonoBehaviour
 		{
 			UGUIKeyValueItem noneItem = (UGUIKeyValueItem)UnityEngine.Object.Instantiate(this.skillItemPrefab);
 			noneItem.gameObject.SetActive(true);
+			this.spawnedRows.Add(noneItem.gameObject);
 			noneItem.Key = TextMachine.GetUI("stats_menu_none");
 			noneItem.Description = noneItem.Value = null;
 			noneItem.transform.SetParent(this.skillsContainer, false);
