@@ -161,7 +161,9 @@ public class UGUIPlaneListItem : UGUIBase
         var pool = PathologicalGames.PoolManager.Pools["Planes"];
         var props = new EntityMaterialPropertyBlock();
         var planeInstanceTuple = Entity.GetArtObject(art, pool, props, parent);
-        planeInstanceTuple.Item2.SetHighPoly(scale >= PLANE_SCALE_HIGH_POLY);
+        if (planeInstanceTuple.Item2 != null) {
+            planeInstanceTuple.Item2.SetHighPoly(scale >= PLANE_SCALE_HIGH_POLY);
+        }
         var icon = planeInstanceTuple.Item1;
         icon.localPosition = Vector3.zero;
         // The base size is 80 per unit of scale, later divided by the largest XY extent. For
