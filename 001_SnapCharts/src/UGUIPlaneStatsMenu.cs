@@ -56,6 +56,9 @@ internal class UGUIPlaneStatsMenu : MonoBehaviour
 
 		planeClassLabel.text = TextMachine.GetPlaneClassName(planeClassConfig.id);
 		string art = UGUIPlaneListItem.GetArt(planeClassConfig, variant);
+		if (planeArtInstance != null) {
+			UGUIPlaneListItem.TeardownPlaneIcon(planeArtInstance);
+		}
 		planeArtInstance = UGUIPlaneListItem.SetupPlaneIcon(planeArtContainer, art, 0.5f, 2.2f, Color.clear,
 			playerToDisplay.currentPlaneRecord.decoration, planeClassConfig.id);
 
