@@ -77,6 +77,13 @@ class UGUIRebindKeyItem : UGUIBase
 	private void OnDisable()
 	{
 		InputManager.Instance.ControlsRebound -= OnAnyRebind;
+		if (isRebinding)
+		{
+			StopAllCoroutines();
+			actionRebinder.StopPolling();
+			isRebinding = false;
+			RefreshKeyLabelFromBinding();
+		}
 	}
 
 	private IEnumerator Rebinder()
