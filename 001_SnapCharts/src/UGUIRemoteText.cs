@@ -60,7 +60,7 @@ public class UGUIRemoteText : MonoBehaviour
 
     IEnumerator CoUpdateText()
     {
-        if (Fallback != null)
+        if (Fallback != null && (String.IsNullOrEmpty(Url) || !String.IsNullOrEmpty(Fallback.text)))
             SetText(Fallback.text);
         if (!String.IsNullOrEmpty(Url))
         {
@@ -72,6 +72,8 @@ public class UGUIRemoteText : MonoBehaviour
             // On any network or HTTP error the fallback text stays in place.
             if (!req.isNetworkError && !req.isHttpError)
                 SetText(handler.text);
+            else if (Fallback != null)
+                SetText(Fallback.text);
         }
     }
 }
