@@ -287,7 +287,11 @@ public class UGUISecureTrade : UGUILeftMenuList
             this.RefreshPart(null, false, lm.OtherOfferItemSlots, lm.OtherOfferCurrency, lm.OtherOfferCurrencyIcon, lm.OtherAcceptIcon, lm.OtherAcceptButton, lm.OtherAcceptButtonText);
         }
 
-        // Reached also when offer is null, so the fee labels expect an offer to be present.
+        // The fee labels need an offer, so they are left as they are when there is none.
+        if (offer == null)
+        {
+            return;
+        }
         switch (offer.Fee)
         {
             case SecureTrade.FeeMode.SPLIT:
@@ -329,6 +333,15 @@ public class UGUISecureTrade : UGUILeftMenuList
     private void RefreshPart(SecureTrade.OfferPart part, bool interactable, List<ItemIcon> itemSlots, TMPro.TMP_InputField offerCurrency, TMPro.TextMeshProUGUI offerCurrencyIcon, Image acceptIcon, UGUIGridButtonItem acceptButton, Text acceptButtonText)
     {
         var lm = secureTradeLeftMenu;
+
+        if (part == null)
+        {
+            foreach (ItemIcon emptySlot in itemSlots)
+            {
+                emptySlot.Kill();
+            }
+            return;
+        }
 
         // True for the local part, since only the other player's part carries the other player's
         // id.
