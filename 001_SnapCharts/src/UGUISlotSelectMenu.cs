@@ -368,8 +368,8 @@ public class UGUISlotSelectMenu : UGUILeftMenuList
 			string primaryName = GetSlotDefaulted(planeRecord.stdInv, EquipmentSlot.MainGun, TextMachine.GetItemSummary(playerClassConfig.StartingMainGunID));
 			headerText.AppendFormat(TextMachine.GetUI("header_hanger_select_primary"), GetSlotTierLabel(planeRecord.stdInv, EquipmentSlot.MainGun), primaryName);
 
-			// Here stdInv is dereferenced with no null check, unlike in the helpers above.
-			InventoryItem specialWeapon = planeRecord.stdInv.Equipped.GetDefault(EquipmentSlot.SecondaryAttack);
+			// Here stdInv may be null, as in the helpers above.
+			InventoryItem specialWeapon = planeRecord.stdInv != null ? planeRecord.stdInv.Equipped.GetDefault(EquipmentSlot.SecondaryAttack) : null;
 			string startingSecondaryName = playerClassConfig.StartingSecondaryID;
 			string specialName = TextMachine.GetItemSummary(specialWeapon != null ? specialWeapon.defId : startingSecondaryName);
 
