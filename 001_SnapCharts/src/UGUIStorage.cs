@@ -249,9 +249,9 @@ public class UGUIStorage : UGUILeftMenuList {
     LeftMenu.CancelButtonText.text = TextMachine.GetUI("menu_back");
 
     leftInventoryTitle.gameObject.SetActive(true);
-    leftInventoryTitle.text = TextMachine.GetUI(TextMachine.GetUI("title_inventory_short_") + storageInventory.Owner.ToString().ToLower());
+    leftInventoryTitle.text = TextMachine.GetUI("title_inventory_short_" + storageInventory.Owner.ToString().ToLower());
     rightInventoryTitle.gameObject.SetActive(true);
-    rightInventoryTitle.text = TextMachine.GetUI(TextMachine.GetUI("title_inventory_short_") + planeInventory.Owner.ToString().ToLower());
+    rightInventoryTitle.text = TextMachine.GetUI("title_inventory_short_" + planeInventory.Owner.ToString().ToLower());
 
     // Row indices follow a fixed layout: the buy button when storeId is set, then the filter
     // button, then plane cargo, then filtered storage. Selection indices and previousSelection
