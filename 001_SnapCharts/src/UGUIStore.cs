@@ -150,7 +150,7 @@ public class UGUIStore : UGUILeftMenuList
             }
         }
 
-        if (bannerShelve != null && currentPage == PageType.MAIN)
+        if (bannerShelve != null && currentPage == PageType.MAIN && storeConfig.GetProduct(bannerShelve.items.First().product) != null)
         {
             // Banner
 
@@ -616,6 +616,7 @@ public class UGUIStore : UGUILeftMenuList
 
     void ShowMethods()
     {
+        this.selectedSection = null;
         this.currentPage = PageType.CURRENCY_METHODS;
         SetupItems();
     }
