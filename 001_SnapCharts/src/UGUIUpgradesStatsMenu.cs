@@ -20,6 +20,8 @@ class UGUIUpgradesStatsMenu : MonoBehaviour
     [SerializeField]
     private Color fullUpgradeTint;
 
+    private readonly List<UGUIKeyValueItem> spawnedItems = new List<UGUIKeyValueItem>();
+
     /// <summary>
     /// Shared by all instances and filled once, on the first enable.
     /// </summary>
@@ -65,6 +67,10 @@ class UGUIUpgradesStatsMenu : MonoBehaviour
 
         // The prefab is a hidden template; its clones are added under the same parent.
         upgradePrefab.gameObject.SetActive(false);
+        for (int i = 0; i < spawnedItems.Count; i++)
+            if (spawnedItems[i] != null)
+                Destroy(spawnedItems[i].gameObject);
+        spawnedItems.Clear();
 
         // Pull in some player data
         var planeClassConfig = SBConfig.Instance.GetPlayerClassConfig(playerToDisplay.currentPlaneRecord.planeClass);
@@ -94,6 +100,7 @@ class UGUIUpgradesStatsMenu : MonoBehaviour
 
             // Make some stuff to display the number of upgrades
             UGUIKeyValueItem item = UnityEngine.Object.Instantiate(upgradePrefab);
+            spawnedItems.Add(item);
             item.gameObject.SetActive(true);
             item.transform.SetParent(upgradePrefab.transform.parent, false);
 
