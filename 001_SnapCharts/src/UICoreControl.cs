@@ -306,12 +306,12 @@ public class UICoreControl : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
 			}
 		}
 	/// <summary>
-	/// Sends a real pointer click so OnPointerClick runs. That call sees this frame already used
-	/// and returns, because the frame was marked here first.
+	/// Sends a real pointer click so OnPointerClick runs. That call marks the frame, so nothing is
+	/// sent when a click was already accepted in this frame.
 	/// </summary>
 	public void InjectClick()
 		{
-		if( !CheckAndSet( ref this.lastProcessedClickFrame ) )
+		if( Time.frameCount == this.lastProcessedClickFrame )
 			return;
 		var eventData = new PointerEventData( EventSystem.current );
 		ExecuteEvents.Execute( this.gameObject, eventData, ExecuteEvents.pointerClickHandler );
