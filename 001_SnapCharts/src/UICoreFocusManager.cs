@@ -230,7 +230,7 @@ public class UICoreFocusManager : MonoBehaviour
 			{
 				TryToFocusTopMost();
 				// Focus can still be null if the toppest layer still has groups in it, but none are focusable (they have disabled game objects or something)
-				if (Focus == null)
+				if (Focus == null && Layers.Count > 0)
 				{
 					// try to put away whatever group is first in the top layer
 					foreach (UICoreControlGroup group in Layers[TopLayerIdx].Groups)
@@ -276,6 +276,7 @@ public class UICoreFocusManager : MonoBehaviour
     {
 		// With no layers the group gets a new non-modal layer and always takes focus, whatever
 		// andFocus says.
+		CleanupLayers();
 		if (Layers.Count == 0)
 		{
 			AddToNewLayerAndFocus(group, false);
