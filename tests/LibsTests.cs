@@ -40,4 +40,14 @@ public class LibsTests
         Object.Destroy(prefab);
         FrameLoop.Frame();
     }
+
+    [Fact]
+    public void AnAccountTaskThatFailsAtOnceFailsItsResultAndFreesTheMutex()
+    {
+        var mutex = new MutexUTask();
+        var failed = mutex.Block(() => UTask.CreateFaulted(new System.Exception("no")));
+        Assert.True(failed.IsFaulted);
+        Assert.Equal("no", failed.Fault.Message);
+        Assert.True(mutex.Block(() => UTask.CreateCompleted()).IsCompleted);
+    }
 }

@@ -500,9 +500,10 @@ public class MutexUTask
       var resultTask = tObj.Item2;
       try
       {
-        current = tObj.Item1();
-        current.OnComplete += CurrentCompleted;
-        current.SetChild(resultTask);
+        var next = tObj.Item1();
+        current = next;
+        next.SetChild(resultTask);
+        next.OnComplete += CurrentCompleted;
       }
       catch (Exception e)
       {
