@@ -396,6 +396,13 @@ public partial class UnitScript : GunWielder, IReplayable
                 {
                     Jot.Error("Can't find unit configuration for type", templateName, "obj", gameObject);
                     this.ClearAllGunMounts();
+
+                    gameBase.EntHand.LocalKillUnit(
+                        shortId,
+                        gameObject,
+                        new KillInfo(KillReason.UnitScriptException, currentPos));
+
+                    return;
                 }
 
                 this.unitConfig = unitConfig;
