@@ -534,7 +534,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		EncodingReader reader = new EncodingReader(new System.IO.MemoryStream(gunData));
 		IList<GunMountInfo> gunMounts = GetGunMounts();
 		// The gun list ends with a -1 index. An index beyond the local mount list is skipped
-		// without reading its two values, so later gun records are read out of step.
+		// after reading its two values, so later gun records stay in step.
 		while (true)
 		{
 			int gunNum = reader.ReadVLI();
@@ -544,6 +544,8 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 			}
 			if (gunNum >= gunMounts.Count)
 			{
+				reader.ReadScaled(1 << 6);
+				reader.ReadScaled(1 << 5);
 				continue;
 			}
 
@@ -828,8 +830,8 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 		}
 		PlayerRecord rec = null;
 
-		// A client always reads the local player's record, whichever unit this is.
-		if (gameBase.IsClient)
+		// A client reads the local player's record only for the local player's unit.
+		if (gameBase.IsClient && playerAuthority == gameClient.LocalPeer.Id)
 		{
 			rec = gameClient.GetLocalPlayerRecord();
 		}
