@@ -559,9 +559,13 @@ public class WorldLayout
 							for(int wy=0; wy<width; wy++)
 							{
 								// The carved block extends only toward +x and +y from the cell,
-								// and these cells are not bounds-checked.
+								// and cells outside the grid or empty are skipped.
 								Point ptInc = pt+new Point(wx,wy);
+								if (!subTerritoryGrid.IsWithinGrid(ptInc))
+									continue;
 								var cellInc = subTerritoryGrid.GetContents(ptInc);
+								if (cellInc == null)
+									continue;
 								cellInc.tile.territoryName = "canyonFloor";
 
 								// The ID must be refreshed after renaming, or it keeps the old
