@@ -57,7 +57,7 @@ public class GenericDispatcher
         // Width must match Pack: a max value below 255 uses one byte, below 32767 two, otherwise
         // four.
         int typ = this.GetMaxEnumValue(paramType);
-        if (typ < 255) args[i] = (int)buf.ReadByte();
+        if (typ < 255) { int b = buf.ReadByte(); args[i] = b > typ ? b - 256 : b; }
         else if (typ < 32767) args[i] = (int)buf.ReadInt16();
         else args[i] = (int)buf.ReadInt32();
       }
