@@ -406,7 +406,7 @@ namespace DarkConfig
         private static void DecompressLZMA(Stream inStream, Stream outStream)
         {
             SevenZip.Compression.LZMA.Decoder coder = new SevenZip.Compression.LZMA.Decoder();
-            long fileSize = inStream.Length;
+            long fileSize = inStream.CanSeek ? inStream.Length : -1;
 
             byte[] properties = new byte[5];
             inStream.Read(properties, 0, 5);
