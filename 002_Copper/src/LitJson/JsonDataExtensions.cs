@@ -84,7 +84,7 @@ namespace LitJson
                 if (self != null && self.IsObject && self.Keys.Contains(key))
                 {
                     var child = self[key];
-                    return child != null ? (long)child : fallback;
+                    return child != null ? (child.IsDouble ? (float)(double)child : (long)child) : fallback;
                 }
                 return fallback;
             }
