@@ -26,9 +26,10 @@ namespace PathologicalGames {
             }
 
             VeldeNia.Common.Jot.Warn( "double-despawning", gameObject.name, "back to", m_pool.name, "from parent", gameObject.transform.parent.gameObject.name );
+            IsDespawned = true;
             m_pool.Despawn( transform );
             // Cleared so the next OnSpawned records its pool again; until then, another despawn
-            // logs an error.
+            // is ignored.
             m_pool = null;
         }
     }
