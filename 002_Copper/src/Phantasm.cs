@@ -92,7 +92,7 @@ public class Phantasm : MonoBehaviour
     /// </summary>
     private static Queue<Action> runInUnity = new Queue<Action>();
     /// <summary>
-    /// Work handed to the worker thread, run by HeartbeatThread one item per cycle.
+    /// Work handed to the worker thread, run by HeartbeatThread with all pending items each cycle.
     /// </summary>
     private static Queue<Action> runInThread = new Queue<Action>();
 
@@ -491,9 +491,9 @@ public class Phantasm : MonoBehaviour
 
                 lock ( runInThread )
                 {
-                    if ( runInThread.Count > 0 )
+                    while ( runInThread.Count > 0 )
                     {
-                        // Runs only one action per cycle.
+                        // Runs every pending action each cycle.
                         runInThread.Dequeue().Invoke();
                     }
                 }
@@ -649,6 +649,11 @@ public class Phantasm : MonoBehaviour
     }
     private static void RunInThread( Action fun )
     {
+        if ( !IsUsingThreads )
+        {
+            fun();
+            return;
+        }
         lock ( runInThread )
         {
             runInThread.Enqueue( fun );
@@ -714,9 +719,10 @@ public class Phantasm : MonoBehaviour
             UnityWebRequestAsyncOperation result = request.SendWebRequest();
 
             // Completion fires on the main thread. Changes to the queue are passed back through
-            // RunInThread, which only HeartbeatThread drains, one action per heartbeat cycle.
+            // RunInThread, which HeartbeatThread drains each heartbeat cycle; in coroutine mode
+            // RunInThread runs them at once.
             result.completed += op => {
-                if ( shouldRunThread == false )
+                if ( IsUsingThreads && shouldRunThread == false )
                 {
                     return;
                 }
@@ -785,7 +791,7 @@ public class Phantasm : MonoBehaviour
         });
 
         // Check if phantasm is quitting before trying to add this to the list of requests
-        if ( shouldRunThread == false )
+        if ( IsUsingThreads && shouldRunThread == false )
         {
             return;
         }
@@ -1150,8 +1156,8 @@ public class Phantasm : MonoBehaviour
 
     private void OnApplicationQuit()
     {
-        // Stops HeartbeatThread at its next check. Pending request completions then return without
-        // touching the queue.
+        // Stops HeartbeatThread at its next check. In thread mode, pending request completions then
+        // return without touching the queue.
         shouldRunThread = false;
     }
 
