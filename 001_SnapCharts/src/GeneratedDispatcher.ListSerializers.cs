@@ -225,7 +225,7 @@ public partial class GeneratedDispatcher : CopperDispatcher {
 		private static QuestRewardDataSerializer s_QuestRewardDataSerial = new QuestRewardDataSerializer();
 	}
 	
-	// The other half of the list serializer whose Write is in GeneratedDispatcher.6.cs.
+	// The other half of the list serializer whose Write is in GeneratedDispatcher.PackSocialRpcsSerializers.cs.
 	public partial class ListStoreCurrencyPackageCopperSerializer {
 		public void Read(NetBuffer buf, out List<StoreCurrencyPackage> lst) {
 			UInt32 count = buf.ReadVariableUInt32();
