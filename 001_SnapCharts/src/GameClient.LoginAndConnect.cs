@@ -246,7 +246,7 @@ public partial class GameClient : GameBase
         Jot.Out("LoginThenJoinLocalServer");
 
         var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
-        var registeredHost = new RegisteredHost { hostName = "localhost", version = "319", Id = PeerId.FromString("1")};
+        var registeredHost = new RegisteredHost { hostName = "localhost", version = EntityHandler.gameProtocolVersion, Id = PeerId.FromString("1")};
         registeredHost.endpoints.Add(endpoint.ToString());
 
         LoginThenJoinServer(registeredHost);
@@ -464,9 +464,8 @@ public partial class GameClient : GameBase
         var prefProcId = PlayerPrefsCache.Instance.GetString(prefKey, null);
 
         // The protocol check compares string hash codes, not the strings, so equal hashes count as
-        // a match; the version constant here must stay in step with the one in
-        // CheckForLongNexusConnection and LoginThenJoinLocalServer.
-        var protocolHash = "319".GetHashCode();
+        // a match.
+        var protocolHash = EntityHandler.gameProtocolVersion.GetHashCode();
 
         var matching = nexusList.Where(
             it => it.isReadyAndNotClosing && it.ips != null && it.ips.Length > 0 && it.protocolVersion.GetHashCode() == protocolHash
@@ -554,8 +553,8 @@ public partial class GameClient : GameBase
             {
                 int numGreenNexuses = 0;
                 string newestVersion = null;
-                var woohah = false;
-                var clientVersion = "319";
+                var clientVersionIsReady = false;
+                var clientVersion = EntityHandler.gameProtocolVersion;
                 foreach (var nex in KnownNexusList)
                 {
                     if (nex.isReady)
@@ -569,14 +568,14 @@ public partial class GameClient : GameBase
                         }
                         if (nex.protocolVersion == clientVersion)
                         {
-                            woohah = true;
+                            clientVersionIsReady = true;
                         }
                     }
                 }
 
                 // A ready server with the client's own version means versions are not the cause,
                 // so that check wins over the others.
-                if (woohah)
+                if (clientVersionIsReady)
                 {
                     uiText = "error_dialog_lnc04";
                     // something boring, but generic, logging error, which a dev could find in the logs
