@@ -6,7 +6,7 @@ public class EventCounterWithThreshold {
 	/// <summary>
 	/// Negative marks an empty slot, so event times must be zero or more to be counted.
 	/// </summary>
-	const float TIME_EMTPY = -1;
+	const float TIME_EMPTY = -1;
 
 	float[] eventTimes;
 	readonly int countThreshold;
@@ -28,7 +28,7 @@ public class EventCounterWithThreshold {
 		var idxCount = countThreshold + 1;
 		eventTimes = new float[idxCount];
 		for (var i = 0; i < idxCount; i++) {
-			eventTimes[i] = TIME_EMTPY;
+			eventTimes[i] = TIME_EMPTY;
 		}
 		nextInsertIdx = 0;
 	}
@@ -69,7 +69,7 @@ public class EventCounterWithThreshold {
 				if (t >= 0 && nowTime - t < timeWindow) {
 					// Only events that caused the trigger are cleared; older ones remain but are
 					// already out of the window.
-					eventTimes[i] = TIME_EMTPY;
+					eventTimes[i] = TIME_EMPTY;
 				}
 			}
 			lastTriggeredTime = nowTime;

@@ -87,10 +87,10 @@ public partial class GameClient : GameBase
             {
                 // The failure notice reads PrevConnectedServerProcName, so it is briefly set back
                 // to the name saved before this welcome overwrote it, then restored right after.
-                var junkProcName = PrevConnectedServerProcName;
+                var currentProcName = PrevConnectedServerProcName;
                 PrevConnectedServerProcName = prevProcName;
                 DialogueManager.Instance.QuestNotify(QuestNotifyType.Failed, null, null);
-                PrevConnectedServerProcName = junkProcName;
+                PrevConnectedServerProcName = currentProcName;
             }
             // Cleared for each newly joined process so island quest completion and the nexus hint
             // are tracked per server.

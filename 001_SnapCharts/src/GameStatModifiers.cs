@@ -31,7 +31,7 @@ public class GameStatModifiers
     /// How the three groups are combined is left to Utils.EvaluateStatsEquation; Count and the
     /// lists are not used in that step.
     /// </summary>
-    public float EvaulateStat(float baseStat)
+    public float EvaluateStat(float baseStat)
     {
         return Utils.EvaluateStatsEquation(baseStat, CombinedMultipliers, CombinedAddifiers, CombinedPostAddifiers);
     }

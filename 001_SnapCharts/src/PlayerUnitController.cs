@@ -68,7 +68,7 @@ public class PlayerUnitController : UnitController
             movementTuningRelative = unitConfig.movementTuningRelative;
             // Recording the steer type tuned here keeps InputMovementDesktop from re-tuning on its
             // first tick unless the steer type changes.
-            lastTunedSteetType = activeSteerType;
+            lastTunedSteerType = activeSteerType;
 
             // Both tunings are stored even though only the active one is applied now, so a later
             // steer-type switch can swap to the other.
@@ -129,7 +129,7 @@ public class PlayerUnitController : UnitController
         }
     }
 
-    SteerType lastTunedSteetType;
+    SteerType lastTunedSteerType;
     MovementTuning movementTuningAbsolute;
     MovementTuning movementTuningRelative;
     const PreferredSteerType defaultSteerType = PreferredSteerType.Default;
@@ -375,9 +375,9 @@ public class PlayerUnitController : UnitController
 
         // Re-tunes only when the steer type changes, for example when the player switches between
         // gamepad and mouse.
-        if (lastTunedSteetType != steerType)
+        if (lastTunedSteerType != steerType)
         {
-            lastTunedSteetType = steerType;
+            lastTunedSteerType = steerType;
 
             var newTuning = steerType == SteerType.Absolute ? movementTuningAbsolute : movementTuningRelative;
 

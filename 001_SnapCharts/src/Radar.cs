@@ -281,10 +281,10 @@ public class Radar : MonoBehaviour
 					wasOffscreen = rUnit.isOffscreen;
 					RemoveUnitFromRadar(rUnit);
 				}
-				UnitScript prudeunt = previousGuidanceTarget as UnitScript;
+				UnitScript previousGuidanceUnit = previousGuidanceTarget as UnitScript;
 				// The old target is re-added only if it is normally visible on radar. Otherwise
 				// the next UpdateCurrentUnits would drop it anyway.
-				if (prudeunt != null && prudeunt.isVisibleInRadar())
+				if (previousGuidanceUnit != null && previousGuidanceUnit.isVisibleInRadar())
 				{
 					var newRadarUnit = AddUnitToRadar(previousGuidanceTarget, RadarUnit.DisplayTypeEnum.Enemy);
 					newRadarUnit.isOffscreen = wasOffscreen;

@@ -102,7 +102,7 @@ public class SpeechBubbleManager : MonoBehaviour
 
         RectTransform uiRoot = bubbleContainer.GetRootCanvas().transform as RectTransform;
         Camera mainCam = Camera.main;
-        Camera rekt = uiRoot.parent.GetComponent<Camera>();
+        Camera uiCamera = uiRoot.parent.GetComponent<Camera>();
 
         float now = Time.time;
         for (int i = 0; i < bubbles.Count; i++) {
@@ -279,7 +279,7 @@ public class SpeechBubbleManager : MonoBehaviour
             // world space, with z set to 0.
             if (bubble.isInUILayer) {
                 Vector3 viewPoint = mainCam.WorldToViewportPoint(bubble.entObj.transform.position + new Vector3(0, 1.7f, 0));
-                Vector3 worldPoint = rekt.ViewportToWorldPoint(viewPoint);
+                Vector3 worldPoint = uiCamera.ViewportToWorldPoint(viewPoint);
                 bubble.bubbleTrf.position = worldPoint.SetZ(0f);
             }
         }

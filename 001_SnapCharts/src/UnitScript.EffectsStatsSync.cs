@@ -768,7 +768,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 			}
 		}
 
-		float result = s_tmpStatMods.EvaulateStat(stat);
+		float result = s_tmpStatMods.EvaluateStat(stat);
 		return result;
 	}
 

@@ -467,10 +467,10 @@ namespace PVS
                     if( ed.isVisibleOnlyToViewpoint.IsValid )
                     {
                         ed.position.DrawCircle( Mathf.Max( 0.15f, ed.visibleRadius - 0.4f ), entColor.SetA( entColor.a / 2 ) );
-                        var targetViewpoant = allViewpoints.GetDefault( ed.isVisibleOnlyToViewpoint );
-                        if( targetViewpoant != null )
+                        var targetViewpoint = allViewpoints.GetDefault( ed.isVisibleOnlyToViewpoint );
+                        if( targetViewpoint != null )
                         {
-                            Debug.DrawRay( ed.position, ( targetViewpoant.position - ed.position ).normalized * ed.visibleRadius, entColor.SetA( entColor.a / 2 ) );
+                            Debug.DrawRay( ed.position, ( targetViewpoint.position - ed.position ).normalized * ed.visibleRadius, entColor.SetA( entColor.a / 2 ) );
                         }
                     }
                     if( ed.distantViewers.Count > 0 )
