@@ -1441,7 +1441,7 @@ public class EntityHandler {
 	{
 		// A shortId already known throws instead of overwriting, so two entities never share an
 		// id.
-		if (_knownUnits.ContainsKey((int)shortId))
+		if (_knownUnits.ContainsKey(shortId))
 		{
 			throw new ArgumentException("Duplicate shortId " + shortId + " for " + templateName);
 		}
@@ -1492,7 +1492,7 @@ public class EntityHandler {
 		en.team = team;
 
 		// Fill in short ID mapping.
-		en.shortId = (int)shortId;
+		en.shortId = shortId;
 
 
         en.currentRotation = fields.fieldRotation;

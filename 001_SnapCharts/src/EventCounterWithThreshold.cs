@@ -40,8 +40,7 @@ public class EventCounterWithThreshold {
 	}
 
 	bool IsSnoozing(float nowTime) {
-		var isTiggeredRecent = (nowTime - lastTriggeredTime) < snoozeTimeAfterTriggered;
-		return isTiggeredRecent;
+		return (nowTime - lastTriggeredTime) < snoozeTimeAfterTriggered;
 	}
 
 	public bool AddEventAndCheckAndResetIfTriggered(float time) {

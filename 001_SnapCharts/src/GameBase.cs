@@ -169,16 +169,14 @@ public abstract class GameBase : MonoBehaviour
         get
         {
             // Client and server peers both return the single local peer.
-            var peer = EntHand.Peer;
-            return peer;
+            return EntHand.Peer;
         }
     }
     public Copper.Peer ServerPeer
     {
         get
         {
-            var peer = EntHand.Peer;
-            return peer;
+            return EntHand.Peer;
         }
     }
 

@@ -64,8 +64,7 @@ public class LinearTimeArchive {
     /// into a single entry.
     /// </summary>
     GeneralID Key(GeneralID accountId, int shortId, string playerClassId) {
-        GeneralID key = accountId;
-        return key;
+        return accountId;
     }
 
     /// <summary>

@@ -481,8 +481,7 @@ public class Persist : MonoBehaviour
     {
         get
         {
-            var anythingDirty = false;
-            return anythingDirty;
+            return false;
         }
     }
 }

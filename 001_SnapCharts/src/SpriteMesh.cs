@@ -160,7 +160,7 @@ internal class StaticArrayPool
             {
                 ptArrays.Add(new Vector2[ptArrays.Count]);
             }
-            lists = ptArrays as IList;
+            lists = ptArrays;
         }
         else if (typeof(T) == typeof(Vector3))
         {
@@ -169,7 +169,7 @@ internal class StaticArrayPool
             {
                 vec3Arrays.Add(new Vector3[vec3Arrays.Count]);
             }
-            lists = vec3Arrays as IList;
+            lists = vec3Arrays;
         }
         else if (typeof(T) == typeof(int))
         {
@@ -178,7 +178,7 @@ internal class StaticArrayPool
             {
                 intArrays.Add(new int[intArrays.Count]);
             }
-            lists = intArrays as IList;
+            lists = intArrays;
         }
         else if (typeof(T) == typeof(Color32))
         {
@@ -187,7 +187,7 @@ internal class StaticArrayPool
             {
                 color32Arrays.Add(new Color32[color32Arrays.Count]);
             }
-            lists = color32Arrays as IList;
+            lists = color32Arrays;
         }
         return lists[length] as T[];
     }

@@ -768,8 +768,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 			}
 		}
 
-		float result = s_tmpStatMods.EvaluateStat(stat);
-		return result;
+		return s_tmpStatMods.EvaluateStat(stat);
 	}
 
 	int GetLevelBySource(int contextLevel, StatMod.LevelingSource levelingSource)

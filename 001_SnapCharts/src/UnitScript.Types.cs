@@ -102,8 +102,7 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 
 		if (this.playerVariant != null && !String.IsNullOrEmpty(this.playerVariant.artReplacement))
 		{
-			var replacementConfig = SBConfig.Instance.ArtReplacementsConfigs.Get(playerVariant.artReplacement);
-			return replacementConfig;
+			return SBConfig.Instance.ArtReplacementsConfigs.Get(playerVariant.artReplacement);
 		}
 
 		return null;
