@@ -22,20 +22,20 @@ public class ChatManager : MonoBehaviour
 	private CommandParser slashCommands = new CommandParser();
 	private readonly int[] rewiredEmoteActionIds = new int[]
 	{
-		63,
-		66,
-		65,
-		64,
-		94,
-		95,
-		96,
-		97,
-		98,
-		99,
-		100,
-		101,
-		102,
-		103
+		RewiredActions.Default_Quick_Chat_A,
+		RewiredActions.Default_Quick_Chat_B,
+		RewiredActions.Default_Quick_Chat_C,
+		RewiredActions.Default_Quick_Chat_D,
+		RewiredActions.Default_Secondary_Emote_1,
+		RewiredActions.Default_Secondary_Emote_2,
+		RewiredActions.Default_Secondary_Emote_3,
+		RewiredActions.Default_Secondary_Emote_4,
+		RewiredActions.Default_Secondary_Emote_5,
+		RewiredActions.Default_Secondary_Emote_6,
+		RewiredActions.Default_Secondary_Emote_7,
+		RewiredActions.Default_Secondary_Emote_8,
+		RewiredActions.Default_Secondary_Emote_9,
+		RewiredActions.Default_Secondary_Emote_10
 	};
 
 	private Transform portraitTrf;
@@ -243,11 +243,11 @@ public class ChatManager : MonoBehaviour
 		{
 			this.DeactivateChatInputWithoutProcessing();
 		}
-		else if (!this.chatInputActive && this.playerInput.GetButtonUp(14))
+		else if (!this.chatInputActive && this.playerInput.GetButtonUp(RewiredActions.System_Chat))
 		{
 			this.TryShow();
 		}
-		else if (this.playerInput.GetButtonUp(11))
+		else if (this.playerInput.GetButtonUp(RewiredActions.Chat_Send))
 		{
 			// Typed text is checked against the limiter as the message; a rate-limited press
 			// leaves the input open and its text kept.
@@ -256,15 +256,15 @@ public class ChatManager : MonoBehaviour
 				this.ProcessAndDeactivateChatInput();
 			}
 		}
-		else if (this.playerInput.GetButtonUp(15))
+		else if (this.playerInput.GetButtonUp(RewiredActions.System_Command))
 		{
 			this.OnSlashButton();
 		}
-		else if (this.playerInput.GetButtonUp(12))
+		else if (this.playerInput.GetButtonUp(RewiredActions.Chat_Previous))
 		{
 			this.OnPrevButton();
 		}
-		else if (this.playerInput.GetButtonUp(13))
+		else if (this.playerInput.GetButtonUp(RewiredActions.Chat_Next))
 		{
 			this.NextInput();
 		}
@@ -628,17 +628,17 @@ public class ChatManager : MonoBehaviour
 	{
 		if (this.playerInput != null)
 		{
-			if (this.playerInput.GetButtonUp(81) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(81))
+			if (this.playerInput.GetButtonUp(RewiredActions.UI_Menu_Back_Invariant) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.UI_Menu_Back_Invariant))
 			{
 				return true;
 			}
 
-			if (this.playerInput.GetButtonUp(44) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(44))
+			if (this.playerInput.GetButtonUp(RewiredActions.UI_Menu_Back) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.UI_Menu_Back))
 			{
 				return true;
 			}
 
-			if (this.playerInput.GetButtonUp(40) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(40))
+			if (this.playerInput.GetButtonUp(RewiredActions.System_Options) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.System_Options))
 			{
 				return true;
 			}

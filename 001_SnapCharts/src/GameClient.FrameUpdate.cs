@@ -204,7 +204,7 @@ public partial class GameClient : GameBase
 			}
 			// The numbers passed to GetButtonDown and GetButtonUp are action ids of the input
 			// system.
-			if (playerInput.GetButtonDown(67))
+			if (playerInput.GetButtonDown(RewiredActions.System_Screenshot))
 			{
 				TakeScreenshot();
 			}
@@ -212,24 +212,24 @@ public partial class GameClient : GameBase
 			// The options menu opens on button release, and only when that press did not start
 			// while a UI layer was open. IgnoreMenuOpenInput is set on press below and cleared on
 			// release.
-			if (playerInput.GetButtonUp(40))
+			if (playerInput.GetButtonUp(RewiredActions.System_Options))
 			{
 				if ((PlayerHud.Instance != null) && PlayerHud.Instance.canRightHudBeEnabled
-					&& (!InputManager.Instance.DoesThisActionGetConsumedByInputField(40))
+					&& (!InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.System_Options))
 					&& InputManager.Instance.CheckAndConsumeGlobalInput() && !IgnoreMenuOpenInput)
 				{
 					PlayerHud.Instance.ToggleOptionsMenu();
 				}
 				IgnoreMenuOpenInput = false;
 			}
-			if ( playerInput.GetButtonUp(81) || playerInput.GetButtonUp(44) )
+			if ( playerInput.GetButtonUp(RewiredActions.UI_Menu_Back_Invariant) || playerInput.GetButtonUp(RewiredActions.UI_Menu_Back) )
 			{
                 IgnoreMenuOpenInput = false;
             }
 
 			if (PlayerHud.Instance != null)
 			{
-				if (playerInput.GetButtonDown(40) || playerInput.GetButtonDown(81) || playerInput.GetButtonDown(44) )
+				if (playerInput.GetButtonDown(RewiredActions.System_Options) || playerInput.GetButtonDown(RewiredActions.UI_Menu_Back_Invariant) || playerInput.GetButtonDown(RewiredActions.UI_Menu_Back) )
 				{
 					// A press that closed a UI layer this frame would otherwise open the options
 					// menu again on its release.
@@ -383,7 +383,7 @@ public partial class GameClient : GameBase
 
 				// While a user-triggered capture is still running, further presses are ignored;
 				// the flag is reset only in the save callback.
-				if (!isUserTriggeredGifCapturingRunning && InputManager.Instance.GetActionUp(72))
+				if (!isUserTriggeredGifCapturingRunning && InputManager.Instance.GetActionUp(RewiredActions.System_Capture_Gif))
 				{
 					TriggerClientEvent("input_gif_capture");
 					var textColor = Color.white;
@@ -412,15 +412,15 @@ public partial class GameClient : GameBase
 				}
 			}
 
-			if (PlayerHud.Instance != null && InputManager.Instance.GetActionUp(109) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(109))
+			if (PlayerHud.Instance != null && InputManager.Instance.GetActionUp(RewiredActions.System_Open_Help) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.System_Open_Help))
 			{
 				PlayerHud.Instance.ToggleHelpMenu();
 			}
-			if (PlayerHud.Instance != null && InputManager.Instance.GetActionUp(91) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(91))
+			if (PlayerHud.Instance != null && InputManager.Instance.GetActionUp(RewiredActions.System_Mission_Log) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.System_Mission_Log))
 			{
 				PlayerHud.Instance.ToggleQuestLog();
 			}
-			if (playerInput.GetButtonDown(90) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(90))
+			if (playerInput.GetButtonDown(RewiredActions.System_Change_Active_Mission) && !InputManager.Instance.DoesThisActionGetConsumedByInputField(RewiredActions.System_Change_Active_Mission))
 			{
 				CyclePlayerActiveQuest();
 			}

@@ -49,40 +49,40 @@ public class InputManager : MonoBehaviour, IInputMediator
 	/// layout is bound.
 	/// </summary>
 	private readonly Dictionary<int, Tup<KeyCode, string>> v1BindingsUpgrades = new Dictionary<int, Tup<KeyCode, string>>() {
-		{ 63, new Tup<KeyCode, string>(KeyCode.W, "Default") },
-		{ 66, new Tup<KeyCode, string>(KeyCode.E, "Default") },
-		{ 65, new Tup<KeyCode, string>(KeyCode.R, "Default") },
-		{ 64, new Tup<KeyCode, string>(KeyCode.T, "Default") }
+		{ RewiredActions.Default_Quick_Chat_A, new Tup<KeyCode, string>(KeyCode.W, "Default") },
+		{ RewiredActions.Default_Quick_Chat_B, new Tup<KeyCode, string>(KeyCode.E, "Default") },
+		{ RewiredActions.Default_Quick_Chat_C, new Tup<KeyCode, string>(KeyCode.R, "Default") },
+		{ RewiredActions.Default_Quick_Chat_D, new Tup<KeyCode, string>(KeyCode.T, "Default") }
 	};
 	private readonly Dictionary<int, Tup<KeyCode, string>> v2BindingsUpgrades = new Dictionary<int, Tup<KeyCode, string>>() {
-		{ 67, new Tup<KeyCode, string>(KeyCode.F9, "Default") }
+		{ RewiredActions.System_Screenshot, new Tup<KeyCode, string>(KeyCode.F9, "Default") }
 	};
 	private readonly Dictionary<int, Tup<KeyCode, string>> v3BindingsUpgrades = new Dictionary<int, Tup<KeyCode, string>>() {
-		{ 72, new Tup<KeyCode, string>(KeyCode.U, "Default") }
+		{ RewiredActions.System_Capture_Gif, new Tup<KeyCode, string>(KeyCode.U, "Default") }
 	};
 	/// <summary>
 	/// Version 5 binds the same actions in both steer layouts, so it needs two dictionaries with
 	/// the same keys.
 	/// </summary>
 	private readonly Dictionary<int, Tup<KeyCode, string>> v5BindingsUpgradesRelative = new Dictionary<int, Tup<KeyCode, string>>() {
-		{ 90, new Tup<KeyCode, string>(KeyCode.Minus, "Default") },
-		{ 91, new Tup<KeyCode, string>(KeyCode.Equals, "Default") }
+		{ RewiredActions.System_Change_Active_Mission, new Tup<KeyCode, string>(KeyCode.Minus, "Default") },
+		{ RewiredActions.System_Mission_Log, new Tup<KeyCode, string>(KeyCode.Equals, "Default") }
 	};
 	private readonly Dictionary<int, Tup<KeyCode, string>> v5BindingsUpgradesAbsolute = new Dictionary<int, Tup<KeyCode, string>>() {
-		{ 90, new Tup<KeyCode, string>(KeyCode.Minus, "Absolute") },
-		{ 91, new Tup<KeyCode, string>(KeyCode.Equals, "Absolute") }
+		{ RewiredActions.System_Change_Active_Mission, new Tup<KeyCode, string>(KeyCode.Minus, "Absolute") },
+		{ RewiredActions.System_Mission_Log, new Tup<KeyCode, string>(KeyCode.Equals, "Absolute") }
 	};
 	/// <summary>
 	/// From version 7 on, a list is used so one action id can get a binding in both layouts. For
 	/// example, action 93 gets Q in "Default" and R in "Absolute".
 	/// </summary>
 	private readonly List<Tup<int, KeyCode, string>> v7BindingsUpgrades = new List<Tup<int, KeyCode, string>>() {
-		new Tup<int, KeyCode, string>(93, KeyCode.Q, "Default"),
-		new Tup<int, KeyCode, string>(93, KeyCode.R, "Absolute")
+		new Tup<int, KeyCode, string>(RewiredActions.Inventory_Swap_Alt_Weapon_Slot, KeyCode.Q, "Default"),
+		new Tup<int, KeyCode, string>(RewiredActions.Inventory_Swap_Alt_Weapon_Slot, KeyCode.R, "Absolute")
 	};
 	private readonly List<Tup<int, KeyCode, string>> v9BindingsUpgrades = new List<Tup<int, KeyCode, string>>() {
-		new Tup<int, KeyCode, string>(109, KeyCode.F1, "Default"),
-		new Tup<int, KeyCode, string>(109, KeyCode.F1, "Absolute")
+		new Tup<int, KeyCode, string>(RewiredActions.System_Open_Help, KeyCode.F1, "Default"),
+		new Tup<int, KeyCode, string>(RewiredActions.System_Open_Help, KeyCode.F1, "Absolute")
 	};
 
 	public event Action ControlsRebound;
@@ -219,13 +219,13 @@ public class InputManager : MonoBehaviour, IInputMediator
 	/// focused, because &amp;&amp; binds tighter than ||.
 	/// </summary>
 	public bool MenuSelect
-		=> applicationHasFocus && !HasControlChangedThisFrame && (GetActionUp(80) || GetActionUp(43) && !DoesTextFieldHaveFocus());
+		=> applicationHasFocus && !HasControlChangedThisFrame && (GetActionUp(RewiredActions.UI_Menu_Select_Invariant) || GetActionUp(RewiredActions.UI_Menu_Select) && !DoesTextFieldHaveFocus());
 
 	public bool MenuBack
-		=> applicationHasFocus && !HasControlChangedThisFrame && (GetActionUp(81) || GetActionUp(44) && !DoesTextFieldHaveFocus());
+		=> applicationHasFocus && !HasControlChangedThisFrame && (GetActionUp(RewiredActions.UI_Menu_Back_Invariant) || GetActionUp(RewiredActions.UI_Menu_Back) && !DoesTextFieldHaveFocus());
 
 	public bool MenuAlternate
-		=> applicationHasFocus && !HasControlChangedThisFrame && GetActionUp(73);
+		=> applicationHasFocus && !HasControlChangedThisFrame && GetActionUp(RewiredActions.UI_Menu_Alternate);
 
 	public MainGunShootingType ActiveMainGunShootingType
 	{
@@ -303,7 +303,7 @@ public class InputManager : MonoBehaviour, IInputMediator
 
 		if (categoryId == 0)
 		{
-			if (actionToCategorise.id == 4)
+			if (actionToCategorise.id == RewiredActions.Default_Chill)
 			{
 				return 8;
 			}
@@ -312,12 +312,12 @@ public class InputManager : MonoBehaviour, IInputMediator
 		}
 		else if (categoryId == 3)
 		{
-			if (actionToCategorise.id == 93)
+			if (actionToCategorise.id == RewiredActions.Inventory_Swap_Alt_Weapon_Slot)
 			{
 				return 8;
 			}
 
-			if (actionToCategorise.id == 33)
+			if (actionToCategorise.id == RewiredActions.Inventory_Drop_All)
 			{
 				return 8;
 			}
@@ -345,22 +345,22 @@ public class InputManager : MonoBehaviour, IInputMediator
 		}
 		else if (categoryId == 2)
 		{
-			if (actionToCategorise.id == 39 || actionToCategorise.id == 38)
+			if (actionToCategorise.id == RewiredActions.System_Scroll_Chat_Down || actionToCategorise.id == RewiredActions.System_Scroll_Chat_Up)
 			{
 				return 3;
 			}
 
-			if (actionToCategorise.id == 45 || actionToCategorise.id == 40 || actionToCategorise.id == 67 || actionToCategorise.id == 91 || actionToCategorise.id == 109)
+			if (actionToCategorise.id == RewiredActions.System_Report_Bug || actionToCategorise.id == RewiredActions.System_Options || actionToCategorise.id == RewiredActions.System_Screenshot || actionToCategorise.id == RewiredActions.System_Mission_Log || actionToCategorise.id == RewiredActions.System_Open_Help)
 			{
 				return 4;
 			}
 
-			if ((actionToCategorise.id == 14 || actionToCategorise.id == 15) || actionToCategorise.id == 104)
+			if ((actionToCategorise.id == RewiredActions.System_Chat || actionToCategorise.id == RewiredActions.System_Command) || actionToCategorise.id == RewiredActions.System_Open_Friend_List)
 			{
 				return 8;
 			}
 
-			if (actionToCategorise.id == 71)
+			if (actionToCategorise.id == RewiredActions.System_Open_Trade_Stall)
 			{
 				return 7;
 			}
@@ -373,7 +373,7 @@ public class InputManager : MonoBehaviour, IInputMediator
 		}
 		else if (categoryId == 4)
 		{
-			if (actionToCategorise.id == 78 || actionToCategorise.id == 41 || actionToCategorise.id == 80 || actionToCategorise.id == 81)
+			if (actionToCategorise.id == RewiredActions.UI_Menu_Horizontal || actionToCategorise.id == RewiredActions.UI_Menu_Vertical || actionToCategorise.id == RewiredActions.UI_Menu_Select_Invariant || actionToCategorise.id == RewiredActions.UI_Menu_Back_Invariant)
 			{
 				return 4;
 			}
@@ -473,33 +473,33 @@ public class InputManager : MonoBehaviour, IInputMediator
 	{
 		switch (rewiredAction)
 		{
-			case 63:
+			case RewiredActions.Default_Quick_Chat_A:
 				return PlayerPrefsCache.Instance.GetString("quickchat_a", "A");
-			case 66:
+			case RewiredActions.Default_Quick_Chat_B:
 				return PlayerPrefsCache.Instance.GetString("quickchat_b", "B");
-			case 65:
+			case RewiredActions.Default_Quick_Chat_C:
 				return PlayerPrefsCache.Instance.GetString("quickchat_c", "C");
-			case 64:
+			case RewiredActions.Default_Quick_Chat_D:
 				return PlayerPrefsCache.Instance.GetString("quickchat_d", "D");
-			case 94:
+			case RewiredActions.Default_Secondary_Emote_1:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_1", "A");
-			case 95:
+			case RewiredActions.Default_Secondary_Emote_2:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_2", "A");
-			case 96:
+			case RewiredActions.Default_Secondary_Emote_3:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_3", "A");
-			case 97:
+			case RewiredActions.Default_Secondary_Emote_4:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_4", "A");
-			case 98:
+			case RewiredActions.Default_Secondary_Emote_5:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_5", "A");
-			case 99:
+			case RewiredActions.Default_Secondary_Emote_6:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_6", "A");
-			case 100:
+			case RewiredActions.Default_Secondary_Emote_7:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_7", "A");
-			case 101:
+			case RewiredActions.Default_Secondary_Emote_8:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_8", "A");
-			case 102:
+			case RewiredActions.Default_Secondary_Emote_9:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_9", "A");
-			case 103:
+			case RewiredActions.Default_Secondary_Emote_10:
 				return PlayerPrefsCache.Instance.GetString("quickchat_2nd_10", "A");
 		}
 
@@ -510,46 +510,46 @@ public class InputManager : MonoBehaviour, IInputMediator
 	{
 		switch (rewiredAction)
 		{
-			case 63:
+			case RewiredActions.Default_Quick_Chat_A:
 				PlayerPrefsCache.Instance.SetString("quickchat_a", quickChat);
 				break;
-			case 66:
+			case RewiredActions.Default_Quick_Chat_B:
 				PlayerPrefsCache.Instance.SetString("quickchat_b", quickChat);
 				break;
-			case 65:
+			case RewiredActions.Default_Quick_Chat_C:
 				PlayerPrefsCache.Instance.SetString("quickchat_c", quickChat);
 				break;
-			case 64:
+			case RewiredActions.Default_Quick_Chat_D:
 				PlayerPrefsCache.Instance.SetString("quickchat_d", quickChat);
 				break;
-			case 94:
+			case RewiredActions.Default_Secondary_Emote_1:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_1", quickChat);
 				break;
-			case 95:
+			case RewiredActions.Default_Secondary_Emote_2:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_2", quickChat);
 				break;
-			case 96:
+			case RewiredActions.Default_Secondary_Emote_3:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_3", quickChat);
 				break;
-			case 97:
+			case RewiredActions.Default_Secondary_Emote_4:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_4", quickChat);
 				break;
-			case 98:
+			case RewiredActions.Default_Secondary_Emote_5:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_5", quickChat);
 				break;
-			case 99:
+			case RewiredActions.Default_Secondary_Emote_6:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_6", quickChat);
 				break;
-			case 100:
+			case RewiredActions.Default_Secondary_Emote_7:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_7", quickChat);
 				break;
-			case 101:
+			case RewiredActions.Default_Secondary_Emote_8:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_8", quickChat);
 				break;
-			case 102:
+			case RewiredActions.Default_Secondary_Emote_9:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_9", quickChat);
 				break;
-			case 103:
+			case RewiredActions.Default_Secondary_Emote_10:
 				PlayerPrefsCache.Instance.SetString("quickchat_2nd_10", quickChat);
 				break;
 		}
@@ -682,8 +682,8 @@ public class InputManager : MonoBehaviour, IInputMediator
 
 		if (version < 6)
 		{
-			ClearBinding(1, "Default", ControllerType.Mouse, 41);
-			ClearBinding(1, "Absolute", ControllerType.Mouse, 41);
+			ClearBinding(1, "Default", ControllerType.Mouse, RewiredActions.UI_Menu_Vertical);
+			ClearBinding(1, "Absolute", ControllerType.Mouse, RewiredActions.UI_Menu_Vertical);
 			OnReboundControls();
 		}
 

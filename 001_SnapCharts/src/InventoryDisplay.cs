@@ -715,7 +715,7 @@ public class InventoryDisplay : MonoBehaviour, IUICoreEvent, IUICoreEventDrag {
 	private void ManageInput() {
 		Rewired.Player player = Rewired.ReInput.players.GetPlayer(0);
 		// Releasing this Rewired action on the first player closes the inventory.
-		if (player != null && player.GetButtonUp(4)) {
+		if (player != null && player.GetButtonUp(RewiredActions.Default_Chill)) {
 			PlayerHud.Instance.ShowInventory(false, true);
 		}
 	}

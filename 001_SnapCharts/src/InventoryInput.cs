@@ -17,26 +17,26 @@ public class InventoryInput
     /// </summary>
     public static int[] cargoButtonInputSwapIds = new int[]
     {
-        16,
-        17,
-        18,
-        19,
-        20,
-        21,
-        22,
-        23,
+        RewiredActions.Inventory_Swap_Inventory_1,
+        RewiredActions.Inventory_Swap_Inventory_2,
+        RewiredActions.Inventory_Swap_Inventory_3,
+        RewiredActions.Inventory_Swap_Inventory_4,
+        RewiredActions.Inventory_Swap_Inventory_5,
+        RewiredActions.Inventory_Swap_Inventory_6,
+        RewiredActions.Inventory_Swap_Inventory_7,
+        RewiredActions.Inventory_Swap_Inventory_8,
     };
 
     public static int[] cargoButtonInputDropIds = new int[]
     {
-        25,
-        26,
-        27,
-        28,
-        29,
-        30,
-        31,
-        32,
+        RewiredActions.Inventory_Drop_Inventory_1,
+        RewiredActions.Inventory_Drop_Inventory_2,
+        RewiredActions.Inventory_Drop_Inventory_3,
+        RewiredActions.Inventory_Drop_Inventory_4,
+        RewiredActions.Inventory_Drop_Inventory_5,
+        RewiredActions.Inventory_Drop_Inventory_6,
+        RewiredActions.Inventory_Drop_Inventory_7,
+        RewiredActions.Inventory_Drop_Inventory_8,
     };
     private Player playerInput;
 
@@ -49,7 +49,7 @@ public class InventoryInput
     {
         // Read before the slot loop, but used only after slot drops and the weapon swap are sent
         // in the same frame.
-        bool trashMenu = playerInput.GetButtonDown(33);
+        bool trashMenu = playerInput.GetButtonDown(RewiredActions.Inventory_Drop_All);
 
         // Inventory buttons
         for (int i = 0; i < cargoButtonInputSwapIds.Length; i++)
@@ -67,7 +67,7 @@ public class InventoryInput
         }
 
         // Alternative inventory buttons
-        if (playerInput.GetButtonDown(93))
+        if (playerInput.GetButtonDown(RewiredActions.Inventory_Swap_Alt_Weapon_Slot))
         {
             TryToSwapAltSlot(EquipmentSlot.MainGun);
         }

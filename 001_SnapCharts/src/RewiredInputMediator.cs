@@ -44,8 +44,8 @@ internal class RewiredInputMediator : IInputMediator
         get
         {
             var p = this._player;
-            var a = p.GetAxisRaw(0);
-            var b = p.GetAxisRaw(106);
+            var a = p.GetAxisRaw(RewiredActions.Default_Move_Horizontal);
+            var b = p.GetAxisRaw(RewiredActions.Default_Move_Horizontal_Fallback);
             // Either binding can steer. Whichever is deflected more wins, so the two are never
             // summed.
             a = Coalesce(a, b);
@@ -53,7 +53,7 @@ internal class RewiredInputMediator : IInputMediator
             {
                 // Sources are always looked up for action 0, even when the value came from the
                 // second axis.
-                UpdateSources(0);
+                UpdateSources(RewiredActions.Default_Move_Horizontal);
             }
 			return a;
         }
@@ -65,16 +65,16 @@ internal class RewiredInputMediator : IInputMediator
 		{
 			var p = this._player;
 			var v = new Vector2(
-				p.GetAxis(89),
-				p.GetAxis(88));
+				p.GetAxis(RewiredActions.Default_Aim_Vertical),
+				p.GetAxis(RewiredActions.Default_Aim_Horizontal));
 			// Only one action's sources are checked per read, and x takes precedence over y.
 			if (v.x != 0.0f)
 			{
-				UpdateSources(89);
+				UpdateSources(RewiredActions.Default_Aim_Vertical);
 			}
 			else if (v.y != 0.0f)
 			{
-				UpdateSources(88);
+				UpdateSources(RewiredActions.Default_Aim_Horizontal);
 			}
 
 			return v;
@@ -87,16 +87,16 @@ internal class RewiredInputMediator : IInputMediator
         {
             var p = this._player;
             var v = new Vector2(
-                p.GetAxis(57),
-                p.GetAxis(0));
+                p.GetAxis(RewiredActions.Default_Move_Vertical),
+                p.GetAxis(RewiredActions.Default_Move_Horizontal));
             // Same rule as WorldAim: x is checked first and y only when x is zero.
             if (v.x != 0.0f)
             {
-                UpdateSources(57);
+                UpdateSources(RewiredActions.Default_Move_Vertical);
             }
             else if (v.y != 0.0f)
             {
-                UpdateSources(0);
+                UpdateSources(RewiredActions.Default_Move_Horizontal);
             }
 
             return v;
@@ -107,8 +107,8 @@ internal class RewiredInputMediator : IInputMediator
     {
         get
         {
-			bool btn = this._player.GetButton(1) ||
-				this._player.GetButton(107);
+			bool btn = this._player.GetButton(RewiredActions.Default_Engine_Action) ||
+				this._player.GetButton(RewiredActions.Default_Engine_Action_Fallback);
 
             // Without a GameClient the raw button state is returned.
             if (GameClient.Instance != null)
@@ -134,10 +134,10 @@ internal class RewiredInputMediator : IInputMediator
     {
         get
         {
-            var btn = this._player.GetButton(2);
+            var btn = this._player.GetButton(RewiredActions.Default_Fire);
             if (btn)
             {
-                UpdateSources(2);
+                UpdateSources(RewiredActions.Default_Fire);
             }
             return btn;
         }
@@ -175,15 +175,15 @@ internal class RewiredInputMediator : IInputMediator
 
     public bool SecondaryFire
     {
-        get { return this._player.GetButton(6); }
+        get { return this._player.GetButton(RewiredActions.Default_Secondary_Fire); }
     }
 
     public bool Maneuver
     {
         get
         {
-            return this._player.GetButton(3) ||
-                this._player.GetButton(108);
+            return this._player.GetButton(RewiredActions.Default_Armor_Action) ||
+                this._player.GetButton(RewiredActions.Default_Armor_Action_Fallback);
         }
     }
 
@@ -192,17 +192,17 @@ internal class RewiredInputMediator : IInputMediator
     /// </summary>
     public bool Chill
     {
-        get { return this._player.GetButtonUp(4) || latchChill; }
+        get { return this._player.GetButtonUp(RewiredActions.Default_Chill) || latchChill; }
     }
 
     public bool ReturnHome
     {
-        get { return this._player.GetButtonUp(5) || latchReturnHome; }
+        get { return this._player.GetButtonUp(RewiredActions.Default_Return_Home) || latchReturnHome; }
     }
 
     public bool Teleport
     {
-        get { return this._player.GetButtonUp(7) || latchTeleport; }
+        get { return this._player.GetButtonUp(RewiredActions.Default_Teleport) || latchTeleport; }
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ internal class RewiredInputMediator : IInputMediator
     /// </summary>
     public bool QuickHeal
     {
-        get { return this._player.GetButtonDown(92); }
+        get { return this._player.GetButtonDown(RewiredActions.Default_Quick_Heal); }
     }
 
     public string GetKeyDescriptionForAction(int rewiredActionID)

@@ -36,7 +36,7 @@ public class UIInteractableOnClick : Selectable, IUICoreEvent {
 		ControllerType t = ReInput.controllers.GetLastActiveControllerType();
 		// Keyboard is excluded so typing does not end editing through these buttons.
 		if (t == ControllerType.Keyboard) return false;
-		return player.GetButtonUp(81) || player.GetButtonUp(44);
+		return player.GetButtonUp(RewiredActions.UI_Menu_Back_Invariant) || player.GetButtonUp(RewiredActions.UI_Menu_Back);
 	}
 
 	public void OnCoreClick(UICoreControl obj, UICoreClickType clickType, BaseEventData eventData) {
