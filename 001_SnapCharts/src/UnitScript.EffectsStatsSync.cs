@@ -542,16 +542,14 @@ public partial class UnitScript : GunWielder, Replays.IReplayable
 			{
 				break;
 			}
-			if (gunNum >= gunMounts.Count)
-			{
-				reader.ReadScaled(1 << 6);
-				reader.ReadScaled(1 << 5);
-				continue;
-			}
 
 			// Cooldown is read at a 1/64 step and angle at a 1/32 step.
 			float cooldownRemaining = reader.ReadScaled(1 << 6); //This precision should be sufficient for any interval.
 			float syncAngle = reader.ReadScaled(1 << 5);
+			if (gunNum >= gunMounts.Count)
+			{
+				continue;
+			}
 			gunMounts[gunNum].SyncTargetAngle(syncAngle);
 			gunMounts[gunNum].SyncCooldown(cooldownRemaining);
 		}
