@@ -124,11 +124,7 @@ public class ItemIcon : MonoBehaviour
         // left behind.
         if (ItemTrf != null)
         {
-            if (comparisonResult == ComparisonResultEnum.Unusable)
-            {
-                SetAnimatorsEnabled(true);
-                SetIconTint(Color.clear);
-            }
+            UndoUnusableLook();
             poolItems.Despawn(ItemTrf);
             ItemTrf = null;
         }
@@ -220,11 +216,7 @@ public class ItemIcon : MonoBehaviour
         {
             return;
         }
-        if (comparisonResult == ComparisonResultEnum.Unusable)
-        {
-            SetAnimatorsEnabled(true);
-            SetIconTint(Color.clear);
-        }
+        UndoUnusableLook();
         comparisonResult = result;
 
         if (ComparisonTrf != null)
@@ -344,6 +336,18 @@ public class ItemIcon : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Undoes the frozen, greyed look that SetupComparisonIcon gives an unusable item.
+    /// </summary>
+    private void UndoUnusableLook()
+    {
+        if (comparisonResult == ComparisonResultEnum.Unusable)
+        {
+            SetAnimatorsEnabled(true);
+            SetIconTint(Color.clear);
+        }
+    }
+
     private void SetAnimatorsEnabled(bool isEnabled)
     {
         if (ItemTrf == null)
@@ -442,11 +446,7 @@ public class ItemIcon : MonoBehaviour
         // next user.
         SetLayer(StaticLayers.Default);
 
-        if (comparisonResult == ComparisonResultEnum.Unusable)
-        {
-            SetAnimatorsEnabled(true);
-            SetIconTint(Color.clear);
-        }
+        UndoUnusableLook();
 
         if (ItemTrf != null)
         {
