@@ -99,7 +99,7 @@ public class InfrequentTaskRepeater
                     {
                         Jot.Error("Error while running task", currentTask.name, ":", ex);
                     }
-                    currentIndex = (index + 1) % tasks.Count;
+                    currentIndex = index + 1;
                     break;
                 }
             }
