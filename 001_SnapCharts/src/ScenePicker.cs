@@ -32,8 +32,6 @@ public class ScenePicker : MonoBehaviour
     }
     public int GetSceneIndex()
     {
-        int max = _scenePath.LastIndexOf('/') + 1;
-        string sceneName = _scenePath.Substring(max, _scenePath.IndexOf('.') - max);
         return SceneUtility.GetBuildIndexByScenePath(_scenePath);
     }
 }
