@@ -149,10 +149,6 @@ namespace SnapCharts
 					// FAST PATH to avoid GC.Alloc() calls.
 					// Render bar chart with empty points and no extra features.
 					SnapChart.RenderBarChart(transform, config, emptyPts, mesh, emptyFeatures);
-
-					// Drop the samples that are already off chart.
-					while (pts.Count > 0 && pts[0].coords.x < frameCount - 60)
-						pts.RemoveAt(0);
 				}
 				else
 				{
@@ -161,22 +157,22 @@ namespace SnapCharts
 
 					// Render bar chart (renders via Unity Mesh() class).
 					SnapChart.RenderBarChart(transform, config, pts, mesh, features);
+				}
 
-					// Remove the oldest samples once they move off chart.
-					while (pts.Count > 0)
+				// Remove the oldest samples once they move off chart, whether it renders or not.
+				while (pts.Count > 0)
+				{
+					var pt = pts[0];
+
+					// Points are appended in frame order, so pruning from the front can stop
+					// at the first recent one.
+					if (pt.coords.x < frameCount - 60)
 					{
-						var pt = pts[0];
-
-						// Points are appended in frame order, so pruning from the front can stop
-						// at the first recent one.
-						if (pt.coords.x < frameCount - 60)
-						{
-							pts.RemoveAt(0);
-						}
-						else
-						{
-							break;
-						}
+						pts.RemoveAt(0);
+					}
+					else
+					{
+						break;
 					}
 				}
 			}
