@@ -60,12 +60,16 @@ public class ServerTimeChart : MonoBehaviour {
 
 
     void Update () {
-        targetFPS = SBConfig.Instance.GetGlobalConfig().serverFPS;
-        ylabel.label = string.Format("{0:0}", 1f/targetFPS*1000f);
-        ylabel.coords.y = 1f / targetFPS;
-        var line = (HorizontalLine)yline;
-        line.y = 1f/targetFPS;
-        yline = line;
+        var serverFPS = SBConfig.Instance.GetGlobalConfig().serverFPS;
+        // The budget label and line are rebuilt only when the server's rate changes, not each frame.
+        if (serverFPS != targetFPS) {
+            targetFPS = serverFPS;
+            ylabel.label = string.Format("{0:0}", 1f/targetFPS*1000f);
+            ylabel.coords.y = 1f / targetFPS;
+            var line = (HorizontalLine)yline;
+            line.y = 1f/targetFPS;
+            yline = line;
+        }
         features.Clear();
         features.Add(ylabel);
         features.Add(yline);
