@@ -674,10 +674,7 @@ public class GunMountInfo {
 	/// for mounts that never signal.
 	/// </summary>
 	public bool EncodeSignalState(EncodingWriter writer, int index) {
-		if(_gmc.signalTime <= 0f && damage < s_gunSignalMinDamage) {
-			return false;
-		}
-		if(_gmc.signalTime <= 0f && cooldown < s_gunSignalMinInterval) {
+		if(_gmc.signalTime <= 0f && (damage < s_gunSignalMinDamage || cooldown < s_gunSignalMinInterval)) {
 			return false;
 		}
 		writer.WriteVLI(index);
