@@ -429,11 +429,12 @@ public partial class GameClient : GameBase
     Inventory.StandardInventory inv = null;
     PlaneRecord planeRecord = record.currentPlaneRecord;
     if (planeRecord != null) inv = planeRecord.stdInv;
-    InitBestItems();
     // Without a plane record on spawn, the plane's level (and below its XP) read as 0.
+    int planeLevel = planeRecord != null ? planeRecord.level : 0;
+    InitBestItems();
     ClientReceiveRemotePlayerData(unitScript.shortId, record.playerData.accountId,
       record.playerData.playerName, record.playerData.permissions.Has(PermissionEnum.Admin),
-      planeRecord != null ? planeRecord.level : 0, record.playerData.pilot, inv, null, false);
+      planeLevel, record.playerData.pilot, inv, null, false);
     if (inv != null)
     {
       // MARK: sync
@@ -462,7 +463,7 @@ public partial class GameClient : GameBase
       record.activeCharacterId,
       record.pilotLevel,
       record.pilotXp,
-      planeRecord != null ? planeRecord.level : 0,
+      planeLevel,
       planeRecord != null ? planeRecord.XP : 0,
       record.playerData.playerName,
       unitScript.playerAuthority,
