@@ -82,6 +82,26 @@ public class PlayersTests
         }
     }
 
+    /// <summary>A buff that the client's config lacks is left out of the server's list, and the audit
+    /// id after the list in ClientUpdatePlayerBuffs still reads.</summary>
+    [Fact]
+    public void ABuffTheClientsConfigLacksIsLeftOutAndTheRestOfTheMessageStillReads()
+    {
+        ConfigLoadingTests.LoadShippedConfig();
+        var t0 = new DateTime(2020, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var retired = new BuffConfig { id = "retired", effects = new BuffEffectConfig[0] };
+        var buffs = new BuffList(new List<BuffInstance> { new BuffInstance(retired, t0, "proc", "pilot-1"),
+            new BuffInstance(SBConfig.Instance.GetBuffConfig("armored"), t0, "proc", null) });
+        var buffer = GeneratedDispatcher.Pack_ClientUpdatePlayerBuffs(buffs, 42).Buffer;
+        // (after the message id)
+        buffer.Position = 16;
+        BuffList read;
+        new BuffListSerializer().Read(buffer, out read);
+        Assert.Equal(1, read.Count);
+        Assert.Equal("armored", read[0].id);
+        Assert.Equal(42, buffer.ReadInt32());
+    }
+
     [Fact]
     public void FriendsBlocksAndMutesOutliveTheSessionAndTheServerListReplacesThem()
     {

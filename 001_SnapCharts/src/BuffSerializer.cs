@@ -16,15 +16,15 @@ public class BuffSerializer : ICopperSerializer<BuffInstance> {
     public void Read(NetBuffer buf, out BuffInstance b) {
         // We don't use the ReadStringInterned here because buff id strings may include quest ids, which aren't static items.
         string id = buf.ReadString();
+        DateTime startTime = new DateTime(buf.ReadInt64());
+        string startProcId = buf.ReadString();
+        string startCharacterId = buf.ReadStringWithNullEmpty();
         BuffConfig bc = SBConfig.Instance.GetBuffConfig(id);
         if (bc == null) {
             Jot.Warn("Cannot find buff", id);
             b = null;
             return;
         }
-        DateTime startTime = new DateTime(buf.ReadInt64());
-        string startProcId = buf.ReadString();
-        string startCharacterId = buf.ReadStringWithNullEmpty();
         b = new BuffInstance(bc, startTime, startProcId, startCharacterId);
     }
 
