@@ -541,14 +541,15 @@ public class ConversationUI : MonoBehaviour, IUICoreEvent, IUICoreControlGroupEv
 
     /// <summary>
     /// This routes through UpdateScene with the count index, so the end path runs once. The flag is
-    /// set first, so that call still runs, but every later advance and scene update is ignored.
+    /// set after that call, so the call still runs, but every later advance and scene update is
+    /// ignored.
     /// </summary>
     public void StartPuttingAway() {
         if (isPuttingAway) {
             return;
         }
-        isPuttingAway = true;
         UpdateScene(conversation.scenes.Count);
+        isPuttingAway = true;
     }
 
     public void Continue()
