@@ -56,6 +56,8 @@ public struct KillInfo
         {
             case KillReason.Destroyed:
             case KillReason.DestroyedKillFamily:
+            case KillReason.DestroyedKillChildren:
+            case KillReason.DestroyedKillDescendants:
             case KillReason.DestroyedFromAI:
             case KillReason.DestroyedSelfDestruct:
             case KillReason.DestroyedFromDamage:
