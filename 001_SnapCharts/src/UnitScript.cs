@@ -339,6 +339,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 		set {
 			this._gunDamageMod = value;
 			this.statCache.Remove("gunDamageMod");
+			this.statCache.Remove("mainGunDamageMod");
 		}
 	}
 	/// <summary>
@@ -353,6 +354,7 @@ public partial class UnitScript : GunWielder, IReplayable {
 		}
 		set {
 			this._gunDamageMod = value;
+			this.statCache.Remove("gunDamageMod");
 			this.statCache.Remove("mainGunDamageMod");
 		}
 	}
