@@ -79,12 +79,12 @@ public class Element {
 	}
 
 	/// <summary>
-	/// In circular mode the result is the shortest signed angle from target to current, which has
-	/// the opposite sign to target minus current.
+	/// In circular mode the result is the shortest signed angle from current to target, which has
+	/// the same sign as target minus current.
 	/// </summary>
 	public float currentDelta() {
 		if(config.Circular) {
-			return Mathf.DeltaAngle(target, current);
+			return Mathf.DeltaAngle(current, target);
 		} else {
 			return target - current;
 		}
