@@ -603,7 +603,7 @@ public class EntityHandler {
 			if (spawn.parentShortId != 0)
 			{
 				var parentRecord = GetUnitRecord(spawn.parentShortId);
-				if (parentRecord != null && parentRecord.entity != null && parentRecord.entity is UnitScript)
+				if (go != null && parentRecord != null && parentRecord.entity != null && parentRecord.entity is UnitScript)
 				{
 					var parentScript = (UnitScript)parentRecord.entity;
 
@@ -1013,7 +1013,8 @@ public class EntityHandler {
         if (sendToSinglePlayer)
         {
             AssertServer();
-            en.SetHideFromAllBut(sendTarget);
+            if (en != null)
+                en.SetHideFromAllBut(sendTarget);
         }
 	    else if (isPlayer)
 	    {
@@ -1193,7 +1194,7 @@ public class EntityHandler {
 		{
 		    // Visibility tracking removes the entity only where it was added, which is on the
 		    // server or on the owning peer, matching _spawnLocally.
-		    if (Peer != null && so.playerAuthority == Peer.Id || IsServer)
+		    if (Peer != null && (so.playerAuthority == Peer.Id || IsServer))
 		    {
                 pvs.RemoveEntity(so.descriptor, new EntityKillStruct(Peer.TimeSync.GameTime, shortId, killInfo));
 		    }
