@@ -621,6 +621,7 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
         ticketTask.OnComplete += (_) => {
             if (ticketTask.IsFaulted)
             {
+                loginTriesRemaining--;
                 OnExternalLoginFailed(ticketTask);
             }
             else
@@ -632,8 +633,8 @@ public class LoginStateMachine : SimpleStateMachine<LoginStateEnum>
     }
     void OnExternalLoginComplete(UTask<AccountOrQueueToken> task)
     {
-        // Decremented only after a backend response; ticket failures reach OnExternalLoginFailed
-        // without using up a try.
+        // Decremented after a backend response; a ticket failure uses up a try before it reaches
+        // OnExternalLoginFailed.
         loginTriesRemaining--;
 
         if (task.IsFaulted)
