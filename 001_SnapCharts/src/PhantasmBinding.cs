@@ -521,7 +521,7 @@ public class PhantasmBinding : MonoBehaviour
 
     public static int EQUIPPABLE_NOW = 1;
     public static int EQUIPPABLE_NEVER = -1;
-    public static int EQUIPPABLE_EVENTUALLY = 1;
+    public static int EQUIPPABLE_EVENTUALLY = 0;
 
     /// <summary>
     /// Returns null when either argument is null, so the event field can be left empty. The tag
